@@ -1,0 +1,305 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Priredor
+{
+    public sealed partial class Connection
+    {
+        /// <summary>
+        /// Returns true only when a non-empty line list was fetched and applied; on an empty list
+        /// or any failure the current Lines, LinesV and fetch time stay untouched.
+        /// </summary>
+        public async Task<bool> LoadLines(bool nodes)
+        {
+            if (State == null || string.IsNullOrEmpty(State.Token))
+            {
+                return false;
+            }
+
+            if (nodes)
+            {
+                await LoadNodes(false);
+            }
+
+            try
+            {
+                Dictionary<string, object> data = await Api(new ge<string, string>("lines", State.Token), false);
+                List<ServerLine> lines = ServerLines.Parse(data);
+                if (lines.Count == 0)
+                {
+                    return false;
+                }
+
+                // Picks from the old list before it is replaced, so LastListedLine keeps the
+                // previous entry matching amd; if none matches, the earlier LastListedLine is
+                // kept.
+                ServerLine last = Lines.FirstOrDefault(amd);
+                if (last != null)
+                {
+                    LastListedLine = last;
+                }
+
+                Lines = lines;
+                LinesListed = true;
+                // Stored in UTC so the age check does not shift with local clock or time zone
+                // changes.
+                linesFetched = DateTime.UtcNow;
+                LinesV = ServerLines.LinesVersion(data);
+                Show(null, null);
+                return true;
+            }
+            catch
+            {
+                Log.Append("lines", "load failed; keeping " + Lines.Count + " lines");
+                return false;
+            }
+        }
+
+        public async Task RefreshLines(string version)
+        {
+            // On success the version reported by the server wins; the caller's version is used
+            // only when the response carried none.
+            if (await LoadLines(false))
+            {
+                if (LinesV == null)
+                {
+                    LinesV = version;
+                }
+
+                return;
+            }
+
+            // A failed load clears the version and resets the fetch time only when the caller's
+            // version is the one already held, so the next check sees no current list and fetches
+            // again.
+            if (LinesV == version)
+            {
+                LinesV = null;
+                linesFetched = DateTime.MinValue;
+            }
+        }
+
+        /// <summary>
+        /// Nodes are forced first, then lines are loaded without a second node fetch.
+        /// </summary>
+        public async Task ReloadAll()
+        {
+            await LoadNodes(true);
+            await LoadLines(false);
+        }
+
+        public async Task LoadMobile(bool force, bool reset)
+        {
+            // Only SVIP accounts with a token get a phone setup. A call already in flight is
+            // dropped, and a cached setup is reused unless force or reset is set.
+            if (!SVIP || State == null || string.IsNullOrEmpty(State.Token) || MobileLoading || !force && !reset && Mobile != null)
+            {
+                return;
+            }
+
+            // The error is cleared and the UI redrawn before the request, so a retry never shows
+            // the last failure while loading.
+            MobileLoading = true;
+            MobileError = null;
+            Show(null, null);
+            try
+            {
+                try
+                {
+                    Dictionary<string, object> data = await Api(reset ? new ge<string, string>("mobile_reset", State.Token) : new ge<string, string>("mobile", State.Token), false);
+                    Mobile = MobileSetup.Parse(data);
+                    if (Mobile == null)
+                    {
+                        MobileError = "手机配置没有取到，请点「重新获取」。";
+                    }
+                }
+                catch (ServerError error)
+                {
+                    // Any failure drops the old setup, so the UI never shows one the server no
+                    // longer confirms.
+                    Mobile = null;
+                    MobileError = error.Name == "mobile_plan_required" ? "SVIP 才能在手机上用。" : "手机配置暂时生成不了，请稍后重试。";
+                }
+                catch
+                {
+                    Mobile = null;
+                    MobileError = "手机配置暂时生成不了，请检查网络后重试。";
+                }
+            }
+            finally
+            {
+                MobileLoading = false;
+                Show(null, null);
+            }
+        }
+
+        public async Task LoadRules()
+        {
+            if (State == null || string.IsNullOrEmpty(State.Token))
+            {
+                return;
+            }
+
+            try
+            {
+                Dictionary<string, object> data = await Api(new ge<string, string>("rules", State.Token), false);
+                object domains;
+                // The count changes only when the response carries a list; a missing or malformed
+                // field keeps the previous count.
+                if (data.TryGetValue("ai_domains", out domains) && domains is IList)
+                {
+                    AiDomainCount = ((IList)domains).Count;
+                }
+
+                Show(null, null);
+            }
+            catch
+            {
+            }
+        }
+
+        public async Task<string> PrepareUpdate()
+        {
+            try
+            {
+                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(amf));
+                Dictionary<string, object> data = result.Data;
+                // A missing "ok" counts as refusal. Protection still active blocks the update, but
+                // a service that does not answer at all lets it go on to the online check.
+                if (!B(data, "ok") || B(data, "protection_active"))
+                {
+                    Log.Append("update", "protection not removed " + (S(data, "error") ?? ""));
+                    return "protection";
+                }
+            }
+            catch (Exception error)
+            {
+                Log.Append("update", "service not answering before the update " + error.GetType().Name);
+            }
+
+            bool online = await Task.Run<bool>(new Func<bool>(amg));
+            if (!online)
+            {
+                Log.Append("update", "offline after disconnect");
+            }
+
+            // null means ready to update; the other return values are the reasons shown to the
+            // caller.
+            return online ? null : "offline";
+        }
+
+        public async Task<string> HoldUpdate()
+        {
+            if (Session == null)
+            {
+                return "no_session";
+            }
+
+            try
+            {
+                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(amh));
+                Dictionary<string, object> data = result.Data;
+                if (B(data, "ok"))
+                {
+                    return null;
+                }
+
+                Log.Append("update", "hold refused " + (S(data, "error") ?? ""));
+                return S(data, "error") ?? "refused";
+            }
+            catch (Exception error)
+            {
+                Log.Append("update", "hold: service not answering " + error.GetType().Name);
+                return "service";
+            }
+        }
+
+        public async Task ReleaseUpdate(string session)
+        {
+            try
+            {
+                // Releases the given session rather than the current Session, which may have
+                // changed since the hold. Failures are only logged, so the update never stops
+                // here.
+                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new gu<string, string>("update_release", session)));
+                Dictionary<string, object> data = result.Data;
+                if (!B(data, "ok"))
+                {
+                    Log.Append("update", "hold not released " + (S(data, "error") ?? ""));
+                }
+            }
+            catch (Exception error)
+            {
+                Log.Append("update", "hold not released " + error.GetType().Name);
+            }
+        }
+
+        public async Task<bool> Repair()
+        {
+            // A repair already running is treated as success and not started twice.
+            if (Busy)
+            {
+                return true;
+            }
+
+            Busy = true;
+            Show(null, null);
+            try
+            {
+                try
+                {
+                    await Status();
+                    if (Session == null)
+                    {
+                        ExitVerified = false;
+                        Show("准备连接", "未发现蜂速残留的连接或保护规则，网络由系统正常管理。");
+                    }
+                    else
+                    {
+                        if (State != null && !string.IsNullOrEmpty(State.Token))
+                        {
+                            try
+                            {
+                                // The server-side disconnect is best effort; the local teardown
+                                // below still runs if it fails.
+                                await Api(new gv<string, string, string>("disconnect", State.Token, State.DeviceID), false);
+                            }
+                            catch
+                            {
+                            }
+                        }
+
+                        Dictionary<string, object> data = await Local(new gu<string, string>("disconnect", Session));
+                        // Success needs the service to say ok, Session to be gone after the call,
+                        // and protection to be off; anything else counts as unconfirmed.
+                        if (!B(data, "ok") || Session != null || B(data, "protection_active"))
+                        {
+                            throw new VerificationError("repair_unconfirmed");
+                        }
+
+                        ExitVerified = false;
+                        Show("网络已修复", "蜂速的连接、TUN 与防火墙保护规则已恢复。");
+                    }
+
+                    // Runs on both paths. An exception here falls into the failure message below,
+                    // even after the success message was shown.
+                    await RestoreRegion();
+                    return true;
+                }
+                catch
+                {
+                    Show("修复未完成", "蜂速服务没有响应，网络保护状态未确认。");
+                    return false;
+                }
+            }
+            finally
+            {
+                Busy = false;
+                Show(null, null);
+            }
+        }
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Priredor;
+
+public sealed partial class Connection
+{
+    /// <summary>
+    /// Returns true only when a reconnect is needed; every failure, refresh or skip returns false.
+    /// </summary>
+    private async Task<bool> RecheckDirectOnlyAsync()
+    {
+        if (rechecking || DirectOld || Session == null || Busy || Reconnecting || Connecting || !ConnectedAt.HasValue
+            || State == null || string.IsNullOrEmpty(State.Token)) return false;
+        // This flag keeps a second recheck from starting while one is awaiting; the finally block
+        // always clears it.
+        rechecking = true;
+        try
+        {
+            // Refresh the local-network view first.
+            try { await Status(); }
+            catch { return false; }
+            // The state is checked again after each await, because a session can end or another
+            // operation can start while the status call runs.
+            if (Session == null || Busy || Reconnecting) return false;
+            DirectConnect.Seen seen = DirectConnect.Status(LatestLocal);
+            ProxyVerdict pac = await PacVerdict(true);
+            string[] routed = await Task.Run(() => RoutedAddrs());
+            DirectConnect.Plan plan = await Task.Run(() => DirectConnect.Build(routed, probe: null));
+            var step = DirectConnect.Recheck(SentDirect, pac, plan.Corp, seen.Held, out var direct);
+            if (step == DirectConnect.RecheckStep.None) return false;
+            if (step == DirectConnect.RecheckStep.Refresh)
+            {
+                if (Session == null || Busy || Reconnecting) return false;
+                var r = await Local(new Dictionary<string, object>
+                {
+                    ["op"] = "direct_refresh",
+                    ["session_id"] = Session,
+                    ["direct"] = direct,
+                });
+                if (B(r, "ok"))
+                {
+                    // SentDirect is updated only after the server accepts the refresh, so a failed
+                    // refresh is compared against the old value on the next recheck.
+                    SentDirect = direct;
+                    Log.Append("direct", "refreshed corp=" + (direct.TryGetValue("corp", out var corpValue)
+                        && corpValue is bool corpDirect && corpDirect) + " held=" + seen.Held);
+                    return false;
+                }
+                Log.Append("direct", "refresh " + (S(r, "error") ?? "failed"));
+                // Any refresh error other than "reconnect_required" ends here; only that error
+                // falls through to the reconnect decision below.
+                if (S(r, "error") != "reconnect_required") return false;
+            }
+            // The snapshot sorts block and deny entries with ordinal order and maps a null deny
+            // entry to "<DIRECT>", so the same proxy settings give the same key whatever order
+            // they arrive in.
+            string snapshot = string.Join(",", pac.Block.OrderBy(v => v, StringComparer.Ordinal))
+                + "|" + string.Join(",", pac.Deny.Select(v => v ?? "<DIRECT>").OrderBy(v => v, StringComparer.Ordinal));
+            // A reconnect for an unchanged snapshot is asked for at most once every 10 minutes; a
+            // changed snapshot asks again at once.
+            if (snapshot == recheckKey && DateTime.UtcNow - recheckAt < TimeSpan.FromMinutes(10)) return false;
+            recheckKey = snapshot;
+            recheckAt = DateTime.UtcNow;
+            Log.Append("direct", "proxy settings changed: reconnect block="
+                + pac.Block.Count + " deny=" + pac.Deny.Count);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log.Append("direct", "recheck failed " + ex.GetType().Name);
+            return false;
+        }
+        finally { rechecking = false; }
+    }
+
+    // ═══════════════════════════  provisioning  ═══════════════════════════
+    private async Task ActivateAsync(string code)
+    {
+        if (Busy) return;
+        if (string.IsNullOrWhiteSpace(code)) { Show(null, "请填写你的激活码。"); return; }
+        Busy = true; Show(null, null);
+        try
+        {
+            // A key pair is made and saved only on first activation; later attempts reuse the
+            // stored public key.
+            if (State == null)
+            {
+                var k = await Api(new dr<string>("generate_key"), false);
+                var c = new DeviceState
+                {
+                    PrivateKey = S(k, "private_key"),
+                    PublicKey = S(k, "public_key"),
+                };
+                storage.Save(c); State = c;
+            }
+            var r = await Api(new fw<string, string, string, string>(
+                "activate", code.Trim(), State.PublicKey, "Windows"), false);
+            var fresh = r;
+            State = DeviceState.SaveCredentials(State, fresh, storage.Save);
+            Show("设备已激活", "选择加速范围和线路，点击一键连接。");
+        }
+        catch (ServerError e) { ShowError(e.Name); }
+        catch { Show(null, "开通结果未确认，请点「提交工单」核对。"); }
+        finally { Busy = false; Show(null, null); }
+    }
+
+    private async Task<bool> ForgotPasswordCodeAsync(string email)
+    {
+        email = AccountPolicy.NormalizeEmail(email);
+        if (!AccountPolicy.ValidEmail(email)) { Show(null, "请填写有效邮箱。"); return false; }
+        try
+        {
+            await Api(new fy<string, string>("forgot_password", email), false);
+            return true;
+        }
+        catch (ServerError e) { ShowError(e.Name); return false; }
+        catch { Show(null, "发送没有完成，请稍后再试。"); return false; }
+    }
+
+    private async Task<bool> ResetPasswordAsync(string email, string code, string password)
+    {
+        email = AccountPolicy.NormalizeEmail(email);
+        code = (code ?? "").Trim();
+        // The emailed code must be exactly 6 characters after trimming; a null code counts as
+        // empty.
+        if (!AccountPolicy.ValidEmail(email) || code.Length != 6)
+        { Show(null, "请填写邮箱和邮件里的 6 位验证码。"); return false; }
+        if (!AccountPolicy.ValidPassword(password))
+        { Show(null, "新密码至少 8 位，字母、数字、符号都可以。"); return false; }
+        try
+        {
+            await Api(new ga<string, string, string, string>("reset_password", email, code, password), false);
+            return true;
+        }
+        catch (ServerError e) { ShowError(e.Name); return false; }
+        catch { Show(null, "重设没有完成，请稍后再试。"); return false; }
+    }
+
+    /// Ties a password and the email to this installation.
+    private async Task<string> BindEmailAsync(string email, string password)
+    {
+        // Returns null on success, the server error name on a server error, and an empty string on
+        // any other failure.
+        if (State == null || string.IsNullOrEmpty(State.Token)) return "unauthorized";
+        email = (email ?? "").Trim();
+        try
+        {
+            await Api(new gc<string, string, string, string>("bind_email", State.Token, email, password), false);
+        }
+        catch (ServerError e)
+        {
+            Log.Append("account", "bind email failed " + e.Name);
+            return e.Name;
+        }
+        catch (Exception e) { Log.Append("account", "bind email failed " + e.GetType().Name); return ""; }
+        try
+        {
+            // A failure to save locally is ignored, because the server has already bound the
+            // email.
+            storage.ForEmail(email).Save(State);
+        }
+        catch
+        {
+        }
+        Log.Append("account", "email bound");
+        await Refresh(true);
+        return null;
+    }
+}

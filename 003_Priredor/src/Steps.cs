@@ -1,0 +1,31 @@
+namespace Priredor {
+    /// <summary>
+    /// Shared states used across screens.
+    /// </summary>
+    public enum ClaudeStepState { Waiting, Now, Done, Hold, Bad }
+
+    public enum UIPhase { Inactive, Idle, Connecting, Connected, Fault }
+    public enum MainTab { Connect, Claude, Phone, Account }
+    public enum CountryBarMode { Buttons, Scroll, Menu }
+    public enum NextAction { Reconnect, Report, Renew, Disconnect, Open, SwitchLine }
+
+    public enum LinesStep { None, Minute, Adopt, Fetch }
+
+    public enum RecoveryTrigger { Wake, Network, Heartbeat }
+    public enum ReconnectStep { Backoff, WaitForNetwork, Stop }
+
+    public enum DaysLevel { Ok, Warn, Dead, Unknown }
+
+    public enum DirectBarKind { None, Full, Offer, Guide, Hint }
+
+    /// <summary>
+    /// Order matters for painting: anything not Ok or Warn is drawn as a failure.
+    /// </summary>
+    public enum CheckState { Ok, Warn, Fail }
+    public enum LatencyTone { Good, Fair, Slow }
+    public enum LineBadge { None, Recommended, Full, Roomiest }
+    public enum LinePick { Connect, Gone, Unlisted }
+    public enum StatusKind { Idle, Busy, On, Fallback, Bad, Expired }
+    public enum StepState { Wait, Now, Done, Failed }
+    public enum Transport { Hy2, Reality, Carrier, CdnWs }
+}
