@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Priredor.Tests {
+    /// <summary>A fresh stand-in Windows (stubs/winstate.sh) in a folder of its own, and the
+    /// programs run in it as their users run them.</summary>
+    sealed class WinRun : IDisposable {
+        public static readonly string Repo = FindRepo();
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "winrun-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
+        public WinRun() {
+            var env = Shell(". \"" + Repo + "/stubs/winstate.sh\" \"" + Dir + "\" && env -0", null).Output;
+            foreach (var line in env.Split('\0').Where(l => l.Contains("="))) Env[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+        }
+        public string this[string name] => Env[name];
+        public string State(string file) => Path.Combine(Env["WINSTATE"], file);
+
+        static string FindRepo() {
+            var dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        public (int Code, string Output) Mono(string exe, string args) =>
+            Run("mono", "\"" + Path.Combine(AppContext.BaseDirectory, exe) + "\" " + args);
+        public (int Code, string Output) Sc(string args) => Run(Path.Combine(Repo, "stubs", "bin", "sc.exe"), args);
+        public (int Code, string Output) Run(string file, string args) => Shell(null, Env, file, args);
+
+        static (int Code, string Output) Shell(string script, Dictionary<string, string> env, string file = "bash", string args = null) {
+            var psi = new ProcessStartInfo(file, args ?? "-c '" + script.Replace("'", "'\\''") + "'") {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            if (env != null) { psi.EnvironmentVariables.Clear(); foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value; }
+            using (var p = Process.Start(psi)) {
+                var err = p.StandardError.ReadToEndAsync();
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return (p.ExitCode, output + err.Result);
+            }
+        }
+
+        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+    }
+}
