@@ -1,13 +1,13 @@
 # Stand-in Windows for a run (source it: . stubs/winstate.sh [folder]). It points the programs at
 # one state folder (default ./run): the Windows folders' variables, Mono's registry
 # (MONO_REGISTRY_PATH), the stand-ins' state (WINSTATE), stubs/bin first on PATH and
-# MONO_IOMAP=all; and registers Windows' own services (BFE, MpsSvc, running) once.
+# MONO_IOMAP=all, TMPDIR (named pipes are files there); and registers Windows' own services (BFE, MpsSvc, running) once.
 run=$(mkdir -p "${1:-run}" && cd "${1:-run}" && pwd)
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 export WINSTATE="$run/winstate" MONO_REGISTRY_PATH="$run/winstate/registry" MONO_IOMAP=all
-export PATH="$stubs/bin:$PATH" HOME="$run/home" SystemRoot="$run/Windows"
+export PATH="$stubs/bin:$PATH" HOME="$run/home" SystemRoot="$run/Windows" TMPDIR="$run/tmp"
 export ProgramFiles="$run/Program Files" ProgramData="$run/ProgramData" LOCALAPPDATA="$run/home/AppData/Local"
-mkdir -p "$HOME/Desktop" "$ProgramFiles" "$ProgramData" "$LOCALAPPDATA" "$SystemRoot/System32"
+mkdir -p "$TMPDIR" "$HOME/Desktop" "$ProgramFiles" "$ProgramData" "$LOCALAPPDATA" "$SystemRoot/System32"
 for svc in BFE MpsSvc; do
   if [ ! -e "$WINSTATE/services/$(echo $svc | tr A-Z a-z).status" ]; then
     sc.exe create $svc binPath= '%SystemRoot%\System32\svchost.exe -k LocalServiceNoNetwork' start= auto >/dev/null

@@ -5,21 +5,25 @@ using System.Net.Sockets;
 using Xunit;
 
 namespace Priredor.Tests {
-    /// <summary>Answers on 127.0.0.1:443, the host that PRIREDOR_DIRECT_HOSTS points the online check at.</summary>
+    /// <summary>Answers on port 443 of a loopback address of its own, the host that
+    /// PRIREDOR_DIRECT_HOSTS points the online check at.</summary>
     public sealed class DirectHost : IDisposable {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 443);
-        public DirectHost() { listener.Start(); Accept(); }
+        public readonly string Address = "127.0." + new Random().Next(1, 255) + "." + new Random().Next(2, 255);
+        readonly TcpListener listener;
+        public DirectHost() { listener = new TcpListener(IPAddress.Parse(Address), 443); listener.Start(); Accept(); }
         async void Accept() { try { while (true) (await listener.AcceptTcpClientAsync()).Close(); } catch (ObjectDisposedException) { } }
         public void Dispose() => listener.Stop();
     }
 
     public class NetFixTests : IClassFixture<DirectHost> {
+        readonly DirectHost direct;
+        public NetFixTests(DirectHost direct) { this.direct = direct; }
         const string Prefix = "6c1f4a52-9d2e-4b1e-9a77-1f3e5a0c2";
         const string Foreign = "filter aaaaaaaa-9d2e-4b1e-9a77-1f3e5a0c2100\n";
 
-        static WinRun Planted(out string root, string image = "\\\"{root}/BrinoTra.exe\\\"") {
+        WinRun Planted(out string root, string image = "\\\"{root}/BrinoTra.exe\\\"") {
             var run = new WinRun();
-            run.Env["PRIREDOR_DIRECT_HOSTS"] = "127.0.0.1";
+            run.Env["PRIREDOR_DIRECT_HOSTS"] = direct.Address;
             root = Path.Combine(run["ProgramFiles"], "Priredor");
             Directory.CreateDirectory(Path.Combine(root, "Runtime"));
             File.WriteAllText(Path.Combine(root, "Runtime", "owner.json"), "{\"session_id\":\"s1\"}");
