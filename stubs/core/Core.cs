@@ -1,0 +1,84 @@
+// Stand-in for priredor-client.exe, the client's core program, whose build can't be had here.
+// GoBridge starts it once per request: one JSON line in on standard input, one line out,
+// {"ok":true,"data":{...}} or {"ok":false,"error":"...","detail":"..."}. It answers the local
+// requests itself (generate_key: a new X25519 key pair; api_state) and posts every other one to
+// the API server at {ApiBase}/api/v1, ApiBase taken from the environment variable
+// PRIREDOR_API_BASE or else appSettings "ApiBase" in priredor-client.exe.config. With --local it
+// answers only local requests; --probe exits 0 for the installer's self-check.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Web.Script.Serialization;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+
+static class Core {
+    static readonly string[] NameKeys = { "action", "ac", "op", "cmd", "method", "request", "req" };
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+    static int Main(string[] args) {
+        if (args.Length == 1 && args[0] == "--probe") return 0;
+        var utf8 = new UTF8Encoding(false);
+        string line = new StreamReader(Console.OpenStandardInput(), utf8).ReadLine();
+        Dictionary<string, object> reply;
+        try { reply = Answer(line, args.Contains("--local")); }
+        catch (Exception e) { reply = Failed("invalid_request", e.Message); }
+        using (var output = new StreamWriter(Console.OpenStandardOutput(), utf8)) output.WriteLine(Json.Serialize(reply));
+        return 0;
+    }
+
+    static string ApiBase {
+        get { return (Environment.GetEnvironmentVariable("PRIREDOR_API_BASE") ?? ConfigurationManager.AppSettings["ApiBase"] ?? "").TrimEnd('/'); }
+    }
+
+    static Dictionary<string, object> Answer(string line, bool local) {
+        var request = Json.Deserialize<Dictionary<string, object>>(line ?? "") ?? new Dictionary<string, object>();
+        string name = NameKeys.Select(k => request.ContainsKey(k) ? request[k] as string : null).FirstOrDefault(v => v != null);
+        if (name == "generate_key") {
+            var key = new X25519PrivateKeyParameters(new SecureRandom());
+            return Done(new Dictionary<string, object> { { "private_key", Convert.ToBase64String(key.GetEncoded()) },
+                { "public_key", Convert.ToBase64String(key.GeneratePublicKey().GetEncoded()) } });
+        }
+        if (name == "api_state") return Done(new Dictionary<string, object> { { "api", ApiBase } });
+        if (local) return Failed("unsupported", name);
+        return Post(line);
+    }
+
+    // Posts the request; a 2xx answer is the data, any other carries {"error","detail"}.
+    static Dictionary<string, object> Post(string line) {
+        if (ApiBase == "") return Failed("service_unavailable", "no API address set (PRIREDOR_API_BASE)");
+        var web = (HttpWebRequest)WebRequest.Create(ApiBase + "/api/v1");
+        web.Method = "POST"; web.ContentType = "application/json"; web.Timeout = 25000;
+        byte[] body = Encoding.UTF8.GetBytes(line);
+        HttpWebResponse response;
+        try {
+            using (Stream s = web.GetRequestStream()) s.Write(body, 0, body.Length);
+            response = (HttpWebResponse)web.GetResponse();
+        } catch (WebException e) when (e.Response != null) {
+            response = (HttpWebResponse)e.Response;
+        } catch (WebException e) {
+            return Failed("service_unavailable", e.Message);
+        }
+        string text;
+        using (response) using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) text = reader.ReadToEnd();
+        Dictionary<string, object> data = null;
+        try { data = Json.Deserialize<Dictionary<string, object>>(text); } catch { }
+        if (data == null) return Failed("invalid_server_response", ((int)response.StatusCode).ToString());
+        if ((int)response.StatusCode / 100 == 2) return Done(data);
+        var failed = Failed(data.ContainsKey("error") ? data["error"] as string : "request_failed", data.ContainsKey("detail") ? data["detail"] as string : null);
+        if (data.ContainsKey("_retry")) failed["_retry"] = data["_retry"];
+        return failed;
+    }
+
+    static Dictionary<string, object> Done(Dictionary<string, object> data) {
+        return new Dictionary<string, object> { { "ok", true }, { "data", data } };
+    }
+
+    static Dictionary<string, object> Failed(string error, string detail) {
+        return new Dictionary<string, object> { { "ok", false }, { "error", error }, { "detail", detail } };
+    }
+}

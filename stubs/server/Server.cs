@@ -1,0 +1,450 @@
+// Stand-in for the vendor's API server, which can't be had here: plain HTTP on 127.0.0.1.
+//   mono priredor-server.exe <port> <data folder>
+// POST /api/v1 takes the client's JSON request (named by action, ac, op, cmd, method, request or
+// req) and answers 200 with the data, or 4xx with {"error","detail"}; every answer is computed
+// from the state in the data folder (Store.cs). The sign-in, mail, payment and helpdesk providers
+// are not rebuilt; their side is done through the stand-in's own routes, called by a test or a
+// person:
+//   GET  /stub/outbox?email=E            the mails sent to E (password codes), newest last
+//   POST /stub/fxisv/<request>?email=E   approves a web login (no email: a new web-only account)
+//   POST /stub/ticket?email=E&from=SHOP[&password_required=1]  mints a sign-in link
+//   POST /stub/pay/<order>               the payment provider's notice that an order is paid
+//   POST /stub/support/<id>/reply?text=T a staff answer to a support ticket
+// Orders stay unpaid unless /stub/pay is called.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Web.Script.Serialization;
+
+public sealed class Refusal : Exception {
+    public readonly int Status; public readonly string Detail; public int Retry;
+    public Refusal(string code, int status = 400, string detail = null) : base(code) { Status = status; Detail = detail; }
+}
+
+public static class Server {
+    static readonly string[] NameKeys = { "action", "ac", "op", "cmd", "method", "request", "req" };
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 4 << 20 };
+    static Store store;
+    static State S => store.State;
+    static DateTime Now => DateTime.UtcNow;
+    static string Stamp(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+    static DateTime Time(string t) => t == null ? DateTime.MinValue : DateTime.Parse(t, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+
+    static int Main(string[] args) {
+        store = new Store(args[1]);
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0]) + "/");
+        listener.Start();
+        Console.WriteLine("listening on 127.0.0.1:" + args[0]);
+        while (true) {
+            HttpListenerContext context = listener.GetContext();
+            int status = 200; object answer;
+            try {
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+                lock (store) { answer = Route(context.Request, body); store.Save(); }
+            } catch (Refusal r) {
+                status = r.Status; var refused = new Dictionary<string, object> { { "error", r.Message }, { "detail", r.Detail } };
+                if (r.Retry > 0) refused["_retry"] = r.Retry;
+                answer = refused;
+            } catch (Exception e) {
+                status = 400; answer = new Dictionary<string, object> { { "error", "invalid_request" }, { "detail", e.Message } };
+            }
+            byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(answer));
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+
+    static object Route(HttpListenerRequest http, string body) {
+        string[] path = http.Url.AbsolutePath.Trim('/').Split('/');
+        Func<string, string> query = k => http.QueryString[k];
+        if (path[0] == "api" && path.Length == 2 && path[1] == "v1" && http.HttpMethod == "POST") {
+            var q = Json.Deserialize<Dictionary<string, object>>(body) ?? new Dictionary<string, object>();
+            return Api(NameKeys.Select(k => Str(q, k)).FirstOrDefault(v => v != null) ?? "", q);
+        }
+        if (path[0] != "stub" || path.Length < 2) throw new Refusal("not_found", 404);
+        switch (path[1]) {
+            case "outbox": return new Dictionary<string, object> { { "mails", S.Outbox.Where(m => m.Email == Email(query("email")))
+                .Select(m => new Dictionary<string, object> { { "purpose", m.Purpose }, { "code", m.Code }, { "sent", m.Sent } }).ToList() } };
+            case "fxisv": return ApproveWebLogin(path[2], query("email"));
+            case "ticket": return MintTicket(query("email"), query("from"), query("password_required") == "1");
+            case "pay": return Pay(path[2]);
+            case "support": return StaffReply(int.Parse(path[2]), query("text"));
+        }
+        throw new Refusal("not_found", 404);
+    }
+
+    static object Api(string name, Dictionary<string, object> q) {
+        switch (name) {
+            case "register": return Register(q);
+            case "login": return Login(q);
+            case "status": return Account(Authed(q));
+            case "bind_email": return BindEmail(q);
+            case "forgot_password": return ForgotPassword(q);
+            case "reset_password": return ResetPassword(q);
+            case "fxisv_start": return StartWebLogin(q);
+            case "fxisv_poll": return PollWebLogin(q);
+            case "ticket_peek": return PeekTicket(q);
+            case "ticket_redeem": return RedeemTicket(q);
+            case "sign_out_device": case "remove_device": return SignOutDevice(q);
+            case "disconnect": { var d = Authed(q); S.Leases.RemoveAll(l => l.Device == d.Id); return Empty(); }
+            case "lines": return LinesFor(Authed(q));
+            case "rules": Authed(q); return new Dictionary<string, object> { { "ai_domains", store.AiDomains } };
+            case "nodes": case "entries": throw new Refusal("not_found", 404, "no signed documents here");
+            case "connect": return Connect(q);
+            case "config": { var d = Authed(q); var lease = LiveLease(d) ?? throw new Refusal("inactive_device", 409); return Settings(lease); }
+            case "renew_lease": return RenewLease(q);
+            case "plans": Authed(q); return new Dictionary<string, object> { { "plans", store.Plans } };
+            case "create_order": return CreateOrder(q);
+            case "order": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "order", OrderView(OrderOf(u, Str(q, "id"))) } }; }
+            case "orders": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "orders", S.Orders.Where(o => o.User == u.Id).Select(OrderView).Reverse().ToList() } }; }
+            case "support": case "support_guest": return OpenSupport(name, q);
+            case "support_mine": return SupportMine(q);
+            case "support_reply": return SupportReply(q);
+            case "support_feedback": return SupportFeedback(q);
+            case "telemetry": case "install_steps": case "interruptions": case "selection": store.Append(name, q); return Empty();
+        }
+        throw new Refusal("not_found", 404, "unknown request " + name);
+    }
+
+    // ---- accounts ----
+
+    static object Register(Dictionary<string, object> q) {
+        string email = Email(Str(q, "email")), password = Str(q, "password") ?? "";
+        CheckEmail(email); CheckPassword(password);
+        User taken = S.Users.FirstOrDefault(u => u.Email == email);
+        if (taken != null) throw new Refusal(taken.Hash == null ? "social_account_exists" : "account_unavailable", 409);
+        var user = NewUser(email, password);
+        string key = Key(q);
+        // The one-hour gift goes to the first registration of a computer only.
+        if (key != null && !S.SeenKeys.Contains(key)) { user.Plan = "shared"; user.Trial = true; user.ExpiresAt = Stamp(Now.AddHours(1)); }
+        return SignIn(user, key, Str(q, "platform", "name"));
+    }
+
+    static object Login(Dictionary<string, object> q) {
+        User user = S.Users.FirstOrDefault(u => u.Email == Email(Str(q, "email")));
+        if (user == null || user.Hash == null || user.Hash != Store.PasswordHash(Str(q, "password") ?? "", user.Salt)) throw new Refusal("unauthorized", 401);
+        if (user.Disabled) throw new Refusal("customer_disabled", 403);
+        return SignIn(user, Key(q), Str(q, "platform", "name"));
+    }
+
+    static User NewUser(string email, string password) {
+        var user = new User { Id = "c" + (S.Users.Count + 1), Email = email, Created = Stamp(Now), Social = password == null };
+        if (password != null) SetPassword(user, password);
+        S.Users.Add(user);
+        return user;
+    }
+
+    static void SetPassword(User user, string password) {
+        user.Salt = Store.Random(16).Replace('-', '+').Replace('_', '/') + "==";
+        user.Hash = Store.PasswordHash(password, user.Salt);
+    }
+
+    // A device row for this key (the same one again for the same key) and a new token for it.
+    static Dictionary<string, object> SignIn(User user, string key, string platform) {
+        if (key == null) throw new Refusal("invalid_request", 400, "public_key missing");
+        if (!S.SeenKeys.Contains(key)) S.SeenKeys.Add(key);
+        Device device = S.Devices.FirstOrDefault(d => d.User == user.Id && d.PublicKey == key && !d.Revoked);
+        if (device == null) S.Devices.Add(device = new Device { Id = "d" + (S.Devices.Count + 1), User = user.Id, PublicKey = key, Platform = platform ?? "Windows", Created = Stamp(Now) });
+        string token = Store.Random(32);
+        device.TokenHash = Store.Hash(token); device.LastSeen = Stamp(Now);
+        return new Dictionary<string, object> { { "token", token }, { "customer_id", user.Id }, { "device_id", device.Id } };
+    }
+
+    static Device Authed(Dictionary<string, object> q) {
+        string token = Str(q, "token", "session_token");
+        Device device = token == null ? null : S.Devices.FirstOrDefault(d => d.TokenHash == Store.Hash(token) && !d.Revoked);
+        if (device == null) throw new Refusal("unauthorized", 401);
+        if (UserOf(device).Disabled) throw new Refusal("customer_disabled", 403);
+        device.LastSeen = Stamp(Now);
+        return device;
+    }
+
+    static User UserOf(Device d) => S.Users.First(u => u.Id == d.User);
+
+    static bool Active(User u) => u.ExpiresAt != null && Time(u.ExpiresAt) > Now && (u.Plan == "shared" || u.Plan == "dedicated");
+
+    static string Tier(User u) => !Active(u) ? "none" : u.Trial ? "trial" : u.Plan == "dedicated" ? "svip" : "vip";
+
+    static Dictionary<string, object> Account(Device me) {
+        User u = UserOf(me);
+        var account = new Dictionary<string, object> {
+            { "email", u.Email }, { "plan", u.Plan }, { "tier", Tier(u) }, { "trial", u.Trial && Active(u) },
+            { "server_time", Stamp(Now) }, { "max_computers", u.MaxComputers },
+            { "devices", S.Devices.Where(d => d.User == u.Id && !d.Revoked).Select(d => new Dictionary<string, object> {
+                { "id", d.Id }, { "platform", d.Platform }, { "current", d.Id == me.Id }, { "last_seen", d.LastSeen },
+                { "online", S.Leases.Any(l => l.Device == d.Id && Time(l.Expires) > Now) } }).ToList() } };
+        if (u.ExpiresAt != null) { account["expires_at"] = u.ExpiresAt; if (!Active(u)) account["subscription_state"] = "expired"; }
+        return account;
+    }
+
+    static object BindEmail(Dictionary<string, object> q) {
+        User user = UserOf(Authed(q));
+        string email = Email(Str(q, "email")), password = Str(q, "password") ?? "";
+        CheckEmail(email); CheckPassword(password);
+        if (S.Users.Any(u => u.Email == email && u != user)) throw new Refusal("account_unavailable", 409);
+        user.Email = email; user.Social = false; SetPassword(user, password);
+        return Empty();
+    }
+
+    static object ForgotPassword(Dictionary<string, object> q) {
+        string email = Email(Str(q, "email"));
+        CheckEmail(email);
+        Mail last = S.Outbox.LastOrDefault(m => m.Email == email && m.Purpose == "reset_password");
+        int wait = last == null ? 0 : 60 - (int)(Now - Time(last.Sent)).TotalSeconds;
+        if (wait > 0) throw new Refusal("rate_limited", 429, "wait " + wait + " s") { Retry = wait };
+        // A mail goes out only to an account that exists; the answer is the same either way.
+        if (S.Users.Any(u => u.Email == email)) {
+            string code = new Random().Next(0, 1000000).ToString("D6");
+            S.Outbox.Add(new Mail { Email = email, Purpose = "reset_password", Code = code, CodeHash = Store.Hash(code), Sent = Stamp(Now), Expires = Stamp(Now.AddMinutes(15)) });
+        }
+        return Empty();
+    }
+
+    static object ResetPassword(Dictionary<string, object> q) {
+        string email = Email(Str(q, "email")), password = Str(q, "new_password", "password") ?? "";
+        CheckPassword(password);
+        User user = S.Users.FirstOrDefault(u => u.Email == email);
+        Mail mail = S.Outbox.LastOrDefault(m => m.Email == email && m.Purpose == "reset_password");
+        if (user == null || mail == null || mail.Used || Time(mail.Expires) < Now || mail.Attempts >= 5) throw new Refusal("invalid_request", 400, "code expired");
+        if (mail.CodeHash != Store.Hash((Str(q, "code") ?? "").Trim())) { mail.Attempts++; throw new Refusal("invalid_request", 400, "wrong code"); }
+        mail.Used = true; SetPassword(user, password);
+        return Empty();
+    }
+
+    // ---- web one-click login and sign-in links ----
+
+    static object StartWebLogin(Dictionary<string, object> q) {
+        var login = new WebLogin { Id = Store.Random(12), Poll = Store.Random(24), PublicKey = Key(q), Platform = Str(q, "platform", "name"), Created = Stamp(Now) };
+        if (login.PublicKey == null) throw new Refusal("invalid_request", 400, "public_key missing");
+        S.WebLogins.Add(login);
+        return new Dictionary<string, object> { { "url", "https://fxisv.com/login?r=" + login.Id }, { "request", login.Id }, { "poll", login.Poll } };
+    }
+
+    static object PollWebLogin(Dictionary<string, object> q) {
+        WebLogin login = S.WebLogins.FirstOrDefault(w => w.Id == Str(q, "request") && w.Poll == Str(q, "poll") && w.Status != "redeemed");
+        if (login == null) throw new Refusal("not_found", 404);
+        if (login.Status == "pending" && (Now - Time(login.Created)).TotalMinutes > 10) throw new Refusal("fxisv_expired", 410);
+        if (login.Status == "pending") return new Dictionary<string, object> { { "status", "pending" } };
+        login.Status = "redeemed";
+        var done = SignIn(S.Users.First(u => u.Id == login.User), login.PublicKey, login.Platform);
+        done["status"] = "done";
+        return done;
+    }
+
+    static object ApproveWebLogin(string id, string email) {
+        WebLogin login = S.WebLogins.FirstOrDefault(w => w.Id == id && w.Status == "pending") ?? throw new Refusal("not_found", 404);
+        User user = email == null ? null : S.Users.FirstOrDefault(u => u.Email == Email(email));
+        if (user == null) user = NewUser(email == null ? null : Email(email), null);
+        if (user.Email == null) user.Email = user.Id + "@social.local";
+        login.Status = "approved"; login.User = user.Id;
+        return new Dictionary<string, object> { { "customer_id", user.Id }, { "email", user.Email } };
+    }
+
+    static object MintTicket(string email, string from, bool passwordRequired) {
+        CheckEmail(Email(email));
+        var ticket = new Ticket { Id = Store.Random(32), Email = Email(email), From = from ?? "", Expires = Stamp(Now.AddMinutes(2)), PasswordRequired = passwordRequired };
+        S.Tickets.Add(ticket);
+        return new Dictionary<string, object> { { "ticket", ticket.Id }, { "link", "priredor://login?v=1&t=" + ticket.Id } };
+    }
+
+    static Ticket LiveTicket(Dictionary<string, object> q) {
+        Ticket ticket = S.Tickets.FirstOrDefault(t => t.Id == Str(q, "ticket"));
+        if (ticket == null || ticket.Used || Time(ticket.Expires) < Now) throw new Refusal("ticket_expired", 410);
+        return ticket;
+    }
+
+    static object PeekTicket(Dictionary<string, object> q) {
+        Ticket ticket = LiveTicket(q);
+        Device me = Str(q, "token") == null ? null : Authed(q);
+        int at = ticket.Email.IndexOf('@');
+        return new Dictionary<string, object> { { "email_masked", ticket.Email.Substring(0, Math.Min(2, at)) + "***" + ticket.Email.Substring(at) },
+            { "from", ticket.From }, { "same_account", me != null && UserOf(me).Email == ticket.Email } };
+    }
+
+    static object RedeemTicket(Dictionary<string, object> q) {
+        Ticket ticket = LiveTicket(q);
+        User user = S.Users.FirstOrDefault(u => u.Email == ticket.Email);
+        if (user != null && user.Disabled) throw new Refusal("customer_disabled", 403);
+        if (user != null && user.Hash != null && ticket.PasswordRequired)
+            return new Dictionary<string, object> { { "status", "password_required" }, { "email", user.Email } };
+        bool registered = user == null;
+        if (registered) user = NewUser(ticket.Email, null);
+        ticket.Used = true;
+        var done = SignIn(user, Key(q), Str(q, "platform", "name"));
+        done["status"] = "done"; done["registered"] = registered;
+        return done;
+    }
+
+    static object SignOutDevice(Dictionary<string, object> q) {
+        Device me = Authed(q);
+        string id = Str(q, "device_id", "device", "id") ?? me.Id;
+        Device device = S.Devices.FirstOrDefault(d => d.Id == id && d.User == me.User && !d.Revoked) ?? throw new Refusal("not_found", 404);
+        device.Revoked = true; device.TokenHash = null;
+        S.Leases.RemoveAll(l => l.Device == device.Id);
+        return Empty();
+    }
+
+    // ---- lines and leases ----
+
+    static bool Allowed(User u, Line line) => Active(u) && (line.requires != "svip" || Tier(u) == "svip");
+
+    static int Online(Line line) => S.Leases.Count(l => l.Line == line.id && Time(l.Expires) > Now);
+
+    static object LinesFor(Device me) {
+        User u = UserOf(me);
+        var lines = store.Lines.Select(line => new Dictionary<string, object> {
+            { "id", line.id }, { "name", line.name }, { "note", line.note }, { "region", line.region }, { "kind", line.kind },
+            { "timezone", line.timezone }, { "expected_exit_ipv4", line.expected_exit_ipv4 }, { "available", Allowed(u, line) },
+            { "locked", !Allowed(u, line) }, { "upgrade", Allowed(u, line) ? "" : line.requires }, { "online", Online(line) },
+            { "capacity", line.capacity }, { "full", Online(line) >= line.capacity } }).ToList();
+        return new Dictionary<string, object> { { "lines", lines }, { "lines_v", Store.Hash(Json.Serialize(lines)).Substring(0, 16) } };
+    }
+
+    static Lease LiveLease(Device d) => S.Leases.FirstOrDefault(l => l.Device == d.Id && Time(l.Expires) > Now);
+
+    static object Connect(Dictionary<string, object> q) {
+        Device me = Authed(q); User u = UserOf(me);
+        if (!Active(u)) throw new Refusal("subscription_expired", 403);
+        Line line = store.Lines.FirstOrDefault(l => l.id == Str(q, "line")) ?? store.Lines.First();
+        if (!Allowed(u, line)) throw new Refusal("plan_required", 403);
+        var others = S.Leases.Where(l => l.Device != me.Id && Time(l.Expires) > Now && S.Devices.Any(d => d.Id == l.Device && d.User == u.Id)).OrderBy(l => l.Issued).ToList();
+        if (others.Count >= u.MaxComputers) {
+            if (!(q.ContainsKey("switch_allowed") && q["switch_allowed"] is bool && (bool)q["switch_allowed"])) throw new Refusal("switch_required", 409);
+            S.Leases.Remove(others[0]);
+        }
+        S.Leases.RemoveAll(l => l.Device == me.Id);
+        if (Online(line) >= line.capacity) throw new Refusal("line_full", 409);
+        int host = Enumerable.Range(2, 250).First(h => !S.Leases.Any(l => l.Line == line.id && l.Address == line.prefix + h + "/32"));
+        var lease = new Lease { Device = me.Id, Line = line.id, Address = line.prefix + host + "/32", Issued = Stamp(Now), Expires = Stamp(Now.AddSeconds(300)) };
+        S.Leases.Add(lease);
+        return new Dictionary<string, object> { { "settings", Settings(lease) }, { "ai_domains", store.AiDomains }, { "exit_timezone", line.timezone } };
+    }
+
+    static Dictionary<string, object> Settings(Lease lease) {
+        Line line = store.Lines.First(l => l.id == lease.Line);
+        return new Dictionary<string, object> { { "address", lease.Address }, { "dns", line.dns }, { "server_public_key", line.server_public_key },
+            { "endpoint", line.endpoint }, { "expected_exit_ipv4", line.expected_exit_ipv4 }, { "expires_at", lease.Expires } };
+    }
+
+    static object RenewLease(Dictionary<string, object> q) {
+        Device me = Authed(q);
+        if (!Active(UserOf(me))) throw new Refusal("subscription_expired", 403);
+        Lease lease = LiveLease(me) ?? throw new Refusal("inactive_device", 409);
+        lease.Expires = Stamp(Now.AddSeconds(300));
+        return new Dictionary<string, object> { { "expires_at", lease.Expires }, { "lines_v", ((Dictionary<string, object>)LinesFor(me))["lines_v"] },
+            { "online", store.Lines.ToDictionary(l => l.id, l => (object)Online(l)) }, { "full", store.Lines.Where(l => Online(l) >= l.capacity).Select(l => l.id).ToList() } };
+    }
+
+    // ---- plans and orders (paid only through /stub/pay) ----
+
+    static object CreateOrder(Dictionary<string, object> q) {
+        User u = UserOf(Authed(q));
+        Plan plan = store.Plans.FirstOrDefault(p => p.id == Str(q, "plan")) ?? throw new Refusal("invalid_request", 400, "unknown plan");
+        var order = new Order { Id = "o" + (S.Orders.Count + 1) + Store.Random(4), User = u.Id, Plan = plan.id, Status = "created", Created = Stamp(Now),
+            Expires = Stamp(Now.AddMinutes(30)), AmountCents = plan.amount_cents, Days = plan.duration_days };
+        S.Orders.Add(order);
+        return new Dictionary<string, object> { { "checkout_url", "https://openapi.alipaydev.com/gateway.do?out_trade_no=" + order.Id + "&total_amount=" + (order.AmountCents / 100.0).ToString("0.00", CultureInfo.InvariantCulture) },
+            { "order", OrderView(order) } };
+    }
+
+    static Order OrderOf(User u, string id) => S.Orders.FirstOrDefault(o => o.Id == id && o.User == u.Id) ?? throw new Refusal("not_found", 404);
+
+    static Dictionary<string, object> OrderView(Order o) {
+        if (o.Status == "created" && Time(o.Expires) < Now) o.Status = "expired";
+        return new Dictionary<string, object> { { "id", o.Id }, { "plan_id", o.Plan }, { "status", o.Status }, { "amount_cents", o.AmountCents },
+            { "duration_days", o.Days }, { "expires_at", o.Expires } };
+    }
+
+    static object Pay(string id) {
+        Order order = S.Orders.FirstOrDefault(o => o.Id == id) ?? throw new Refusal("not_found", 404);
+        if (OrderView(order)["status"] as string != "created") throw new Refusal("invalid_request", 409, "order is " + order.Status);
+        User u = S.Users.First(x => x.Id == order.User);
+        Plan plan = store.Plans.First(p => p.id == order.Plan);
+        DateTime from = Active(u) && !u.Trial ? Time(u.ExpiresAt) : Now;
+        u.Plan = plan.group_plan; u.Trial = false; u.ExpiresAt = Stamp(from.AddDays(order.Days));
+        order.Status = "paid"; order.PaidAt = Stamp(Now);
+        return OrderView(order);
+    }
+
+    // ---- support ----
+
+    static object OpenSupport(string name, Dictionary<string, object> q) {
+        User u = name == "support" ? UserOf(Authed(q)) : null;
+        string email = u != null ? u.Email : Email(Str(q, "email"));
+        if (u == null) CheckEmail(email);
+        string kind = Str(q, "kind") ?? "other", text = Str(q, "text") ?? "";
+        if (text.Trim() == "") throw new Refusal("invalid_request", 400, "empty text");
+        SupportTicket open = u == null ? null : S.Support.LastOrDefault(t => t.User == u.Id && t.Kind == kind && t.Status == "open" && (Now - Time(t.Received)).TotalMinutes < 10);
+        if (open != null) { open.Text += "\n" + text; return new Dictionary<string, object> { { "id", open.Id }, { "merged", true } }; }
+        var ticket = new SupportTicket { Id = S.Support.Count + 1, User = u?.Id, Email = email, Kind = kind, Text = text, Diag = Str(q, "diag"), Received = Stamp(Now) };
+        S.Support.Add(ticket);
+        return new Dictionary<string, object> { { "id", ticket.Id } };
+    }
+
+    static SupportTicket TicketOf(User u, Dictionary<string, object> q) {
+        int id = q.ContainsKey("id") ? Convert.ToInt32(q["id"], CultureInfo.InvariantCulture) : 0;
+        return S.Support.FirstOrDefault(t => t.Id == id && t.User == u.Id) ?? throw new Refusal("ticket_not_found", 404);
+    }
+
+    static object SupportMine(Dictionary<string, object> q) {
+        User u = UserOf(Authed(q));
+        return new Dictionary<string, object> { { "can_reply", true }, { "tickets", S.Support.Where(t => t.User == u.Id).Select(t => new Dictionary<string, object> {
+            { "id", t.Id }, { "received", t.Received }, { "kind", t.Kind }, { "text", t.Text }, { "status", t.Status }, { "state", t.State },
+            { "last_answer", t.LastAnswer }, { "feedback", t.Feedback }, { "shots", t.Shots.Count }, { "replies", t.Replies } }).ToList() } };
+    }
+
+    static object SupportReply(Dictionary<string, object> q) {
+        SupportTicket t = TicketOf(UserOf(Authed(q)), q);
+        string text = Str(q, "text") ?? "";
+        if (text.Trim() == "" || text.Length > 500) throw new Refusal("invalid_request", 400);
+        var reply = new Reply { dir = "in", text = text, at = Stamp(Now) };
+        t.Replies.Add(reply); t.Status = "open"; t.State = "processing";
+        return new Dictionary<string, object> { { "reply", new Dictionary<string, object> { { "at", reply.at } } } };
+    }
+
+    static object SupportFeedback(Dictionary<string, object> q) {
+        SupportTicket t = TicketOf(UserOf(Authed(q)), q);
+        string verdict = Str(q, "verdict");
+        if (verdict != "solved" && verdict != "unsolved") throw new Refusal("invalid_request", 400);
+        t.Feedback = verdict;
+        if (verdict == "solved") { t.Status = "done"; t.State = "resolved"; }
+        return Empty();
+    }
+
+    static object StaffReply(int id, string text) {
+        SupportTicket t = S.Support.FirstOrDefault(x => x.Id == id) ?? throw new Refusal("not_found", 404);
+        if (string.IsNullOrEmpty(text)) throw new Refusal("invalid_request", 400);
+        t.Replies.Add(new Reply { dir = "out", text = text, at = Stamp(Now) });
+        t.State = "replied"; t.LastAnswer = text;
+        return Empty();
+    }
+
+    // ---- request fields ----
+
+    static string Str(Dictionary<string, object> q, params string[] keys) =>
+        keys.Select(k => q.ContainsKey(k) ? q[k] as string : null).FirstOrDefault(v => !string.IsNullOrEmpty(v));
+
+    static string Key(Dictionary<string, object> q) => Str(q, "public_key", "key", "pk", "device_public_key");
+
+    static string Email(string email) => email?.Trim().ToLowerInvariant();
+
+    static void CheckEmail(string email) {
+        int at = email == null ? -1 : email.IndexOf('@');
+        if (at < 1 || email.Length > 254 || email.IndexOf('.', at) < at + 2 || email.EndsWith(".") || email.Contains(" "))
+            throw new Refusal("invalid_request", 400, "bad email");
+    }
+
+    static void CheckPassword(string password) {
+        if (password.Length < 8 || Encoding.UTF8.GetByteCount(password) > 128) throw new Refusal("invalid_request", 400, "bad password");
+    }
+
+    static Dictionary<string, object> Empty() => new Dictionary<string, object>();
+}
