@@ -4,12 +4,12 @@
 // req) and answers 200 with the data, or 4xx with {"error","detail"}; every answer is computed
 // from the state in the data folder (Store.cs). The sign-in, mail, payment and helpdesk providers
 // are not rebuilt; their side is done through the stand-in's own routes, called by a test or a
-// person:
-//   GET  /stub/outbox?email=E            the mails sent to E (password codes), newest last
-//   POST /stub/fxisv/<request>?email=E   approves a web login (no email: a new web-only account)
-//   POST /stub/ticket?email=E&from=SHOP[&password_required=1]  mints a sign-in link
-//   POST /stub/pay/<order>               the payment provider's notice that an order is paid
-//   POST /stub/support/<id>/reply?text=T a staff answer to a support ticket
+// person, by GET or POST:
+//   /stub/outbox?email=E            the mails sent to E (password codes), newest last
+//   /stub/fxisv/<request>?email=E   approves a web login (no email: a new web-only account)
+//   /stub/ticket?email=E&from=SHOP[&password_required=1]  mints a sign-in link
+//   /stub/pay/<order>               the payment provider's notice that an order is paid
+//   /stub/support/<id>/reply?text=T a staff answer to a support ticket
 // Orders stay unpaid unless /stub/pay is called.
 using System;
 using System.Collections.Generic;
@@ -42,6 +42,8 @@ public static class Server {
         Console.WriteLine("listening on 127.0.0.1:" + args[0]);
         while (true) {
             HttpListenerContext context = listener.GetContext();
+            // The listener has answered 411 itself to a POST without a length; nothing is done.
+            if (context.Request.HttpMethod == "POST" && context.Request.ContentLength64 < 0 && context.Request.Headers["Transfer-Encoding"] == null) continue;
             int status = 200; object answer;
             try {
                 string body;
@@ -55,10 +57,14 @@ public static class Server {
                 status = 400; answer = new Dictionary<string, object> { { "error", "invalid_request" }, { "detail", e.Message } };
             }
             byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(answer));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json; charset=utf-8";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            } catch (Exception e) {
+                Console.WriteLine("not answered: " + e.Message);
+            }
         }
     }
 
@@ -121,11 +127,7 @@ public static class Server {
         CheckEmail(email); CheckPassword(password);
         User taken = S.Users.FirstOrDefault(u => u.Email == email);
         if (taken != null) throw new Refusal(taken.Hash == null ? "social_account_exists" : "account_unavailable", 409);
-        var user = NewUser(email, password);
-        string key = Key(q);
-        // The one-hour gift goes to the first registration of a computer only.
-        if (key != null && !S.SeenKeys.Contains(key)) { user.Plan = "shared"; user.Trial = true; user.ExpiresAt = Stamp(Now.AddHours(1)); }
-        return SignIn(user, key, Str(q, "platform", "name"));
+        return SignIn(NewUser(email, password), Key(q), Str(q, "platform", "name"));
     }
 
     static object Login(Dictionary<string, object> q) {
@@ -150,6 +152,10 @@ public static class Server {
     // A device row for this key (the same one again for the same key) and a new token for it.
     static Dictionary<string, object> SignIn(User user, string key, string platform) {
         if (key == null) throw new Refusal("invalid_request", 400, "public_key missing");
+        // A new account gets the one-hour gift on its first computer, if no account had it there.
+        if (!S.SeenKeys.Contains(key) && user.ExpiresAt == null && !S.Devices.Any(d => d.User == user.Id)) {
+            user.Plan = "shared"; user.Trial = true; user.ExpiresAt = Stamp(Now.AddHours(1));
+        }
         if (!S.SeenKeys.Contains(key)) S.SeenKeys.Add(key);
         Device device = S.Devices.FirstOrDefault(d => d.User == user.Id && d.PublicKey == key && !d.Revoked);
         if (device == null) S.Devices.Add(device = new Device { Id = "d" + (S.Devices.Count + 1), User = user.Id, PublicKey = key, Platform = platform ?? "Windows", Created = Stamp(Now) });
@@ -263,7 +269,8 @@ public static class Server {
 
     static object PeekTicket(Dictionary<string, object> q) {
         Ticket ticket = LiveTicket(q);
-        Device me = Str(q, "token") == null ? null : Authed(q);
+        // A stale token only means the link is not known to be for the signed-in account.
+        Device me = S.Devices.FirstOrDefault(d => Str(q, "token") != null && d.TokenHash == Store.Hash(Str(q, "token")) && !d.Revoked);
         int at = ticket.Email.IndexOf('@');
         return new Dictionary<string, object> { { "email_masked", ticket.Email.Substring(0, Math.Min(2, at)) + "***" + ticket.Email.Substring(at) },
             { "from", ticket.From }, { "same_account", me != null && UserOf(me).Email == ticket.Email } };
