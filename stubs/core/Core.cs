@@ -44,7 +44,9 @@ static class Core {
                 { "public_key", Convert.ToBase64String(key.GeneratePublicKey().GetEncoded()) } });
         }
         if (name == "api_state") return Done(new Dictionary<string, object> { { "api", ApiBase } });
-        if (local) return Failed("unsupported", name);
+        // Requests without a name set the core's own routing (core_hosts, exclude_apps, ...), which
+        // this stand-in has none of.
+        if (local || name == null) return Failed("unsupported", name);
         return Post(line);
     }
 
