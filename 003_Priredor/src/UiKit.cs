@@ -101,7 +101,9 @@ internal sealed class Pill : Control {
 
 /* ---- 文本/图标按钮（Primary/Dark/Outline/Link/Text/Gold/Icon）---- */
 internal sealed class FlatButton : PaintedControl {
-    public enum Kind { Primary, Dark, Outline, Link, Text, Gold, Icon }
+    public enum Kind { Primary, Dark, Outline, Link, Text, Gold, Icon,
+        // Other names the screens use for the same two looks.
+        Filled = Primary, Secondary = Outline, Flat = Outline, Ghost = Outline }
     public Kind Style;
     public float FontSize;
     public bool AlignRight;
