@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Priredor {
@@ -10,9 +11,21 @@ namespace Priredor {
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         /// <summary>Seconds on a monotonic clock; only differences mean anything.</summary>
         public static double Now { get { return clock.Elapsed.TotalSeconds; } }
-        /// <summary>The user turned animations off: everything lands on its end state at once.</summary>
+        [DllImport("user32.dll")] private static extern bool SystemParametersInfo(int action, int param, ref bool value, int ini);
+        private static bool? reduced;
+        /// <summary>
+        /// The user turned off "Show animations in Windows" (SPI_GETCLIENTAREAANIMATION): everything
+        /// lands on its end state at once. Read once; where there is no such setting, motion stays on.
+        /// </summary>
         public static bool Reduced {
-            get { try { return !SystemInformation.UIEffectsEnabled; } catch { return false; } }
+            get {
+                if (reduced == null) {
+                    bool on = true;
+                    try { if (!SystemParametersInfo(0x1042, 0, ref on, 0)) on = true; } catch { on = true; }
+                    reduced = !on;
+                }
+                return reduced.Value;
+            }
         }
         /// <summary>Ease-out cubic: fast start, soft landing; 0 → 0, 1 → 1.</summary>
         public static double Ease(double t) {

@@ -38,6 +38,8 @@ namespace Priredor.Tests {
         public void Tween_reaches_its_target_and_snaps() {
             using (var c = new Control()) {
                 var t = new Tween(c, 0f);
+                t.To(1, 5);
+                Assert.True(t.Value < .5f);
                 t.To(1, 0.05);
                 Assert.Equal(1f, t.Target);
                 Thread.Sleep(120);
