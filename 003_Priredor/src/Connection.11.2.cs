@@ -91,50 +91,6 @@ namespace Priredor
             await LoadLines(false);
         }
 
-        public async Task LoadMobile(bool force, bool reset)
-        {
-            // Only SVIP accounts with a token get a phone setup. A call already in flight is
-            // dropped, and a cached setup is reused unless force or reset is set.
-            if (!SVIP || State == null || string.IsNullOrEmpty(State.Token) || MobileLoading || !force && !reset && Mobile != null)
-            {
-                return;
-            }
-
-            // The error is cleared and the UI redrawn before the request, so a retry never shows
-            // the last failure while loading.
-            MobileLoading = true;
-            MobileError = null;
-            Show(null, null);
-            try
-            {
-                try
-                {
-                    Dictionary<string, object> data = await Api(reset ? new ge<string, string>("mobile_reset", State.Token) : new ge<string, string>("mobile", State.Token), false);
-                    Mobile = MobileSetup.Parse(data);
-                    if (Mobile == null)
-                    {
-                        MobileError = "手机配置没有取到，请点「重新获取」。";
-                    }
-                }
-                catch (ServerError error)
-                {
-                    // Any failure drops the old setup, so the UI never shows one the server no
-                    // longer confirms.
-                    Mobile = null;
-                    MobileError = error.Name == "mobile_plan_required" ? "SVIP 才能在手机上用。" : "手机配置暂时生成不了，请稍后重试。";
-                }
-                catch
-                {
-                    Mobile = null;
-                    MobileError = "手机配置暂时生成不了，请检查网络后重试。";
-                }
-            }
-            finally
-            {
-                MobileLoading = false;
-                Show(null, null);
-            }
-        }
 
         public async Task LoadRules()
         {
@@ -237,69 +193,5 @@ namespace Priredor
             }
         }
 
-        public async Task<bool> Repair()
-        {
-            // A repair already running is treated as success and not started twice.
-            if (Busy)
-            {
-                return true;
-            }
-
-            Busy = true;
-            Show(null, null);
-            try
-            {
-                try
-                {
-                    await Status();
-                    if (Session == null)
-                    {
-                        ExitVerified = false;
-                        Show("准备连接", "未发现蜂速残留的连接或保护规则，网络由系统正常管理。");
-                    }
-                    else
-                    {
-                        if (State != null && !string.IsNullOrEmpty(State.Token))
-                        {
-                            try
-                            {
-                                // The server-side disconnect is best effort; the local teardown
-                                // below still runs if it fails.
-                                await Api(new gv<string, string, string>("disconnect", State.Token, State.DeviceID), false);
-                            }
-                            catch
-                            {
-                            }
-                        }
-
-                        Dictionary<string, object> data = await Local(new gu<string, string>("disconnect", Session));
-                        // Success needs the service to say ok, Session to be gone after the call,
-                        // and protection to be off; anything else counts as unconfirmed.
-                        if (!B(data, "ok") || Session != null || B(data, "protection_active"))
-                        {
-                            throw new VerificationError("repair_unconfirmed");
-                        }
-
-                        ExitVerified = false;
-                        Show("网络已修复", "蜂速的连接、TUN 与防火墙保护规则已恢复。");
-                    }
-
-                    // Runs on both paths. An exception here falls into the failure message below,
-                    // even after the success message was shown.
-                    await RestoreRegion();
-                    return true;
-                }
-                catch
-                {
-                    Show("修复未完成", "蜂速服务没有响应，网络保护状态未确认。");
-                    return false;
-                }
-            }
-            finally
-            {
-                Busy = false;
-                Show(null, null);
-            }
-        }
     }
 }

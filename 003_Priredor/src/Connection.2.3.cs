@@ -86,42 +86,6 @@ namespace Priredor {
         /// due when idle. At 59 s it is not due.
         /// </summary>
         public static bool RefreshDue(bool idle, DateTime last, DateTime now) { return idle && (now - last).TotalSeconds >= 60; }
-        public void OnBlockedApps(IEnumerable<BlockedApp> items) {
-            try {
-                if (!this.DirectRemote.Enabled || items == null) return;
-                long now = DirectBar.Now();
-                DirectProbe probe = null;
-                // The live probe is created on the first check only and then reused for every app
-                // in this batch.
-                Func<string, string> live = delegate (string path) {
-                    if (probe == null) probe = DirectProbe.Live();
-                    return DirectApps.Check(path, probe, null);
-                };
-                List<DirectApps.Drive> drives = null;
-                Func<string, string> corp = delegate (string path) {
-                    DirectCap.Classify(path, ref drives);
-                    return DirectCap.Corp(path, drives);
-                };
-                BlockedApp hint = DirectHints.Pick(items.ToList(), this.Prefs, now, live, corp);
-                if (hint == null) return;
-                // Hints recorded RepeatSeconds or longer ago are pruned before the new one is
-                // stored, so the map keeps only hints still inside the repeat window. ToList takes
-                // a copy so removing entries does not disturb the enumeration.
-                foreach (var h in this.Prefs.DirectHinted.Where(delegate (KeyValuePair<string, long> x) { return now - x.Value >= DirectBar.RepeatSeconds; }).Select(delegate (KeyValuePair<string, long> h) { return h.Key; }).ToList())
-                    Prefs.DirectHinted.Remove(h);
-                // The path is lower-cased so the same app under different casing maps to one
-                // entry.
-                Prefs.DirectHinted[hint.Path.ToLowerInvariant()] = now;
-                // A failed save is ignored; the hint is still shown and only the repeat record may
-                // be lost on restart.
-                try { Prefs.Save(); } catch {}
-                DirectHint = hint;
-                Log.Append("direct", "hint count=" + hint.Count + " minutes=" + hint.Minutes);
-                // The handler list is copied to a local first, so a handler removed on another
-                // thread between the null check and the call cannot leave a null to invoke.
-                var seen = ajv; if (seen != null) seen();
-            } catch (Exception e) { Log.Append("direct", "hint failed " + e.GetType().Name); }
-        }
         /// <summary>
         /// Both accessors swap the delegate with a compare-and-exchange loop rather than a lock. If
         /// another thread changed the handler list between the read and the swap, the exchange
@@ -226,29 +190,6 @@ namespace Priredor {
             return was.Length > 0 && now.Length > 0 && was != now;
         }
 
-        public static void SaveNodes(string payload, string signature, string path) {
-            try {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                // Write failures are swallowed; the next start simply finds no saved list.
-                File.WriteAllText(path, new JavaScriptSerializer().Serialize(new Dictionary<string, string>() { { "payload", payload }, { "signature", signature } }), Encoding.UTF8);
-            } catch { }
-        }
-        public static SignedNodes SavedNodes(string path, DateTime now, string key = "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==") {
-            try {
-                // Files over 64 KiB are rejected before reading. A missing or oversized file means
-                // no saved list.
-                if (!File.Exists(path) || new FileInfo(path).Length > 65536) return null;
-                var saved = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(path, Encoding.UTF8));
-                string payload, signature;
-                if (saved == null || !saved.TryGetValue("payload", out payload) || !saved.TryGetValue("signature", out signature) || payload == null || signature == null) return null;
-                return SignedNodes.Parse(payload, signature, now, key);
-            } catch { return null; }
-        }
-        private void AdoptSavedNodes() {
-            SignedNodes saved = SavedNodes(NodesPath, DateTime.UtcNow, "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==");
-            // Only a list that parsed and verified is adopted; otherwise the current one stays.
-            if (saved != null) SignedNodes.Adopt(saved);
-        }
 
         private void LinesAfterRenewal(Dictionary<string, object> reply) {
             List<ServerLine> renewed = ServerLines.ApplyRenewOnline(reply, Lines);

@@ -65,38 +65,6 @@ namespace Priredor {
             return Log.Upload(Path.Combine(bridge.Dir, "server.log"), ServiceDiagnose);
         }
 
-        public async Task<bool> LoadLines(bool nodes = true) {
-            if (nodes) { try { await UpdateNodes(); } catch { /* 下载线路失败就用上次成功的，下次自动再试 */ } }
-            AdoptSavedNodes();
-            if (State == null || string.IsNullOrEmpty(State.Token)) return false;
-            try {
-                // The flag and timestamp are set before the call, so a failed fetch still counts
-                // toward the one-minute throttle in RefreshIdleLines and RenewalStep.
-                LinesListed = true;
-                linesFetched = DateTime.UtcNow;
-                var r = await Api.AuthedCall(State, "api/lines.php", new Dictionary<string, object>()); Persist();
-                var lines = ServerLines.FromReply(r);
-                // A reply with no usable list keeps the current lines, but the version is still
-                // taken from the reply.
-                if (lines != null) Lines = lines;
-                LinesV = ServerLines.LinesVersion(r);
-                LinesAfterRenewal(r);
-                Show(null, null);
-                return true;
-            } catch (ServerError) { return false; }
-        }
-        void LinesAfterRenewal(Dictionary<string, object> reply) {
-            var online = ServerLines.ApplyRenewOnline(reply, Lines);
-            if (online != null && ServerLines.CountsChanged(Lines, online)) { Lines = online; Show(null, null); }
-            var v = ServerLines.LinesVersion(reply);
-            switch (ServerLines.RenewalStep(v, LinesV, LinesListed, (DateTime.UtcNow - linesFetched).TotalSeconds)) {
-            // The reload and fetch tasks are not awaited, so the renewal path never waits for the
-            // line list.
-            case LinesStep.Minute: linesFetched = DateTime.UtcNow; var reload = LoadLines(false); break;
-            case LinesStep.Adopt: LinesV = v; break;
-            case LinesStep.Fetch: LinesV = v; linesFetched = DateTime.UtcNow; var changed = FetchLinesVersion(v); break;
-            }
-        }
 
         async Task FetchLinesVersion(string version) {
             var r = await Api.AuthedCall(State, "api/lines.php", new Dictionary<string, object>()); Persist();
@@ -121,20 +89,6 @@ namespace Priredor {
             await LoadLines(false);
         }
 
-        public async Task LoadMobile(bool force = false, bool reset = false) {
-            // When not signed in, or when mobile is off for the account and not forced, earlier
-            // device data and errors are cleared.
-            if (State == null || string.IsNullOrEmpty(State.Token)
-                || (!force && !AccountPolicy.Mobile(Account))) {
-                Mobile = null; MobileError = null; return;
-            }
-            try {
-                var r = await Api.MultiAction(State, new Dictionary<string, object> {
-                    { "action", reset ? "cleanup_all_leases" : "devices" } }); Persist();
-                Mobile = MobileSetup.FromReply(r, State.DeviceId);
-                MobileError = null;
-            } catch (ServerError e) { MobileError = e.Name; }
-        }
 
         public void ClearFailure() { LastFailure = ""; FailedStep = null; FailedAt = null; FullPeer = null; }
 
@@ -149,16 +103,6 @@ namespace Priredor {
             ClearFailure(); Show(null, null);
         }
 
-        public async Task LoadRules() {
-            if (State == null || string.IsNullOrEmpty(State.Token)) return;
-            try {
-                var r = await Api.AuthedCall(State, "api/rules.php", new Dictionary<string, object>()); Persist();
-                // A different catalog version needs a full rules update. Otherwise the flag passed
-                // to Adopt is true when the reply has no "rules" key or its value differs.
-                if (S(r, "catalog_version") != Rules.Version) await UpdateRules();
-                else Rules.Adopt(!r.ContainsKey("rules") || S(r, "rules") != Rules.Version);
-            } catch (ServerError) { /* 旧规则还在，下次再试 */ }
-        }
         public static string ProtectionCause(string error) {
             if (string.IsNullOrEmpty(error)) return "protection";
             // After lowercasing, every character outside a-z, 0-9 and underscore becomes an
@@ -169,26 +113,6 @@ namespace Priredor {
             return cause.Length > TransportEventsPerReply ? cause.Substring(0, TransportEventsPerReply) : cause;
         }
 
-        public async Task<string> ClearForUpdate() {
-            try {
-                // The helper is asked to stop first. The clear flag is sent only while signed in,
-                // because only then can the lease be cleared on the server.
-                var r = WithClient(new GoBridge.Dict { { "cmd", "stop" } });
-                if (State != null && !string.IsNullOrEmpty(State.Token)) r["clear"] = "1";
-                var s = await HelperDoneAsync(r, Priredor.HelperService.Timeout("stop"));
-                var h = s as Dictionary<string, object>;
-                if (h != null && ReleasedByUpdate(S(h, "prev_session"), h)) return ReleaseMessage(S(h, "released"));
-            } catch { /* 更新器自己还会按端口占用把旧进程收掉 */ }
-            // Reached only when the helper did not confirm a release. The server is then asked
-            // directly, and null means neither side confirmed one.
-            if (State != null && !string.IsNullOrEmpty(State.Token)) {
-                try {
-                    var clear = await Api.AuthedCall(State, "api/clear.php", new Dictionary<string, object>());
-                    if (ReleasedByUpdate(S(clear, "session_id"), clear)) return ReleaseMessage(S(clear, "released"));
-                } catch (ServerError) { }
-            }
-            return null;
-        }
         /// <summary>
         /// True only when a session existed before, the reply carries no non-empty session_id, and
         /// "released" equals the given reason. A null reply counts as the session being gone.
@@ -202,56 +126,7 @@ namespace Priredor {
                               || !(sid is string) || ((string)sid).Length == 0;
             return !string.IsNullOrEmpty(before) && alreadyGone && S(reply, "released") == why;
         }
-        public async Task<string> HoldForUpdate() {
-            try {
-                var r = await HelperDoneAsync(WithClient(new GoBridge.Dict {
-                        { "cmd", "hold-update" } }), Priredor.HelperService.Timeout("hold-update"));
-                var h = r as Dictionary<string, object>;
-                if (h != null) {
-                    var held = S(h, "held");
-                    // "update" means the helper holds protection for the handoff. The returned
-                    // session id must later go to ReleaseUpdateHold; a missing or non-string id
-                    // yields null.
-                    if (held == "update") return h.TryGetValue("session_id", out var sid)
-                        ? sid as string : null;
-                    // A download/update handoff can overtake our recovery. Once the helper says so,
-                    // try no more — the resumed transition will restore the protection we paused.
-                    if (held == "paused") { UpdatePause = null; return null; }
-                    if (held == "failed") {
-                        UpdatePause = null;
-                        throw new SafetyException("断线保护切换失败，请直接升级。");
-                    }
-                    if (held != "current") {
-                        var message = S(h, "message");
-                        if (string.IsNullOrEmpty(message)) message = "替换前没能保留断线保护。请修复网络后重试。";
-                        throw new InvalidOperationException(message);
-                    }
-                }
-            } catch (SafetyException) { throw; } catch { }
-            return null;
-        }
 
-        public async Task ReleaseUpdateHold(string session) {
-            if (string.IsNullOrEmpty(session)) return;
-            try {
-                await HelperDoneAsync(WithClient(new GoBridge.Dict {
-                        { "cmd", "release-update" }, { "session_id", session } }),
-                    Priredor.HelperService.Timeout("release-update"));
-            } catch { }
-        }
-        public static bool Reachable(int seconds) {
-            // The deadline is checked only after a full round. A round costs up to 3 s for the
-            // control host plus 1.5 s per distinct address, so the call can run past the requested
-            // seconds, and 0 still gives one round.
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (true) {
-                if (Reach("control.example", 3000)) return true;
-                foreach (var h in StepReport.Direct.Concat(JapanLines.ApiAddresses(DateTime.UtcNow)).Distinct(StringComparer.Ordinal))
-                    if (Reach(h, 1500)) return true;
-                if (DateTime.UtcNow >= deadline) return false;
-                Thread.Sleep(1500);
-            }
-        }
         static bool Reach(string host, int ms) {
             try {
                 using (var c = new TcpClient()) {
@@ -266,28 +141,9 @@ namespace Priredor {
             catch { return false; }
         }
 
-        public async Task<bool> Repair() {
-            var r = WithClient(new GoBridge.Dict { { "cmd", "repair" } });
-            try { await HelperDoneAsync(r, Priredor.HelperService.Timeout("repair")); return true; }
-            catch (Exception e) {
-                if (!ServiceTrouble.CommServiceDown(e)) throw;
-                // Retried once, with the same request, only when the service looked down. Any
-                // other error is rethrown unchanged.
-                try { await HelperDoneAsync(r, Priredor.HelperService.Timeout("repair")); return true; }
-                catch { throw new SafetyException("蜂速服务没有响应。请重新打开蜂速；仍不行请重新安装蜂速。"); }
-            }
-        }
 
         public UIPhase Phase { get { return UI.Phase(State != null && !string.IsNullOrEmpty(State.Token), Connecting, Session, LatestLocal == null ? (bool?)null : IsConnected(LatestLocal)); } }
 
-        // 临近到期时续期。
-        async Task<Dictionary<string, object>> HoldLeaseIfDue(Dictionary<string, object> health,
-                                                              string step, string code) {
-            // When no renewal is due, the health reply is returned unchanged.
-            if (health == null || !TimeReader.Due(health, step)) return health;
-            try { return await Api.AuthedCall(State, "api/renew.php", Transport.Renew(Session)); }
-            catch (ServerError e) { throw ServiceTrouble.WithErrorCode(ServiceTrouble.Of(e), e.Name); } catch (Exception) { throw new SafetyException("服务器现在连不上。请重试；仍不行请修复网络。检查线路页此时可用。"); }
-        }
 
         void FinishBreak(string outcome) {
             var b = Breaks.End(outcome, DateTime.UtcNow);

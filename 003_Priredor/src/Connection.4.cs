@@ -53,98 +53,11 @@ namespace Priredor {
         {
             return bridge.Call(new { method = "reset" });
         }
-        private static readonly System.Random jitter = new System.Random();
         private static readonly System.Text.RegularExpressions.Regex TransportKind = new System.Text.RegularExpressions.Regex("^hy2_(trouble|demoted|back|retry_failed)$");
         private static readonly System.Text.RegularExpressions.Regex TransportWhy = new System.Text.RegularExpressions.Regex("^[a-z_]{1,20}$");
         private static readonly System.Text.RegularExpressions.Regex LineId = new System.Text.RegularExpressions.Regex("^[a-z0-9][a-z0-9-]{0,40}$");
-        public static string NodesPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priredor", "nodes.json");
 
-        /// <summary>
-        /// Sends an account request through the bridge and returns its data, never null on success.
-        /// A failed status request marks the account state unconfirmed before rethrowing; other
-        /// actions just rethrow.
-        /// </summary>
-        private async Task<Dictionary<string, object>> Api(object request, bool quiet)
-        {
-            PropertyInfo actionProperty = request.GetType().GetProperty("action");
-            // The action is read by reflection, so only anonymous requests with an "action"
-            // property count as status checks. Requests using "method" never do.
-            bool isStatus = actionProperty != null && actionProperty.GetValue(request, null) as string == "status";
-            try
-            {
-                Dictionary<string, object> named = WithClient(request);
-                HelperResult result = await Task.Run(() => bridge.Call(named));
-                // A rejection with no error code still throws, as "request_rejected", so callers
-                // never see a failed result as data.
-                if (!result.OK) throw new ServerError(result.Error ?? "request_rejected", result.Detail);
-                Dictionary<string, object> data = result.Data ?? new Dictionary<string, object>();
-                // Account policy only runs when both server_time and expires_at are present, so
-                // the expiry is judged against the server's clock at the moment of receipt.
-                if (data.ContainsKey("server_time") && data.ContainsKey("expires_at"))
-                {
-                    data = AccountPolicy.Capture(data, DateTimeOffset.UtcNow);
-                    string email = AccountPolicy.Text(data, "email");
-                    // The saved state is keyed by the email in the answer. With no email, or no
-                    // state loaded, nothing is written.
-                    if (State != null && !string.IsNullOrEmpty(email)) storage.ForEmail(email).Save(State);
-                }
-                return data;
-            }
-            catch
-            {
-                if (isStatus)
-                {
-                    accountStatus.Unconfirmed();
-                    if (!quiet) Show("账号状态未确认", "请重新登录或稍后刷新账号。当前网络连接请以连接状态为准。");
-                }
-                throw;
-            }
-        }
 
-        /// <summary>
-        /// Calls the local helper and brings the session fields in line with its answer. Every call
-        /// overwrites Session, so a missing or empty session_id clears it.
-        /// </summary>
-        private async Task<Dictionary<string, object>> Local(object request)
-        {
-            HelperResult result = await Task.Run(() => vpn.Call(request));
-            LatestLocal = result.Data;
-            ReportTransportEvents(result.Data);
-            // The update check comes first, so when both the update and restart failsafes are
-            // reported, only the update note is shown.
-            if (ReleasedByUpdate(Session, result.Data))
-            {
-                Log.Append("update", "failsafe gave the network back");
-                Detail = "客户端更新后没能及时连回，为了不让电脑一直没网，已先恢复网络。Claude 和 ChatGPT 先别打开，重新连接后再用。";
-                ClaudeGuardNote = "客户端更新后没能及时连回，为了不让电脑一直没网，已先恢复网络。Claude 和 ChatGPT 先别打开，重新连接后再用。";
-            }
-            else if (ReleasedBy(Session, result.Data, "restart"))
-            {
-                Log.Append("restart", "failsafe gave the network back");
-                Detail = "开机后没能及时连回，为了不让电脑一直没网，已先恢复网络。Claude 和 ChatGPT 先别打开，重新连接后再用。";
-                ClaudeGuardNote = "开机后没能及时连回，为了不让电脑一直没网，已先恢复网络。Claude 和 ChatGPT 先别打开，重新连接后再用。";
-            }
-            object sessionId;
-            // Only a non-empty string counts as a session. Null data, a missing key or any other
-            // type all end the session.
-            Session = result.Data != null && result.Data.TryGetValue("session_id", out sessionId) && sessionId is string && ((string)sessionId).Length > 0 ? (string)sessionId : null;
-            // Without a session, no pending exit change or network wait can apply, so they are
-            // cleared together.
-            if (Session == null)
-            {
-                ExitPending = null;
-                exitChangeAccepted = false;
-            }
-            if (Session == null) WaitingForNetwork = false;
-            // State is persisted only when the session actually changes, which avoids a disk write
-            // on every poll.
-            if (State != null && State.LocalSessionID != Session)
-            {
-                State.LocalSessionID = Session;
-                storage.Save(State);
-            }
-            return result.Data;
-        }
 
         /// <summary>
         /// Runs once per check. The finally block always clears ipv6Checking, even on early return
@@ -234,32 +147,6 @@ namespace Priredor {
             return release != null && Version.TryParse(S(release, "version"), out version) && UpdatePolicy.IsNewer(version, current) ? release : null;
         }
 
-        private async Task<Dictionary<string, object>> LatestRelease()
-        {
-            // VersionAnswered is set only after the API replies. That lets callers tell "no reply"
-            // apart from "reply without a usable release".
-            VersionAnswered = false;
-            try
-            {
-                Dictionary<string, object> answer = await Api(new { method = "version" }, false);
-                VersionAnswered = true;
-                object windowsValue;
-                Dictionary<string, object> windows = answer.TryGetValue("windows", out windowsValue) ? windowsValue as Dictionary<string, object> : null;
-                string url = S(windows, "url");
-                Version version;
-                // The Windows entry is accepted only with a parsable version and a download URL
-                // under the fixed https prefix. The prefix match is ordinal and case-sensitive.
-                if (windows == null || !Version.TryParse(S(windows, "version"), out version) || url == null || !url.StartsWith("https://downloads.example/", StringComparison.Ordinal))
-                {
-                    return null;
-                }
-                return windows;
-            }
-            catch
-            {
-                return null;
-            }
-        }
 
         private async Task Cancel()
         {

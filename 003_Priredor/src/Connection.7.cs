@@ -43,7 +43,6 @@ namespace Priredor {
             }
         }
 
-        string recheckKey; DateTime recheckAt = DateTime.MinValue; bool rechecking;
 
         // Reconnects only when re-evaluating the proxy gives a different plan than was sent.
         private async Task<bool> Reevaluate() {

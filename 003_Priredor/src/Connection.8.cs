@@ -229,10 +229,5 @@ namespace Priredor
             return new DeviceState { PrivateKey = S(keys, "private_key"), PublicKey = S(keys, "public_key") };
         }
 
-        async Task<TicketPeek> PeekTicket(string ticket)
-        {
-            Dictionary<string, object> values = await this.Api(new Dictionary<string, string> { { "action", "ticket_summary" }, { "ticket", ticket } });
-            return new TicketPeek { Ticket = S(values, "ticket"), ExpiresAt = _L(values, "expires_at") };
-        }
     }
 }

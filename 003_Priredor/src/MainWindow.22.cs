@@ -123,68 +123,6 @@ namespace Priredor
             }
         }
 
-        private void ShowBindEmail()
-        {
-            if (link.State == null || string.IsNullOrEmpty(link.State.Token)) { link.Detail = "请先激活"; Render(); return; }
-            using (Dialog d = new Dialog("绑定邮箱", 404))
-            {
-                d.Text_("绑定后可用邮箱和密码登录网页版。", 10f, Palette.Ink2);
-                d.Gap(6);
-                TextBox mail = d.Text_("邮箱", "name@example.com");
-                TextBox password = d.Text_("密码（至少8位）", "");
-                password.UseSystemPasswordChar = true;
-                TextBox again = d.Text_("再次输入密码", "");
-                again.UseSystemPasswordChar = true;
-                Label note = d.Text_("", 9f, Palette.RedBanner);
-                note.AutoEllipsis = false;
-                note.AutoSize = true;
-                note.MaximumSize = new Size(352, 0);
-                note.Visible = false;
-                d.Trim(8);
-                FlatButton submit = d.Button("绑定邮箱");
-                string bound = null;
-                Func<System.Threading.Tasks.Task> bind = async () =>
-                {
-                    // Enter in the confirm box and the button both call this; the Enabled check
-                    // stops a second bind while one is in flight.
-                    if (!submit.Enabled) { return; }
-                    string error = BindEmail.Check(mail.Text, password.Text, again.Text);
-                    if (error != null) { note.Text = error; note.ForeColor = Palette.RedBanner; note.Visible = true; d.Fit(); return; }
-                    submit.Enabled = false;
-                    note.Text = "正在绑定…";
-                    note.ForeColor = Palette.Ink3;
-                    note.Visible = true;
-                    d.Fit();
-                    string result = await link.BindEmailNow(mail.Text, password.Text);
-                    // The dialog may have been closed during the await; its controls must not be
-                    // touched then.
-                    if (d.IsDisposed) { return; }
-                    if (result == null)
-                    {
-                        // Set only on success; the confirmation below is shown after the modal
-                        // dialog returns, and only when this is set.
-                        bound = mail.Text.Trim();
-                        d.Close();
-                        return;
-                    }
-                    // A null result means success, so an empty string is turned into null here to
-                    // get the generic error text.
-                    note.Text = BindEmail.ErrorText(result == "" ? null : result);
-                    note.ForeColor = Palette.RedBanner;
-                    submit.Enabled = true;
-                    d.Fit();
-                };
-                submit.Click += async (a, b) => await bind();
-                again.KeyDown += async (a, b) =>
-                {
-                    if (b.KeyCode == Keys.Return) { b.SuppressKeyPress = true; await bind(); }
-                };
-                // Clears both password boxes however the dialog closes.
-                d.FormClosed += (a, b) => { password.Clear(); again.Clear(); };
-                if (HasPresentOwner) { d.ShowDialog(this); } else { Present(d); }
-                if (bound != null) { Render(); MessageBox.Show(this, "以后可以用这个邮箱和密码登录网页版。\n\n提示：别在软件里点「忘记密码」——那是重设登录邮箱的密码，不是蜂速的登录密码。", "已绑定 " + bound); }
-            }
-        }
 
         private void ShowPasswordReset()
         {

@@ -138,37 +138,5 @@ namespace Priredor
             }
         }
 
-        async Task<string> CheckOrder(string id, string token)
-        {
-            string status;
-            try
-            {
-                var result = await link.Api(new { action = "order", token, id }, false);
-                if (!result.TryGetValue("order", out var value)) return null;
-                status = AccountPolicy.Text(value as Dictionary<string, object>, "status");
-            }
-            catch { return null; }
-            // If a newer order took over while this request was in flight, report the status
-            // without touching the window or the newer order's UI.
-            if (waitOrder != id) return status;
-            if (status == "paid" || status == "paid_pending")
-            {
-                // Cleared before the awaits below so a concurrent poll for the same order does not
-                // run the success path a second time.
-                waitOrder = null;
-                await link.Refresh(false);
-                await link.LoadLines(true);
-                link.Mobile = null; planOptions = new List<PlanOption>(); Render();
-                if (waitDialog != null && !waitDialog.IsDisposed) waitDialog.Close();
-                var option = waitOption;
-                // Deferred so the wait dialog finishes closing before the success dialog opens;
-                // option is copied first because waitOption may change before the delegate runs.
-                BeginInvoke((Action)delegate { ShowSuccess(status == "paid", option); });
-                return status;
-            }
-            if (status == "refund_due" || status == "refunded") { if (waitStatus != null && !waitStatus.IsDisposed) { waitStatus.Text = "付款成功，但没换成，钱会原路退回。"; waitStatus.ForeColor = Palette.RedBanner; waitStatus.BackColor = Palette.RedBg; } return status; }
-            if (status == "expired" || status == "closed" || status == "failed") { if (waitStatus != null && !waitStatus.IsDisposed) { waitStatus.Text = status == "expired" ? "订单已过期，没有扣款。" : "订单没有完成，没有扣款。"; waitStatus.ForeColor = Palette.RedBanner; waitStatus.BackColor = Palette.RedBg; } return status; }
-            return null;
-        }
     }
 }

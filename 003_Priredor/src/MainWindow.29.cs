@@ -39,38 +39,6 @@ namespace Priredor {
             await SwitchClaude(id, web, progress);
         }
 
-        // Whether the command line's Claude is gone; while it is not, the user is asked
-        // to quit it. Listing its processes is kept off the window thread.
-        async Task<bool> TerminalClosed() {
-            ClaudeTerminal terminal = claude.Terminal;
-            if (terminal == null) return true;
-            for (;;) {
-                int open = 0;
-                // A failed process listing counts as no terminal open, so it never blocks the
-                // switch.
-                try { open = await Task.Run(() => terminal.Processes().Count); } catch { open = 0; }
-                if (open == 0) return true;
-                bool again = false;
-                using (Dialog d = new Dialog("先退出命令行里的 Claude", 440)) {
-                    d.Text_("命令行窗口（或编辑器）里还开着 " + (open > 1 ? open + " 个 " : "") +
-                        "Claude。它登录的是现在这个号：换号时蜂速会把它的登录也换成新号的，它开着就换不了；" +
-                        "不换的话，它会继续用现在这个号、从新号的 IP 发出去，两个号就被看成同一个人。\n\n" +
-                        "请在那个窗口里输入 /exit 回车（或者直接关掉那个窗口），再点「已经退出，继续」。" +
-                        "正在做的任务会停下，说过的不会丢。", 9.5f, Palette.Ink2, false, 14);
-                    FlatButton gone = new FlatButton("已经退出，继续", FlatButton.Kind.Primary);
-                    gone.Size = new Size(392, 44); gone.BackColor = Palette.Surface;
-                    d.Add(gone, 8);
-                    FlatButton cancel = new FlatButton("取消", FlatButton.Kind.Outline);
-                    cancel.Size = new Size(392, 40); cancel.BackColor = Palette.Surface;
-                    d.Add(cancel, 0);
-                    gone.Click += delegate { again = true; d.Close(); };
-                    cancel.Click += delegate { d.Close(); };
-                    Present(d);
-                }
-                // Closing the dialog any way but the continue button counts as cancel.
-                if (!again) { claudeNote = "没有换号。"; Render(); return false; }
-            }
-        }
 
         // Whether to go on: true when the desktop app is not running, nothing is under
         // way, or the user chooses to interrupt it. Reading the work is kept off the
@@ -83,10 +51,6 @@ namespace Priredor {
             try { work = await Task.Run(delegate { return ClaudeWork.Now(live); }); }
             catch { work = new List<string>(); }
             return work.Count == 0 || AskClaudeAtWork(work, doing, go, false) == 1;
-        }
-        async Task GoNowSwitch(String id, bool web, ClaudeProgress p) {
-            if (!await TerminalClosed()) { HideProgress(p); return; }
-            await SwitchClaude(id, web, p);
         }
 
         // Keep asking until no work is left mid-way, then switch. Nothing found twice

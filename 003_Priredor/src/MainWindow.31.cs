@@ -202,9 +202,7 @@ namespace Priredor {
         DirectBarLook directOffer;
         DirectBarLook directGuide;
         readonly System.Windows.Forms.Timer directTimer;
-        bool directBusy;
         List<DirectApps.Found> directFound;
-        DateTime directFoundAt;
         int settingsPage;
         readonly ListRow cardRow;
         internal List<PlanOption> planOptions;
@@ -391,24 +389,6 @@ namespace Priredor {
             get { return SupportShown; }
         }
 
-        /// <summary>
-        /// This returns the first dropped file whose lowercase extension is in supportImageTypes,
-        /// or null when nothing matches. Any failure reading the drop data also yields null, so a
-        /// bad drag never raises.
-        /// </summary>
-        static string SupportImagePath(IDataObject data) {
-            try {
-                string[] files = data != null && data.GetDataPresent(DataFormats.FileDrop)
-                    ? data.GetData(DataFormats.FileDrop) as string[]
-                    : null;
-                // Extensions are compared in lowercase, so a file ending in ".PNG" matches the
-                // same way as ".png".
-                return files == null ? null
-                    : files.FirstOrDefault(f => supportImageTypes.Contains(Path.GetExtension(f).ToLowerInvariant()));
-            } catch {
-                return null;
-            }
-        }
     }
 
 }

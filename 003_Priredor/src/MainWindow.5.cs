@@ -464,20 +464,6 @@ namespace Priredor
             }
         }
 
-        // Checks each hooked program that is running against the account's limits.
-        private async Task GuardTick()
-        {
-            for (int i = 0; i < link.HookedPrograms.Length; i++)
-            {
-                string app = link.HookedPrograms[i];
-                // Reading MainModule throws for some processes, such as elevated or other-bitness
-                // ones. Those are treated as not this program.
-                if (!Process.GetProcessesByName(Path.GetFileNameWithoutExtension(app))
-                    .Any(p => { try { return string.Equals(p.MainModule.FileName, app, StringComparison.OrdinalIgnoreCase); } catch { return false; } }))
-                    continue;
-                (await AppLimits.Refuse(link.Account, link.Prefs.Line, app, this)).ToString();
-            }
-        }
 
         // Asks what to do about other proxy tools found running: "pause",
         // "clean", or null when the person puts it off.
@@ -663,12 +649,5 @@ namespace Priredor
             }
         }
 
-        // Opens the plans page.
-        private async Task Renew()
-        {
-            keyPending = null;
-            link.Log.Append("renew", "account home");
-            ShowPlans(true, null);
-        }
     }
 }

@@ -64,20 +64,6 @@ namespace Priredor {
         /// </summary>
         async Task DirectStripYes() { if (directLook != null && directLook.Kind == DirectBarKind.Confirm) await DirectConfirm(); }
 
-        /// <summary>
-        /// Clears the cached remote result, the last result and the checker's memory before probing
-        /// again, so the recheck cannot reuse a stale verdict.
-        /// </summary>
-        async Task DirectRecheck() {
-            if (directLook == null || directLook.Kind != DirectBarKind.Recheck) return;
-            link.DirectRemote = null;
-            link.LastDirect = null;
-            DirectChecker.Forget();
-            // The probe is awaited before a new check is requested, so the request sees the fresh
-            // probe.
-            await probeCheck();
-            DirectChecker.Request();
-        }
 
         void DirectStripLater() {
             var k = directLook;
@@ -94,39 +80,6 @@ namespace Priredor {
             Render();
         }
 
-        async Task ApplyDirect(string name) {
-            // A null reply means the server could not be reached; it is reported separately from a
-            // refusal.
-            var apply = await Client.DirectApply(link.State.Token, name);
-            if (apply == null) { MessageBox.Show(this, "暂时没连上服务器，过会儿再试。", DirectCopy.ApplyTitle(name)); return; }
-            if (!Equals(apply["ok"], true)) {
-                // A "missing" reason resets the cached catalog to empty, but the user still gets
-                // the refusal message below.
-                if (Equals(apply["reason"], "missing")) _directCatalog = DirectCatalog.Empty;
-                // A "system" reason means the safe list decides, so it gets its own message
-                // instead of the generic refusal text.
-                if (Equals(apply["reason"], "system")) {
-                    MessageBox.Show(this, "能放行的程序由安全名单决定，蜂速这边不能替你改。", DirectCopy.ApplyTitle(name));
-                    return;
-                }
-                MessageBox.Show(this, DirectCopy.Refused(apply["reason"] as string), DirectCopy.ApplyTitle(name));
-                return;
-            }
-            var paths = DirectConnect.Paths(apply["apps"]).ToArray();
-            // No installed paths for this name means there is nothing to add, so no dialog is
-            // opened.
-            if (paths.Length == 0) { MessageBox.Show(this, DirectCopy.NotInstalled(name), DirectCopy.ApplyTitle(name)); return; }
-            // Only one apply dialog exists at a time. A live one is brought forward and refilled
-            // instead of creating another.
-            if (applyDirect == null || applyDirect.IsDisposed) {
-                applyDirect = new ApplyDirect();
-                applyDirect.Apply = AddDirect;
-                // Closing the dialog drops the reference so the next call builds a new one, then
-                // re-renders.
-                applyDirect.FormClosed += delegate { applyDirect = null; Render(); };
-            } else applyDirect.BringToFront();
-            applyDirect.Fill(name, paths);
-        }
 
         async Task DirectTick() {
             // State is checked again after the delay because the connection may drop or a busy

@@ -419,7 +419,7 @@ namespace Priredor
 	            await LoadSupportThreads();
 	        }
 
-	        private async Task<bool> LoadSupportThreads()
+	        private async Task<bool> ReadSupportThreads()
 	        {
 	            // The supportReading guard stops overlapping reads; the finally block below always
 	            // clears it, even when the request throws.

@@ -8,52 +8,6 @@ using System.Threading.Tasks;
 namespace Priredor {
 
 public sealed partial class Connection {
-    /// <summary>
-    /// Setting the path clears the loaded flag, so the next Latency read reloads. A null load
-    /// result is cached like any other.
-    /// </summary>
-    public string LatencyPath { get { return latencyPath; } set { latencyPath = value; latencyLoaded = false; } }
-    public LatencyRecord Latency {
-        get { if (!latencyLoaded) { latency = LatencyRecord.Load(LatencyPath); latencyLoaded = true; } return latency; }
-    }
-    public LinePaths LinePaths {
-        get { if (linePaths == null) linePaths = Priredor.LinePaths.Load(LinePathsPath); return linePaths; }
-    }
-    Dictionary<string, object> WithDownlink(Dictionary<string, object> request) {
-        // Launch prefs are reread on every request, and SessionAbroad follows them as a side
-        // effect.
-        SessionAbroad = LaunchPrefs.Load(LaunchPrefsPath).Abroad;
-        if (SessionAbroad) request["abroad"] = true;
-        int? rate = Downlink.Rate(DateTimeOffset.UtcNow, DownlinkPath);
-        if (rate.HasValue) request["down_mbps"] = rate.Value;
-        return request;
-    }
-    static bool Usable(string path, ref DirectProbe probe) {
-        if (probe == null) probe = DirectProbe.Live();
-        var check = DirectApps.Check(path, probe, null);
-        // Only "ok" and "unsigned" count as usable; any other result excludes the path.
-        return check == "ok" || check == "unsigned";
-    }
-    DirectConnect.Plan PlanDirect(string[] routed, ProxyVerdict pac) {
-        DirectProbe probe = null;
-        // The lambda passes the captured local by ref, so DirectProbe.Live() runs at most once per
-        // plan, however many paths are checked.
-        var plan = DirectConnect.Build(Prefs, DirectRemote, pac, routed, p => Usable(p, ref probe));
-        LastDirect = plan;
-        // Duplicate notes are dropped and the rest joined with no separator.
-        DirectNote = string.Join("", plan.Notes.Distinct());
-        if (plan.Body != null || plan.Notes.Count > 0) Log.Append("direct", "apps=" + plan.Apps.Length + " corp=" + plan.Corp + " pac_block=" + plan.PacBlocked + " notes=" + plan.Notes.Count);
-        return plan;
-    }
-    public static Dictionary<string, object> WithDirect(Dictionary<string, object> request, DirectConnect.Plan plan) {
-        if (plan != null && plan.Body != null) request["direct"] = plan.Body;
-        return request;
-    }
-    /// <summary>
-    /// Add and remove retry a compare-exchange until the delegate they read is still the current
-    /// one, so concurrent subscribers are never lost and no lock is needed.
-    /// </summary>
-    public event Action DirectHintSeen { add { Action current = ake, seen; do { seen = current; Action combined = (Action)Delegate.Combine(seen, value); current = Interlocked.CompareExchange(ref ake, combined, seen); } while (current != seen); } remove { Action current = ake, seen; do { seen = current; Action combined = (Action)Delegate.Remove(seen, value); current = Interlocked.CompareExchange(ref ake, combined, seen); } while (current != seen); } }
     public void OnBlockedApps(IEnumerable<BlockedApp> items) {
         try {
             if (!DirectRemote.Enabled || items == null) return;
@@ -124,79 +78,7 @@ public sealed partial class Connection {
         return result;
     }
 
-    public async Task<TicketPeek> PeekTicket(string ticket) {
-        try {
-            var local = await Task.Run(() => ClientService.InstalledSend(new Dictionary<string, object> { { "action", "status" } }));
-            var body = new Dictionary<string, object>{{"action","ticket_status"}, {"ticket", ticket}, {"idle", IdleForTicket(local)}};
-            var t = await Task.Run(() => Router().Send(body));
-            if (t == null || N(t, "code", 0) != 1) return TicketPeek.Bad;
-            var info = new TicketInfo { Quota = N(t, "quota", 0), Used = N(t, "quota_used", 0), MaxDevices = N(t, "max_devices", 0), Plan = S(t, "plan"), InSwitchGrace = B(t, "in_switch_grace"), SwitchAllowed = B(t, "switch_allowed"), SwitchReason = S(t, "switch_reason") };
-            foreach (var d in List(t, "devices")) { var m = d as Dictionary<string, object>; if (m != null) info.Devices.Add(new DeviceRow { Id = S(m, "id"), Now = B(m, "current") }); }
-            return new TicketPeek { Ok = true, Info = info };
-        } catch (Exception) { return TicketPeek.Bad; }
-    }
 
-    /// <summary>
-    /// Idle requires an ok answer, a disconnected state, inactive protection and no session; a
-    /// missing "ok" gives false.
-    /// </summary>
-    public static bool IdleForTicket(Dictionary<string, object> local) { return B(local, "ok") && S(local, "state") == "disconnected" && !B(local, "protection_active") && S(local, "session_id") == null; }
-    public void KeepAccountKeys() { var e = AccountPolicy.Text(Account, "email"); if (State != null && !string.IsNullOrEmpty(e)) { try { storage.ForEmail(e).Save(State); } catch { } } }
-    public Dictionary<string, object> Account { get { return accountStatus.Confirmed; } set { accountStatus.Confirm(value); } }
-    public void UpdateAccountTime() { string text, tooltip; if (Session == null && !Busy && accountStatus.TryDisplay(DateTimeOffset.UtcNow, out text, out tooltip)) Summary = text; Show(); }
-    /// <summary>
-    /// With last at 10:00:00, a refresh is due at 10:01:00 or later, and never while not idle.
-    /// </summary>
-    public static bool RefreshDue(bool idle, DateTime last, DateTime now) { return idle && (now - last).TotalSeconds >= 60; }
-    public async Task Refresh(bool quiet = false) {
-        if (State.Token == null || State.DeviceId == null) {
-            if (State.HasKey) try {
-                var dark = await Task.Run(() => Router().Send(CONFIRM(State)));
-                if (dark != null && N(dark, "code", 0) == 1 && B(dark, "signed_in")) ApplyAccount(dark);
-            } catch { }
-            Account = null; Show(); return;
-        }
-        var was = (bool?)Account["signed_in"];   // telling "just signed out" from "off at launch"
-        try {
-            var key = AccountPolicy.ConfirmedKey(Account) ?? State.Key;
-            var reply = await Task.Run(() => Router().Send(new Dictionary<string, object>{
-                {"action","status"}, {"token",State.Token}, {"device_id",State.DeviceId}, {"key",key}}));
-            var served = reply == null ? null : S(reply, "key_served_id");
-            // A reply served for another device id is dropped before its key_refresh is read, so a
-            // key meant for a different device is never stored; ApplyAccount then gets null.
-            if (served != null && served != State.DeviceId) { Log.Append("key", "key_refresh_not_applied"); reply = null; }
-            if (reply != null && reply.ContainsKey("key_refresh")) {
-                State.Key = B64(Bytes(reply["key_refresh"]));
-                storage.ForEmail(AccountPolicy.Text(reply, "email")).Save(State);
-                reply = await Task.Run(() => Router().Send(new Dictionary<string, object>{
-                    {"action","status"}, {"token",State.Token}, {"device_id",State.DeviceId}, {"key",State.Key}}));
-                served = reply == null ? null : S(reply, "key_served_id");
-                if (served != null && served != State.DeviceId) { Log.Append("key", "key_refresh_not_applied"); reply = null; }
-            }
-            ApplyAccount(reply);
-            // Nodes load only for a signed-in account whose confirmed key matches the stored key;
-            // a failure here does not fail the refresh.
-            if (Account != null && (bool?)Account["signed_in"] == true && AccountPolicy.ConfirmedKey(Account) == State.Key) { try { await LoadNodes(true); } catch { } }
-            // SignedOut is noticed only when the account was signed in before and the token is now
-            // gone.
-            NoticeFor was2 = was == true && State.Token == null ? NoticeFor.SignedOut : NoticeFor.None;
-            await Notice.After(reply, was2);
-            if (AccountPolicy.Text(Account, "signed_in") == "true" && SignedPolicy.Current.Activation != null)
-                Task.Run(() => SignedPolicy.SealToDpapi(Storage.DpapiPath(Session == null ? storage.Dir : Path.GetDirectoryName(Session))));
-        } catch (Exception) {
-            var record = (Dictionary<string, object>)Account["_record"];
-            // Within 30 s of the last router failure, the last confirmed state is kept.
-            // LastOffline is not updated on this path, so the window counts from the first
-            // failure, not the latest.
-            if ((record.ContainsKey("signed_in") || record.ContainsKey("reason")) && Session == null && DateTime.UtcNow < LastOffline.AddSeconds(30)) { Account["reason"] = "offline: kept last confirmed online account state"; Show(); return; }
-            LastOffline = DateTime.UtcNow;
-            // An account that had a boolean signed_in waits for the router; any other account
-            // becomes an unrecoverable-device record.
-            Account = Account["signed_in"] is bool ? AccountPolicy.Record("reason", "offline: waiting for router confirmation") : AccountPolicy.Record("descriptor", "unrecoverable_device", "deviceDetail", "当前设备缺少可解密的客户端密钥"); Log.Append("account", "load router unreachable");
-        }
-        if (!quiet && State.Key == null && State.Token != null) await Bootstrap(quiet);
-        Show();
-    }
     public async Task<bool> ConfirmAccount() {
         if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceId == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
         try {
@@ -245,15 +127,6 @@ public sealed partial class Connection {
         ClearSession(); RefreshLoginButtons(); Show("已断开，窗口恢复当前状态。");
     }
 
-    /// <summary>
-    /// When the id matches no known line, a generic label is shown.
-    /// </summary>
-    public string LineTitle(string line) { var e = Lines.FirstOrDefault(x => x.Id == line); return e != null ? View06.Look(e).Name : "所选线路"; }
-    public static Dictionary<string, object> ConnectBody(string token, string device, bool switchAllowed, string line, string reason) {
-        var body = new Dictionary<string,object>{{"action","connect"},{"token",token},{"device_id",device},{"switch_allowed",switchAllowed},{"line",line}};
-        if (!string.IsNullOrEmpty(reason)) body["reason"]=reason;
-        return body;
-    }
     async Task<Dictionary<string,object>> RequestConnect(bool switchAllowed, string why = null) {
         var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceId},
             {"switch_allowed",switchAllowed},
@@ -287,58 +160,10 @@ public sealed partial class Connection {
         return reply;
     }
 
-    public static Dictionary<string,object> SettingsFromGrant(Dictionary<string,object> grant) {
-        object v; return grant != null && grant.TryGetValue("settings",out v) ? v as Dictionary<string,object> : null;
-    }
 
-    public static string[] DomainsFromGrant(Dictionary<string,object> grant) {
-        object v;
-        // Domains are read only when settings are present. Items that are not strings become null
-        // entries.
-        return SettingsFromGrant(grant) != null && grant.TryGetValue("ai_domains", out v) && v is System.Collections.IList
-            ? ((System.Collections.IList)v).Cast<object>().Select(x=>x as string).ToArray() : null;
-    }
 
-    public string Plan {
-        get { return AccountPolicy.Text(Account, "plan") ?? ""; }
-    }
-    public bool SVIP {
-        get { return Plan == "dedicated"; }
-    }
 
-    public static bool ListsNewer(Dictionary<string,object> reply) {
-        object n,e;
-        // Only boxed int values count; a missing value or one of another numeric type reads as 0.
-        int nodes = reply != null && reply.TryGetValue("nodes_v",out n) && n is int ? (int)n : 0;
-        int entries = reply != null && reply.TryGetValue("entries_v",out e) && e is int ? (int)e : 0;
-        return nodes > SignedNodes.Current.Version || entries > SignedEntries.Current.Version;
-    }
 
-    /// <summary>
-    /// This is a comparable fingerprint: "r:uuid:port", then "c:uuid:host:path:port:tls:ips",
-    /// joined by "|".
-    /// </summary>
-    public static string TransportCredentials(Dictionary<string,object> s) {
-        if (s == null) return "";
-        var r=new List<string>();
-        object o;
-        Dictionary<string,object> rl;
-        if (s.TryGetValue("reality",out o) && o is Dictionary<string,object>) {
-            rl=(Dictionary<string,object>)o;
-            string ru=S(rl,"uuid"); if(ru!=null){ object rp; rl.TryGetValue("port",out rp); r.Add("r:"+ru+":"+Convert.ToString(rp)); }
-        }
-        if (s.TryGetValue("cdnws",out o) && o is Dictionary<string,object>) {
-            var cf=(Dictionary<string,object>)o; string cu=S(cf,"uuid"); object ci,cp,ct;
-            cf.TryGetValue("ips",out ci); var ipl=ci as System.Collections.IList; cf.TryGetValue("tls",out ct); cf.TryGetValue("port",out cp);
-            if(cu!=null) r.Add("c:"+cu+":"+S(cf,"host")+":"+S(cf,"path")+":"+Convert.ToString(cp)+":"+Convert.ToString(ct)+":"+(ipl==null?"":string.Join(",",ipl.Cast<object>().Select(Convert.ToString))));
-        }
-        return string.Join("|", r);
-    }
-    public static bool TransportCredentialsChanged(Dictionary<string,object> running, Dictionary<string,object> current) {
-        string rr=TransportCredentials(running), cc=TransportCredentials(current);
-        // An empty fingerprint on either side never counts as a change.
-        return rr.Length>0 && cc.Length>0 && rr!=cc;
-    }
     async Task ReconnectSoon() {
         await LoadNodes(true);
         var r = await ClientService.InstalledSendAsync(new Dictionary<string, object>{{"action","start"},{"server_id",Line},{"line",Line}});
@@ -347,15 +172,5 @@ public sealed partial class Connection {
         }
     }
 
-    async Task<bool> LoadEntries() {
-        var reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "status" }, { "entries_v3", true } }));
-        var answered = reply != null && N(reply,"code",0) == 1 && S(reply,"signed_entries") != null;
-        if (!answered) return false;
-        bool adopted; try { adopted = MergeArtifacts(reply); } catch (Exception e) { Log.Append("entries", "merge " + e.GetType().Name); return false; }
-        // An unadopted answer starts an entries test. A merge exception returns false without
-        // testing.
-        if (!adopted) await StartEntriesTestAsync();
-        return adopted;
-    }
 }
 }
