@@ -90,7 +90,7 @@ namespace Priredor {
             } catch { }
         }
 
-        private async Task LoadNodes(bool force) {
+        internal async Task LoadNodes(bool force) {
             // Unless forced, a set fetched less than 30 minutes ago is kept. For example, a fetch
             // 12 minutes ago returns here.
             if (!force && (DateTime.UtcNow - nodesFetched).TotalMinutes < 30) return; // braked like the other config

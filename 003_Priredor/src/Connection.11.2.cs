@@ -34,9 +34,9 @@ namespace Priredor
                 }
 
                 // Picks from the old list before it is replaced, so LastListedLine keeps the
-                // previous entry matching amd; if none matches, the earlier LastListedLine is
+                // previous entry matching IsPreferredLine; if none matches, the earlier LastListedLine is
                 // kept.
-                ServerLine last = Lines.FirstOrDefault(amd);
+                ServerLine last = Lines.FirstOrDefault(IsPreferredLine);
                 if (last != null)
                 {
                     LastListedLine = last;
@@ -156,7 +156,7 @@ namespace Priredor
 
             try
             {
-                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(amh));
+                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(RequestUpdateHold));
                 Dictionary<string, object> data = result.Data;
                 if (B(data, "ok"))
                 {

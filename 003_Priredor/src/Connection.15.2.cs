@@ -7,7 +7,7 @@ namespace Priredor
 {
     public sealed partial class Connection
     {
-        async Task<bool> SwitchLine(string key)
+        internal async Task<bool> SwitchLine(string key)
         {
             // Switching to the current line, or to a line that is missing, unavailable or full,
             // counts as success without reconnecting; a skip is logged only when the key differs.
@@ -111,7 +111,7 @@ namespace Priredor
         }
 
         // local half first; then ask the server too
-        async Task<bool> ReleaseProtection(string reason)
+        internal async Task<bool> ReleaseProtection(string reason)
         {
             if (Session == null) return true;
             try

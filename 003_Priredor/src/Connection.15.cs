@@ -34,7 +34,7 @@ namespace Priredor
                 string logged = null;
                 string[] rows = Interruption.Rows(sent, logged, State != null ? State.DeviceID : null);
                 // Whole seconds times 1000, e.g. 1700000000 becomes 1700000000000 ms.
-                await Api(new Dictionary<string, object> { { "action", "selection" }, { "token", token }, { "device_id", (State != null ? State.DeviceID : null) }, { "version", version }, { "reported_at", Version.UnixSeconds() * 1000 }, { "rows", rows }, { "modern", modern } }, false);
+                await Api(new Dictionary<string, object> { { "action", "selection" }, { "token", token }, { "device_id", (State != null ? State.DeviceID : null) }, { "version", version }, { "reported_at", DateTimeOffset.UtcNow.ToUnixTimeSeconds() * 1000 }, { "rows", rows }, { "modern", modern } }, false);
             };
             try
             {

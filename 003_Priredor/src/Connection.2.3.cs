@@ -86,6 +86,7 @@ namespace Priredor {
         /// due when idle. At 59 s it is not due.
         /// </summary>
         public static bool RefreshDue(bool idle, DateTime last, DateTime now) { return idle && (now - last).TotalSeconds >= 60; }
+        Action ajv;
         /// <summary>
         /// Both accessors swap the delegate with a compare-and-exchange loop rather than a lock. If
         /// another thread changed the handler list between the read and the swap, the exchange

@@ -67,7 +67,7 @@ namespace Priredor {
 
 
         async Task FetchLinesVersion(string version) {
-            var r = await Api.AuthedCall(State, "api/lines.php", new Dictionary<string, object>()); Persist();
+            var r = await Api(new { action = "lines", token = State.Token }); Persist();
             var lines = ServerLines.FromReply(r);
             if (lines != null) { Lines = lines; LinesV = ServerLines.LinesVersion(r); Show(null, null); }
         }
@@ -190,6 +190,7 @@ namespace Priredor {
             return now == null || !now.TryGetValue("expected_exit_ipv4", out exit) || !(exit is string) || (string)exit != (string)was;
         }
 
+        Action akf; Action<string> akg; Action<string, bool, string> akh;
         public event Action UpdateRequiredSeen { add { akf += value; } remove { akf -= value; } }
         public event Action<string> RepairSuggested { add { akg += value; } remove { akg -= value; } }
         public event Action<string, bool, string> Milestone { add { akh += value; } remove { akh -= value; } }
@@ -271,7 +272,7 @@ namespace Priredor {
         async Task NoteProxiesBack() {
             try {
                 var cleanup = await Task.Run<ProxyResult>(() => UserCleaner.Records());
-                var backups = (cleanup.records ?? new List<ProxyRecordInfo>()).Where(x => x.restorable).ToList();
+                var backups = (cleanup.records ?? new ProxyRecordInfo[0]).Where(x => x.restorable).ToList();
                 // Only the last restorable record is named. The text is appended to whatever
                 // Detail holds when the records arrive.
                 if (backups.Count > 0) Detail = Detail + " 原网络设置这台只由第 " + CleanBackupOrder.Display(backups[backups.Count - 1].order) + " 次存下了，主人留下带出来的话。";

@@ -49,13 +49,13 @@ namespace Priredor
             return response;
         }
 
-        async Task<Dictionary<string, object>> NewerRelease(Version current)
+        internal async Task<Dictionary<string, object>> NewerRelease(Version current)
         {
             Dictionary<string, object> data = await LatestRelease();
             return data != null && Version.TryParse(S(data, "version"), out var release) && UpdatePolicy.IsNewer(release, current) ? data : null;
         }
 
-        async Task<Dictionary<string, object>> LatestRelease()
+        internal async Task<Dictionary<string, object>> LatestRelease()
         {
             VersionAnswered = false;
             try

@@ -148,7 +148,7 @@ namespace Priredor {
         }
 
 
-        private async Task Cancel()
+        internal async Task Cancel()
         {
             // Only the first cancel during a connect goes through. Repeat clicks return at once.
             if (!Connecting || CancelRequested) return;

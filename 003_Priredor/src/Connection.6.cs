@@ -102,7 +102,7 @@ namespace Priredor {
       }
     }
 
-    async System.Threading.Tasks.Task RefreshDirectPolicy() {
+    internal async System.Threading.Tasks.Task RefreshDirectPolicy() {
       try {
         var h = await System.Threading.Tasks.Task.Run(() => this.bridge.CallSeparate(new BridgeCmd<string>("direct_policy")));
         var data = h.OK ? h.Data : null;

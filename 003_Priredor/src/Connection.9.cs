@@ -113,13 +113,13 @@ public sealed partial class Connection {
         return true;
     }
 
-    public async Task Disconnect() {
-        if (Session == null) { await RestoreRegion(); return; }
+    public async Task<bool> Disconnect() {
+        if (Session == null) { await RestoreRegion(); return true; }
         try { await Local(new Dictionary<string, object>() { { "action", "disconnect" }, { "session", Session } }); } catch { }
         // Failures of the local call are swallowed, so the region is restored only if Session
         // actually ended.
         if (Session == null) await RestoreRegion();
-        if (State == null || String.IsNullOrEmpty(State.Token)) return;
+        if (State == null || String.IsNullOrEmpty(State.Token)) return Session == null;
         // Fire-and-forget logout of this device on the service.
         string token = State.Token, device = State.DeviceID;
         pendingDisconnect = Task.Run(async delegate () {
@@ -127,6 +127,7 @@ public sealed partial class Connection {
                 { "action", "disconnect" }, { "token", token }, { "device", device } }, false);
             } catch { }
         });
+        return Session == null;
     }
 }
 }

@@ -94,7 +94,7 @@ namespace Priredor
         }
 
         // Confirms the tunnel exits where expected, then follows its timezone and region.
-        private async Task VerifyExit(Dictionary<string, object> settings)
+        internal async Task VerifyExit(Dictionary<string, object> settings)
         {
             string expected = S(settings, "expected_exit_ipv4");
             string country = ServerLines.ExitCountry(settings, Lines, Prefs.Line);
@@ -262,7 +262,7 @@ namespace Priredor
             return await ProxyCall("proxies");
         }
 
-        private async Task<string[]> StopProxies()
+        internal async Task<string[]> StopProxies()
         {
             string[] left = await ProxyCall("stop_proxies");
             Log.Append("proxies", "stopped, left " + string.Join(",", left));

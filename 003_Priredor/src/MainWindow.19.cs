@@ -20,7 +20,7 @@ while(true){
 var result=await link.ProxyScan();var records=await link.ProxyRecords();
 // A program counts as paused if the scan reports it or the saved choice lists its id, so a pause
 // kept only in prefs still shows.
-var choice=link.Prefs.ProxyChoice;Func<string,bool> paused=id=>choice.Contains(id);string action=null,target=null;
+var choice=link.Prefs.ProxyChoice;Func<string,bool> paused=id=>choice.ContainsKey(id);string action=null,target=null;
 using(var d=new Dialog("清理其他代理软件",460)){
 var found=(result!=null&&result.ok&&result.found!=null)?result.found.ToList():new List<ProxyFoundItem>();
 // A null scan result gets the service trouble text when there is one; an empty or failed scan just
@@ -63,7 +63,7 @@ if(action=="clean"){await CleanProxies(targets,result.token,this);
 }else if(action=="restore"){
 // Restore needs the saved record for this id; without one nothing is restored and the message
 // reports that.
-var read=records.FirstOrDefault(record=>record.record.Id==target);var restored=read==null?null:await link.ProxyRestore(read.record);
+var read=records.FirstOrDefault(record=>record.id==target);var restored=read==null?null:await link.ProxyRestore(read.record);
 MessageBox.Show(this,ProxyCleanupCopy.RestoreText(target,read,restored),"清理其他代理软件");}
 }
 }

@@ -311,7 +311,7 @@ namespace Priredor
                 }
                 // The app's own first step is pasting this key, so hand it
                 // over instead of making a second trip to the account page.
-                trialGuide = AIAppsRunning() && Trial.InEffect(link.Trial);
+                trialGuide = AIAppsRunning() && global::Priredor.Trial.InEffect(link.Trial);
                 connectAction = KeyCopying;
                 Render();
                 // The clipboard copy runs off the UI thread with a 1200 ms debounce. connectAction
@@ -527,7 +527,7 @@ namespace Priredor
                 // Signing out clears the login the trial is tied to — so say so before they leave.
                 var trialNote = link.Trial == null
                     ? ""
-                    : (Trial.InEffect(link.Trial)
+                    : (global::Priredor.Trial.InEffect(link.Trial)
                         ? "🎁 试用中的 1 小时会到点结束，并记到这个账号上——之后换账号登录不会再送试用。"
                         : "✅ 已试用过 1 小时，之后换账号也不会再送。");
                 // With no connection, the box shows OK and Cancel. When connected, it shows Yes

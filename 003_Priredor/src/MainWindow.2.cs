@@ -409,5 +409,336 @@ namespace Priredor
             if (changed && link.Session != null)
                 MessageBox.Show(this, "改好了，断开后重新连接就生效。", "直连名单");
         }
-    }
+
+        // 续费成功后立刻签发一张新亮证，让程序离开「套餐已到期」，再连线——
+        // 不然会一直用旧亮证连续报「已退出」。
+        async System.Threading.Tasks.Task RenewThenReconnect() {
+            try {
+                var info = await link.Backend.State();
+                if (info.ok && info.json != null) {
+                    var acct = TenantState.Section(info.json, "account");
+                    var subs = TenantState.Section(info.json, "subscriptions");
+                    // Renewal proceeds only if the account still lets the user in, or if State
+                    // returned no usable JSON.
+                    if (!AccountPolicy.LetsYouIn(acct, subs)) return;
+                }
+                var refreshed = await link.Backend.RefreshTraffic();
+                if (IsDisposed) return;
+                Render();
+                string blocker = AccountPolicy.AccessBlocker(refreshed.account, refreshed.subscriptions);
+                // Connect runs only when the refreshed account has no blocker at all.
+                if (blocker == null) Connect();
+            } catch {
+            }
+        }
+
+        async System.Threading.Tasks.Task RepairAsync() {
+            // Stop is awaited before the restore, so the rules are not rebuilt while the engine still
+            // holds them.
+            await link.Stop();
+            link.EndConnectRetry();
+            try {
+                new ClientEndpointProtection(new ProtectionDriver()).OrdinaryRestore(
+                    new ProtectionCatalog(), new ProtectionGrant());
+                link.Log.Info("网络已手动整理");
+            } catch (Exception error) {
+                link.Log.Error("修复异常：" + error.Message);
+                link.Notify("没能完全整理干净", "蜂速自己安装的项目都已停止；剩下的残留可以等一会再点一次修复。");
+                Render();
+                return;
+            }
+
+            link.Notify("已整理", "蜂速安装的项目已全部停止。如果之后还上不了网，重启电脑一次。");
+            Render();
+        }
+
+        async System.Threading.Tasks.Task ResetPhone() {
+            // A reset answer that arrives after sign-out or re-sign-in belongs to an old session. It
+            // is dropped.
+            int generation = link.SessionGeneration;
+            MobileResetPolicy.State before = link.Mobile == null
+                ? MobileResetPolicy.State.Unknown
+                : MobileResetPolicy.Classify(
+                    link.Mobile.Status ?? "",
+                    link.Mobile.ValueOrDefault("reset_pending", false),
+                    GraceAwareSubscription(),
+                    link.Mobile.ValueOrDefault("configs_remaining", 1));
+            if (before == MobileResetPolicy.State.Blocked) {
+                link.Notify("手机端现在不能改绑", "请先恢复账号可用状态；蜂速不会清除已上传配置。");
+                Render();
+                return;
+            }
+            // A reset already pending with a live subscription URL just shows the profile. No second
+            // reset is requested.
+            if (before == MobileResetPolicy.State.Pending && link.Mobile.SubscriptionURL.Length > 0) {
+                Profile();
+                return;
+            }
+            string detail = AccountPolicy.IosResetDetail(AccountPolicy.Text(link.Account, "email"));
+            DialogResult confirmed;
+            if (MobileResetPolicy.RequiresConfirmation(before)) {
+                confirmed = MessageBox.Show(this, detail, "换手机重设", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                if (confirmed != DialogResult.Yes) return;
+            }
+            try {
+                MobileSetup next = await link.Backend.StartMobileReset();
+                if (link.SessionGeneration != generation) return;
+                if (MobileSetup.TryOpen(next, out MobileSetup opened)) {
+                    link.Mobile = opened;
+                    link.Notify("已申请换手机", "重新识别二维码时，会改用新订阅。");
+                } else {
+                    MobileResetPolicy.State verified;
+                    try {
+                        verified = MobileResetPolicy.Classify(next.StatusOrDefault(""),
+                            next.ValueOrDefault("reset_pending", false),
+                            next.ValueOrDefault("can_use_service", false),
+                            next.ValueOrDefault("configs_remaining", 1));
+                    } catch {
+                        verified = MobileResetPolicy.State.Unknown;
+                    }
+                    if (verified == MobileResetPolicy.State.Pending) {
+                        link.Notify("已申请换手机", "应用端修复后继续。");
+                    } else {
+                        link.Notify("未确认已换手机", "尚未生成新订阅，旧订阅仍可用；可再尝试一次。");
+                    }
+                }
+                Render();
+                Profile();
+            } catch (BackendException error) {
+                ResetFailure done = AccountPolicy.IosResetFailure(error.HttpStatus, error.Detail);
+                bool appVerification = AccountPolicy.AppVerificationNeeded(
+                    error.HttpStatus, null, error.Detail);
+                link.Notify(done.title, appVerification
+                    ? AccountPolicy.AppVerificationFailureDetail(done.detail)
+                    : done.detail);
+                Render();
+            } catch (Exception) {
+                link.Notify("未确认已换手机", "网络暂时不通，稍后再试");
+                Render();
+            }
+        }
+
+        async System.Threading.Tasks.Task Woke(string source, DateTime? sleptFrom) {
+            if (IsDisposed || link.State == null || string.IsNullOrEmpty(link.State.Token)) return;
+            await System.Threading.Tasks.Task.Delay(2000);               // 等网卡、WiFi 重新就绪
+            if (IsDisposed) return;
+            // A sleep/wake edge that began while the computer was awake (no sleptFrom) is NOT gated:
+            // it reflects an interface flapping up/down and must be able to enter recovery before the
+            // backend is involved — otherwise the client looks "unavailable" forever to an intact tunnel.
+            bool slept = sleptFrom != null;
+            // The first flag counts only a live, confirmed tunnel with no reconnect in progress. The
+            // second counts only a released adapter binding with no reconnect in progress.
+            WakeDecision decision = WakeGate.Decide(
+                link.Connected && link.Session != null && !link.Reconnecting,
+                link.AdapterBindingReleased && !link.Reconnecting,
+                (DateTime.UtcNow - link.LastConfirmed).TotalSeconds,
+                slept, link.AdapterSettling, NativeTcpBackend.InProgress);
+            // The license is refreshed for every outcome except an intact tunnel.
+            bool refreshLicense = decision != WakeDecision.IntactTunnel;
+
+            // 已经连着、只是电脑晚醒：这条连接很可能在睡眠期间被对端收走了，又碰上路由变化、
+            // 张冠李戴，就报「已退出」。醒来后先问一下服务器，才知道它后来换给谁了没有。
+            if (decision == WakeDecision.AskBackend) {
+                try {
+                    var status = await link.Backend.ConnectionStatus(link.Session);
+                    if (IsDisposed) return;
+                    // A server that now serves another session ends the local one at once, with no
+                    // recovery attempt. Any failure of the status request is ignored and handling goes
+                    // on.
+                    if (AccountPolicy.BelongsToSomeoneElse(status.json)) {
+                        Log.Info("woke, but the server now serves another session: expired");
+                        link.Notify("这台设备已退出", "这条连接已经不属于这台设备了，请重新连接");
+                        link.Stop();
+                        Render();
+                        return;
+                    }
+                    // LastConfirmed moves only on a successful status reply.
+                    if (status.ok) link.MarkConfirmed();
+                } catch {
+                }
+            }
+
+            // 先问一次：醒着话不多说，醒来就会有几秒断网，别一醒就报「网络变了」吓人。
+            NetworkState seenUp = link.CaptureNetworkState();
+            NetworkState seenAdapters = link.CaptureAdapterState();
+            NetworkState seenWindows = link.CaptureDiscoveredWindowState();
+            link.AdapterSettling = true;
+            // The network gets at most 8 checks at 1.5 s each, about 12 s, before the wake handling
+            // goes on regardless.
+            for (int i = 0; i < 8 && !link.NetworkUp(); i++) {
+                await System.Threading.Tasks.Task.Delay(1500);
+                if (IsDisposed) return;
+            }
+            LicenseState previousLicense = null;
+            bool licenseAccessible = false;
+            string licenseBlocker = "";
+            try {
+                previousLicense = await link.Backend.State();
+                string accountType;
+                // Mobile setup is reopened only when mobile is needed and the account type has
+                // changed. The account type is updated separately below, whenever it differs.
+                if (MobileSetupWorkflow.NeedsMobile(previousLicense.json, out accountType)
+                    && link.State.AccountType != accountType) {
+                    MobileSetup mobile;
+                    if (MobileSetup.TryOpen(previousLicense.json, out mobile))
+                        link.Mobile = mobile;
+                }
+                if (link.State.AccountType != accountType) {
+                    link.State.AccountType = accountType;
+                    MarkStateDirty();
+                }
+                var lInfo = TenantState.Section(AccountPolicy.Bearer(previousLicense.json), "account");
+                var lSubs = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<Dictionary<string, object>>(TenantState.ArrayFrom(AccountPolicy.Bearer(previousLicense.json), "subscriptions")));
+                licenseBlocker = AccountPolicy.AccessBlocker(lInfo, lSubs);
+                if (previousLicense.ok && previousLicense.device && previousLicense.json != null) {
+                    Account.Apply(link.Account, lInfo);
+                    licenseAccessible = AccountPolicy.LetsYouIn(lInfo, lSubs);
+                    // 这个亮证看着是有效的，但醒来后可能已经被替换了：
+                    // 置为不可用会触发重连，而重连后如果发现本来是好的，就撤销置灰——
+                    // 走一趟只是多花约一秒，不会因为亮证暂时读不出就断掉正在用的线路。
+                    if (licenseAccessible && link.Connected) link.LastConfirmed = DateTime.UtcNow;
+                }
+            } catch {
+            }
+            // A null blocker means no blocker, and "" means none was computed because State threw. An
+            // exception therefore also marks state dirty, and "" is not null.
+            if (licenseBlocker != null || (licenseAccessible && decision == WakeDecision.Offline)) {
+                MarkStateDirty();
+                if (licenseAccessible) {
+                    // Clearing OkayToken makes the later token comparison fail until a fresh check
+                    // sets it again.
+                    link.OkayToken = "";
+                    link.UpgradeChoice = "";
+                    refreshLicense = false;
+                }
+            }
+            // Adapter repair starts only while the adapter is still settling, which this method sets
+            // just above. AccessRecovery decides the rest from the network code and self-healing flag.
+            if (link.AdapterSettling
+                    && AccessRecovery.OwsRepairNeeded(
+                        link.Session?.NetworkCode == Connector.NetworkCode,
+                        AndroidWrite.VpnAdapterSelfHealing)) {
+                string blocked = AccessRecovery.OwsAccountBlocker(licenseBlocker);
+                if (blocked != null) {
+                    link.Notify("对应的虚拟制冷机正在恢复", blocked);
+                    Render();
+                    return;
+                }
+                // The adapter names are captured before and after reconcile. A difference between them
+                // counts as a restore when the recovery attempt number still matches.
+                IReadOnlyList<string> before = link.Session.Owal.Names();
+                Connection.OwsRepairResult reconcile = await link.ReconcileO365(seenUp, seenAdapters, seenWindows);
+                if (IsDisposed) return;
+                if (reconcile.AccessRecovery && decision == WakeDecision.Offline)
+                    refreshLicense = false;
+                // Reconnect already took over, so no repair notice is shown.
+                if (reconcile.Reconnected) return;
+                if (reconcile.AccountBlocked) {
+                    Render();
+                    return;
+                }
+                IReadOnlyList<string> after = link.Session.Owal.Names();
+                if (reconcile.AccessRecovery) {
+                    link.Notify("对应的虚拟制冷机正在恢复",
+                        "premium 网络正在本机接入准备阶段，蜂速会在准备完成后继续。");
+                    Render();
+                    return;
+                }
+                bool restored = reconcile.AccessRecoveryRestored
+                    || ClientAccessDiagnosis.RestoredInterfaceApplies(
+                        link.AccessRecoveryStarted,
+                        AccessRecovery.AttemptMatches(
+                            link.AccessRecoveryStartedAttempt,
+                            link.Session.NetworkReadinessAttempt),
+                        AccessRecovery.Restored(before, after));
+                string plan = AccessRecovery.PlanRepair(
+                    reconcile.NetworkResourceBusy ? AccessRecovery.Action.Busy
+                        : OwsReconciled(restored) ? AccessRecovery.Action.Reconciled
+                        : AccessRecovery.Action.ServiceUnavailable,
+                    link.Session.NetworkCode,
+                    AndroidWrite.VpnAdapterSelfHealing);
+                if (plan == AccessRecovery.RepairPlan.Busy) {
+                    link.Notify(reconcile.NetworkResourceDetail == ClientNetworkResourceBusy.Code
+                            ? reconcile.NetworkResourceDetail
+                            : "虚拟网卡准备尚未完成",
+                        "蜂速会在确认当前虚拟网卡生命周期结束后继续。");
+                } else if (plan == AccessRecovery.RepairPlan.Maintain) {
+                    link.Notify("正在恢复 Windows 虚拟网卡", restored
+                        ? "OpenVPN Wintun 已恢复；系统释放旧规则时请稍候。"
+                        : "OpenVPN DCO 正在恢复其自己的 Wintun 行。");
+                    link.ArmAccessRecovery(restored
+                        ? AccessRecoveryTransition.RestoredMenu
+                            : AccessRecoveryTransition.LingeringMenu);
+                } else if (plan == AccessRecovery.RepairPlan.WaitForAndroid) {
+                    link.Notify("正在恢复 Android Wintun",
+                        "Windows 虚拟网卡已恢复，蜂速正在恢复 Android 端承载。");
+                    link.ArmAccessRecovery(AccessRecoveryTransition.AndroidMenu);
+                } else if (plan == AccessRecovery.RepairPlan.Unavailable) {
+                    link.Notify("对应的虚拟制冷机服务端不可用",
+                        "服务端未能与当前 Windows 事实对齐；请点整理并联系支持。");
+                    link.ArmAccessRecovery(AccessRecoveryTransition.UnavailableMenu);
+                }
+                Render();
+                return;
+            }
+            link.ClearAccessRecoveryAfterReadiness();
+            WakeDecision effective = decision;
+            // A backend-confirmed wake is downgraded to a local network change only when the adapter
+            // is bound, the link is ready and the network is up. It then needs the network to be still
+            // offline or materially changed.
+            if (decision == WakeDecision.AskBackend && !link.AdapterBindingReleased
+                    && link.LocalReady && link.NetworkUp()) {
+                NetworkState currentAdapters = link.CaptureAdapterState();
+                bool adaptersChanged = NetworkBaseline.Changed(
+                    seenAdapters, currentAdapters);
+                bool materialNetworkChanged;
+                bool sameBaselineStillOffline;
+                NetworkWakeVerdict verdict = link.VerifyNetworkWake(
+                    seenUp, out materialNetworkChanged, out sameBaselineStillOffline);
+                if (verdict == NetworkWakeVerdict.StillOffline
+                        || sameBaselineStillOffline
+                        || materialNetworkChanged || adaptersChanged)
+                    effective = WakeDecision.LocalNetworkChanged;
+            }
+            // IntactTunnel, Offline and LocalNetworkChanged each return here. Only AskBackend and the
+            // remaining decisions fall through to the license check and stop.
+            switch (effective) {
+            case WakeDecision.IntactTunnel:
+                // Nothing ambiguous: do not spend a request against a tunnel we can still see. A sparse
+                // statistics path cannot age out a healthy connection either.
+                link.Notify("电脑已醒来", "线路连接正常。");
+                Render();
+                return;
+            case WakeDecision.Offline:
+                MarkStartupLoginConnectionUncertain();
+                MarkStateDirty();
+                link.NetworkAllowsConnect = false;
+                link.Notify("在线数据不可用", "蜂速不会用缓存亮证或线路状态决定后续访问；请等待在线复核恢复。");
+                Render();
+                return;
+            case WakeDecision.LocalNetworkChanged:
+                if (link.Connected && !link.Reconnecting) link.ReapplyDirect(null);
+                link.Notify("电脑已醒来", "本机网络已变化，蜂速会继续由线路状态对账。");
+                Render();
+                return;
+            }
+            // A wake with an accessible, freshly read license leaves the connection alone. Otherwise
+            // the link is stopped and recovery is cleared below.
+            if (refreshLicense && previousLicense != null && licenseAccessible) {
+                link.Notify("电脑已醒来", link.Connected ? "线路连接正常。" : "线路不需要重连。");
+                Render();
+                return;
+            }
+            if (decision == WakeDecision.AskBackend) {
+                link.Notify("电脑已醒来", "线路连接不确定；蜂速不会独立恢复它。");
+                MarkStartupLoginConnectionUncertain();
+            } else {
+                link.Notify("线路已中断", "请等待在线检查成功后重新连接。");
+            }
+            // Reconnect is cleared after Stop, so the stop itself does not start a retry.
+            link.Stop();
+            link.EndConnectRetry();
+            Render();
+        }
+}
 }

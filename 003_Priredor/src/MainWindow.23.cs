@@ -15,6 +15,8 @@ namespace Priredor
 
         sealed partial class sl
         {
+            public Form d;
+            public MainWindow eii;
             /// <summary>
             /// Each menu entry closes the menu first and queues the next dialog through
             /// BeginInvoke, so it opens after the menu's own handler has returned instead of

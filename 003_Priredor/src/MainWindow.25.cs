@@ -13,6 +13,10 @@ namespace Priredor
     {
         private sealed partial class ud
         {
+            public string summary, sys, zip;
+            public Dictionary<string, object> status;
+            public ClientLog log;
+            public DiagnosticSource[] extras;
             public void WriteBundle()
             {
                 string txt;
@@ -264,11 +268,23 @@ namespace Priredor
             public MainWindow window;
             public bool upgrade;
             public string prefer;
+            public MainWindow eta { get { return window; } }
         }
 
         private sealed class ur
         {
             public Dialog d;
+        }
+
+        private sealed class ut
+        {
+            public us etu;
+            public ur etv;
+            public uq etw;
+            public float z;
+            public int etx(int v) { return (int)Math.Round(v * z); }
+            // A ticked or unticked extra changes the price on the pay button.
+            public void ety(object s, EventArgs e) { etu.UpdatePayTitle(); }
         }
 
         private sealed partial class us

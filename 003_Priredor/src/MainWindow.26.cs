@@ -12,6 +12,16 @@ namespace Priredor
     {
         private sealed partial class PlanSheet
         {
+            public Panel row;
+            public List<PlanCard> cards;
+            public uq etc;
+            public ur etb;
+            public Action<PlanOption> select;
+            public List<int> durations;
+            public PlanOption chosen;
+            public FlatButton pay;
+            public Action payTitle;
+            public List<CheckBox> extraBoxes;
             public void Build()
             {
                 row.Controls.Clear();

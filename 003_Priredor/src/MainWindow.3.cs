@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using System.Net.Http;
 
 namespace Priredor;
 
@@ -80,7 +81,7 @@ public sealed partial class MainWindow : Form
         copy.Click += (_, _) => Clipboard.SetText("https://www.paydesk.example/pay_checkout?order_no=" + (waitOrder ?? ""));
         // The handler is built once and kept in details; it opens the payment kind of support form
         // with this order attached.
-        trouble.Click += details ??= (_, _) => ShowFeedback(SupportReport.Kinds[2], orderID, d);
+        trouble.Click += details ??= new EventHandler((_, _) => ShowFeedback(SupportReport.Kinds[2], orderID, d));
         utility.Controls.AddRange(new Control[] { copy, trouble });
         d.Body.Controls.Add(utility);
         var tick = new Timer { Interval = 1000 };

@@ -312,7 +312,7 @@ namespace Priredor {
                         return;
                     }
                     note.ForeColor = Palette.Bad;
-                    note.Text = Copy.Redeem(Text(r, "error"));
+                    note.Text = Copy.Redeem(AccountPolicy.Text(r, "error"));
                 };
                 submit.Click += async delegate { await redeem(); };
                 // Enter submits, and SuppressKeyPress stops the system beep.
@@ -337,12 +337,12 @@ namespace Priredor {
             List<PlanOption> got;
             string err = null;
             if (r == null) got = null; // 网络不通
-            else if (Text(r, "error") == "plan_unavailable") {
+            else if (AccountPolicy.Text(r, "error") == "plan_unavailable") {
                 // 套餐下线：服务端会拒绝所有购买，清掉缓存免得按一份已经不可买的报价点进去
                 got = new List<PlanOption>();
                 link.PlanQuote = got;
             } else if (Equals(r["ok"], true)) { got = PlanPicker.Parse(r["plans"]); link.PlanQuote = got; }
-            else { got = link.PlanQuote; err = Text(r, "error"); } // 还没开支付：报价不落盘，不用清
+            else { got = link.PlanQuote; err = AccountPolicy.Text(r, "error"); } // 还没开支付：报价不落盘，不用清
             // A null quote list still goes through Families, so the options are recomputed from
             // the account alone.
             planOptions = PlanPicker.Families(got, link.Account, Expiry(), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
@@ -368,7 +368,7 @@ namespace Priredor {
             busy = true;
             var fetched = await Client.Get(link.State.Token, "/api/plans");
             busy = false;
-            string err = fetched != null ? Text(fetched, "error") : null;
+            string err = fetched != null ? AccountPolicy.Text(fetched, "error") : null;
             // plan_unavailable yields an empty list, ok yields the parsed list, and anything else
             // yields null. Only non-null results replace the cached quote.
             List<PlanOption> got = err == "plan_unavailable" ? new List<PlanOption>()

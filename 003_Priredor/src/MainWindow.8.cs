@@ -127,7 +127,7 @@ namespace Priredor
 	                    // A result starting with this phrase means every session already exists in
 	                    // the target. The dialog closes with that result; any other result stays
 	                    // in the dialog as a message and the button is enabled again.
-	                    if (r.StartsWith("全都已经在")) { d.Close(); Present(new LineRow("带对话到别的号", r, null, null)); return; }
+	                    if (r.StartsWith("全都已经在")) { d.Close(); MessageBox.Show(this, r, "带对话到别的号"); return; }
 	                    // A full stop is added only when missing so the restart advice reads as a
 	                    // separate sentence.
 	                    if (!r.EndsWith("。")) r += "。";

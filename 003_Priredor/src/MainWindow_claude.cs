@@ -808,7 +808,7 @@ namespace Priredor
         /// <summary>True when the login is grounded on the selected line.</summary>
         private async Task<bool> ConnectLine(string id)
         {
-            string cur = link.Session == null ? null : link.Session.Line;
+            string cur = link.Session == null ? null : link.Prefs.Line;
             // Already on that line means there is nothing to confirm or connect.
             if (cur != null && cur == id) return true;
             if (!ConfirmLeaveLine()) return false;
@@ -868,7 +868,7 @@ namespace Priredor
         private async Task TakeOverClaude(string id)
         {
             // An open line picker is closed first, so it can't act on the account being replaced.
-            ClaudeLinePicker pick = claudePick;
+            var pick = claudePick;
             claudePick = null;
             if (pick != null) pick.Close();
             claudeChecks.Clear();
@@ -958,7 +958,7 @@ namespace Priredor
             bool carried = claude.LoginLine != null
                 && claude.LoginLine.Phase == ClaudeSwitchRule.Phase.LoggedOutSelected
                 && claude.List.Current == id
-                && link.Session != null && link.Session.Line != link.Prefs.Line
+                && link.Session != null && account.Line != link.Prefs.Line
                 && ClaudeSwitchRule.MayLoginCarry088(
                     !claude.Desktop.Installed, LineFeatures.AccountId(account.Email));
 

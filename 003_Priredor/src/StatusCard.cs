@@ -117,7 +117,7 @@ namespace Priredor {
 		public int HeightFor(int width, int least) {
 			float k = K;
 			int inner = width - 2 * (int)(24 * k);
-			using (var f1 = Palette.Font(19f, true), f2 = Palette.Font(9f)) {
+			using (Font f1 = Palette.Font(19f, true), f2 = Palette.Font(9f)) {
 				int bigH = Palette.Measure(Big, f1).Height;
 				int descH = string.IsNullOrEmpty(Desc) ? 0 : TextRenderer.MeasureText(Desc, f2, new Size(inner, 999),
 					TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height;
@@ -207,7 +207,7 @@ namespace Priredor {
 			}
 			float lineY = Height - 58 * k;
 			using (var line = new Pen(Palette.Line)) g.DrawLine(line, 20 * k, lineY, Width - 18 * k, lineY);
-			using (var small = Palette.Font(9f, true), mono = Palette.Mono(8f)) {
+			using (Font small = Palette.Font(9f, true), mono = Palette.Mono(8f)) {
 				int y2 = (int)(lineY + 11 * k), rowH = (int)(16 * k);
 				// Only as wide as its own text needs, up to a cap.
 				int fromW = Math.Min((int)(150 * k), Math.Max(Palette.Measure("本机", small).Width,

@@ -26,7 +26,7 @@ namespace Priredor
             }
             catch { return null; }
         }
-        private void Save(string name, object value)
+        internal void Save(string name, object value)
         {
             try
             {
