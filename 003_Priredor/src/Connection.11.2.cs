@@ -121,7 +121,7 @@ namespace Priredor
         {
             try
             {
-                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(amf));
+                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(RequestDisconnect));
                 Dictionary<string, object> data = result.Data;
                 // A missing "ok" counts as refusal. Protection still active blocks the update, but
                 // a service that does not answer at all lets it go on to the online check.
@@ -136,7 +136,7 @@ namespace Priredor
                 Log.Append("update", "service not answering before the update " + error.GetType().Name);
             }
 
-            bool online = await Task.Run<bool>(new Func<bool>(amg));
+            bool online = await Task.Run<bool>(new Func<bool>(ReachableSoon));
             if (!online)
             {
                 Log.Append("update", "offline after disconnect");
