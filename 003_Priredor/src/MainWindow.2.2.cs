@@ -260,71 +260,10 @@ namespace Priredor
             new ToolTip().SetToolTip(version, "关于蜂速");
             survivalLink.Click += (s, e) => ShowSurvival();
             banner.Renew.Click += (s, e) => OpenBanner();
-            status.CancelClicked += async (s, e) =>
-            {
-                // A local connect that can still be cancelled is cancelled here. Only a key step
-                // that has no local token is sent to the server to stop.
-                if (connectCancel != null && !connectCancel.IsCancellationRequested)
-                {
-                    connectCancel.Cancel();
-                }
-                else if (connectAction == KeyStart || connectAction == KeyCheck || connectAction == KeyFinish)
-                {
-                    // A key step is still running: ask the server to stop it.
-                    var ok = await link.CancelKey().ConfigureAwait(true);
-                    MessageBox.Show(this, ok ? "正在断开…" : "网络有点慢。再按一次试试。", AppInfo.Name);
-                }
-            };
+            status.CancelClicked += CancelConnectClick;
             // One tap on the action button runs whatever the prose said.
-            status.ActionClicked += async action =>
-            {
-                if (action == NextAction.RepairNetwork) RepairNetwork();
-                else if (action == NextAction.ReopenAI) ReopenAI();
-                else if (action == NextAction.Login) SetPage(Page.Login);
-                else if (action == NextAction.ChooseLine) OpenLines();
-                else if (action == NextAction.Recover) await Recover();
-                else if (action == NextAction.Renew) ShowPlans(false, null);
-                else if (action == NextAction.Extras) ShowExtras();
-                else if (action == NextAction.ActivateKey) ShowActivateKey();
-                else if (action == NextAction.TryAgain)
-                {
-                    if (!link.Connecting) StartConnect();
-                }
-                else if (action == NextAction.Settings) ShowSettings();
-                else if (action == NextAction.Cancel) status.OnCancel();
-            };
-            status.KeyClicked += async (s, e) =>
-            {
-                // The key cannot be copied while another connect action is running.
-                if (connectAction != null) return;
-                var line = SelectedLine();
-                // A hidden line has no key to copy — fetch it like the click does.
-                var id = example.Id == 0 && line != null ? line.Id : example.Id;
-                if (id == 0) return;
-                SetStatus(KeyFetch);
-                var copy = await link.QuickKey(id).ConfigureAwait(true);
-                SetStatus(null);
-                if (copy == null)
-                {
-                    MessageBox.Show(this, link.Detail, AppInfo.Name);
-                    return;
-                }
-                // The app's own first step is pasting this key, so hand it
-                // over instead of making a second trip to the account page.
-                trialGuide = AIAppsRunning() && global::Priredor.Trial.InEffect(link.Trial);
-                connectAction = KeyCopying;
-                Render();
-                // The clipboard copy runs off the UI thread with a 1200 ms debounce. connectAction
-                // stays set until it finishes, so other key taps are ignored meanwhile.
-                connectTask = Task.Run(() => FocusWindows.CopyDebounced(copy, 1200));
-                await connectTask.ConfigureAwait(true);
-                connectAction = null;
-                Render();
-                Notice(trialGuide ? "密钥已复制，刚才关掉的 APP 可以回来粘贴了" : "密钥已复制，可以去粘贴了");
-                // A hidden line is fetched again.
-                if (line == null || LineGate.Show(line.Hidden, lineLocks.Contains(line.Id)) == LineState.Hidden)
-                    _ = link.LoadLines(false);
-            };
+            status.ActionClicked += RunNextAction;
+            status.KeyClicked += KeyClick;
             scopeCard.Controls.AddRange(new Control[] { scope, appsText, manageApps });
             scope.BackColor = Palette.Surface;
             scopeCard.Paint += (s, e) =>
@@ -363,39 +302,7 @@ namespace Priredor
             };
             manageApps.Click += (s, e) => ChooseApps();
             lineCard.BackColor = Palette.Bg;
-            lineCard.Click += async (s, e) =>
-            {
-                // While a download is running, a tap on the line card only cancels it.
-                if (download != null)
-                {
-                    download.Cancel();
-                    return;
-                }
-                var line = SelectedLine();
-                // A locked line leads with the fix.
-                if (line != null && lineLocks.Contains(line.Id)
-                    && LineGate.Show(line.Hidden, true) != LineState.Hidden)
-                {
-                    // A locked line goes to the plans when the trial has ended. Otherwise it goes
-                    // to the account page.
-                    if (trialEnded) ShowPlans(Plan.Label(null));
-                    else SetPage(Page.Account);
-                    return;
-                }
-                // A hidden line has nothing to tap: fetch the lines once more.
-                if (line != null && link.State != null && !string.IsNullOrEmpty(link.State.Token)
-                    && LineGate.Show(line.Hidden, false) == LineState.Hidden)
-                {
-                    await link.LoadLines(false).ConfigureAwait(true);
-                    return;
-                }
-                Tab = MainTab.Connect;
-                // Opening the picker tests all lines again in the background.
-                if (line != null && (link.Session != null || !string.IsNullOrEmpty(link.Advantage)))
-                    PrequalifyAll();
-                picking = true;
-                Render();
-            };
+            lineCard.Click += OpenLinePicker;
             countryMenu.Click += (s, e) => OpenCountryMenu();
             showAll.Click += (s, e) =>
             {
@@ -416,13 +323,7 @@ namespace Priredor
             directStrip.BackColor = Palette.Bg;
             directStrip.Visible = false;
             banner.Visible = false;
-            directStrip.Yes.Click += async (s, e) =>
-            {
-                var restart = MessageBox.Show(this, AppInfo.Name + " 要退出后才能启动。\n\n点「" + AppInfo.Name + " 立即启动」：" + AppInfo.Name + " 会先退出，再带上你的设置启动；重新打开也会继续连接，不用重连。\n点「稍后手动做」：就按上面的 2 步自己做。",
-                    AppInfo.Name + " 立即启动", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
-                if (restart) { await RestartElevated().ConfigureAwait(true); return; }
-                Notice(TrueState.KeyGuide(directStrip.Eta, DateTime.UtcNow));
-            };
+            directStrip.Yes.Click += DirectStripYesClick;
             directStrip.No.Click += (s, e) => DirectStripLater();
             status.BackColor = Palette.Bg;
             exitCard.BackColor = Palette.Bg;
@@ -512,61 +413,12 @@ namespace Priredor
             };
             supportRow.Click += (s, e) => ContactSupport();
             feedbackRow.Click += (s, e) => CheckBeforeFeedback(null, null, null);
-            signOutRow.Click += async (s, e) =>
-            {
-                // AI apps running off the tunnel would keep talking and bill the
-                // user outside the plan.
-                if (AIAppsRunning())
-                {
-                    MessageBox.Show(this, "AI 应用还在运行，会脱离加速、直接上网被计费。\n"
-                        + "请先彻底退出后面的 Claude / OpenCode / Cursor 等应用，再退出登录。", "退出登录");
-                    return;
-                }
-                var onLine = link.Session != null;
-                var what = onLine ? "退出后会断开连接，并让这台电脑回到本机网络。" : "";
-                // Signing out clears the login the trial is tied to — so say so before they leave.
-                var trialNote = link.Trial == null
-                    ? ""
-                    : (global::Priredor.Trial.InEffect(link.Trial)
-                        ? "🎁 试用中的 1 小时会到点结束，并记到这个账号上——之后换账号登录不会再送试用。"
-                        : "✅ 已试用过 1 小时，之后换账号也不会再送。");
-                // With no connection, the box shows OK and Cancel. When connected, it shows Yes
-                // and No, so both OK and Yes are accepted below.
-                var ask = MessageBox.Show(this, trialNote + what + " 要退出登录吗？",
-                    "退出登录", onLine ? MessageBoxButtons.YesNo : MessageBoxButtons.OKCancel);
-                if (ask != DialogResult.OK && ask != DialogResult.Yes) return;
-                // If the connection could not be stopped cleanly, the account stays signed in.
-                if (!await StopConnection(true).ConfigureAwait(true)) return; // 网络没修好，不退出登录
-                // Let the trial sync finish before the session is forgotten.
-                await trialSync.ConfigureAwait(true);
-                link.ForgetSession();
-                SaveSavedState();
-                Render();
-            };
+            signOutRow.Click += SignOutClick;
+            resetPhone.Click += ResetPhoneClick;
             accountPage.Controls.AddRange(new Control[] { accountHead, accountInfo, trafficCard, accountActions, devicesCard, accountSignOut, accountNote });
             accountInfo.Visible = false;
             BuildSupportThreads();
-            devicesCard.SignOut += async id =>
-            {
-                var first = MessageBox.Show(this,
-                    "把这台设备退出登录？重新登录那台电脑就能继续用，名额还是它的。", "退出这台设备",
-                    MessageBoxButtons.OKCancel);
-                if (first != DialogResult.OK) return;
-                // Signing out the one it is running on ends its session, so say so first.
-                var httpId = AnHttpClient.DeviceId();
-                // The ids are compared without regard to case. If this device has no id, no entry
-                // counts as this machine.
-                var isThis = httpId != null && string.Equals(id, httpId, StringComparison.OrdinalIgnoreCase);
-                var second = isThis
-                    ? MessageBox.Show(this, "这台电脑就是正在用的。现在退出，加速会先断开并恢复本机网络。", "退出这台设备", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning)
-                    : DialogResult.OK;
-                if (second != DialogResult.OK) return;
-                // Only this machine's own session is stopped first. Signing out another device
-                // leaves the local connection alone.
-                if (isThis && !await StopConnection(true).ConfigureAwait(true)) return; // 网络没修好，不退出登录
-                await link.SignOutDevice(id).ConfigureAwait(true);
-                Render();
-            };
+            devicesCard.SignOut += SignOutDeviceClick;
             loginTitle.BackColor = loginLead.BackColor = Palette.Surface;
             gift.Controls.Add(new Label { Text = "这台电脑首次注册送 1 小时 VIP", Font = Palette.Font(10, true), ForeColor = Palette.AmberText, BackColor = Palette.AmberBg, AutoSize = true, Location = new Point(S(12), S(8)) });
             gift.Controls.Add(new Label { Text = "不用付款，注册完就能连接", Font = Palette.Font(9, false), ForeColor = Palette.AmberText, BackColor = Palette.AmberBg, AutoSize = true, Location = new Point(S(12), S(30)) });
@@ -587,7 +439,7 @@ namespace Priredor
             loginSupport.Click += (s, e) => ContactSupport();
             sendCode.Click += async (s, e) => await SendEmailCode(loginMode.Selected == 1 ? "register" : "forgot").ConfigureAwait(true);
             loginSubmit.Click += async (s, e) => await SubmitLogin().ConfigureAwait(true);
-            fxisvLogin.Click += async (s, e) => await LoginFxisv().ConfigureAwait(true);
+            fxisvLogin.Click += SubmitFxisvClick;
             foreach (InputBox box in new InputBox[] { loginEmail, loginCode, loginPassword, loginConfirm })
                 box.Box.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await SubmitLogin().ConfigureAwait(true); } };
             loginMessage.Paint += (s, e) =>

@@ -279,6 +279,217 @@ namespace Priredor {
         [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
         static extern bool IsWindowEnabled(IntPtr hwnd);
 
+        // The window: the Connection with its storage and bridges, the saved settings, the pages,
+        // the tray icon and the timers. Build() then lays the controls into the pages and wires
+        // the clicks; OnLoad starts the work.
+        public MainWindow() {
+            string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priredor");
+            string exeDir = AppDomain.CurrentDomain.BaseDirectory;
+            link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
+                new GoBridge(Path.Combine(exeDir, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
+            launch = LaunchPrefs.Load();
+            claude = ClaudeAccounts.Load();
+            claudeSessions = ClaudeSessionSettings.Load();
+            sessionLedger = ClaudeSessionLedger.Standard();
+            recovery = new RecoveryGate();
+            wakeClock = new WakeClock();
+            SupportPosted = new List<long>();
+            lineRows = new List<LineRow>();
+            lineGroups = new Dictionary<string, Label>();
+            claudeRows = new List<ClaudeRow>();
+            claudeChecks = new List<ClaudeCheck>();
+            planOptions = new List<PlanOption>();
+            guardWarned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            guardCatalog = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            trialEndedChecked = new HashSet<string>();
+            trialEndedRefreshed = new HashSet<string>();
+            claudeNote = ""; claudeFlashText = "";
+
+            Text = "蜂速";
+            Icon = LoadIcon();
+            AutoScaleMode = AutoScaleMode.None;
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = Palette.Bg;
+
+            head = new Panel { BackColor = Palette.Surface };
+            foot = new Panel { BackColor = Palette.Surface };
+            logo = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Palette.Surface };
+            tabs = new Segmented(new[] { "连接", "Claude", "手机", "账号" }, null, true);
+            badge = new Badge();
+            repairLink = new FlatButton("修复网络", FlatButton.Kind.Link);
+            helpLink = new FlatButton("帮助", FlatButton.Kind.Link);
+            settingsLink = new FlatButton("设置", FlatButton.Kind.Link);
+            ticketLink = new FlatButton("提交工单", FlatButton.Kind.Link);
+            survivalLink = new FlatButton("生存榜", FlatButton.Kind.Link);
+            updateLink = new FlatButton("检查更新", FlatButton.Kind.Link);
+            version = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface, TextAlign = ContentAlignment.MiddleRight };
+            connectPage = new Panel { BackColor = Palette.Bg };
+            linesPage = new Panel { BackColor = Palette.Bg };
+            claudePage = new Panel { BackColor = Palette.Bg };
+            phonePage = new Panel { BackColor = Palette.Bg };
+            accountPage = new Panel { BackColor = Palette.Bg };
+            loginPage = new Panel { BackColor = Palette.Bg };
+
+            banner = new Banner();
+            directStrip = new DirectStrip();
+            status = new StatusCard();
+            exitCard = new ExitCard();
+            scopeCard = new Card();
+            linesCard = new Card();
+            scope = new Segmented(new[] { "智能分流", "全局加速" });
+            appsText = new Label { ForeColor = Palette.Ink2, BackColor = Palette.Surface };
+            manageApps = new FlatButton("应用名单", FlatButton.Kind.Link);
+            lineHint = new Label { ForeColor = Palette.AmberText };
+            lineCard = new CurrentLine();
+            linesBack = new FlatButton("‹ 返回", FlatButton.Kind.Link);
+            linesTitle = new Label { Text = "选择线路", ForeColor = Palette.Ink, BackColor = Palette.Bg };
+            countryStrip = new Panel { BackColor = Palette.Bg };
+            countryMenu = new FlatButton("", FlatButton.Kind.Outline);
+            showAll = new FlatButton("", FlatButton.Kind.Link);
+
+            qrCard = new Card();
+            vipSteps = new Card();
+            hero = new GoldHero();
+            flowSteps = new FlowSteps();
+            vipNote = new Label { Text = "SVIP 的专属住宅 IP 手机也能用，扫一次码就行。", ForeColor = Palette.Ink3, BackColor = Palette.Bg };
+            qr = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Palette.Surface };
+            qrNote = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface, TextAlign = ContentAlignment.TopCenter };
+            steps = new Steps(Steps.Phone);
+            retryPhone = new FlatButton("重新生成", FlatButton.Kind.Outline);
+            phoneOS = new Segmented(new[] { "iPhone", "安卓" });
+            phoneHelp = new ListRow("没有外区 Apple ID？", "点这里提交工单，客服教你注册外区账号", '\uE897');
+            copySub = new ListRow("复制订阅地址", null, '\uE8C8');
+            saveQR = new ListRow("保存二维码", null, '\uE74E');
+            resetPhone = new ListRow("换手机", "换一部手机用，旧订阅停用", '\uE72C');
+            phoneNote = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Bg };
+
+            accountHead = new Card();
+            email = new Label { ForeColor = Palette.Ink, BackColor = Palette.Surface };
+            accountBadge = new Badge();
+            trafficCard = new TrafficCard();
+            devicesCard = new DevicesCard();
+            planRow = new KvRow("套餐");
+            expiryRow = new KvRow("到期");
+            trafficRow = new KvRow("流量");
+            ipRow = new KvRow("出口 IP", true);
+            deviceRow = new KvRow("电脑");
+            phoneRow = new KvRow("手机");
+            renewRow = new ListRow("续费 / 升级", null, '\uE8C7');
+            extraRow = new ListRow("加购专属 IP", null, '\uE710');
+            changeIPRow = new ListRow("更换 IP", null, '\uE8AB');
+            packRow = new ListRow("流量包", null, '\uE7B8');
+            cardRow = new ListRow("兑换卡密", null, '\uE8C7');
+            ordersRow = new ListRow("我的订单", null, '\uE8A1');
+            passwordRow = new ListRow("修改密码", null, '\uE72E');
+            feedbackRow = new ListRow("提交工单", null, '\uE939');
+            supportRow = new ListRow("联系客服", null, '\uE8F2');
+            threadsRow = new ListRow("我的反馈", null, '\uE8BD');
+            signOutRow = new ListRow("退出登录", null, '\uE7E8', null, true);
+            accountNote = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Bg };
+
+            loginLogo = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Palette.Bg };
+            loginTagline = new Label { Text = "一键连上稳定的线路", ForeColor = Palette.Ink2, BackColor = Palette.Bg, TextAlign = ContentAlignment.MiddleCenter };
+            loginCard = new Card();
+            loginMode = new Segmented(new[] { "登录", "注册" });
+            loginTitle = new Label { ForeColor = Palette.Ink };
+            loginLead = new Label { ForeColor = Palette.Ink2 };
+            loginEmail = new InputBox("邮箱", "name@example.com");
+            emailHint = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface };
+            loginCode = new InputBox("验证码", "邮件里的验证码");
+            sendCode = new FlatButton("发送验证码", FlatButton.Kind.Outline);
+            loginPassword = new InputBox("密码", "", true);
+            ruleLength = new RuleLine("至少 8 位");
+            ruleKinds = new RuleLine("同时有字母和数字");
+            loginConfirm = new InputBox("再输一次密码", "", true);
+            confirmHint = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface };
+            gift = new Card { Fill = Palette.AmberBg };
+            loginMessage = new Label { ForeColor = Palette.RedBanner, BackColor = Palette.Surface };
+            loginSubmit = new FlatButton("登录", FlatButton.Kind.Primary);
+            fxisvLogin = new FlatButton("网页一键登录", FlatButton.Kind.Outline);
+            forgotLink = new FlatButton("忘记密码？", FlatButton.Kind.Link);
+            backLink = new FlatButton("‹ 返回登录", FlatButton.Kind.Link);
+            loginHint = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface };
+            loginSupportLead = new Label { Text = "登录遇到问题？", ForeColor = Palette.Ink3, BackColor = Palette.Surface };
+            loginSupport = new FlatButton("转人工客服", FlatButton.Kind.Link);
+            loginNote = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Bg };
+
+            claudeFree = new Card();
+            claudeRegion = new Card();
+            claudeIntro = new Card();
+            claudeIntroHelp = new FlatButton("?", FlatButton.Kind.Link);
+            claudeSteps = new Steps();
+            claudeMissing = new Card();
+            claudeDownload = new FlatButton("下载 Claude", FlatButton.Kind.Primary);
+            claudeAdoptCard = new Card();
+            claudeAdopt = new FlatButton("加入现在的号", FlatButton.Kind.Primary);
+            claudeSKCard = new Card();
+            claudeProgressView = new ClaudeProgressView();
+            claudeAdd = new FlatButton("+ 添加 Claude 账号", FlatButton.Kind.Outline);
+            claudeSK = new FlatButton("登录凭据", FlatButton.Kind.Link);
+            claudeUsageCard = new Card();
+            claudeSessionsCard = new Card();
+            claudeUnify = new ToggleSwitch();
+            claudeTerminalFollow = new ToggleSwitch();
+            claudeCarry = new FlatButton("带对话到别的号", FlatButton.Kind.Outline);
+            claudeSessionsHelp = new FlatButton("?", FlatButton.Kind.Link);
+            claudeChecksView = new ClaudeChecksView();
+            claudeFlashLabel = new Label { ForeColor = Palette.Ink2, BackColor = Palette.Bg };
+            claudeNoteLabel = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Bg };
+
+            // The tray keeps the client running after the window is closed.
+            tray = new NotifyIcon { Icon = TrayIcon(Icon, 16), Text = "云帆", Visible = true };
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("打开", null, TrayOpen_);
+            menu.Items.Add("修复网络", null, TrayRepair_);
+            menu.Items.Add("检查更新", null, TrayUpdate_);
+            menu.Items.Add("提交工单", null, TraySupport_);
+            menu.Items.Add("退出", null, TrayQuit_);
+            tray.ContextMenuStrip = menu;
+            tray.DoubleClick += TrayShow_;
+            tray.BalloonTipClicked += balloonAction_handle;
+            tray.BalloonTipClosed += balloonAction_waited;
+
+            heartbeat = new System.Windows.Forms.Timer { Interval = 60000 };
+            heartbeat.Tick += async (s, e) => await Renew();
+            retry = new System.Windows.Forms.Timer();
+            retry.Tick += async (s, e) => { retry.Stop(); await Renew(); };
+            // Address changes come in bursts; the handler acts once they have settled.
+            netSettle = new System.Windows.Forms.Timer { Interval = 3000 };
+            netSettle.Tick += async (s, e) => {
+                netSettle.Stop();
+                networkUp = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
+                await WhenTheNetworkChanges(networkUp);
+            };
+            // A beat well inside WakeClock.Jump, so a longer gap means the machine slept.
+            guard = new System.Windows.Forms.Timer { Interval = 15000 };
+            guard.Tick += async (s, e) => await GuardTick();
+            guard.Start();
+            directTimer = new System.Windows.Forms.Timer { Interval = 60000 };
+            directTimer.Tick += async (s, e) => await DirectOffer();
+            directTimer.Start();
+            supportTimer = new System.Windows.Forms.Timer { Interval = 7200000 };
+            supportTimer.Tick += async (s, e) => await LoadSupportThreads();
+            supportTimer.Start();
+
+            FormClosing += FormClosing_;
+            Shown += Shown_;
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += AddressChanged;
+            PowerModeChangedEventHandler power = (s, e) => {
+                if (e.Mode == PowerModes.Suspend) link.GoingToSleep(DateTime.UtcNow);
+                else if (e.Mode == PowerModes.Resume)
+                    try { BeginInvoke(new Action(async () => await WhenTheComputerWakes("resume", link.SleptAt))); } catch { }
+            };
+            SystemEvents.PowerModeChanged += power;
+            FormClosed += (s, e) => {
+                SystemEvents.PowerModeChanged -= power;
+                System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= AddressChanged;
+                tray.Visible = false; tray.Dispose();
+            };
+            Build();
+        }
+
         void BuildSupportThreads() {
             // The card has no title and holds only the threads row. It starts hidden until
             // RefreshSupportHint decides whether support is shown.

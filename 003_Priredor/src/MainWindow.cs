@@ -184,8 +184,8 @@ namespace Priredor {
             // Both timers are stopped and disposed when the form closes so they cannot tick
             // against a closed form.
             FormClosed += delegate { accountTimer.Stop(); accountTimer.Dispose(); };
-            SyncWithService();
-            UpdateTimer();
+            _ = AutoStartup();
+            StartTimers();
             Telemetry.Begin(link, AppDomain.CurrentDomain.BaseDirectory);
             StartSupportWatch();
             link.RefreshDirectPolicy();
@@ -208,9 +208,10 @@ namespace Priredor {
                 CheckClaudeSignIn();
             }
             if (Tab == MainTab.Claude) Render();
-            RefreshOnReturn();
+            _ = RefreshOnOpen();
         }
 
+#if !MONO // Mono's WinForms has no OnDpiChanged: the override would stop the type from loading.
         protected override void OnDpiChanged(DpiChangedEventArgs e) {
             base.OnDpiChanged(e);
             // A DPI change recomputes the same logical 540 × 770 size at the new scale.
@@ -218,6 +219,7 @@ namespace Priredor {
             Relayout();
             Render();
         }
+#endif
 
         void OfferUpdate(UpdatePolicy.Installer installer, string current, List<string> notes = null) {
             // The flag blocks a second offer while one is pending; every path that declines resets
