@@ -124,7 +124,7 @@ public sealed partial class Connection {
         } catch { return false; }
     }
 
-    public async Task<bool> Reconnect() { return await ReconnectOnce(0) == null; }
+    public async Task<bool> Reconnect() { return await ReconnectOnce(0, false) == null; }
 
 
 

@@ -199,7 +199,7 @@ namespace Priredor {
             Prefs = prefs;
             AdoptSavedNodes();
         }
-        public void Show(string summary, string detail) {
+        public void Show(string summary = null, string detail = null) {
             if (summary != null) Summary = summary;
             if (detail != null) Detail = detail;
             if (Changed != null) Changed();

@@ -224,7 +224,7 @@ namespace Priredor
             }
         }
 
-        private async Task PickLine(string line)
+        private async Task SwitchLine(string line)
         {
             if (!ConfirmLineChange(link.Prefs.Line, line)) return;
             string refusal = LineGate.SwitchRefusal(link.Session != null, link.Busy, link.Connecting, link.Reconnecting,

@@ -142,7 +142,7 @@ namespace Priredor
         // on the list already here and the log says so.
         private Task RefreshLinesBriefly()
         {
-            return LinePickFlow.Briefly(link.LoadLines(block: false), 3000,
+            return LinePickFlow.Briefly(link.LoadLines(false), 3000,
                 () => link.Log.Append("lines", "refresh before a pick took over 3s; judged on the list on hand"));
         }
 

@@ -160,6 +160,19 @@ namespace Priredor
             return d.TryGetValue(k, out v) && v is int && (int)v >= 0 && (int)v <= 10000 ? (int?)(int)v : null;
         }
 
+        // The listed line with this id, or null.
+        public static ServerLine Find(IList<ServerLine> lines, string id)
+        {
+            return lines == null ? null : lines.FirstOrDefault(l => l.Id == id);
+        }
+
+        // The lines of a reply, or null when it lists none, so the lines on hand stay.
+        public static List<ServerLine> FromReply(Dictionary<string, object> reply)
+        {
+            List<ServerLine> lines = Parse(reply);
+            return lines.Count == 0 ? null : lines;
+        }
+
         /// <summary>Reads the <c>lines</c> array from a server reply; tolerant of missing or extra fields.</summary>
         public static List<ServerLine> Parse(Dictionary<string, object> reply)
         {
