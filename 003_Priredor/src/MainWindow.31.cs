@@ -288,7 +288,7 @@ namespace Priredor {
             link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
                 new GoBridge(Path.Combine(exeDir, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
             launch = LaunchPrefs.Load();
-            claude = ClaudeAccounts.Load();
+            claude = ClaudeAccounts.Standard();
             claudeSessions = ClaudeSessionSettings.Load();
             sessionLedger = ClaudeSessionLedger.Standard();
             recovery = new RecoveryGate();
