@@ -501,8 +501,8 @@ namespace Priredor {
 
         public async Task<Dictionary<string, object>> Status()
         {
-            // Quiet call, since status is polled often and routine replies need not be logged.
-            Dictionary<string, object> local = await Api("local_vpn_status", true);
+            // The service's status, through Probe, which also keeps Session and LatestLocal.
+            Dictionary<string, object> local = await Probe(new { op = "status" });
             if (local != null)
             {
                 ClientDiagnostics.StatusAdmission admission =
