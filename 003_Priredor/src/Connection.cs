@@ -523,6 +523,20 @@ namespace Priredor {
                 ? await RenewInReconnect() : local;
         }
 
+        // A lapsed lease seen in the status is renewed at once, reconnecting when that fails; the
+        // status after it is the answer.
+        async Task<Dictionary<string, object>> RenewInReconnect()
+        {
+            if (!await Renew()) await Reconnect();
+            return await Probe(new { op = "status" });
+        }
+
+        // Another line could take this connect: listed, open, with room.
+        bool OtherExitsExist()
+        {
+            return Lines.Any(l => l.Id != Prefs.Line && l.Available && !l.Full && !l.Locked);
+        }
+
         // Checks the phase note the downloader writes while a connect is running. A missed phase ends the follower quietly.
         private CancellationTokenSource FollowPhase(string line)
         {
@@ -613,8 +627,8 @@ namespace Priredor {
                 Show("正在断开", "已收到断开请求，正在完成。");
                 try { await pendingDisconnect; } catch { }
             }
-            if (await ConfirmedRequest(new Dictionary<string, object> { { "action", "disconnect" } },
-                                       "正在断开连接与断线保护…"))
+            Show(null, "正在断开连接与断线保护…");
+            if (await Disconnect())
             {
                 LatestLocal = null;
                 Log.Append("account", "disconnected");
