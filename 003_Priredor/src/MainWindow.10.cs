@@ -165,7 +165,7 @@ namespace Priredor
             Render();
             try
             {
-                await ToggleConnection(true);
+                await ConnectOrDisconnectAsync(true);
             }
             finally
             {

@@ -112,7 +112,7 @@ namespace Priredor {
             }
             if (!TierView.AutoConnect(link.Account, link.Prefs.Line, DateTimeOffset.UtcNow)) { link.Log.Append("autoconnect", "skipped: " + (TierView.Free(link.Account) != null ? "free tier, saved line is not the free line" : "expired")); return; }
             link.Log.Append("autoconnect", "connecting " + link.Prefs.Line);
-            await ToggleConnection(false);
+            await ConnectOrDisconnectAsync(false);
             if (link.Phase == UIPhase.Connected) Balloon("蜂速已自动连接", link.LineTitle(link.Prefs.Line) + " · 断线保护已开启");
             else if (!Visible) Balloon("蜂速自动连接没有成功", "点这里打开蜂速查看原因。");
         }
@@ -124,7 +124,7 @@ namespace Priredor {
             if (!launch.TakeResume(DateTimeOffset.UtcNow, out reconnect, out claude)) return;
             link.Log.Append("update", "resume reconnect=" + reconnect + " claude=" + claude);
             if (reconnect && link.Session == null && link.Account != null) {
-                await ToggleConnection(false);
+                await ConnectOrDisconnectAsync(false);
             }
             if (reconnect && link.Session == null) {
                 link.Log.Append("update", "resume: line not back, Claude left closed");

@@ -190,7 +190,7 @@ namespace Priredor {
                     if (launch.ResumeAt != 0) { launch.ResumeAt = 0; launch.ResumeReconnect = launch.ResumeClaude = false; try { launch.Save(null); } catch { } }
                     // Hold released but no reconnect is coming (we only closed to install): back online
                     // exactly as the user left it.
-                    if (wasConnected && link.Session == null) await ToggleConnection(false);
+                    if (wasConnected && link.Session == null) await ConnectOrDisconnectAsync(false);
                     // No reconnect is coming (update failed after Claude was closed): reopen it.
                     if (claudeQuit && link.Phase == UIPhase.Connected) new ClaudeDesktopApp().Open();
                 };

@@ -185,7 +185,7 @@ namespace Priredor {
       keyPending = link.Session != null ? "disconnect" : "connect";
       Render();
       try {
-        await ToggleConnection(true);
+        await ConnectOrDisconnectAsync(true);
       } finally {
         keyPending = null;
         Render();
@@ -199,7 +199,7 @@ namespace Priredor {
       keyPending = link.Session != null ? "disconnect" : "connect";
       Render();
       try {
-        await ToggleConnection(true);
+        await ConnectOrDisconnectAsync(true);
       } finally {
         keyPending = null;
         Render();

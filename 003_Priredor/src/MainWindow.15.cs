@@ -87,7 +87,7 @@ namespace Priredor
                 Render();
                 try
                 {
-                    await ToggleConnection(true);
+                    await ConnectOrDisconnectAsync(true);
                 }
                 finally
                 {

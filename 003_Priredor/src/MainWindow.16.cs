@@ -31,7 +31,7 @@ namespace Priredor
             Render();
             try
             {
-                await ToggleConnection(false);
+                await ConnectOrDisconnectAsync(false);
             }
             finally
             {

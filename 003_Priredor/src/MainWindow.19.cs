@@ -92,7 +92,7 @@ if(measureKey){disconnectNote="正在关闭加密隧道并恢复网络…";Rende
 if(measureKey){for(int i=0;i<200&&link.Busy&&!link.Reconnecting;i++)await System.Threading.Tasks.Task.Delay(100);}
 // Timers stop before toggling so a heartbeat or retry cannot act mid-switch; the heartbeat
 // restarts only once connected.
-heartbeat.Stop();retry.Stop();await link.Toggle();if(link.Phase==UIPhase.Connected)heartbeat.Start();Render();
+heartbeat.Stop();retry.Stop();await link.Connect();if(link.Phase==UIPhase.Connected)heartbeat.Start();Render();
 if(measureKey)link.Log.Append("disconnect","key "+(int)(DateTime.UtcNow-startedKey).TotalMilliseconds+"ms left="+(link.Session!=null));
 // A session still present and idle after disconnect means the service kept it, so repair is
 // offered.

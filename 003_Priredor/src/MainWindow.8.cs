@@ -169,7 +169,7 @@ namespace Priredor
 
 	        private Task ConfirmDisconnect()
 	        {
-	            return ToggleConnection(false);
+	            return ConnectOrDisconnectAsync(false);
 	        }
 
 	        private Task<bool> ConfirmPin()
