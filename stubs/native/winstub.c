@@ -155,3 +155,19 @@ int FwpmSubLayerDeleteByKey0(void *e, const GUID *k) { return del(e, "sublayer",
 int FwpmProviderGetByKey0(void *e, const GUID *k, void **o) { return get(e, "provider", k, o, (int)0x80320005); }
 int FwpmProviderDeleteByKey0(void *e, const GUID *k) { return del(e, "provider", k, (int)0x80320005); }
 void FwpmFreeMemory0(void **p) { if (p && *p) { free(*p); *p = NULL; } }
+
+/* user32, for the client window's own calls: Mono draws its windows itself, so there is no Win32
+ * window to send a message to, to release the mouse from, or to ask whether it is enabled. The
+ * messages do nothing (0); the window is enabled; foreground rights are granted. */
+intptr_t SendMessage(void *hwnd, int msg, intptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessageW(void *hwnd, int msg, intptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessageTimeout(void *hwnd, unsigned msg, intptr_t w, intptr_t l, unsigned flags, unsigned ms, intptr_t *result) {
+    if (result) *result = 0;
+    return 1;
+}
+intptr_t SendMessageTimeoutW(void *hwnd, unsigned msg, intptr_t w, intptr_t l, unsigned flags, unsigned ms, intptr_t *result) {
+    return SendMessageTimeout(hwnd, msg, w, l, flags, ms, result);
+}
+int ReleaseCapture(void) { return 1; }
+int IsWindowEnabled(void *hwnd) { return 1; }
+int AllowSetForegroundWindow(int pid) { return 1; }
