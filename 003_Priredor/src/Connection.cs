@@ -746,5 +746,5 @@ namespace Priredor {
                 catch { return; }
             }
         }
-}
+    }
 }

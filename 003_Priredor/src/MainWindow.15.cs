@@ -19,7 +19,7 @@ namespace Priredor
 
         async void ResetPhoneClick(object s, EventArgs e)
         {
-            await ResetPhone();
+            await ResetSubscription();
         }
 
         async void SignOutClick(object s, EventArgs e)

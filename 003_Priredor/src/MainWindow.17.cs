@@ -78,9 +78,9 @@ namespace Priredor {
         async Task GuardTick() {
             DateTime now = DateTime.UtcNow;
             if (wakeClock.Tick(now)) {
-                _ = Woke("clock", wakeClock.JumpedFrom);
+                _ = WhenTheComputerWakes("clock", wakeClock.JumpedFrom);
             } else if (WakeClock.StuckAsleep(link.Asleep, link.SleptAt, now)) {
-                _ = Woke("no_sleep", null);
+                _ = WhenTheComputerWakes("no_sleep", null);
             }
             if (Visible && WindowState != FormWindowState.Minimized) link.RefreshIdleLines();
             // Leftover-settings cleanup runs only with no session, and guardBusy keeps ticks from

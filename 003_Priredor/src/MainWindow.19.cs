@@ -96,7 +96,7 @@ heartbeat.Stop();retry.Stop();await link.Connect();if(link.Phase==UIPhase.Connec
 if(measureKey)link.Log.Append("disconnect","key "+(int)(DateTime.UtcNow-startedKey).TotalMilliseconds+"ms left="+(link.Session!=null));
 // A session still present and idle after disconnect means the service kept it, so repair is
 // offered.
-if(measureKey&&link.Session!=null&&!link.Busy){link.Log.Append("disconnect","service did not end the session: repair offered");await RepairAsync();Render();}
+if(measureKey&&link.Session!=null&&!link.Busy){link.Log.Append("disconnect","service did not end the session: repair offered");await RepairGateway();Render();}
 if(link.Session==null)link.ProxyResume();
 if(link.Phase==UIPhase.Connected){
 // Chrome only reads the locale at startup, so keeping the old language is silent.
@@ -108,7 +108,7 @@ if(ext.Count>0)Balloon("Chrome 装了代理插件","「"+string.Join("、",ext)+
 async System.Threading.Tasks.Task RenewOrNudgeAsync(){
 // While recovery runs, a heartbeat only feeds it a trigger instead of starting a second renewal.
 if(recovery.Running.HasValue){recovery.Request(RecoveryTrigger.Heartbeat,DateTime.UtcNow);link.Nudge();return;}
-await RenewThenReconnect();
+await Renew();
 }
 async Task<string> NeedServiceRepairAsync(string[] left,bool back){
 List<string> services;try{services=await Task.Run(()=>ServiceProgramsRunning());}catch{services=new List<string>();}

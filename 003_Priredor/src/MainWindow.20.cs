@@ -48,9 +48,9 @@ public sealed partial class MainWindow : Form {
             link.Nudge();
         } else {
             bool accepted = false;
-            // Finish must run even when RenewThenReconnect throws, or the recovery would stay
+            // Finish must run even when Renew throws, or the recovery would stay
             // marked as running and every later request would only nudge it.
-            try { await RenewThenReconnect(); accepted = true; } finally { recovery.Finish(DateTime.UtcNow, accepted); }
+            try { await Renew(); accepted = true; } finally { recovery.Finish(DateTime.UtcNow, accepted); }
         }
         // The new address and the tunnel both take a moment.
         await Task.Delay(4000);
@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Form {
             // Accepted is set before the renewal, so a wake that got its network back counts as
             // accepted even if renewing fails. A wake that gave up waiting does not count.
             accepted = true;
-            await RenewThenReconnect();
+            await Renew();
         } finally {
             recovery.Finish(DateTime.UtcNow, accepted);
             // This runs on every exit path after the recovery was granted, including the early
