@@ -117,7 +117,7 @@ namespace Priredor
             Retry.Next = null;
             Show(null, null);
             retryTry = true;
-            try { await (RetryConnect ?? Toggle)(); }
+            try { await (RetryConnect ?? Connect)(); }
             finally { retryTry = false; }
             // The retry state is cleared only if no newer retry replaced this one during the
             // connect attempt.

@@ -156,7 +156,7 @@ namespace Priredor {
             Show(null, "正在取消连接…");
             try
             {
-                HelperResult result = await Task.Run<HelperResult>(new Func<HelperResult>(alm));
+                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new { bason = "cancel" }));
                 Log.Append("cancel", result.OK ? "accepted" : "refused " + result.Error);
             }
             catch (Exception e)

@@ -64,7 +64,7 @@ namespace Priredor
                 retryTry = true;
                 try
                 {
-                    await (RetryConnect ?? new Func<Task>(Toggle))();
+                    await (RetryConnect ?? new Func<Task>(Connect))();
                 }
                 finally
                 {
@@ -206,7 +206,7 @@ namespace Priredor
         }
 
         // Undoes region, bypass and browser language changes once disconnected.
-        private async Task RestoreFollow()
+        internal async Task RestoreRegion()
         {
             // Nothing runs unless at least one change is still pending.
             if (!RegionFollow.Pending(null) && !ClaudeBypass.Pending() && !ChromeTweaks.LanguagePending())

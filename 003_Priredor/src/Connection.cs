@@ -423,7 +423,7 @@ namespace Priredor {
             Show("恢复中", ConnectRetrying.Look(Retry).Desc);
             // The task is not awaited; ScheduleConnectRetry returns while the wait runs in the
             // background.
-            Task pending = RunConnectRetry(generation, wait, cts.Token);
+            Task pending = RetryAfter(generation, wait, cts);
         }
 
         public void EndConnectRetry(bool cancel = true) {
@@ -531,12 +531,6 @@ namespace Priredor {
             return await Probe(new { op = "status" });
         }
 
-        // Another line could take this connect: listed, open, with room.
-        bool OtherExitsExist()
-        {
-            return Lines.Any(l => l.Id != Prefs.Line && l.Available && !l.Full && !l.Locked);
-        }
-
         // Checks the phase note the downloader writes while a connect is running. A missed phase ends the follower quietly.
         private CancellationTokenSource FollowPhase(string line)
         {
@@ -571,180 +565,6 @@ namespace Priredor {
             // Started without being awaited; it runs until stopped.
             Task ignored = loop();
             return stop;
-        }
-
-        public async Task CancelConnect()
-        {
-            // Replaced with a copy, so the list seen by readers from before the cancel stays as it
-            // was.
-            LastProxyLeft = new System.Collections.Generic.List<ProxyLeft>(LastProxyLeft);
-            // A retry being awaited is connection too, even without a connect on the stack.
-            System.Threading.CancellationTokenSource wait = retryWait;
-            // The source may already be disposed by the time it is cancelled; that case is
-            // ignored.
-            if (wait != null)
-                try { wait.Cancel(); } catch (ObjectDisposedException) { }
-            // A connect is under way if a step is running, the connecting flag is set or the
-            // stored state says connecting. In those cases this only stops the connect and never
-            // disconnects.
-            if (ConnectStep != null ||
-                Connecting || (State != null && State.State == "connecting"))
-            {
-                Log.Append("cancel", "cancel requested");
-                Show("取消中", string.Format(
-                    "正在撤销{0}并清理解析设置。",
-                    string.Join("、", Prefs.EffectiveApps(null).Where(ProxyApps.Has).Select(LocalNames.ForApp).ToArray())));
-                try
-                {
-                    Dictionary<string, object> stop = await Local(new Dictionary<string, object> {{"action","interrupt_in_place"}});
-                    // If the service already reports the user stop, nothing more is done here.
-                    if (StartFailure.Classify(S(stop,"error")) == StartFailure.UserStopped) return;
-                    // Leftovers still present mean the cancel is not finished, so the flag is
-                    // cleared again.
-                    if (ApplyResult.RemnantsPresent(
-                            ClientDiagnostics.WithAdapter(vpn.Status())))
-                        CancelRequested = false;
-                    Dictionary<string, object> direct = await Local(new Dictionary<string, object>
-                    {{"action", "clear_applicability_approval"}});
-                    // A failed approval clear counts as an incomplete cancel and goes to the catch
-                    // below.
-                    if (direct.ContainsKey("error")) throw new ServerError((string)direct["error"]);
-                    LatestLocal = null;
-                    Log.Append("cancel", "connect stopped");
-                    Show("准备连接", "已取消自动连接。");
-                }
-                catch
-                {
-                    LastError = ClientFailure.CancelIncomplete;
-                    Show("准备连接", NetErrors.Render(ClientFailure.CancelIncomplete));
-                }
-                return;
-            }
-            // A disconnect that is still running is waited on first, so two disconnects never
-            // overlap. Its failure is ignored here because a new disconnect follows.
-            if (pendingDisconnect != null)
-            {
-                Show("正在断开", "已收到断开请求，正在完成。");
-                try { await pendingDisconnect; } catch { }
-            }
-            Show(null, "正在断开连接与断线保护…");
-            if (await Disconnect())
-            {
-                LatestLocal = null;
-                Log.Append("account", "disconnected");
-                Show("未连接", "已断开连接。");
-            }
-            else
-                Show("未连接", "断开未完成，请再试一次——已连上的走线继续用。"
-                     + "网络已恢复且走线已打乱时，也可以直接点「开始连接」。");
-        }
-
-        public async Task RestoreRegion()
-        {
-            // Nothing to restore when no locale was applied. The locale is cleared before the stop
-            // so a failure in the stop does not apply the locale again.
-            if (ChromeLocale == null)
-                return;
-            ChromeLocale = null;
-            ChromeLanguageApplied = false;
-            Dictionary<string, object> result = await Local(new Dictionary<string, object> { { "action", "vpn_stop" }, { "cleanup", true } });
-            if (string.IsNullOrEmpty(S(result, "error")) && B(result, "dns_done"))
-                Log.Append("chrome", "downloader cleaned");
-        }
-
-        private async Task RunConnectRetry(int generation, double wait, CancellationToken cut)
-        {
-            try { await Task.Delay(TimeSpan.FromSeconds(wait), cut); }
-            catch { return; }    // user cancelled; CancelConnect owns the outcome
-            // Returns here too when cancellation arrives just as the delay finishes.
-            if (cut.IsCancellationRequested)
-                return;
-            while (retryGeneration == generation && Retry != null
-                   && !Connecting && !cut.IsCancellationRequested)
-            {
-                double pace = ReconnectPace;
-                DateTime now = DateTime.UtcNow;
-                // A null Next means the retry is due now, so the network is probed at once.
-                bool due = Retry.Next == null;
-                // After 30 s of failed probes the network is probed again and a full connect is
-                // tried even though the probe still fails.
-                bool cycled = retryOfflineSince != null
-                    && now - retryOfflineSince.Value >= TimeSpan.FromSeconds(30);
-                string verdict = (due || cycled) ? NetworkProbe.Run() : null;
-                if (due || cycled)
-                {
-                    if (verdict != null)
-                        retryOfflineSince = null;
-                    else if (retryOfflineSince == null)
-                        retryOfflineSince = now;
-                }
-                // While the network is up and nothing is due, the loop shows an offline notice and
-                // checks again every 5 s.
-                if (verdict == null && retryOfflineSince == null && !due)
-                {
-                    Retry.Code = ClientFailure.Offline;
-                    Show("恢复中", Connectivity.Reconnecting(
-                        Retry.Attempt, 5, OtherExitsExist(),
-                        pace <= UserStopListener.ShortPace, ClientFailure.Offline));
-                    await Task.Delay(TimeSpan.FromSeconds(5), cut);
-                    continue;
-                }
-                string next = null;
-                bool ran = false;
-                if (verdict == null && cycled && !Connecting)
-                {
-                    ran = true;
-                    try
-                    {
-                        retryTry = true; await Connect(); next = Session == null ? LastError ?? "" : null;
-                        retryOfflineSince = null;
-                    }
-                    catch (ServerError namedFailure)
-                    {
-                        next = namedFailure.Name;
-                        retryOfflineSince = null;
-                    }
-                    catch (Exception)
-                    {
-                        // An unnamed failure counts as still offline. The 30 s offline clock
-                        // restarts and the loop goes round again.
-                        retryOfflineSince = DateTime.UtcNow;
-                        continue;
-                    }
-                }
-                // A newer schedule or an end of the retry during the connect means this loop no
-                // longer owns the retry.
-                if (ran && retryGeneration != generation)
-                    return;
-                // When no full connect ran, a renewal of the session decides whether the retry
-                // worked.
-                bool worked = ran ? next == null : await Renew();
-                if (ran && CancelRequested) return;
-                if (worked)
-                {
-                    Log.Append("connect", "reconnected at attempt " + Retry.Attempt);
-                    EndConnectRetry(false);
-                    Show("已连上", ClientPresentation.ConnectedStatus);
-                    return;
-                }
-                // A device that still needs repair overrides the reported failure, so the next
-                // delay and notice are chosen for repair.
-                string code = ApplyResult.StillNeedsRepair(
-                    ClientDiagnostics.WithAdapter(vpn.Status()))
-                    ? StartFailure.NeedsRepair : next ?? LastError;
-                // The next delay is taken for the coming attempt number and scaled by the pace
-                // read at the start of this pass. For example, a 20 s gap at pace 0.5 waits 10 s.
-                int gap = RenewalPolicy.RetryDelay(Retry.Attempt + 1, code);
-                Retry.Attempt += 1;
-                Retry.Code = code;
-                Retry.Next = DateTime.UtcNow.AddSeconds(gap * pace);
-                Show("恢复中", Connectivity.Reconnecting(
-                    Retry.Attempt, gap, OtherExitsExist(),
-                    pace <= UserStopListener.ShortPace, code));
-                wait = gap * pace;
-                try { await Task.Delay(TimeSpan.FromSeconds(wait), cut); }
-                catch { return; }
-            }
         }
     }
 }

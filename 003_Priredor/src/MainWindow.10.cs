@@ -232,7 +232,7 @@ namespace Priredor
         // to settle, then take the connection down.
         async Task DisconnectBeforeQuit()
         {
-            if (link.Connecting) await link.CancelConnect();
+            if (link.Connecting) await link.Cancel();
             // Polls every 100 ms for at most 50 rounds, so the wait is capped near five seconds;
             // it stops early once the link is no longer busy or a session exists.
             for (int i = 0; i < 50 && link.Busy && link.Session == null; i++)

@@ -78,7 +78,7 @@ namespace Priredor {
             Render();
             break;
           case "cancel_connect":
-            await link.CancelConnect();
+            await link.Cancel();
             break;
           case "stop_reconnect":
             link.DisconnectRequested = true;
@@ -159,7 +159,7 @@ namespace Priredor {
       // A pending retry counts as the connect in progress; stopping it is enough and no cancel
       // request is sent.
       if (link.StopConnectRetry()) { Render(); return; }
-      await link.CancelConnect();
+      await link.Cancel();
       Render();
     }
 

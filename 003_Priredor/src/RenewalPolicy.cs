@@ -21,7 +21,7 @@ namespace Priredor
         // How long Windows must report offline before it is believed.
         public static readonly TimeSpan OfflineBelief = TimeSpan.FromSeconds(Stable.WakeNetworkWait);
         // How long a connect retry waits for the network before it tries anyway.
-        public static readonly TimeSpan OfflineWait = TimeSpan.FromMinutes(10);
+        public static readonly TimeSpan OfflineWait = TimeSpan.FromMinutes(2);
 
         // Seconds until the service's lease runs out; 0 when it has none or it has passed.
         public static double LeaseRemaining(Dictionary<string, object> state, DateTime utcNow)
