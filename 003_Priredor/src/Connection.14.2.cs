@@ -56,7 +56,7 @@ namespace Priredor
                 step = "service";
                 LastReconnectStep = "local";
                 Log.Append("reconnect", "attempt=" + attempt + " settings " + phase.ElapsedMilliseconds + "ms");
-                var followCancel = FollowPhase(LineTitle(Prefs.Line));
+                var followCancel = new System.Threading.CancellationTokenSource(); var progress = ShowConnectProgress(LineTitle(Prefs.Line), DateTime.UtcNow, followCancel);
                 ConnectAttempts++;
                 var usableApps = await System.Threading.Tasks.Task.Run<string[]>(DetectUsableApps);
                 var pac = await pacTask;

@@ -141,7 +141,7 @@ namespace Priredor
                     if (CancelRequested) throw new VerificationError("cancelled");
                     ConnectStep = 1;
                     Show("正在连接" + LineTitle(Prefs.Line), "正在启动引擎并建立加密隧道。");
-                    var phaseWatch = FollowPhase(LineTitle(Prefs.Line));
+                    var phaseWatch = new System.Threading.CancellationTokenSource(); var progress = ShowConnectProgress(LineTitle(Prefs.Line), DateTime.UtcNow, phaseWatch);
                     ConnectAttempts++;
                     var usableApps = await Task.Run(() => ExecutableApps());
                     // The PAC verdict was started before the grant request so that it ran

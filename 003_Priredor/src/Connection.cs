@@ -530,41 +530,5 @@ namespace Priredor {
             if (!await Renew()) await Reconnect();
             return await Probe(new { op = "status" });
         }
-
-        // Checks the phase note the downloader writes while a connect is running. A missed phase ends the follower quietly.
-        private CancellationTokenSource FollowPhase(string line)
-        {
-            // The caller cancels the returned source to stop the follower. The loop also ends by
-            // itself when the phase file is missing or unreadable.
-            CancellationTokenSource stop = new CancellationTokenSource();
-            DateTime began = DateTime.UtcNow;
-            Func<Task> loop = async () =>
-            {
-                while (!stop.IsCancellationRequested)
-                {
-                    // Poll interval may depend on how long the connect has been running.
-                    int wait = ConnectUx.FollowMs(began, DateTime.UtcNow - began);
-                    try { await Task.Delay(wait, stop.Token); }
-                    catch { return; }
-                    string now = ReadPhase();
-                    if (now == null) return;
-                    // A verifying phase carries its detail after the 9-character prefix. It needs
-                    // more than 9 characters so the detail is not empty.
-                    if (now.Length > 9
-                        && now.Substring(0, 9) == ConnectUx.VerifyingPrefix)
-                    {
-                        Show("连接中", ConnectUx.VerifyingDetail(now.Substring(9)));
-                        continue;
-                    }
-                    // Known phases show their fixed text. Any other phase shows the generic
-                    // connecting detail with the elapsed time.
-                    Show("连接中", PhaseText(now) ?? ConnectUx.FollowDetail(
-                        ConnectUx.ConnectingSummary(line), DateTime.UtcNow - began));
-                }
-            };
-            // Started without being awaited; it runs until stopped.
-            Task ignored = loop();
-            return stop;
-        }
     }
 }

@@ -3,30 +3,7 @@ using System.Collections.Generic;
 
 namespace Priredor
 {
-    // The words and small rules the connect steps of Connection.cs use
-    // (Status, FollowPhase).
-
-    /// <summary>What the status line says while a connect runs, from the phase file.</summary>
-    public static class ConnectUx
-    {
-        // A verifying phase is this word followed by what is being checked.
-        public const string VerifyingPrefix = "verifying";
-
-        // The phase file is read twice a second for the first ten seconds, then every two.
-        public static int FollowMs(DateTime began, TimeSpan elapsed)
-        {
-            return elapsed < TimeSpan.FromSeconds(10) ? 500 : 2000;
-        }
-
-        public static string ConnectingSummary(string line) { return "正在连接「" + line + "」"; }
-
-        public static string FollowDetail(string summary, TimeSpan elapsed)
-        {
-            return summary + " · 已用 " + (int)elapsed.TotalSeconds + " 秒";
-        }
-
-        public static string VerifyingDetail(string what) { return "正在核对出口：" + what.Trim(); }
-    }
+    // What Connection.Status() reads off the service's status.
 
     /// <summary>Reading the service's status.</summary>
     public static class ClientDiagnostics
