@@ -11,7 +11,7 @@ namespace Priredor
     {
         // Before a ticket is filed, look at this computer first and offer the
         // likely fixes; payment issues and known orders go straight to feedback.
-        public async void ShowSupport(string kind, string orderID, Form owner)
+        public async void CheckBeforeFeedback(string kind, string orderID, Form owner)
         {
             // Payment issues and known orders skip the computer check entirely.
             if (kind == "payment" || orderID != null)
@@ -146,7 +146,7 @@ namespace Priredor
                     ShowPlans(false, null);
                     return;
                 case "update":
-                    CheckUpdateNow();
+                    CheckForUpdate(true);
                     return;
                 case "cleanup":
                     await ShowProxyCleanup();
@@ -217,7 +217,7 @@ namespace Priredor
 
         // A disconnect that is still running after five seconds gets a note,
         // so the user does not keep clicking.
-        async void NoteSlowDisconnect()
+        async void BeginDisconnectNote()
         {
             disconnectNote = "正在关闭加密隧道并恢复网络…";
             await Task.Delay(5000);
@@ -230,7 +230,7 @@ namespace Priredor
 
         // On quit: cancel a pending connect, give a busy link up to five seconds
         // to settle, then take the connection down.
-        async Task DisconnectBeforeQuit()
+        async Task QuitDisconnect()
         {
             if (link.Connecting) await link.Cancel();
             // Polls every 100 ms for at most 50 rounds, so the wait is capped near five seconds;

@@ -10,7 +10,7 @@ namespace Priredor {
         /// Gate run before connecting: returns false if the user declines, if closing fails, or if
         /// a proxy survives; true only when none remain running.
         /// </summary>
-        async Task<bool> ConfirmOtherProxies() {
+        async Task<bool> CloseOtherProxies() {
             string[] names;
             // A failed scan counts as no proxies found, so scan errors never block connecting.
             try { names = await link.OtherProxies(); } catch { names = new string[0]; }

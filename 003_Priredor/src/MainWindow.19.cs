@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Form {
 /// Rescans after every action so each pass redraws rows from fresh state; returns only when the
 /// user picks nothing.
 /// </summary>
-async System.Threading.Tasks.Task ManageOtherProxies() {
+async System.Threading.Tasks.Task ShowProxyCleanup() {
 while(true){
 var result=await link.ProxyScan();var records=await link.ProxyRecords();
 // A program counts as paused if the scan reports it or the saved choice lists its id, so a pause

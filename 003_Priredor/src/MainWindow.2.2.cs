@@ -254,7 +254,7 @@ namespace Priredor
             helpLink.Click += (s, e) => ShowHelp();
             settingsLink.Click += (s, e) => ShowSettings();
             ticketLink.Click += (s, e) => ContactSupport();
-            updateLink.Click += (s, e) => CheckUpdateNow();
+            updateLink.Click += (s, e) => CheckForUpdate(true);
             version.Cursor = Cursors.Hand;
             version.Click += (s, e) => ShowAbout();
             new ToolTip().SetToolTip(version, "关于蜂速");

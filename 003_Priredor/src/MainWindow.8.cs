@@ -159,7 +159,7 @@ namespace Priredor
 	
 	        private void BeginUpdateCheck()
 	        {
-	            try { BeginInvoke((Action)(() => CheckUpdateNow())); } catch { }
+	            try { BeginInvoke((Action)(() => CheckForUpdate(true))); } catch { }
 	        }
 
 	        private void OfferRepairFromApi(string code)
@@ -201,7 +201,7 @@ namespace Priredor
 	            RepairNetwork();
 	        }
 
-	        private void TrayUpdate_(object s, EventArgs e) { CheckUpdateNow(); }
+	        private void TrayUpdate_(object s, EventArgs e) { CheckForUpdate(true); }
 
 	        private void TraySupport_(object s, EventArgs e)
 	        {

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Priredor {
 public sealed partial class MainWindow : Form {
-    async Task<SupportCheck> RevealIfReady() {
+    async Task<SupportCheck> SupportCheckNow() {
         var check = new SupportCheck();
         bool loggedIn = link.State != null && !String.IsNullOrEmpty(link.State.Token);
         // Expired is set only when the account state is "expired" and TierView.Free finds nothing
@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Form {
             check.WokeDisconnected = true;
         return check;
     }
-        async void SupportClicked() {
+        async void ShowSupportThreads() {
             if (!SupportShown) return;
             bool loaded;
             // The wait cursor is restored in finally, so a failed load still resets it.

@@ -62,7 +62,7 @@ namespace Priredor
                 // dialog closed with OK never stays open underneath the check.
                 checkNow = dialog.ShowDialog(this) == DialogResult.OK;
             }
-            if (checkNow) CheckUpdateNow();
+            if (checkNow) CheckForUpdate(true);
         }
 
         internal void PreviewClaude(ClaudeAccounts accounts, ClaudeSignIn signIn, string note)

@@ -250,7 +250,7 @@ namespace Priredor
             return items;
         }
 
-        private async Task<string> DiagnoseTunnel()
+        private async Task<string> MoreDiagnostics()
         {
             var head = await link.ServiceDiagnose();
             string direct = "", log = "";
