@@ -310,7 +310,7 @@ namespace Priredor {
             }
             if (loginMessageShown) { loginMessage.Bounds = new Rectangle(innerX, y, innerW, S(40)); y += S(52); }
             loginSubmit.Bounds = new Rectangle(innerX, y, innerW, S(44)); y += S(56);
-            if (loginModeName != "forgot") { gallarelLogin.Bounds = new Rectangle(innerX, y, innerW, S(42)); y += S(54); }
+            if (loginModeName != "forgot") { fxisvLogin.Bounds = new Rectangle(innerX, y, innerW, S(42)); y += S(54); }
             // Both links share one slot. SetLoginMode shows only one of them, according to the
             // mode.
             forgotLink.Bounds = backLink.Bounds = new Rectangle(innerX, y, S(90), S(22));
@@ -371,7 +371,7 @@ namespace Priredor {
             emailHint.Text = mode == "register" ? "用来登录和找回密码，请填常用邮箱" : "";
             ruleLength.Visible = ruleKinds.Visible = (mode != "login");
             backLink.Visible = (mode == "forgot");
-            gallarelLogin.Visible = (mode != "forgot");
+            fxisvLogin.Visible = (mode != "forgot");
             loginSupportLead.Visible = loginSupport.Visible = (mode != "register");
             loginNote.Text = mode == "register" ? "在我们商城买过东西的，直接点「网页一键登录」，不用另外注册。" : "VIP 1 台电脑，SVIP 2 台；满了再登录新电脑，会先替换同一种系统（Mac 或 Windows）的那台。";
             // Rules and the message are refreshed last, because both depend on the new

@@ -164,6 +164,8 @@ namespace Priredor {
         readonly WakeClock wakeClock;
         readonly NotifyIcon tray;
         bool exiting;
+        // The held-offline notice has been said for this reconnect (MainWindow.cs HeldOfflineNotice).
+        bool heldOfflineSaid;
         bool trialNudged;
         readonly HashSet<string> trialEndedChecked;
         readonly HashSet<string> trialEndedRefreshed;
