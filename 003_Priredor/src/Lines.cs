@@ -168,6 +168,29 @@ namespace Priredor
             return RenewalPolicy.LeaseRemaining(health, utcNow) > TunnelKeepFloor;
         }
 
+        // Seconds a local lease hold pushes the lease ahead, and the longest all holds together
+        // may keep a tunnel the server no longer renews.
+        public const double LeaseHoldSeconds = 90;
+        public static readonly TimeSpan LeaseHoldMax = TimeSpan.FromMinutes(10);
+
+        // The server can't be reached, the tunnel still carries a verified exit, its lease is
+        // about to run out, and the holds so far stay under LeaseHoldMax.
+        public static bool LeaseHoldDue(Dictionary<string, object> health, bool exitVerified, string failure, DateTime? heldSince, DateTime utcNow)
+        {
+            if (heldSince.HasValue && utcNow - heldSince.Value >= LeaseHoldMax) return false;
+            if (health == null || failure == null || Array.IndexOf(ApiUnreachable, failure) < 0 || !exitVerified) return false;
+            object v;
+            if (!health.TryGetValue("state", out v) || v as string != "connecting") return false;
+            if (!health.TryGetValue("protection_active", out v) || !(v is bool) || !(bool)v) return false;
+            if (!health.TryGetValue("handshake_verified", out v) || !(v is bool) || !(bool)v) return false;
+            return RenewalPolicy.LeaseRemaining(health, utcNow) <= LeaseHoldSeconds;
+        }
+
+        public static string LeaseHoldExpiry(DateTime utcNow)
+        {
+            return utcNow.AddSeconds(LeaseHoldSeconds).ToString("o", CultureInfo.InvariantCulture);
+        }
+
         // Seconds until the next try: doubling from five, capped at thirty, and never past
         // the point where the lease would run out.
         public static double TunnelKeepDelay(int failures, double leaseRemaining)
