@@ -199,7 +199,7 @@ namespace Priredor {
             Prefs = prefs;
             AdoptSavedNodes();
         }
-        public void Show(string summary, string detail) {
+        public void Show(string summary = null, string detail = null) {
             if (summary != null) Summary = summary;
             if (detail != null) Detail = detail;
             if (Changed != null) Changed();
@@ -423,7 +423,7 @@ namespace Priredor {
             Show("恢复中", ConnectRetrying.Look(Retry).Desc);
             // The task is not awaited; ScheduleConnectRetry returns while the wait runs in the
             // background.
-            Task pending = RunConnectRetry(generation, wait, cts);
+            Task pending = RetryAfter(generation, wait, cts);
         }
 
         public void EndConnectRetry(bool cancel = true) {
@@ -497,6 +497,38 @@ namespace Priredor {
                 }
                 return userCleaner;
             }
+        }
+
+        public async Task<Dictionary<string, object>> Status()
+        {
+            // The service's status, through Probe, which also keeps Session and LatestLocal.
+            Dictionary<string, object> local = await Probe(new { op = "status" });
+            if (local != null)
+            {
+                ClientDiagnostics.StatusAdmission admission =
+                    ClientDiagnostics.AdmitStatus(local);
+                if (admission.HasDirectRoute)
+                    DirectRemote = admission.DirectRoute;
+                // An exit country starting with 'D', after trimming and ignoring case, marks the
+                // proxy check as doubtful. An empty country gives '\0' and does not match.
+                if (char.ToUpperInvariant((
+                        S(local, "current_exit_country") ?? "").Trim().FirstOrDefault())
+                    == 'D')
+                    ProxyCheck.MarkDoubtful();
+            }
+            // While a connect is under way, status never triggers a renewal, so the two cannot
+            // race.
+            if (ConnectStep != null) return local;
+            return SessionRecovery.RenewsIn(local)
+                ? await RenewInReconnect() : local;
+        }
+
+        // A lapsed lease seen in the status is renewed at once, reconnecting when that fails; the
+        // status after it is the answer.
+        async Task<Dictionary<string, object>> RenewInReconnect()
+        {
+            if (!await Renew()) await Reconnect();
+            return await Probe(new { op = "status" });
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Priredor
 
         async void ResetPhoneClick(object s, EventArgs e)
         {
-            await ResetPhone();
+            await ResetSubscription();
         }
 
         async void SignOutClick(object s, EventArgs e)
@@ -87,7 +87,7 @@ namespace Priredor
                 Render();
                 try
                 {
-                    await ToggleConnection(true);
+                    await ConnectOrDisconnectAsync(true);
                 }
                 finally
                 {

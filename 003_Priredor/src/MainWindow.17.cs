@@ -10,7 +10,7 @@ namespace Priredor {
         /// Gate run before connecting: returns false if the user declines, if closing fails, or if
         /// a proxy survives; true only when none remain running.
         /// </summary>
-        async Task<bool> ConfirmOtherProxies() {
+        async Task<bool> CloseOtherProxies() {
             string[] names;
             // A failed scan counts as no proxies found, so scan errors never block connecting.
             try { names = await link.OtherProxies(); } catch { names = new string[0]; }
@@ -78,9 +78,9 @@ namespace Priredor {
         async Task GuardTick() {
             DateTime now = DateTime.UtcNow;
             if (wakeClock.Tick(now)) {
-                _ = Woke("clock", wakeClock.JumpedFrom);
+                _ = WhenTheComputerWakes("clock", wakeClock.JumpedFrom);
             } else if (WakeClock.StuckAsleep(link.Asleep, link.SleptAt, now)) {
-                _ = Woke("no_sleep", null);
+                _ = WhenTheComputerWakes("no_sleep", null);
             }
             if (Visible && WindowState != FormWindowState.Minimized) link.RefreshIdleLines();
             // Leftover-settings cleanup runs only with no session, and guardBusy keeps ticks from

@@ -15,12 +15,12 @@ public sealed partial class MainWindow : Form {
 /// Rescans after every action so each pass redraws rows from fresh state; returns only when the
 /// user picks nothing.
 /// </summary>
-async System.Threading.Tasks.Task ManageOtherProxies() {
+async System.Threading.Tasks.Task ShowProxyCleanup() {
 while(true){
 var result=await link.ProxyScan();var records=await link.ProxyRecords();
 // A program counts as paused if the scan reports it or the saved choice lists its id, so a pause
 // kept only in prefs still shows.
-var choice=link.Prefs.ProxyChoice;Func<string,bool> paused=id=>choice.Contains(id);string action=null,target=null;
+var choice=link.Prefs.ProxyChoice;Func<string,bool> paused=id=>choice.ContainsKey(id);string action=null,target=null;
 using(var d=new Dialog("清理其他代理软件",460)){
 var found=(result!=null&&result.ok&&result.found!=null)?result.found.ToList():new List<ProxyFoundItem>();
 // A null scan result gets the service trouble text when there is one; an empty or failed scan just
@@ -63,7 +63,7 @@ if(action=="clean"){await CleanProxies(targets,result.token,this);
 }else if(action=="restore"){
 // Restore needs the saved record for this id; without one nothing is restored and the message
 // reports that.
-var read=records.FirstOrDefault(record=>record.record.Id==target);var restored=read==null?null:await link.ProxyRestore(read.record);
+var read=records.FirstOrDefault(record=>record.id==target);var restored=read==null?null:await link.ProxyRestore(read.record);
 MessageBox.Show(this,ProxyCleanupCopy.RestoreText(target,read,restored),"清理其他代理软件");}
 }
 }
@@ -92,11 +92,11 @@ if(measureKey){disconnectNote="正在关闭加密隧道并恢复网络…";Rende
 if(measureKey){for(int i=0;i<200&&link.Busy&&!link.Reconnecting;i++)await System.Threading.Tasks.Task.Delay(100);}
 // Timers stop before toggling so a heartbeat or retry cannot act mid-switch; the heartbeat
 // restarts only once connected.
-heartbeat.Stop();retry.Stop();await link.Toggle();if(link.Phase==UIPhase.Connected)heartbeat.Start();Render();
+heartbeat.Stop();retry.Stop();await link.Connect();if(link.Phase==UIPhase.Connected)heartbeat.Start();Render();
 if(measureKey)link.Log.Append("disconnect","key "+(int)(DateTime.UtcNow-startedKey).TotalMilliseconds+"ms left="+(link.Session!=null));
 // A session still present and idle after disconnect means the service kept it, so repair is
 // offered.
-if(measureKey&&link.Session!=null&&!link.Busy){link.Log.Append("disconnect","service did not end the session: repair offered");await RepairAsync();Render();}
+if(measureKey&&link.Session!=null&&!link.Busy){link.Log.Append("disconnect","service did not end the session: repair offered");await RepairGateway();Render();}
 if(link.Session==null)link.ProxyResume();
 if(link.Phase==UIPhase.Connected){
 // Chrome only reads the locale at startup, so keeping the old language is silent.
@@ -108,7 +108,7 @@ if(ext.Count>0)Balloon("Chrome 装了代理插件","「"+string.Join("、",ext)+
 async System.Threading.Tasks.Task RenewOrNudgeAsync(){
 // While recovery runs, a heartbeat only feeds it a trigger instead of starting a second renewal.
 if(recovery.Running.HasValue){recovery.Request(RecoveryTrigger.Heartbeat,DateTime.UtcNow);link.Nudge();return;}
-await RenewThenReconnect();
+await Renew();
 }
 async Task<string> NeedServiceRepairAsync(string[] left,bool back){
 List<string> services;try{services=await Task.Run(()=>ServiceProgramsRunning());}catch{services=new List<string>();}

@@ -19,7 +19,7 @@ namespace Priredor
             if (MessageBox.Show(this, "会先断开蜂速，再把蜂速改过的网络设置恢复原样，不动其他软件。", "修复网络？", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             heartbeat.Stop();
             retry.Stop();
-            RepairAsync();
+            _ = RepairGateway();
         }
 
         internal static bool AIAppsRunning()

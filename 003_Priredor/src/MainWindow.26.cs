@@ -12,6 +12,16 @@ namespace Priredor
     {
         private sealed partial class PlanSheet
         {
+            public Panel row;
+            public List<PlanCard> cards;
+            public uq etc;
+            public ur etb;
+            public Action<PlanOption> select;
+            public List<int> durations;
+            public PlanOption chosen;
+            public FlatButton pay;
+            public Action payTitle;
+            public List<CheckBox> extraBoxes;
             public void Build()
             {
                 row.Controls.Clear();
@@ -199,151 +209,5 @@ namespace Priredor
             public Form owner;
         }
 
-        public void ShowFeedback(string topic, string orderID, Form owner)
-        {
-            // An account whose token id is zero or below is treated as a guest, who has no account
-            // to reply to.
-            var guest = link.TokenID(link.State.Token) <= 0;
-            var f = new FeedbackForm { token = link.State.Token, guest = guest, orderID = orderID, owner = owner };
-            var d = new Dialog(this, "打开工单", 472);
-            d.Add(new Icon("wrench", Palette.Blue, 12), d.pad, 22, 12);
-            d.Add(new Label { Text = "打开工单", Font = Palette.Font(12f, FontStyle.Bold), Location = new Point(44, 17), Size = new Size(360, 20), ForeColor = Color.Black, BackColor = Color.Transparent });
-            d.Add(new Label { Text = orderID == null
-                    ? "附上这次连接的诊断输出，客服就能在你报障前知道线路、版本和连接方式。不包含账号令牌。"
-                    : "这笔订单客服能看到。附上这次连接的诊断输出，有助查清问题；不包含账号令牌。",
-                Location = new Point(44, 39), Size = new Size(424, 38), ForeColor = Palette.Ink2, BackColor = Color.Transparent });
-            // Without it the text still reaches support.
-            var attach = new CheckBox { Text = "附上诊断输出（推荐，不含账号）",
-                Location = new Point(44, 80), Size = new Size(300, 24), Checked = true, ForeColor = Palette.Ink2, BackColor = Color.Transparent };
-            d.Add(attach);
-            var seg = new Segmented(new[] { "连不上", "线路或速度", "支付", "目的站" }, new[] {
-                orderID != null ? "限速 / 异常流量" : "不支持的软件" });
-            seg.Location = new Point(d.pad, 112);
-            d.Add(seg);
-            var field = new Card { Location = new Point(d.pad, 148) };
-            d.Add(field, field.Height, 0);
-            var box = new TextBox { Multiline = true, BorderStyle = BorderStyle.None, BackColor = Palette.Card, ForeColor = Palette.Ink, Font = Palette.Font(9f), Location = new Point(16, 14), Size = new Size(field.Width - 32, 98) };
-            field.Controls.Add(box);
-            box.GotFocus += (a, b) => { field.Border = Palette.Blue; field.Invalidate(); };
-            box.LostFocus += (a, b) => { field.Border = Palette.Line2; field.Invalidate(); };
-            var dropup = new DropUp(this, "没有自动弹出窗口时粘贴到这里\u2026", new List<byte[]>(), new SupportShotSource(true),
-                "截图帮助客服更有效率地解决问题。包括你看到的任何问题，重现问题的步骤会更有价值。");
-            dropup.AttachTo(field, new Padding(box.Left, box.Bottom + 6, 16, 12));
-
-            var hint = new Label { Location = new Point(d.pad, 252), Size = new Size(424, 16), ForeColor = Palette.Ink3, BackColor = Color.Transparent };
-            d.Add(hint);
-            // The hint follows the selected kind and refits the dialog each time, because the text
-            // length changes the layout.
-            Action hints = () => {
-                var k = SupportReport.Kinds[seg.Selected];
-                hint.Text = k == "payment" ? (orderID != null ? "会附上这笔订单，客服核对后处理。" : "写上付款时间和金额，客服核对支付宝记录。")
-                    : k == "other" ? "请写一下具体情况（必填）。" : "说说什么时候开始、用的哪条线路（选填）。";
-                d.Fit(); };
-            seg.SelectedIndexChanged += i => hints();
-            // This first call fills the hint before the dialog is shown.
-            hints();
-
-            // For a guest the form also asks for the mailbox, because that is what the reply goes to.
-            InputBox mailBox = null;
-            if (guest)
-            {
-                d.Add(new Label { Text = "回复发到这个邮箱。客服在这里回复，看看垃圾邮件箱。", Location = new Point(d.pad, 281), Size = new Size(416, 16), ForeColor = Palette.Ink3, BackColor = Color.Transparent });
-                mailBox = new InputBox { Location = new Point(d.pad, 297), Width = 416, MaxLength = 254 };
-                d.AddField(mailBox);
-                var wxLink = new Label { Text = "通过微信添加客服 →", AutoSize = true, Font = Palette.Font(8.5f),
-                    ForeColor = Palette.Blue, Cursor = Cursors.Hand, BackColor = Color.Transparent };
-                wxLink.Location = new Point(d.pad, 327);
-                // The contact dialog opens only after this one has closed.
-                wxLink.Click += (a, b) => { d.Close(); BeginInvoke(new Action(() => ShowWeixinContact("full"))); };
-                d.Add(wxLink);
-            }
-
-            var send = new FlatButton("提交", FlatButton.Kind.Primary, 96);
-            var cancel = new FlatButton("取消", FlatButton.Kind.Ghost, 96);
-            d.AddButtons(new[] { cancel, send }, d.pad, 322, 416);
-            d.AcceptButton = send; d.CancelButton = cancel;
-            cancel.Click += (a, b) => d.Close();
-            var strip = dropup.Strip;
-            var shots = dropup.Shots;
-            var shotsNote = dropup.Note;
-            Func<int, int> px = v => (int)Math.Round(v * (d.Loaded ? Palette.Scale : 1f));
-            Action render = dropup.Relayout;
-            Action<string, bool> note = (text, bad) => { shotsNote.Text = text; shotsNote.ForeColor = bad ? Palette.RedText : Palette.Ink3; };
-            Action<byte[]> addShot = dropup.Add;
-            // Tab between the fields in reading order.
-            d.WithTabOrder(box, dropup.AttachButton, dropup.Panel, cancel, send);
-            send.Click += async (a, b) => {
-                var kind = SupportReport.Kinds[seg.Selected];
-                var text = box.Text.Trim();
-                // The text is required only for the other kind and, for guests, for every kind;
-                // account users may send other kinds empty.
-                if (kind == "other" && text == "") { MessageBox.Show(d, "选「其他」时请写一下具体情况。", d.Text); box.Focus(); return; }
-                var email = guest ? mailBox.Value.Trim() : "";
-                // The guest mailbox is capped at 254 characters, the same limit as the input's
-                // MaxLength, and must pass ValidEmail, because the reply is sent there.
-                if (guest && (email.Length > 254 || !AccountPolicy.ValidEmail(email))) { MessageBox.Show(d, "请填一个能收信的邮箱，客服会回复到这里。", d.Text); mailBox.Focus(); return; }
-                if (guest && text == "") { MessageBox.Show(d, "请写一下遇到了什么问题。", d.Text); box.Focus(); return; }
-                send.Enabled = false; send.Busy = true; send.Text = "正在提交…";
-                string diag = null;
-                if (attach.Checked)
-                {
-                    // Only the last 12000 of the client log are read; a missing log becomes an
-                    // empty string.
-                    var clientLog = SupportBundle.ReadTail(link.Log.Path, 12000) ?? "";
-                    // Service state is optional diagnostics: any failure leaves it null and the
-                    // ticket is still sent.
-                    string servicesState = null; try { servicesState = await Telemetry.Meta(link); } catch { }
-                    diag = SupportReport.Diag(this.Diagnostics(await MoreDiagnostics()), clientLog, servicesState);
-                }
-                var ver = System.Reflection.Assembly.GetEntryAssembly();
-                // Without an entry assembly the version is reported as 0.0.
-                var v = ver != null ? ver.GetName().Version.ToString() : "0.0";
-                try
-                {
-                    // One form, two senders: the buyer's account, or a guest with the contact they typed.
-                    var r = guest
-                        ? await link.Api(new { action = "support_guest", email, app = v, os = "windows", kind, text, diag }, false)
-                        : await link.Api(new { action = "support", token = f.token, app = v, os = "windows", kind, text, diag,
-                            orderID = kind == "payment" ? f.orderID : null }, false);
-                    var who = guest ? email : (AccountPolicy.Text(link.Account, "email") ?? "你的账号邮箱");
-                    object id;
-                    r.TryGetValue("id", out id);
-                    // A failed or missing screenshot must not fail the ticket that carries the text.
-                    long ticket = 0; try { ticket = Convert.ToInt64(id, System.Globalization.CultureInfo.InvariantCulture); } catch { }
-                    // The upload is skipped for a guest, when there are no screenshots, or when no
-                    // ticket id came back; in each case the note about missing screenshots stays
-                    // hidden.
-                    var shotsAttached = guest || shots.Count == 0 || ticket <= 0 || await UploadSupportShots(shots, ticket, f.token);
-                    // Only a real boolean true counts as merged; a missing or non-bool value does
-                    // not.
-                    bool merged = r.TryGetValue("merged", out var mergedV) && mergedV is bool && (bool)mergedV;
-                    d.Close();
-                    // A feedback thread lives on the account; a guest ticket has no thread.
-                    var inAccount = !guest && SupportThreadsOn;
-                    // An account without an email of its own is answered in its feedback threads only.
-                    var reference = inAccount && string.IsNullOrEmpty(AccountPolicy.Text(link.Account, "email"));
-                    var number = !reference
-                        ? "已收到，工单号 #" + id + "。\r\n客服看到后会发邮件回复到 " + who + "，也看看垃圾邮件箱。" + (inAccount ? "回复也会出现在「账号 → 我的反馈」里，要补充情况在那里接着说。" : "要补充情况，再提交一次并写上这个工单号。")
-                        : "已收到，工单号 #" + id + "。\r\n客服的回复会出现在「账号 → 我的反馈」里，要补充情况在那里接着说。";
-                    // The confirmation is shown over the window that opened the form, because this
-                    // dialog is already closed.
-                    MessageBox.Show(f.owner ?? this, (merged ? SupportCopy.Merged(ticket) + "\r\n" : "")
-                        + number
-                        + (shotsAttached ? "" : "\r\n截图没能全部附上，工单已经收到，可以在「我的反馈」里补充说明。"),
-                        "提交工单", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-                catch (ServerError er)
-                {
-                    send.Enabled = true; send.Text = "提交";
-                    MessageBox.Show(d, SupportReport.Failure(er.Name, guest), d.Text);
-                }
-                catch
-                {
-                    send.Enabled = true; send.Text = "提交";
-                    MessageBox.Show(d, SupportReport.Failure(null, false), d.Text);
-                }
-            };
-            d.ShowDialog(f.owner ?? this);
-        }
     }
 }

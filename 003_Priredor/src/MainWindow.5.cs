@@ -142,7 +142,7 @@ namespace Priredor
         // on the list already here and the log says so.
         private Task RefreshLinesBriefly()
         {
-            return LinePickFlow.Briefly(link.LoadLines(block: false), 3000,
+            return LinePickFlow.Briefly(link.LoadLines(false), 3000,
                 () => link.Log.Append("lines", "refresh before a pick took over 3s; judged on the list on hand"));
         }
 
@@ -254,7 +254,7 @@ namespace Priredor
             }
             // Posted through BeginInvoke so the connect flow, which may show its own dialogs,
             // starts only after this dialog is fully closed.
-            if (ok) BeginInvoke(new Action(async () => { if (await link.EstablishCaptionUse()) await ToggleConnection(); }));
+            if (ok) BeginInvoke(new Action(async () => { if (await link.EstablishCaptionUse()) await ConnectOrDisconnectAsync(); }));
         }
 
         private bool ConfirmLineChange(string from, string to)
@@ -464,20 +464,6 @@ namespace Priredor
             }
         }
 
-        // Checks each hooked program that is running against the account's limits.
-        private async Task GuardTick()
-        {
-            for (int i = 0; i < link.HookedPrograms.Length; i++)
-            {
-                string app = link.HookedPrograms[i];
-                // Reading MainModule throws for some processes, such as elevated or other-bitness
-                // ones. Those are treated as not this program.
-                if (!Process.GetProcessesByName(Path.GetFileNameWithoutExtension(app))
-                    .Any(p => { try { return string.Equals(p.MainModule.FileName, app, StringComparison.OrdinalIgnoreCase); } catch { return false; } }))
-                    continue;
-                (await AppLimits.Refuse(link.Account, link.Prefs.Line, app, this)).ToString();
-            }
-        }
 
         // Asks what to do about other proxy tools found running: "pause",
         // "clean", or null when the person puts it off.
@@ -528,147 +514,6 @@ namespace Priredor
             }
             catch { }
             return hold;
-        }
-
-        private async Task ToggleConnection(bool byKey = false)
-        {
-            // A button that cannot act is greyed by the render, but state can
-            // change after that render (web sign-out mid-await, a keyboard
-            // repeat) — this guard is what enforces the disabled button.
-            if (!link.Connecting && !link.Connected && !link.Reconnecting
-                && (link.Account == null || AccountPolicy.EntitlementFault(link.Account) != null))
-            {
-                link.Detail = AccountPolicy.EntitlementFault(link.Account) ?? "账户信息不完整";
-                Render();
-                return;
-            }
-            if (!link.Connecting && !link.Connected && !link.Reconnecting && link.Account != null)
-            {
-                // The terms are asked at the moment a session is about to run.
-                if (!await link.EstablishCaptionUse()) return;
-
-                bool on = false;
-                // A failed decision returns without a message, so the next click tries again.
-                CaptionAudioGate.Decision cd = TLog.Guard("connect: caption use decision",
-                    delegate { on = link.CaptionOdds; });
-                if (cd.Problem != null) return;                     // couldn't decide this time; try again shortly
-                if (on)
-                {
-                    await Flash("无法连接：发现疑似字幕识别的本地进程");
-                    link.Log.Append("connect", "blocked: caption-class audio capture process seen");
-                    return;
-                }
-            }
-            // The device page takes the click unless it came from a key and keys are allowed to
-            // connect.
-            if (!link.Connecting && !link.Connected && !link.Reconnecting
-                && (!byKey || !CapabilityRules.KeyConnects) && link.AnotherDevicePage != null)
-            {
-                // The buttons do nothing until the person has chosen on the page.
-                link.ObtainDevices();
-                // Cursor -1 means nothing is selected on the device page while it is shown.
-                link.Cursor = -1;
-                picking = false;
-                SavePrefs();
-                Render();
-                await ShowDevicePicker(AccountPolicy.DevicePage(link.AnotherDevicePage));
-                link.Detail = "";
-                Render();
-                return;
-            }
-
-            if (link.Connecting)
-            {
-                // A pending key is dropped along with the attempt, so it cannot restart the
-                // connect.
-                keyPending = null;
-                link.Cancel();
-                link.Detail = "";
-                Render();
-            }
-            else if (link.Connected || link.Reconnecting)
-            {
-                // While the traffic is not being held, the stop says so instead
-                // of doing nothing.
-                string held = Stable.GuardNote(link.Guard, System.Threading.Thread.VolatileRead(ref link.GuardOnClaude) != 0);
-                if (held != null)
-                {
-                    await Flash(held);
-                    return;
-                }
-                link.Detail = link.Connected ? "正在断开…" : "正在关闭…";
-                Render();
-                bool ok;
-                using (var bar = link.GateBusy())
-                {
-                    try
-                    {
-                        ok = link.Reconnecting ? await link.StopReconnecting() : await link.Disconnect();
-                    }
-                    finally { bar.ClearDetail = link.Connected ? "正在断开…" : "正在关闭…"; }
-                }
-                link.Detail = "";
-                if (ok)
-                {
-                    // Guard and exit facts are reset only on a confirmed stop. On failure the
-                    // status is reloaded so the button shows what is really running.
-                    link.GuardOnClaude = 0;
-                    link.GuardAssessed = DateTime.MinValue;
-                    link.Assurance = null;
-                    link.ConnectedExit = null;
-                    await link.LoadStatus();
-                    Render();
-                }
-                else
-                {
-                    await link.LoadStatus();
-                    Render();
-                }
-            }
-            else
-            {
-                // The caption check runs again here because the terms dialog above can take any
-                // length of time. A state that cannot be decided stops quietly, like the first
-                // check.
-                bool llm = false;
-                CaptionAudioGate.Decision cd = TLog.Guard("caption audio post-arm check",
-                    delegate { llm = link.CaptionOdds; });
-                if (cd.Problem != null) return;
-                if (llm)
-                {
-                    await Flash("无法连接：发现疑似字幕识别的本地进程");
-                    link.Log.Append("connect", "blocked: caption-class audio capture process seen");
-                    return;
-                }
-
-                ServerLine line = ServerLines.Find(link.Lines, link.Prefs.Line);
-                // The list is refreshed from the server when standing is not yet known, the app
-                // record is fresh, or a key is entered. Otherwise the list on hand is used.
-                if (line == null
-                    || (await link.AllowedLines(!link.StandingObtained || link.FreshAppRecord()
-                        || !string.IsNullOrEmpty(link.Prefs.KeyText))
-                    ).Count(l => l.Id == line.Id) == 0)
-                {
-                    await Flash("账户或当前线路不可用，请稍后再试");
-                    return;
-                }
-
-                // The wire is cleared before the free-tier check. A failure stops here, and Render
-                // shows its reason.
-                Tuple<bool, string> cleared = await link.CleanWireBeforeSession();
-                if (cleared.Item2 != null) { Render(); return; }
-                FreeTier tier = FreeTierSize.Detect(link.Account);
-                if (tier != null && FreeTierLine.Risky(tier, line)
-                    && await link.MoveToFreeLine(tier, () => MoveToFreeLine(tier)) != Connection.TierStep.Proceed) return;
-            }
-        }
-
-        // Opens the plans page.
-        private async Task Renew()
-        {
-            keyPending = null;
-            link.Log.Append("renew", "account home");
-            ShowPlans(true, null);
         }
     }
 }

@@ -127,7 +127,7 @@ namespace Priredor
 	                    // A result starting with this phrase means every session already exists in
 	                    // the target. The dialog closes with that result; any other result stays
 	                    // in the dialog as a message and the button is enabled again.
-	                    if (r.StartsWith("全都已经在")) { d.Close(); Present(new LineRow("带对话到别的号", r, null, null)); return; }
+	                    if (r.StartsWith("全都已经在")) { d.Close(); MessageBox.Show(this, r, "带对话到别的号"); return; }
 	                    // A full stop is added only when missing so the restart advice reads as a
 	                    // separate sentence.
 	                    if (!r.EndsWith("。")) r += "。";
@@ -159,7 +159,7 @@ namespace Priredor
 	
 	        private void BeginUpdateCheck()
 	        {
-	            try { BeginInvoke((Action)(() => CheckUpdateNow())); } catch { }
+	            try { BeginInvoke((Action)(() => CheckForUpdate(true))); } catch { }
 	        }
 
 	        private void OfferRepairFromApi(string code)
@@ -169,7 +169,7 @@ namespace Priredor
 
 	        private Task ConfirmDisconnect()
 	        {
-	            return ToggleConnection(false);
+	            return ConnectOrDisconnectAsync(false);
 	        }
 
 	        private Task<bool> ConfirmPin()
@@ -201,7 +201,7 @@ namespace Priredor
 	            RepairNetwork();
 	        }
 
-	        private void TrayUpdate_(object s, EventArgs e) { CheckUpdateNow(); }
+	        private void TrayUpdate_(object s, EventArgs e) { CheckForUpdate(true); }
 
 	        private void TraySupport_(object s, EventArgs e)
 	        {
@@ -419,7 +419,7 @@ namespace Priredor
 	            await LoadSupportThreads();
 	        }
 
-	        private async Task<bool> LoadSupportThreads()
+	        private async Task<bool> ReadSupportThreads()
 	        {
 	            // The supportReading guard stops overlapping reads; the finally block below always
 	            // clears it, even when the request throws.

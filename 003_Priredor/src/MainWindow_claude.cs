@@ -362,122 +362,6 @@ namespace Priredor
             }
         }); }
 
-        /// <summary>
-        /// A switch you asked for previously: wait until Claude is idle, then
-        /// perform the switch.
-        /// </summary>
-        private async Task WaitThenSwitch(string id, bool web, ClaudeProgress p,
-            List<string> first)
-        {
-            claudeNote = "";
-            for (;;)
-            {
-                // The wait belongs to progress p. Once another progress replaces it, or it is
-                // hidden, the loop ends and no switch happens.
-                if (claudeProgress != p) break;
-                await Task.Run(async () =>
-                {
-                    var seen = new Dictionary<string, string>();
-                    for (;;)
-                    {
-                        await Task.Delay(1000);
-                        if (claudeProgress != p) return;
-                        try
-                        {
-                            // The wait ends once the desktop app isn't running or reports Idle.
-                            // Any exception in a round is swallowed, and polling continues.
-                            if (!claude.Desktop.IsRunning()) break;
-                            SessionActivity.Liveness busy = claude.Liveness();
-                            if (busy == SessionActivity.Liveness.Idle) break;
-                            if (busy == SessionActivity.Liveness.Unknown)
-                            {
-                                List<string> names;
-                                List<string> none;
-                                claude.LookedAt(out names, out none);
-                                // The state is unknown, no names were seen, and some conversations
-                                // were seen without names. If that same text is already the shown
-                                // one, the round is skipped without recomputing.
-                                if (names.Count == 0 && none.Count > 0)
-                                {
-                                    string shown = "还在写的那一下没能看见（运行着的对话："
-                                        + string.Join("、", none) + "）";
-                                    if (!ReferenceEquals(seen, null)
-                                        && seen.ContainsKey("") && seen[""] == shown) continue;
-                                }
-                            }
-                            List<string> detail;
-                            SessionActivity.Liveness one;
-                            string worked = claude.TheWorkIn(out one, out detail);
-                            List<string> done, working, after;
-                            claude.WorkByState(out done, out working, out after);
-                            string now;
-                            if (worked != null && worked != "")
-                                now = "还在写「" + ClaudeProgress.Short(worked) + "」。"
-                                    + (working != null && working.Count > 1
-                                        ? string.Join("；", working) + "还在跑。" : "");
-                            else if (after != null && after.Count > 0)
-                                now = string.Join("；", after) + "。";
-                            else if (claude.InterruptingAModel())
-                                now = "这一下写到一半 Claude 退不出来，还在敲「权限模式：自动使用」。";
-                            else if (ClaudeActivity.Subagents((int)p.Elapsed.TotalSeconds) != "")
-                                now = "Claude 让自己开了多个分身，其中一个还在干活：" + ClaudeActivity.Subagents((int)p.Elapsed.TotalSeconds) + "。";
-                            else if (busy == SessionActivity.Liveness.Unknown)
-                            {
-                                List<string> ones = claude.OpenConversations();
-                                // A count of one or fewer from the live list falls back to the
-                                // count stored on the progress.
-                                int n = ones.Count > 1 ? ones.Count : p.OpenConversations;
-                                now = n > 1 ? (n == 2 ? "另一段对话还" : n + " 段对话都") + "没停下来。"
-                                    : "现在看不出来 Claude 写到哪儿了。";
-                            }
-                            else now = "还在写：" + ClaudeProgress.Before((int)p.Elapsed.TotalSeconds) + "。";
-                            var prev = seen;
-                            string shownNow = now;
-                            // seen holds at most the single text last shown. The UI is posted to
-                            // only when the text changes, so an unchanged state doesn't re-render
-                            // every second.
-                            bool changed = ReferenceEquals(prev, null)
-                                || !prev.ContainsKey(now) || prev.Count != 1;
-                            if (changed)
-                            {
-                                prev = new Dictionary<string, string>();
-                                prev[now] = now;
-                                seen = prev;
-                                Post(() =>
-                                {
-                                    if (claudeProgress != p) return;
-                                    claudeNote = "现在安全了：" + shownNow;
-                                    p.At(3, shownNow);
-                                    ProgressChanged(p);
-                                    // Pacing text appears only after two minutes of waiting. Its
-                                    // wording depends on whether the progress's remaining time has
-                                    // run out.
-                                    if (p.Elapsed.TotalMinutes >= 2)
-                                        p.Pacing = "它正围在这里，一停下就切。"
-                                            + (p.Remaining.TotalSeconds <= 0
-                                                ? "头一会儿没停，再给一分钟，它还不停就替它退。"
-                                                : "再等一分钟它还不停，就替它退。");
-                                    else p.Pacing = "";
-                                });
-                            }
-                        }
-                        catch { }
-                    }
-                });
-                string name = "";
-                Post(() =>
-                {
-                    if (claudeProgress != p) return;
-                    name = claudeProgress.NowTitle;
-                    claudeNote = name.Length > 0 ? "现在安全了：" + name + "。" : "现在安全了，这就换。";
-                    ShowProgress(claudeProgress);
-                });
-                break;
-            }
-            // The switch runs only if p is still the shown progress. A cancel while waiting leaves
-            // nothing to do.
-            if (claudeProgress == p) await SwitchClaude(id, web, p);
-        }
 
         /// <summary>
         /// The switch was already asked for, and what is running has just been
@@ -924,7 +808,7 @@ namespace Priredor
         /// <summary>True when the login is grounded on the selected line.</summary>
         private async Task<bool> ConnectLine(string id)
         {
-            string cur = link.Session == null ? null : link.Session.Line;
+            string cur = link.Session == null ? null : link.Prefs.Line;
             // Already on that line means there is nothing to confirm or connect.
             if (cur != null && cur == id) return true;
             if (!ConfirmLeaveLine()) return false;
@@ -984,7 +868,7 @@ namespace Priredor
         private async Task TakeOverClaude(string id)
         {
             // An open line picker is closed first, so it can't act on the account being replaced.
-            ClaudeLinePicker pick = claudePick;
+            var pick = claudePick;
             claudePick = null;
             if (pick != null) pick.Close();
             claudeChecks.Clear();
@@ -1074,7 +958,7 @@ namespace Priredor
             bool carried = claude.LoginLine != null
                 && claude.LoginLine.Phase == ClaudeSwitchRule.Phase.LoggedOutSelected
                 && claude.List.Current == id
-                && link.Session != null && link.Session.Line != link.Prefs.Line
+                && link.Session != null && account.Line != link.Prefs.Line
                 && ClaudeSwitchRule.MayLoginCarry088(
                     !claude.Desktop.Installed, LineFeatures.AccountId(account.Email));
 
