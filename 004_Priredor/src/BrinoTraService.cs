@@ -141,7 +141,9 @@ namespace Priredor
                 {
                     WindowsTunnelRuntime.VerifyProtectedPath(entriesFile);
                     var cache = json.Deserialize<Dictionary<string, string>>(File.ReadAllText(entriesFile));
-                    var cached = SignedEntries.Parse(cache["payload"], cache["signature"], DateTime.UtcNow, "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==");
+                    string payload2, signature2;
+                    cache.TryGetValue("payload2", out payload2); cache.TryGetValue("signature2", out signature2);
+                    var cached = SignedEntries.ParsePair(cache["payload"], cache["signature"], payload2, signature2, DateTime.UtcNow, "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==");
                     if (cached != null) SignedEntries.Adopt(cached);
                 }
             }
@@ -149,7 +151,7 @@ namespace Priredor
             {
             }
             engine.SaveNodes = (p, g) => SaveSigned(nodesFile, p, g);
-            engine.SaveEntries = (p, g) => SaveSigned(entriesFile, p, g);
+            engine.SaveEntries = (p, g, p2, g2) => SaveSigned(entriesFile, p, g, p2, g2);
             ServiceLog.Share();
             OwnAdapters.CleanLater(60000);
             DateTime? held = null;
@@ -345,11 +347,14 @@ namespace Priredor
         }
 
         // 缓存文件和 owner.json 一样的规矩：私有权限、写穿到盘
-        private void SaveSigned(string path, string payload, string signature)
+        private void SaveSigned(string path, string payload, string signature, string payload2 = null, string signature2 = null)
         {
             string temp = path + ".new";
             if (File.Exists(temp)) File.Delete(temp);
-            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(new Dictionary<string, string> { { "payload", payload }, { "signature", signature } }));
+            var saved = new Dictionary<string, string> { { "payload", payload }, { "signature", signature } };
+            // The v2 pair is kept beside v1 when the entries came from it.
+            if (payload2 != null) { saved["payload2"] = payload2; saved["signature2"] = signature2; }
+            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(saved));
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.WriteThrough, WindowsTunnelRuntime.PrivateFileAcl()))
             {
                 stream.Write(bytes, 0, bytes.Length);

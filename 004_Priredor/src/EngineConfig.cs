@@ -185,7 +185,7 @@ namespace Priredor {
       return port;
     }
 
-    public static string Build(ConnectPlan p, Transport transport, Host h) { return Build(p, transport, h, null); }
+    public static string Build(ConnectPlan p, Transport transport, Host h) { return Build(p, transport, h, (Transport?)null); }
     public static string Build(ConnectPlan p, Transport transport, Host h, Transport? alt) { return Build(p, transport, h, alt, null); }
     public static string Build(ConnectPlan p, Transport transport, Host h, Alternate[] alternates) { return Build(p, transport, h, null, alternates); }
 

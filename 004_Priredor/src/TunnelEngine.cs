@@ -108,6 +108,9 @@ namespace Priredor {
             try { return owner != null ? busy : work(); } finally { Monitor.Exit(gate); }
         }
 
+        /// <summary>The work's result while idle, null while a session holds or the gate is busy.</summary>
+        public T WhenIdle<T>(Func<T> work) where T : class { return WhenIdle(work, null); }
+
         // Answers at once and without the gate: Handle() holds it while inside Protect()+Start().
         public VpnReply Cancel(Caller caller) {
             if (caller == null || string.IsNullOrEmpty(caller.Sid) || !caller.Interactive) throw new ArgumentException("unauthorized_caller");

@@ -456,19 +456,4 @@ public static class Hop {
     }
 }
 
-public sealed class WfpFilterSpec {
-    public Guid Key;
-    public string Name;
-    public bool V6, Permit;
-    public ulong Weight;
-    public string AppPath;
-    public string LocalAddress;
-    public string RemoteAddress;
-    public bool Loopback, Dhcp;
-    public string LocalPrefix;
-    public string RemotePrefix;
-    public int UdpPort;
-    public int RemotePort;
-    public string RemoteRange;
-}
 }
