@@ -155,3 +155,116 @@ int FwpmSubLayerDeleteByKey0(void *e, const GUID *k) { return del(e, "sublayer",
 int FwpmProviderGetByKey0(void *e, const GUID *k, void **o) { return get(e, "provider", k, o, (int)0x80320005); }
 int FwpmProviderDeleteByKey0(void *e, const GUID *k) { return del(e, "provider", k, (int)0x80320005); }
 void FwpmFreeMemory0(void **p) { if (p && *p) { free(*p); *p = NULL; } }
+
+/* ---- BrinoTra, the service: more of fwpuclnt, and kernel32 and wtsapi32 ---- */
+#include <time.h>
+#include <unistd.h>
+
+static int add(void *engine, const char *kind, const GUID *key) {
+    Engine *e = engine;
+    if (!e->in_tx) load(e);
+    if (find(e, kind, key) >= 0) return (int)0x80320009; /* FWP_E_ALREADY_EXISTS */
+    if (e->n >= MAX_OBJ) return (int)0x8007000E;
+    snprintf(e->objs[e->n].kind, sizeof e->objs[e->n].kind, "%s", kind);
+    guid_text(key, e->objs[e->n].guid);
+    e->n++;
+    return e->in_tx ? 0 : save(e);
+}
+
+/* The key is the first member of FWPM_PROVIDER0, FWPM_SUBLAYER0 and FWPM_FILTER0. */
+int FwpmProviderAdd0(void *e, const GUID *provider, void *sd) { return add(e, "provider", provider); }
+int FwpmSubLayerAdd0(void *e, const GUID *sublayer, void *sd) { return add(e, "sublayer", sublayer); }
+int FwpmFilterAdd0(void *e, const GUID *filter, void *sd, uint64_t *id) {
+    static uint64_t next = 70000;
+    if (id) *id = ++next;
+    return add(e, "filter", filter);
+}
+
+/* The application id of a program: its path, as a byte blob; the file must exist. */
+typedef struct { uint32_t size; uint8_t *data; } Blob;
+int FwpmGetAppIdFromFileName0(const uint16_t *file, Blob **id) {
+    char path[1024];
+    struct stat st;
+    size_t i = 0;
+    for (; file[i] && i + 1 < sizeof path; i++) path[i] = file[i] < 128 ? (char)file[i] : '_';
+    path[i] = 0;
+    if (stat(path, &st) != 0) { *id = NULL; return (int)0x80070002; }
+    Blob *b = calloc(1, sizeof *b + 2 * (i + 1));
+    b->size = (uint32_t)(2 * (i + 1));
+    b->data = (uint8_t *)(b + 1);
+    memcpy(b->data, file, b->size);
+    *id = b;
+    return 0;
+}
+
+/* Awake time in 100 ns units: CLOCK_MONOTONIC does not count a suspend. */
+int QueryUnbiasedInterruptTime(uint64_t *t) {
+    struct timespec ts;
+    if (clock_gettime(CLOCK_MONOTONIC, &ts) != 0) return 0;
+    *t = (uint64_t)ts.tv_sec * 10000000u + (uint64_t)ts.tv_nsec / 100u;
+    return 1;
+}
+
+/* A named pipe handle names its pipe: the NamedPipeServerStream stand-in serves that name with
+ * Mono's own pipes. The handle is a real descriptor (of /dev/null), so whoever releases it
+ * closes something of its own. */
+#include <fcntl.h>
+#define MAX_PIPES 1024
+static uint16_t *pipe_names[MAX_PIPES];
+intptr_t CreateNamedPipe(const uint16_t *name, uint32_t open_mode, uint32_t pipe_mode, uint32_t max_instances,
+    uint32_t out_size, uint32_t in_size, uint32_t timeout, void *security) {
+    size_t n = 0;
+    if (!name) { errno = 123; return -1; }
+    int fd = open("/dev/null", O_RDONLY | O_CLOEXEC);
+    if (fd < 0 || fd >= MAX_PIPES) { if (fd >= 0) close(fd); errno = 231; return -1; }
+    while (name[n]) n++;
+    free(pipe_names[fd]);
+    pipe_names[fd] = calloc(n + 1, sizeof(uint16_t));
+    memcpy(pipe_names[fd], name, n * sizeof(uint16_t));
+    return fd;
+}
+intptr_t CreateNamedPipeW(const uint16_t *name, uint32_t a, uint32_t b, uint32_t c, uint32_t d, uint32_t e, uint32_t f, void *g) {
+    return CreateNamedPipe(name, a, b, c, d, e, f, g);
+}
+int WinStubPipeName(intptr_t handle, uint16_t *out, int size) {
+    if (handle < 0 || handle >= MAX_PIPES || !pipe_names[handle] || size < 1) return 1;
+    int k = 0;
+    for (; pipe_names[handle][k] && k + 1 < size; k++) out[k] = pipe_names[handle][k];
+    out[k] = 0;
+    return 0;
+}
+
+/* Every local client sits in the console session, 1. */
+int GetNamedPipeClientSessionId(intptr_t pipe, uint32_t *session) { *session = 1; return 1; }
+uint32_t WTSGetActiveConsoleSessionId(void) { return 1; }
+int CloseHandle(void *h) { return 1; }
+
+/* No user token can be had: the apps count as running and are not launched. */
+int WTSQueryUserToken(uint32_t session, void **token) { *token = NULL; errno = 1008; return 0; }
+
+static void put_utf8(FILE *f, const uint16_t *w, int n) {
+    for (int i = 0; i < n && w[i]; i++) {
+        unsigned c = w[i];
+        if (c < 0x80) fputc((int)c, f);
+        else if (c < 0x800) { fputc(0xC0 | (c >> 6), f); fputc(0x80 | (c & 0x3F), f); }
+        else { fputc(0xE0 | (c >> 12), f); fputc(0x80 | ((c >> 6) & 0x3F), f); fputc(0x80 | (c & 0x3F), f); }
+    }
+}
+
+/* A message box on the console: a line in <WINSTATE>/messages. */
+int WTSSendMessage(void *server, uint32_t session, const uint16_t *title, int title_len, const uint16_t *text, int text_len,
+    uint32_t style, uint32_t timeout, uint32_t *response, int wait) {
+    char path[1024];
+    FILE *f = fopen(state(path, sizeof path, "messages"), "a");
+    if (!f) return 0;
+    put_utf8(f, title, title_len / 2);
+    fputs(": ", f);
+    put_utf8(f, text, text_len / 2);
+    fputc('\n', f);
+    fclose(f);
+    if (response) *response = 32000; /* IDTIMEOUT */
+    return 1;
+}
+int WTSSendMessageW(void *s, uint32_t n, const uint16_t *t, int tl, const uint16_t *x, int xl, uint32_t st, uint32_t to, uint32_t *r, int w) {
+    return WTSSendMessage(s, n, t, tl, x, xl, st, to, r, w);
+}

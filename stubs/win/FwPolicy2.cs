@@ -15,10 +15,23 @@ namespace ObviVex {
     }
 }
 
+// The same for the service's code in namespace Priredor, which also creates rules (HNetCfg.FWRule).
+namespace Priredor {
+    static class Type {
+        public static System.Type GetTypeFromProgID(string progID, bool throwOnError) =>
+            progID == "HNetCfg.FWRule" ? typeof(WinStand.FwRule) : ObviVex.Type.GetTypeFromProgID(progID, throwOnError);
+    }
+}
+
 namespace WinStand {
     public sealed class FwRule {
         public string Grouping { get; set; }
         public string Name { get; set; }
+        // Kept in memory only: the rules file holds group and name.
+        public string ApplicationName { get; set; }
+        public int Direction { get; set; }
+        public int Action { get; set; }
+        public bool Enabled { get; set; }
     }
 
     public sealed class FwRules : IEnumerable {
@@ -29,6 +42,10 @@ namespace WinStand {
             : new List<FwRule>();
         public IEnumerator GetEnumerator() => Read().GetEnumerator();
         public int Count => Read().Count;
+        public void Add(FwRule rule) {
+            Directory.CreateDirectory(Path.GetDirectoryName(File));
+            System.IO.File.AppendAllText(File, rule.Grouping + "\t" + rule.Name + "\n");
+        }
         public void Remove(string name) =>
             System.IO.File.WriteAllLines(File, Read().Where(r => r.Name != name).Select(r => r.Grouping + "\t" + r.Name));
     }

@@ -83,7 +83,14 @@ namespace System.ServiceProcess {
             Directory.CreateDirectory(dir);
             var lockFile = Path.Combine(dir, ServiceName.ToLowerInvariant() + ".lock");
             File.Delete(lockFile);
-            var psi = new ProcessStartInfo("mono-service", "-l:\"" + lockFile + "\" -d:\"" + Path.GetDirectoryName(image) + "\" \"" + image + "\"") { UseShellExecute = false };
+            // mono-service's own script splits paths with spaces ("Program Files"), so its
+            // mono-service.exe (beside Mono's mscorlib) runs directly, in the background with no
+            // console, as the script would run it.
+            var psi = new ProcessStartInfo("sh", "-c 'exec mono \"$SERVICE_HOST\" \"-l:$SERVICE_LOCK\" \"-d:$SERVICE_DIR\" \"$SERVICE_IMAGE\" </dev/null >/dev/null 2>&1 &'") { UseShellExecute = false };
+            psi.EnvironmentVariables["SERVICE_HOST"] = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+            psi.EnvironmentVariables["SERVICE_LOCK"] = lockFile;
+            psi.EnvironmentVariables["SERVICE_DIR"] = Path.GetDirectoryName(image);
+            psi.EnvironmentVariables["SERVICE_IMAGE"] = image;
             using (var p = Process.Start(psi)) p.WaitForExit(10000);
             // mono-service writes the pid of the running service into its lock file.
             for (int i = 0; i < 100 && !File.Exists(lockFile); i++) Threading.Thread.Sleep(100);
