@@ -51,8 +51,7 @@ namespace Priredor {
             var line = Approved().FirstOrDefault(l => l.Endpoint == s.endpoint);
             if (line == null) throw new ArgumentException("invalid_line");
             if ((s.tls_name != null && s.tls_name != line.TLSName) || (s.carrier_path != null && s.carrier_path != line.CarrierPath)
-                || (s.dns != null && s.dns != line.Dns) || (s.expected_exit_ipv4 != null && !PublicIPv4(s.expected_exit_ipv4))
-                || !TunnelKey.Valid(s.server_public_key) || !Address(s.address, line.Prefix)) throw new ArgumentException("invalid_tunnel_settings");
+                || (s.dns != null && s.dns != line.Dns) || !TunnelKey.Valid(s.server_public_key) || !Address(s.address, line.Prefix)) throw new ArgumentException("invalid_tunnel_settings");
             return line;
         }
 

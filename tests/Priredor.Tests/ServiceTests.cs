@@ -47,8 +47,9 @@ namespace Priredor.Tests {
         }
 
         public static string Lease(int seconds) => DateTime.UtcNow.AddSeconds(seconds).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
-        public Dictionary<string, object> Connect() => Ask("{\"op\":\"connect\",\"private_key\":\"" + Key + "\",\"settings\":{\"address\":\"10.8.0.2/32\",\"dns\":\"10.8.0.1\","
-            + "\"server_public_key\":\"" + Key + "\",\"endpoint\":\"" + Line + "\",\"carrier_path\":\"/carrier\",\"tls_name\":\"jp.nodes.example\",\"expires_at\":\"" + Lease(120) + "\"},"
+        public Dictionary<string, object> Connect(string op = "connect", int lease = 120, string session = null) => Ask("{\"op\":\"" + op + "\"," + (session == null ? "" : "\"session_id\":\"" + session + "\",") + "\"private_key\":\"" + Key + "\",\"settings\":{\"address\":\"10.8.0.2/32\",\"dns\":\"10.8.0.1\","
+            + "\"server_public_key\":\"" + Key + "\",\"endpoint\":\"" + Line + "\",\"carrier_path\":\"/carrier\",\"tls_name\":\"jp.nodes.example\",\"expires_at\":\"" + Lease(lease) + "\","
+            + "\"expected_exit_ipv4\":\"" + Line.Split(':')[0] + "\"},"
             + "\"routing\":{\"mode\":\"ai\",\"apps\":[],\"ai_domains\":[\"claude.ai\"]}}");
 
         public string Wfp => File.Exists(Run.State("wfp")) ? File.ReadAllText(Run.State("wfp")) : "";
@@ -87,6 +88,9 @@ namespace Priredor.Tests {
                 Assert.Equal("connecting", reply["state"]);
                 Assert.Equal(true, reply["protection_active"]);
                 Assert.Equal("carrier", reply["transport"]);
+                // The exit probe went through the engine, which answered with the line's exit.
+                Assert.Equal("verified", reply["probe_note"]);
+                Assert.Equal(true, reply["handshake_verified"]);
                 Assert.Matches("^[0-9a-f]{32}$", (string)reply["session_id"]);
                 // WFP: the product's provider, sublayer, permits and the block-all filters (v4 key 261, v6 key 265).
                 Assert.Contains("provider " + Product + "b01", s.Wfp);
@@ -160,6 +164,59 @@ namespace Priredor.Tests {
                 Assert.Equal("ok", reply["trial"]);
                 Assert.Equal(false, reply["leftover_rules"]);
                 Assert.Equal(2, reply["start_type"]);
+            }
+        }
+
+        [Fact]
+        public void Set_timezone_goes_through_tzutil_and_the_zone_comes_back_on_disconnect() {
+            using (var s = new Service()) {
+                var session = (string)s.Connect()["session_id"];
+                Assert.Equal(true, s.Ask("{\"op\":\"set_timezone\",\"session_id\":\"" + session + "\",\"zone\":\"Asia/Tokyo\"}")["ok"]);
+                Assert.Equal("Tokyo Standard Time", File.ReadAllText(s.Run.State("timezone")));
+                Assert.Equal("invalid_zone", s.Ask("{\"op\":\"set_timezone\",\"session_id\":\"" + session + "\",\"zone\":\"Mars/Olympus\"}")["error"]);
+                s.Ask("{\"op\":\"disconnect\",\"session_id\":\"" + session + "\"}");
+                Assert.Equal("UTC", File.ReadAllText(s.Run.State("timezone")));
+            }
+        }
+
+        [Fact]
+        public void Update_hold_arms_the_failsafe_task_and_update_release_removes_it() {
+            using (var s = new Service()) {
+                var session = (string)s.Connect()["session_id"];
+                var task = s.Run.State("tasks/Priredor/UpdateFailsafe.xml");
+                s.Ask("{\"op\":\"update_hold\",\"session_id\":\"" + session + "\"}");
+                Assert.Contains("--update-failsafe", File.ReadAllText(task, Encoding.Unicode));
+                Assert.True(File.Exists(Path.Combine(s.Dir, "Runtime", "update.json")));
+                s.Ask("{\"op\":\"update_release\",\"session_id\":\"" + session + "\"}");
+                Assert.False(File.Exists(task));
+                Assert.False(File.Exists(Path.Combine(s.Dir, "Runtime", "update.json")));
+            }
+        }
+
+        [Fact]
+        public void A_session_comes_back_protected_after_a_restart_and_reconnects() {
+            using (var s = new Service()) {
+                var session = (string)s.Connect()["session_id"];
+                Assert.Equal(0, s.Run.Sc("stop BrinoTra").Code);
+                for (int i = 0; i < 100 && s.Running("BrinoTra.exe"); i++) Thread.Sleep(100);
+                Assert.Contains("filter " + Product + "105", s.Wfp);
+                Assert.Equal(0, s.Run.Sc("start BrinoTra").Code);
+                var restored = s.Ask("{\"op\":\"status\"}");
+                Assert.Equal("protected_fault", restored["state"]);
+                Assert.Equal(true, restored["protection_active"]);
+                Assert.Equal("connecting", s.Connect("reconnect", 120, session)["state"]);
+            }
+        }
+
+        [Fact]
+        public void A_lapsed_lease_closes_the_tunnel_and_keeps_the_protection() {
+            using (var s = new Service()) {
+                s.Connect("connect", 10);   // clamped to 30 s
+                Thread.Sleep(32000);
+                var reply = s.Ask("{\"op\":\"status\"}");
+                Assert.Equal("lease_expired", reply["state"]);
+                Assert.Equal(true, reply["protection_active"]);
+                Assert.False(s.Running("sing-box.exe"));
             }
         }
 
