@@ -53,8 +53,9 @@ namespace Priredor {
                             stream.Flush(true);
                         }
                         // Applied again after writing because an existing file keeps its old ACL
-                        // when it is truncated.
-                        File.SetAccessControl(path, WindowsTunnelRuntime.PrivateFileAcl());
+                        // when it is truncated. Where files carry no ACL (Mono off Windows) the
+                        // file stays as created.
+                        try { File.SetAccessControl(path, WindowsTunnelRuntime.PrivateFileAcl()); } catch (PlatformNotSupportedException) { }
                     };
                     return cleaner;
                 }

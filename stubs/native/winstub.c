@@ -268,3 +268,23 @@ int WTSSendMessage(void *server, uint32_t session, const uint16_t *title, int ti
 int WTSSendMessageW(void *s, uint32_t n, const uint16_t *t, int tl, const uint16_t *x, int xl, uint32_t st, uint32_t to, uint32_t *r, int w) {
     return WTSSendMessage(s, n, t, tl, x, xl, st, to, r, w);
 }
+
+/* A process handle is its pid (+1, so that pid 0 is no null handle); the image is /proc/<pid>/exe. */
+void *OpenProcess(uint32_t access, int inherit, int pid) {
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%d", pid);
+    struct stat st;
+    if (pid <= 0 || stat(path, &st) != 0) { errno = 87; return NULL; }
+    return (void *)(intptr_t)(pid + 1);
+}
+int QueryFullProcessImageName(void *process, uint32_t flags, uint16_t *name, uint32_t *size) {
+    char link[64], target[1024];
+    snprintf(link, sizeof link, "/proc/%d/exe", (int)(intptr_t)process - 1);
+    ssize_t n = readlink(link, target, sizeof target - 1);
+    if (n < 0 || (uint32_t)n >= *size) { errno = n < 0 ? 5 : 122; return 0; }
+    for (ssize_t i = 0; i < n; i++) name[i] = (unsigned char)target[i];
+    name[n] = 0;
+    *size = (uint32_t)n;
+    return 1;
+}
+int QueryFullProcessImageNameW(void *p, uint32_t f, uint16_t *n, uint32_t *s) { return QueryFullProcessImageName(p, f, n, s); }

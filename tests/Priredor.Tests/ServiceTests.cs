@@ -221,6 +221,19 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void An_engine_that_exits_keeps_the_protection_and_diagnose_tells_why() {
+            using (var s = new Service()) {
+                File.Delete(Path.Combine(s.Dir, "geosite-cn.srs"));
+                Assert.Equal("connect_failed_start_tun_not_ready_exited", s.Connect()["error"]);
+                Assert.Equal("transport_failed", s.Ask("{\"op\":\"status\"}")["state"]);
+                Assert.Contains("filter " + Product + "105", s.Wfp);
+                var log = (string)s.Ask("{\"op\":\"diagnose\"}")["log"];
+                Assert.Contains("上次虚拟网卡没建起来：tun_not_ready_exited", log);
+                Assert.Contains("geosite-cn.srs", log);
+            }
+        }
+
+        [Fact]
         public void Remove_protection_clears_what_connect_put_up() {
             using (var s = new Service()) {
                 s.Connect();
