@@ -224,13 +224,14 @@ namespace Priredor {
             }
             // The adapter must come up with the tunnel address before anything is probed.
             var until = DateTime.UtcNow.AddSeconds(TransportPlan.AdapterSeconds);
+            var started = engine;
             while (!Ready(name)) {
                 if (cancelled) throw new InvalidOperationException("cancelled");
-                if (engine.HasExited || DateTime.UtcNow > until) {
-                    engine.WaitForExit(1000);
+                if (started.HasExited || DateTime.UtcNow > until) {
+                    started.WaitForExit(1000);
                     string stderr; lock (engineErrors) stderr = engineErrors.ToString();
                     bool logEmpty = !File.Exists(log) || new FileInfo(log).Length == 0;
-                    var code = EngineExit.Code(engine.HasExited, stderr, logEmpty);
+                    var code = EngineExit.Code(started.HasExited, stderr, logEmpty);
                     var clean = EngineExit.Clean(stderr + (logEmpty ? "" : "\n" + ReadShared(log)));
                     SaveExit(code + "\n" + EngineExit.Reason(clean) + "\n" + clean);
                     throw new InvalidOperationException(code);

@@ -35,6 +35,7 @@ namespace Priredor.Tests {
             Run.Env["PRIREDOR_PROBE_URL"] = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/cdn-cgi/trace";
             probe.Stop();
             Run.Env["PRIREDOR_LINES"] = Line;
+            Run.Env["PRIREDOR_REPORT_URL"] = "http://127.0.0.1:1/steps";   // nobody there: reports wait in the queue
             Assert.Equal(0, Run.Sc("create BrinoTra binPath= \"\\\"" + Exe + "\\\"\" start= auto").Code);
             Assert.Equal(0, Run.Sc("start BrinoTra").Code);
             for (int i = 0; i < 200 && !File.Exists(Path.Combine(Run["TMPDIR"], "CoreFxPipe_BrinoTra.v1")); i++) Thread.Sleep(100);
@@ -230,6 +231,18 @@ namespace Priredor.Tests {
                 var log = (string)s.Ask("{\"op\":\"diagnose\"}")["log"];
                 Assert.Contains("上次虚拟网卡没建起来：tun_not_ready_exited", log);
                 Assert.Contains("geosite-cn.srs", log);
+            }
+        }
+
+        [Fact]
+        public void Health_check_finds_the_missing_app_prompts_and_queues_its_report() {
+            using (var s = new Service()) {
+                Thread.Sleep(17000);   // the first check runs 15 s after the start
+                var reply = s.Ask("{\"op\":\"health\"}");
+                Assert.Contains(((System.Collections.IList)reply["issues"]).Cast<Dictionary<string, object>>(), i => (string)i["check"] == "app_files");
+                Assert.Equal(1, reply["pending_count"]);
+                Assert.Contains("\"source\":\"service\"", (string)((System.Collections.IList)reply["pending"])[0]);
+                Assert.StartsWith("lanrera: ", File.ReadAllText(s.Run.State("messages")));
             }
         }
 
