@@ -69,6 +69,9 @@ namespace Priredor.Tests {
         }
     }
 
+    // The engine's inbounds and the carrier listen on the fixed ports of EngineConfig, so the
+    // tests that run the service take turns.
+    [Collection("BrinoTra service")]
     public class ServiceTests {
         const string Product = "6c1f4a52-9d2e-4b1e-9a77-1f3e5a0c2";
 
