@@ -14,3 +14,5 @@ for svc in BFE MpsSvc; do
     sc.exe start $svc >/dev/null
   fi
 done
+# BrinoTra: 64-bit Program Files as Windows names it for every process (Mono has no folder for it).
+export ProgramW6432="$ProgramFiles"

@@ -179,18 +179,31 @@ namespace Priredor {
             cancelled = false;
             var now = clock();
             var direct = plan.Line;
-            var relays = plan.Abroad ? new LineSpec[0] : SignedEntries.RelayedAll(direct, now);
             var available = TransportPlan.Available(plan.Settings, direct);
+            var lines = Lines(direct, plan.Abroad, now);
             Exception last = null;
             foreach (var t in TransportPlan.Order(null, DateTime.MinValue, now, available)) {
-                // A relayed line first where one is published, the line itself after it.
-                foreach (var candidate in relays.Concat(new[] { direct })) {
+                foreach (var candidate in lines) {
                     if (cancelled) throw new InvalidOperationException("cancelled");
                     try { StartOne(plan, t, candidate); return; }
                     catch (Exception failure) { last = failure; Stop(); if (cancelled) throw new InvalidOperationException("cancelled"); }
                 }
             }
             throw last ?? new InvalidOperationException("no_transport");
+        }
+
+        // The ways to the line, best first: its published relays by connect time, and the line
+        // itself, first only when it is clearly faster (abroad the line is dialled directly).
+        static List<LineSpec> Lines(LineSpec line, bool abroad, DateTime now) {
+            var relays = abroad ? new LineSpec[0] : SignedEntries.RelayedAll(line, now);
+            if (relays.Length == 0) return new List<LineSpec> { line };
+            var ms = TransportPlan.TcpConnectTimes(relays.Select(r => r.Via).Concat(new[] { line.Host }).ToArray(), line.Port, TransportPlan.ViaTimeoutMs);
+            var vias = TransportPlan.OrderVias(relays.Select(r => r.Via).ToArray(), ms);
+            double best, own;
+            bool directFirst = TransportPlan.DirectFirst(ms.TryGetValue(vias[0], out best) ? best : (double?)null, ms.TryGetValue(line.Host, out own) ? own : (double?)null);
+            var ordered = vias.Select(line.WithVia).ToList();
+            ordered.Insert(directFirst ? 0 : ordered.Count, line);
+            return ordered;
         }
 
         static string PhaseName(Transport t) { return t.ToString().ToLowerInvariant(); }
