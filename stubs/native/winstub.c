@@ -155,3 +155,138 @@ int FwpmSubLayerDeleteByKey0(void *e, const GUID *k) { return del(e, "sublayer",
 int FwpmProviderGetByKey0(void *e, const GUID *k, void **o) { return get(e, "provider", k, o, (int)0x80320005); }
 int FwpmProviderDeleteByKey0(void *e, const GUID *k) { return del(e, "provider", k, (int)0x80320005); }
 void FwpmFreeMemory0(void **p) { if (p && *p) { free(*p); *p = NULL; } }
+
+/* ---- kernel32 file calls and shell32's recycle bin (client: LongPath, RecycleBin) ----
+ * Paths arrive as UTF-16 with the \\?\ prefix and backslashes; they are turned into Unix paths.
+ * A symbolic link stands for a junction (reparse point), and a folder without the owner's write
+ * bit for a read-only one. The recycle bin is the folder $WINSTATE/recyclebin. */
+#include <dirent.h>
+#include <time.h>
+#include <unistd.h>
+
+static void upath(const uint16_t *w, char *out, size_t n) {
+    size_t o = 0, i = 0;
+    if (w && w[0] == '\\' && w[1] == '\\' && w[2] == '?' && w[3] == '\\') i = 4;
+    if (w && i == 4 && w[4] == 'U' && w[5] == 'N' && w[6] == 'C' && w[7] == '\\') { i = 8; if (o + 2 < n) { out[o++] = '/'; out[o++] = '/'; } }
+    for (; w && w[i] && o + 4 < n; i++) {
+        uint32_t c = w[i];
+        if (c >= 0xD800 && c < 0xDC00 && w[i + 1] >= 0xDC00 && w[i + 1] < 0xE000) { c = 0x10000 + ((c - 0xD800) << 10) + (w[i + 1] - 0xDC00); i++; }
+        if (c == '\\') c = '/';
+        if (c < 0x80) out[o++] = (char)c;
+        else if (c < 0x800) { out[o++] = (char)(0xC0 | c >> 6); out[o++] = (char)(0x80 | (c & 0x3F)); }
+        else if (c < 0x10000) { out[o++] = (char)(0xE0 | c >> 12); out[o++] = (char)(0x80 | (c >> 6 & 0x3F)); out[o++] = (char)(0x80 | (c & 0x3F)); }
+        else { out[o++] = (char)(0xF0 | c >> 18); out[o++] = (char)(0x80 | (c >> 12 & 0x3F)); out[o++] = (char)(0x80 | (c >> 6 & 0x3F)); out[o++] = (char)(0x80 | (c & 0x3F)); }
+    }
+    out[o] = 0;
+}
+
+static void wide(const char *s, uint16_t *out, size_t n) {
+    size_t o = 0;
+    const unsigned char *p = (const unsigned char *)s;
+    while (*p && o + 2 < n) {
+        uint32_t c = *p++;
+        if (c >= 0xF0) { c = (c & 7) << 18 | (p[0] & 0x3F) << 12 | (p[1] & 0x3F) << 6 | (p[2] & 0x3F); p += 3; }
+        else if (c >= 0xE0) { c = (c & 15) << 12 | (p[0] & 0x3F) << 6 | (p[1] & 0x3F); p += 2; }
+        else if (c >= 0xC0) { c = (c & 31) << 6 | (p[0] & 0x3F); p += 1; }
+        if (c >= 0x10000) { c -= 0x10000; out[o++] = (uint16_t)(0xD800 + (c >> 10)); out[o++] = (uint16_t)(0xDC00 + (c & 0x3FF)); }
+        else out[o++] = (uint16_t)c;
+    }
+    out[o] = 0;
+}
+
+static uint32_t attributes(const char *path) {
+    struct stat st, target;
+    if (lstat(path, &st) != 0) return 0xFFFFFFFF;
+    uint32_t a = 0;
+    if (S_ISLNK(st.st_mode)) { a |= 0x400; if (stat(path, &target) == 0 && S_ISDIR(target.st_mode)) a |= 0x10; }
+    else if (S_ISDIR(st.st_mode)) a |= 0x10;
+    if (!S_ISLNK(st.st_mode) && !(st.st_mode & S_IWUSR)) a |= 0x1;
+    return a ? a : 0x80;
+}
+
+uint32_t GetFileAttributesW(const uint16_t *name) {
+    char p[4096];
+    upath(name, p, sizeof p);
+    uint32_t a = attributes(p);
+    if (a == 0xFFFFFFFF) errno = 2;
+    return a;
+}
+
+int SetFileAttributesW(const uint16_t *name, uint32_t a) {
+    char p[4096];
+    struct stat st;
+    upath(name, p, sizeof p);
+    if (lstat(p, &st) != 0) { errno = 2; return 0; }
+    return chmod(p, (a & 0x1) ? st.st_mode & ~0222 : st.st_mode | S_IWUSR) == 0;
+}
+
+int DeleteFileW(const uint16_t *name) {
+    char p[4096];
+    upath(name, p, sizeof p);
+    if (unlink(p) == 0) return 1;
+    errno = errno == ENOENT ? 2 : 5;
+    return 0;
+}
+
+int RemoveDirectoryW(const uint16_t *name) {
+    char p[4096];
+    struct stat st;
+    upath(name, p, sizeof p);
+    if (lstat(p, &st) == 0 && S_ISLNK(st.st_mode) ? unlink(p) == 0 : rmdir(p) == 0) return 1;
+    errno = errno == ENOENT ? 3 : errno == ENOTEMPTY ? 145 : 5;
+    return 0;
+}
+
+typedef struct {
+    uint32_t attributes, times[6], size_high, size_low, reserved0, reserved1;
+    uint16_t name[260], alt[14];
+} FindData;
+typedef struct { DIR *dir; char path[4096]; } Find;
+
+int FindNextFileW(void *h, FindData *data) {
+    Find *f = h;
+    struct dirent *e = readdir(f->dir);
+    char child[8192];
+    if (!e) { errno = 18; return 0; }
+    memset(data, 0, sizeof *data);
+    snprintf(child, sizeof child, "%s/%s", f->path, e->d_name);
+    data->attributes = attributes(child);
+    wide(e->d_name, data->name, 260);
+    return 1;
+}
+
+void *FindFirstFileW(const uint16_t *pattern, FindData *data) {
+    Find *f = calloc(1, sizeof *f);
+    upath(pattern, f->path, sizeof f->path);
+    size_t n = strlen(f->path);
+    if (n >= 2 && strcmp(f->path + n - 2, "/*") == 0) f->path[n - 2] = 0; /* only "dir\*" is asked for */
+    f->dir = opendir(f->path);
+    if (!f->dir || !FindNextFileW(f, data)) {
+        errno = f->dir ? 18 : errno == ENOENT ? 3 : 5;
+        if (f->dir) closedir(f->dir);
+        free(f);
+        return (void *)-1;
+    }
+    return f;
+}
+
+int FindClose(void *h) { Find *f = h; closedir(f->dir); free(f); return 1; }
+
+typedef struct {
+    void *hwnd; uint32_t func; const uint16_t *from, *to; uint16_t flags; int32_t aborted;
+    void *mappings; const uint16_t *title;
+} FileOp;
+
+int SHFileOperation(FileOp *op) {
+    char from[4096], bin[4096], dest[8448];
+    static int n;
+    if (op->func != 3) return 0x78; /* only FO_DELETE is asked for */
+    upath(op->from, from, sizeof from);
+    state(bin, sizeof bin, "recyclebin");
+    mkdir(state(dest, sizeof dest, ""), 0755);
+    mkdir(bin, 0755);
+    const char *base = strrchr(from, '/');
+    snprintf(dest, sizeof dest, "%s/%s.%ld-%d", bin, base ? base + 1 : from, (long)time(NULL), n++);
+    op->aborted = 0;
+    return rename(from, dest) == 0 ? 0 : 0x7C;
+}

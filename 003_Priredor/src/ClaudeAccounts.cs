@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Management;
+
+namespace Priredor {
+  public sealed class SessionActivity {
+    public enum Liveness { Unknown, Idle, Running }
+  }
+
+  public sealed class TerminalCloseResult {
+    public static readonly TerminalCloseResult Gone = new TerminalCloseResult(), AlreadyClosed = new TerminalCloseResult(), Open = new TerminalCloseResult();
+  }
+
+  // The command-line Claude (Claude Code) following the account: its login file is kept per
+  // account beside the account's profile and swapped with it.
+  public sealed class ClaudeTerminal {
+    public readonly string Home;
+    public ClaudeTerminal(string home) { Home = home; }
+    public static ClaudeTerminal Standard() {
+      return new ClaudeTerminal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude"));
+    }
+    string Login { get { return Path.Combine(Home, ".credentials.json"); } }
+
+    public List<int> Processes() {
+      var all = new List<Tuple<int, int, string, string>>();
+      using (var q = new ManagementObjectSearcher("SELECT ProcessId,ParentProcessId,ExecutablePath,CommandLine FROM Win32_Process"))
+        foreach (ManagementObject o in q.Get()) using (o)
+          all.Add(Tuple.Create(Convert.ToInt32(o["ProcessId"]), Convert.ToInt32(o["ParentProcessId"]), o["ExecutablePath"] as string, o["CommandLine"] as string));
+      return ClaudeWork.Parse(all).Select(p => p.Pid).ToList();
+    }
+
+    // Parks the login of `from` in its folder and puts in the one kept for `to` (none: signed out).
+    public void Swap(string fromFolder, string toFolder) {
+      if (fromFolder != null && File.Exists(Login)) {
+        Directory.CreateDirectory(fromFolder);
+        File.Copy(Login, Path.Combine(fromFolder, "cli-credentials.json"), true);
+      }
+      var kept = toFolder == null ? null : Path.Combine(toFolder, "cli-credentials.json");
+      if (kept != null && File.Exists(kept)) { Directory.CreateDirectory(Home); File.Copy(kept, Login, true); }
+      else if (File.Exists(Login)) File.Delete(Login);
+    }
+  }
+
+  // The Claude tab's accounts as the window holds them: the saved list, the profile folders,
+  // the desktop app, the web windows and the command line, joined.
+  public sealed class ClaudeAccounts {
+    public ClaudeAccountList List;
+    public ClaudeProfiles Profiles;
+    public ClaudeDesktopApp Desktop;
+    public ClaudeWeb Web;
+    public ClaudeTerminal Terminal; // set while the command line follows the account
+    public Action<string> Log = delegate { };
+    public string ListPath; // null: ClaudeAccountList.DefaultPath
+    public bool TakeoverOpenWeb;
+    string loginFrom;
+    bool quitForSwitch, terminalSeen;
+
+    public ClaudeAccounts(ClaudeAccountList list, ClaudeProfiles profiles, ClaudeDesktopApp desktop) {
+      List = list; Profiles = profiles; Desktop = desktop;
+    }
+
+    public static ClaudeAccounts Standard() {
+      var install = ClaudeInstall.Standard();
+      return new ClaudeAccounts(ClaudeAccountList.Load(), ClaudeProfiles.Standard(install), new ClaudeDesktopApp(install)) { Web = ClaudeWeb.Standard() };
+    }
+
+    // A change that may be refused runs on a copy; the window keeps it only when it succeeds.
+    public ClaudeAccounts Copy() {
+      return new ClaudeAccounts(List.Copy(), Profiles, Desktop) { Web = Web, Terminal = Terminal, Log = Log, ListPath = ListPath };
+    }
+
+    // The profile folder that holds the account now: Live for the current one, else its stored copy.
+    public string Profile(string id) {
+      if (id == List.Current) return Profiles.LiveExists ? Profiles.Live : null;
+      return Profiles.Stored(id) ? Profiles.Folder(id) : null;
+    }
+
+    // Claude is signed in to a folder no saved account owns.
+    public bool StrayAccount { get { return List.Current == null && List.Accounts.Count > 0 && Profiles.LiveExists; } }
+    public bool RestartPending { get { return quitForSwitch && !Desktop.Running; } }
+
+    // Who Claude is signed in as, against the list; a new account takes the email it signed in with.
+    public ClaudeSignIn NoteEmail() {
+      if (!Profiles.LiveExists || !Profiles.LiveSignedIn) return new ClaudeSignIn { Kind = "signed_out" };
+      string email = Profiles.LiveEmail;
+      if (email == null) return new ClaudeSignIn { Kind = "signed_in" };
+      var current = List.Current == null ? null : List.Find(List.Current);
+      var owner = List.Accounts.FirstOrDefault(a => a.Email != null && ClaudeProfiles.CleanEmail(a.Email) == ClaudeProfiles.CleanEmail(email));
+      if (owner != null && owner == current) return new ClaudeSignIn { Kind = "signed_in" };
+      if (owner != null) return new ClaudeSignIn { Kind = "duplicate", Other = owner.Id };
+      if (current != null && current.Email == null) {
+        current.Email = email;
+        return new ClaudeSignIn { Kind = "signed_in" };
+      }
+      return new ClaudeSignIn { Kind = "other", Other = email };
+    }
+
+    // A new account, on its own line. Adopting takes the profile Claude is signed in to now;
+    // otherwise it signs in the first time it is switched to.
+    public ClaudeAccount Add(string label, string line, bool adopt) {
+      var a = new ClaudeAccount { Id = ClaudeAccount.NewId(), Label = label, Line = line };
+      if (adopt) {
+        if (List.Current != null) throw new ClaudeProfileException("duplicate");
+        a.Email = Profiles.LiveSignedIn ? Profiles.LiveEmail : null;
+        if (a.Email != null && List.Accounts.Any(o => o.Email != null && ClaudeProfiles.CleanEmail(o.Email) == ClaudeProfiles.CleanEmail(a.Email)))
+          throw new ClaudeProfileException("duplicate");
+        List.Current = a.Id; a.LastUsed = DateTime.UtcNow;
+      }
+      List.Accounts.Add(a);
+      List.Save(ListPath);
+      return a;
+    }
+
+    void Ready(bool quit) {
+      var signIn = NoteEmail();
+      if (signIn.Kind == "duplicate") throw new ClaudeProfileException("twin", signIn.Other);
+      if (signIn.Kind == "other") throw new ClaudeProfileException("unlisted", signIn.Other);
+      if (Terminal != null && Terminal.Processes().Count > 0) throw new ClaudeProfileException("terminal");
+      if (Web != null && Web.OpenIds.Contains(List.Current) && !Web.Close(List.Current, 8000)) throw new ClaudeProfileException("browser");
+      if (!quit) return;
+      bool was = Desktop.Running;
+      if (was && !Desktop.Quit(TimeSpan.FromSeconds(10))) throw new ClaudeProfileException("running");
+      quitForSwitch |= was;
+    }
+
+    // Makes `id` the account Claude Desktop starts with; the desktop app is left closed.
+    public bool Open(string id, out Exception error) {
+      error = null;
+      try {
+        var to = List.Find(id);
+        if (to == null) throw new ClaudeProfileException("no_profile");
+        if (id == List.Current && Profiles.LiveExists) return true;
+        Ready(true);
+        if (to.Email != null && id != List.Current && !Profiles.Stored(id)) throw new ClaudeProfileException("no_profile");
+        string from = List.Current;
+        ClaudeDesktopApp.HasLocked = true;
+        try {
+          Profiles.EndInside();
+          Profiles.Use(from, id);
+          if (Terminal != null) Terminal.Swap(from == null ? null : Profiles.Folder(from), Profiles.Live);
+        } finally { ClaudeDesktopApp.HasLocked = false; }
+        List.Current = id; to.LastUsed = DateTime.UtcNow;
+        List.Save(ListPath);
+        Log("switched to " + id + " from " + (from ?? "nobody"));
+        return true;
+      } catch (Exception e) { error = e; return false; }
+    }
+    public void Switch(string id, out Exception error) { Open(id, out error); }
+
+    // The web window of an account: its own browser folder, no profile move.
+    public void OpenWeb(string id, out Exception error) {
+      error = null;
+      try { (Web ?? ClaudeWeb.Standard()).Open(id); List.Find(id).LastUsed = DateTime.UtcNow; }
+      catch (Exception e) { error = e; }
+    }
+
+    // Claude is signed in as the saved account `id`: the live profile becomes its, and an older
+    // stored copy of it goes to the bin.
+    public bool TakeOver(string id, string through, out Exception error) {
+      error = null;
+      try {
+        var signIn = NoteEmail();
+        if (signIn.Kind != "duplicate" || signIn.Other != id) throw new ClaudeProfileException("unknown_current");
+        if (Profiles.Stored(id)) Profiles.Discard(id);
+        TakeoverOpenWeb = Web != null && Web.OpenIds.Contains(id);
+        List.Current = id; List.Find(id).LastUsed = DateTime.UtcNow;
+        List.Save(ListPath);
+        Log("took over " + id + ": " + through);
+        return true;
+      } catch (Exception e) { error = e; return false; }
+    }
+
+    // Before signing in as `id`: it becomes current (remembering the one before) and Claude starts.
+    public void PrepareLogin(string id, out Exception error, bool resume) {
+      string before = List.Current;
+      if (!Open(id, out error)) return;
+      if (before != id) loginFrom = before;
+      if (!resume && !Desktop.Running) Desktop.Start(out error);
+    }
+    public void RevertLoginAccount() {
+      var back = loginFrom;
+      loginFrom = null;
+      Exception e;
+      if (back != null && List.Current != back && !Open(back, out e)) Log("revert to " + back + " failed: " + e.Message);
+    }
+
+    // Removes the account and its folder (to the bin where Windows can undo it, else set aside).
+    public void Remove(string id) {
+      if (List.Find(id) == null) return;
+      if (id == List.Current) {
+        Ready(true);
+        Profiles.EndInside();
+        Profiles.Park(id);
+        if (Terminal != null) Terminal.Swap(null, null);
+        List.Current = null;
+      }
+      if (Web != null && !Web.Close(id, 8000)) throw new ClaudeProfileException("browser");
+      Profiles.Discard(id);
+      List.Accounts.RemoveAll(a => a.Id == id);
+      Log("removed " + id + (Profiles.Kept ? " (set aside)" : ""));
+    }
+
+    public string LiveFile() {
+      foreach (var db in new[] { @"Network\Cookies", "Cookies" })
+        if (File.Exists(Path.Combine(Profiles.Live, db))) return db;
+      return null;
+    }
+    public List<string> ShownNames() { return ClaudeCodeSession.All(Profile(List.Current)).Select(s => s.Title).ToList(); }
+    public List<string> WorkInProgress() { return ClaudeWork.Now(Profiles.Live); }
+    public SessionActivity.Liveness Liveness() {
+      if (!Desktop.Running) return SessionActivity.Liveness.Idle;
+      return WorkInProgress().Count > 0 ? SessionActivity.Liveness.Running : SessionActivity.Liveness.Idle;
+    }
+
+    // Gone once a command-line Claude that was open has quit; AlreadyClosed when none was open.
+    public TerminalCloseResult TerminalClose(out Exception error) {
+      error = null;
+      if (Terminal == null) return TerminalCloseResult.AlreadyClosed;
+      try {
+        if (Terminal.Processes().Count > 0) { terminalSeen = true; return TerminalCloseResult.Open; }
+      } catch (Exception e) { error = e; return TerminalCloseResult.Open; }
+      return terminalSeen ? TerminalCloseResult.Gone : TerminalCloseResult.AlreadyClosed;
+    }
+
+    public void WriteBackToLog(TimeSpan took, string from = null, List<string> shown = null) {
+      Log("switch took " + (int)took.TotalMilliseconds + " ms" + (from != null ? " from " + from : "") + (shown != null ? ", " + shown.Count + " Code sessions were shown" : ""));
+    }
+    public void LogMainTiming(string what) { Log(what); }
+    public string FailureWhere() {
+      return Profiles.Step == null ? null : "step " + Profiles.Step + (Profiles.LastFailure != null ? ": " + Profiles.LastFailure : "");
+    }
+  }
+}

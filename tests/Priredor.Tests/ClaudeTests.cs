@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Priredor.Tests {
+    /// <summary>The Claude tab's rules on profile folders the tests make: the moves between
+    /// accounts and their failure codes, the sign-in read from a profile's cookie database
+    /// (Debian's SQLite) and IndexedDB, and when Claude Code counts as at work.</summary>
+    public class ClaudeTests : IDisposable {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "claude-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        string Live => Path.Combine(dir, "Claude");
+        string Store => Path.Combine(dir, "store");
+        static readonly string A = new string('a', 32), B = new string('b', 32);
+
+        public ClaudeTests() { Directory.CreateDirectory(dir); Environment.SetEnvironmentVariable("WINSTATE", Path.Combine(dir, "winstate")); }
+        public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+
+        // A profile as Claude Desktop leaves it: cookie database, and the email in IndexedDB.
+        void Profile(string folder, string email, long expiresUtc) {
+            Directory.CreateDirectory(Path.Combine(folder, "Network"));
+            Sqlite.Exec(Path.Combine(folder, "Network", "Cookies"),
+                "create table cookies(host_key text, name text, value text, expires_utc integer)",
+                "insert into cookies values('.claude.ai','sessionKey','', " + expiresUtc + ")");
+            var idb = Directory.CreateDirectory(Path.Combine(folder, "IndexedDB", "https_claude.ai_0.indexeddb.leveldb")).FullName;
+            File.WriteAllBytes(Path.Combine(idb, "000003.log"), Encoding.ASCII.GetBytes("\x01{\"account\":{\"email_address\":\"" + email + "\"}}"));
+        }
+        static long Webkit(DateTime t) => (t - new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / 10;
+
+        ClaudeProfiles Profiles() => new ClaudeProfiles(Live, Store) { Trash = null, Undoable = _ => false };
+
+        ClaudeAccounts Accounts(params ClaudeAccount[] list) {
+            var install = new ClaudeInstall { Live = Live, Kind = "none", Inside = new[] { Path.Combine(dir, "AnthropicClaude") } };
+            return new ClaudeAccounts(new ClaudeAccountList { Accounts = list.ToList() }, Profiles(), new ClaudeDesktopApp(install)) { ListPath = Path.Combine(dir, "accounts.json") };
+        }
+
+        [Fact]
+        public void Sign_in_is_read_from_the_cookie_database_and_the_email_from_IndexedDB() {
+            Profile(Live, "Ann@Example.com", Webkit(DateTime.UtcNow.AddDays(20)));
+            Assert.True(ClaudeProfiles.SignedIn(Live, DateTime.UtcNow));
+            Assert.Equal("ann@example.com", ClaudeProfiles.Email(Live));
+            Assert.False(ClaudeProfiles.SignedIn(Live, DateTime.UtcNow.AddDays(30)));    // the key ran out
+            Assert.Equal(DateTime.UtcNow.AddDays(20).Date, ClaudeSKFound.Read(Live).Expires.Date);
+
+            // A database that cannot be read leaves the cached email to decide.
+            File.WriteAllText(Path.Combine(Live, "Network", "Cookies"), "not a database");
+            Assert.True(ClaudeProfiles.SignedIn(Live, DateTime.UtcNow));
+            // The serialized form: a quote, a varint length, the bytes.
+            Assert.Equal("bo@x.io", ClaudeProfiles.EmailInCache(Encoding.ASCII.GetBytes("..email_address\"\x07" + "bo@x.io..")));
+        }
+
+        [Fact]
+        public void Switching_moves_the_live_folder_into_the_store_and_the_other_account_in() {
+            Profile(Live, "ann@example.com", 0);
+            Profile(Path.Combine(Store, B), "bob@example.com", 0);
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com" });
+            claude.List.Current = A;
+
+            Assert.True(claude.Open(B, out var error), error?.ToString());
+            Assert.Equal(B, claude.List.Current);
+            Assert.Equal("bob@example.com", ClaudeProfiles.Email(Live));
+            Assert.Equal("ann@example.com", ClaudeProfiles.Email(Path.Combine(Store, A)));
+            Assert.Equal(B, ClaudeAccountList.Load(claude.ListPath).Current);
+            Assert.Equal("signed_in", claude.NoteEmail().Kind);
+
+            // Removing the account in use parks and discards it: Claude is left signed out.
+            claude.Remove(B);
+            Assert.False(Directory.Exists(Live));
+            Assert.Null(claude.List.Current);
+            Assert.Single(Directory.GetDirectories(Path.Combine(Store, "discarded")), d => Path.GetFileName(d).StartsWith(B));
+        }
+
+        [Fact]
+        public void A_second_account_signed_in_with_an_email_already_saved_is_a_duplicate_and_nothing_moves() {
+            Profile(Live, "ann@example.com", 0);
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B });
+            claude.List.Current = B;   // the new account, whose sign-in used ann's email again
+            var signIn = claude.NoteEmail();
+            Assert.Equal("duplicate", signIn.Kind);
+            Assert.Equal(A, signIn.Other);
+
+            Assert.False(claude.Open(A, out var error));
+            Assert.Equal("twin", error.Message);
+            Assert.True(Directory.Exists(Live));
+
+            // Taking over: the live profile becomes ann's.
+            Assert.True(claude.TakeOver(A, "", out error), error?.ToString());
+            Assert.Equal(A, claude.List.Current);
+            Assert.Throws<ClaudeProfileException>(() => claude.Add("again", null, adopt: true));
+        }
+
+        [Fact]
+        public void Moves_fail_with_their_codes_and_put_the_parked_profile_back() {
+            var p = Profiles();
+            Directory.CreateDirectory(Live);
+            Assert.Equal("unknown_current", Assert.Throws<ClaudeProfileException>(() => p.Park(null)).Message);
+            Directory.CreateDirectory(Path.Combine(Store, A));
+            Assert.Equal("storage", Assert.Throws<ClaudeProfileException>(() => p.Park(A)).Message);   // never over a stored copy
+
+            // The stored profile is held open: every try fails, and the parked one goes back.
+            Directory.CreateDirectory(Path.Combine(Store, B));
+            Directory.Delete(Path.Combine(Store, A));
+            int tries = 0;
+            p.MoveWait = 1;
+            p.MoveFolder = (from, to) => { if (from.EndsWith(B)) { tries++; throw new IOException("in use"); } Directory.Move(from, to); };
+            Assert.Equal("storage", Assert.Throws<ClaudeProfileException>(() => p.Use(A, B)).Message);
+            Assert.Equal(6, tries);
+            Assert.Equal("in use", p.LastFailure.Substring(p.LastFailure.Length - 6));
+            Assert.True(Directory.Exists(Live));
+            Assert.Equal("move", p.Step);
+
+            // Across disks there is no retry, and the code says why.
+            p.MoveFolder = (from, to) => throw new IOException("other disk", unchecked((int)0x80070011));
+            Assert.Throws<ClaudeProfileException>(() => p.Use(A, B));
+            Assert.Equal(ClaudeProfiles.NotSameVolume, p.LastFailure);
+        }
+
+        [Fact]
+        public void Removing_deletes_deep_and_read_only_folders_without_following_links_and_discard_uses_the_bin() {
+            var p = new ClaudeProfiles(Live, Store);
+            var deep = Path.Combine(Store, A, string.Join("/", Enumerable.Repeat("deep-folder-name", 20)));
+            Directory.CreateDirectory(deep);
+            File.WriteAllText(Path.Combine(deep, "f"), "x");
+            File.SetAttributes(Path.Combine(deep, "f"), FileAttributes.ReadOnly);
+            var outside = Directory.CreateDirectory(Path.Combine(dir, "outside")).FullName;
+            File.WriteAllText(Path.Combine(outside, "keep"), "x");
+            using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + outside + "\" \"" + Path.Combine(Store, A, "link") + "\"")) ln.WaitForExit();
+            p.Remove(A);
+            Assert.False(Directory.Exists(Path.Combine(Store, A)));
+            Assert.True(File.Exists(Path.Combine(outside, "keep")));
+
+            Directory.CreateDirectory(Path.Combine(Store, B));
+            p.Undoable = _ => true;
+            p.Discard(B);
+            Assert.False(p.Kept);
+            Assert.Single(Directory.GetDirectories(Path.Combine(dir, "winstate", "recyclebin")));
+        }
+
+        [Fact]
+        public void Claude_Code_is_at_work_while_a_tool_runs_it_uses_the_CPU_or_its_transcript_was_just_written() {
+            const string id = "0123abcd-0000-0000-0000-00000000beef";
+            var procs = ClaudeWork.Parse(new[] {
+                Tuple.Create(10, 1, @"C:\Users\u\AppData\Roaming\npm\node_modules\claude-code\claude.exe", "claude --resume " + id.ToUpperInvariant()),
+                Tuple.Create(11, 10, @"C:\Windows\bash.exe", @"bash -c 'source C:\Users\u\.claude\shell-snapshots\s.sh'"),
+                Tuple.Create(12, 1, @"C:\Users\u\claude-code\claude.exe", "claude"),
+                Tuple.Create(13, 1, @"C:\Program Files\claude-code\node.exe", "node claude"),
+                Tuple.Create(14, 1, @"C:\Users\u\AppData\Local\AnthropicClaude\claude.exe", "claude"),
+            });
+            Assert.Equal(new[] { 10, 12 }, procs.Select(p => p.Pid));
+            Assert.Equal(id, procs[0].Session);
+            Assert.True(procs[0].Command);
+            Assert.False(procs[1].Command);
+
+            var now = DateTime.UtcNow;
+            var quiet = new ClaudeWork.Proc { Pid = 1, Session = id };
+            var busyCpu = new ClaudeWork.Proc { Pid = 2, Cpu = ClaudeWork.Cpu };
+            Func<string, DateTime?> written = s => s == id ? now.AddSeconds(-50) : (DateTime?)null;
+            Assert.Equal(new[] { 2 }, ClaudeWork.Busy(new List<ClaudeWork.Proc> { quiet, busyCpu }, now, written, () => now).Select(p => p.Pid));
+            // Its own transcript written within 45 s; without a session id, any transcript counts.
+            Assert.Single(ClaudeWork.Busy(new List<ClaudeWork.Proc> { quiet }, now.AddSeconds(-10), written, () => null));
+            Assert.Single(ClaudeWork.Busy(new List<ClaudeWork.Proc> { new ClaudeWork.Proc() }, now, written, () => now.AddSeconds(-44)));
+        }
+    }
+}
