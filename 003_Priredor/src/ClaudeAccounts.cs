@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Web.Script.Serialization;
 
 namespace Priredor {
   public sealed class SessionActivity {
@@ -20,6 +21,10 @@ namespace Priredor {
     public ClaudeTerminal(string home) { Home = home; }
     public static ClaudeTerminal Standard() {
       return new ClaudeTerminal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude"));
+    }
+    // Present while the command line follows the account.
+    public static string FollowFile {
+      get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priredor", "claude-terminal-follows"); }
     }
     string Login { get { return Path.Combine(Home, ".credentials.json"); } }
 
@@ -53,6 +58,7 @@ namespace Priredor {
     public ClaudeTerminal Terminal; // set while the command line follows the account
     public Action<string> Log = delegate { };
     public string ListPath; // null: ClaudeAccountList.DefaultPath
+    public string SK; // the file of kept login credentials: account id to when it runs out
     public bool TakeoverOpenWeb;
     string loginFrom;
     bool quitForSwitch, terminalSeen;
@@ -63,12 +69,16 @@ namespace Priredor {
 
     public static ClaudeAccounts Standard() {
       var install = ClaudeInstall.Standard();
-      return new ClaudeAccounts(ClaudeAccountList.Load(), ClaudeProfiles.Standard(install), new ClaudeDesktopApp(install)) { Web = ClaudeWeb.Standard() };
+      return new ClaudeAccounts(ClaudeAccountList.Load(), ClaudeProfiles.Standard(install), new ClaudeDesktopApp(install)) {
+        Web = ClaudeWeb.Standard(),
+        Terminal = File.Exists(ClaudeTerminal.FollowFile) ? ClaudeTerminal.Standard() : null,
+        SK = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priredor", "claude-sk.json")
+      };
     }
 
     // A change that may be refused runs on a copy; the window keeps it only when it succeeds.
     public ClaudeAccounts Copy() {
-      return new ClaudeAccounts(List.Copy(), Profiles, Desktop) { Web = Web, Terminal = Terminal, Log = Log, ListPath = ListPath };
+      return new ClaudeAccounts(List.Copy(), Profiles, Desktop) { Web = Web, Terminal = Terminal, Log = Log, ListPath = ListPath, SK = SK };
     }
 
     // The profile folder that holds the account now: Live for the current one, else its stored copy.
@@ -199,7 +209,43 @@ namespace Priredor {
       if (Web != null && !Web.Close(id, 8000)) throw new ClaudeProfileException("browser");
       Profiles.Discard(id);
       List.Accounts.RemoveAll(a => a.Id == id);
+      if (SK != null) ForgetSessionKey(id);
       Log("removed " + id + (Profiles.Kept ? " (set aside)" : ""));
+    }
+
+    public Dictionary<string, ClaudeSKEntry> KeptKeys() {
+      var kept = new Dictionary<string, ClaudeSKEntry>();
+      try {
+        foreach (var e in new JavaScriptSerializer().Deserialize<Dictionary<string, DateTime>>(File.ReadAllText(SK)))
+          if (List.Find(e.Key) != null) kept[e.Key] = new ClaudeSKEntry { Expires = e.Value.ToUniversalTime() };
+      } catch { }
+      return kept;
+    }
+    void WriteKeys(Dictionary<string, ClaudeSKEntry> kept) {
+      Directory.CreateDirectory(Path.GetDirectoryName(SK));
+      File.WriteAllText(SK, new JavaScriptSerializer().Serialize(kept.ToDictionary(e => e.Key, e => e.Value.Expires)));
+    }
+
+    // Keeps the account's login credential, once its profile is seen to be signed in as that
+    // account. True when the profile holds it, so switching there lands signed in.
+    public bool KeepSessionKey(ClaudeAccount account, ClaudeSKEntry entry) {
+      if (entry == null) throw new ClaudeProfileException("no_profile");
+      string profile = Profile(account.Id);
+      string email = profile == null ? null : ClaudeProfiles.Email(profile);
+      if (email != null && account.Email != null && ClaudeProfiles.CleanEmail(email) != ClaudeProfiles.CleanEmail(account.Email)) {
+        var twin = List.Accounts.FirstOrDefault(a => a.Email != null && ClaudeProfiles.CleanEmail(a.Email) == ClaudeProfiles.CleanEmail(email));
+        if (twin != null) throw new ClaudeProfileException("twin", twin.Id);
+        throw new ClaudeProfileException("unlisted", email);
+      }
+      var kept = KeptKeys();
+      kept[account.Id] = entry;
+      WriteKeys(kept);
+      var there = profile == null ? null : ClaudeSKFound.Read(profile);
+      return there != null && there.Expires >= entry.Expires;
+    }
+    public void ForgetSessionKey(string id) {
+      var kept = KeptKeys();
+      if (kept.Remove(id)) WriteKeys(kept);
     }
 
     public string LiveFile() {

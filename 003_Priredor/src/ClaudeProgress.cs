@@ -66,7 +66,7 @@ namespace Priredor {
     }
 
     public void At(int step, string now = null) {
-      Step = step; Phase = Phases.Running; Now = now; Sub = null;
+      Step = step; Phase = Phases.Running; Now = now;
     }
 
     public void Wait(string work, DateTime since) {
@@ -101,6 +101,18 @@ namespace Priredor {
     internal static string Badge(string name) {
       var c = (name ?? "").FirstOrDefault(ch => !char.IsWhiteSpace(ch));
       return c == default(char) ? "?" : char.ToUpperInvariant(c).ToString();
+    }
+  }
+
+  // The closing words of a renewed login.
+  public static class ClaudeProgressText {
+    public static string Renewed(string to) { return "记住了" + (string.IsNullOrEmpty(to) ? "" : "「" + to + "」") + "的登录"; }
+    public static string DoneLine(string line, int daysLeft, string[] then) {
+      var parts = new System.Collections.Generic.List<string>();
+      if (!string.IsNullOrEmpty(line)) parts.Add("走「" + line + "」");
+      parts.Add(daysLeft + " 天后要重新登录");
+      parts.AddRange(then ?? new string[0]);
+      return string.Join(" · ", parts);
     }
   }
 }

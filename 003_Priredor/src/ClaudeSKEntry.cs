@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Priredor {
   // An account's login credential (the claude.ai session key) and when it runs out.
@@ -27,5 +29,19 @@ namespace Priredor {
       if (!ClaudeAccount.ValidId(id) || Expires <= now) return null;
       return new ClaudeSKEntry { Expires = Expires };
     }
+  }
+
+  // What the tab says about kept login credentials.
+  public static class ClaudeSKText {
+    public static string Link(bool kept) { return kept ? "登录凭证" : "记住登录"; }
+    public static string Row(int daysLeft) { return daysLeft <= 0 ? "登录已到期" : daysLeft + " 天后要重新登录"; }
+    // Null when no kept login runs out within three days.
+    public static string Reminder(List<KeyValuePair<string, int>> left) {
+      var soon = left.Where(l => l.Value <= 3).OrderBy(l => l.Value).ToList();
+      if (soon.Count == 0) return null;
+      return string.Join("、", soon.Select(l => "「" + l.Key + "」")) + "的登录" + (soon[0].Value <= 0 ? "已经到期" : soon[0].Value + " 天内到期") + "，到期前切过去登录一次就好。";
+    }
+    public static string Twin(string title) { return "Claude 里登录的是「" + title + "」，不是这个号，所以没有记住。"; }
+    public static string Other(string email, string title) { return "Claude 里登录的是 " + email + "，不是「" + title + "」，所以没有记住。"; }
   }
 }

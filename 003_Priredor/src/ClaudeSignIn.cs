@@ -17,5 +17,8 @@ namespace Priredor {
     /// </summary>
     public string Kind;
     public string Other;
+
+    // Known, and the account Claude holds is the one it should be (or none).
+    public static bool Exact(ClaudeSignIn s) { return s != null && s.Kind != "other" && s.Kind != "duplicate"; }
   }
 }

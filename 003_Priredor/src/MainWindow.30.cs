@@ -31,15 +31,13 @@ namespace Priredor
             }
             p.At(2, null);
             ProgressChanged(p);
-            // Retry re-enters the flow this progress came from: either web renew or adding Code.
-            Func<Task> retry = p.Flow == ClaudeProgress.Flows.WebRenew
-                ? () => RenewClaudeWebTimelineIssue(id, p)
-                : (Func<Task>)(() => AddClaudeCodeTimelineIssue(id, p));
+            // Retry reads the credential from the account's profile again.
+            Func<Task> retry = () => AddSK(id);
             // The busy flag is cleared in the finally below, so a failure can't leave it stuck.
             // RemoveClaudeAccount and ConfirmRemoveClaudeAccount return early while it is set.
             claudeBusy = true;
             Render();
-            SessionEntry entry = found.Entry(id, DateTime.UtcNow);
+            ClaudeSKEntry entry = found.Entry(id, DateTime.UtcNow);
             bool putIn = false;
             bool kept = false;
             string error = null;

@@ -116,8 +116,8 @@ namespace Priredor
                     string id = a.Id;
                     row.Action.Click += (s, e) => ClaudeRowAction(id);
                     row.Web.Click += (s, e) => ClaudeRowAction(id, true);
-                    row.Edit.Click += (s, e) => _ = EditClaude(id);
-                    row.Remove.Click += (s, e) => _ = DeleteClaude(id);
+                    row.Edit.Click += (s, e) => ManageClaude(id);
+                    row.Remove.Click += (s, e) => _ = ConfirmRemoveClaudeAccount(id);
                     row.Sk.Click += (s, e) => _ = AddSK(id);
                     row.Key.Click += (s, e) => _ = HideSK(id);
                     claudeRows.Add(row);
@@ -578,7 +578,7 @@ namespace Priredor
                     {
                         claudeWaiting = id;
                         claudeBackgroundNote = true;
-                        p.Wait = "等当前这段话做完，蜂速就会自动切过去。"
+                        p.Hint = "等当前这段话做完，蜂速就会自动切过去。"
                             + (reopened ? "你现在用的这段对话不会中断。"
                                 : "关掉那个窗口就行，悬浮窗会继续自动切。");
                         p.At(2);
@@ -619,6 +619,7 @@ namespace Priredor
                         // either way.
                         if (openApp) return;
                         if (!opening) throw aerr;
+                        ClaudeSessionCarry.AfterSwitch(claude, id, claudeSessions, sessionLedger);
                         claudeOpened = true;
                         // The app is started only if it isn't already running. A failed start
                         // surfaces as the exception from Start.

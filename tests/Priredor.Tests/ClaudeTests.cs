@@ -92,6 +92,23 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void A_login_credential_is_kept_only_from_a_profile_signed_in_as_that_account() {
+            Profile(Live, "ann@example.com", Webkit(DateTime.UtcNow.AddDays(10)));
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com" });
+            claude.SK = Path.Combine(dir, "claude-sk.json");
+            claude.List.Current = B;   // Live holds ann's sign-in, while bob is taken as current
+            var entry = ClaudeSKFound.Read(Live).Entry(B, DateTime.UtcNow);
+            var twin = Assert.Throws<ClaudeProfileException>(() => claude.KeepSessionKey(claude.List.Find(B), entry));
+            Assert.Equal("twin", twin.Message);
+            Assert.Equal(A, twin.Detail);
+            Assert.Empty(claude.KeptKeys());
+
+            claude.List.Current = A;
+            Assert.True(claude.KeepSessionKey(claude.List.Find(A), ClaudeSKFound.Read(Live).Entry(A, DateTime.UtcNow)));
+            Assert.Equal(9, claude.KeptKeys()[A].DaysLeft(DateTime.UtcNow));
+        }
+
+        [Fact]
         public void Moves_fail_with_their_codes_and_put_the_parked_profile_back() {
             var p = Profiles();
             Directory.CreateDirectory(Live);
