@@ -31,11 +31,14 @@ namespace Priredor {
     }
 
     // Asks every window to close; a copy with none (in the tray) is ended.
-    public bool Quit(TimeSpan timeout) {
-      foreach (int pid in Processes())
+    public bool Quit(TimeSpan timeout) { return End(Processes, timeout); }
+
+    // Asks each process's window to close, ends one without a window, and waits until none is left.
+    internal static bool End(Func<List<int>> processes, TimeSpan timeout) {
+      foreach (int pid in processes())
         try { using (var p = Process.GetProcessById(pid)) if (!p.CloseMainWindow()) p.Kill(); } catch { }
       var until = DateTime.UtcNow + timeout;
-      while (Running) {
+      while (processes().Count > 0) {
         if (DateTime.UtcNow >= until) return false;
         Thread.Sleep(200);
       }

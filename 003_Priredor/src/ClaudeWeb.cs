@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Threading;
 
 namespace Priredor {
   // Claude's web chat, one browser window of its own per account: Chrome or Edge started as an
@@ -60,15 +59,7 @@ namespace Priredor {
 
     // Closes the window of one account, or of all when id is null; false when one stays open.
     public bool Close(string id, int waitMs) {
-      Func<List<int>> mine = () => Windows().Where(w => id == null || w.Value == id).Select(w => w.Key).ToList();
-      foreach (int pid in mine())
-        try { using (var p = Process.GetProcessById(pid)) if (!p.CloseMainWindow()) p.Kill(); } catch { }
-      var until = DateTime.UtcNow.AddMilliseconds(waitMs);
-      while (mine().Count > 0) {
-        if (DateTime.UtcNow >= until) return false;
-        Thread.Sleep(200);
-      }
-      return true;
+      return ClaudeDesktopApp.End(() => Windows().Where(w => id == null || w.Value == id).Select(w => w.Key).ToList(), TimeSpan.FromMilliseconds(waitMs));
     }
   }
 }

@@ -116,7 +116,7 @@ namespace Priredor
 
         /// <summary>先问一句，再关掉还开着的 Claude、Claude 网页窗口和 OpenAI 桌面程序。
         /// 不让关就返回 false，调用方不再往下走。</summary>
-        private async Task<bool> QuitClaudeIfRouted(string why)
+        private async Task<bool> CloseClaudeFirst(string why)
         {
             var desktop = new ClaudeDesktopApp();
             bool claudeOpen = desktop.Running;

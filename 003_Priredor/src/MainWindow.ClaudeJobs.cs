@@ -11,6 +11,9 @@ namespace Priredor
     // kept login credential, the sessions toggles and the two explanations.
     public sealed partial class MainWindow
     {
+        bool claudeOpened;          // Claude was opened from here since the window started
+        bool claudeBackgroundNote;  // a switch waits in the background for Claude to finish
+        Dialog claudePick;          // the open sheet with a line picker, closed when Claude takes over
         private void ExplainClaudeIntro()
         {
             MessageBox.Show(this, "每个号在这台电脑上有自己的一份 Claude 登录数据，走自己的一条线路。"
@@ -41,6 +44,7 @@ namespace Priredor
                 var warn = ClaudeWarn(d);
                 var add = new FlatButton(adopt ? "加进来" : "添加", FlatButton.Kind.Primary) { Size = new Size(392, 44), BackColor = Palette.Surface };
                 d.Add(add, 0);
+                claudePick = d;
                 add.Click += delegate
                 {
                     if (line != null && claude.List.LineFull(line, null))
@@ -65,6 +69,7 @@ namespace Priredor
                     claudeNote = adopt ? "已加进来。" : "已添加。点它的「切换到这个号」，在 Claude 里登录。";
                 };
                 Present(d);
+                if (claudePick == d) claudePick = null;
             }
             CheckClaudeSignIn();
             Render();
@@ -86,6 +91,7 @@ namespace Priredor
                 var warn = ClaudeWarn(d);
                 var save = new FlatButton("保存", FlatButton.Kind.Primary) { Size = new Size(392, 44), BackColor = Palette.Surface };
                 d.Add(save, 0);
+                claudePick = d;
                 save.Click += delegate
                 {
                     if (line != account.Line && line != null && claude.List.LineFull(line, id))
@@ -105,6 +111,7 @@ namespace Priredor
                     d.Close();
                 };
                 Present(d);
+                if (claudePick == d) claudePick = null;
             }
             Render();
         }
@@ -236,6 +243,38 @@ namespace Priredor
             ClaudeAccount account = claude.List.Find(id);
             int? days = SKDays(id);
             ProgressDone(p, done, account == null || days == null ? "" : ClaudeProgressText.DoneLine(LineName(account.Line), days.Value, new string[0]));
+        }
+
+        // After a switch: who Claude signed in as, read until it has started and written its profile.
+        private async Task VerifyClaudeTask(string id)
+        {
+            for (int i = 0; i < 10 && claude.List.Current == id; i++)
+            {
+                await Task.Delay(2000);
+                CheckClaudeSignIn();
+                if (claudeSignIn != null && claudeSignIn.Kind != "signed_out") break;
+            }
+            Render();
+        }
+
+        // The checks card after a switch, and the region card's two sides: the region of the
+        // account's own line, and that of the line connected now.
+        private async Task RefreshClaudeChecks(string id)
+        {
+            ClaudeAccount account = claude.List.Find(id);
+            if (account == null) return;
+            ClaudeSignIn signIn = await Task.Run(() => { try { return claude.NoteEmail(); } catch { return null; } });
+            ServerLine own = link.Lines.FirstOrDefault(l => l.Id == account.Line);
+            ServerLine now = link.Session == null ? null : link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line);
+            claudeBound = own == null ? null : own.Region;
+            claudeRegionLine = now == null ? null : now.Region;
+            claudeChecks = new List<ClaudeCheck>
+            {
+                new ClaudeCheck("Claude 登录的是这个号", signIn == null ? CheckState.Warn : signIn.Kind == "signed_in" ? CheckState.Ok : CheckState.Fail),
+                new ClaudeCheck("连着这个号的线路", now == null ? CheckState.Fail : now.Id == account.Line ? CheckState.Ok : CheckState.Warn),
+                new ClaudeCheck("出口地区和这个号的线路一致", own == null || now == null ? CheckState.Warn : own.Region == now.Region ? CheckState.Ok : CheckState.Fail)
+            };
+            Render();
         }
 
         // At start, off the window thread: the profile store settled, then who Claude holds.

@@ -1240,11 +1240,9 @@ namespace Priredor
         private ClaudeLinePickerView ClaudeLineChoice(Dialog d, string selected,
             string except, Action<string> picked)
         {
-            List<ServerLine> lines = link.Lines.Where(l =>
-                l.Id != except && (l.SeesExit || l.Country == "HK")).ToList();
-            List<ClaudeLineSlot> slots = lines.Select(l =>
-                new ClaudeLineSlot(l.Id, LineName(l.Id), l.Available,
-                    ClaudeLookUi.CapNote(l.UsersPerAccount))).ToList();
+            List<ServerLine> lines = link.Lines.Where(l => l.Id != except).ToList();
+            List<ClaudeLineSlot> slots = lines.Select(l => ClaudeLinePicker.Slot(l,
+                claude.List.OnLine(l.Id, null), ClaudeAccountList.PerLine)).ToList();
             ServerLine current = link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line);
             string line = ClaudeLinePicker.DefaultLine(slots, selected,
                 current != null ? LinePage.Country(current) : null);
