@@ -73,6 +73,7 @@ namespace Priredor
 	                d.Add(go, 8);
 	                d.Text_("带进正在用的号，要重开 Claude 才看得到。用中转或第三方模型开的会话，到官方号上可能接不上。", 8.5f, Palette.Ink3);
 	                var picks = new List<KeyValuePair<CheckBox, ClaudeCodeSession>>();
+	                void RefreshGo() { int n = picks.FindAll(p => p.Key.Checked).Count; count.Text = "选了 " + n + " 个"; go.Enabled = n > 0 && target.SelectedIndex >= 0; }
 	                var targets = new List<ClaudeAccount>();
 	                Action changed = () => RefreshGo();
 	                // A session counts as recent when its last activity is less than one day
@@ -91,7 +92,7 @@ namespace Priredor
 	                    int ix = targets.FindIndex(a => a.Id == claude.List.Current);
 	                    target.SelectedIndex = ix < 0 ? 0 : ix;
 	                    picks.Clear(); list.Controls.Clear();
-	                    var found = ClaudeSessionCarry.Read(claudeHome + "\\" + sid);
+	                    var found = ClaudeSessionCarry.Read(claude.Profile(sid));
 	                    foreach (var s in found)
 	                    {
 	                        var c = new CheckBox { Text = s.Title, Font = Palette.Font(9f), AutoSize = false, Size = new Size(450, 26), Margin = new Padding(4, 2, 4, 2), Cursor = Cursors.Hand, Checked = recent(s) };
@@ -123,7 +124,7 @@ namespace Priredor
 	                    if (source.SelectedIndex < 0 || target.SelectedIndex < 0) return;
 	                    var from = accounts[source.SelectedIndex].Id; var to = targets[target.SelectedIndex];
 	                    go.Enabled = false; go.Text = "复制中…";
-	                    var r = await System.Threading.Tasks.Task.Run(() => ClaudeSessionCarry.Carry(claudeHome + "\\" + from, claudeHome + "\\" + to.Id, ids));
+	                    var r = await System.Threading.Tasks.Task.Run(() => ClaudeSessionCarry.Carry(claude, from, to.Id, ids));
 	                    // A result starting with this phrase means every session already exists in
 	                    // the target. The dialog closes with that result; any other result stays
 	                    // in the dialog as a message and the button is enabled again.

@@ -309,6 +309,27 @@ namespace Priredor
             catch { return 0; }
         }
 
+        /// <summary>一个号的 Claude Code 会话，最新的在前；还没打开过 Code 就是空的。</summary>
+        public static List<ClaudeCodeSession> Read(string profile)
+        {
+            return ClaudeCodeSession.All(profile);
+        }
+
+        /// <summary>把 from 里挑中的会话带到 to，经过同一本账；回给用户看的一句话。</summary>
+        public static string Carry(ClaudeAccounts accounts, string from, string to, List<string> ids)
+        {
+            string title = accounts.List.Find(to).Title, source = accounts.Profile(from), target = accounts.Profile(to);
+            if (source == null || target == null) return "「" + title + "」在这台电脑上还没有登录数据，先切到它打开一次 Claude。";
+            var chosen = ClaudeCodeSession.All(source).Where(s => ids.Contains(s.Id)).ToList();
+            int n, failed;
+            try { n = ClaudeSessionLedger.Standard().Carry(chosen, from, to, target, out failed); }
+            catch (ClaudeSessionException e)
+            {
+                return e.Message == "not_opened_yet" ? "「" + title + "」里还没开过 Claude Code，先切到它在 Claude 里点开一次 Code。" : "没能复制，等会儿再试一次。";
+            }
+            return n == 0 && failed == 0 ? "全都已经在「" + title + "」里了，没有改动。" : CarriedText(n, failed, title, "切到这个号后");
+        }
+
         /// <summary>带完之后给用户看的一句话；有没能复制的，补在后面。</summary>
         public static string CarriedText(int n, int failed, string to, string open)
         {
