@@ -277,6 +277,12 @@ namespace Priredor
             Render();
         }
 
+        // Runs on the window thread, from a background task; dropped once the window is gone.
+        private void Post(Action action)
+        {
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(action); } catch (InvalidOperationException) { }
+        }
+
         // At start, off the window thread: the profile store settled, then who Claude holds.
         private void ClaudeStartup(ClaudeProfiles profiles)
         {

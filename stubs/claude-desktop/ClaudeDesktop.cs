@@ -1,7 +1,8 @@
 // Stand-in for Claude Desktop (claude.exe), the outside program whose profile folder the client's
 // Claude tab moves between accounts. Installed as %LOCALAPPDATA%\AnthropicClaude\claude.exe (the
 // README's start copies it there), it keeps its profile where the client looks for it,
-// %APPDATA%\Claude: a Chromium cookie database, Network\Cookies, and the account's email in
+// %APPDATA%\Claude ($APPDATA when set, else Mono's folder for it, $HOME/.config): a Chromium
+// cookie database, Network\Cookies, and the account's email in
 // IndexedDB\https_claude.ai_0.indexeddb.leveldb. Started signed out, it signs in as the first
 // email queued in $WINSTATE/claude-sign-in (one per line; the line is taken), which is how a
 // person signing in is played. It runs until it is ended.
@@ -14,7 +15,8 @@ using System.Threading;
 namespace ClaudeDesktopStandIn {
     static class Program {
         static void Main() {
-            string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude");
+            string appData = Environment.GetEnvironmentVariable("APPDATA");
+            string profile = Path.Combine(string.IsNullOrEmpty(appData) ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) : appData, "Claude");
             string cookies = Path.Combine(profile, "Network", "Cookies");
             Directory.CreateDirectory(Path.GetDirectoryName(cookies));
             Priredor.Sqlite.Exec(cookies, "create table if not exists cookies(host_key text, name text, value text, expires_utc integer)");

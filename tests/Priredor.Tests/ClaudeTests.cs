@@ -73,6 +73,38 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void Switching_quits_Claude_swaps_the_profiles_and_Claude_starts_again_on_the_other_account() {
+            var home = Directory.CreateDirectory(Path.Combine(dir, "AnthropicClaude")).FullName;
+            foreach (var f in new[] { "claude.exe", "claude.exe.config" })
+                File.Copy(Path.Combine(WinRun.Repo, "stubs", "claude-desktop", "bin", f), Path.Combine(home, f));
+            Environment.SetEnvironmentVariable("APPDATA", dir);   // Claude keeps its profile in %APPDATA%\Claude, which is Live
+            Directory.CreateDirectory(Path.Combine(dir, "winstate"));
+            File.WriteAllText(Path.Combine(dir, "winstate", "claude-sign-in"), "bob@example.com\n");   // who signs in next
+            Profile(Live, "ann@example.com", Webkit(DateTime.UtcNow.AddDays(10)));
+            var install = new ClaudeInstall { Exe = Path.Combine(home, "claude.exe"), Live = Live, Kind = "squirrel", Inside = new[] { home } };
+            var claude = new ClaudeAccounts(new ClaudeAccountList { Accounts = { new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B } }, Current = A },
+                Profiles(), new ClaudeDesktopApp(install)) { ListPath = Path.Combine(dir, "accounts.json") };
+            try {
+                Assert.True(claude.Desktop.Start(out var error), error?.ToString());
+                Assert.True(Within(10, () => claude.Desktop.Running));
+
+                Assert.True(claude.Open(B, out error), error?.ToString());
+                Assert.False(claude.Desktop.Running);
+                Assert.True(claude.RestartPending);
+                Assert.Equal("ann@example.com", ClaudeProfiles.Email(Path.Combine(Store, A)));
+
+                Assert.True(claude.Desktop.Start(out error), error?.ToString());
+                Assert.True(Within(10, () => claude.NoteEmail().Kind == "signed_in"));
+                Assert.Equal("bob@example.com", claude.List.Find(B).Email);
+                Assert.False(claude.RestartPending);
+            } finally { claude.Desktop.Quit(TimeSpan.FromSeconds(10)); }
+        }
+        static bool Within(int seconds, Func<bool> done) {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; System.Threading.Thread.Sleep(200)) if (done()) return true;
+            return done();
+        }
+
+        [Fact]
         public void A_second_account_signed_in_with_an_email_already_saved_is_a_duplicate_and_nothing_moves() {
             Profile(Live, "ann@example.com", 0);
             var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B });
