@@ -123,13 +123,15 @@ namespace Priredor {
       return a;
     }
 
-    void Ready(bool quit) {
+    // Before the live profile moves: Claude holds the account it should, nothing else has it
+    // open, and Claude itself has quit.
+    void Ready(Func<bool> refused = null) {
       var signIn = NoteEmail();
       if (signIn.Kind == "duplicate") throw new ClaudeProfileException("twin", signIn.Other);
       if (signIn.Kind == "other") throw new ClaudeProfileException("unlisted", signIn.Other);
+      if (refused != null && refused()) throw new ClaudeProfileException("no_profile");
       if (Terminal != null && Terminal.Processes().Count > 0) throw new ClaudeProfileException("terminal");
       if (Web != null && Web.OpenIds.Contains(List.Current) && !Web.Close(List.Current, 8000)) throw new ClaudeProfileException("browser");
-      if (!quit) return;
       bool was = Desktop.Running;
       if (was && !Desktop.Quit(TimeSpan.FromSeconds(10))) throw new ClaudeProfileException("running");
       quitForSwitch |= was;
@@ -142,8 +144,8 @@ namespace Priredor {
         var to = List.Find(id);
         if (to == null) throw new ClaudeProfileException("no_profile");
         if (id == List.Current && Profiles.LiveExists) return true;
-        Ready(true);
-        if (to.Email != null && id != List.Current && !Profiles.Stored(id)) throw new ClaudeProfileException("no_profile");
+        // A signed-in account whose folder is gone cannot be switched to.
+        Ready(() => to.Email != null && id != List.Current && !Profiles.Stored(id));
         string from = List.Current;
         ClaudeDesktopApp.HasLocked = true;
         try {
@@ -200,7 +202,7 @@ namespace Priredor {
     public void Remove(string id) {
       if (List.Find(id) == null) return;
       if (id == List.Current) {
-        Ready(true);
+        Ready();
         Profiles.EndInside();
         Profiles.Park(id);
         if (Terminal != null) Terminal.Swap(null, null);
