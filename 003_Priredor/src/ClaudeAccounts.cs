@@ -97,7 +97,7 @@ namespace Priredor {
       string email = Profiles.LiveEmail;
       if (email == null) return new ClaudeSignIn { Kind = "signed_in" };
       var current = List.Current == null ? null : List.Find(List.Current);
-      var owner = List.Accounts.FirstOrDefault(a => a.Email != null && ClaudeProfiles.CleanEmail(a.Email) == ClaudeProfiles.CleanEmail(email));
+      var owner = Owner(email);
       if (owner != null && owner == current) return new ClaudeSignIn { Kind = "signed_in" };
       if (owner != null) return new ClaudeSignIn { Kind = "duplicate", Other = owner.Id };
       if (current != null && current.Email == null) {
@@ -107,6 +107,11 @@ namespace Priredor {
       return new ClaudeSignIn { Kind = "other", Other = email };
     }
 
+    // The saved account with this email, however it was typed.
+    ClaudeAccount Owner(string email) {
+      return List.Accounts.FirstOrDefault(a => a.Email != null && ClaudeProfiles.CleanEmail(a.Email) == ClaudeProfiles.CleanEmail(email));
+    }
+
     // A new account, on its own line. Adopting takes the profile Claude is signed in to now;
     // otherwise it signs in the first time it is switched to.
     public ClaudeAccount Add(string label, string line, bool adopt) {
@@ -114,7 +119,7 @@ namespace Priredor {
       if (adopt) {
         if (List.Current != null) throw new ClaudeProfileException("duplicate");
         a.Email = Profiles.LiveSignedIn ? Profiles.LiveEmail : null;
-        if (a.Email != null && List.Accounts.Any(o => o.Email != null && ClaudeProfiles.CleanEmail(o.Email) == ClaudeProfiles.CleanEmail(a.Email)))
+        if (a.Email != null && Owner(a.Email) != null)
           throw new ClaudeProfileException("duplicate");
         List.Current = a.Id; a.LastUsed = DateTime.UtcNow;
       }
@@ -235,7 +240,7 @@ namespace Priredor {
       string profile = Profile(account.Id);
       string email = profile == null ? null : ClaudeProfiles.Email(profile);
       if (email != null && account.Email != null && ClaudeProfiles.CleanEmail(email) != ClaudeProfiles.CleanEmail(account.Email)) {
-        var twin = List.Accounts.FirstOrDefault(a => a.Email != null && ClaudeProfiles.CleanEmail(a.Email) == ClaudeProfiles.CleanEmail(email));
+        var twin = Owner(email);
         if (twin != null) throw new ClaudeProfileException("twin", twin.Id);
         throw new ClaudeProfileException("unlisted", email);
       }
