@@ -116,8 +116,8 @@ namespace Priredor
                     string id = a.Id;
                     row.Action.Click += (s, e) => ClaudeRowAction(id);
                     row.Web.Click += (s, e) => ClaudeRowAction(id, true);
-                    row.Edit.Click += (s, e) => _ = EditClaude(id);
-                    row.Remove.Click += (s, e) => _ = DeleteClaude(id);
+                    row.Edit.Click += (s, e) => ManageClaude(id);
+                    row.Remove.Click += (s, e) => _ = ConfirmRemoveClaudeAccount(id);
                     row.Sk.Click += (s, e) => _ = AddSK(id);
                     row.Key.Click += (s, e) => _ = HideSK(id);
                     claudeRows.Add(row);
@@ -462,7 +462,7 @@ namespace Priredor
                     {
                         claudeWaiting = id;
                         claudeBackgroundNote = true;
-                        p.Wait = "等当前这段话做完，蜂速就会自动切过去。"
+                        p.Hint = "等当前这段话做完，蜂速就会自动切过去。"
                             + (reopened ? "你现在用的这段对话不会中断。"
                                 : "关掉那个窗口就行，悬浮窗会继续自动切。");
                         p.At(2);
@@ -503,6 +503,7 @@ namespace Priredor
                         // either way.
                         if (openApp) return;
                         if (!opening) throw aerr;
+                        ClaudeSessionCarry.AfterSwitch(claude, id, claudeSessions, sessionLedger);
                         claudeOpened = true;
                         // The app is started only if it isn't already running. A failed start
                         // surfaces as the exception from Start.
@@ -1123,11 +1124,9 @@ namespace Priredor
         private ClaudeLinePickerView ClaudeLineChoice(Dialog d, string selected,
             string except, Action<string> picked)
         {
-            List<ServerLine> lines = link.Lines.Where(l =>
-                l.Id != except && (l.SeesExit || l.Country == "HK")).ToList();
-            List<ClaudeLineSlot> slots = lines.Select(l =>
-                new ClaudeLineSlot(l.Id, LineName(l.Id), l.Available,
-                    ClaudeLookUi.CapNote(l.UsersPerAccount))).ToList();
+            List<ServerLine> lines = link.Lines.Where(l => l.Id != except).ToList();
+            List<ClaudeLineSlot> slots = lines.Select(l => ClaudeLinePicker.Slot(l,
+                claude.List.OnLine(l.Id, null), ClaudeAccountList.PerLine)).ToList();
             ServerLine current = link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line);
             string line = ClaudeLinePicker.DefaultLine(slots, selected,
                 current != null ? LinePage.Country(current) : null);
