@@ -14,3 +14,17 @@ for svc in BFE MpsSvc; do
     sc.exe start $svc >/dev/null
   fi
 done
+# Programs that run without their own .config beside them (the installer copied as Uninstall.exe,
+# the payload programs) map the Windows DLLs to the native stand-in through MONO_CONFIG: Mono's
+# own config plus those maps, and the stand-in built for this state folder.
+if [ ! -e "$WINSTATE/libwinstub.so" ]; then
+  lib="$WINSTATE/libwinstub.so"
+  mkdir -p "$WINSTATE" && gcc -shared -fPIC -O2 -o "$lib" "$stubs/native/winstub.c"
+  { sed "s#</configuration>##" /etc/mono/config
+    for dll in advapi32 fwpuclnt dnsapi; do echo "<dllmap dll=\"$dll.dll\" target=\"$lib\" os=\"!windows\" />"; done
+    echo "<dllmap dll=\"i:kernel32.dll\" os=\"!windows\">"
+    for fn in OpenProcess QueryFullProcessImageName CloseHandle GetNamedPipeServerProcessId; do
+      echo "<dllentry dll=\"$lib\" name=\"$fn\" target=\"$fn$([ $fn = QueryFullProcessImageName ] && echo W)\" />"; done
+    echo "</dllmap></configuration>"; } > "$WINSTATE/mono.config"
+fi
+export MONO_CONFIG="$WINSTATE/mono.config"

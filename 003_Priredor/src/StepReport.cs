@@ -11,5 +11,12 @@ namespace Priredor {
         public static string[] Direct =>
             (Environment.GetEnvironmentVariable("PRIREDOR_DIRECT_HOSTS") ?? "control.example,jp.node.example")
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(h => h.Trim()).ToArray();
+
+        // --- used by the installer (002) ---
+        /// <summary>Unix seconds (UTC) of a time.</summary>
+        public static long Unix(DateTime at) => new DateTimeOffset(at.ToUniversalTime()).ToUnixTimeSeconds();
+
+        /// <summary>A JSON string literal, quotes included.</summary>
+        public static string Quote(string text) => new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(text ?? "");
     }
 }

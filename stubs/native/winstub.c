@@ -3,7 +3,9 @@
  * Everything shares the stand-in Windows state folder, $WINSTATE (else $TMPDIR/winstate):
  *   services/<name>.status  the service manager's state, as the ServiceController stand-in keeps it
  *   wfp                     the WFP engine: one "<filter|sublayer|provider> <guid>" line per object
- * The registry is Mono's, under $MONO_REGISTRY_PATH. */
+ * The registry is Mono's, under $MONO_REGISTRY_PATH. Processes are Linux's, read from /proc
+ * (kernel32); a managed program's image is the .exe that mono runs. */
+#define _GNU_SOURCE
 #include <ctype.h>
 #include <errno.h>
 #include <stdint.h>
@@ -11,6 +13,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/socket.h>
+#include <unistd.h>
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 
@@ -155,3 +159,163 @@ int FwpmSubLayerDeleteByKey0(void *e, const GUID *k) { return del(e, "sublayer",
 int FwpmProviderGetByKey0(void *e, const GUID *k, void **o) { return get(e, "provider", k, o, (int)0x80320005); }
 int FwpmProviderDeleteByKey0(void *e, const GUID *k) { return del(e, "provider", k, (int)0x80320005); }
 void FwpmFreeMemory0(void **p) { if (p && *p) { free(*p); *p = NULL; } }
+
+/* ---- advapi32: recovery settings and status (installer, JalveTor.ServiceRecovery) ---- */
+/* A value of the service's key in Mono's registry file: its text between > and <, or NULL. */
+static char *reg_value(const char *service, const char *name, char *out, size_t n) {
+    char path[1024], pat[160], buf[16384];
+    const char *root = getenv("MONO_REGISTRY_PATH");
+    snprintf(path, sizeof path, "%s/LocalMachine/system/currentcontrolset/services/%s/values.xml", root ? root : "", service);
+    FILE *f = fopen(path, "r");
+    if (!f) return NULL;
+    size_t len = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[len] = 0;
+    snprintf(pat, sizeof pat, "name=\"%s\"", name);
+    char *at = strstr(buf, pat), *end;
+    if (!at || !(at = strchr(at, '>')) || !(end = strchr(++at, '<')) || (size_t)(end - at) >= n) return NULL;
+    memcpy(out, at, end - at);
+    out[end - at] = 0;
+    return out;
+}
+
+static size_t unbase64(const char *in, uint8_t *out, size_t n) {
+    static const char *abc = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+    uint32_t acc = 0; int bits = 0; size_t len = 0;
+    for (; *in && *in != '='; in++) {
+        const char *c = strchr(abc, *in);
+        if (!c) continue;
+        acc = acc << 6 | (uint32_t)(c - abc); bits += 6;
+        if (bits >= 8 && len < n) { bits -= 8; out[len++] = (uint8_t)(acc >> bits); }
+    }
+    return len;
+}
+
+typedef struct { uint32_t type, delay; } ScAction;
+typedef struct { uint32_t reset; uint16_t *reboot, *command; uint32_t count; ScAction *actions; } FailureActionsW;
+static uint16_t empty_w[1];
+
+/* Level 2: the FailureActions value as stubs/sc writes it (reset, count at 16, actions from 24);
+ * level 4: FailureActionsOnNonCrashFailures. */
+int QueryServiceConfig2W(void *service, uint32_t level, uint8_t *buf, uint32_t size, uint32_t *needed) {
+    char text[4096];
+    uint8_t raw[2048];
+    if (!service) { errno = 6; return 0; }
+    const char *name = ((Handle *)service)->name;
+    if (level == 4) {
+        *needed = 4;
+        if (size < 4) { errno = 122; return 0; }
+        *(int32_t *)buf = reg_value(name, "FailureActionsOnNonCrashFailures", text, sizeof text) ? atoi(text) != 0 : 0;
+        return 1;
+    }
+    if (level != 2) { errno = 124; return 0; }
+    size_t len = reg_value(name, "FailureActions", text, sizeof text) ? unbase64(text, raw, sizeof raw) : 0;
+    uint32_t reset = 0, count = 0;
+    if (len >= 24) { memcpy(&reset, raw, 4); memcpy(&count, raw + 16, 4); }
+    if (24 + (size_t)count * 8 > len) count = 0;
+    *needed = sizeof(FailureActionsW) + count * sizeof(ScAction);
+    if (size < *needed) { errno = 122; return 0; }
+    FailureActionsW *fa = (FailureActionsW *)buf;
+    fa->reset = reset; fa->reboot = fa->command = empty_w; fa->count = count;
+    fa->actions = (ScAction *)(buf + sizeof *fa);
+    memcpy(fa->actions, raw + 24, count * sizeof(ScAction));
+    return 1;
+}
+
+int ChangeServiceConfig2W(void *service, uint32_t level, void *info) {
+    static const char *kinds[] = { "none", "restart", "reboot", "run" };
+    char args[256];
+    if (!service) { errno = 6; return 0; }
+    const char *name = ((Handle *)service)->name;
+    if (level == 4) snprintf(args, sizeof args, "failureflag %s %d", name, *(int32_t *)info != 0);
+    else if (level == 2) {
+        FailureActionsW *fa = info;
+        int at = snprintf(args, sizeof args, "failure %s reset= %u actions= \"", name, fa->reset);
+        for (uint32_t i = 0; i < fa->count && at < (int)sizeof args - 32; i++)
+            at += snprintf(args + at, sizeof args - at, "%s%s/%u", i ? "/" : "", kinds[fa->actions[i].type & 3], fa->actions[i].delay);
+        snprintf(args + at, sizeof args - at, "\"");
+    } else { errno = 124; return 0; }
+    errno = 0;
+    run_sc(args);
+    return errno == 0;
+}
+
+typedef struct { uint32_t type, state, controls, exit, specific, checkpoint, wait, pid, flags; } StatusEx;
+
+int QueryServiceStatusEx(void *service, int level, StatusEx *status, uint32_t size, uint32_t *needed) {
+    static const char *states[] = { "", "Stopped", "StartPending", "StopPending", "Running", "ContinuePending", "PausePending", "Paused" };
+    char path[1024], file[160], text[64] = "", word[32] = "";
+    int pid = 0;
+    *needed = sizeof *status;
+    if (!service) { errno = 6; return 0; }
+    if (size < sizeof *status) { errno = 122; return 0; }
+    snprintf(file, sizeof file, "services/%s.status", ((Handle *)service)->name);
+    FILE *f = fopen(state(path, sizeof path, file), "r");
+    if (f) { if (!fgets(text, sizeof text, f)) text[0] = 0; fclose(f); }
+    sscanf(text, "%31s %d", word, &pid);
+    memset(status, 0, sizeof *status);
+    status->type = 16; status->state = 1;
+    for (uint32_t i = 1; i < 8; i++) if (strcmp(word, states[i]) == 0) status->state = i;
+    /* A service whose process has ended has stopped. */
+    snprintf(path, sizeof path, "/proc/%d", pid);
+    if (pid > 0 && access(path, F_OK) != 0) { status->state = 1; pid = 0; }
+    status->pid = status->state == 1 ? 0 : (uint32_t)pid;
+    return 1;
+}
+
+/* ---- kernel32: processes and pipes ---- */
+typedef struct { int pid; } Process;
+
+void *OpenProcess(uint32_t access_, int inherit, int pid) {
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%d", pid);
+    if (pid <= 0 || access(path, F_OK) != 0) { errno = 87; return NULL; }
+    Process *p = calloc(1, sizeof *p);
+    p->pid = pid;
+    return p;
+}
+
+int CloseHandle(void *h) { free(h); return 1; }
+
+/* The program's path: the first .exe argument of a mono (or mono-service) process, made absolute
+ * against its working folder, else the native executable. */
+int QueryFullProcessImageNameW(void *h, uint32_t flags, uint16_t *out, uint32_t *size) {
+    char path[64], args[4096], image[2048] = "", cwd[1024];
+    if (!h) { errno = 6; return 0; }
+    int pid = ((Process *)h)->pid;
+    snprintf(path, sizeof path, "/proc/%d/cmdline", pid);
+    FILE *f = fopen(path, "r");
+    size_t len = f ? fread(args, 1, sizeof args - 1, f) : 0;
+    if (f) fclose(f);
+    args[len] = 0;
+    for (size_t at = 0; at < len; at += strlen(args + at) + 1) {
+        size_t n = strlen(args + at);
+        if (n > 4 && strcasecmp(args + at + n - 4, ".exe") == 0 && at > 0 && !strstr(args + at, "mono-service.exe")) {
+            snprintf(path, sizeof path, "/proc/%d/cwd", pid);
+            ssize_t c = readlink(path, cwd, sizeof cwd - 1);
+            cwd[c > 0 ? c : 0] = 0;
+            snprintf(image, sizeof image, "%s%s%s", args[at] == '/' ? "" : cwd, args[at] == '/' ? "" : "/", args + at);
+            break;
+        }
+    }
+    if (!image[0]) {
+        snprintf(path, sizeof path, "/proc/%d/exe", pid);
+        ssize_t c = readlink(path, image, sizeof image - 1);
+        if (c <= 0) { errno = 5; return 0; }
+        image[c] = 0;
+    }
+    size_t n = strlen(image);
+    if (n + 1 > *size) { errno = 122; return 0; }
+    for (size_t i = 0; i <= n; i++) out[i] = (uint8_t)image[i];
+    *size = (uint32_t)n;
+    return 1;
+}
+
+/* A named pipe is a Unix socket under Mono: the server is the peer of the socket. */
+int GetNamedPipeServerProcessId(void *pipe, uint32_t *pid) {
+    struct ucred cred;
+    socklen_t len = sizeof cred;
+    if (getsockopt((int)(intptr_t)pipe, SOL_SOCKET, SO_PEERCRED, &cred, &len) != 0) return 0;
+    *pid = (uint32_t)cred.pid;
+    return 1;
+}

@@ -83,7 +83,10 @@ namespace System.ServiceProcess {
             Directory.CreateDirectory(dir);
             var lockFile = Path.Combine(dir, ServiceName.ToLowerInvariant() + ".lock");
             File.Delete(lockFile);
-            var psi = new ProcessStartInfo("mono-service", "-l:\"" + lockFile + "\" -d:\"" + Path.GetDirectoryName(image) + "\" \"" + image + "\"") { UseShellExecute = false };
+            // mono-service.exe beside mscorlib, in the background as the mono-service script runs it
+            // (the script itself splits paths with spaces, such as Program Files).
+            var host = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+            var psi = new ProcessStartInfo("sh", "-c \"exec mono \\\"$0\\\" \\\"$@\\\" </dev/null >/dev/null 2>&1 &\" \"" + host + "\" \"-l:" + lockFile + "\" \"-d:" + Path.GetDirectoryName(image) + "\" \"" + image + "\"") { UseShellExecute = false };
             using (var p = Process.Start(psi)) p.WaitForExit(10000);
             // mono-service writes the pid of the running service into its lock file.
             for (int i = 0; i < 100 && !File.Exists(lockFile); i++) Threading.Thread.Sleep(100);
