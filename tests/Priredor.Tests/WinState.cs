@@ -42,6 +42,13 @@ namespace Priredor.Tests {
             }
         }
 
-        public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
+        public void Dispose() {
+            // Services a test started (their pid is in the state file) end with the run.
+            foreach (var status in Directory.Exists(State("services")) ? Directory.GetFiles(State("services"), "*.status") : new string[0]) {
+                var parts = File.ReadAllText(status).Split(' ');
+                if (parts.Length > 1) Run("kill", parts[1]);
+            }
+            try { Directory.Delete(Dir, true); } catch { }
+        }
     }
 }
