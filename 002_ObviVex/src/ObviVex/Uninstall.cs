@@ -41,7 +41,9 @@ namespace ObviVex {
                 if (!Directory.Exists(Root) || IsLink(Root)) return;
                 foreach (string name in Managed.Concat(Obsolete).Concat(new[] { "install.json" })) {
                     string path = Path.Combine(Root, name);
-                    if (File.Exists(path)) File.Delete(path);
+                    // Windows keeps the running Uninstall.exe in use; it and the folder stay behind.
+                    try { if (File.Exists(path)) File.Delete(path); }
+                    catch (UnauthorizedAccessException) when (name == "Uninstall.exe") { Log("uninstall: Uninstall.exe in use, left in place"); }
                 }
                 foreach (string dir in new[] { RuntimeDir, Path.Combine(Root, "licenses") })
                     if (Directory.Exists(dir) && !IsLink(dir)) Directory.Delete(dir, true);
