@@ -164,6 +164,23 @@ namespace Priredor.Tests {
             }
         }
 
+        [Fact]
+        public void Uninstall_reports_protection_it_could_not_clear_and_exits_1() {
+            using (var run = Installed()) {
+                File.WriteAllText(run.State("wfp"), Own);
+                // The filter engine runs in BFE; a BFE that cannot start keeps the filters.
+                run.Sc("stop BFE");
+                run.Sc("config BFE binPath= C:/Windows/gone/bfe.exe");
+
+                Assert.Equal(1, run.Run("mono", "\"" + Path.Combine(Root(run), "Uninstall.exe") + "\" --quiet").Code);
+
+                Assert.Contains("uninstall: protection", Log(run));
+                Assert.Equal(Own, File.ReadAllText(run.State("wfp")));
+                Assert.Null(Key(run, ServiceKey));
+                Assert.False(File.Exists(Path.Combine(Root(run), "BrinoTra.exe")));
+            }
+        }
+
         public static IEnumerable<object[]> Failures() => new[] {
             new object[] { new Win32Exception(5), "antivirus_blocked", "Win32Exception:5" },
             new object[] { new Win32Exception(225), "antivirus_removed", "Win32Exception:225" },
