@@ -93,5 +93,8 @@ namespace Priredor {
                 return sent;
             }
         }
+
+        /// <summary>A JSON string literal, quotes included.</summary>
+        public static string Quote(string text) => new JavaScriptSerializer().Serialize(text ?? "");
     }
 }
