@@ -17,16 +17,21 @@ done
 # BrinoTra: 64-bit Program Files as Windows names it for every process (Mono has no folder for it).
 export ProgramW6432="$ProgramFiles"
 # Programs that run without their own .config beside them (the installer copied as Uninstall.exe,
-# the payload programs) map the Windows DLLs to the native stand-in through MONO_CONFIG: Mono's
-# own config plus those maps, and the stand-in built for this state folder.
+# the installed programs) map the Windows DLLs to the native stand-in through MONO_CONFIG: Mono's
+# own config plus those maps (each kernel32 function the stand-in has), and the stand-in built for
+# this state folder. The stand-ins' own library (BouncyCastle, for the CNG stand-in and the core)
+# is found through MONO_PATH, as a Windows library would be found in the system's folders.
 if [ ! -e "$WINSTATE/libwinstub.so" ]; then
   lib="$WINSTATE/libwinstub.so"
-  mkdir -p "$WINSTATE" && gcc -shared -fPIC -O2 -o "$lib" "$stubs/native/winstub.c"
+  mkdir -p "$WINSTATE/lib" && gcc -shared -fPIC -O2 -o "$lib" "$stubs/native/winstub.c"
   { sed "s#</configuration>##" /etc/mono/config
-    for dll in advapi32 fwpuclnt dnsapi; do echo "<dllmap dll=\"$dll.dll\" target=\"$lib\" os=\"!windows\" />"; done
+    for dll in advapi32 fwpuclnt dnsapi wtsapi32 shell32 user32; do echo "<dllmap dll=\"$dll.dll\" target=\"$lib\" os=\"!windows\" />"; done
+    echo "<dllmap dll=\"winsqlite3.dll\" target=\"libsqlite3.so.0\" os=\"!windows\" />"
     echo "<dllmap dll=\"i:kernel32.dll\" os=\"!windows\">"
-    for fn in OpenProcess QueryFullProcessImageName CloseHandle GetNamedPipeServerProcessId; do
-      echo "<dllentry dll=\"$lib\" name=\"$fn\" target=\"$fn$([ $fn = QueryFullProcessImageName ] && echo W)\" />"; done
+    for fn in $(nm -D --defined-only "$lib" | awk '$2 == "T" { print $3 }'); do
+      echo "<dllentry dll=\"$lib\" name=\"$fn\" target=\"$fn\" />"; done
     echo "</dllmap></configuration>"; } > "$WINSTATE/mono.config"
+  bc=$(find "$stubs/.." -path '*/bin/*' -name BouncyCastle.Cryptography.dll 2>/dev/null | head -n 1)
+  [ -z "$bc" ] || cp "$bc" "$WINSTATE/lib/"
 fi
-export MONO_CONFIG="$WINSTATE/mono.config"
+export MONO_CONFIG="$WINSTATE/mono.config" MONO_PATH="$WINSTATE/lib"

@@ -39,9 +39,14 @@ namespace Priredor.Tests {
 
         static (int Code, string Output) Schtasks(WinRun run, string args) => run.Run(Path.Combine(WinRun.Repo, "stubs", "bin", "schtasks.exe"), args);
 
+        /// <summary>The service's session marker, as it writes it for a connected session.</summary>
+        const string Session = "0123456789abcdef0123456789abcdef";
+        static void Marker(WinRun run) => File.WriteAllText(Path.Combine(Root(run), "Runtime", "owner.json"),
+            "{\"owner\":\"S-1-5-21-1-2-3-1001\",\"session_id\":\"" + Session + "\",\"address\":\"172.19.0.2\"}");
+
         static void Hold(WinRun run, DateTime at) {
-            File.WriteAllText(Path.Combine(Root(run), "Runtime", "owner.json"), "{\"session_id\":\"s1\"}");
-            File.WriteAllText(Path.Combine(Root(run), "Runtime", "update.json"), "{\"session_id\":\"s1\",\"at\":\"" + at.ToString("o") + "\"}");
+            Marker(run);
+            File.WriteAllText(Path.Combine(Root(run), "Runtime", "update.json"), "{\"session_id\":\"" + Session + "\",\"at\":\"" + at.ToString("o") + "\"}");
         }
 
         [Fact]
@@ -70,7 +75,7 @@ namespace Priredor.Tests {
         public void Upgrade_keeps_a_held_session_protected_and_clears_it_otherwise(bool held) {
             using (var run = Installed()) {
                 if (held) Hold(run, DateTime.UtcNow.AddMinutes(-5));
-                else File.WriteAllText(Path.Combine(Root(run), "Runtime", "owner.json"), "{\"session_id\":\"s1\"}");
+                else Marker(run);
                 File.WriteAllText(run.State("wfp"), Own + Foreign);
 
                 Assert.Equal(0, run.Mono("ObviVex.exe", "--quiet --open --report-id=0123456789abcdef").Code);
