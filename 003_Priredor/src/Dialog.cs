@@ -154,6 +154,33 @@ namespace Priredor {
             Label l = new Label { Text = text, Font = Palette.Font(size, bold), ForeColor = color, AutoSize = true, MaximumSize = new Size(D(width - 48), 0), Margin = new Padding(0, 0, 0, D(after)) };
             Body.Controls.Add(l); return l;
         }
+        // 标题一行 + 输入框，返回输入框
+        public TextBox Text_(string label, string value) {
+            Text_(label, 9, Palette.Ink, false, 8);
+            TextBox box = new TextBox { Text = value, Width = width - 48, MaxLength = 128, AccessibleName = label };
+            Add(box, 8); return box;
+        }
+        // 整行主按钮
+        public FlatButton Button(string text) {
+            FlatButton b = new FlatButton(text, FlatButton.Kind.Primary) { Size = new Size(width - 48, 44), BackColor = Palette.Surface };
+            Add(b, 8); return b;
+        }
+        // 上一项之后多空 h；Trim 把上一项之后的空隙定为 after
+        public void Gap(int h) { Control last = Body.Controls[Body.Controls.Count - 1]; last.Margin = new Padding(last.Margin.Left, last.Margin.Top, last.Margin.Right, last.Margin.Bottom + D(h)); }
+        public void Trim(int after) { Control last = Body.Controls[Body.Controls.Count - 1]; last.Margin = new Padding(last.Margin.Left, last.Margin.Top, last.Margin.Right, D(after)); }
+        // 一行可点的提示；点开在下面展开说明，再点收起
+        public void Hint(string title, string text, int after = 8) {
+            FlatButton head = new FlatButton(title + "  \u203A", FlatButton.Kind.Link) { FontSize = 9f, Size = new Size(width - 48, 24), BackColor = Palette.Surface };
+            Add(head, 2);
+            Label more = Text_(text, 9f, Palette.Ink3, false, after);
+            more.Visible = false;
+            head.Click += delegate { more.Visible = !more.Visible; Relayout(); };
+        }
+        // 内容改了尺寸（展开、换行）后重排并重算高度
+        public void Relayout() { Body.PerformLayout(); Fit(); }
+        // 以 OK 关闭；Dismiss 以给定结果关闭
+        public void Accept() { Dismiss(DialogResult.OK); }
+        public void Dismiss(DialogResult result) { DialogResult = result; Close(); }
         public void Row(string name, string value) {
             TableLayoutPanel t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Width = D(width - 48), Margin = new Padding(0, 0, 0, D(6)) };
             t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));

@@ -247,8 +247,8 @@ namespace Priredor
                 Action<int, string, string, Control, string> row = delegate(int page, string title, string hint, Control control, string detail)
                 {
                     int before = info.Body.Controls.Count;
-                    info.Row(title, hint, control);
-                    // Every control that Row added to the body after the recorded count belongs to
+                    info.Setting(title, hint, control);
+                    // Every control that Setting added to the body after the recorded count belongs to
                     // this page, so showPage can hide a whole row, title and hint included, not
                     // just the control passed in.
                     for (int n = before; n < info.Body.Controls.Count; n++) pages[page].Add(info.Body.Controls[n]);

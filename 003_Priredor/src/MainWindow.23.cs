@@ -15,7 +15,7 @@ namespace Priredor
 
         sealed partial class sl
         {
-            public Form d;
+            public Dialog d;
             public MainWindow eii;
             /// <summary>
             /// Each menu entry closes the menu first and queues the next dialog through

@@ -86,9 +86,9 @@ namespace Priredor
             long remaining = Math.Max(0, AccountPolicy.Remaining(link.Account, DateTimeOffset.UtcNow));
             using (var d = new Dialog("加购专属 IP", 440))
             {
-                d.Text_("再买一个只有你在用的住宅 IP，给 Claude 账号管理里的另一个号单独用，两个号不会被看到来自同一个 IP。", 10, Palette.Ink2); d.Text_("¥99 / 月，按账号剩下的 " + Math.Max(1L, remaining / 86400L) + " 天计价；到期日跟账号一样，续费时一起续。", 9.5f, Palette.Ink3, pad: 14);
-                if (readError != null) d.Text_(readError == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "暂时读取不到，请稍后再试。", 10, Palette.Ink3, pad: 8);
-                else if (options.Count == 0) d.Text_("现在没有空闲的专属 IP，请点「提交工单」，客服会补货。", 10, Palette.Ink3, pad: 8);
+                d.Text_("再买一个只有你在用的住宅 IP，给 Claude 账号管理里的另一个号单独用，两个号不会被看到来自同一个 IP。", 10, Palette.Ink2); d.Text_("¥99 / 月，按账号剩下的 " + Math.Max(1L, remaining / 86400L) + " 天计价；到期日跟账号一样，续费时一起续。", 9.5f, Palette.Ink3, after: 14);
+                if (readError != null) d.Text_(readError == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "暂时读取不到，请稍后再试。", 10, Palette.Ink3, after: 8);
+                else if (options.Count == 0) d.Text_("现在没有空闲的专属 IP，请点「提交工单」，客服会补货。", 10, Palette.Ink3, after: 8);
                 else foreach (var o in options)
                 {
                     var option = o;

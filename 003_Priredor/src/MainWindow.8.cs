@@ -33,7 +33,7 @@ namespace Priredor
 	            {
 	                d.Text_("只支持 Claude Code 里的对话（Claude 里点「</>」开的），普通聊天带不过去。"
 	                    + "复制到另一个号后，切到那个号，在 Claude 左侧 Code 里点开接着聊；原来的号里还在。",
-	                    9f, Palette.Ink2, padBottom: 12);
+	                    9f, Palette.Ink2, after: 12);
 	                Func<ClaudeAccount, string> name = a => a.Title + (a.Id == claude.List.Current ? "（正在用）" : "");
 	                var pickers = new Panel { Size = new Size(472, 50) };
 	                var source = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Palette.Font(9.5f), Bounds = new Rectangle(0, 22, 216, 26) };
@@ -67,7 +67,7 @@ namespace Priredor
 	                d.Add(bar, 6);
 	                var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Size = new Size(472, 260), BackColor = Palette.Bg, Padding = new Padding(4) };
 	                d.Add(list, 10);
-	                var message = d.Text_("", 9f, Palette.RedText, padBottom: 8);
+	                var message = d.Text_("", 9f, Palette.RedText, after: 8);
 	                message.Visible = false;
 	                var go = new FlatButton("带过去", FlatButton.Kind.Primary) { Size = new Size(472, 44), BackColor = Palette.Surface };
 	                d.Add(go, 8);
