@@ -485,19 +485,19 @@ namespace Priredor {
                             int columnWidth = column == 0 ? w2 : column == 1 ? width : w3;
                             // Column x offsets depend on w2, w3 and gap, and the card height is
                             // per = 122.
-                            var card = new PlanCard { ColumnWidth = columnWidth, Feature = column == 1, Chosen = option == index, Reason = reason, Price = agent => RenewDialog.Money(agent), Cost = PlanPicker.OtherLinesPrice(planOptions, planOptions[option].Kind), NewDevice = NewDevicePrice, PlanTitle = PlanPicker.BrandPlan, TierName = PlanPicker.BrandTier, ItemPrice = FreeLabel, Bounds = new Rectangle(column * (w2 + gap) + (column == 0 ? 0 : column == 1 ? w2 + gap : 2 * (w2 + gap) + w3 + 2 * gap), pad + group * per, columnWidth, per) };
+                            var card = new PlanCard(planOptions[option]) { Selected = option == index, Bounds = new Rectangle(column * (w2 + gap) + (column == 0 ? 0 : column == 1 ? w2 + gap : 2 * (w2 + gap) + w3 + 2 * gap), pad + group * per, columnWidth, per) };
                             var o = planOptions[option];
-                            card.Picked = delegate { foreach (var other in cards) other.Chosen = other == card; select(o); payTitle(); }; cards.Add(card); planArea.Controls.Add(card);
+                            card.Click += delegate { foreach (var other in cards) { other.Selected = other == card; other.Invalidate(); } select(o); payTitle(); }; cards.Add(card); planArea.Controls.Add(card);
                         }
                     }
                     // Highlighting is recomputed from the current plan, which overrides the
                     // preferred index used while the cards were built.
-                    for (int k = 0; k < cards.Count; k++) cards[k].Chosen = k == planOptions.IndexOf(PlanPicker.Current(planOptions, plan, tier, trial, chosen == null ? null : chosen.Kind));
+                    for (int k = 0; k < cards.Count; k++) cards[k].Selected = k == planOptions.IndexOf(PlanPicker.Current(planOptions, plan, tier, trial, chosen == null ? null : chosen.Kind));
                     var current = PlanPicker.Current(planOptions, plan, tier, trial, chosen == null ? null : chosen.Kind);
                     if (current == null) select(null);
                     else { chosen = current; chosen.Options = PlanPicker.Durations(planOptions).Select(PlanPicker.DurationName).ToArray(); PlanPicker.Select(planOptions, current.Kind, current.Selected); if (prefer != null) current.Selected = PlanPicker.Goal(current, prefer, true); extrasFor(current); }
                     var show = planDays == PlanPicker.ForeverDays;
-                    planArea.Height = cards.Count == 0 ? 10 : PlanPicker.Rows(cards.Count, 4) * (PlanPicker.Extras(planOptions, cards[cards.Count - 1].Kind).Any(o => o.HasPrice && o.Cents.Value > 0) ? 150 : 128);
+                    planArea.Height = cards.Count == 0 ? 10 : PlanPicker.Rows(cards.Count, 4) * (PlanPicker.Extras(planOptions, cards[cards.Count - 1].Option.Kind).Any(o => o.HasPrice && o.Cents.Value > 0) ? 150 : 128);
                     // Expiry counts from the existing expiry only for a free plan with a date that
                     // is not a trial and opens a new pay slot; otherwise it counts from now.
                     untilValue.Text = PlanPicker.DurationName(planDays) + "，" + PlanPicker.ExpiresOn(plan == "free" && AccountPolicy.Text(link.Account, "expires_at") != "" && !trial && PlanPicker.NewPaySlot(plan, upgrade) ? AccountPolicy.Parse(AccountPolicy.Text(link.Account, "expires_at")) : DateTimeOffset.UtcNow, planDays);
