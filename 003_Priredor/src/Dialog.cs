@@ -171,10 +171,11 @@ namespace Priredor {
         // 一行可点的提示；点开在下面展开说明，再点收起
         public void Hint(string title, string text, int after = 8) {
             FlatButton head = new FlatButton(title + "  \u203A", FlatButton.Kind.Link) { FontSize = 9f, Size = new Size(width - 48, 24), BackColor = Palette.Surface };
-            Add(head, 2);
+            Add(head, after);
             Label more = Text_(text, 9f, Palette.Ink3, false, after);
             more.Visible = false;
-            head.Click += delegate { more.Visible = !more.Visible; Relayout(); };
+            // 收起时空隙在标题下，展开时在说明下
+            head.Click += delegate { more.Visible = !more.Visible; head.Margin = new Padding(0, 0, 0, (int)((more.Visible ? 2 : after) * Palette.Scale)); Relayout(); };
         }
         // 内容改了尺寸（展开、换行）后重排并重算高度
         public void Relayout() { Body.PerformLayout(); Fit(); }
