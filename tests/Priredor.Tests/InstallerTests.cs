@@ -69,6 +69,19 @@ namespace Priredor.Tests {
             }
         }
 
+        [Fact]
+        public void Step_report_is_queued_for_the_service_when_it_cannot_be_sent() {
+            using (var run = new WinRun()) {
+                run.Env["PRIREDOR_REPORT_URL"] = "http://127.0.0.1:9/v1/steps";
+                Assert.Equal(0, run.Mono("ObviVex.exe", "--quiet --report-id=00112233aabbccdd").Code);
+                var queued = File.ReadAllText(Path.Combine(run["ProgramData"], "PriredorInstallerCache", "pending-steps.json"));
+                Assert.Contains("\\\"install\\\":\\\"00112233aabbccdd\\\"", queued);
+                Assert.Contains("\\\"source\\\":\\\"installer\\\"", queued);
+                foreach (var step in new[] { "extract", "install", "service", "shortcuts" }) Assert.Contains("\\\"step\\\":\\\"" + step + "\\\"", queued);
+                Assert.Contains("step report queued", Log(run));
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

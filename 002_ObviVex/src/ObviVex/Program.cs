@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -7,6 +8,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
+using Priredor;
 
 namespace ObviVex {
 
@@ -61,7 +63,7 @@ internal static class Program {
                 var guide = Installer.Guide(cause, code);
                 Log(advice);
                 if (quiet || Ask(advice + (guide != null ? "\n\n" + guide : "") + "\n\n" + code, MessageBoxIcon.Error) != DialogResult.Retry) {
-                    LogSteps(steps);
+                    Report(reportId, upgrade, steps, null);
                     return 1;
                 }
             }
@@ -69,9 +71,10 @@ internal static class Program {
         var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
         Installer.Register(version.FileVersion, version.CompanyName);
         int result = 0;
+        Installer.CheckResult check;
         for (;;) {
             // "Check again" runs the check once more; the first check waits for the service to settle.
-            var check = Installer.SelfCheck(1500);
+            check = Installer.SelfCheck(1500);
             var findings = check.Shown;
             foreach (var f in check.Findings) Log("finding " + f.Key + " " + f.Code + " " + f.Culprit);
             if (check.Clean) break;
@@ -84,7 +87,7 @@ internal static class Program {
             if (quiet || MessageBox.Show(advice, title, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != DialogResult.Retry) break;
             result = 0;
         }
-        LogSteps(steps);
+        Report(reportId, upgrade, steps, check.Health());
         if (OpenAfter) {
             try { Process.Start(new ProcessStartInfo(Path.Combine(InstallRoot, "Priredor.exe")) { UseShellExecute = false, WorkingDirectory = InstallRoot }).Dispose(); }
             catch (Exception e) { Log("open: " + e.GetType().Name + " " + e.Message); }
@@ -105,8 +108,18 @@ internal static class Program {
     /// <summary>The package embedded in this exe; a new stream for each try.</summary>
     static Stream Package() => Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip");
 
-    static void LogSteps(StepLog steps) {
-        foreach (var s in steps.Entries()) Log("steplog " + s.Step + " ok=" + s.Ok + " ms=" + s.Ms + " " + s.Cause + " " + s.Code);
+    /// <summary>Logs the steps and sends the install's step report, or queues it in the installer's
+    /// cache (pending-steps.json), which the service flushes later.</summary>
+    static void Report(string reportId, bool upgrade, StepLog steps, List<HealthEntry> health) {
+        var entries = steps.Entries();
+        foreach (var s in entries) Log("steplog " + s.Step + " ok=" + s.Ok + " ms=" + s.Ms + " " + s.Cause + " " + s.Code);
+        var batch = new StepBatch { Install = reportId, Source = "installer", Upgrade = upgrade, Steps = entries,
+            Version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion,
+            Os = StepReport.OsName(), Av = Installer.SecuritySoftware(), Security = Installer.Security(),
+            Health = health ?? new List<HealthEntry>() };
+        if (!StepReport.Valid(batch)) return;
+        bool sent = StepReport.SendOrQueue(StepReport.Json(batch), new StepReport.Queue(Path.Combine(Path.GetDirectoryName(LogFile), "pending-steps.json"), null, true));
+        Log("step report " + (sent ? "sent" : "queued"));
     }
 
     static void Say(string text, MessageBoxIcon icon) {
