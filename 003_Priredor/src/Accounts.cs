@@ -97,6 +97,12 @@ namespace Priredor {
         : Accounts.Where(a => a.Line == line && a.Id != except).ToList();
     }
 
+    // An account never signed in here: Claude keeps it only once it is logged in.
+    public bool WantsLock(string id) {
+      var a = Find(id);
+      return a != null && a.Email == null;
+    }
+
     // How many other accounts already sit on a line.
     public int OnLine(string line, string except) {
       // A null line is never counted as shared, so accounts without a line are never full.

@@ -60,6 +60,7 @@ namespace Priredor {
     public string ListPath; // null: ClaudeAccountList.DefaultPath
     public string SK; // the file of kept login credentials: account id to when it runs out
     public bool TakeoverOpenWeb;
+    public ClaudeLoginLine LoginLine; // the login under way, while one is
     string loginFrom;
     bool quitForSwitch, terminalSeen;
 
@@ -196,6 +197,42 @@ namespace Priredor {
       if (before != id) loginFrom = before;
       if (!resume && !Desktop.Running) Desktop.Start(out error);
     }
+    // The login is no longer carried from the line it started on.
+    public void ResetLoginCarry() { LoginLine = null; }
+
+    // A web sign-in of `id` that holds one (null: cancelled) becomes the account's web folder; the
+    // email it signed in with is the account's, unless another saved account has it.
+    public void PrepareWebLogin(string id, string folder, out Exception error, bool resume, bool carried) {
+      error = null;
+      try {
+        if (folder == null) throw new ClaudeCancelled();
+        var account = List.Find(id);
+        if (account == null) throw new ClaudeProfileException("no_profile");
+        string email = ClaudeProfiles.Email(Path.Combine(folder, "Default"));
+        var owner = email == null ? null : Owner(email);
+        if (owner != null && owner != account) throw new ClaudeProfileException("duplicate");
+        var web = Web ?? ClaudeWeb.Standard();
+        // The login window and the account's old one close before the folder moves; a resumed
+        // login reopens the account's window on it.
+        if (!web.Close("login", 8000) || !web.Close(id, 8000)) throw new ClaudeProfileException("browser");
+        ClaudeWeb.ClearStored(web.Folder(id));
+        Directory.Move(folder, web.Folder(id));
+        if (email != null) account.Email = email;
+        account.LastUsed = DateTime.UtcNow;
+        List.Save(ListPath);
+        if (resume) web.Open(id);
+        Log("web login of " + id + (carried ? ", carried from another line" : ""));
+      } catch (Exception e) { error = e; }
+    }
+    // Drops a web sign-in that was never kept.
+    public void ClearWebCopy() { ClaudeWeb.ClearStored((Web ?? ClaudeWeb.Standard()).LoginFolder); }
+
+    // The folder prefix by which the web windows Priredor opened are found, and closed; null
+    // with no browser to open them.
+    public string WsPrefix { get { return Web == null || Web.Browser == null ? null : Web.Root; } }
+    // The login window can close itself once signed in: it is a web window Priredor watches.
+    public bool CanInstallConnector { get { return WsPrefix != null; } }
+
     public void RevertLoginAccount() {
       var back = loginFrom;
       loginFrom = null;

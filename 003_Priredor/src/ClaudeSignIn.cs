@@ -10,6 +10,16 @@ namespace Priredor {
     public ClaudeProfileException(string code, string detail = null) : base(code) { Detail = detail; }
   }
 
+  // The person closed the web window or dialog before it was done: an answer, not a failure.
+  public sealed class ClaudeCancelled : Exception {
+    public ClaudeCancelled() : base("cancelled") { }
+  }
+
+  // The account in use has no live profile to be written back to its store before a switch.
+  public sealed class ClaudeWriteBackMissing : Exception {
+    public ClaudeWriteBackMissing(string id) : base("no live profile to keep for " + id) { }
+  }
+
   // What the login window reports back.
   public sealed class ClaudeSignIn {
     /// <summary>

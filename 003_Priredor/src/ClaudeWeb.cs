@@ -35,7 +35,12 @@ namespace Priredor {
       if (Browser == null) throw new ClaudeProfileException("browser");
       if (!ClaudeAccount.ValidId(id)) throw new ClaudeProfileException("storage");
       Directory.CreateDirectory(Folder(id));
-      using (Process.Start(new ProcessStartInfo(Browser, "--user-data-dir=\"" + Folder(id) + "\" --no-first-run --app=https://claude.ai/") { UseShellExecute = false })) { }
+      try { ClaudeFlash.Write("switched", OpenIds.Contains(id)); } catch { }
+      Start(Folder(id), "https://claude.ai/");
+    }
+
+    void Start(string folder, string url) {
+      using (Process.Start(new ProcessStartInfo(Browser, "--user-data-dir=\"" + folder + "\" --no-first-run --app=" + url) { UseShellExecute = false })) { }
     }
 
     // Browser processes started on one of the accounts' folders, by account id.
@@ -50,9 +55,47 @@ namespace Priredor {
           var folder = cmd.Substring(at + mark.Length).TrimStart('"');
           if (!folder.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) continue;
           var id = new string(folder.Substring(Root.Length).TrimStart('\\', '/').TakeWhile(char.IsLetterOrDigit).ToArray());
-          if (ClaudeAccount.ValidId(id)) found[Convert.ToInt32(o["ProcessId"])] = id;
+          if (ClaudeAccount.ValidId(id) || id == "login") found[Convert.ToInt32(o["ProcessId"])] = id;
         }
       return found;
+    }
+
+    // A web sign-in happens in a folder of its own, which becomes the account's once it holds one.
+    public string LoginFolder { get { return Path.Combine(Root, "login"); } }
+
+    // The web chat can be used for a sign-in: a browser is there.
+    public static bool Setup(out Exception error) {
+      error = Available ? null : new ClaudeProfileException("browser");
+      return error == null;
+    }
+
+    // Opens claude.ai's login in a fresh window and waits until its folder holds a sign-in, which
+    // `commit` then keeps; closing the window first hands `commit` null (cancelled).
+    public static bool Run(Action<string> commit, ProgressProvider progress) {
+      var web = Standard();
+      string folder = web.LoginFolder;
+      ClearStored(folder);
+      Directory.CreateDirectory(folder);
+      web.Start(folder, "https://claude.ai/login");
+      Func<bool> open = () => web.Windows().Count(w => w.Value == "login") > 0;
+      for (DateTime since = DateTime.UtcNow; ; System.Threading.Thread.Sleep(1000)) {
+        if (ClaudeProfiles.SignedIn(Path.Combine(folder, "Default"), DateTime.UtcNow)) break;
+        // The window gets a few seconds to come up before its absence counts as closed.
+        if ((DateTime.UtcNow - since).TotalSeconds > 10 && !open()) { commit(null); return false; }
+      }
+      if (progress != null) progress.SignedIn();
+      commit(folder);
+      return true;
+    }
+
+    // The web windows open on accounts' folders; -1 when the process list can't be read.
+    public static int StillPresent() {
+      try { return Standard().OpenIds.Count; } catch { return -1; }
+    }
+
+    // Drops what a web sign-in left in its folder.
+    public static void ClearStored(string folder) {
+      if (folder != null && Directory.Exists(folder)) Directory.Delete(folder, true);
     }
 
     public List<string> OpenIds { get { return Windows().Values.Distinct().ToList(); } }

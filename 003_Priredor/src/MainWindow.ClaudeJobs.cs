@@ -291,5 +291,134 @@ namespace Priredor
             if (profiles.StoreNote != null) link.Log.Append("claude", profiles.StoreNote);
             BeginInvoke((Action)CheckClaudeSignIn);
         }
+
+        ClaudeEntrance claudeEntrance;       // the latest opening of Claude on an account
+        ClaudeEntrance claudeEntrancePeek;   // the opening whose other windows were last looked at
+        int claudeEntranceGen;               // counts openings, so an older look never overwrites a newer
+        string claudeOpenId;                 // the account Claude was last opened on from here
+        System.Diagnostics.Stopwatch claudeWaitStarted = new System.Diagnostics.Stopwatch();
+
+        // After Claude opened on an account: other accounts' web windows open beside it are
+        // named, since two accounts in use at once are what links them.
+        private Task OfferEntrance(string id, bool reopened)
+        {
+            var e = new ClaudeEntrance(id);
+            claudeEntrance = e;
+            int gen = ++claudeEntranceGen;
+            claudeOpenId = id;
+            claudeWaitStarted.Restart();
+            return Task.Run(() => DescribeOtherWindows(e, gen)).ContinueWith(delegate
+            {
+                if (!ReferenceEquals(claudeEntrance, e) || e.OtherCount == 0) return;
+                claudeNote = "另外还开着 " + string.Join("、", e.OtherNames.Select(n => "「" + n + "」"))
+                    + " 的 Claude 网页窗口。两个号同时在用，容易被看成同一个人，用完请关掉它。";
+                link.Log.Append("claude", "opened " + id + (reopened ? " again" : "") + " with " + e.OtherCount + " other web window(s) open");
+                Render();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
+        // Names the other accounts whose web window is open, unless a newer opening came since.
+        private void DescribeOtherWindows(ClaudeEntrance e, int gen)
+        {
+            List<string> open;
+            try { open = (claude.Web ?? ClaudeWeb.Standard()).OpenIds; } catch { return; }
+            List<string> names = open.Where(o => o != e.Id).Select(o => claude.List.Find(o))
+                .Where(a => a != null).Select(a => a.Title).ToList();
+            if (gen != claudeEntranceGen) return;
+            e.OtherNames = names;
+            e.OtherCount = names.Count;
+            claudeEntrancePeek = e;
+        }
+
+        // Claude, closed for a switch at `signal`, is seen started again (within a minute).
+        private async Task WatchForStampedClaude(string signal)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                if (await Task.Run(() => claude.Desktop.IsRunning()))
+                {
+                    link.Log.Append("claude", "Claude up again, " + i + " s after it was " + signal);
+                    return;
+                }
+                await Task.Delay(1000);
+            }
+            link.Log.Append("claude", "Claude not started a minute after it was " + signal);
+        }
+
+        // The account's web window, switched to through `open`; true when a web window is open after.
+        private bool OpenClaudeWebFlow(Action<string> open)
+        {
+            Exception err;
+            if (!ClaudeWeb.Setup(out err))
+            {
+                link.Log.Append("claude", "web chat: " + err.Message);
+                return false;
+            }
+            open((claude.Web ?? ClaudeWeb.Standard()).LoginFolder);
+            return ClaudeWeb.StillPresent() > 0;
+        }
+
+        // The connected line is the account's now: the region card checks the exit against it.
+        private void BindLineTo(string lineId, string why)
+        {
+            ServerLine line = link.Lines.FirstOrDefault(l => l.Id == lineId);
+            claudeBound = claudeRegionLine = line == null ? null : line.Region;
+            link.Log.Append("claude", "bound to " + lineId + " (" + why + ")");
+        }
+
+        // Before a login: the line it starts on, and whether Claude is signed out on the account.
+        private Task TakeoverHandoff(string line)
+        {
+            claude.LoginLine = new ClaudeLoginLine
+            {
+                Line = line,
+                Phase = claudeSignIn != null && claudeSignIn.Kind == "signed_in"
+                    ? ClaudeSwitchRule.Phase.SignedIn : ClaudeSwitchRule.Phase.LoggedOutSelected
+            };
+            var pick = claudePick;
+            claudePick = null;
+            if (pick != null) pick.Close();
+            return Task.Run(() => claude.Log("login of " + claude.List.Current + " starts on " + (link.Session == null ? "no line" : link.Prefs.Line)));
+        }
+
+        // The login runs on the account's own line: connected first when another is. Leaves
+        // claudeBusy set when the login goes ahead.
+        private async Task AskLoginLine(string id, ClaudeProgress p)
+        {
+            ClaudeAccount account = claude.List.Find(id);
+            if (account == null || claudeBusy) { HideProgress(p); return; }
+            if (account.Line != null && (link.Session == null || link.Prefs.Line != account.Line)
+                && !await ConnectLine(account.Line))
+            {
+                HideProgress(p);
+                claudeNote = "没有连上这个号的线路，所以没有登录。";
+                Render();
+                return;
+            }
+            claudeBusy = true;
+        }
+
+        // A Claude Desktop window is open.
+        private bool AnOpenWindow() { return claude.Desktop.IsRunning(); }
+
+        // Shows on the switch card that the web sign-in is there and being kept.
+        private sealed class SwitchProvider : ProgressProvider
+        {
+            readonly MainWindow window;
+            readonly ClaudeProgress p;
+            readonly string to, back;
+            public SwitchProvider(MainWindow window, ClaudeProgress p, string to, string back)
+            {
+                this.window = window; this.p = p; this.to = to; this.back = back;
+            }
+            public override void SignedIn()
+            {
+                window.Post(() =>
+                {
+                    p.At(2, "「" + to + "」登录好了，正在记住它" + (back != null ? "；「" + back + "」的登录留在原处" : "") + "。");
+                    window.ProgressChanged(p);
+                });
+            }
+        }
     }
 }

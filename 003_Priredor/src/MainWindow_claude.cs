@@ -546,7 +546,7 @@ namespace Priredor
                         ClaudeFlash flash = ClaudeFlash.Read();
                         if (flash != null && flash.Kind == "switched" && flash.Refresh)
                         {
-                            link.Log.Append("claude", ClaudeFlash.Log(flash.Kind, flash.Refresh, claudeFlashTouch, DateTime.UtcNow));
+                            link.Log.Append("claude", ClaudeFlash.Log(flash.Kind, flash.Refresh, claudeFlashAt, DateTime.UtcNow));
                             ClaudeFlash.Clear();
                         }
                     });
@@ -812,7 +812,7 @@ namespace Priredor
             string cur = link.Session == null ? null : link.Prefs.Line;
             // Already on that line means there is nothing to confirm or connect.
             if (cur != null && cur == id) return true;
-            if (!ConfirmLeaveLine()) return false;
+            if (!ConfirmLineChange(link.Prefs.Line, id)) return false;
             return await ConnectLineTo(id);
         }
 
@@ -845,8 +845,8 @@ namespace Priredor
             }
             finally
             {
-                RefreshAccount();
-                if (link.Page != Page.Login) Render();
+                _ = link.Refresh(true);
+                if (!loginPage.Visible) Render();
             }
         }
 
@@ -855,7 +855,7 @@ namespace Priredor
         /// </summary>
         private async Task<bool> OpenClaude(string id, bool web = false)
         {
-            if (id != null && !await ConnectLine(id)) return false;
+            if (id != null && !await ConnectLine(claude.List.Find(id)?.Line)) return false;
             // A busy link skips the switch but still reports success.
             if (id != null && !link.Busy)
                 await SwitchClaude(id, web);
@@ -971,13 +971,15 @@ namespace Priredor
             // If AskLoginLine didn't leave claudeBusy set, the login was not started, and nothing
             // further runs.
             if (!claudeBusy) return;
+            // The login holds the tab until it ends, however it ends.
+            try {
 
             ClaudeAccount back_ = back == null ? null : claude.List.Find(back);
             ProgressProvider commitFor = p == null ? null : new SwitchProvider(this, p,
                 ClaudeProgress.Short(account.Title),
                 back_ != null ? ClaudeProgress.Short(back_.Title) : null);
 
-            bool resume = IsReconnect(id);
+            bool resume = IsReconnecting();
             try
             {
                 await Task.Run(() =>
@@ -1068,6 +1070,7 @@ namespace Priredor
             }
             p.At(2);
             ProgressChanged(p);
+            } finally { claudeBusy = false; Render(); }
         }
 
         // Logs the failure, and where it happened when that can be found.
