@@ -245,7 +245,8 @@ namespace Priredor
             ProgressDone(p, done, account == null || days == null ? "" : ClaudeProgressText.DoneLine(LineName(account.Line), days.Value, new string[0]));
         }
 
-        // After a switch: who Claude signed in as, read until it has started and written its profile.
+        // After a switch: who Claude signed in as, read until it has started and written its
+        // profile; then the switch card says it is done.
         private async Task VerifyClaudeTask(string id)
         {
             for (int i = 0; i < 10 && claude.List.Current == id; i++)
@@ -254,6 +255,12 @@ namespace Priredor
                 CheckClaudeSignIn();
                 if (claudeSignIn != null && claudeSignIn.Kind != "signed_out") break;
             }
+            ClaudeAccount account = claude.List.Find(id);
+            ClaudeProgress p = claudeProgress;
+            if (account != null && p != null && p.Phase == ClaudeProgress.Phases.Running)
+                ProgressDone(p, "已换到「" + ClaudeProgress.Short(account.Title) + "」",
+                    claudeSignIn != null && claudeSignIn.Kind == "signed_in"
+                        ? "走「" + (LineName(account.Line) ?? "它的线路") + "」" : "在打开的 Claude 里登录这个号");
             Render();
         }
 

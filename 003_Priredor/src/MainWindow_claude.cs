@@ -429,8 +429,7 @@ namespace Priredor
             ClaudeAccount target = claude.List.Find(id);
             if (target == null) return;
             // A progress passed in means the caller already waited for Claude to be free. In that
-            // case the busy check and dialog are skipped, and the desktop path returns right after
-            // opening.
+            // case the busy check and dialog are skipped.
             bool openApp = p != null;
             if (!openApp) p = SwitchProgress(id);
             bool reopened = claudeOpened || claude.Profiles.LiveExists;
@@ -499,9 +498,6 @@ namespace Priredor
                     await Task.Run(() =>
                     {
                         bool opening = claude.Open(id, out aerr);
-                        // With openApp, a failed Open is not thrown; the method returns after Open
-                        // either way.
-                        if (openApp) return;
                         if (!opening) throw aerr;
                         ClaudeSessionCarry.AfterSwitch(claude, id, claudeSessions, sessionLedger);
                         claudeOpened = true;
@@ -510,7 +506,6 @@ namespace Priredor
                         if (!claude.Desktop.IsRunning()
                             && !claude.Desktop.Start(out aerr)) throw aerr;
                     });
-                    if (openApp) return;
                     p.At(2, "切换成功。今后的对话都会算进这个号，已经存下的 Claude Code 进度一直跟着你走。");
                     claude.WriteBackToLog(p.Elapsed, from, shown);
                     ShowProgress(p);
@@ -1070,6 +1065,7 @@ namespace Priredor
             }
             p.At(2);
             ProgressChanged(p);
+            _ = VerifyClaudeTask(id);
             } finally { claudeBusy = false; Render(); }
         }
 
