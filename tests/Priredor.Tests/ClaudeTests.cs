@@ -124,6 +124,30 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void A_web_sign_in_becomes_the_accounts_web_folder_unless_its_email_is_another_accounts() {
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B });
+            claude.Web = new ClaudeWeb(null, Path.Combine(dir, "web"));
+            string login = claude.Web.LoginFolder;
+
+            claude.PrepareWebLogin(B, null, out var error, false, false);        // the window was closed first
+            Assert.IsType<ClaudeCancelled>(error);
+
+            Profile(Path.Combine(login, "Default"), "ann@example.com", 0);        // signed in with ann's email again
+            claude.PrepareWebLogin(B, login, out error, false, false);
+            Assert.Equal("duplicate", error.Message);
+            Assert.True(Directory.Exists(login));
+            Assert.Null(claude.List.Find(B).Email);
+
+            claude.ClearWebCopy();
+            Profile(Path.Combine(login, "Default"), "Bob@Example.com", 0);
+            claude.PrepareWebLogin(B, login, out error, false, true);
+            Assert.Null(error);
+            Assert.False(Directory.Exists(login));
+            Assert.Equal("bob@example.com", ClaudeProfiles.Email(Path.Combine(claude.Web.Folder(B), "Default")));
+            Assert.Equal("bob@example.com", ClaudeAccountList.Load(claude.ListPath).Find(B).Email);
+        }
+
+        [Fact]
         public void A_login_credential_is_kept_only_from_a_profile_signed_in_as_that_account() {
             Profile(Live, "ann@example.com", Webkit(DateTime.UtcNow.AddDays(10)));
             var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com" });
