@@ -602,8 +602,6 @@ namespace Priredor
                     link.Log.Append("claude", e.Message + (claude.Profiles.LastFailure != null
                         ? " " + claude.Profiles.LastFailure : ""));
                 else LogClaudeFailure("claude", e);
-                // With openApp, failures only hide the progress, because the caller owns the flow.
-                if (openApp) { HideProgress(p); return; }
                 // A missing write-back hides the progress without offering a retry.
                 if (e is ClaudeWriteBackMissing) HideProgress(p);
                 else ProgressFail(p, ClaudeErrorText(e), () => SwitchClaude(id, web, p));
