@@ -429,8 +429,7 @@ namespace Priredor
             ClaudeAccount target = claude.List.Find(id);
             if (target == null) return;
             // A progress passed in means the caller already waited for Claude to be free. In that
-            // case the busy check and dialog are skipped, and the desktop path returns right after
-            // opening.
+            // case the busy check and dialog are skipped.
             bool openApp = p != null;
             if (!openApp) p = SwitchProgress(id);
             bool reopened = claudeOpened || claude.Profiles.LiveExists;
@@ -499,9 +498,6 @@ namespace Priredor
                     await Task.Run(() =>
                     {
                         bool opening = claude.Open(id, out aerr);
-                        // With openApp, a failed Open is not thrown; the method returns after Open
-                        // either way.
-                        if (openApp) return;
                         if (!opening) throw aerr;
                         ClaudeSessionCarry.AfterSwitch(claude, id, claudeSessions, sessionLedger);
                         claudeOpened = true;
@@ -510,7 +506,6 @@ namespace Priredor
                         if (!claude.Desktop.IsRunning()
                             && !claude.Desktop.Start(out aerr)) throw aerr;
                     });
-                    if (openApp) return;
                     p.At(2, "切换成功。今后的对话都会算进这个号，已经存下的 Claude Code 进度一直跟着你走。");
                     claude.WriteBackToLog(p.Elapsed, from, shown);
                     ShowProgress(p);
@@ -546,7 +541,7 @@ namespace Priredor
                         ClaudeFlash flash = ClaudeFlash.Read();
                         if (flash != null && flash.Kind == "switched" && flash.Refresh)
                         {
-                            link.Log.Append("claude", ClaudeFlash.Log(flash.Kind, flash.Refresh, claudeFlashTouch, DateTime.UtcNow));
+                            link.Log.Append("claude", ClaudeFlash.Log(flash.Kind, flash.Refresh, claudeFlashAt, DateTime.UtcNow));
                             ClaudeFlash.Clear();
                         }
                     });
@@ -607,8 +602,6 @@ namespace Priredor
                     link.Log.Append("claude", e.Message + (claude.Profiles.LastFailure != null
                         ? " " + claude.Profiles.LastFailure : ""));
                 else LogClaudeFailure("claude", e);
-                // With openApp, failures only hide the progress, because the caller owns the flow.
-                if (openApp) { HideProgress(p); return; }
                 // A missing write-back hides the progress without offering a retry.
                 if (e is ClaudeWriteBackMissing) HideProgress(p);
                 else ProgressFail(p, ClaudeErrorText(e), () => SwitchClaude(id, web, p));
@@ -812,7 +805,7 @@ namespace Priredor
             string cur = link.Session == null ? null : link.Prefs.Line;
             // Already on that line means there is nothing to confirm or connect.
             if (cur != null && cur == id) return true;
-            if (!ConfirmLeaveLine()) return false;
+            if (!ConfirmLineChange(link.Prefs.Line, id)) return false;
             return await ConnectLineTo(id);
         }
 
@@ -845,8 +838,8 @@ namespace Priredor
             }
             finally
             {
-                RefreshAccount();
-                if (link.Page != Page.Login) Render();
+                _ = link.Refresh(true);
+                if (!loginPage.Visible) Render();
             }
         }
 
@@ -855,7 +848,7 @@ namespace Priredor
         /// </summary>
         private async Task<bool> OpenClaude(string id, bool web = false)
         {
-            if (id != null && !await ConnectLine(id)) return false;
+            if (id != null && !await ConnectLine(claude.List.Find(id)?.Line)) return false;
             // A busy link skips the switch but still reports success.
             if (id != null && !link.Busy)
                 await SwitchClaude(id, web);
@@ -971,13 +964,15 @@ namespace Priredor
             // If AskLoginLine didn't leave claudeBusy set, the login was not started, and nothing
             // further runs.
             if (!claudeBusy) return;
+            // The login holds the tab until it ends, however it ends.
+            try {
 
             ClaudeAccount back_ = back == null ? null : claude.List.Find(back);
             ProgressProvider commitFor = p == null ? null : new SwitchProvider(this, p,
                 ClaudeProgress.Short(account.Title),
                 back_ != null ? ClaudeProgress.Short(back_.Title) : null);
 
-            bool resume = IsReconnect(id);
+            bool resume = IsReconnecting();
             try
             {
                 await Task.Run(() =>
@@ -1068,6 +1063,8 @@ namespace Priredor
             }
             p.At(2);
             ProgressChanged(p);
+            _ = VerifyClaudeTask(id);
+            } finally { claudeBusy = false; Render(); }
         }
 
         // Logs the failure, and where it happened when that can be found.
