@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace Priredor {
 
@@ -170,6 +173,30 @@ public sealed partial class Connection {
         if (r != null && N(r,"restarted",0) > 0) {
             await ClientService.InstalledSendAsync(new Dictionary<string, object>{{"action","stop"},{"enable","true"}});
         }
+    }
+
+    // The API server as the core reaches it: one request sent and its answer read, blocking
+    // (the callers run it on the pool), without Api's error display.
+    sealed class ApiRouter {
+        readonly Connection link;
+        public ApiRouter(Connection link) { this.link = link; }
+        public Dictionary<string, object> Send(Dictionary<string, object> request) {
+            var json = new JavaScriptSerializer();
+            return json.Deserialize<Dictionary<string, object>>(link.bridge.Call(json.Serialize(WithClient(request))));
+        }
+    }
+    ApiRouter Router() { return new ApiRouter(this); }
+
+    // A whole number from a reply, or the fallback when the key is missing or not a number.
+    static int N(Dictionary<string, object> d, string k, int fallback) {
+        object v;
+        return d != null && d.TryGetValue(k, out v) && (v is int || v is long || v is decimal || v is double) ? Convert.ToInt32(v, CultureInfo.InvariantCulture) : fallback;
+    }
+
+    // The items of a list in a reply; none when the key is missing or holds no list.
+    static IEnumerable<object> List(Dictionary<string, object> d, string k) {
+        object v;
+        return d != null && d.TryGetValue(k, out v) && v is IEnumerable && !(v is string) ? ((IEnumerable)v).Cast<object>() : Enumerable.Empty<object>();
     }
 
 }
