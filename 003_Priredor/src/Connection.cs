@@ -244,7 +244,7 @@ namespace Priredor {
             // tear down the session.
             string failure = !quiet ? S(parsed, "error") : null;
             if (failure != null) {
-                Restore(); LastError = Line(failure);
+                Restore(); LastError = ErrorCopy.Text(failure) ?? ServiceTrouble.Text(failure) ?? failure;
                 // A protection error also says whether the line is still holding any leak back.
                 if (ExitVerified && (failure == "protection_not_ready" || failure == "network_guard_unconfirmed")) {
                     bridge.RestoreNetworkGuard(); LastError += " 为保证安全，这次已断开连接。";

@@ -237,7 +237,7 @@ namespace Priredor
             // it stops early once the link is no longer busy or a session exists.
             for (int i = 0; i < 50 && link.Busy && link.Session == null; i++)
                 await Task.Delay(100);
-            await link.DisconnectForQuit();
+            await link.Disconnect();
         }
     }
 }

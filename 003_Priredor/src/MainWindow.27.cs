@@ -10,64 +10,6 @@ namespace Priredor
 
     public sealed partial class MainWindow : Form
     {
-        void RefreshShots()
-        {
-            foreach (var c in strip.Controls.Cast<Control>().ToList()) { strip.Controls.Remove(c); c.Dispose(); }
-            for (var i = 0; i < shots.Count; i++)
-            {
-                // Copied per iteration so each delete button removes its own index rather than the
-                // final value of i.
-                var which = i;
-                var cell = new Panel { Size = new Size(px(60), px(58)), BackColor = Palette.Field, Margin = new Padding(0, 0, px(6), 0) };
-                var pic = new PictureBox { Bounds = new Rectangle(0, 0, px(58), px(38)), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Palette.Surface };
-                // The image is copied into a new Bitmap so it no longer depends on the stream,
-                // which is disposed here; unreadable bytes leave an empty thumbnail.
-                try { using (var ms = new MemoryStream(shots[i])) using (var img = Image.FromStream(ms)) pic.Image = new Bitmap(img); } catch { }
-                var off = new FlatButton("删掉", FlatButton.Kind.Link) { Bounds = new Rectangle(0, px(38), px(58), px(20)), BackColor = Palette.Field, FontSize = 8.5f };
-                // The bounds check guards against a click that arrives after the list has shrunk;
-                // each removal rebuilds the whole strip so the captured indexes match again.
-                off.Click += delegate { if (which < shots.Count) { shots.RemoveAt(which); note("可以附截图：直接粘贴，或把图片拖到这里（最多 3 张）", false); RefreshShots(); } };
-                cell.Controls.AddRange(new Control[] { pic, off });
-                strip.Controls.Add(cell);
-            }
-        }
-
-        void AddShot(byte[] small)
-        {
-            // The limit is checked before null, so at three shots the user sees the limit message
-            // even when the new item is not an image.
-            if (shots.Count >= 3) { note("最多附 3 张截图。", true); return; }
-            if (small == null) { note("这不是图片，或者图片读不出来。", true); return; }
-            shots.Add(small);
-            note("可以附截图：直接粘贴，或把图片拖到这里（最多 3 张）", false);
-            RefreshShots();
-        }
-
-        void ShotByPicker(object o, EventArgs e)
-        {
-            // With several files selected, AddShot stops accepting them once three shots are
-            // attached.
-            using (var d = new OpenFileDialog { Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif", Multiselect = true })
-                if (d.ShowDialog(this) == DialogResult.OK) foreach (var f in d.FileNames) AddShot(SupportImageFile(f));
-        }
-
-        void ShotPasted(object o, KeyEventArgs e)
-        {
-            if (!e.Control || e.KeyCode != Keys.V) return;
-            IDataObject data = null;
-            try { data = Clipboard.GetDataObject(); } catch { }
-            if (!SupportImageThere(data)) return;
-            // The key press is swallowed only when the clipboard holds an image, so pasting text
-            // still works normally.
-            e.SuppressKeyPress = true; e.Handled = true;
-            AddShot(SupportImageData(data));
-        }
-
-        void ShotDropped(object o, DragEventArgs e)
-        {
-            if (SupportImageThere(e.Data)) AddShot(SupportImageData(e.Data));
-        }
-
         async void ShowExtraIp()
         {
             if (link.State == null || string.IsNullOrEmpty(link.State.Token)) return;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -84,10 +85,10 @@ namespace Priredor {
         async Task DirectTick() {
             // State is checked again after the delay because the connection may drop or a busy
             // operation may start while waiting.
-            if (state != "Connected" || busy) return;
+            if (link.Phase != UIPhase.Connected || busy) return;
             await Task.Delay(DirectChecker.Delay);
-            if (state != "Connected" || busy) return;
-            await probeCheck();
+            if (link.Phase != UIPhase.Connected || busy) return;
+            await DirectOffer();
         }
 
         void ShowHelp() {
@@ -96,7 +97,7 @@ namespace Priredor {
                 var check = new FlatButton("检测环境", FlatButton.Kind.Primary) { Size = new Size(120, UsageRowHeight), FontSize = 10f, Margin = Padding.Empty };
                 check.Click += async (s, e) => await ShowEnvCheck(d, check);
                 var repair = new FlatButton("修复网络", FlatButton.Kind.Outline) { Size = new Size(124, UsageRowHeight), Margin = new Padding(8, 0, 0, 0) };
-                repair.Click += delegate { new Recovery(link, Token).ShowDialog(d); };
+                repair.Click += delegate { RepairNetwork(); };
                 var contact = new FlatButton("提交工单", FlatButton.Kind.Outline) { Size = new Size(124, UsageRowHeight), Margin = new Padding(6, 0, 0, 0) };
                 contact.Click += (s, e) => ContactSupport();
                 envActions.Controls.AddRange(new Control[] { check, repair, contact });
@@ -195,6 +196,8 @@ namespace Priredor {
         /// A null detail becomes empty so the copy text never prints "null"; the fix is allowed to
         /// stay null.
         /// </summary>
+        // A count from the local status, as a whole number; 0 when it is none.
+        static long Number(object v) { return v is int || v is long || v is decimal || v is double ? Convert.ToInt64(v, System.Globalization.CultureInfo.InvariantCulture) : 0; }
         static EnvItem Env(int level, string title, string detail, string fix = null) { return new EnvItem { Level = level, Title = title, Detail = detail ?? "", Fix = fix }; }
 
         async Task<List<EnvItem>> EnvReport() {
@@ -205,7 +208,7 @@ namespace Priredor {
             var usable = string.Join("；", await WinNetwork.UsablePhysicalDnsServers());
             var active = l.ContainsKey("active_upstream_dns") ? l["active_upstream_dns"] as string : "";
             var items = new List<EnvItem>();
-            if (App.IsAdmin) items.Add(Env(0, "管理员权限", "已获得修复网络所需权限。"));
+            if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) items.Add(Env(0, "管理员权限", "已获得修复网络所需权限。"));
             else items.Add(Env(1, "管理员权限", "当前没有管理员权限。", "普通连接仍可尝试；修复网络失败时，用右键「以管理员身份运行」。"));
             // An empty DNS list, or one still showing the tunnel resolver address, is only a
             // warning; the DNS test below decides.
@@ -306,13 +309,12 @@ namespace Priredor {
                         // The short pause lets the success text be seen before the dialog closes.
                         await Task.Delay(900);
                         d.Close();
-                        // An open menu is disposed and the layout recomputed so it reflects the
-                        // new account.
-                        if (menuOpen != null && !menuOpen.IsDisposed) { menuOpen.Dispose(); menuOpen = null; MainWindow_Resize(null, null); }
+                        // The window is redrawn so it reflects the new account.
+                        Render();
                         return;
                     }
                     note.ForeColor = Palette.Bad;
-                    note.Text = Copy.Redeem(AccountPolicy.Text(r, "error"));
+                    note.Text = CardFlow.ErrorText(AccountPolicy.Text(r, "error"));
                 };
                 submit.Click += async delegate { await redeem(); };
                 // Enter submits, and SuppressKeyPress stops the system beep.
@@ -321,6 +323,9 @@ namespace Priredor {
                 Present(d);
             }
         }
+
+        // Set while the plan list is fetched, so a second click waits for the first.
+        bool busy;
 
         bool Trial { get { return AccountPolicy.Trial(link.Account); } }
 

@@ -37,13 +37,13 @@ public sealed partial class Connection {
             if (!DirectRemote.Enabled) return false;
             var key = AccountPolicy.ConfirmedKey(Account);
             var reply = await Task.Run(() => Router().Send(new Dictionary<string, object> {
-                { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", key }
+                { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "key", key }
             })).ConfigureAwait(true);
             if (reply != null && reply.ContainsKey("key_refresh")) {
                 State.Key = B64(Bytes(reply["key_refresh"])); storage.ForEmail(AccountPolicy.Text(Account, "email")).Save(State);
                 // The retry sends the refreshed key, which is saved first so it survives even if
                 // the retry fails.
-                reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", State.Key } })).ConfigureAwait(true);
+                reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "key", State.Key } })).ConfigureAwait(true);
             }
             if (reply == null || N(reply, "code", 0) != 1) return false;
             var names = new List<string>();
@@ -83,57 +83,19 @@ public sealed partial class Connection {
 
 
     public async Task<bool> ConfirmAccount() {
-        if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceId == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
+        if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceID == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
         try {
             var reply = await Task.Run(() => Router().Send(CONFIRM(State)));
             // The reply must be served for this device id, or it is not applied.
-            if (reply == null || N(reply, "code", 0) != 1 || S(reply, "key_served_id") != State.DeviceId) return false;
+            if (reply == null || N(reply, "code", 0) != 1 || S(reply, "key_served_id") != State.DeviceID) return false;
             ApplyAccount(reply);
             return B(reply, "signed_in");
         } catch { return false; }
     }
-    public async Task DisconnectForQuit() {
-        // 120000 ms gives quit two minutes before the token cancels.
-        OperationCancelToken = new System.Threading.CancellationTokenSource(120000); await ConfirmAccount();
-        if (Session == null) {
-            var status = await Task.Run(() => ClientService.InstalledSend(new Dictionary<string, object> { { "action", "status" } }));
-            var now = status == null ? null : S(status, "session_id");
-            // A session is adopted from the local service only if it has a proxy port and active
-            // protection.
-            if (now != null && status != null && N(status, "proxy_port", 0) > 0 && B(status, "protection_active")) Session = now;
-        }
-        if (Session == null) return;
-        Busy = true;
-        var partial = false; var stopDown = false;
-        try {
-            var link = await Task.Run(() => Link(OperationCancelToken.Token));
-            await Task.Run(() => ClientService.InstalledSend(new Dictionary<string, object> { { "action", "proxy_disconnect" }, { "session_id", Session } }));
-            if (State.HasKey) {
-                var end = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "disconnect" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "session_id", Session }, { "key", State.Key }, { "reason", "client_quit" }, { "idle_min", link.Idle }, { "mode", link.Mode }, { "active_ms", link.Active }, { "bytes_down", link.Down }, { "bytes_up", link.Up } }));
-                // enable_downlink means 100%; otherwise the router's percent applies. With p = 25,
-                // Next(100) returns 0..99, so about one quit in four measures throughput. A
-                // session with no bytes down or no active time is never measured.
-                if (B(end, "link_metrics_incomplete")) { partial = true; Log.Append("link", "metrics incomplete: " + (link.Warning ?? IncompleteWarning())); }
-                else if ((B(end, "enable_downlink") || B(end, "downlink_probe_due")) && link.Down > 0 && link.Active > 0) { var p = B(end, "enable_downlink") ? 100 : N(end, "downlink_probe_percent", 0); if (p > 0 && new Random().Next(100) < p) { var result = await MeasureThroughput(new Random()); if (result != null) await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "downlink_sample" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "session_id", Session }, { "key", State.Key }, { "mbps", result.Mbps }, { "nonce", result.Nonce } })); } }
-            }
-            await CaptureLatency(State.HasKey, "quit");
-            Session = null;
-        } catch (Exception e) { Log.Append("disconnect", (e is OperationCanceledException ? "operation timeout" : "router unreachable") + "; quit local restore"); }
-        finally { Busy = false; }
-        // With incomplete metrics, the local service is left running and the session is not
-        // cleared.
-        if (partial) return;
-        await DownlinkMeter.StopIfHeld(Log, Path.GetDirectoryName(Session));
-        var stopped = await ClientService.StopWithRetry(Log, true);
-        // If the service fails to stop, the session is kept so that disconnecting can be retried.
-        if (!stopped) { Show("网络通道仍在恢复。请稍后再退出或重试断开。"); return; }
-        ClearSession(); RefreshLoginButtons(); Show("已断开，窗口恢复当前状态。");
-    }
-
     async Task<Dictionary<string,object>> RequestConnect(bool switchAllowed, string why = null) {
-        var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceId},
+        var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceID},
             {"switch_allowed",switchAllowed},
-            {"line",Line}};
+            {"line",Prefs.Line}};
         if (!string.IsNullOrEmpty(why)) body["reason"] = why;
         var reply = await Task.Run(() => Router().Send(body));
         // silent_settings asks for one retry carrying the reply's generation. If the retry still
@@ -158,7 +120,7 @@ public sealed partial class Connection {
             // A recovery action goes to the local service only when there is a session id, a key
             // and a reason SessionStart maps to an action.
             if (sessionId != null && State.HasKey && State.Key != null && recovery != null)
-                ClientService.InstalledSend(new Dictionary<string,object>{{"action",recovery},{"session_id",SessionStart.Basename(sessionId)},{"device_id",State.DeviceId},{"key",State.Key},{"token",State.Token}});
+                ClientService.InstalledSend(new Dictionary<string,object>{{"action",recovery},{"session_id",SessionStart.Basename(sessionId)},{"device_id",State.DeviceID},{"key",State.Key},{"token",State.Token}});
         }
         return reply;
     }
@@ -169,7 +131,7 @@ public sealed partial class Connection {
 
     async Task ReconnectSoon() {
         await LoadNodes(true);
-        var r = await ClientService.InstalledSendAsync(new Dictionary<string, object>{{"action","start"},{"server_id",Line},{"line",Line}});
+        var r = await ClientService.InstalledSendAsync(new Dictionary<string, object>{{"action","start"},{"server_id",Prefs.Line},{"line",Prefs.Line}});
         if (r != null && N(r,"restarted",0) > 0) {
             await ClientService.InstalledSendAsync(new Dictionary<string, object>{{"action","stop"},{"enable","true"}});
         }
@@ -192,6 +154,17 @@ public sealed partial class Connection {
         object v;
         return d != null && d.TryGetValue(k, out v) && (v is int || v is long || v is decimal || v is double) ? Convert.ToInt32(v, CultureInfo.InvariantCulture) : fallback;
     }
+
+    // The body that asks the router to confirm this device's account with its key.
+    static Dictionary<string, object> CONFIRM(DeviceState state) {
+        return new Dictionary<string, object> { { "action", "confirm_account" }, { "token", state.Token }, { "device_id", state.DeviceID }, { "key", state.Key } };
+    }
+
+    // A key as a reply carries it (base64 text or a list of byte values) and as it is saved.
+    static byte[] Bytes(object v) {
+        return v is string ? Convert.FromBase64String((string)v) : ((IEnumerable)v).Cast<object>().Select(b => Convert.ToByte(b, CultureInfo.InvariantCulture)).ToArray();
+    }
+    static string B64(byte[] bytes) { return Convert.ToBase64String(bytes); }
 
     // The items of a list in a reply; none when the key is missing or holds no list.
     static IEnumerable<object> List(Dictionary<string, object> d, string k) {
