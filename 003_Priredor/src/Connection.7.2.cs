@@ -27,7 +27,7 @@ public sealed partial class Connection
             if (Session == null || Busy || Reconnecting) return false;
             DirectConnect.Seen seen = DirectConnect.Status(LatestLocal);
             ProxyVerdict pac = await PacVerdict(true);
-            string[] routed = await Task.Run(() => RoutedAddrs());
+            string[] routed = await Task.Run(() => UsableApps());
             DirectConnect.Plan plan = await Task.Run(() => DirectConnect.Build(routed, probe: null));
             var step = DirectConnect.Recheck(SentDirect, pac, plan.Corp, seen.Held, out var direct);
             if (step == DirectConnect.RecheckStep.None) return false;

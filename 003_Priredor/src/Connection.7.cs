@@ -55,7 +55,7 @@ namespace Priredor {
                 try { await Status(); } catch { return false; } if (Session == null || Busy || Reconnecting) return false;
                 var seen = DirectConnect.Status(LatestLocal);
                 var pac = await PacVerdict(true);
-                string[] routed = await Task.Run(AllowedAddress);
+                string[] routed = await Task.Run(UsableApps);
                 DirectProbe probe = null;
                 DirectConnect.Plan now = await Task.Run(() => DirectConnect.Build(Prefs, DirectRemote, pac, routed, p => Usable(p, ref probe)));
                 switch (DirectConnect.Recheck(SentDirect, pac, now.Corp, seen.Held, out var refreshed)) {

@@ -25,7 +25,7 @@ namespace Priredor {
             if (quitClaude) {
                 var live = claude.Profiles.Live;
                 List<string> names;
-                try { names = await Task.Run(() => ProcessGuard.WorkingAINames(live)); } catch { names = new List<string>(); }
+                try { names = await Task.Run(() => ClaudeWork.Now(live)); } catch { names = new List<string>(); }
                 if (names.Count > 0 && MessageBox.Show(this, WorkText(names) + "还在跑，关闭后会停在半路（对话不会丢，回来能接着聊）。"
                     + "更新要断开一下，期间网络会先挡住、Claude 和 ChatGPT 会先关掉，装好后自动连回。\n\n"
                     + "现在关闭 Claude 并更新吗？", "Claude 正在干活", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) {
@@ -105,7 +105,7 @@ namespace Priredor {
                             // Close the AI apps first; they are reopened only when the job is really done.
                             Say("正在关闭 Claude 和 ChatGPT…");
                             var was = new ClaudeDesktopApp().Running;
-                            if (!await CloseAIAppsSilently("蜂速要更新")) {
+                            if (!await CloseClaudeWithoutAsking("蜂速要更新")) {
                                 link.ClaudeGuardNote = "";
                                 throw new UpdateStopped("ai_apps_open", "Claude 或 ChatGPT 没能关闭，这次先不更新，当前版本可以照常使用。请手动退出它们后再更新。");
                             }
@@ -250,6 +250,12 @@ namespace Priredor {
                 // what the repair text told the user.
                 RunUpdate(info, claudeOpen, true);
             } finally { repairOffered = false; }
+        }
+
+        // A task's answer when it has come without fault, without waiting for it; else the fallback.
+        static string SafeAwait(Task<string> task, string fallback)
+        {
+            return task.Status == TaskStatus.RanToCompletion ? task.Result ?? fallback : fallback;
         }
     }
 }

@@ -58,13 +58,19 @@ namespace Priredor
             // Logs the link state at the moment of failure so a failed pick can be traced; listed,
             // available and full stay false when the line is not in link.Lines.
             link.Log.Append("line", "pick " + line + " not done (session=" + (link.Session != null) + " busy=" + link.Busy + " connecting=" + link.Connecting + " reconnecting=" + link.Reconnecting + " phase=" + link.Phase + " listed=" + (listed != null) + " available=" + (listed != null && listed.Available) + " full=" + (listed != null && listed.Full) + ")");
-            lineNote = why;
+            await Flash(why);
+        }
+
+        // Shows a note over the line list for eight seconds.
+        async Task Flash(string note)
+        {
+            lineNote = note;
             int seq = ++lineNoteSeq;
             Render();
             await Task.Delay(8000);
-            // Only the latest note is cleared: a newer pick failure bumps lineNoteSeq, so this
-            // older delay leaves the newer note showing for its own full 8 seconds.
-            if (seq == lineNoteSeq && lineNote == why)
+            // Only the latest note is cleared: a newer note bumps lineNoteSeq, so this older
+            // delay leaves the newer note showing for its own full 8 seconds.
+            if (seq == lineNoteSeq && lineNote == note)
             {
                 lineNote = null;
                 Render();

@@ -249,7 +249,7 @@ namespace Priredor
                 }
             };
             // The minutes badge opens the account page.
-            badge.Click += (s, e) => { Tab = MainTab.Account; Render(); };
+            badge.Click += (s, e) => ShowAccount();
             repairLink.Click += (s, e) => RepairNetwork();
             helpLink.Click += (s, e) => ShowHelp();
             settingsLink.Click += (s, e) => ShowSettings();

@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowExtras()
     {
-        if (!link.Signed) { OpenAccount(); return; }
+        if (!link.Signed) { ShowAccount(); return; }
         await link.SyncAccountAsync(true);
         var offers = link.ExtraOffers() ?? new List<PlanOption>();
         ExtrasDialog(offers, null);
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowPacks()
     {
-        if (!link.Signed) { OpenAccount(); return; }
+        if (!link.Signed) { ShowAccount(); return; }
         string? error = null;
         try { await link.SyncAccountAsync(true); } catch { error = "暂时读取不到，请稍后再试。"; }
         var offers = link.FromJSON(link.LastResponse)["offers"] as List<object>;
@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowChangeIP()
     {
-        if (!link.Signed) { OpenAccount(); return; }
+        if (!link.Signed) { ShowAccount(); return; }
         string? error = null;
         try { await link.SyncAccountAsync(true); } catch { error = "暂时读取不到，请稍后再试。"; }
         using var d = new Dialog("换一个专属 IP", 420);

@@ -489,6 +489,16 @@ namespace Priredor {
                 System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= AddressChanged;
                 tray.Visible = false; tray.Dispose();
             };
+            // The connection's hooks, handed the window's named handlers: it redraws the window,
+            // asks before taking the account from another computer, closes the AI apps when the
+            // exit must change, and passes on the repair and update prompts.
+            link.Changed += Render;
+            link.DirectHintSeen += Render;
+            link.ConfirmSwitch = ConfirmPin;
+            link.CloseAIAppsSilently = CloseClaudeWithoutAsking;
+            link.RepairSuggested += OfferRepairFromApi;
+            link.UpdateRequiredSeen += BeginUpdateCheck;
+            claude.Log = LogClaude;
             Build();
         }
 

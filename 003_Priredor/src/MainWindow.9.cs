@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Form {
             ProxyResult pr = await proxies;
             if (pr != null && pr.ok && pr.found != null) check.Proxies = pr.found.Where(f => !String.IsNullOrEmpty(f.App)).Select(f => f.App).ToList();
         } catch { }
-        var current = link.Lines.FirstOrDefault(x => x.Id == link.Selected);
+        var current = link.Lines.FirstOrDefault(x => x.Id == link.Prefs.Line);
         // supportHelpPeer is cleared on every check so a roomier line from an earlier check is not
         // offered again once the line is no longer full.
         supportHelpPeer = null;

@@ -362,6 +362,9 @@ namespace Priredor {
             }
         }
 
+        // Opens the account page.
+        void ShowAccount() { Tab = MainTab.Account; Render(); }
+
         static string AppVersion {
             get {
                 return Application.ProductVersion.Substring(0, Application.ProductVersion.LastIndexOf('.'));

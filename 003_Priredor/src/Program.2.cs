@@ -21,7 +21,7 @@ namespace Priredor
         private async Task<List<EnvItem>> RunCheck()
         {
             var items = new List<EnvItem>();
-            var served = link.Lines.FirstOrDefault(LineIsPinned);
+            var served = link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line);
             var exit = link.ConnectedExit;
             var on = link.Phase == UIPhase.Connected && !string.IsNullOrEmpty(exit);
             string wantCountry = served != null ? served.Country : null;
@@ -257,7 +257,7 @@ namespace Priredor
             // The service diagnosis and proxy line are awaited outside any try, so their
             // exceptions reach the caller; the adapter and log parts are best-effort and stay
             // empty on failure.
-            string proxy = await link.ProxyDiagLine();
+            string proxy = await link.ProxyDiagnose();
             try
             {
                 direct = await Task.Run(() => TunnelAdapters.Diag(TunnelAdapters.Find()));
