@@ -166,6 +166,12 @@ public sealed partial class Connection {
     }
     static string B64(byte[] bytes) { return Convert.ToBase64String(bytes); }
 
+    // An object inside a reply; null when the key is missing or holds no object.
+    static Dictionary<string, object> Sub(Dictionary<string, object> d, string k) {
+        object v;
+        return d != null && d.TryGetValue(k, out v) ? v as Dictionary<string, object> : null;
+    }
+
     // The items of a list in a reply; none when the key is missing or holds no list.
     static IEnumerable<object> List(Dictionary<string, object> d, string k) {
         object v;
