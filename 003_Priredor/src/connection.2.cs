@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace Priredor {
 
@@ -138,13 +137,15 @@ public sealed partial class Connection {
     }
 
     // The API server as the core reaches it: one request sent and its answer read, blocking
-    // (the callers run it on the pool), without Api's error display.
+    // (the callers run it on the pool); a refusal comes back as a ServerError, as the connect
+    // loop expects, without Api's error display.
     sealed class ApiRouter {
         readonly Connection link;
         public ApiRouter(Connection link) { this.link = link; }
         public Dictionary<string, object> Send(Dictionary<string, object> request) {
-            var json = new JavaScriptSerializer();
-            return json.Deserialize<Dictionary<string, object>>(link.bridge.Call(json.Serialize(WithClient(request))));
+            HelperResult r = link.bridge.Call(WithClient(request));
+            if (!r.OK) throw new ServerError(r.Error ?? "request_failed", r.Detail);
+            return r.Data;
         }
     }
     ApiRouter Router() { return new ApiRouter(this); }
