@@ -17,10 +17,13 @@ namespace Priredor
         // The three connect steps the status card draws (StatusCard's names).
         static readonly string[] Steps = { "找服务器", "建立通道", "核对出口" };
 
-        /// <summary>The badge of a line row: full, or the roomiest one to move to from a full line of its region.</summary>
+        /// <summary>
+        /// The badge of a shared line's row: full, or the roomiest one to move to from a full
+        /// line of its region. Other lines get none (the window marks a full free line itself).
+        /// </summary>
         public static LineBadge Badge(ServerLine line, IList<ServerLine> lines)
         {
-            if (line == null) return LineBadge.None;
+            if (line == null || !ServerLines.IsShared(line.Id)) return LineBadge.None;
             if (line.Full) return LineBadge.Full;
             foreach (ServerLine full in (lines ?? new List<ServerLine>()).Where(l => l.Full && l.Region == line.Region))
             {
