@@ -124,7 +124,7 @@ namespace Priredor
             return true;
         }
 
-        private async Task AskTrialEnded()
+        private async Task OfferAfterTrialOnce()
         {
             // Guards against re-entry while an await is pending. The flag is cleared in finally.
             if (trialEndedAsking) return;

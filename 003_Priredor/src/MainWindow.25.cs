@@ -206,7 +206,7 @@ namespace Priredor
             }
         }
 
-        private async Task LoadPlanOptionsForPickerAsync()
+        private async Task LoadPlanOptions()
         {
             // Plans are fetched only once per list and only with a login token; an empty list
             // after a failed fetch allows a later retry.
@@ -227,7 +227,7 @@ namespace Priredor
         }
 
         // 套餐选择弹窗：先取一次 plans 刷新级别列表和预选天数，再按 `upgrade` 打开。
-        private async void ShowPlanPickerFlowAsync(bool upgrade, string prefer)
+        private async void ShowPlans(bool upgrade, string prefer = null)
         {
             System.Collections.Generic.List<int> durations;
             int activeDays;

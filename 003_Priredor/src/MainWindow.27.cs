@@ -68,7 +68,7 @@ namespace Priredor
             if (SupportImageThere(e.Data)) AddShot(SupportImageData(e.Data));
         }
 
-        async void ShowExtraIp()
+        async void ShowExtras()
         {
             if (link.State == null || string.IsNullOrEmpty(link.State.Token)) return;
             List<PlanOption> options = null; string readError = null;
@@ -86,9 +86,9 @@ namespace Priredor
             long remaining = Math.Max(0, AccountPolicy.Remaining(link.Account, DateTimeOffset.UtcNow));
             using (var d = new Dialog("加购专属 IP", 440))
             {
-                d.Text_("再买一个只有你在用的住宅 IP，给 Claude 账号管理里的另一个号单独用，两个号不会被看到来自同一个 IP。", 10, Palette.Ink2); d.Text_("¥99 / 月，按账号剩下的 " + Math.Max(1L, remaining / 86400L) + " 天计价；到期日跟账号一样，续费时一起续。", 9.5f, Palette.Ink3, pad: 14);
-                if (readError != null) d.Text_(readError == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "暂时读取不到，请稍后再试。", 10, Palette.Ink3, pad: 8);
-                else if (options.Count == 0) d.Text_("现在没有空闲的专属 IP，请点「提交工单」，客服会补货。", 10, Palette.Ink3, pad: 8);
+                d.Text_("再买一个只有你在用的住宅 IP，给 Claude 账号管理里的另一个号单独用，两个号不会被看到来自同一个 IP。", 10, Palette.Ink2); d.Text_("¥99 / 月，按账号剩下的 " + Math.Max(1L, remaining / 86400L) + " 天计价；到期日跟账号一样，续费时一起续。", 9.5f, Palette.Ink3, after: 14);
+                if (readError != null) d.Text_(readError == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "暂时读取不到，请稍后再试。", 10, Palette.Ink3, after: 8);
+                else if (options.Count == 0) d.Text_("现在没有空闲的专属 IP，请点「提交工单」，客服会补货。", 10, Palette.Ink3, after: 8);
                 else foreach (var o in options)
                 {
                     var option = o;
@@ -122,7 +122,7 @@ namespace Priredor
             }
         }
 
-        async Task WaitLoop(string id, string token)
+        async Task FollowOrder(string id, string token)
         {
             // Polling continues up to ten minutes past the order's own deadline, so a payment
             // settled near the deadline is still picked up.
@@ -138,5 +138,37 @@ namespace Priredor
             }
         }
 
+        async Task<string> CheckOrder(string id, string token)
+        {
+            string status;
+            try
+            {
+                var result = await link.Api(new { action = "order", token, id }, false);
+                if (!result.TryGetValue("order", out var value)) return null;
+                status = AccountPolicy.Text(value as Dictionary<string, object>, "status");
+            }
+            catch { return null; }
+            // If a newer order took over while this request was in flight, report the status
+            // without touching the window or the newer order's UI.
+            if (waitOrder != id) return status;
+            if (status == "paid" || status == "paid_pending")
+            {
+                // Cleared before the awaits below so a concurrent poll for the same order does not
+                // run the success path a second time.
+                waitOrder = null;
+                await link.Refresh(false);
+                await link.LoadLines(true);
+                link.Mobile = null; planOptions = new List<PlanOption>(); Render();
+                if (waitDialog != null && !waitDialog.IsDisposed) waitDialog.Close();
+                var option = waitOption;
+                // Deferred so the wait dialog finishes closing before the success dialog opens;
+                // option is copied first because waitOption may change before the delegate runs.
+                BeginInvoke((Action)delegate { ShowSuccess(status == "paid", option); });
+                return status;
+            }
+            if (status == "refund_due" || status == "refunded") { if (waitStatus != null && !waitStatus.IsDisposed) { waitStatus.Text = "付款成功，但没换成，钱会原路退回。"; waitStatus.ForeColor = Palette.RedBanner; waitStatus.BackColor = Palette.RedBg; } return status; }
+            if (status == "expired" || status == "closed" || status == "failed") { if (waitStatus != null && !waitStatus.IsDisposed) { waitStatus.Text = status == "expired" ? "订单已过期，没有扣款。" : "订单没有完成，没有扣款。"; waitStatus.ForeColor = Palette.RedBanner; waitStatus.BackColor = Palette.RedBg; } return status; }
+            return null;
+        }
     }
 }

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace Priredor {
   public sealed partial class MainWindow : Form {
     /// <summary>买流量包：拉取可买的流量包，每个包一个按钮，点了就创建订单。</summary>
-    async void BuyTrafficPack() {
+    async void ShowPacks() {
       if (link.State == null || String.IsNullOrEmpty(link.State.Token)) return;
       List<PlanOption> packs = null;
       string error = null;
@@ -38,7 +38,7 @@ namespace Priredor {
     }
 
     /// <summary>换专属 IP：列出可换的国家，每个国家一个按钮，点了就创建订单。</summary>
-    async void ChangeIP() {
+    async void ShowChangeIP() {
       if (link.State == null || String.IsNullOrEmpty(link.State.Token)) return;
       ChangeIPOffer offer = null;
       string error = null;

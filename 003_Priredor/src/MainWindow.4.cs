@@ -489,17 +489,10 @@ namespace Priredor
                 // refresh per window lifetime.
                 trialEndedChecked.Add(lkey);                 // 只查一次：不做防抖 = 拿着 token 连打 /account/bootstrap
                 // The refresh is posted rather than awaited, because Render itself is synchronous;
-                // the async lambda runs later on the UI thread, so Balloon and ShowPlans there
+                // OfferAfterTrialOnce runs later on the UI thread, refreshes the account once and
+                // asks once (a balloon while the window is hidden), so its dialog and ShowPlans
                 // touch controls on the right thread.
-                BeginInvoke((Action)(async () =>
-                {
-                    var auth = link.State != null ? link.State.Auth : null;
-                    // Auth is read inside the lambda, when it runs, so a sign-out between posting
-                    // and running passes a null auth rather than the old one.
-                    bool moved = await TierView.RefreshIfTrialEnded(auth,
-                                    new TrialEndHooks { AutoSwitch = launch.AutoFreeLine, NudgeDone = launch.TrialEndNudgeDone, Save = launch.Save });
-                    if (!moved) { Balloon("云帆", "VIP 体验已经用完了，需要继续用请开通套餐。"); ShowPlans(false, null); }
-                }));
+                BeginInvoke((Action)(async () => await OfferAfterTrialOnce()));
             }
         }
     }

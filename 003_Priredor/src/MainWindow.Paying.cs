@@ -54,10 +54,10 @@ namespace Priredor {
                     paid.Enabled = false;
                     waitStatus.Text = "正在查询付款结果…";
                     string state = await CheckOrder(orderID, link.State.Token);
-                    // Only the exact state "paid" counts. Any other result, including a failed
-                    // check, shows the retry hint and re-enables the button. The success dialog
-                    // uses the stored waitOption.
-                    if (state == "paid") { dialog.Close(); ShowSuccess(true, waitOption); return; }
+                    // CheckOrder has already acted on a final state (the success dialog, or the
+                    // reason on the status line). Null, including a failed check, shows the retry
+                    // hint and re-enables the button.
+                    if (state != null) return;
                     waitStatus.Text = "还没收到付款；付完了请稍等再点一次";
                     paid.Enabled = true;
                 };

@@ -21,7 +21,7 @@ namespace Priredor {
         }
 
         private string Title {
-            get { return !string.IsNullOrEmpty(Option.Name) ? Option.Name : Option.Upgrade ? "升级 SVIP" : PlanPicker.PlanName(Option.Plan); }
+            get { return !string.IsNullOrEmpty(Option.Name) ? Option.Name : Option.Upgrade ? "升级 SVIP" : CardFlow.PlanName(Option.Plan); }
         }
 
         /// <summary>Logical height: title, price, the monthly line when there is one, the features.</summary>

@@ -256,6 +256,11 @@ public sealed class TrafficQuota {
     /// Integer form of used ≥ 80% of limit; 8 of 10 is nearly used, 7 of 10 is not.
     /// </summary>
     public bool NearlyUsed { get { return Used * 10 >= Limit * 8; } }
+    // The same counters in whole MiB: the month's traffic, what is spent of it, and what is left
+    // with the packs (never below 0).
+    public int IncludedMB { get { return (int)(Limit >> 20); } }
+    public int SpentMB { get { return (int)(Used >> 20); } }
+    public int RemainingMB { get { return (int)(Math.Max(0, Limit - Used + PackLeft) >> 20); } }
 }
 // Backend-confirmed quota of a signed-in free user.
 public sealed class FreeTier {
