@@ -16,14 +16,14 @@ namespace Priredor
         /// </summary>
         internal void ShowPlanPicker(bool upgrade, string error, string prefer = null)
         {
-            var picker = new uq { plan = link.Plan, tier = AccountPolicy.Tier(link.Account), trial = Trial, window = this, upgrade = upgrade, prefer = prefer };
+            var picker = new uq { plan = link.Plan, tier = AccountPolicy.Tier(link.Account), trial = AccountPolicy.Trial(link.Account), window = this, upgrade = upgrade, prefer = prefer };
             picker.isVIP = !PlanPicker.NewCustomer(picker.plan, picker.trial, picker.tier) && picker.plan != "dedicated";
             var holder = new ur();
             using (holder.d = new Dialog(picker.isVIP ? "续费或升级" : picker.plan == "dedicated" && !picker.trial ? "续费 SVIP" : "选择套餐", 500))
             {
                 var d = holder.d;
                 // A failed read or an empty list leaves nothing to pick; the reason is shown alone.
-                if (error != null || planOptions == null || planOptions.Count == 0)
+                if (error != null || planOptions.Count == 0)
                 {
                     d.Text_(PlanPicker.LoadError(error), 10f, Palette.Ink3, false, 8);
                     Present(d);
