@@ -10,6 +10,13 @@ namespace Priredor
 
     public sealed partial class MainWindow : Form
     {
+        // The open feedback form's screenshots (ShowFeedback): the thumbnails, the pictures and
+        // the note under them.
+        FlowLayoutPanel strip;
+        List<byte[]> shots = new List<byte[]>();
+        Action<string, bool> note;
+        int px(int logical) { return S(logical); }
+
         void RefreshShots()
         {
             foreach (var c in strip.Controls.Cast<Control>().ToList()) { strip.Controls.Remove(c); c.Dispose(); }

@@ -100,7 +100,7 @@ namespace Priredor {
                 InputBox mailBox = null;
                 if (!guest && SupportThreadsOn) {
                     var ticketStatus = new FlatButton("我的反馈 · 看客服回复 ›", FlatButton.Kind.Link) { Width = 220, Height = 30, BackColor = Palette.Surface, FontSize = 9.5f };
-                    ticketStatus.Click += (s, e) => { dialog.Close(); ShowTickets(); };
+                    ticketStatus.Click += (s, e) => { dialog.Close(); ShowSupportThreads(); };
                     dialog.Add(ticketStatus, 6);
                 }
                 if (guest) {
@@ -126,79 +126,27 @@ namespace Priredor {
                 dialog.Add(field, 8);
                 box.GotFocus += (s, e) => field.Border = Palette.Blue;
                 box.LostFocus += (s, e) => field.Border = Palette.Line2;
-                // Up to 3 screenshots: pasted, dropped or picked from a file.
+                // Up to 3 screenshots: pasted, dropped or picked from a file (MainWindow.27.cs).
                 var shots = new List<byte[]>();
+                this.shots = shots;
                 if (!guest) {
                     var shotsCard = new Card { Fill = Palette.Field, Border = Palette.Line2, Radius = 10f, Width = 392, Height = 98 };
-                    var strip = new FlowLayoutPanel { Bounds = new Rectangle(10, 8, 270, 60), BackColor = Palette.Field, WrapContents = false, Margin = Padding.Empty };
+                    strip = new FlowLayoutPanel { Bounds = new Rectangle(10, 8, 270, 60), BackColor = Palette.Field, WrapContents = false, Margin = Padding.Empty };
                     var addButton = new FlatButton("添加截图", FlatButton.Kind.Outline) { Bounds = new Rectangle(286, 8, 96, 30), BackColor = Palette.Field, FontSize = 9f };
                     var shotsNote = new Label { Text = "可以附截图：直接粘贴，或把图片拖到这里（最多 3 张）", Font = Palette.Font(8.5f, false), ForeColor = Palette.Ink3,
                         BackColor = Palette.Field, AutoSize = false, Bounds = new Rectangle(10, 70, 372, 22) };
                     shotsCard.Controls.AddRange(new Control[] { strip, addButton, shotsNote });
                     dialog.Add(shotsCard, 8);
-                    Action<string, bool> note = (text, bad) => { shotsNote.Text = text; shotsNote.ForeColor = bad ? Palette.Amber : Palette.Ink3; };
-                    Action render = null;
-                    render = () => {
-                        strip.Controls.Clear();
-                        foreach (var shot in shots) {
-                            Image thumb;
-                            // Bytes that do not decode as an image get no thumbnail, but they stay
-                            // in the list.
-                            try { thumb = Image.FromStream(new MemoryStream(shot)); } catch { continue; }
-                            var picture = new PictureBox { Image = thumb, SizeMode = PictureBoxSizeMode.Zoom, Width = 60, Height = 60,
-                                Margin = new Padding(0, 0, 6, 0), Cursor = Cursors.Hand };
-                            var kept = shot;
-                            // Clicking a thumbnail removes that exact array by reference through
-                            // the captured copy, then redraws the strip.
-                            picture.Click += (s, e) => { shots.Remove(kept); render(); };
-                            strip.Controls.Add(picture);
-                        }
-                    };
-                    Action<byte[]> addShot = bytes => {
-                        // The limit of 3 is checked for each image, so a multi-file pick or a drop
-                        // beyond the limit adds only the first ones and notes the rest.
-                        if (shots.Count >= 3) { note("最多 3 张截图", true); return; }
-                        shots.Add(bytes);
-                        render();
-                        note("已添加 " + shots.Count + " 张截图", false);
-                    };
-                    addButton.Click += (s, e) => {
-                        using (var picker = new OpenFileDialog { Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif", Multiselect = true }) {
-                            if (picker.ShowDialog(dialog) != DialogResult.OK) return;
-                            foreach (var file in picker.FileNames) {
-                                try { addShot(File.ReadAllBytes(file)); } catch { note("这张图片读不出来", true); }
-                            }
-                        }
-                    };
-                    box.KeyDown += (s, e) => {
-                        // Only Ctrl+V with an image on the clipboard is taken over. A text paste
-                        // goes to the text box as usual.
-                        if (!e.Control || e.KeyCode != Keys.V || !Clipboard.ContainsImage()) return;
-                        using (var image = Clipboard.GetImage()) {
-                            if (image == null) return;
-                            using (var buffer = new MemoryStream()) {
-                                image.Save(buffer, ImageFormat.Png);
-                                addShot(buffer.ToArray());
-                            }
-                        }
-                        // The key press is suppressed only after an image has been added, so the
-                        // text box does not also paste.
-                        e.SuppressKeyPress = true;
-                    };
+                    note = (text, bad) => { shotsNote.Text = text; shotsNote.ForeColor = bad ? Palette.Amber : Palette.Ink3; };
+                    addButton.Click += ShotByPicker;
+                    box.KeyDown += ShotPasted;
                     DragEventHandler entered = (a, b) => b.Effect = SupportImageThere(b.Data) ? DragDropEffects.Copy : DragDropEffects.None;
-                    DragEventHandler dropped = (a, b) => {
-                        var files = b.Data.GetData(DataFormats.FileDrop) as string[];
-                        if (files == null) return;
-                        foreach (var file in files) {
-                            try { addShot(File.ReadAllBytes(file)); } catch { note("这张图片读不出来", true); }
-                        }
-                    };
                     // The text field and box accept drops too, so an image dropped anywhere near
                     // the form is taken.
                     foreach (Control target in new Control[] { shotsCard, strip, shotsNote, field, box }) {
                         target.AllowDrop = true;
                         target.DragEnter += entered;
-                        target.DragDrop += dropped;
+                        target.DragDrop += ShotDropped;
                     }
                 }
                 var attach = new CheckBox { Text = "附上诊断信息（连接记录，已隐藏密码、密钥和邮箱）", Checked = true, Font = Palette.Font(9f, false),
