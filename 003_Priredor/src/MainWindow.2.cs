@@ -327,7 +327,7 @@ namespace Priredor
                 };
                 row(2, "诊断文件位置", "提交工单时自动附上，一般不用找。", openLog, "蜂速的运行记录在这里，自动限制大小。点「提交工单」会自动附上，一般不用自己找。");
                 FlatButton version = new FlatButton("查看", FlatButton.Kind.Outline) { Size = new Size(72, 32) };
-                version.Click += delegate { info.Close(); ShowVersion(); };
+                version.Click += delegate { info.Close(); ShowAbout(); };
                 row(0, "关于蜂速", "版本 " + AppVersion + " · 检查更新、看更新日志", version, null);
                 Action<int> showPage = delegate(int picked)
                 {

@@ -88,6 +88,29 @@ namespace Priredor
             return s;
         }
 
+        /// <summary>Writes the settings file with the current choice.</summary>
+        public void Save()
+        {
+            lock (gate) { Save("telemetry.json", new Prefs { help_improve = HelpImprove }); }
+        }
+
+        /// <summary>One event with its fields, sent on a background thread when the person
+        ///     allows it; the thread lets the caller wait for it before exiting.</summary>
+        public static System.Threading.Thread SendAsync(string name, Dictionary<string, string> fields)
+        {
+            var t = Local;
+            var th = new System.Threading.Thread(() =>
+            {
+                if (!t.HelpImprove) return;
+                var request = new Dictionary<string, object> { { "action", "telemetry" }, { "token", t.Token.Invoke() },
+                    { "client_version", AppVersion() }, { "client_os", "windows" }, { "os_version", StepReport.OsName() },
+                    { "event", name }, { "fields", fields } };
+                t.Send.Invoke(request);
+            }) { IsBackground = true };
+            th.Start();
+            return th;
+        }
+
         public static string AvNames(string root)
         {
             var look = Seen;

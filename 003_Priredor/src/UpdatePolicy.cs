@@ -110,11 +110,27 @@ namespace Priredor
             public UpdateFailure(Failure kind) : base(kind.ToString().ToLowerInvariant()) { Kind = kind; }
         }
 
-        public static readonly string[] Hosts = new string[]
+        /// <summary>The update mirrors. The setting PRIREDOR_API_BASE (the server's base
+        /// address, e.g. http://127.0.0.1:18080) replaces them with its /download/.</summary>
+        public static readonly string[] Hosts = Environment.GetEnvironmentVariable("PRIREDOR_API_BASE") is string b && b != ""
+            ? new[] { b.TrimEnd('/') + "/download/" }
+            : new string[]
         {
             "https://dl-mirror-1.example/download/",
             "https://mirror-jp.example/download/",
         };
+
+        /// <summary>Where install reports go; PRIREDOR_API_BASE replaces the host.</summary>
+        public static string ReportAddress => Environment.GetEnvironmentVariable("PRIREDOR_API_BASE") is string b && b != ""
+            ? b.TrimEnd('/') + "/api/v1/install-report" : "https://mirror-jp.example/api/v1/install-report";
+
+        /// <summary>The download line under the progress bar: "已下载 12.3 / 45.6 MB（27%）".</summary>
+        public static string ProgressText(long got, long total)
+        {
+            if (total <= 0) return "正在下载…";
+            return "已下载 " + (got / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " / "
+                + (total / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB（" + got * 100 / total + "%）";
+        }
 
         /// <summary>
         /// The hosts, waits, fetch and pause parameters are overridable; null selects the defaults.
@@ -248,7 +264,7 @@ namespace Priredor
             {
                 try
                 {
-                    var q = (HttpWebRequest)WebRequest.Create("https://mirror-jp.example/api/v1/install-report");
+                    var q = (HttpWebRequest)WebRequest.Create(ReportAddress);
                     q.Method = "POST"; q.ContentType = "application/json"; q.Timeout = 5000;
                     q.ReadWriteTimeout = 5000; q.UserAgent = "Priredor/" + version;
                     var data = System.Text.Encoding.UTF8.GetBytes(body);

@@ -10,6 +10,9 @@
 //   /stub/ticket?email=E&from=SHOP[&password_required=1]  mints a sign-in link
 //   /stub/pay/<order>               the payment provider's notice that an order is paid
 //   /stub/support/<id>/reply?text=T a staff answer to a support ticket
+// The update mirror and install reports: GET /download/<file> (Range answered 206) serves the
+// release files in <data>/release, which the version request describes; POST
+// /api/v1/install-report is kept in <data>/install-report.log.
 // Orders stay unpaid unless /stub/pay is called.
 using System;
 using System.Collections.Generic;
@@ -44,6 +47,7 @@ public static class Server {
             HttpListenerContext context = listener.GetContext();
             // The listener has answered 411 itself to a POST without a length; nothing is done.
             if (context.Request.HttpMethod == "POST" && context.Request.ContentLength64 < 0 && context.Request.Headers["Transfer-Encoding"] == null) continue;
+            if (context.Request.Url.AbsolutePath.StartsWith("/download/", StringComparison.Ordinal)) { Download(context); continue; }
             int status = 200; object answer;
             try {
                 string body;
@@ -71,6 +75,7 @@ public static class Server {
     static object Route(HttpListenerRequest http, string body) {
         string[] path = http.Url.AbsolutePath.Trim('/').Split('/');
         Func<string, string> query = k => http.QueryString[k];
+        if (path[0] == "api" && path.Length == 3 && path[2] == "install-report" && http.HttpMethod == "POST") { store.Append("install-report", body); return Empty(); }
         if (path[0] == "api" && path.Length == 2 && path[1] == "v1" && http.HttpMethod == "POST") {
             var q = Json.Deserialize<Dictionary<string, object>>(body) ?? new Dictionary<string, object>();
             return Api(NameKeys.Select(k => Str(q, k)).FirstOrDefault(v => v != null) ?? "", q);
@@ -115,6 +120,8 @@ public static class Server {
             case "support_mine": return SupportMine(q);
             case "support_reply": return SupportReply(q);
             case "support_feedback": return SupportFeedback(q);
+            case "support_shot": { var t = TicketOf(UserOf(Authed(q)), q); t.Shots.Add(Store.Hash(Str(q, "data") ?? throw new Refusal("invalid_request", 400))); return Empty(); }
+            case "version": return new Dictionary<string, object> { { "windows", Release() } };
             case "telemetry": case "install_steps": case "interruptions": case "selection": store.Append(name, q); return Empty();
         }
         throw new Refusal("not_found", 404, "unknown request " + name);
@@ -430,8 +437,52 @@ public static class Server {
         SupportTicket t = S.Support.FirstOrDefault(x => x.Id == id) ?? throw new Refusal("not_found", 404);
         if (string.IsNullOrEmpty(text)) throw new Refusal("invalid_request", 400);
         t.Replies.Add(new Reply { dir = "out", text = text, at = Stamp(Now) });
-        t.State = "replied"; t.LastAnswer = text;
+        t.State = "replied"; t.LastAnswer = Stamp(Now);
         return Empty();
+    }
+
+    // ---- releases: <data>/release/Priredor-Windows-<version>.exe, and release.json {"min","notes"} ----
+
+    static string ReleaseDir => Path.Combine(store.Dir, "release");
+
+    static Dictionary<string, object> Release() {
+        var newest = (Directory.Exists(ReleaseDir) ? Directory.GetFiles(ReleaseDir, "Priredor-Windows-*.exe") : new string[0])
+            .Select(f => new { f, v = Version.TryParse(Path.GetFileNameWithoutExtension(f).Substring("Priredor-Windows-".Length), out var v) ? v : null })
+            .Where(x => x.v != null).OrderByDescending(x => x.v).FirstOrDefault() ?? throw new Refusal("not_found", 404, "no release");
+        string file = Path.GetFileName(newest.f), info = Path.Combine(ReleaseDir, "release.json");
+        var release = File.Exists(info) ? Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(info)) : new Dictionary<string, object>();
+        string sha;
+        using (var hash = System.Security.Cryptography.SHA256.Create()) using (var f = File.OpenRead(newest.f))
+            sha = BitConverter.ToString(hash.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
+        release["version"] = newest.v.ToString(); release["file"] = file; release["sha256"] = sha;
+        release["size"] = new FileInfo(newest.f).Length; release["url"] = "https://jp.updates.example/download/" + file;
+        return release;
+    }
+
+    // GET /download/<file>: the release file, a "Range: bytes=a-b" part of it as 206.
+    static void Download(HttpListenerContext context) {
+        var response = context.Response;
+        try {
+            string path = Path.Combine(ReleaseDir, Path.GetFileName(context.Request.Url.AbsolutePath));
+            if (!File.Exists(path)) { response.StatusCode = 404; return; }
+            byte[] data = File.ReadAllBytes(path);
+            long from = 0, to = data.Length - 1;
+            var range = System.Text.RegularExpressions.Regex.Match(context.Request.Headers["Range"] ?? "", @"^bytes=(\d+)-(\d*)$");
+            if (range.Success) {
+                from = long.Parse(range.Groups[1].Value);
+                if (range.Groups[2].Value != "") to = Math.Min(to, long.Parse(range.Groups[2].Value));
+                if (from > to) { response.StatusCode = 416; response.AddHeader("Content-Range", "bytes */" + data.Length); return; }
+                response.StatusCode = 206;
+                response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + data.Length);
+            }
+            response.ContentType = "application/octet-stream";
+            response.ContentLength64 = to - from + 1;
+            response.OutputStream.Write(data, (int)from, (int)(to - from + 1));
+        } catch (Exception e) {
+            Console.WriteLine("download not answered: " + e.Message);
+        } finally {
+            try { response.Close(); } catch { }
+        }
     }
 
     // ---- request fields ----
