@@ -45,7 +45,7 @@ namespace Priredor
                 }
                 Log.Append("reconnect", "attempt=" + attempt + " lease " + phase.ElapsedMilliseconds + "ms");
                 // Interruptions are reported only on a plain reconnect, not while switching lines.
-                if (!switching) await SendInterruptionsNow();
+                if (!switching) await PushInterruptions();
                 step = "config";
                 LastReconnectStep = "settings";
                 var settings = await GrantedSettings(grant);

@@ -163,7 +163,7 @@ namespace Priredor {
             // At most one send per 60 seconds, and only while signed in. The send runs on the
             // thread pool.
             if ((DateTime.UtcNow - interruptionsSentAt).TotalSeconds < 60 || State == null || string.IsNullOrEmpty(State.Token)) return;
-            Task.Run(() => SendInterruptionsNow());
+            Task.Run(() => PushInterruptions());
         }
 
         public bool LineSwitchable { get { return Session != null && !Busy && !Connecting && !Reconnecting && Phase == UIPhase.Connected; } }

@@ -41,6 +41,16 @@ namespace Priredor {
         {
             return Reachable(15);
         }
+        // The service's read-only diagnosis: its blocked-file record and the last adapter failure.
+        private HelperResult ReadHelperLog()
+        {
+            return vpn.Call(new { action = "diagnose" });
+        }
+        // The service's own self-check.
+        private HelperResult RunHelperSelfTest()
+        {
+            return vpn.Call(new { action = "selfcheck" });
+        }
         private HelperResult RequestUpdateHold()
         {
             return vpn.Call(new { action = "update_hold", session = Session });

@@ -439,6 +439,19 @@ namespace Priredor
             if (!string.IsNullOrEmpty(hop)) d["hop"] = hop;
             return d;
         }
+        // The records as rows of JSON text, each with the device and, when given, the log
+        // line that went with the batch.
+        public static string[] Rows(IEnumerable<Interruption> list, string logged, string device)
+        {
+            var json = new JavaScriptSerializer();
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(list, (Interruption i) =>
+            {
+                var d = i.Wire(WireProbe);
+                d["device"] = device ?? "";
+                if (logged != null) d["log"] = logged;
+                return json.Serialize(d);
+            }));
+        }
         // Whether any of the records carries what a probe saw.
         public static bool HasProbe(IEnumerable<Interruption> list)
         {

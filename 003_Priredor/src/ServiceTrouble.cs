@@ -101,6 +101,14 @@ namespace Priredor
             return null;
         }
 
+        /// <summary>After the service failed to release the protection: the core puts the
+        /// network guard of this line back to a plain connection.</summary>
+        public static void Reset(ServerLine line)
+        {
+            new GoBridge(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "priredor-client.exe"))
+                .CallSeparate(new { action = "restore_network_guard", line = line == null ? "" : line.Id });
+        }
+
         public static string Of(Exception e)
         {
             return Text(Code(e));

@@ -94,6 +94,31 @@ namespace Priredor {
             }
         }
 
+        /// <summary>Why this PC is not online, or null when it is: "no_network" when no Direct
+        /// host can be routed to; with probe, "unreachable" when none answers on port 443 within
+        /// the seconds given.</summary>
+        public static string LocalError(int seconds, bool probe) {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            bool routed = false;
+            foreach (var host in Direct) {
+                try {
+                    // A UDP connect sends nothing; it only finds a route to the host.
+                    using (var udp = new System.Net.Sockets.UdpClient()) udp.Connect(host, 443);
+                    routed = true;
+                    if (!probe) return null;
+                    int left = (int)(until - DateTime.UtcNow).TotalMilliseconds;
+                    if (left <= 0) break;
+                    using (var tcp = new System.Net.Sockets.TcpClient()) {
+                        var pending = tcp.BeginConnect(host, 443, null, null);
+                        if (!pending.AsyncWaitHandle.WaitOne(Math.Min(left, 1500))) continue;
+                        tcp.EndConnect(pending);
+                        if (tcp.Connected) return null;
+                    }
+                } catch { }
+            }
+            return routed ? "unreachable" : "no_network";
+        }
+
         /// <summary>A JSON string literal, quotes included.</summary>
         public static string Quote(string text) => new JavaScriptSerializer().Serialize(text ?? "");
     }
