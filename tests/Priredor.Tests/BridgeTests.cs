@@ -13,6 +13,8 @@ namespace Priredor.Tests {
     public sealed class ApiStandIn : IDisposable {
         readonly WinRun run = new WinRun();
         public readonly string Base;
+        /// <summary>The server's data folder (state, catalogues, release/).</summary>
+        public string Data => Path.Combine(run.Dir, "api");
         readonly Process server;
         public readonly GoBridge Bridge = new GoBridge(Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe"));
 
@@ -31,6 +33,8 @@ namespace Priredor.Tests {
         public void Dispose() { try { server.Kill(); } catch { } run.Dispose(); }
     }
 
+    // One API server stand-in at a time: each sets PRIREDOR_API_BASE for the process.
+    [Collection("API server stand-in")]
     public class BridgeTests : IClassFixture<ApiStandIn> {
         readonly ApiStandIn api;
         public BridgeTests(ApiStandIn api) { this.api = api; }
