@@ -29,10 +29,10 @@ namespace Priredor
             Outcome outcome = Answer(await Call(api, new { action = "support", token, app = v != null ? v.GetName().Version.ToString() : "0.0",
                 os = "windows", kind, text, diag, orderID = kind == "payment" && orderID != "" ? orderID : null }));
             if (outcome.Result != SubmitResult.Accepted || outcome.Id <= 0) return outcome;
+            // The form hands the pictures on already shrunk (SupportImageData, SupportImageFile).
             foreach (var shot in shots ?? new List<byte[]>())
             {
-                var small = SupportShots.Shrink(shot);
-                if (small == null || Answer(await Call(api, SupportThreads.ShotRequest(token, outcome.Id, small))).Result != SubmitResult.Accepted)
+                if (Answer(await Call(api, SupportThreads.ShotRequest(token, outcome.Id, shot))).Result != SubmitResult.Accepted)
                 {
                     outcome.Error = SupportCopy.ShotsFailed;
                     break;
