@@ -39,6 +39,12 @@ namespace Priredor
             dialog.Fit();
         }
 
+        // A task's result if it has already come, else the fallback: nothing waits on it.
+        static T SafeAwait<T>(Task<T> task, T fallback)
+        {
+            return task.Status == TaskStatus.RanToCompletion ? task.Result : fallback;
+        }
+
         // After a Claude switch has finished: an update the server requires, put off while the
         // switch ran, is offered now.
         async Task RunDeferredUpdate()
