@@ -69,5 +69,21 @@ namespace Priredor {
             // Names the EMAIL, and teaches that email + password work on any computer.
             return $"已绑定 {email}。以后在别的电脑上，也可以用这个邮箱和密码登录蜂速。";
         }
+
+        public static string DoneText(System.Collections.Generic.Dictionary<string, object> reply) { return DoneText(AccountPolicy.Text(reply, "email")); }
+
+        // The dialog's calls, made off the window's thread: the bound email, or null when the
+        // binding failed (the reason is in the log).
+        public static System.Collections.Generic.Dictionary<string, object> Submit(Connection link, string email, string password) {
+            string failure = link.SendEmailConsole(email, password).GetAwaiter().GetResult();
+            return failure == null ? new System.Collections.Generic.Dictionary<string, object> { { "email", (email ?? "").Trim() } } : null;
+        }
+
+        // The password code is the one the forgotten-password mail sends.
+        public static bool SendCode(Connection link, string email) { return link.ForgotPassword(email).GetAwaiter().GetResult(); }
+
+        public static bool ChangePassword(Connection link, string email, string code, string password) {
+            return link.ResetPassword(email, code, password).GetAwaiter().GetResult();
+        }
     }
 }

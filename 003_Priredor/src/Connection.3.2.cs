@@ -93,7 +93,7 @@ public sealed partial class Connection {
             if (data.ContainsKey("server_time") && data.ContainsKey("expires_at")) {
                 data = AccountPolicy.Capture(data, DateTimeOffset.UtcNow);
                 string email = AccountPolicy.Text(data, "email");
-                if (State != null && !string.IsNullOrEmpty(email)) storage.ForEmail(email).Save(State);
+                if (State != null && !string.IsNullOrEmpty(email)) { State.Email = email; storage.ForEmail(email).Save(State); }
             }
             return data;
         } catch {

@@ -86,7 +86,7 @@ namespace Priredor
                     // file and status is not already loaded. SelectEmailKeys needs it to decide
                     // whether the current keys belong to this email.
                     if (File.Exists(account.Path) == false && this.State != null && String.IsNullOrEmpty(this.State.Token) == false && this.Account == null) this.Account = await this.Api(new Dictionary<string, string> { { "action", "status" }, { "token", this.State.Token } }, false);
-                    device = DeviceState.SelectEmailKeys(email, this.State, AccountPolicy.Text(this.Account, "email"), this.SavedKeysForEmail, NoDeviceKeys);
+                    device = DeviceState.SelectEmailKeys(email, this.State, AccountPolicy.Text(this.Account, "email"), this.SavedDeviceState, NoDeviceState);
                     if (device == null)
                     {
                         Dictionary<string, object> keys = await this.Api(new Dictionary<string, string> { { "action", "generate_key" } }, false);

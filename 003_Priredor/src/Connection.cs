@@ -197,6 +197,8 @@ namespace Priredor {
             this.bridge = bridge;
             this.vpn = vpn;
             Prefs = prefs;
+            // The saved sign-in, if any, so a start finds the account it was left with.
+            State = storage.Load();
             AdoptSavedNodes();
         }
         public void Show(string summary = null, string detail = null) {
@@ -222,27 +224,24 @@ namespace Priredor {
             return map;
         }
 
+        // A refused request reaches the caller as a ServerError (ServiceRequest); the revoked
+        // version and, unless quiet, every other refusal are shown here first.
         public async Task<Dictionary<string, object>> Api(object request, bool quiet = false) {
-            Dictionary<string, object> json = WithClient(request);
-            // WithClient always returns a Dictionary, whose type name is never empty, so the map
-            // is always serialized and the "{}" branch is never taken.
-            string response = await Task.Run(() => bridge.Call(json.GetType().Name == "" ? "{}" : new JavaScriptSerializer().Serialize(json)));
-            JavaScriptSerializer parser = new JavaScriptSerializer();
-            Dictionary<string, object> parsed = parser.Deserialize<Dictionary<string, object>>(response);
+            try { return await ServiceRequest(request, quiet); }
+            catch (ServerError e) {
             // A newer client that has revoked this build gets one prompt and then stops talking.
-            if (parsed != null && (S(parsed, "error") ?? "").StartsWith("version_revoked", StringComparison.Ordinal)) {
+            if ((e.Name ?? "").StartsWith("version_revoked", StringComparison.Ordinal)) {
                 VersionAnswered = true; Revoked = true;
                 Log.Append("version", "revoked " + (string.IsNullOrEmpty(S(LatestLocal, "version")) ? "this version" : S(LatestLocal, "version")));
                 LastError = "蜂速新版里已修复这次的问题。为保证连接安全，这台Mac 现在需要更新「蜂速」后再联网。";
                 Show("停止恢复中", LastError); ExposeLease = false; UpdateStatus("");
                 PublishStatus();
-                // Callers get "needs_update" in place of the server's own reply, so they never act
-                // on the revoked response.
-                return new Dictionary<string, object> { { "error", "needs_update" } };
+                // Callers get "needs_update" in place of the server's own refusal, so they never
+                // act on the revoked response.
+                throw new ServerError("needs_update");
             }
-            // In quiet mode the error is left in the returned map but not shown, logged or used to
-            // tear down the session.
-            string failure = !quiet ? S(parsed, "error") : null;
+            // In quiet mode the error is not shown, logged or used to tear down the session.
+            string failure = !quiet ? e.Name : null;
             if (failure != null) {
                 Restore(); LastError = Line(failure);
                 // A protection error also says whether the line is still holding any leak back.
@@ -252,7 +251,8 @@ namespace Priredor {
                 }
                 Show("需要处理", LastError); ExposeLease = false; UpdateStatus(""); PublishStatus();
             }
-            return parsed;
+            throw;
+            }
         }
 
         public Task<Dictionary<string, object>> Local(object request) {

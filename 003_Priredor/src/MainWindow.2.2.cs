@@ -437,7 +437,7 @@ namespace Priredor
             forgotLink.Click += (s, e) => SetLoginMode("forgot");
             backLink.Click += (s, e) => SetLoginMode("login");
             loginSupport.Click += (s, e) => ContactSupport();
-            sendCode.Click += async (s, e) => await SendEmailCode(loginMode.Selected == 1 ? "register" : "forgot").ConfigureAwait(true);
+            sendCode.Click += async (s, e) => await SendResetCode().ConfigureAwait(true);
             loginSubmit.Click += async (s, e) => await SubmitLogin().ConfigureAwait(true);
             fxisvLogin.Click += SubmitFxisvClick;
             foreach (InputBox box in new InputBox[] { loginEmail, loginCode, loginPassword, loginConfirm })

@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Form {
         LoginMessage("正在打开登录网页…", false);
         fxisvLogin.Text = "正在等待网页确认 · 点此取消";
         link.Detail = "";
-        bool ok = await link.AuthenticateFxisv(FxisvProgress, fxisvCancel.Token);
+        bool ok = await link.FxisvLogin(FxisvProgress, fxisvCancel.Token);
         fxisvLogin.Text = "网页一键登录";
         fxisvCancel = null;
         if (ok) {

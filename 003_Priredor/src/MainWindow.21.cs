@@ -9,7 +9,7 @@ namespace Priredor
     public sealed partial class MainWindow : Form
     {
         /// <summary>登录页：发重设密码用的验证码。发完 60 秒内不让再点。</summary>
-        private async void SendCode()
+        private async Task SendResetCode()
         {
             sendCode.Enabled = false;
             LoginMessage("正在发送…", false);

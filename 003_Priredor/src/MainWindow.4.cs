@@ -493,7 +493,7 @@ namespace Priredor
                 // touch controls on the right thread.
                 BeginInvoke((Action)(async () =>
                 {
-                    var auth = link.State != null ? link.State.Auth : null;
+                    var auth = link.State != null ? link.State.Token : null;
                     // Auth is read inside the lambda, when it runs, so a sign-out between posting
                     // and running passes a null auth rather than the old one.
                     bool moved = await TierView.RefreshIfTrialEnded(auth,

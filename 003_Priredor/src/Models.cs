@@ -481,6 +481,14 @@ namespace Priredor
         public string CustomerID { get; set; }
         public string DeviceID { get; set; }
         public string LocalSessionID { get; set; }
+        // The account's email, from its last answer; the rotating key the router serves this device.
+        public string Email { get; set; }
+        public string Key { get; set; }
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public bool HasKey { get { return !string.IsNullOrEmpty(Key); } }
+
+        // Writes this state to the saved sign-in (StateStore.Path).
+        public void Save() { new SecureState(StateStore.Path, false).Save(this); }
 
         // 只留密钥；Token/ID/LocalSessionID 是登录后才有的，这里一律丢掉。
         public static Dictionary<string, string> KeysOnly(DeviceState state)

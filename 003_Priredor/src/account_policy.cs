@@ -224,6 +224,34 @@ public static class AccountPolicy {
         // "1.5 GB", 150.4 gives "150 GB".
         return (g >= 100 || g == Math.Round(g) ? g.ToString("0", CultureInfo.InvariantCulture) : g.ToString("0.0", CultureInfo.InvariantCulture)) + " GB";
     }
+    // The server's own words under an order, if it sent any.
+    public static string OrderNote(Dictionary<string,object> order) {
+        string note = (Text(order,"note") ?? "").Trim();
+        return note.Length == 0 ? null : note;
+    }
+    // Buys back an extra IP the account had before, rather than a new one.
+    public static bool IsRestore(string planId) {
+        return planId != null && planId.StartsWith("extra-restore", StringComparison.Ordinal);
+    }
+    // Only SVIP has an exit IP of its own to change.
+    public static bool CanChangeIP(Dictionary<string,object> account) { return Tier(account) == "svip"; }
+    public static bool Expired(string raw, DateTimeOffset now) {
+        DateTimeOffset until;
+        return Date(raw, out until) && until <= now;
+    }
+    public static DateTimeOffset Parse(string raw) {
+        DateTimeOffset value;
+        Date(raw, out value);
+        return value;
+    }
+    // The device key the server confirmed with a signed-in account; null otherwise.
+    public static string ConfirmedKey(Dictionary<string,object> account) {
+        object signedIn;
+        return account != null && account.TryGetValue("signed_in", out signedIn) && signedIn is bool && (bool)signedIn ? Text(account,"key") : null;
+    }
+    public static bool IsCurrent(Dictionary<string,object> account, string key) {
+        return !string.IsNullOrEmpty(key) && ConfirmedKey(account) == key;
+    }
 }
 public sealed class TrafficQuota {
     public long Used, Limit, PackLeft, SlowKbps;

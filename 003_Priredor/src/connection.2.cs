@@ -34,13 +34,13 @@ public sealed partial class Connection {
             if (!DirectRemote.Enabled) return false;
             var key = AccountPolicy.ConfirmedKey(Account);
             var reply = await Task.Run(() => Router().Send(new Dictionary<string, object> {
-                { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", key }
+                { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "key", key }
             })).ConfigureAwait(true);
             if (reply != null && reply.ContainsKey("key_refresh")) {
                 State.Key = B64(Bytes(reply["key_refresh"])); storage.ForEmail(AccountPolicy.Text(Account, "email")).Save(State);
                 // The retry sends the refreshed key, which is saved first so it survives even if
                 // the retry fails.
-                reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", State.Key } })).ConfigureAwait(true);
+                reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "key", State.Key } })).ConfigureAwait(true);
             }
             if (reply == null || N(reply, "code", 0) != 1) return false;
             var names = new List<string>();
@@ -80,11 +80,11 @@ public sealed partial class Connection {
 
 
     public async Task<bool> ConfirmAccount() {
-        if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceId == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
+        if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceID == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
         try {
             var reply = await Task.Run(() => Router().Send(CONFIRM(State)));
             // The reply must be served for this device id, or it is not applied.
-            if (reply == null || N(reply, "code", 0) != 1 || S(reply, "key_served_id") != State.DeviceId) return false;
+            if (reply == null || N(reply, "code", 0) != 1 || S(reply, "key_served_id") != State.DeviceID) return false;
             ApplyAccount(reply);
             return B(reply, "signed_in");
         } catch { return false; }
@@ -106,12 +106,12 @@ public sealed partial class Connection {
             var link = await Task.Run(() => Link(OperationCancelToken.Token));
             await Task.Run(() => ClientService.InstalledSend(new Dictionary<string, object> { { "action", "proxy_disconnect" }, { "session_id", Session } }));
             if (State.HasKey) {
-                var end = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "disconnect" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "session_id", Session }, { "key", State.Key }, { "reason", "client_quit" }, { "idle_min", link.Idle }, { "mode", link.Mode }, { "active_ms", link.Active }, { "bytes_down", link.Down }, { "bytes_up", link.Up } }));
+                var end = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "disconnect" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "session_id", Session }, { "key", State.Key }, { "reason", "client_quit" }, { "idle_min", link.Idle }, { "mode", link.Mode }, { "active_ms", link.Active }, { "bytes_down", link.Down }, { "bytes_up", link.Up } }));
                 // enable_downlink means 100%; otherwise the router's percent applies. With p = 25,
                 // Next(100) returns 0..99, so about one quit in four measures throughput. A
                 // session with no bytes down or no active time is never measured.
                 if (B(end, "link_metrics_incomplete")) { partial = true; Log.Append("link", "metrics incomplete: " + (link.Warning ?? IncompleteWarning())); }
-                else if ((B(end, "enable_downlink") || B(end, "downlink_probe_due")) && link.Down > 0 && link.Active > 0) { var p = B(end, "enable_downlink") ? 100 : N(end, "downlink_probe_percent", 0); if (p > 0 && new Random().Next(100) < p) { var result = await MeasureThroughput(new Random()); if (result != null) await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "downlink_sample" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "session_id", Session }, { "key", State.Key }, { "mbps", result.Mbps }, { "nonce", result.Nonce } })); } }
+                else if ((B(end, "enable_downlink") || B(end, "downlink_probe_due")) && link.Down > 0 && link.Active > 0) { var p = B(end, "enable_downlink") ? 100 : N(end, "downlink_probe_percent", 0); if (p > 0 && new Random().Next(100) < p) { var result = await MeasureThroughput(new Random()); if (result != null) await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "downlink_sample" }, { "token", State.Token }, { "device_id", State.DeviceID }, { "session_id", Session }, { "key", State.Key }, { "mbps", result.Mbps }, { "nonce", result.Nonce } })); } }
             }
             await CaptureLatency(State.HasKey, "quit");
             Session = null;
@@ -128,7 +128,7 @@ public sealed partial class Connection {
     }
 
     async Task<Dictionary<string,object>> RequestConnect(bool switchAllowed, string why = null) {
-        var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceId},
+        var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceID},
             {"switch_allowed",switchAllowed},
             {"line",Line}};
         if (!string.IsNullOrEmpty(why)) body["reason"] = why;
@@ -155,7 +155,7 @@ public sealed partial class Connection {
             // A recovery action goes to the local service only when there is a session id, a key
             // and a reason SessionStart maps to an action.
             if (sessionId != null && State.HasKey && State.Key != null && recovery != null)
-                ClientService.InstalledSend(new Dictionary<string,object>{{"action",recovery},{"session_id",SessionStart.Basename(sessionId)},{"device_id",State.DeviceId},{"key",State.Key},{"token",State.Token}});
+                ClientService.InstalledSend(new Dictionary<string,object>{{"action",recovery},{"session_id",SessionStart.Basename(sessionId)},{"device_id",State.DeviceID},{"key",State.Key},{"token",State.Token}});
         }
         return reply;
     }
