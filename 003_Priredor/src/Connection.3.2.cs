@@ -129,7 +129,7 @@ public sealed partial class Connection {
 
 
 
-    public async Task ResetApi() { string path = Path.Combine(Path.GetDirectoryName(StateStore.Path), "api-server"); try { if (File.Exists(path)) File.Delete(path); } catch { } await ApiServerHost.StopAsync(); Priredor.DropEndpoint(); Priredor.StopChowners(); bridge.CallEnd(Connection.WithClient(new Dictionary<string, object>{{"action","reset"}}), 15000); }
+    public async Task ResetApi() { string path = Path.Combine(Path.GetDirectoryName(StateStore.Path), "api-server"); try { if (File.Exists(path)) File.Delete(path); } catch { } bridge.CallEnd(Connection.WithClient(new Dictionary<string, object>{{"action","reset"}}), 15000); }
 
     // Wait up to `seconds` for the local network to appear, polling once a
     // second.  True if it comes back.

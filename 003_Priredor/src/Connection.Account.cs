@@ -1,6 +1,8 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
@@ -38,6 +40,18 @@ namespace Priredor {
             var map = value as IDictionary<string, object>;
             if (map != null) { var reply = new Reply(); foreach (var pair in map) reply[pair.Key] = Typed(pair.Value); return reply; }
             return value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>().Select(Typed).ToList() : value;
+        }
+
+        // One of the server's own routes (path, ?key=value query), sent as every request is, named
+        // by its path; the query's pairs and the body go along as fields.
+        public async Task<Reply> Request(string path, HttpMethod method, string token, object body, string query) {
+            var request = new Dictionary<string, object> { { "request", path }, { "http_method", method.Method }, { "token", token } };
+            foreach (string pair in (query ?? "").TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)) {
+                int eq = pair.IndexOf('=');
+                request[Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1));
+            }
+            if (body != null) request["body"] = body;
+            return FromJSON(new JavaScriptSerializer().Serialize(await Api(request)));
         }
 
         // A refused install by the core program: logged and shown.

@@ -110,6 +110,7 @@ public static class Server {
             case "plans": Authed(q); return new Dictionary<string, object> { { "plans", store.Plans } };
             case "create_order": return CreateOrder(q);
             case "order": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "order", OrderView(OrderOf(u, Str(q, "id"))) } }; }
+            case "/api/orders/status": return OrderView(OrderOf(UserOf(Authed(q)), Str(q, "order_no")));
             case "orders": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "orders", S.Orders.Where(o => o.User == u.Id).Select(OrderView).Reverse().ToList() } }; }
             case "support": case "support_guest": return OpenSupport(name, q);
             case "support_mine": return SupportMine(q);
