@@ -27,6 +27,19 @@ namespace Priredor {
             return true;
         }
 
+        // One question, with a check box when box names one: null when declined, else whether
+        // the box is ticked.
+        bool? AskWithBox(string title, string text, string box, bool ticked, string yes) {
+            using (Dialog dialog = new Dialog(title, 440)) {
+                dialog.Text_(text, 9.5f, Palette.Ink2, false, 12);
+                CheckBox check = box == null ? null : new CheckBox { Text = box, Checked = ticked, AutoSize = true, BackColor = Palette.Surface, ForeColor = Palette.Ink2 };
+                if (check != null) dialog.Add(check, 8);
+                dialog.Answers("取消", yes, 90);
+                Present(dialog);
+                return dialog.DialogResult == DialogResult.OK ? (bool?)(check != null && check.Checked) : null;
+            }
+        }
+
         // Web login: the page opens in the browser; the wait goes on until it is confirmed there.
         void FxisvProgress(string url) {
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
