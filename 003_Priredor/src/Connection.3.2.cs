@@ -93,7 +93,7 @@ public sealed partial class Connection {
             if (data.ContainsKey("server_time") && data.ContainsKey("expires_at")) {
                 data = AccountPolicy.Capture(data, DateTimeOffset.UtcNow);
                 string email = AccountPolicy.Text(data, "email");
-                if (State != null && !string.IsNullOrEmpty(email)) storage.ForEmail(email).Save(State);
+                if (State != null && !string.IsNullOrEmpty(email)) { State.Email = email; storage.ForEmail(email).Save(State); }
             }
             return data;
         } catch {
@@ -129,7 +129,7 @@ public sealed partial class Connection {
 
 
 
-    public async Task ResetApi() { string path = Path.Combine(Path.GetDirectoryName(StateStore.Path), "api-server"); try { if (File.Exists(path)) File.Delete(path); } catch { } await ApiServerHost.StopAsync(); Priredor.DropEndpoint(); Priredor.StopChowners(); bridge.CallEnd(Connection.WithClient(new Dictionary<string, object>{{"action","reset"}}), 15000); }
+    public async Task ResetApi() { string path = Path.Combine(Path.GetDirectoryName(StateStore.Path), "api-server"); try { if (File.Exists(path)) File.Delete(path); } catch { } bridge.CallEnd(Connection.WithClient(new Dictionary<string, object>{{"action","reset"}}), 15000); }
 
     // Wait up to `seconds` for the local network to appear, polling once a
     // second.  True if it comes back.
