@@ -28,7 +28,7 @@ namespace Priredor
             {
                 // Started before the lease request so the PAC check runs alongside it; it is
                 // awaited only once the routing plan needs it.
-                var pacTask = PacVerdict(false);
+                var pacTask = ProxyVerdictForDirect(false);
                 Dictionary<string, object> grant = null;
                 // Retries only when the gateway reports gateway_unavailable, at most three
                 // requests 3 s apart; any other server error, or a third failure, propagates to
@@ -58,9 +58,9 @@ namespace Priredor
                 Log.Append("reconnect", "attempt=" + attempt + " settings " + phase.ElapsedMilliseconds + "ms");
                 var followCancel = new System.Threading.CancellationTokenSource(); var progress = ShowConnectProgress(LineTitle(Prefs.Line), DateTime.UtcNow, followCancel);
                 ConnectAttempts++;
-                var usableApps = await System.Threading.Tasks.Task.Run<string[]>(DetectUsableApps);
+                var usableApps = await System.Threading.Tasks.Task.Run<string[]>(UsableApps);
                 var pac = await pacTask;
-                var plan = await System.Threading.Tasks.Task.Run<DirectConnect.Plan>(() => DirectPlan(usableApps, pac));
+                var plan = await System.Threading.Tasks.Task.Run<DirectConnect.Plan>(() => PlanDirect(usableApps, pac));
                 Dictionary<string, object> r;
                 try
                 {

@@ -102,7 +102,7 @@ namespace Priredor {
             return probe.Result;
         }
 
-        async Task<Dictionary<string, object>> SendLocal(Dictionary<string, object> request) {
+        async Task<Dictionary<string, object>> LocalDirect(Dictionary<string, object> request) {
             // At most three sends: after the second retry the answer is returned whatever it is.
             for (int tries = 0; ; tries++) {
                 var r = await Local(request);

@@ -26,7 +26,7 @@ public sealed partial class Connection
             // operation can start while the status call runs.
             if (Session == null || Busy || Reconnecting) return false;
             DirectConnect.Seen seen = DirectConnect.Status(LatestLocal);
-            ProxyVerdict pac = await PacVerdict(true);
+            ProxyVerdict pac = await ProxyVerdictForDirect(true);
             string[] routed = await Task.Run(() => RoutedAddrs());
             DirectConnect.Plan plan = await Task.Run(() => DirectConnect.Build(routed, probe: null));
             var step = DirectConnect.Recheck(SentDirect, pac, plan.Corp, seen.Held, out var direct);

@@ -10,40 +10,6 @@ using System.Web.Script.Serialization;
 
 namespace Priredor {
     public sealed partial class Connection {
-        /// <summary>
-        /// Retries at most twice (attempts 0 and 1), and only while the request still carries
-        /// "direct". Each retry sends a narrower claim or none, and the last response is returned
-        /// as is.
-        /// </summary>
-        private async Task<Dictionary<string, object>> LocalWithRetry(Dictionary<string, object> request) {
-            for (int attempt = 0; ; attempt++) {
-                var res = await Local(request);
-                // Records the claim actually accepted, after any narrowing, so Reevaluate compares
-                // against what the service holds. It is null when the claim was dropped.
-                if (B(res, "ok")) { SentDirect = request.TryGetValue("direct", out var d) ? d as Dictionary<string, object> : null; return res; }
-                if (attempt < 2 && request.TryGetValue("direct", out var direct)) {
-                    var send = direct as Dictionary<string, object>;
-                    var code = S(res, "error"); DirectProbe probe = null;
-                    // The probe is created lazily, at most once per attempt, and only if an
-                    // address needs the direct-apps check.
-                    if (!DirectConnect.Retry(code, ref send, out var note,
-                        addr => { probe = probe ?? DirectProbe.Live(); return !DevicePath.PortBlock(addr) || !Prefs.DirectApps || !DirectApps.Check("", probe, DirectApps.Ports(addr)).Bypass; })) return res;
-                    Log.Append("direct", "sent again after " + code + (send == null ? " without it" : " with the blocks only"));
-                    // Once set, this makes Reevaluate return false on every later call.
-                    if (code == "rejected_malformed_request") DirectOld = true;
-                    DirectNote += note;
-                    // Removing the key means a further failure returns at once, because the retry
-                    // branch needs "direct".
-                    if (send == null) request.Remove("direct"); else request["direct"] = send;
-                    // Never validate against the claim just withdrawn.
-                    if (LastDirect != null) { LastDirect.Apps = new string[0]; LastDirect.Corp = false; if (send == null) LastDirect.PacBlocked = 0; }
-                    continue;
-                }
-                return res;
-            }
-        }
-
-
         // Reconnects only when re-evaluating the proxy gives a different plan than was sent.
         private async Task<bool> Reevaluate() {
             // The rechecking flag stops overlapping runs, since the awaits below let another call
@@ -54,7 +20,7 @@ namespace Priredor {
                 // Status() awaits, so the session and busy flags are read again afterwards.
                 try { await Status(); } catch { return false; } if (Session == null || Busy || Reconnecting) return false;
                 var seen = DirectConnect.Status(LatestLocal);
-                var pac = await PacVerdict(true);
+                var pac = await ProxyVerdictForDirect(true);
                 string[] routed = await Task.Run(AllowedAddress);
                 DirectProbe probe = null;
                 DirectConnect.Plan now = await Task.Run(() => DirectConnect.Build(Prefs, DirectRemote, pac, routed, p => Usable(p, ref probe)));

@@ -95,7 +95,7 @@ namespace Priredor
                     FailedStep = null;
                     FullPeer = null;
                     Show("正在申请连接", "正在向服务确认本机的在线权限。");
-                    var pacTask = PacVerdict(false);
+                    var pacTask = ProxyVerdictForDirect(false);
                     var switchAlreadyAllowed = false;
                     Dictionary<string, object> g = null;
                     // Two cases retry here. switch_required is confirmed by the user once and then
@@ -143,11 +143,11 @@ namespace Priredor
                     Show("正在连接" + LineTitle(Prefs.Line), "正在启动引擎并建立加密隧道。");
                     var phaseWatch = new System.Threading.CancellationTokenSource(); var progress = ShowConnectProgress(LineTitle(Prefs.Line), DateTime.UtcNow, phaseWatch);
                     ConnectAttempts++;
-                    var usableApps = await Task.Run(() => ExecutableApps());
+                    var usableApps = await Task.Run(() => UsableApps());
                     // The PAC verdict was started before the grant request so that it ran
                     // alongside it. It is awaited only now, when the direct plan needs it.
                     var pacVerdict = await pacTask;
-                    var plan = await Task.Run(delegate { return DirectConnect.Open(pacVerdict); });
+                    var plan = await Task.Run(delegate { return PlanDirect(usableApps, pacVerdict); });
                     Dictionary<string, object> r;
                     try
                     {

@@ -288,7 +288,7 @@ namespace Priredor
                 improve.CheckedChanged += delegate { Telemetry.Local.HelpImprove = improve.Checked; Telemetry.Local.Save(); };
                 row(0, "帮助改进蜂速", "只发技术信息，不含账号和浏览内容。", improve, "只发送版本、安全软件名称、连接是否正常这类技术信息，不含账号密码和浏览内容。");
                 FlatButton manage = new FlatButton("管理", FlatButton.Kind.Outline) { Size = new Size(72, 32) };
-                manage.Click += delegate { info.Close(); ShowDirectoff(); };
+                manage.Click += delegate { info.Close(); ShowDirectApps(); };
                 List<string> direct = link.Prefs.DirectOn();
                 // At most four distinct app names are listed, and " 等" is added when there are
                 // more than four entries. Entries that share a name count toward that limit but
@@ -379,11 +379,11 @@ namespace Priredor
                 FlatButton finish = new FlatButton("完成", FlatButton.Kind.Primary) { Size = new Size(dialog.D(96), dialog.D(34)), Margin = new Padding(dialog.D(12), 0, 0, 0) };
                 Action addNow = delegate
                 {
-                    string accepted = DirectListEntry.Normalise(entryBox.Text);
+                    string accepted = DirectList.Entry(entryBox.Text);
                     if (accepted == null) { MessageBox.Show(this, "请输入 4 到 253 个字符的网址、IP 地址或 IP 地址段。", "直连名单"); return; }
                     // Stored entries are normalised again before comparing, so an entry saved in
                     // another form still counts as a duplicate of the new input.
-                    if (prefs.DirectList.Any(item => DirectListEntry.Normalise(item) == accepted))
+                    if (prefs.DirectList.Any(item => DirectList.Entry(item) == accepted))
                     {
                         MessageBox.Show(this, "这个应用已经在名单里，没有重复添加。", "直连名单");
                         return;

@@ -113,8 +113,13 @@ namespace Priredor
         public Func<string,string> Signer;
         public string[] Roots;
         public string BrowserHome;
+        static DirectProbe live;
+        // Drops the kept probe, so the next Live() looks at the machine again.
+        public static void Invalidate() { live = null; }
         public static DirectProbe Live()
         {
+            var kept = live;
+            if (kept != null) return kept;
             // ProgramW6432 gives the 64-bit Program Files folder even in a 32-bit process, where
             // ProgramFiles would point to the x86 folder.
             string pf = Environment.GetEnvironmentVariable("ProgramW6432");
@@ -134,7 +139,7 @@ namespace Priredor
             // leaves it null.
             try { if (eng != null) home = Path.GetDirectoryName(Path.GetDirectoryName(eng)); }
             catch { }
-            return new DirectProbe {
+            return live = new DirectProbe {
                 Exists = File.Exists,
                 Reparse = null,   // Routing's AnyReparse
                 Signer = DirectApps.Signer,

@@ -133,6 +133,21 @@ namespace Priredor {
             return IPAddress.TryParse(parts[0], out ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && ip.ToString() == parts[0];
         }
         public static string Cidr(string entry) { return entry.Contains("/") ? entry : entry + "/32"; }
+        /// <summary>What the user typed, as the list keeps it: lower case, without a scheme, path, port,
+        /// "*." or trailing dot; null when that is no valid entry.</summary>
+        public static string Entry(string typed) {
+            var e = (typed ?? "").Trim().ToLowerInvariant();
+            int scheme = e.IndexOf("://", StringComparison.Ordinal);
+            if (scheme >= 0) e = e.Substring(scheme + 3);
+            if (!IsAddress(e)) {
+                int end = e.IndexOfAny(new[] { '/', '?', '#' });
+                if (end >= 0) e = e.Substring(0, end);
+                int port = e.LastIndexOf(':');
+                if (port >= 0) e = e.Substring(0, port);
+            }
+            e = e.TrimStart('*').TrimStart('.').TrimEnd('.');
+            return Valid(e) ? e : null;
+        }
     }
 
     /// <summary>Builds for the maker's own network: hosts reached outside the protection. A
