@@ -126,7 +126,7 @@ namespace Priredor {
             }
         }
 
-        async Task<bool> applyDirectNow(string reason) {
+        public async Task<bool> ApplyDirectNow(string reason = "direct_apps") {
             // Waits up to about ten seconds, 100 tries of 100 ms, for other work to finish before
             // giving up.
             for (int waited = 0; waited < 100 && (Busy || Reconnecting); waited++) await Task.Delay(100);

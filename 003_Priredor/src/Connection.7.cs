@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 namespace Priredor {
     public sealed partial class Connection {
         // Reconnects only when re-evaluating the proxy gives a different plan than was sent.
-        private async Task<bool> Reevaluate() {
+        public async Task<bool> DirectRecheck() {
             // The rechecking flag stops overlapping runs, since the awaits below let another call
             // start.
             if (rechecking || DirectOld || Session == null || Busy || Reconnecting || Connecting || ConnectedAt == null || State == null || string.IsNullOrEmpty(State.Token)) return false;
@@ -21,7 +21,7 @@ namespace Priredor {
                 try { await Status(); } catch { return false; } if (Session == null || Busy || Reconnecting) return false;
                 var seen = DirectConnect.Status(LatestLocal);
                 var pac = await ProxyVerdictForDirect(true);
-                string[] routed = await Task.Run(AllowedAddress);
+                string[] routed = await Task.Run(UsableApps);
                 DirectProbe probe = null;
                 DirectConnect.Plan now = await Task.Run(() => DirectConnect.Build(Prefs, DirectRemote, pac, routed, p => Usable(p, ref probe)));
                 switch (DirectConnect.Recheck(SentDirect, pac, now.Corp, seen.Held, out var refreshed)) {
@@ -39,7 +39,7 @@ namespace Priredor {
                 // Ordinal sorting makes the key independent of entry order and culture, so a
                 // reordered but equal proxy result does not count as a change.
                 string block = string.Join(",", pac.Block.OrderBy(x => x, StringComparer.Ordinal));
-                string found = block + "|" + string.Join(",", pac.Deny.Select(x => x[0] + "\n" + x[1] + "\n" + Encoding.UTF8.GetString(DirectApps.BasisOf(x))).OrderBy(x => x, StringComparer.Ordinal));
+                string found = block + "|" + string.Join(",", pac.Deny.Select(x => x ?? "<DIRECT>").OrderBy(x => x, StringComparer.Ordinal));
                 // The same change is reported at most once per 10 minutes. The key and time are
                 // updated only when true is returned.
                 if (found == recheckKey && DateTime.UtcNow - recheckAt < TimeSpan.FromMinutes(10)) return false;

@@ -21,6 +21,11 @@ namespace Priredor
         public bool StartWithWindows = true;
         public bool AutoConnect = true;
         public bool ResumeReconnect, ResumeClaude;
+        /// The user is abroad: connects go straight to the line (sent as "abroad"). Chrome's own
+        /// traffic goes through the line as one of the apps.
+        public bool Abroad, ChromeAll;
+        /// After a trial ends, move to the free line on its own; the nudge to buy was shown.
+        public bool AutoFreeLine = true, TrialEndNudgeDone;
         public long ResumeAt;
         public string SkippedVersion;
         // One-time notice shown after the first background start.

@@ -57,6 +57,24 @@ namespace Priredor
                 .ToList();
         }
 
+        /// <summary>
+        /// One row of the app picker: "ai" turns a recognised AI app on or off (the first one
+        /// turned off makes the list explicit), "path" adds or removes a manual program.
+        /// </summary>
+        public void SetTarget(string kind, string id, bool on)
+        {
+            if (kind == "ai")
+            {
+                if (AIApps == null && !on) AIApps = KnownAIApps.Catalog.Select(a => a.Id).ToList();
+                if (AIApps == null) return;
+                AIApps.Remove(id);
+                if (on) AIApps.Add(id);
+                return;
+            }
+            Apps.RemoveAll(p => string.Equals(p, id, StringComparison.OrdinalIgnoreCase));
+            if (on && kind == "path") Apps.Add(id);
+        }
+
         public bool UsesAIApp(string id)
         {
             return AIApps == null || AIApps.Contains(id);

@@ -29,56 +29,6 @@ public sealed partial class Connection {
             var handler = ajv; if (handler != null) handler();
         } catch (Exception e) { Log.Append("direct", "hint failed " + e.GetType().Name); }
     }
-    public async Task<bool> ApplyDirectNow(string reason = "direct_apps") {
-        try {
-            if (!DirectRemote.Enabled) return false;
-            var key = AccountPolicy.ConfirmedKey(Account);
-            var reply = await Task.Run(() => Router().Send(new Dictionary<string, object> {
-                { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", key }
-            })).ConfigureAwait(true);
-            if (reply != null && reply.ContainsKey("key_refresh")) {
-                State.Key = B64(Bytes(reply["key_refresh"])); storage.ForEmail(AccountPolicy.Text(Account, "email")).Save(State);
-                // The retry sends the refreshed key, which is saved first so it survives even if
-                // the retry fails.
-                reply = await Task.Run(() => Router().Send(new Dictionary<string, object> { { "action", "recommended_apps" }, { "token", State.Token }, { "device_id", State.DeviceId }, { "key", State.Key } })).ConfigureAwait(true);
-            }
-            if (reply == null || N(reply, "code", 0) != 1) return false;
-            var names = new List<string>();
-            foreach (var item in List(reply, "apps")) {
-                var row = item as Dictionary<string, object>; if (row == null) continue;
-                // A name is adopted only if some handled app carries this reason and the name
-                // matches no handled path yet.
-                var name = S(row, "name"); if (!string.IsNullOrEmpty(name) && Prefs.DirectHandled.Any(h => string.Equals(h.Value, reason, StringComparison.OrdinalIgnoreCase)) && DirectApps.Paths(name, Prefs.DirectHandled.Keys) == null) names.Add(name);
-            }
-            // LastDirect is cleared so the next connect builds a fresh plan.
-            var batch = DirectApps.AdoptMatching(Prefs, names.Distinct(StringComparer.OrdinalIgnoreCase), reason); if (batch.Count > 0) { Prefs.Save(null); LastDirect = null; } return batch.Count > 0;
-        } catch (Exception e) { Log.Append("direct", reason + " failed " + (e.InnerException == null ? e.GetType().Name : e.InnerException.GetType().Name)); return false; }
-    }
-    public async Task<bool> DirectRecheck() {
-        // Cached probe results are dropped first, so every Usable call below sees the current
-        // state.
-        Priredor.DirectProbe.Invalidate(); T08.Invalidate();
-        DirectProbe probe = null;
-        // The sets are rebuilt with case-insensitive comparers to keep path lookups
-        // case-insensitive.
-        Prefs.DirectHidden = new HashSet<string>(Prefs.DirectHidden.Where(p => Usable(p, ref probe)), StringComparer.OrdinalIgnoreCase);
-        Prefs.DirectHandled = Prefs.DirectHandled.Where(h => Usable(h.Key, ref probe)).ToDictionary(h => h.Key, h => h.Value, StringComparer.OrdinalIgnoreCase);
-        Prefs.DirectHinted = Prefs.DirectHinted.Where(h => Usable(h.Key, ref probe)).ToDictionary(h => h.Key, h => h.Value, StringComparer.OrdinalIgnoreCase);
-        // The policy is captured before the refresh so the cutoffs can be compared. The count is
-        // reset only when the earlier policy had a version and its cutoff differs.
-        var policy = DirectRemote; await RefreshDirectPolicy(); if (policy.HasVersion && DirectRemote.CutoffEpoch != policy.CutoffEpoch) { Prefs.DirectCount = 0; Prefs.DirectCleanupCutoff = DirectRemote.CutoffEpoch; }
-        foreach (var app in new DirectCleanup(DirectPolicyStore.CleanupStatePath(Prefs)).FromLedger(Prefs.DirectHandled.Values, () => DateTimeOffset.UtcNow, () => DirectTaskRegistry.CleanupTaskExists(), Prefs)) if (Usable(app.Path, ref probe)) DirectApps.Import(Prefs, app.Path, app.Name, "recheck");
-        bool hinted = await ApplyDirectNow("recheck");
-        Prefs.Save(null);
-        // The recheck counts as changed while fewer than 5 apps are counted, or when the router's
-        // list added any.
-        var result = Prefs.DirectCount < 5 || hinted;
-        Log.Append("direct", result ? "recheck changed" : "recheck unchanged");
-        LastDirect = null;
-        return result;
-    }
-
-
     public async Task<bool> ConfirmAccount() {
         if (Account == null || Account["signed_in"] is bool == false || State == null || State.Token == null || State.DeviceId == null || !AccountPolicy.IsCurrent(Account, State.Key)) return false;
         try {
