@@ -49,6 +49,8 @@ namespace Priredor {
             // A null rate means "not measured", and no down_mbps key is added.
             int? rate = Downlink.Rate(DateTimeOffset.UtcNow, DownlinkPath);
             if (rate.HasValue) request["down_mbps"] = rate.Value;
+            // 设置里的「人在国外」：下次连接起直接连线路。
+            if (LaunchPrefs.Load(null).Abroad) request["abroad"] = true;
             return request;
         }
         private static bool Usable(string path, ref DirectProbe probe) {

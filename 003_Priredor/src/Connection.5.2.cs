@@ -7,25 +7,6 @@ using System.Linq;
 
 namespace Priredor {
     public sealed partial class Connection {
-        public async Task<ProxyResult> ProxyRelease() {
-            var r = await CleanupCall(new { action = "proxy_resume" });
-            if (r == null || !r.ok) return r;
-            if (r.resumed != null) foreach (var id in r.resumed) Log.Append("proxies", "resume " + id + " ok");
-            if (r.left != null) foreach (var l in r.left) Log.Append("proxies", "resume " + l.id + " left " + l.reason);
-            // Internet settings are refreshed only when at least one proxy was actually resumed; a
-            // refresh failure does not fail the release.
-            if ((r.resumed ?? new string[0]).Length > 0)
-                { try { EnvCheck.RefreshInternetSettings(); } catch { } }
-            var sid = UserSid(); var host = ProxyHost();
-            // A relaunch path from the service is started only if it matches an expected path of a
-            // catalog product for this user and host, compared case-insensitively; anything else
-            // is logged and skipped.
-            foreach (var p in r.relaunch ?? new string[0]) if (ProxySoftwareCatalog.Products.Any(pr => ProxyRelayProtocol.ExpectedPath(pr, sid, host).Any(x => string.Equals(x, p, StringComparison.OrdinalIgnoreCase))))
-                { try { Process.Start(new ProcessStartInfo(p) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(p) }); } catch (Exception x) { Log.Append("proxies", "relaunch " + x.GetType().Name); } }
-                else Log.Append("proxies", "relaunch refused");
-            return r;
-        }
-
         public async Task<ProxyResult> ProxyClean(string[] ids, string token) {
             ProxyResult cl = await CleanupCall(new { action = "proxy_clean", ids, token });
             if (cl == null || !cl.ok) { Log.Append("proxies", "clean " + string.Join(",", ids) + " " + (cl == null ? "no_service" : cl.error)); return cl; }
@@ -70,7 +51,7 @@ namespace Priredor {
             return list.OrderByDescending(x => x.record, StringComparer.Ordinal).ToList();
         }
 
-        public async Task<ProxyResult> ProxyRestoreUser(string record) {
+        public async Task<ProxyResult> ProxyRestore(string record) {
             bool admin = false;
             // A record listed by the user-side cleaner is restored locally; any other record, or a
             // failed lookup, goes to the service.
@@ -89,7 +70,7 @@ namespace Priredor {
             return r;
         }
 
-        public async Task<string> ProxyDiagnose() {
+        public async Task<string> ProxyDiagLine() {
             try {
                 // The cached scan is reused when present, so a new scan runs only the first time.
                 ProxyResult scan = LastProxyScan ?? await ProxyScan();

@@ -6,35 +6,6 @@ namespace Priredor {
 
   public sealed partial class Connection {
 
-    public async System.Threading.Tasks.Task<ProxyResult> ProxyAddRecord(string record) {
-      var known = false;
-      try {
-        // A failure reading records is treated as an unknown record, which takes the restore path.
-        if ((this.UserCleaner.Records().records ?? new ProxyRecordInfo[0]).Any(r => r.record == record)) known = true;
-      } catch { }
-      ProxyResult pr;
-      if (!known) {
-        pr = await this.CleanupCall(new BridgeCmd<string, string>("proxy_restore", record));
-      } else {
-        try {
-          pr = await System.Threading.Tasks.Task.Run(() => Cleaner.ProxyIntent(record));
-        } catch (Exception e) {
-          pr = new ProxyResult { ok = false, error = e.Message };
-        }
-      }
-      // A null result logs "no_service". Success logs each leftover as "step:reason", or "ok".
-      this.Log.Append("proxies", "restore " + record + (pr != null && pr.ok ? ((pr.left ?? new ProxyLeft[0]).Length != 0 ? " left " + string.Join(",", pr.left.Select(l => l.step + ":" + l.reason)) : " ok") : (" " + (pr == null ? "no_service" : pr.error))));
-      return pr;
-    }
-
-    async System.Threading.Tasks.Task<string> ProxyStatusLine() {
-      try {
-        var pr = this.LastProxyScan ?? await this.ProxyScan();
-        // Any failure gives an empty line, so the status never throws.
-        return ProxyDiag.Line(pr == null || pr.found == null ? new System.Collections.Generic.List<ProxyFoundItem>() : pr.found.ToList(), await this.ProxyRecords(), this.LastProxyLeft);
-      } catch { return ""; }
-    }
-
     private async System.Threading.Tasks.Task MeasureDownlink() {
       if (this.measuring || !Downlink.Due(System.DateTimeOffset.UtcNow, this.DownlinkPath) || this.Session != null || this.Busy || this.Connecting) return;
       this.measuring = true;

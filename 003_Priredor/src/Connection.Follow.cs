@@ -257,7 +257,7 @@ namespace Priredor
             });
         }
 
-        private async Task<string[]> RunningProxies()
+        internal async Task<string[]> OtherProxies()
         {
             return await ProxyCall("proxies");
         }

@@ -10,7 +10,7 @@ namespace Priredor
     public sealed partial class MainWindow : Form
     {
         // 启动时扫一遍其他代理软件，返回这次扫到、确实在运行的那些进程名。
-        private async Task<HashSet<string>> WarnProxiesAtLaunch(string[] names, HashSet<string> warned)
+        private async Task<HashSet<string>> CatalogProxies(string[] names, HashSet<string> warned)
         {
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var chosen = link.Prefs.ProxyChoice ?? new Dictionary<string, string>();

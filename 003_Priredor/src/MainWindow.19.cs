@@ -110,7 +110,7 @@ async System.Threading.Tasks.Task RenewOrNudgeAsync(){
 if(recovery.Running.HasValue){recovery.Request(RecoveryTrigger.Heartbeat,DateTime.UtcNow);link.Nudge();return;}
 await Renew();
 }
-async Task<string> NeedServiceRepairAsync(string[] left,bool back){
+async Task<string> ProxiesBackAdvice(string[] left,bool back){
 List<string> services;try{services=await Task.Run(()=>ServiceProgramsRunning());}catch{services=new List<string>();}
 var needed=left.Where(n=>services.Contains(n,StringComparer.OrdinalIgnoreCase)).ToList();
 // With nothing left running as a service and no return asked for, there is no advice to give.

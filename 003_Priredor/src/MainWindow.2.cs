@@ -303,11 +303,7 @@ namespace Priredor
                     // Proxy cleanup is skipped while the link is busy, so it cannot run during a
                     // connect or disconnect.
                     if (link.Busy) return;
-                    ProxyCleanupResult cleaned = DeviceProxyCleanup.Remove(link.ClearStaleProxy());
-                    // still is -1 when no proxy scan has run, so the result text can tell "not
-                    // scanned" apart from a scan that found zero device-wide proxies.
-                    int still = link.LastProxyScan == null ? -1 : link.LastProxyScan.DeviceWide.Count;
-                    MessageBox.Show(info, cleaned.Text(still), cleaned.Recovered ? "代理已清理" : "未检测到其他软件");
+                    info.Close(); _ = ShowProxyCleanup();
                 };
                 row(1, "清理其他代理软件", link.LastProxyScan == null || link.LastProxyScan.found == null ? "" : ProxyCleanupCopy.RowText(link.LastProxyScan.found), cleanupProxy, null);
                 row(1, "断线保护", "线路断开时，不会走本机网络。", new Pill("始终开启") { Size = new Size(72, 24) }, "线路断开时，不让电脑走本机网络，直到你点断开。");

@@ -20,8 +20,8 @@ namespace Priredor {
             if (look.Kind == DirectBarKind.Offer) {
                 var paths = look.Paths.Where(p => !prefs.DirectApps.Contains(p, StringComparer.OrdinalIgnoreCase)).ToList();
                 // The folder check runs off the UI thread, since it reads the disk; a program
-                // whose folder fails DirectApps.Protected is dropped, not added.
-                var allowed = await System.Threading.Tasks.Task.Run(() => paths.Where(DirectApps.Protected).ToList());
+                // whose folder fails DirectApps.AdminOnly is dropped, not added.
+                var allowed = await System.Threading.Tasks.Task.Run(() => paths.Where(DirectApps.AdminOnly).ToList());
                 // Refuse only when every new path failed the check; if all paths were already
                 // allowed, paths is empty and the flow goes on to apply.
                 if (paths.Count > 0 && allowed.Count == 0) {
