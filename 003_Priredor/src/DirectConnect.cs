@@ -219,6 +219,24 @@ namespace Priredor {
 			return true;
 		}
 
+		// 国家或地区代码（小写），ChatGPT 和 Claude 都不服务那里的 IP
+		static readonly string[] Unserved = { "cn", "hk", "mo", "ru", "by", "ir", "kp", "sy", "cu" };
+
+		// 环境检查：像这台电脑上的应用一样（走系统代理）打开一个 trace 页，看对方眼里的出口：
+		// ip、loc（小写）、ipv6（出口是 IPv6 时）、chatgpt_access。没打开返回 null。
+		// PRIREDOR_TRACE_BASE 设了时，改问 <它>/<主机><路径>，例如本机的替身。
+		public static Dictionary<string, string> Probe(string url) {
+			var over = Environment.GetEnvironmentVariable("PRIREDOR_TRACE_BASE");
+			if (!string.IsNullOrEmpty(over)) { var u = new Uri(url); url = over.TrimEnd('/') + "/" + u.Host + u.AbsolutePath; }
+			var t = EnvCheck.Trace(url, true);
+			if (t == null) return null;
+			string loc;
+			loc = (t.TryGetValue("loc", out loc) ? loc : "").ToLowerInvariant();
+			return new Dictionary<string, string> {
+				{ "ip", t["ip"] }, { "loc", loc }, { "ipv6", t["ip"].Contains(":") ? t["ip"] : "" },
+				{ "chatgpt_access", Unserved.Contains(loc) ? "false" : "true" } };
+		}
+
 		public static string Diag(RoutingPrefs prefs, DirectPolicy policy, int pacBlocked) {
 			var on = prefs.DirectOn();
 			var names = new List<string>();

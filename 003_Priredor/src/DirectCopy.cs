@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace Priredor {
 	// 直连放行相关的菜单、确认、横条和弹窗文字
 	public static class DirectCopy {
@@ -81,6 +82,11 @@ namespace Priredor {
 		public static string Offer(string name) { return "检测到" + name + "在运行。开着蜂速时它可能连不上公司内网，要放行它吗？"; }
 		public static string Hint(string name) { return name + "联网一直被蜂速挡住，它如果是公司 VPN 或办公软件，可以放行。"; }
 		public static string ApplyTitle(string name) { return AllowNow + name; }
+		// 环境检查里的一张网卡（「名称（描述）」）是不是连接器报告的公司 VPN 网卡
+		public static bool IsCorpAdapter(string adapter, HashSet<string> corp) {
+			var name = (adapter ?? "").Split('（')[0];
+			return corp != null && corp.Contains(name);
+		}
 		public static string Apply(string name) { return AllowNow + name + "后：" + name + "和公司内网用你自己的网络，不经过蜂速；Claude 仍然走蜂速线路。需要重新连接一次（约 3 秒），会先帮你关掉 Claude。"; }
 	}
 }

@@ -88,7 +88,7 @@ namespace Priredor {
             if (!guardBusy && link.Session == null && ChromeTweaks.LanguagePending()) {
                 guardBusy = true;
                 try {
-                    try { await Task.Run(() => { ChromeTweaks.ClearLeftoverInternetSettled(); }); } catch { }
+                    try { await Task.Run(() => { ChromeTweaks.RestoreLanguage(); }); } catch { }
                 } finally {
                     guardBusy = false;
                 }
@@ -105,7 +105,7 @@ namespace Priredor {
                 await Task.Run(() => current.ApplyChromeLanguage());
             }
             try {
-                try { if (await Task.Run(() => ChromeTweaks.BypassHasClaude())) link.Log.Append("bypass", "claude names added again"); } catch { }
+                try { if (await Task.Run(() => ClaudeBypass.Pending() && ClaudeBypass.Apply())) link.Log.Append("bypass", "claude names added again"); } catch { }
 
                 string[] names;
                 HashSet<string> covered;
@@ -136,7 +136,7 @@ namespace Priredor {
 
                 string[] still;
                 try { still = await link.StopProxies(); } catch { still = fresh; }
-                try { await Task.Run(() => ChromeTweaks.ClearLeftoverInternetSettled()); } catch { }
+                try { await Task.Run(() => EnvCheck.ClearDeadLoopbackProxy()); } catch { }
                 if (still.Length > 0) {
                     MessageBox.Show(this, await ProxiesBackAdvice(still, false)
                         ?? (string.Join("、", still) + " 没能关闭。请在它右下角托盘图标里选「退出」，或在任务管理器里结束它。"),

@@ -155,7 +155,7 @@ namespace Priredor {
             button.Enabled = false;
             button.Text = "检查中…";
             try {
-                var items = await EnvReport();
+                var items = await RunCheck();
                 // Levels: 0 is fine, 1 is a warning, 2 blocks, 3 is informational. Only level 2 is
                 // counted as a problem here, so 3 falls outside the count.
                 var bad = items.Where(x => x.Level >= 2).Count();
@@ -196,39 +196,6 @@ namespace Priredor {
         /// stay null.
         /// </summary>
         static EnvItem Env(int level, string title, string detail, string fix = null) { return new EnvItem { Level = level, Title = title, Detail = detail ?? "", Fix = fix }; }
-
-        async Task<List<EnvItem>> EnvReport() {
-            // An empty dictionary stands in when no local status exists, so lookups fall back to
-            // defaults.
-            var l = link.LatestLocal ?? new Dictionary<string, object>();
-            var dns = string.Join("；", await WinNetwork.ConfiguredDnsServers());
-            var usable = string.Join("；", await WinNetwork.UsablePhysicalDnsServers());
-            var active = l.ContainsKey("active_upstream_dns") ? l["active_upstream_dns"] as string : "";
-            var items = new List<EnvItem>();
-            if (App.IsAdmin) items.Add(Env(0, "管理员权限", "已获得修复网络所需权限。"));
-            else items.Add(Env(1, "管理员权限", "当前没有管理员权限。", "普通连接仍可尝试；修复网络失败时，用右键「以管理员身份运行」。"));
-            // An empty DNS list, or one still showing the tunnel resolver address, is only a
-            // warning; the DNS test below decides.
-            items.Add(Env(string.IsNullOrEmpty(dns) || dns.Contains("100.89.45.1") ? 1 : 0, "Windows DNS", string.IsNullOrEmpty(dns) ? "没有读到 DNS。" : dns, "记录保留情况下这里可能显示实时配置；真正判断看下面的 DNS 测试。"));
-            items.Add(Env(string.IsNullOrEmpty(usable) ? 2 : 0, "DNS 测试", string.IsNullOrEmpty(usable) ? "普通联网用的 DNS 没有通过测试。" : usable));
-            // The app's own DNS is fine only when the active upstream contains that same address.
-            items.Add(Env((active ?? "").Contains("100.89.45.1") ? 0 : 1, "蜂速 DNS", string.IsNullOrEmpty(active) ? "还没有生成蜂速 DNS 诊断。" : active, "这里是蜂速自己的核验记录。它与普通联网 DNS 验证分开，避免两个结果互相遮挡。"));
-            int guard = await WinNetwork.Get<int>("/priredor/network/network_guard_active", 1);
-            long nodeCount, resolverPackets;
-            bool seized;
-            await WinNetwork.DnsGuardSnapshot(out nodeCount, out resolverPackets, out seized);
-            items.Add(Env(guard == 1 ? 0 : 1, "网络监听状态", guard == 1 ? "蜂速正在监听系统网络。" : "还没开始监听系统网络，此时不能算恢复成功。", "开始连接后再检查；最终是否正常看隧道和出口是否核验。"));
-            // The interface counts as healthy only if at least one node exists and it has not been
-            // seized.
-            items.Add(Env(nodeCount > 0 && !seized ? 0 : 2, "虚拟网络接口", nodeCount > 0 ? "发现 " + nodeCount + " 个虚拟接口。" : "蜂速的虚拟接口不可用。"));
-            items.Add(Env(resolverPackets > 0 ? 0 : 1, "DNS 证据计数", resolverPackets > 0 ? "累计检测到 DNS 数据包 " + Number(resolverPackets) + "。这是历史计数，不单独当成成功。" : "暂时没有看到 DNS 数据包。", "有人占用 53 端口时，应用会在短时间内重试。"));
-            // This indexes the key directly, unlike the ContainsKey check used for
-            // active_upstream_dns above.
-            items.Add(Env(Number(l["saved_dns_available"]) > 0 ? 0 : 1, "保存的 DNS 记录", Number(l["saved_dns_available"]) > 0 ? "共有 " + Number(l["saved_dns_available"]) + " 个原 DNS 记录可恢复。" : "没有找到可恢复的原 DNS 记录。", "这条记录用于异常退出后还原 DNS。"));
-            items.Add(Env(W("c6f57d20d8b7") == "active" ? 0 : 2, "服务状态", W("c6f57d20d8b7") == "active" ? "网络服务正在运行。" : "网络服务没有运行。", "点「修复网络」或重启应用；如果提示拦截，需要按提示恢复系统设置。"));
-            items.Add(Env(0, "诊断快照", "内核守卫 " + (await WinNetwork.Get<string>("/priredor/network/network_guard", "")) + "；之前遗留改动读取失败 " + (await WinNetwork.Get<long>("/priredor/network/stale_restore_failures", 0)) + " 次，已移除之前的遗留记录。"));
-            return items;
-        }
 
         string Diagnostics(string more = "") {
             var l = link.LatestLocal ?? new Dictionary<string, object>();

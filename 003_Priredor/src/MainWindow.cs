@@ -267,7 +267,7 @@ namespace Priredor {
                 var hint = Connection.ConflictHint(scan.found.Where(f => f.running).Select(delegate(ProxyFoundItem f) {
                     // A running process maps to a product by any of its process names or by its
                     // identifier, ignoring case; unknown processes become null.
-                    ProxyProduct p = System.Linq.Enumerable.FirstOrDefault<ProxyProduct>(ProxySoftwareCatalog.Products, delegate(ProxyProduct q) { return q.ProcessNames.Any(n => string.Equals(n, f.process, StringComparison.OrdinalIgnoreCase)) || string.Equals(q.Identifier, f.process, StringComparison.OrdinalIgnoreCase); });
+                    ProxyProduct p = System.Linq.Enumerable.FirstOrDefault<ProxyProduct>(ProxySoftwareCatalog.Products, delegate(ProxyProduct q) { return q.Processes.Any(n => string.Equals(n, f.id, StringComparison.OrdinalIgnoreCase)) || string.Equals(q.Id, f.id, StringComparison.OrdinalIgnoreCase); });
                     return p == null ? (string)null : p.Name;
                 }));
                 if (hint == null) return;

@@ -34,10 +34,10 @@ namespace Priredor
             var tClaudeWeb = Task.Run(() => DirectConnect.Probe("https://claude.ai/cdn-cgi/trace"));
             var tClaudeApi = Task.Run(() => DirectConnect.Probe("https://api.anthropic.com/cdn-cgi/trace"));
             var tPing      = Task.Run(() => DirectConnect.Probe("https://api.anthropic.com/v1/ping"));
-            var tIpv6      = Task.Run(() => EnvCheck.Ipv6Leak());
+            var tIpv6      = Task.Run(() => EnvCheck.IPv6Exit());
             var tChatWeb   = Task.Run(() => DirectConnect.Probe("https://chatgpt.com/cdn-cgi/trace"));
             var tChatApp   = Task.Run(() => DirectConnect.Probe("https://ab.chatgpt.com/cdn-cgi/trace"));
-            var tDns = Task.Run(() => EnvCheck.DnsResolvers("anthropic.com"));
+            var tDns = Task.Run(() => EnvCheck.DnsResolver());
 
             string[] others;
             try { others = await link.OtherProxies(); } catch { others = new string[0]; }
@@ -47,7 +47,7 @@ namespace Priredor
                     "它们会让 Claude 从自己的服务器出去，和蜂速线路不是同一个 IP。点下方「关闭其他代理软件」。", "proxies"));
 
             List<string> alsoVpn;
-            try { alsoVpn = await Task.Run(() => link.LocalVpns()); } catch { alsoVpn = new List<string>(); }
+            try { alsoVpn = await Task.Run(() => EnvCheck.OtherAdapters()); } catch { alsoVpn = new List<string>(); }
             DirectConnect.Seen direct = DirectConnect.Status(link.LatestLocal);
             if (on && direct.Corp.Count > 0)
             {
@@ -144,7 +144,7 @@ namespace Priredor
             List<string> webrtcLeak;
             // Any failure while listing browsers counts as no leaking browsers, so this row then
             // reports as passing.
-            try { webrtcLeak = Stable.BrowsersWithoutStunRule(await Task.Run(() => link.Browsers())); }
+            try { webrtcLeak = Stable.BrowsersWithoutStunRule(await Task.Run(() => EnvCheck.RegisteredBrowsers())); }
             catch { webrtcLeak = new List<string>(); }
             items.Add(webrtcLeak.Count == 0
                 ? Env(0, "浏览器不会通过 WebRTC 漏出真实 IP", "Chrome、Edge、Firefox 等常用浏览器的 WebRTC 已被蜂速拦住。")

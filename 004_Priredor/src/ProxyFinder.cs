@@ -428,6 +428,8 @@ namespace Priredor {
     public Dictionary<string, object> parts;
     public string cleared;
     public string[] unverified;
+    // The product's name, for the client's lists; null for an id the catalog lacks.
+    public string App { get { var p = ProxyFinder.Product(id); return p == null ? null : p.Name; } }
   }
   public sealed class ProxyLeft {
     public string id;
