@@ -17,14 +17,14 @@ public sealed partial class Connection {
         if (Session != null || Busy || Connecting || State == null || string.IsNullOrEmpty(State.Token)) return;
         // A non-forced call refreshes only when there is no Mobile state yet or the plan tier is
         // "free".
-        if (!force && Mobile != null && !AccountPolicy.Text(Mobile.Plan, "tier").Equals("free", StringComparison.OrdinalIgnoreCase)) return;
+        if (!force && Mobile != null && !(AccountPolicy.Text(Mobile.Plan, "tier") ?? "").Equals("free", StringComparison.OrdinalIgnoreCase)) return;
         try {
-            var data = Connection.WithClient(new Dictionary<string, object>{{"action", "mobile_state"}});
+            var data = Connection.WithClient(new Dictionary<string, object>{{"action", "mobile_state"}, {"token", State.Token}});
             if (reset) data["reset"] = true;
-            var r = await vpn.CallAsync(data);
+            var r = await bridge.CallAsync(data);
             // A rejected reply returns early and keeps any earlier MobileError.
             if (!r.OK) return;
-            if (r.Data.TryGetValue("mobile", out var m) && m is Dictionary<string, object> md) Mobile = MobileSetup.Read(md);
+            if (r.Data.TryGetValue("mobile", out var m) && m is Dictionary<string, object> md) Mobile = MobileSetup.Parse(md);
             MobileError = null;
         } catch (Exception e) { MobileError = e.Message; }
     }

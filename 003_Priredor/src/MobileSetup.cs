@@ -21,6 +21,9 @@ namespace Priredor
         /// <summary>Names of the nodes the reply lists, or empty.</summary>
         public List<string> Nodes;
 
+        /// <summary>The plan the setup belongs to ({tier: ...}), or empty.</summary>
+        public Dictionary<string, object> Plan;
+
         /// <summary>The node count, when the server states it.</summary>
         public int? NodeCount;
 
@@ -73,6 +76,7 @@ namespace Priredor
                 AndroidQr = Png(r, "subscription_qr_png"),
                 Nodes = names,
                 NodeCount = r.TryGetValue("node_count", out v) && v is int && (int)v >= 0 && (int)v <= 200 ? (int?)(int)v : null,
+                Plan = (r.TryGetValue("plan", out v) ? v as Dictionary<string, object> : null) ?? new Dictionary<string, object>(),
             };
         }
     }

@@ -102,6 +102,7 @@ public static class Server {
             case "sign_out_device": case "remove_device": return SignOutDevice(q);
             case "disconnect": { var d = Authed(q); S.Leases.RemoveAll(l => l.Device == d.Id); return Empty(); }
             case "lines": return LinesFor(Authed(q));
+            case "mobile_state": return MobileState(q);
             case "rules": Authed(q); return new Dictionary<string, object> { { "ai_domains", store.AiDomains } };
             case "nodes": case "entries": throw new Refusal("not_found", 404, "no signed documents here");
             case "connect": return Connect(q);
@@ -313,6 +314,27 @@ public static class Server {
             { "locked", !Allowed(u, line) }, { "upgrade", Allowed(u, line) ? "" : line.requires }, { "online", Online(line) },
             { "capacity", line.capacity }, { "full", Online(line) >= line.capacity } }).ToList();
         return new Dictionary<string, object> { { "lines", lines }, { "lines_v", Store.Hash(Json.Serialize(lines)).Substring(0, 16) } };
+    }
+
+    // ---- phone setup (SVIP): one subscription address per user, a new one on reset ----
+
+    static object MobileState(Dictionary<string, object> q) {
+        User u = UserOf(Authed(q));
+        if (Tier(u) != "svip") throw new Refusal("mobile_plan_required", 403);
+        if (u.MobileSub == null || q.ContainsKey("reset")) u.MobileSub = Store.Random(24);
+        string sub = "https://jp.service.example/api/v1/mobile/sub/" + u.MobileSub;
+        string uri = "sub://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(sub));
+        var nodes = store.Lines.Where(l => Allowed(u, l)).Select(l => new Dictionary<string, object> { { "name", l.name } }).ToList();
+        return new Dictionary<string, object> { { "mobile", new Dictionary<string, object> {
+            { "uri", uri }, { "subscription_url", sub }, { "qr_png", Qr(uri) }, { "subscription_qr_png", Qr(sub) },
+            { "nodes", nodes }, { "node_count", nodes.Count }, { "expires_at", u.ExpiresAt },
+            { "plan", new Dictionary<string, object> { { "tier", Tier(u) } } } } } };
+    }
+
+    static string Qr(string text) {
+        using (var generator = new QRCoder.QRCodeGenerator())
+        using (var data = generator.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M))
+            return Convert.ToBase64String(new QRCoder.PngByteQRCode(data).GetGraphic(4));
     }
 
     static Lease LiveLease(Device d) => S.Leases.FirstOrDefault(l => l.Device == d.Id && Time(l.Expires) > Now);

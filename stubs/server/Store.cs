@@ -12,6 +12,7 @@ public sealed class User {
     public string Id, Email, Salt, Hash, Created;
     public bool Social, Disabled, Trial;
     public string Plan = "", ExpiresAt;
+    public string MobileSub;   // the phone setup's subscription token
     public int MaxComputers = 2;
 }
 public sealed class Device { public string Id, User, PublicKey, Platform, TokenHash, Created, LastSeen; public bool Revoked; }
