@@ -109,4 +109,11 @@ namespace Priredor
         public T1 op { get; }
         public gx(T1 op) { this.op = op; }
     }
+
+    /// <summary>{action}: direct_policy, asked of the core program.</summary>
+    internal sealed class BridgeCmd<T1>
+    {
+        public T1 action { get; }
+        public BridgeCmd(T1 action) { this.action = action; }
+    }
 }

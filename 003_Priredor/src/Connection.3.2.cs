@@ -152,7 +152,7 @@ public sealed partial class Connection {
             // Only the guarded helper and proxy records are authorities.
             await vpn.RequestAsync(new Dictionary<string, object> { { "action", "disconnect" } });
             await vpn.RequestAsync(new Dictionary<string, object> { { "action", "guarded" } });
-            ReconcileProxy();
+            _ = ProxyResume();
             var status = await vpn.CallAsync(new Dictionary<string, object> { { "action", "status" } });
             if (status.Data != null && IsConnected(status.Data)) {
                 LatestLocal = status.Data;

@@ -275,7 +275,7 @@ namespace Priredor {
                 var backups = (cleanup.records ?? new ProxyRecordInfo[0]).Where(x => x.restorable).ToList();
                 // Only the last restorable record is named. The text is appended to whatever
                 // Detail holds when the records arrive.
-                if (backups.Count > 0) Detail = Detail + " 原网络设置这台只由第 " + CleanBackupOrder.Display(backups[backups.Count - 1].order) + " 次存下了，主人留下带出来的话。";
+                if (backups.Count > 0) Detail = Detail + " 原网络设置这台只由第 " + backups.Count + " 次存下了，主人留下带出来的话。";
             } catch (Exception) { }
         }
     }

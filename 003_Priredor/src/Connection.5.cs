@@ -42,7 +42,7 @@ namespace Priredor {
                 var rec = user.records ?? new ProxyRecordInfo[0];
                 // Only active user records whose id the service did not already report are added,
                 // with empty parts and unverified lists.
-                foreach (var record in rec.Where(x => x.status == "active")) {
+                foreach (var record in rec.Where(x => x.restorable)) {
                     if (!found.Any(f => f.id == record.id)) found.Add(new ProxyFoundItem { id = record.id, cleared = record.at, parts = new Dictionary<string, object>(), unverified = new string[0] });
                 }
                 r.found = found.ToArray();

@@ -510,11 +510,12 @@ namespace Priredor {
                 if (admission.HasDirectRoute)
                     DirectRemote = admission.DirectRoute;
                 // An exit country starting with 'D', after trimming and ignoring case, marks the
-                // proxy check as doubtful. An empty country gives '\0' and does not match.
+                // proxy check as doubtful: the kept verdict is dropped, so the next check is fresh.
+                // An empty country gives '\0' and does not match.
                 if (char.ToUpperInvariant((
                         S(local, "current_exit_country") ?? "").Trim().FirstOrDefault())
                     == 'D')
-                    ProxyCheck.MarkDoubtful();
+                    pacCache = null;
             }
             // While a connect is under way, status never triggers a renewal, so the two cannot
             // race.
