@@ -222,7 +222,7 @@ namespace Priredor {
     }
 
     async void DirectStripYesClick(object s, EventArgs e) {
-      await DirectStripYes();
+      await DirectAccept();
     }
   }
 }

@@ -58,11 +58,6 @@ namespace Priredor {
             return true;
         }
 
-        /// <summary>
-        /// Acts only while the strip is showing a confirm prompt; other strip kinds ignore this
-        /// button.
-        /// </summary>
-        async Task DirectStripYes() { if (directLook != null && directLook.Kind == DirectBarKind.Confirm) await DirectConfirm(); }
 
 
         void DirectStripLater() {
@@ -80,15 +75,6 @@ namespace Priredor {
             Render();
         }
 
-
-        async Task DirectTick() {
-            // State is checked again after the delay because the connection may drop or a busy
-            // operation may start while waiting.
-            if (state != "Connected" || busy) return;
-            await Task.Delay(DirectChecker.Delay);
-            if (state != "Connected" || busy) return;
-            await probeCheck();
-        }
 
         void ShowHelp() {
             using (var d = new Dialog("帮助", 440)) {

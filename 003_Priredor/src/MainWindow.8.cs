@@ -276,7 +276,7 @@ namespace Priredor
 	                BeginInvoke((Action)(async () =>
 	                {
 	                    if (link.Session != null)
-	                        await link.Disconnect(EnterpriseProxy.Installed(EnterpriseProxy.Locate()));
+	                        await link.Disconnect();
 	                    try { StopAutoSilently(); } catch { }
 	                    heartbeat.Stop();
 	                    retry.Stop();

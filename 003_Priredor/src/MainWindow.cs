@@ -189,7 +189,7 @@ namespace Priredor {
             Telemetry.Begin(link, AppDomain.CurrentDomain.BaseDirectory);
             StartSupportWatch();
             link.RefreshDirectPolicy();
-            DirectTick();
+            _ = DirectOffer();
             // The direct policy is refreshed again every 6 hours; failures are dropped and the
             // next tick retries.
             var policyTimer = new Timer { Interval = 6 * 60 * 60 * 1000 };

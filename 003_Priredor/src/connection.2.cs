@@ -14,8 +14,8 @@ public sealed partial class Connection {
             var now = DirectBar.Now();
             DirectProbe probe = null; List<string> drives = null;
             var app = DirectHints.Pick(items.ToList(), Prefs, now,
-                p => { probe = probe ?? DirectProbe.Live(); return DirectApps.Check(p, probe, null); },
-                p => { drives = drives ?? DirectApps.UsableDrives(); return DirectApps.InferRoot(p, drives); });
+                p => { drives = drives ?? DirectApps.UsableDrives(); return DirectApps.InferRoot(p, drives); },
+                p => { probe = probe ?? DirectProbe.Live(); return DirectApps.Check(p, probe, null); });
             if (app == null) return;
             // Hints at least 30 days old (2,592,000 s) are pruned before the new one is recorded.
             // ToList takes the keys first so the dictionary is not changed while it is enumerated.

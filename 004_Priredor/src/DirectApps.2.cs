@@ -384,6 +384,22 @@ namespace Priredor
             }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
+        // 本机的固定磁盘根目录（C:\ D:\ ...），设备路径要在这些盘上找。
+        public static List<string> UsableDrives()
+        {
+            return DriveInfo.GetDrives().Where(d => { try { return d.DriveType == DriveType.Fixed && d.IsReady; } catch { return false; } })
+                .Select(d => d.RootDirectory.FullName).ToList();
+        }
+
+        // \Device\HarddiskVolumeN\... 换成它所在盘上的路径；本来就是盘符路径的原样返回；哪个盘上都没有返回 null。
+        public static string InferRoot(string path, List<string> drives)
+        {
+            if(string.IsNullOrEmpty(path) || !path.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase)) return path;
+            string[] parts = path.Split(new[] { '\\' }, 4);
+            if(parts.Length < 4) return null;
+            return (drives ?? new List<string>()).Select(d => Path.Combine(d, parts[3])).FirstOrDefault(File.Exists);
+        }
+
         // 签名验证通过时返回证书 subject，否则 null。
         public static string Signer(string path)
         {
