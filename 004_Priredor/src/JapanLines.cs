@@ -139,12 +139,11 @@ namespace Priredor {
             var e = (typed ?? "").Trim().ToLowerInvariant();
             int scheme = e.IndexOf("://", StringComparison.Ordinal);
             if (scheme >= 0) e = e.Substring(scheme + 3);
-            if (!IsAddress(e)) {
-                int end = e.IndexOfAny(new[] { '/', '?', '#' });
-                if (end >= 0) e = e.Substring(0, end);
-                int port = e.LastIndexOf(':');
-                if (port >= 0) e = e.Substring(0, port);
-            }
+            // A "/" before digits only is a network's prefix length, kept for Valid to judge.
+            int end = e.IndexOfAny(new[] { '/', '?', '#' });
+            if (end >= 0 && !(e[end] == '/' && end + 1 < e.Length && e.Substring(end + 1).All(char.IsDigit))) e = e.Substring(0, end);
+            int port = e.LastIndexOf(':');
+            if (port >= 0) e = e.Substring(0, port);
             e = e.TrimStart('*').TrimStart('.').TrimEnd('.');
             return Valid(e) ? e : null;
         }
