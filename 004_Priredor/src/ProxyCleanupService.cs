@@ -13,7 +13,8 @@ namespace Priredor {
         // Where the SYSTEM service keeps its decision journals; same protection as
         // runtime state, since everything in them was taken from a wire request.
         public static string Folder {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Priredor", "proxy-cleanup"); }
+            // %ProgramData% is CommonApplicationData on Windows; Mono's is /usr/share whatever the variable says.
+            get { return Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Priredor", "proxy-cleanup"); }
         }
 
         /// <summary>

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Net;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace Priredor.Tests {
     // J29, the phone setup, as Connection.LoadMobile asks for it (mobile_state with the token, through
-    // the core program) and MobileSetup.Parse reads it; J17's direct list rules as the settings add them.
+    // the core program) and MobileSetup.Parse reads it; J17's direct list rules as the settings add them,
+    // and the other proxies' cleanup as Connection.CleanupCall sends it to the service and reads it.
     public class PhoneSetupTests : IClassFixture<ApiStandIn> {
         readonly ApiStandIn api;
         public PhoneSetupTests(ApiStandIn api) { this.api = api; }
@@ -67,6 +70,42 @@ namespace Priredor.Tests {
             Assert.Equal(DirectListCopy.Refused, DirectListCopy.Add(list, "203.0.113.0/33"));
             for (int i = list.Count; i < 100; i++) Assert.Null(DirectListCopy.Add(list, "h" + i + ".example.com"));
             Assert.Equal(DirectListCopy.Full, DirectListCopy.Add(list, "one-more.example.com"));
+        }
+    }
+
+    [Collection("BrinoTra service")]
+    public class OtherProxiesTests {
+        static ProxyResult Ask(Service s, object request) {
+            var json = new JavaScriptSerializer();
+            return json.Deserialize<ProxyResult>(json.Serialize(s.Ask(json.Serialize(ServiceBridge.Encode(request)))));
+        }
+
+        [Fact]
+        public void Found_proxy_software_is_cleaned_with_the_scans_token_and_restored_from_its_record() {
+            using (var s = new Service()) {
+                string folder = Path.Combine(s.Run["ProgramFiles"], "Clash Verge");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "clash-verge.exe"), "");
+                ProxyResult scan = Ask(s, new { op = "proxy_scan" });
+                ProxyFoundItem found = scan.found.Single(f => f.id == "clash_verge");   // the PC's own may be found beside it
+                Assert.Equal("Clash Verge", found.App);
+                Assert.True(found.present);
+
+                ProxyResult stale = Ask(s, new { action = "proxy_clean", ids = new[] { found.id }, token = "0000" });
+                Assert.False(stale.ok);
+                Assert.Equal("scan_required", stale.error);
+                Assert.True(Directory.Exists(folder));
+
+                ProxyResult clean = Ask(s, new { action = "proxy_clean", ids = new[] { found.id }, token = scan.token });
+                Assert.True(clean.ok);
+                Assert.False(Directory.Exists(folder));
+                ProxyRecordInfo record = Ask(s, new { action = "proxy_records" }).records.Single();
+                Assert.True(record.restorable);
+                Assert.Equal(clean.cleaned.Single().record, record.record);
+
+                Assert.True(Ask(s, new { action = "proxy_restore", record = record.record }).ok);
+                Assert.True(File.Exists(Path.Combine(folder, "clash-verge.exe")));
+            }
         }
     }
 }
