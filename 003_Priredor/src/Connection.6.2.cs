@@ -102,7 +102,7 @@ namespace Priredor {
             return probe.Result;
         }
 
-        async Task<Dictionary<string, object>> SendLocal(Dictionary<string, object> request) {
+        async Task<Dictionary<string, object>> LocalDirect(Dictionary<string, object> request) {
             // At most three sends: after the second retry the answer is returned whatever it is.
             for (int tries = 0; ; tries++) {
                 var r = await Local(request);
@@ -126,7 +126,7 @@ namespace Priredor {
             }
         }
 
-        async Task<bool> applyDirectNow(string reason) {
+        public async Task<bool> ApplyDirectNow(string reason = "direct_apps") {
             // Waits up to about ten seconds, 100 tries of 100 ms, for other work to finish before
             // giving up.
             for (int waited = 0; waited < 100 && (Busy || Reconnecting); waited++) await Task.Delay(100);

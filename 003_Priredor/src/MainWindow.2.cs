@@ -288,7 +288,7 @@ namespace Priredor
                 improve.CheckedChanged += delegate { Telemetry.Local.HelpImprove = improve.Checked; Telemetry.Local.Save(); };
                 row(0, "帮助改进蜂速", "只发技术信息，不含账号和浏览内容。", improve, "只发送版本、安全软件名称、连接是否正常这类技术信息，不含账号密码和浏览内容。");
                 FlatButton manage = new FlatButton("管理", FlatButton.Kind.Outline) { Size = new Size(72, 32) };
-                manage.Click += delegate { info.Close(); ShowDirectoff(); };
+                manage.Click += delegate { info.Close(); ShowDirectApps(); };
                 List<string> direct = link.Prefs.DirectOn();
                 // At most four distinct app names are listed, and " 等" is added when there are
                 // more than four entries. Entries that share a name count toward that limit but
@@ -303,11 +303,7 @@ namespace Priredor
                     // Proxy cleanup is skipped while the link is busy, so it cannot run during a
                     // connect or disconnect.
                     if (link.Busy) return;
-                    ProxyCleanupResult cleaned = DeviceProxyCleanup.Remove(link.ClearStaleProxy());
-                    // still is -1 when no proxy scan has run, so the result text can tell "not
-                    // scanned" apart from a scan that found zero device-wide proxies.
-                    int still = link.LastProxyScan == null ? -1 : link.LastProxyScan.DeviceWide.Count;
-                    MessageBox.Show(info, cleaned.Text(still), cleaned.Recovered ? "代理已清理" : "未检测到其他软件");
+                    info.Close(); _ = ShowProxyCleanup();
                 };
                 row(1, "清理其他代理软件", link.LastProxyScan == null || link.LastProxyScan.found == null ? "" : ProxyCleanupCopy.RowText(link.LastProxyScan.found), cleanupProxy, null);
                 row(1, "断线保护", "线路断开时，不会走本机网络。", new Pill("始终开启") { Size = new Size(72, 24) }, "线路断开时，不让电脑走本机网络，直到你点断开。");
@@ -379,11 +375,11 @@ namespace Priredor
                 FlatButton finish = new FlatButton("完成", FlatButton.Kind.Primary) { Size = new Size(dialog.D(96), dialog.D(34)), Margin = new Padding(dialog.D(12), 0, 0, 0) };
                 Action addNow = delegate
                 {
-                    string accepted = DirectListEntry.Normalise(entryBox.Text);
+                    string accepted = DirectList.Entry(entryBox.Text);
                     if (accepted == null) { MessageBox.Show(this, "请输入 4 到 253 个字符的网址、IP 地址或 IP 地址段。", "直连名单"); return; }
                     // Stored entries are normalised again before comparing, so an entry saved in
                     // another form still counts as a duplicate of the new input.
-                    if (prefs.DirectList.Any(item => DirectListEntry.Normalise(item) == accepted))
+                    if (prefs.DirectList.Any(item => DirectList.Entry(item) == accepted))
                     {
                         MessageBox.Show(this, "这个应用已经在名单里，没有重复添加。", "直连名单");
                         return;
