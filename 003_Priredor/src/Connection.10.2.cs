@@ -24,6 +24,8 @@ namespace Priredor {
                 try { await prior; } catch { }
             }
             var json = await Api(ConnectBody(State.Token, State.DeviceID, switchAllowed, Prefs.Line, why));
+            // A refused grant (switch_required, line_full, plan_required ...) ends the request here.
+            if (S(json, "error") != null) throw new ServerError(S(json, "error"), S(json, "detail"));
             FallbackReason = S(json, "fallback_reason");
             // An empty reason is turned into null, so callers only need to test for null.
             if (string.IsNullOrEmpty(FallbackReason)) FallbackReason = null;

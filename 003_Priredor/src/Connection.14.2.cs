@@ -37,7 +37,7 @@ namespace Priredor
                 {
                     try
                     {
-                        grant = await RequestConnect(false, string.IsNullOrEmpty(ReconnectReason) ? "unknown" : ReconnectReason);
+                        grant = await Connect(false, string.IsNullOrEmpty(ReconnectReason) ? "unknown" : ReconnectReason);
                         break;
                     }
                     catch (ServerError e) { if (e.Name != "gateway_unavailable" || f >= 2) throw; }
@@ -48,11 +48,11 @@ namespace Priredor
                 if (!switching) await SendInterruptionsNow();
                 step = "config";
                 LastReconnectStep = "settings";
-                var settings = await GrantedSettings(grant);
+                var settings = await AccountSettings(grant);
                 // A changed exit address aborts the attempt with ai_apps_open unless those apps
                 // could be closed first.
                 if (ExitChanged(SessionSettings, settings) && !await CloseAIAppsSilently("线路出口 IP 变了")) throw new ServerError("ai_apps_open", null);
-                var domains = await GrantedDomains(grant);
+                var domains = await RoutingDomains(grant);
                 step = "service";
                 LastReconnectStep = "local";
                 Log.Append("reconnect", "attempt=" + attempt + " settings " + phase.ElapsedMilliseconds + "ms");

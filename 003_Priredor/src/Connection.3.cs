@@ -84,7 +84,7 @@ namespace Priredor {
         }
 
         async Task NodesThenLines() {
-            try { await UpdateNodes(); } catch { /* 保持现状 */ }
+            try { await LoadNodes(false); } catch { /* 保持现状 */ }
             AdoptSavedNodes();
             await LoadLines(false);
         }

@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 
 namespace Priredor {
     public sealed partial class Connection {
-        async Task measure() {
+        public async Task MeasureDownlinkIfDue() {
             if (measuring || !Downlink.Due(DateTimeOffset.UtcNow, DownlinkPath) || Session != null || Busy || Connecting) return;
             measuring = true;
             // The attempt counter is captured so a result is discarded if a connection attempt
@@ -29,7 +29,7 @@ namespace Priredor {
             finally { measuring = false; }
         }
 
-        async Task<bool> measureLatency() {
+        public async Task<bool> MeasureLatencyIfDue() {
             // Fresh results only measure again after five minutes.
             long age = Latency == null ? long.MaxValue : DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Latency.At;
             // A negative age, a clock that went backwards, falls outside the window and triggers a

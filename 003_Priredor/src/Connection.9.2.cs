@@ -107,7 +107,7 @@ namespace Priredor
                         string reason = null;
                         try
                         {
-                            g = await RequestConnect(switchAlreadyAllowed, null);
+                            g = await Connect(switchAlreadyAllowed, null);
                             break;
                         }
                         catch (ServerError ge)
@@ -135,8 +135,8 @@ namespace Priredor
                     // it.
                     granted = true;
                     if (CancelRequested) throw new VerificationError("cancelled");
-                    var settings = await GrantedSettings(g);
-                    var apps = await GrantedDomains(g);
+                    var settings = await AccountSettings(g);
+                    var apps = await RoutingDomains(g);
                     AiDomainCount = apps.Length;
                     if (CancelRequested) throw new VerificationError("cancelled");
                     ConnectStep = 1;

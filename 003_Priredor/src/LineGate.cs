@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Priredor
@@ -82,10 +83,56 @@ namespace Priredor
         public static string ConnectGate(Dictionary<string, object> account, string line, bool stopping, bool byKey)
         {
             if (stopping) return null;
-            FreeTier free = Free(account);
+            FreeTier free = AccountPolicy.Free(account);
             if (free == null) return null;
             if (line != free.Line) return "plan_required";
             return byKey ? "ask" : null;
+        }
+
+        // Starting up, a connect goes ahead on its own only where the key would let it: a free
+        // account on its free line, any other while it has not run out.
+        public static bool AutoConnect(Dictionary<string, object> account, string line, DateTimeOffset now)
+        {
+            FreeTier free = AccountPolicy.Free(account);
+            if (free != null) return line == free.Line;
+            return AccountPolicy.State(account, now) != "expired";
+        }
+
+        // A paid account still set to the free line it used before: the words that send it back.
+        public static string PaidOnFreeLine(Dictionary<string, object> account, DateTimeOffset now, bool session,
+            string line, string freeLine)
+        {
+            if (string.IsNullOrEmpty(freeLine) || line != freeLine || AccountPolicy.Free(account) != null) return null;
+            string tier = AccountPolicy.Tier(account);
+            if ((tier != "vip" && tier != "svip") || AccountPolicy.State(account, now) == "expired") return null;
+            return "已经开通了，你还在用免费线路，速度受限。"
+                + (session ? "断开后换一条线路就能用全部速度。" : "换一条线路就能用全部速度。");
+        }
+
+        // The free line's limits: the speed first, then how many may be on it at once.
+        public static string FreeLimitText(FreeTier free)
+        {
+            return "限速 " + AccountPolicy.ShortSpeed(free.Kbps) + " · "
+                + (free.OnlineCap > 0 ? "最多 " + free.OnlineCap + " 人同时在线" : free.LineName);
+        }
+
+        // The badge's word for the account's tier.
+        public static string Label(Dictionary<string, object> account, DateTimeOffset now)
+        {
+            switch (AccountPolicy.Tier(account))
+            {
+                case "svip": return "SVIP";
+                case "vip": return "VIP";
+                case "trial": return "VIP体验";
+                case "free": return "免费版";
+                default: return "账号分组";
+            }
+        }
+
+        // Only SVIP, by tier or by the plan the server replied, gets the gold badge.
+        public static bool Plain(string label, string plan)
+        {
+            return label != "SVIP" && plan != "dedicated";
         }
     }
 }

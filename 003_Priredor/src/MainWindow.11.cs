@@ -110,7 +110,7 @@ namespace Priredor {
                 if (!Visible) Balloon("蜂速自动连接没有成功", "没能确认账号，网络可能还没好。点这里打开蜂速再连接。");
                 return;
             }
-            if (!TierView.AutoConnect(link.Account, link.Prefs.Line, DateTimeOffset.UtcNow)) { link.Log.Append("autoconnect", "skipped: " + (TierView.Free(link.Account) != null ? "free tier, saved line is not the free line" : "expired")); return; }
+            if (!TierView.AutoConnect(link.Account, link.Prefs.Line, DateTimeOffset.UtcNow)) { link.Log.Append("autoconnect", "skipped: " + (AccountPolicy.Free(link.Account) != null ? "free tier, saved line is not the free line" : "expired")); return; }
             link.Log.Append("autoconnect", "connecting " + link.Prefs.Line);
             await ConnectOrDisconnectAsync(false);
             if (link.Phase == UIPhase.Connected) Balloon("蜂速已自动连接", link.LineTitle(link.Prefs.Line) + " · 断线保护已开启");

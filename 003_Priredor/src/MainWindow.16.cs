@@ -152,7 +152,7 @@ namespace Priredor
                     }
                     Render();
                 }
-                FreeTier free = TierView.Free(link.Account);
+                FreeTier free = AccountPolicy.Free(link.Account);
                 bool onFree = link.Session != null && free != null && link.Prefs.Line == free.Line;
                 // A session on a paid line means the notice would come too early. Clearing the
                 // checked mark lets a later pass ask again.

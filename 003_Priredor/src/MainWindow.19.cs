@@ -80,7 +80,7 @@ if(link.Revoked){ForgetSignIn("","登录已失效，请重新登录。在别的�
 if(!confirmed){link.Summary="账号状态未确认";link.Detail="无法确认账号状态，请检查网络后重试，或在账号页刷新。";Render();return;}
 Render();}
 var gate=TierView.ConnectGate(link.Account,link.Prefs.Line,link.Session!=null||link.Connecting,byKey);
-if(gate=="ask"){var moved=await MoveToFreeLine(TierView.Free(link.Account));if(!moved)return;}
+if(gate=="ask"){var moved=await MoveToFreeLine(AccountPolicy.Free(link.Account));if(!moved)return;}
 else if(gate=="plan_required"){link.Log.Append("connect","not started: free tier, saved line is not the free line");link.ShowError("plan_required");Render();return;}
 // Other proxies are closed only when connecting; a refusal resumes any paused ones and stops.
 bool closed=link.Session==null?await CloseOtherProxies():true;

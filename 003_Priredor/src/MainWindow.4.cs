@@ -36,7 +36,7 @@ namespace Priredor
             var account = link.Account;
             bool svip = link.SVIP;
             bool expired = AccountPolicy.Trial(account);
-            FreeTier free = TierView.Free(account);
+            FreeTier free = AccountPolicy.Free(account);
             // 体验结束也是免费版：自动把它记下来，下次进来直接挑这条线（换了账号就配不上就忘掉）
             if (free != null && free.Line != launch.FreeLine)
             {

@@ -104,7 +104,7 @@ namespace Priredor
             List<string> keys = ServerLines.RowKeys(link.Lines);
             // ToList takes a snapshot of the rows, since removing from lineRows while enumerating
             // it would throw.
-            foreach (LineRow gone in lineRows.Where(r => !keys.Contains(r.LineKey)).ToList())
+            foreach (LineRow gone in lineRows.Where(r => !keys.Contains(r.Key)).ToList())
             {
                 lineRows.Remove(gone);
                 linesCard.Controls.Remove(gone);
@@ -112,14 +112,14 @@ namespace Priredor
                 changed = true;
             }
             foreach (string key in keys)
-                if (!lineRows.Any(r => r.LineKey == key))
+                if (!lineRows.Any(r => r.Key == key))
                 {
                     // 点试看行直接开对应的升级页，点"换 IP"行开改 IP 页 — 不绕
                     // 一张没看懂的页面，和订阅线路的入口一样直接。
                     var row = new LineRow(key);
-                    // The handlers read row.LineKey when clicked, not a key captured at creation.
-                    row.Pick += (s, e) => SetLine(row.LineKey);
-                    row.Upgrade += (s, e) => OpenLockedLine(row.LineKey);
+                    // The handlers read row.Key when clicked, not a key captured at creation.
+                    row.Pick += (s, e) => SetLine(row.Key);
+                    row.Upgrade += (s, e) => OpenLockedLine(row.Key);
                     row.ChangeIPClick += (s, e) => { if (link.SVIP) ShowChangeIP(); else ShowPlans(true, null); };
                     linesCard.Controls.Add(row);
                     lineRows.Add(row);
@@ -127,7 +127,7 @@ namespace Priredor
                 }
             // Rows follow the server's order. Sorting only on a change keeps the order stable
             // between identical refreshes.
-            if (changed) lineRows.Sort((x, y) => keys.IndexOf(x.LineKey).CompareTo(keys.IndexOf(y.LineKey)));
+            if (changed) lineRows.Sort((x, y) => keys.IndexOf(x.Key).CompareTo(keys.IndexOf(y.Key)));
             return changed;
         }
 
@@ -152,7 +152,7 @@ namespace Priredor
         {
             string title = ServerLines.Find(link.Lines, line) != null ? link.LineTitle(line) : "线路";
             link.Log.Append("lines", "pick refused for " + line + ": " + why);
-            await Flash("选不了「" + title + "」：" + why);
+            NoteLinePickFailed(line, "选不了「" + title + "」：" + why);
         }
 
         // One chosen line — used by the row click. Choosing any other line
@@ -337,7 +337,7 @@ namespace Priredor
 
         private string SlowNotice()
         {
-            if (link.Plan == "unsubscribed" || TierView.Free(link.Account) != null) return null;
+            if (link.Plan == "unsubscribed" || AccountPolicy.Free(link.Account) != null) return null;
             TrafficQuota quota = AccountPolicy.Quota(link.Account);
             return quota != null ? quota.SlowNoticeFor(PackCopy.Eligible(link.Account, DateTimeOffset.UtcNow)) : null;
         }

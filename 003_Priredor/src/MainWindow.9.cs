@@ -11,7 +11,7 @@ public sealed partial class MainWindow : Form {
         bool loggedIn = link.State != null && !String.IsNullOrEmpty(link.State.Token);
         // Expired is set only when the account state is "expired" and TierView.Free finds nothing
         // for the account.
-        check.Expired = loggedIn && link.Account != null && AccountPolicy.State(link.Account, DateTimeOffset.UtcNow) == "expired" && TierView.Free(link.Account) == null;
+        check.Expired = loggedIn && link.Account != null && AccountPolicy.State(link.Account, DateTimeOffset.UtcNow) == "expired" && AccountPolicy.Free(link.Account) == null;
         // Internal builds skip the newer-version lookup and use an already finished null result,
         // so the race below ends at once with no Latest.
         var remote = InternalBuild.On ? Task.FromResult<Dictionary<string, object>>(null)

@@ -295,7 +295,7 @@ namespace Priredor {
 
         internal void PreviewLines(bool on) { picking = on; Render(); }
         internal void PreviewLines(string country, bool expanded) { lineCountry = country; linesExpanded = expanded; picking = true; Render(); }
-        internal void PreviewFreeAsk() { MoveToFreeLine(TierView.Free(link.Account)); }
+        internal void PreviewFreeAsk() { MoveToFreeLine(AccountPolicy.Free(link.Account)); }
         /// <summary>
         /// Clearing the shown marker lets the after-trial offer appear again for preview.
         /// </summary>

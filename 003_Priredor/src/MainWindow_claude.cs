@@ -30,7 +30,7 @@ namespace Priredor
                 claudeShowRegion = region;
                 LayoutClaude();
             }
-            FreeTier free = TierView.Free(link.Account);
+            FreeTier free = AccountPolicy.Free(link.Account);
             bool showFree = free != null && link.Session != null && link.Prefs.Line == free.Line;
             if (showFree != claudeShowFree)
             {
