@@ -87,6 +87,32 @@ namespace Priredor
             Show();
         }
 
+        // Puts the session on the given line with no question asked: a switch when connected
+        // elsewhere, else a connect there. True once the service reports it connected.
+        public async Task<bool> ConnectSilent(ServerLine line)
+        {
+            if (line == null) return false;
+            if (Session != null && line.Id != Prefs.Line) await SwitchLine(line.Id);
+            else if (Session == null)
+            {
+                Prefs.Line = line.Id;
+                await Connect();
+            }
+            return Session != null && Prefs.Line == line.Id && IsConnected(LatestLocal);
+        }
+
+        // Waits, off the window's thread, up to a minute for a verified session on the line.
+        public bool WaitLineConnected(ServerLine line)
+        {
+            for (int i = 0; i < 120; i++)
+            {
+                if (line != null && Prefs.Line == line.Id && Session != null && !Connecting && IsConnected(LatestLocal))
+                    return true;
+                System.Threading.Thread.Sleep(500);
+            }
+            return false;
+        }
+
         // The person confirmed the free line's limits before this connect.
         public void FreeTierCheckPassed()
         {

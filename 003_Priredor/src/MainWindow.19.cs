@@ -73,7 +73,7 @@ if(keyPending=="disconnect"){BeginDisconnectNote();if(!link.Reconnecting&&link.B
 // Waits up to 200 × 100 ms, 20 s, for a running step to finish, but not while reconnecting.
 for(int i=0;i<200&&link.Busy&&!link.Reconnecting;i++)await System.Threading.Tasks.Task.Delay(100);
 if(link.Session==null&&link.Account==null){Render();
-var confirmed=await link.ConfirmAccount();
+var confirmed=await link.ConnectWithSelectedLine();
 // A revoked sign-in is dropped before any tier check, since the account can no longer be
 // confirmed.
 if(link.Revoked){ForgetSignIn("","登录已失效，请重新登录。在别的电脑登录过、或卸载过蜂速时会这样。");return;}

@@ -254,7 +254,7 @@ namespace Priredor
             }
             // Posted through BeginInvoke so the connect flow, which may show its own dialogs,
             // starts only after this dialog is fully closed.
-            if (ok) BeginInvoke(new Action(async () => { if (await link.EstablishCaptionUse()) await ConnectOrDisconnectAsync(); }));
+            if (ok) BeginInvoke(new Action(async () => { if (await link.ConnectWithSelectedLine()) await ConnectOrDisconnectAsync(); }));
         }
 
         private bool ConfirmLineChange(string from, string to)
@@ -289,18 +289,18 @@ namespace Priredor
         private async Task<bool> MoveToFreeLine(FreeTier f)
         {
             TrafficQuota x = AccountPolicy.Quota(link.Account);
-            string copy = TierView.FreeUseCopy(x.RemainingMB, f.DisplayName, x.RemainingMB <= 0,
+            string copy = TierView.FreeUseCopy(x.RemainingMB, f.LineName, x.RemainingMB <= 0,
                 x.IncludedMB <= x.SpentMB, PackCopy.Eligible(link.Account, DateTimeOffset.UtcNow));
             Tuple<bool, string> close = await link.CloseClaudeSurely();
             // If Claude could not be closed, the free line is not offered at all.
             if (close.Item2 != null) { Render(); return false; }
             DialogResult d;
-            using (var dlg = new Dialog("先确认这次要用 " + f.DisplayName, 440))
+            using (var dlg = new Dialog("先确认这次要用 " + f.LineName, 440))
             {
                 dlg.Text_(copy.Split('\n')[0], 9f, Palette.Ink2, false, 12);
-                dlg.Text_("只能在北京时间 9:00 到晚上 11:00 免费使用 " + f.DisplayName + "。"
+                dlg.Text_("只能在北京时间 9:00 到晚上 11:00 免费使用 " + f.LineName + "。"
                     + "如果只是要稳定连接而不是一个新 IP，可以回「换一个稳定的 IP」。", 9f, Palette.Ink2, false, 10);
-                dlg.Answers("换回有流量的线路", "仍要使用 " + f.DisplayName, 100);
+                dlg.Answers("换回有流量的线路", "仍要使用 " + f.LineName, 100);
                 if (PreviewDialog != null) { PreviewDialog(dlg); return false; }
                 d = dlg.ShowDialog(this);
             }
