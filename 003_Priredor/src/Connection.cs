@@ -256,11 +256,12 @@ namespace Priredor {
         }
 
         public Task<Dictionary<string, object>> Local(object request) {
+            // The local requests (status, disconnect, renew, nodes ...) are the service's: they go
+            // over its pipe, and an answer it accepted carries the session as it now stands.
             return Task.Run(() => {
-                // WithClient runs twice here, once for the type-name check and once for the
-                // payload; both calls build the same map.
-                string response = bridge.LocalCall(WithClient(request).GetType().Name == "" ? "{}" : new JavaScriptSerializer().Serialize(WithClient(request)));
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(response);
+                HelperResult reply = vpn.Call(request);
+                if (reply.OK) { LatestLocal = reply.Data; Session = S(reply.Data, "session_id"); if (Session == "") Session = null; }
+                return reply.Data;
             });
         }
         private void CheckIPv6Later() {
