@@ -1,7 +1,8 @@
 // Stand-in for priredor-client.exe, the client's core program, whose build can't be had here.
 // GoBridge starts it once per request: one JSON line in on standard input, one line out,
 // {"ok":true,"data":{...}} or {"ok":false,"error":"...","detail":"..."}. It answers the local
-// requests itself (generate_key: a new X25519 key pair; api_state) and posts every other one to
+// requests itself (generate_key: a new X25519 key pair; api_state; verify_exit: the trace page
+// read through the tunnel) and posts every other one to
 // the API server at {ApiBase}/api/v1, ApiBase taken from the environment variable
 // PRIREDOR_API_BASE or else appSettings "ApiBase" in priredor-client.exe.config. With --local it
 // answers only local requests; --probe exits 0 for the installer's self-check.
@@ -44,6 +45,7 @@ static class Core {
                 { "public_key", Convert.ToBase64String(key.GeneratePublicKey().GetEncoded()) } });
         }
         if (name == "api_state") return Done(new Dictionary<string, object> { { "api", ApiBase } });
+        if (name == "verify_exit") return VerifyExit();
         // Requests without a name set the core's own routing (core_hosts, exclude_apps, ...), which
         // this stand-in has none of.
         if (local || name == null) return Failed("unsupported", name);
@@ -78,6 +80,21 @@ static class Core {
 
     static Dictionary<string, object> Done(Dictionary<string, object> data) {
         return new Dictionary<string, object> { { "ok", true }, { "data", data } };
+    }
+
+    // The exit as the trace page sees it through the tunnel (PRIREDOR_PROBE_URL replaces
+    // https://1.0.0.1/cdn-cgi/trace, as for the service's own probe).
+    static Dictionary<string, object> VerifyExit() {
+        string trace;
+        try {
+            var web = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("PRIREDOR_PROBE_URL") ?? "https://1.0.0.1/cdn-cgi/trace");
+            web.Timeout = 10000; web.Proxy = null;
+            using (var response = web.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) trace = reader.ReadToEnd();
+        } catch (WebException e) { return Failed("exit_unconfirmed", e.Message); }
+        var fields = trace.Split('\n').Select(l => l.Split(new[] { '=' }, 2)).Where(p => p.Length == 2).GroupBy(p => p[0]).ToDictionary(g => g.Key, g => g.First()[1].Trim());
+        string ip, loc;
+        if (!fields.TryGetValue("ip", out ip)) return Failed("exit_unconfirmed", "no ip in the trace");
+        return Done(new Dictionary<string, object> { { "ip", ip }, { "country", fields.TryGetValue("loc", out loc) ? loc : "" } });
     }
 
     static Dictionary<string, object> Failed(string error, string detail) {
