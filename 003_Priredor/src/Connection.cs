@@ -257,10 +257,10 @@ namespace Priredor {
 
         public Task<Dictionary<string, object>> Local(object request) {
             // The local requests (status, disconnect, renew, nodes ...) are the service's: they go
-            // over its pipe, and an answer it accepted carries the session as it now stands.
+            // over its pipe, and an accepted answer with the tunnel's state carries the session.
             return Task.Run(() => {
                 HelperResult reply = vpn.Call(request);
-                if (reply.OK) { LatestLocal = reply.Data; Session = S(reply.Data, "session_id"); if (Session == "") Session = null; }
+                if (reply.OK && S(reply.Data, "state") != null) { LatestLocal = reply.Data; Session = S(reply.Data, "session_id"); if (Session == "") Session = null; }
                 return reply.Data;
             });
         }
