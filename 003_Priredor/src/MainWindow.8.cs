@@ -277,7 +277,7 @@ namespace Priredor
 	                {
 	                    if (link.Session != null)
 	                        await link.Disconnect(EnterpriseProxy.Installed(EnterpriseProxy.Locate()));
-	                    try { StopAutoSilently(); } catch { }
+	                    try { link.EndConnectRetry(); } catch { }
 	                    heartbeat.Stop();
 	                    retry.Stop();
 	                    tray.Dispose();
