@@ -105,7 +105,7 @@ namespace Priredor {
                             // Close the AI apps first; they are reopened only when the job is really done.
                             Say("正在关闭 Claude 和 ChatGPT…");
                             var was = new ClaudeDesktopApp().Running;
-                            if (!await CloseAIAppsSilently("蜂速要更新")) {
+                            if (!await link.CloseAIAppsSilently("蜂速要更新")) {
                                 link.ClaudeGuardNote = "";
                                 throw new UpdateStopped("ai_apps_open", "Claude 或 ChatGPT 没能关闭，这次先不更新，当前版本可以照常使用。请手动退出它们后再更新。");
                             }

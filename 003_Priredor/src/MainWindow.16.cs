@@ -110,7 +110,7 @@ namespace Priredor
             if (!ConfirmLineChange(link.Prefs.Line, f.Line) || link.Session != null || link.Busy) return false;
             // The AI apps are closed before the line preference changes. If they can't be closed,
             // the saved line stays as it was and the customer is asked to quit them by hand.
-            if (!await CloseAIAppsSilently("换到「" + f.LineName + "」"))
+            if (!await link.CloseAIAppsSilently("换到「" + f.LineName + "」"))
             {
                 link.Detail = "Claude 没能关掉，请手动退出后再连接。";
                 Render();
