@@ -73,14 +73,14 @@ if(keyPending=="disconnect"){BeginDisconnectNote();if(!link.Reconnecting&&link.B
 // Waits up to 200 × 100 ms, 20 s, for a running step to finish, but not while reconnecting.
 for(int i=0;i<200&&link.Busy&&!link.Reconnecting;i++)await System.Threading.Tasks.Task.Delay(100);
 if(link.Session==null&&link.Account==null){Render();
-var confirmed=await link.ConfirmAccount();
+var confirmed=await link.ConnectWithSelectedLine();
 // A revoked sign-in is dropped before any tier check, since the account can no longer be
 // confirmed.
 if(link.Revoked){ForgetSignIn("","登录已失效，请重新登录。在别的电脑登录过、或卸载过蜂速时会这样。");return;}
 if(!confirmed){link.Summary="账号状态未确认";link.Detail="无法确认账号状态，请检查网络后重试，或在账号页刷新。";Render();return;}
 Render();}
 var gate=TierView.ConnectGate(link.Account,link.Prefs.Line,link.Session!=null||link.Connecting,byKey);
-if(gate=="ask"){var moved=await MoveToFreeLine(TierView.Free(link.Account));if(!moved)return;}
+if(gate=="ask"){var moved=await MoveToFreeLine(AccountPolicy.Free(link.Account));if(!moved)return;}
 else if(gate=="plan_required"){link.Log.Append("connect","not started: free tier, saved line is not the free line");link.ShowError("plan_required");Render();return;}
 // Other proxies are closed only when connecting; a refusal resumes any paused ones and stops.
 bool closed=link.Session==null?await CloseOtherProxies():true;
