@@ -91,12 +91,6 @@ namespace Priredor
             }
         }
 
-        async Task RunHelperQuietly()
-        {
-            try { await Task.Run<HelperResult>(amk); }
-            catch { }
-        }
-
         async Task<bool> WaitOnline(double seconds)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);

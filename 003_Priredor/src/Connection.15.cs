@@ -154,12 +154,6 @@ namespace Priredor
             finally { if (ReferenceEquals(nap, source)) nap = null; source.Dispose(); }
         }
 
-        async Task RestoreLocalAccess()
-        {
-            try { await Task.Run(() => LocalAccess.Restore(Prefs.KitDir, Log)); }
-            catch { }
-        }
-
         async Task<bool> WaitForOnline(double seconds)
         {
             DateTime stop = DateTime.UtcNow.AddSeconds(seconds);

@@ -145,6 +145,14 @@ public sealed partial class Connection {
         return false;
     }
 
+    // The account side of a session ended for the account: the failure is logged and the
+    // account read again, quietly, so the window shows what the server now says of it.
+    Task SummaryTask;
+    async Task EndAccountTask(Exception failure) {
+        Log.Append("account_required", failure.GetType().Name + " " + failure.Message);
+        try { await SyncAccountAsync(true); } catch (ServerError) { }
+    }
+
     async Task<bool> EndForAccount(Exception failure) {
         LastFailure = "account_required";
         SummaryTask = EndAccountTask(failure);

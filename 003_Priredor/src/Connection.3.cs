@@ -66,6 +66,9 @@ namespace Priredor {
         }
 
 
+        // Keeps the saved sign-in in step with the answer just taken.
+        void Persist() { try { State.Save(); } catch { } }
+
         async Task FetchLinesVersion(string version) {
             var r = await Api(new { action = "lines", token = State.Token }); Persist();
             var lines = ServerLines.FromReply(r);

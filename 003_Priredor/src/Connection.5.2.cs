@@ -78,11 +78,5 @@ namespace Priredor {
                 return ProxyDiag.Line(scan == null || scan.found == null ? new List<ProxyFoundItem>() : scan.found.ToList(), recs, LastProxyLeft);
             } catch { return ""; }
         }
-
-        public async Task<HelperResult> HelperCall() {
-            // A failed helper call returns null instead of throwing.
-            try { return await Task.Run(() => PrivHelper.Call(email, code, provider)); }
-            catch { return null; }
-        }
     }
 }

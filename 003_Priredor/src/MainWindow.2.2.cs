@@ -24,44 +24,6 @@ namespace Priredor
 {
     public sealed partial class MainWindow : Form
     {
-        /// <summary>
-        /// Polls on the UI thread while a key step is shown in the tray, and puts the normal icon
-        /// back once nothing is held or the tick budget runs out.
-        /// </summary>
-        async Task TrayConnection()
-        {
-            var interval = TimeSpan.FromMilliseconds(KeyAbsorb.ConnectIntervalMs);
-            // The tick budget counts only the steps that are not exempt. KeyStart and KeyFinish
-            // can run past it.
-            var ticksLeft = KeyAbsorb.ConnectPeriodTicks;
-            while (!exiting)
-            {
-                // Resuming on the captured context keeps the status, timer and icon changes below
-                // on the UI thread.
-                await Task.Delay(interval).ConfigureAwait(true);
-                if (exiting) return;
-                var busy = ConnectBusy;
-                // A pending key always wins. The connect action counts only while the connection
-                // is busy, so a stale action left after the busy state has ended releases the
-                // tray.
-                var held = keyPending ?? (busy ? connectAction : null);
-                SetStatus(held);
-                // Nothing held means the step is over, so the loop ends before it spends another
-                // tick.
-                if (held == null) break;
-                var exempt = connectAction == KeyStart || connectAction == KeyFinish;
-                // For example, with 10 ticks, a non-exempt step is given up on the tenth poll.
-                // That is about ten intervals, not counting the delay before the first check.
-                if (!exempt && --ticksLeft <= 0) break;
-            }
-            // The timer and the icon are reset only here, after the loop, so every way out of the
-            // loop also restores the normal icon.
-            trayTimer.Dispose();
-            trayTimer = null;
-            trayIcon.Icon = normalIcon;
-            Render();
-        }
-
         // Quitting a live session drops the connection, so ask first; the
         // safe answer is the default.
         void QuitFromMenu()

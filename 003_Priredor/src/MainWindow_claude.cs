@@ -682,7 +682,7 @@ namespace Priredor
                 // With no matching line, or a block for another kind of line, only "知道了" is
                 // offered. Otherwise the user can connect that line and then open Claude.
                 ServerLine target = block.Other ? null
-                    : link.Lines.FirstOrDefault(l => l.NetFlag == block.Name);
+                    : link.Lines.FirstOrDefault(l => l.Id == block.Line);
                 if (target == null)
                     p.FailWith(ClaudeLook.LineBlockWhy(block.Name), body,
                         new[] { "知道了" },
@@ -809,30 +809,16 @@ namespace Priredor
             return await ConnectLineTo(id);
         }
 
-        /// <summary>Signs in to line `lineId`, programmatically. Returns false if the
-        /// user cancels.</summary>
+        /// <summary>Puts the session on line `lineId` through the connection's line switch (a
+        /// switch when connected elsewhere, else a connect there). False when it did not land.</summary>
         private async Task<bool> ConnectLineTo(string lineId)
         {
             ServerLine line = link.Lines.FirstOrDefault(l => l.Id == lineId);
             if (line == null) return false;
-            // A country-sharded line only answers from its own country.
-            if (line.PerCountry && line.Regions.ContainsKey("HK")
-                && line.Regions.Count == 1)
-            {
-                bool go = CountryDialog.Ask(LinePage.Country(link.Lines),
-                    LinePage.Country(line));
-                link.Log.Append("claude", "connect " + lineId + ": "
-                    + (go ? "to the HK-only line, country filter off" : "left alone, no switch wanted"));
-                if (!go) return false;
-            }
             try
             {
-                LoginPath path = LoginPath.Choose(
-                    line.LoginGate == LoginGates.Turnstile, hasSession: false, link.Sdk);
-                link.Log.Append("claude", "connect " + lineId + ": " + path.Name);
-                bool ok = path.Sdk
-                    ? await link.ConnectSilent(line)
-                    : await ShowSignIn(LoginScreen("要用这个账号：" + View06.Look(line).Name));
+                link.Log.Append("claude", "connect " + lineId);
+                bool ok = await link.ConnectSilent(line);
                 if (ok) BindLineTo(lineId, "connect sdk");
                 return ok;
             }
@@ -1044,8 +1030,9 @@ namespace Priredor
             if (account.Line != link.Prefs.Line)
             {
                 ServerLine accLine = link.Lines.FirstOrDefault(l => l.Id == account.Line);
+                // The session is open, so no line's sign-in check stands in the way.
                 LoginPath path = accLine == null ? null : LoginPath.Choose(
-                    accLine.LoginGate == LoginGates.Turnstile, hasSession: true, link.Sdk);
+                    false, hasSession: true, link.Sdk);
                 bool synced = false;
                 // WhenAny over one task simply waits for it to finish; a false result is only
                 // logged.

@@ -257,7 +257,7 @@ namespace Priredor
             // The service diagnosis and proxy line are awaited outside any try, so their
             // exceptions reach the caller; the adapter and log parts are best-effort and stay
             // empty on failure.
-            string proxy = await link.ProxyDiagnose();
+            string proxy = await link.ProxyDiagLine();
             try
             {
                 direct = await Task.Run(() => TunnelAdapters.Diag(TunnelAdapters.Find()));

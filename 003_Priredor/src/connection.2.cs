@@ -41,38 +41,6 @@ public sealed partial class Connection {
             return B(reply, "signed_in");
         } catch { return false; }
     }
-    async Task<Dictionary<string,object>> RequestConnect(bool switchAllowed, string why = null) {
-        var body = new Dictionary<string,object>{{"action","connect"},{"token",State.Token},{"device_id",State.DeviceID},
-            {"switch_allowed",switchAllowed},
-            {"line",Prefs.Line}};
-        if (!string.IsNullOrEmpty(why)) body["reason"] = why;
-        var reply = await Task.Run(() => Router().Send(body));
-        // silent_settings asks for one retry carrying the reply's generation. If the retry still
-        // asks, the first reply becomes code 5 with an explanation. If the retry returns null, the
-        // first reply stands.
-        if (reply != null && N(reply,"code",0) == 1 && B(reply,"silent_settings")) {
-            var attempt = new Dictionary<string,object>(body);
-            attempt["retry"] = true;
-            attempt["generation"] = N(reply,"generation",0);
-            // An empty stop_key is sent when no key is held, so the field is always present.
-            attempt["stop_key"] = State.HasKey ? State.Key ?? "" : "";
-            var second = await Task.Run(() => Router().Send(attempt));
-            if (second != null) {
-                if (!B(second,"silent_settings")) reply = second;
-                else {
-                    reply["code"] = 5;
-                    reply["reason"] = "路由器仍要求这台设备确认设置。没有发布 DNS，本机已取消临时交还并恢复电脑原有设置，原网站保持可用。";
-                }
-            }
-            var sessionId = reply == null ? null : S(reply,"session_id");
-            var recovery = SessionStart.Recovery(reply == null ? null : S(reply,"reason"));
-            // A recovery action goes to the local service only when there is a session id, a key
-            // and a reason SessionStart maps to an action.
-            if (sessionId != null && State.HasKey && State.Key != null && recovery != null)
-                ClientService.InstalledSend(new Dictionary<string,object>{{"action",recovery},{"session_id",SessionStart.Basename(sessionId)},{"device_id",State.DeviceID},{"key",State.Key},{"token",State.Token}});
-        }
-        return reply;
-    }
 
 
 
