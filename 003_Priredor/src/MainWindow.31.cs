@@ -75,9 +75,9 @@ namespace Priredor {
         string countryBarKey;
         string moreTitle;
         bool linesExpanded;
-        LinePageLayout page;
-        Dictionary<string, string> pageGroups;
-        List<string> pageRows;
+        LinePageLayout page = new LinePageLayout();
+        Dictionary<string, string> pageGroups = new Dictionary<string, string>();
+        List<string> pageRows = new List<string>();
         Segmented countryBar;
         readonly Panel countryStrip;
         readonly FlatButton countryMenu;

@@ -36,9 +36,11 @@ namespace Priredor.Tests {
             if (env != null) { psi.EnvironmentVariables.Clear(); foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value; }
             using (var p = Process.Start(psi)) {
                 var err = p.StandardError.ReadToEndAsync();
-                var output = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
                 p.WaitForExit();
-                return (p.ExitCode, output + err.Result);
+                // A program it started (the installer opens the client) may hold the output open.
+                System.Threading.Tasks.Task.WaitAll(new[] { output, err }, 5000);
+                return (p.ExitCode, (output.IsCompleted ? output.Result : "") + (err.IsCompleted ? err.Result : ""));
             }
         }
 
@@ -47,6 +49,10 @@ namespace Priredor.Tests {
             foreach (var status in Directory.Exists(State("services")) ? Directory.GetFiles(State("services"), "*.status") : new string[0]) {
                 var parts = File.ReadAllText(status).Split(' ');
                 if (parts.Length > 1) Run("kill", parts[1]);
+            }
+            // So do programs started from the run's folder (the client the installer opened).
+            foreach (var pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit))) {
+                try { if (File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Dir + "/")) Run("kill", pid); } catch { }
             }
             try { Directory.Delete(Dir, true); } catch { }
         }
