@@ -93,6 +93,11 @@ public static class Server {
     }
 
     static object Api(string name, Dictionary<string, object> q) {
+        // A client older than release.json's "min" is revoked: only the update check still answers it.
+        string info = Path.Combine(ReleaseDir, "release.json");
+        if (name != "version" && File.Exists(info) && Version.TryParse(Str(q, "client_version") ?? "", out var client)
+            && Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(info)).TryGetValue("min", out var min) && client < Version.Parse((string)min))
+            throw new Refusal("version_revoked", 426);
         switch (name) {
             case "register": return Register(q);
             case "login": return Login(q);

@@ -10,6 +10,7 @@ namespace Priredor.Tests {
     // J29, the phone setup, as Connection.LoadMobile asks for it (mobile_state with the token, through
     // the core program) and MobileSetup.Parse reads it; J17's direct list rules as the settings add them,
     // and the other proxies' cleanup as Connection.CleanupCall sends it to the service and reads it.
+    [Collection("API server stand-in")]
     public class PhoneSetupTests : IClassFixture<ApiStandIn> {
         readonly ApiStandIn api;
         public PhoneSetupTests(ApiStandIn api) { this.api = api; }

@@ -1,9 +1,16 @@
+extern alias service;
 using System;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace Priredor.Tests {
+    using RequestCodec = service::Priredor.RequestCodec;
+    using SettingsValidator = service::Priredor.SettingsValidator;
+    using WfpPlan = service::Priredor.WfpPlan;
+    using SignedEntries = service::Priredor.SignedEntries;
+    using SignedNodes = service::Priredor.SignedNodes;
+
     public class ServiceRuleTests {
         [Theory]
         [InlineData("{\"op\":\"status\",\"op\":\"connect\"}")]                       // a repeated key
