@@ -36,7 +36,7 @@ namespace Priredor.Tests {
             using (var service = new Service()) {
                 string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName);
                 Assert.False(File.Exists(pipe));
-                Assert.Equal(0, service.Run.Run("ln", "-s \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
+                Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
                 try { return await call(); } finally { File.Delete(pipe); }
             }
         }
@@ -71,6 +71,7 @@ namespace Priredor.Tests {
             Assert.NotNull(link.AuthError);
             Assert.True(await link.Authenticate("login", email.ToUpperInvariant(), "correct horse", null), link.Detail);
             Assert.Equal(email, AccountPolicy.Text(link.Account, "email"));
+            Assert.True(link.LinesListed);
         }
 
         [Fact]
@@ -80,6 +81,8 @@ namespace Priredor.Tests {
             Connection link = Client(Fresh());
             Assert.False(await link.ForgotPassword("bad"));
             Assert.True(await link.ForgotPassword(email), link.Detail);
+            // A second mail within 60 s is refused.
+            Assert.False(await link.ForgotPassword(email));
             var mails = (System.Collections.ArrayList)Stub("outbox?email=" + email)["mails"];
             string code = (string)((Dictionary<string, object>)mails[mails.Count - 1])["code"];
             string wrong = code == "000000" ? "111111" : "000000";
