@@ -22,7 +22,8 @@ namespace Priredor.Tests {
             new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
                 new GoBridge(Path.Combine(Core, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
 
-        static string Fresh() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "account-" + Guid.NewGuid().ToString("N"))).FullName;
+        // Gone with the stand-in's own folder.
+        string Fresh() => Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(api.Data), "client-" + Guid.NewGuid().ToString("N"))).FullName;
         static string NewEmail() => "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
 
         Dictionary<string, object> Stub(string route) {
