@@ -385,7 +385,8 @@ namespace Priredor
                     Size = new Size(412, 240),
                 };
                 var rows = new List<KeyValuePair<string, string>>();
-                Action<string, string, string, bool> add = (kind, id, name, on) => { list.Items.Add(name, on); rows.Add(new KeyValuePair<string, string>(kind, id)); };
+                var listed = new List<bool>();
+                Action<string, string, string, bool> add = (kind, id, name, on) => { list.Items.Add(name, on); rows.Add(new KeyValuePair<string, string>(kind, id)); listed.Add(on); };
                 // The detected AI apps first.
                 foreach (KnownAIApps.Found ai in aiApps)
                     add("ai", ai.App.Id, ai.App.Name + "（AI 应用）", link.Prefs.UsesAIApp(ai.App.Id));
@@ -420,9 +421,9 @@ namespace Priredor
                     bool any = false;
                     for (int i = 0; i < rows.Count; i++)
                     {
-                        // Only rows whose check differs from their kind's default are written:
-                        // "ai" and "path" rows only when checked, "none" rows only when unchecked.
-                        if (list.GetItemChecked(i) == (rows[i].Key == "none")) continue;
+                        // Only rows whose check the person changed are written, so an app ticked
+                        // off is turned off as well as one ticked on is added.
+                        if (list.GetItemChecked(i) == listed[i]) continue;
                         any = true;
                         link.Prefs.SetTarget(rows[i].Key, rows[i].Value, list.GetItemChecked(i));
                     }

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Priredor.Tests {
+    // J16 settings as ui.json and telemetry.json hold them and the installed client applies them at its
+    // start (the Run key in Mono's registry); J19 the environment check as ShowEnvCheck runs it, its
+    // probes on a trace stand-in of the test's own; J14 the app picker's known AI apps as ChooseApps
+    // lists and saves them.
+    public class SettingsEnvAppsTests {
+        static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        static readonly string Core = Path.Combine(WinRun.Repo, "stubs", "core", "bin");
+
+        static bool Until(Func<bool> done, int seconds = 60) {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(250)) if (done()) return true;
+            return done();
+        }
+
+        // HKCU's Run values as Mono keeps them for the stand-in's user, null when Priredor has none.
+        static string RunValue(WinRun run) {
+            string file = Path.Combine(run["HOME"], ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
+            try { string xml = File.ReadAllText(file); return xml.Contains("name=\"Priredor\"") ? xml : null; } catch (IOException) { return null; }
+        }
+
+        [Fact]
+        public void J16_settings_are_kept_and_the_installed_client_follows_start_with_windows() {
+            using (var run = new WinRun()) {
+                string app = Path.Combine(run["ProgramFiles"], "Priredor");
+                Directory.CreateDirectory(app);
+                foreach (var dir in new[] { Path.Combine(WinRun.Repo, "003_Priredor", "bin", Configuration, "net48"), Core })
+                    foreach (var file in Directory.GetFiles(dir)) File.Copy(file, Path.Combine(app, Path.GetFileName(file)), true);
+                string exe = Path.Combine(app, "Priredor.exe");
+                // The installed copy is the one beside the service's program.
+                Assert.Equal(0, run.Sc("create BrinoTra binPath= \"" + Path.Combine(app, "BrinoTra.exe") + "\"").Code);
+                string data = Path.Combine(run["HOME"], ".local", "share", "Priredor");
+                string ui = Path.Combine(data, "ui.json");
+                var launch = new LaunchPrefs { StartWithWindows = true, FollowTimezone = false, FollowRegion = false };
+                launch.Save(ui);
+                new Telemetry(data).HelpImprove = false;
+
+                Func<Func<bool>, bool> client = done => {
+                    var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+                    psi.EnvironmentVariables.Clear();
+                    foreach (var kv in run.Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+                    using (var p = System.Diagnostics.Process.Start(psi))
+                        try { return Until(done); } finally { if (!p.HasExited) p.Kill(); p.WaitForExit(); }
+                };
+                Assert.True(client(() => RunValue(run) != null && RunValue(run).Contains("--autostart")), "no Run value");
+
+                LaunchPrefs back = LaunchPrefs.Load(ui);
+                Assert.False(back.FollowTimezone);
+                Assert.False(back.FollowRegion);
+                Assert.False(new Telemetry(data).HelpImprove);
+                back.StartWithWindows = false;
+                back.Save(ui);
+                Assert.True(client(() => RunValue(run) == null), "the Run value stayed");
+            }
+        }
+
+        [Fact]
+        public async Task J19_environment_check_reports_what_the_probes_saw() {
+            int port;
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            var traces = new Dictionary<string, string> {
+                { "/claude.ai/cdn-cgi/trace", "fl=1\nip=203.0.113.7\nloc=JP\n" },
+                { "/api.anthropic.com/cdn-cgi/trace", "ip=203.0.113.7\nloc=JP\n" },
+                { "/chatgpt.com/cdn-cgi/trace", "ip=198.51.100.9\nloc=CN\n" } };   // ab.chatgpt.com answers nothing
+            using (var server = new HttpListener()) {
+                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                server.Start();
+                var serving = Task.Run(() => {
+                    while (server.IsListening) {
+                        HttpListenerContext c;
+                        try { c = server.GetContext(); } catch { return; }
+                        string body;
+                        c.Response.StatusCode = traces.TryGetValue(c.Request.Url.AbsolutePath, out body) ? 200 : 404;
+                        byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
+                        c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        c.Response.Close();
+                    }
+                });
+                string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "envcheck-" + Guid.NewGuid().ToString("N"))).FullName;
+                Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", "http://127.0.0.1:" + port);
+                try {
+                    var link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
+                        new GoBridge(Path.Combine(Core, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
+                    var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+                    typeof(MainWindow).GetField("link", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, link);
+                    var check = (Task<List<EnvItem>>)typeof(MainWindow).GetMethod("RunCheck", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, null);
+                    List<EnvItem> items = await check;
+
+                    Assert.Equal(2, items.First().Level);   // not connected
+                    EnvItem web = items.Single(i => i.Title == "Claude 网页和桌面版看到的 IP");
+                    Assert.Equal(0, web.Level);
+                    Assert.Equal("203.0.113.7（" + Countries.Name("jp") + "）", web.Detail);
+                    Assert.Equal(0, items.Single(i => i.Title == "Claude Code 看到的 IP").Level);
+                    EnvItem chat = items.Single(i => i.Title.StartsWith("ChatGPT 网页看到的 IP", StringComparison.Ordinal));
+                    Assert.Equal("ChatGPT 网页看到的 IP：Claude 不服务这个网络", chat.Title);
+                    Assert.Equal(2, chat.Level);
+                    Assert.Equal("ChatGPT / Codex 应用看到的 IP：检测不到", items.Single(i => i.Title.StartsWith("ChatGPT / Codex", StringComparison.Ordinal)).Title);
+                } finally {
+                    Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null);
+                    server.Stop();
+                    Directory.Delete(data, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void J14_known_ai_apps_are_listed_and_the_picked_one_is_kept() {
+            string local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "apps-" + Guid.NewGuid().ToString("N"))).FullName;
+            try {
+                string cursor = Path.Combine(local, KnownAIApps.Catalog.Single(a => a.Id == "cursor").Relative[0]);
+                Directory.CreateDirectory(Path.GetDirectoryName(cursor));
+                File.WriteAllText(cursor, "");
+                // As Installed() hands them in, with no store aliases and no running app.
+                List<KnownAIApps.Found> found = KnownAIApps.Installed(local, new string[0],
+                    dir => { try { return Directory.GetFiles(dir, "*.exe"); } catch { return new string[0]; } },
+                    AppAlias.Resolve, File.Exists, new List<string>());
+                KnownAIApps.Found only = found.Single();
+                Assert.Equal("Cursor", only.App.Name);
+                Assert.Equal(cursor, only.Path);
+
+                // The picker's 完成: an AI app ticked off and a browsed program ticked on, saved to prefs.json.
+                string prefs = Path.Combine(local, "prefs.json");
+                string tool = Path.Combine(local, "tool.exe");
+                File.WriteAllText(tool, "");
+                var routing = new RoutingPrefs();
+                Assert.Equal(new[] { cursor }, routing.EffectiveApps(found));
+                routing.SetTarget("ai", only.App.Id, false);
+                routing.SetTarget("path", tool, true);
+                routing.Save(prefs);
+                RoutingPrefs back = RoutingPrefs.Load(prefs);
+                Assert.False(back.UsesAIApp("cursor"));
+                Assert.True(back.UsesAIApp("claude"));
+                Assert.Equal(new[] { tool }, back.EffectiveApps(found));
+            } finally { Directory.Delete(local, true); }
+        }
+    }
+}
