@@ -261,7 +261,11 @@ namespace Priredor
                 // Auto connect only applies with start-with-Windows on, so its switch starts
                 // disabled when boot is off, and the boot handler enables or disables it to match.
                 ToggleSwitch auto = new ToggleSwitch { Checked = launch.AutoConnect, AccessibleName = "开机后自动连接", Enabled = launch.StartWithWindows };
-                boot.CheckedChanged += delegate { launch.StartWithWindows = boot.Checked; auto.Enabled = boot.Checked; launch.Save(); };
+                boot.CheckedChanged += delegate {
+                    launch.StartWithWindows = boot.Checked; auto.Enabled = boot.Checked; launch.Save();
+                    // The Run key follows at once, not only at the next start; only the installed copy registers itself.
+                    try { if (AutoStart.InstalledCopy(Application.ExecutablePath)) AutoStart.Apply(boot.Checked, Application.ExecutablePath); } catch { }
+                };
                 row(0, "开机自动启动", "登录 Windows 后自动运行。", boot, "登录 Windows 后蜂速自动在托盘运行。");
                 auto.CheckedChanged += delegate { launch.AutoConnect = auto.Checked; launch.Save(); };
                 row(0, "开机后自动连接", "自动连上次用的线路。", auto, "开机自动启动后，等网络就绪自动连上次用的线路，不用再点按钮。只在开机自动启动打开时有效。");
