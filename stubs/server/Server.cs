@@ -9,6 +9,7 @@
 //   /stub/fxisv/<request>?email=E   approves a web login (no email: a new web-only account)
 //   /stub/ticket?email=E&from=SHOP[&password_required=1]  mints a sign-in link
 //   /stub/pay/<order>               the payment provider's notice that an order is paid
+//   /stub/card?plan=P&days=N        mints a card (the shop's side) that redeem_card takes once
 //   /stub/support/<id>/reply?text=T a staff answer to a support ticket
 // The update mirror and install reports: GET /download/<file> (Range answered 206) serves the
 // release files in <data>/release, which the version request describes; POST
@@ -87,6 +88,7 @@ public static class Server {
             case "fxisv": return ApproveWebLogin(path[2], query("email"));
             case "ticket": return MintTicket(query("email"), query("from"), query("password_required") == "1");
             case "pay": return Pay(path[2]);
+            case "card": { var card = new Card { Code = Store.Random(12).ToUpperInvariant(), Plan = query("plan"), Days = int.Parse(query("days")) }; S.Cards.Add(card); return new Dictionary<string, object> { { "code", card.Code } }; }
             case "support": return StaffReply(int.Parse(path[2]), query("text"));
         }
         throw new Refusal("not_found", 404);
@@ -123,6 +125,8 @@ public static class Server {
             case "order": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "order", OrderView(OrderOf(u, Str(q, "id"))) } }; }
             case "/api/orders/status": return OrderView(OrderOf(UserOf(Authed(q)), Str(q, "order_no")));
             case "orders": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "orders", S.Orders.Where(o => o.User == u.Id).Select(OrderView).Reverse().ToList() } }; }
+            case "redeem_card": return RedeemCard(q);
+            case "survival": return Survival();
             case "support": case "support_guest": return OpenSupport(name, q);
             case "support_mine": return SupportMine(q);
             case "support_reply": return SupportReply(q);
@@ -201,6 +205,8 @@ public static class Server {
             { "devices", S.Devices.Where(d => d.User == u.Id && !d.Revoked).Select(d => new Dictionary<string, object> {
                 { "id", d.Id }, { "platform", d.Platform }, { "current", d.Id == me.Id }, { "last_seen", d.LastSeen },
                 { "online", S.Leases.Any(l => l.Device == d.Id && Time(l.Expires) > Now) } }).ToList() } };
+        // The month's allowance is not metered here: nothing is used, packs add to what is left.
+        if (Active(u)) account["traffic"] = new Dictionary<string, object> { { "used_bytes", 0L }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
         if (u.ExpiresAt != null) { account["expires_at"] = u.ExpiresAt; if (!Active(u)) account["subscription_state"] = "expired"; }
         return account;
     }
@@ -285,8 +291,7 @@ public static class Server {
         Ticket ticket = LiveTicket(q);
         // A stale token only means the link is not known to be for the signed-in account.
         Device me = S.Devices.FirstOrDefault(d => Str(q, "token") != null && d.TokenHash == Store.Hash(Str(q, "token")) && !d.Revoked);
-        int at = ticket.Email.IndexOf('@');
-        return new Dictionary<string, object> { { "email_masked", ticket.Email.Substring(0, Math.Min(2, at)) + "***" + ticket.Email.Substring(at) },
+        return new Dictionary<string, object> { { "email_masked", Masked(ticket.Email) },
             { "from", ticket.From }, { "same_account", me != null && UserOf(me).Email == ticket.Email } };
     }
 
@@ -390,6 +395,7 @@ public static class Server {
     static object CreateOrder(Dictionary<string, object> q) {
         User u = UserOf(Authed(q));
         Plan plan = store.Plans.FirstOrDefault(p => p.id == Str(q, "plan")) ?? throw new Refusal("invalid_request", 400, "unknown plan");
+        if (plan.group_plan == "pack" && (!Active(u) || u.Trial)) throw new Refusal("plan_required", 403);
         var order = new Order { Id = "o" + (S.Orders.Count + 1) + Store.Random(4), User = u.Id, Plan = plan.id, Status = "created", Created = Stamp(Now),
             Expires = Stamp(Now.AddMinutes(30)), AmountCents = plan.amount_cents, Days = plan.duration_days };
         S.Orders.Add(order);
@@ -410,11 +416,42 @@ public static class Server {
         if (OrderView(order)["status"] as string != "created") throw new Refusal("invalid_request", 409, "order is " + order.Status);
         User u = S.Users.First(x => x.Id == order.User);
         Plan plan = store.Plans.First(p => p.id == order.Plan);
-        DateTime from = Active(u) && !u.Trial ? Time(u.ExpiresAt) : Now;
-        u.Plan = plan.group_plan; u.Trial = false; u.ExpiresAt = Stamp(from.AddDays(order.Days));
+        if (plan.group_plan == "pack") u.PackBytes += long.Parse(plan.id.Substring(5)) << 30;
+        else Extend(u, plan.group_plan, order.Days);
         order.Status = "paid"; order.PaidAt = Stamp(Now);
         return OrderView(order);
     }
+
+    static void Extend(User u, string plan, int days) {
+        DateTime from = Active(u) && !u.Trial ? Time(u.ExpiresAt) : Now;
+        u.Plan = plan; u.Trial = false; u.ExpiresAt = Stamp(from.AddDays(days));
+    }
+
+    // A card's days: on the same plan they are added; on another one the card's plan runs first
+    // and the rest of the old one is kept to follow it.
+    static object RedeemCard(Dictionary<string, object> q) {
+        User u = UserOf(Authed(q));
+        string code = (Str(q, "card", "code") ?? "").Trim().ToUpperInvariant();
+        Card card = S.Cards.FirstOrDefault(c => c.Code.ToUpperInvariant() == code) ?? throw new Refusal("card_invalid", 404);
+        if (card.Status != "new") throw new Refusal(card.Status == "used" ? "card_used" : "card_void", 409);
+        long after = 0;
+        if (Active(u) && !u.Trial && u.Plan != card.Plan) {
+            after = (long)(Time(u.ExpiresAt) - Now).TotalSeconds;
+            u.AfterPlan = u.Plan; u.AfterSeconds = after; u.ExpiresAt = null;
+        }
+        Extend(u, card.Plan, card.Days);
+        card.Status = "used";
+        return new Dictionary<string, object> { { "plan", card.Plan }, { "days", card.Days }, { "until", u.ExpiresAt }, { "after_seconds", after }, { "dedicated_waiting", false } };
+    }
+
+    // The board of the accounts that ever paid: how many days each has been with us, and whether
+    // its plan still runs; the same for everyone, so no token.
+    static object Survival() => new Dictionary<string, object> { { "rows", S.Users
+        .Where(u => u.Email != null && (S.Orders.Any(o => o.User == u.Id && o.Status == "paid") || !u.Trial && u.ExpiresAt != null))
+        .Select(u => new Dictionary<string, object> { { "name", Masked(u.Email) }, { "days", (int)(Now - Time(u.Created)).TotalDays },
+            { "note", u.Plan == "dedicated" ? "SVIP" : "VIP" }, { "dead", !Active(u) } }).ToList() } };
+
+    static string Masked(string email) { int at = email.IndexOf('@'); return email.Substring(0, Math.Min(2, at)) + "***" + email.Substring(at); }
 
     // ---- support ----
 

@@ -14,6 +14,8 @@ public sealed class User {
     public string Plan = "", ExpiresAt;
     public string MobileSub;   // the phone setup's subscription token
     public int MaxComputers = 2;
+    public long PackBytes;        // traffic packs bought
+    public string AfterPlan; public long AfterSeconds;   // the plan a card pushed back, and what was left of it
 }
 public sealed class Device { public string Id, User, PublicKey, Platform, TokenHash, Created, LastSeen; public bool Revoked; }
 public sealed class Mail { public string Email, Purpose, CodeHash, Code, Sent, Expires; public int Attempts; public bool Used; }
@@ -21,6 +23,7 @@ public sealed class WebLogin { public string Id, Poll, PublicKey, Platform, Crea
 public sealed class Ticket { public string Id, Email, From, Expires; public bool PasswordRequired, Used; }
 public sealed class Lease { public string Device, Line, Address, Issued, Expires; }
 public sealed class Order { public string Id, User, Plan, Status, Created, Expires, PaidAt; public int AmountCents, Days; }
+public sealed class Card { public string Code, Plan, Status = "new"; public int Days; }
 public sealed class Reply { public string dir, text, at; }
 public sealed class SupportTicket {
     public int Id; public string User, Email, Kind, Text, Diag, Received, Status = "open", State = "processing", LastAnswer = "", Feedback = "";
@@ -43,6 +46,7 @@ public sealed class State {
     public List<Lease> Leases = new List<Lease>();
     public List<Order> Orders = new List<Order>();
     public List<SupportTicket> Support = new List<SupportTicket>();
+    public List<Card> Cards = new List<Card>();
 }
 
 public sealed class Store {
@@ -61,7 +65,8 @@ public sealed class Store {
             endpoint = "127.0.0.1:51820", server_public_key = PublicKeyOfSeed("residential"), prefix = "10.66.0.", dns = "10.66.0.1" } });
         Plans = Read("plans.json", new List<Plan> {
             new Plan { id = "vip-30", group_plan = "shared", name = "VIP 30 天", amount_cents = 4900, duration_days = 30 },
-            new Plan { id = "svip-30", group_plan = "dedicated", name = "SVIP 30 天", amount_cents = 9900, duration_days = 30 } });
+            new Plan { id = "svip-30", group_plan = "dedicated", name = "SVIP 30 天", amount_cents = 9900, duration_days = 30 },
+            new Plan { id = "pack-50", group_plan = "pack", name = "流量包 50 GB", amount_cents = 1500 } });
         AiDomains = Read("rules.json", new List<string> { "claude.ai", "anthropic.com", "claude.com", "chatgpt.com", "openai.com" });
     }
 
