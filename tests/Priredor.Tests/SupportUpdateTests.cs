@@ -10,7 +10,7 @@ namespace Priredor.Tests {
     /// <summary>The update's download from the server stand-in's version feed and mirror, and the
     /// support rules the window's jobs rest on.</summary>
     [Collection("API server stand-in")]
-    public class SupportUpdateTests : IClassFixture<ApiStandIn> {
+    public partial class SupportUpdateTests : IClassFixture<ApiStandIn> {
         readonly ApiStandIn api;
         public SupportUpdateTests(ApiStandIn api) { this.api = api; }
 
