@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -61,6 +63,17 @@ namespace Priredor.Tests {
                     try { server.Kill(); } catch { }
                 }
             }
+        }
+
+        [Fact]
+        public void Line_list_drops_unknown_repeated_and_privately_exiting_lines_and_the_pick_never_swaps_a_line() {
+            Func<string, string, Dictionary<string, object>> line = (id, exit) => new Dictionary<string, object> { { "id", id }, { "name", "线路" }, { "expected_exit_ipv4", exit } };
+            var lines = ServerLines.Parse(new Dictionary<string, object> { { "lines", new List<object> {
+                line("residential", "203.0.113.20"), line("residential", ""), line("no such line", ""), line("dedicated", "127.0.0.1"), line("sh-2", "") } } });
+            Assert.Equal(new[] { "residential", "sh-2" }, lines.Select(l => l.Id));
+            Assert.Equal(LinePick.Connect, ServerLines.Pick("sh-2", lines, true));
+            Assert.Equal(LinePick.Gone, ServerLines.Pick("dedicated", lines, true));
+            Assert.Equal(LinePick.Unlisted, ServerLines.Pick("dedicated", lines, false));
         }
     }
 }
