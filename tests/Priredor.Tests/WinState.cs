@@ -4,6 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
+// The tests share machine-wide things: the service's fixed local ports, the process-wide
+// PRIREDOR_API_BASE and the client's pipe link in the temporary folder; they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Priredor.Tests {
     /// <summary>A fresh stand-in Windows (stubs/winstate.sh) in a folder of its own, and the
     /// programs run in it as their users run them.</summary>
