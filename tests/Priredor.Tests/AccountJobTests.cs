@@ -26,11 +26,6 @@ namespace Priredor.Tests {
         string Fresh() => Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(api.Data), "client-" + Guid.NewGuid().ToString("N"))).FullName;
         static string NewEmail() => "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
 
-        Dictionary<string, object> Stub(string route) {
-            using (var web = new WebClient())
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString(api.Base + "/stub/" + route));
-        }
-
         // The redeem and the sign-out first ask the service that nothing is connected: the test's
         // service is reached where this process looks for the pipe (Mono: a socket in its temp folder).
         static async Task<T> Served<T>(Func<Task<T>> call) {
@@ -84,7 +79,7 @@ namespace Priredor.Tests {
             Assert.True(await link.ForgotPassword(email), link.Detail);
             // A second mail within 60 s is refused.
             Assert.False(await link.ForgotPassword(email));
-            var mails = (System.Collections.ArrayList)Stub("outbox?email=" + email)["mails"];
+            var mails = (System.Collections.ArrayList)api.Stub("outbox?email=" + email)["mails"];
             string code = (string)((Dictionary<string, object>)mails[mails.Count - 1])["code"];
             string wrong = code == "000000" ? "111111" : "000000";
             Assert.False(await link.ResetPassword(email, wrong, "new horse 1"));
@@ -102,14 +97,14 @@ namespace Priredor.Tests {
             }
             string email = NewEmail();
             await Registered(email);
-            Assert.True(await link.FxisvLogin(url => Stub("fxisv/" + url.Substring(url.IndexOf("r=") + 2) + "?email=" + email), CancellationToken.None), link.Detail);
+            Assert.True(await link.FxisvLogin(url => api.Stub("fxisv/" + url.Substring(url.IndexOf("r=") + 2) + "?email=" + email), CancellationToken.None), link.Detail);
             Assert.Equal(email, AccountPolicy.Text(link.Account, "email"));
         }
 
         [Fact]
         public async Task J5_login_link_is_peeked_then_redeemed_once() {
             string email = NewEmail();
-            string url = (string)Stub("ticket?email=" + email + "&from=web")["link"];
+            string url = (string)api.Stub("ticket?email=" + email + "&from=web")["link"];
             string ticket = WebLink.Parse(url);
             Connection link = Client(Fresh());
             TicketPeek peek = await link.PeekTicket(ticket);
@@ -147,13 +142,13 @@ namespace Priredor.Tests {
         [Fact]
         public async Task J28_email_is_bound_to_a_web_account_and_its_password_changed() {
             Connection link = Client(Fresh());
-            Assert.True(await link.FxisvLogin(url => Stub("fxisv/" + url.Substring(url.IndexOf("r=") + 2)), CancellationToken.None), link.Detail);
+            Assert.True(await link.FxisvLogin(url => api.Stub("fxisv/" + url.Substring(url.IndexOf("r=") + 2)), CancellationToken.None), link.Detail);
             string email = NewEmail();
             Assert.NotNull(BindEmail.Check(email, "short", "short"));
             Assert.Null(BindEmail.Check(email, "correct horse", "correct horse"));
             Assert.Equal(email, BindEmail.Submit(link, email, "correct horse")["email"]);
             Assert.True(BindEmail.SendCode(link, email), link.Detail);
-            var mails = (System.Collections.ArrayList)Stub("outbox?email=" + email)["mails"];
+            var mails = (System.Collections.ArrayList)api.Stub("outbox?email=" + email)["mails"];
             Assert.True(BindEmail.ChangePassword(link, email, (string)((Dictionary<string, object>)mails[0])["code"], "new horse 2"), link.Detail);
             Assert.True(await Client(Fresh()).Authenticate("login", email, "new horse 2", null));
         }

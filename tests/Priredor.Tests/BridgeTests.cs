@@ -18,6 +18,12 @@ namespace Priredor.Tests {
         readonly Process server;
         public readonly GoBridge Bridge = new GoBridge(Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe"));
 
+        /// <summary>One of the provider-side routes (/stub/...), as a test or a person calls it.</summary>
+        public Dictionary<string, object> Stub(string route) {
+            using (var web = new WebClient())
+                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString(Base + "/stub/" + route));
+        }
+
         public ApiStandIn() {
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();

@@ -16,11 +16,6 @@ namespace Priredor.Tests {
         readonly ApiStandIn api;
         public OrderJobTests(ApiStandIn api) { this.api = api; }
 
-        Dictionary<string, object> Stub(string route) {
-            using (var web = new WebClient())
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString(api.Base + "/stub/" + route));
-        }
-
         async Task<Connection> Registered(string email = null) {
             string data = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(api.Data), "client-" + Guid.NewGuid().ToString("N"))).FullName;
             var link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
@@ -53,7 +48,7 @@ namespace Priredor.Tests {
             await link.Refresh(false);
             Assert.Equal("trial", AccountPolicy.Tier(link.Account));
             Assert.Equal(expires, AccountPolicy.Text(link.Account, "expires_at"));
-            Stub("pay/" + id);
+            api.Stub("pay/" + id);
             Assert.Equal("paid", await Status(link, id));
             Assert.Equal("created", await Status(link, unpaid));
             await link.Refresh(false);
@@ -68,14 +63,14 @@ namespace Priredor.Tests {
             Assert.Equal(new[] { "pack-50" }, packs.Select(p => p.Id).ToArray());
             Assert.False(PackCopy.Eligible(link.Account, DateTimeOffset.UtcNow));
             Assert.Equal("plan_required", (await Assert.ThrowsAsync<ServerError>(() => Order(link, "pack-50"))).Name);
-            Stub("pay/" + await Order(link, "vip-30"));
+            api.Stub("pay/" + await Order(link, "vip-30"));
             await link.Refresh(false);
             Assert.True(PackCopy.Eligible(link.Account, DateTimeOffset.UtcNow));
             Assert.Equal(0, AccountPolicy.Quota(link.Account).PackLeft);
             string id = await Order(link, packs[0].Id);
             await link.Refresh(false);
             Assert.Equal(0, AccountPolicy.Quota(link.Account).PackLeft);
-            Stub("pay/" + id);
+            api.Stub("pay/" + id);
             await link.Refresh(false);
             Assert.Equal(50L << 30, AccountPolicy.Quota(link.Account).PackLeft);
         }
@@ -83,7 +78,7 @@ namespace Priredor.Tests {
         [Fact]
         public async Task J26_a_card_is_redeemed_once_and_adds_its_days() {
             Connection link = await Registered();
-            string code = (string)Stub("card?plan=dedicated&days=30")["code"];
+            string code = (string)api.Stub("card?plan=dedicated&days=30")["code"];
             Assert.Equal("card_invalid", (await Assert.ThrowsAsync<ServerError>(() => link.Api(new uf<string, string, string>("redeem_card", link.State.Token, "NO-SUCH-CARD"), false))).Name);
             var done = await link.Api(new uf<string, string, string>("redeem_card", link.State.Token, code.ToLowerInvariant().Trim()), false);
             Assert.StartsWith("已兑换 SVIP 专属 30 天，现在就生效", CardFlow.Success(done));
@@ -96,7 +91,7 @@ namespace Priredor.Tests {
         public async Task J27_orders_list_shows_each_order_newest_first_with_its_status() {
             Connection link = await Registered();
             string first = await Order(link, "vip-30"), second = await Order(link, "svip-30");
-            Stub("pay/" + first);
+            api.Stub("pay/" + first);
             var data = await link.Api(new ge<string, string>("orders", link.State.Token), false);
             var orders = ((System.Collections.ArrayList)data["orders"]).Cast<Dictionary<string, object>>().ToList();
             Assert.Equal(new[] { second, first }, orders.Select(o => AccountPolicy.Text(o, "id")).ToArray());
@@ -108,9 +103,9 @@ namespace Priredor.Tests {
         public async Task J30_survival_board_ranks_the_paying_accounts_and_marks_those_that_ran_out() {
             string mark = Guid.NewGuid().ToString("N").Substring(0, 8);
             Connection alive = await Registered(mark + "@alive.example"), gone = await Registered(mark + "@gone.example");
-            Stub("pay/" + await Order(alive, "vip-30"));
+            api.Stub("pay/" + await Order(alive, "vip-30"));
             // A card of no days leaves a paid plan that has already run out.
-            await gone.Api(new uf<string, string, string>("redeem_card", gone.State.Token, (string)Stub("card?plan=shared&days=0")["code"]), false);
+            await gone.Api(new uf<string, string, string>("redeem_card", gone.State.Token, (string)api.Stub("card?plan=shared&days=0")["code"]), false);
             Survival.Result read = await Survival.Load(alive);
             Assert.Equal("", read.ErrorCode);
             var rows = read.Board.Rows.Where(r => r.Name.StartsWith(mark.Substring(0, 2) + "***@")).ToDictionary(r => r.Name.Substring(r.Name.IndexOf('@')), r => r.Dead);
