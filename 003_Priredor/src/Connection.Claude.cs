@@ -14,8 +14,9 @@ namespace Priredor {
         }
 
         // The command-line Claude's limits, asked by the core with the login Claude Code keeps.
-        public Task<HelperResult> ClaudeUsage() {
-            string login = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", ".credentials.json");
+        // `home`: Claude Code's folder, the user's .claude when none is named.
+        public Task<HelperResult> ClaudeUsage(string home = null) {
+            string login = Path.Combine(home ?? ClaudeTerminal.Standard().Home, ".credentials.json");
             return bridge.CallAsync(new GoBridge.Dict { { "action", "claude_usage" }, { "credentials", login } });
         }
 

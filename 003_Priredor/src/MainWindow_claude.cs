@@ -501,6 +501,16 @@ namespace Priredor
                         if (!opening) throw aerr;
                         ClaudeSessionCarry.AfterSwitch(claude, id, claudeSessions, sessionLedger);
                         claudeOpened = true;
+                    });
+                    // The account's own line is connected before Claude starts on it; when it is
+                    // not, the card offers to connect it.
+                    if (target.Line != null && !await ConnectLine(target.Line))
+                    {
+                        claudeLineBlock = new ClaudeLineBlock { Account = id, Line = target.Line, Name = LineName(target.Line) ?? "它的线路" };
+                        throw new ClaudeProfileException("line");
+                    }
+                    await Task.Run(() =>
+                    {
                         // The app is started only if it isn't already running. A failed start
                         // surfaces as the exception from Start.
                         if (!claude.Desktop.IsRunning()
@@ -706,7 +716,7 @@ namespace Priredor
                                 if (link.Session == null) return;
                                 claudeNote = "线路连上了，这就打开 Claude。";
                                 HideProgress(p);
-                                _ = OpenClaude(null);
+                                _ = OpenClaude(block.Account);
                             },
                             () =>
                             {

@@ -5,7 +5,8 @@
 // cookie database, Network\Cookies, and the account's email in
 // IndexedDB\https_claude.ai_0.indexeddb.leveldb. Started signed out, it signs in as the first
 // email queued in $WINSTATE/claude-sign-in (one per line; the line is taken), which is how a
-// person signing in is played. It runs until it is ended.
+// person signing in is played. It runs until it is ended. Copied as chrome.exe it is the browser
+// of the Claude tab's web windows, each on a user-data folder of its own.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,9 +15,13 @@ using System.Threading;
 
 namespace ClaudeDesktopStandIn {
     static class Program {
-        static void Main() {
+        static void Main(string[] args) {
             string appData = Environment.GetEnvironmentVariable("APPDATA");
             string profile = Path.Combine(string.IsNullOrEmpty(appData) ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) : appData, "Claude");
+            // As the browser of the web windows (chrome.exe --user-data-dir=FOLDER --app=URL): the
+            // profile is FOLDER\Default.
+            var dataDir = args.FirstOrDefault(a => a.StartsWith("--user-data-dir="));
+            if (dataDir != null) profile = Path.Combine(dataDir.Substring(16).Trim('"'), "Default");
             string cookies = Path.Combine(profile, "Network", "Cookies");
             Directory.CreateDirectory(Path.GetDirectoryName(cookies));
             Priredor.Sqlite.Exec(cookies, "create table if not exists cookies(host_key text, name text, value text, expires_utc integer)");

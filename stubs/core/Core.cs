@@ -46,6 +46,7 @@ static class Core {
         }
         if (name == "api_state") return Done(new Dictionary<string, object> { { "api", ApiBase } });
         if (name == "verify_exit") return VerifyExit();
+        if (name == "claude_usage") return ClaudeUsage(request["credentials"] as string);
         // Requests without a name set the core's own routing (core_hosts, exclude_apps, ...), which
         // this stand-in has none of.
         if (local || name == null) return Failed("unsupported", name);
@@ -99,5 +100,45 @@ static class Core {
 
     static Dictionary<string, object> Failed(string error, string detail) {
         return new Dictionary<string, object> { { "ok", false }, { "error", error }, { "detail", detail } };
+    }
+
+    // claude_usage: the command-line Claude's limits for the login Claude Code keeps at
+    // `credentials` (its .claude\.credentials.json). The real core asks Anthropic with that login;
+    // here the use is counted from Claude Code's own transcripts (.claude\projects\*\*.jsonl, the
+    // tokens of each answer) over the five-hour and weekly windows, against the stand-in's own
+    // allowance per plan (the credentials' subscriptionType). The email is the one .claude.json
+    // beside the .claude folder names.
+    static readonly Dictionary<string, long> Allowance = new Dictionary<string, long> { { "pro", 1000000 }, { "max", 5000000 } };
+    static Dictionary<string, object> ClaudeUsage(string credentials) {
+        string folder = Path.GetDirectoryName(credentials ?? "");
+        if (!Directory.Exists(folder)) return Failed("claude_not_installed", folder);
+        Dictionary<string, object> login = null;
+        try { login = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(credentials))["claudeAiOauth"] as Dictionary<string, object>; } catch { }
+        if (login == null || !(login.ContainsKey("accessToken") && login.ContainsKey("expiresAt"))
+            || DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(login["expiresAt"])) < DateTimeOffset.UtcNow) return Failed("claude_signed_out", credentials);
+        object plan;
+        long allowance = Allowance[login.TryGetValue("subscriptionType", out plan) && Allowance.ContainsKey(plan as string ?? "") ? (string)plan : "pro"];
+        var answers = new List<Tuple<DateTime, long>>();
+        string projects = Path.Combine(folder, "projects");
+        if (Directory.Exists(projects))
+            foreach (var file in Directory.GetFiles(projects, "*.jsonl", SearchOption.AllDirectories))
+                foreach (var entry in File.ReadAllLines(file)) {
+                    Dictionary<string, object> e, usage;
+                    try { e = Json.Deserialize<Dictionary<string, object>>(entry); usage = (e["message"] as Dictionary<string, object>)["usage"] as Dictionary<string, object>; } catch { continue; }
+                    if (usage == null) continue;
+                    long tokens = new[] { "input_tokens", "output_tokens" }.Sum(k => usage.ContainsKey(k) ? Convert.ToInt64(usage[k]) : 0);
+                    answers.Add(Tuple.Create(DateTime.Parse((string)e["timestamp"], null, System.Globalization.DateTimeStyles.AdjustToUniversal), tokens));
+                }
+        var limits = new List<object>();
+        foreach (var window in new[] { Tuple.Create("5 小时", TimeSpan.FromHours(5), 1L), Tuple.Create("每周", TimeSpan.FromDays(7), 10L) }) {
+            var inside = answers.Where(a => a.Item1 > DateTime.UtcNow - window.Item2).ToList();
+            var limit = new Dictionary<string, object> { { "name", window.Item1 }, { "used", Math.Min(100.0, 100.0 * inside.Sum(a => a.Item2) / (allowance * window.Item3)) } };
+            // The window's oldest answer leaves it, and gives its room back, first.
+            if (inside.Count > 0) limit["resets_at"] = new DateTimeOffset(inside.Min(a => a.Item1) + window.Item2).ToUnixTimeSeconds();
+            limits.Add(limit);
+        }
+        object email = null;
+        try { email = (Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(folder), ".claude.json")))["oauthAccount"] as Dictionary<string, object>)["emailAddress"]; } catch { }
+        return Done(new Dictionary<string, object> { { "email", email ?? "" }, { "limits", limits } });
     }
 }

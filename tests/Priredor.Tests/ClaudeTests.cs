@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Priredor.Tests {
     /// <summary>The Claude tab's rules on profile folders the tests make: the moves between
     /// accounts and their failure codes, the sign-in read from a profile's cookie database
     /// (Debian's SQLite) and IndexedDB, and when Claude Code counts as at work.</summary>
+    [Collection("BrinoTra service")]
     public class ClaudeTests : IDisposable {
         readonly string dir = Path.Combine(Path.GetTempPath(), "claude-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         string Live => Path.Combine(dir, "Claude");
@@ -234,6 +238,78 @@ namespace Priredor.Tests {
             // Its own transcript written within 45 s; without a session id, any transcript counts.
             Assert.Single(ClaudeWork.Busy(new List<ClaudeWork.Proc> { quiet }, now.AddSeconds(-10), written, () => null));
             Assert.Single(ClaudeWork.Busy(new List<ClaudeWork.Proc> { new ClaudeWork.Proc() }, now, written, () => now.AddSeconds(-44)));
+        }
+
+        static readonly string Core = Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe");
+        static Connection Link(string data, string core) =>
+            new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false), new GoBridge(core), new ServiceBridge(), RoutingPrefs.Load());
+
+        [Fact]
+        public async Task J39_after_the_profiles_are_swapped_the_session_goes_on_the_accounts_own_line() {
+            string exit = "198.51.100." + new Random().Next(1, 255), lines = Environment.GetEnvironmentVariable("PRIREDOR_LINES");
+            using (var service = new Service()) {
+                // The service on a line whose exit is public (RFC 5737): the client's exit check
+                // passes, and nothing here dials it (the sing-box stand-in answers the probe).
+                service.Run.Sc("stop BrinoTra");
+                Assert.True(Within(10, () => !service.Running("BrinoTra.exe")));
+                service.Run.Env["PRIREDOR_LINES"] = exit + ":443";
+                Assert.Equal(0, service.Run.Sc("start BrinoTra").Code);
+                Assert.True(Within(20, () => { try { return service.Ask("{\"op\":\"status\"}").ContainsKey("state"); } catch { return false; } }));
+                Environment.SetEnvironmentVariable("PRIREDOR_LINES", exit + ":443");
+                string api = Directory.CreateDirectory(Path.Combine(dir, "api")).FullName;
+                File.WriteAllText(Path.Combine(api, "lines.json"), "[{\"id\":\"residential\",\"name\":\"日本共享住宅\",\"kind\":\"shared\",\"requires\":\"vip\",\"endpoint\":\"" + exit
+                    + ":443\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\",\"expected_exit_ipv4\":\"" + exit + "\"}]");
+                var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+                var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
+                    UseShellExecute = false, RedirectStandardOutput = true });
+                server.StandardOutput.ReadLine();
+                string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), core = Path.Combine(dir, "priredor-client");
+                File.WriteAllText(core, "#!/bin/sh\nexport PRIREDOR_API_BASE=http://127.0.0.1:" + port + " PRIREDOR_PROBE_URL=" + service.Run["PRIREDOR_PROBE_URL"] + "\nexec mono \"" + Core + "\" \"$@\"\n");
+                try {
+                    Assert.Equal(0, service.Run.Run("chmod", "+x \"" + core + "\"").Code);
+                    Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
+                    var link = Link(dir, core);
+                    Assert.True(await link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), link.Detail);
+                    Profile(Live, "ann@example.com", 0);
+                    Profile(Path.Combine(Store, B), "bob@example.com", 0);
+                    var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com", Line = "residential" });
+                    claude.List.Current = A;
+                    // As SwitchClaude: the profiles swapped, then ConnectLine → ConnectLineTo → ConnectSilent.
+                    Assert.True(claude.Open(B, out var error), error?.ToString());
+                    Assert.False(await link.ConnectSilent(link.Lines.FirstOrDefault(l => l.Id == "dedicated")));   // a line the list lacks
+                    Assert.True(await link.ConnectSilent(link.Lines.FirstOrDefault(l => l.Id == claude.List.Find(B).Line)), link.LastError);
+                    Assert.Equal(exit, link.ConnectedExit);
+                    Assert.Equal(true, service.Ask("{\"op\":\"status\"}")["handshake_verified"]);   // the service's connected state
+                } finally {
+                    Environment.SetEnvironmentVariable("PRIREDOR_LINES", lines);
+                    File.Delete(pipe);
+                    try { server.Kill(); } catch { }
+                }
+            }
+        }
+
+        [Fact]
+        public async Task J45_the_usage_card_shows_the_command_line_Claudes_use_counted_by_the_core() {
+            string home = Directory.CreateDirectory(Path.Combine(dir, ".claude", "projects", "p")).Parent.Parent.FullName;
+            Func<double, string> login = hours => "{\"claudeAiOauth\":{\"accessToken\":\"t\",\"subscriptionType\":\"pro\",\"expiresAt\":" + DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeMilliseconds() + "}}";
+            File.WriteAllText(Path.Combine(home, ".credentials.json"), login(-1));
+            File.WriteAllText(Path.Combine(dir, ".claude.json"), "{\"oauthAccount\":{\"emailAddress\":\"ann@example.com\"}}");
+            var at = DateTime.UtcNow.AddHours(-1);
+            Func<DateTime, int, string> answer = (t, tokens) => "{\"timestamp\":\"" + t.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") + "\",\"message\":{\"usage\":{\"input_tokens\":" + tokens / 2 + ",\"output_tokens\":" + tokens / 2 + "}}}";
+            File.WriteAllLines(Path.Combine(home, "projects", "p", "s.jsonl"), new[] { answer(at, 250000), "{\"type\":\"user\"}", answer(at.AddDays(-2), 250000), answer(at.AddDays(-8), 900000) });
+            var link = Link(dir, Core);
+
+            var result = await link.ClaudeUsage(home);     // the login ran out
+            Assert.Equal("claude_signed_out", result.Error);
+
+            File.WriteAllText(Path.Combine(home, ".credentials.json"), login(5));
+            result = await link.ClaudeUsage(home);
+            Assert.True(result.OK, result.Error + " " + result.Detail);
+            var shown = ClaudeUsageShown.Parse(result.Data, DateTime.UtcNow, TimeZoneInfo.Utc);
+            Assert.Equal("ann@example.com", shown.Email);
+            Assert.Equal(new[] { 0.25, 0.05 }, shown.Rows.Select(r => Math.Round(r.Used, 4)));
+            Assert.EndsWith(at.AddHours(5).ToString("HH:mm") + " 重置", shown.Rows[0].Text);
         }
     }
 }
