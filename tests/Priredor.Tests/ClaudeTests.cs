@@ -40,6 +40,15 @@ namespace Priredor.Tests {
             return new ClaudeAccounts(new ClaudeAccountList { Accounts = list.ToList() }, Profiles(), new ClaudeDesktopApp(install)) { ListPath = Path.Combine(dir, "accounts.json") };
         }
 
+        // Ann signed in to Claude now, Bob's profile in the store.
+        ClaudeAccounts AnnInUseBobStored() {
+            Profile(Live, "ann@example.com", 0);
+            Profile(Path.Combine(Store, B), "bob@example.com", 0);
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com" });
+            claude.List.Current = A;
+            return claude;
+        }
+
         [Fact]
         public void Sign_in_is_read_from_the_cookie_database_and_the_email_from_IndexedDB() {
             Profile(Live, "Ann@Example.com", Webkit(DateTime.UtcNow.AddDays(20)));
@@ -57,10 +66,7 @@ namespace Priredor.Tests {
 
         [Fact]
         public void Switching_moves_the_live_folder_into_the_store_and_the_other_account_in() {
-            Profile(Live, "ann@example.com", 0);
-            Profile(Path.Combine(Store, B), "bob@example.com", 0);
-            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com" });
-            claude.List.Current = A;
+            var claude = AnnInUseBobStored();
 
             Assert.True(claude.Open(B, out var error), error?.ToString());
             Assert.Equal(B, claude.List.Current);
@@ -271,10 +277,8 @@ namespace Priredor.Tests {
                     Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
                     var link = Link(dir, core);
                     Assert.True(await link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), link.Detail);
-                    Profile(Live, "ann@example.com", 0);
-                    Profile(Path.Combine(Store, B), "bob@example.com", 0);
-                    var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" }, new ClaudeAccount { Id = B, Email = "bob@example.com", Line = "residential" });
-                    claude.List.Current = A;
+                    var claude = AnnInUseBobStored();
+                    claude.List.Find(B).Line = "residential";
                     // As SwitchClaude: the profiles swapped, then ConnectLine → ConnectLineTo → ConnectSilent.
                     Assert.True(claude.Open(B, out var error), error?.ToString());
                     Assert.False(await link.ConnectSilent(link.Lines.FirstOrDefault(l => l.Id == "dedicated")));   // a line the list lacks
@@ -310,6 +314,63 @@ namespace Priredor.Tests {
             Assert.Equal("ann@example.com", shown.Email);
             Assert.Equal(new[] { 0.25, 0.05 }, shown.Rows.Select(r => Math.Round(r.Used, 4)));
             Assert.EndsWith(at.AddHours(5).ToString("HH:mm") + " 重置", shown.Rows[0].Text);
+        }
+
+        [Fact]
+        public void J40_the_web_window_opens_on_the_accounts_own_folder_and_a_switch_closes_it_first() {
+            var claude = AnnInUseBobStored();
+            claude.Web = new ClaudeWeb(null, Path.Combine(dir, "web"));
+            claude.OpenWeb(A, out var error);                       // no browser on this PC
+            Assert.Equal("browser", error.Message);
+
+            // The browser stand-in: the Claude Desktop one, copied as chrome.exe.
+            var chrome = Directory.CreateDirectory(Path.Combine(dir, "Chrome")).FullName;
+            foreach (var f in new[] { "", ".config" })
+                File.Copy(Path.Combine(WinRun.Repo, "stubs", "claude-desktop", "bin", "claude.exe" + f), Path.Combine(chrome, "chrome.exe" + f));
+            Directory.CreateDirectory(Path.Combine(dir, "winstate"));
+            File.WriteAllText(Path.Combine(dir, "winstate", "claude-sign-in"), "ann@example.com\n");
+            claude.Web = new ClaudeWeb(Path.Combine(chrome, "chrome.exe"), Path.Combine(dir, "web"));
+            try {
+                claude.OpenWeb(A, out error);
+                Assert.Null(error);
+                Assert.True(Within(10, () => claude.Web.OpenIds.Contains(A)));
+                Assert.True(Within(10, () => ClaudeProfiles.Email(Path.Combine(claude.Web.Folder(A), "Default")) == "ann@example.com"));
+                Assert.True(claude.Open(B, out error), error?.ToString());
+                Assert.Empty(claude.Web.OpenIds);
+            } finally { claude.Web.Close(null, 5000); }
+        }
+
+        [Fact]
+        public void J46_unified_sessions_follow_a_switch_and_go_back_when_turned_off_and_the_command_line_login_follows_the_account() {
+            Func<string, string, long, string> session = (folder, name, at) => {
+                Directory.CreateDirectory(Path.Combine(folder, "claude-code-sessions"));
+                var path = Path.Combine(folder, "claude-code-sessions", name + ".json");
+                File.WriteAllText(path, "{\"sessionId\":\"" + name + "\",\"title\":\"" + name + "\",\"lastActivityAt\":" + at + "}");
+                return path;
+            };
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var claude = AnnInUseBobStored();
+            session(Live, "report", now);
+            session(Path.Combine(Store, B), "report", now - 60000);      // bob's older copy
+            var home = Directory.CreateDirectory(Path.Combine(dir, ".claude")).FullName;
+            File.WriteAllText(Path.Combine(home, ".credentials.json"), "ann's login");
+            claude.Terminal = new ClaudeTerminal(home);
+            var ledger = new ClaudeSessionLedger(Path.Combine(dir, "ledger"));
+
+            // Turned off, a switch carries nothing.
+            Assert.True(claude.Open(B, out var error), error?.ToString());
+            Assert.Equal(0, ClaudeSessionCarry.AfterSwitch(claude, B, new ClaudeSessionSettings(), ledger));
+            Assert.False(File.Exists(Path.Combine(home, ".credentials.json")));   // bob has no command-line login yet
+            Assert.True(claude.Open(A, out error), error?.ToString());
+            Assert.Equal("ann's login", File.ReadAllText(Path.Combine(home, ".credentials.json")));
+
+            var unified = new ClaudeSessionSettings { Unified = true };
+            Assert.True(claude.Open(B, out error), error?.ToString());
+            Assert.Equal(1, ClaudeSessionCarry.AfterSwitch(claude, B, unified, ledger));
+            Assert.Equal(now, new DateTimeOffset(ClaudeCodeSession.All(Live).Single().LastActive).ToUnixTimeMilliseconds());
+            // Turning it off takes back what was carried and not used since: bob's copy returns.
+            Assert.Equal(1, ledger.Restore(claude.Profile));
+            Assert.Equal(now - 60000, new DateTimeOffset(ClaudeCodeSession.All(Live).Single().LastActive).ToUnixTimeMilliseconds());
         }
     }
 }
