@@ -126,6 +126,7 @@ public static class Server {
             case "/api/orders/status": return OrderView(OrderOf(UserOf(Authed(q)), Str(q, "order_no")));
             case "orders": { var u = UserOf(Authed(q)); return new Dictionary<string, object> { { "orders", S.Orders.Where(o => o.User == u.Id).Select(OrderView).Reverse().ToList() } }; }
             case "redeem_card": return RedeemCard(q);
+            case "change_ip": return ChangeIPOffer(UserOf(Authed(q)));
             case "survival": return Survival();
             case "support": case "support_guest": return OpenSupport(name, q);
             case "support_mine": return SupportMine(q);
@@ -200,7 +201,7 @@ public static class Server {
     static Dictionary<string, object> Account(Device me) {
         User u = UserOf(me);
         var account = new Dictionary<string, object> {
-            { "email", u.Email }, { "plan", u.Plan }, { "tier", Tier(u) }, { "trial", u.Trial && Active(u) },
+            { "email", u.Email }, { "plan", u.Plan }, { "tier", Tier(u) }, { "trial", u.Trial },
             { "server_time", Stamp(Now) }, { "max_computers", u.MaxComputers },
             { "devices", S.Devices.Where(d => d.User == u.Id && !d.Revoked).Select(d => new Dictionary<string, object> {
                 { "id", d.Id }, { "platform", d.Platform }, { "current", d.Id == me.Id }, { "last_seen", d.LastSeen },
@@ -331,6 +332,7 @@ public static class Server {
             { "timezone", line.timezone }, { "expected_exit_ipv4", line.expected_exit_ipv4 }, { "available", Allowed(u, line) },
             { "locked", !Allowed(u, line) }, { "upgrade", Allowed(u, line) ? "" : line.requires }, { "online", Online(line) },
             { "capacity", line.capacity }, { "full", Online(line) >= line.capacity } }).ToList();
+        DedicatedLines(u, lines);
         return new Dictionary<string, object> { { "lines", lines }, { "lines_v", Store.Hash(Json.Serialize(lines)).Substring(0, 16) } };
     }
 
@@ -394,7 +396,7 @@ public static class Server {
 
     static object CreateOrder(Dictionary<string, object> q) {
         User u = UserOf(Authed(q));
-        Plan plan = store.Plans.FirstOrDefault(p => p.id == Str(q, "plan")) ?? throw new Refusal("invalid_request", 400, "unknown plan");
+        Plan plan = IpPlan(u, store.Plans.FirstOrDefault(p => p.id == Str(q, "plan")), Str(q, "plan")) ?? throw new Refusal("invalid_request", 400, "unknown plan");
         if (plan.group_plan == "pack" && (!Active(u) || u.Trial)) throw new Refusal("plan_required", 403);
         var order = new Order { Id = "o" + (S.Orders.Count + 1) + Store.Random(4), User = u.Id, Plan = plan.id, Status = "created", Created = Stamp(Now),
             Expires = Stamp(Now.AddMinutes(30)), AmountCents = plan.amount_cents, Days = plan.duration_days };
@@ -415,8 +417,9 @@ public static class Server {
         Order order = S.Orders.FirstOrDefault(o => o.Id == id) ?? throw new Refusal("not_found", 404);
         if (OrderView(order)["status"] as string != "created") throw new Refusal("invalid_request", 409, "order is " + order.Status);
         User u = S.Users.First(x => x.Id == order.User);
-        Plan plan = store.Plans.First(p => p.id == order.Plan);
-        if (plan.group_plan == "pack") u.PackBytes += long.Parse(plan.id.Substring(5)) << 30;
+        Plan plan = store.Plans.FirstOrDefault(p => p.id == order.Plan);
+        if (plan == null || plan.group_plan == "extra") { if (!GiveIp(u, order.Plan)) { order.Status = "refund_due"; return OrderView(order); } }
+        else if (plan.group_plan == "pack") u.PackBytes += long.Parse(plan.id.Substring(5)) << 30;
         else Extend(u, plan.group_plan, order.Days);
         order.Status = "paid"; order.PaidAt = Stamp(Now);
         return OrderView(order);
@@ -425,6 +428,7 @@ public static class Server {
     static void Extend(User u, string plan, int days) {
         DateTime from = Active(u) && !u.Trial ? Time(u.ExpiresAt) : Now;
         u.Plan = plan; u.Trial = false; u.ExpiresAt = Stamp(from.AddDays(days));
+        if (plan == "dedicated" && u.Ip == null) u.Ip = store.Ips.FirstOrDefault(Free)?.address;
     }
 
     // A card's days: on the same plan they are added; on another one the card's plan runs first
@@ -452,6 +456,50 @@ public static class Server {
             { "note", u.Plan == "dedicated" ? "SVIP" : "VIP" }, { "dead", !Active(u) } }).ToList() } };
 
     static string Masked(string email) { int at = email.IndexOf('@'); return email.Substring(0, Math.Min(2, at)) + "***" + email.Substring(at); }
+
+    // ---- the dedicated IP (SVIP): an address of ips.json each, changed for a fee to a free one of any
+    // country; extra IPs are bought per country. An address given up is never given again. ----
+
+    const int ChangeIPCents = 1800;
+
+    static bool Free(DedicatedIp ip) => !S.RetiredIps.Contains(ip.address) && !S.Users.Any(u => u.Ip == ip.address || u.ExtraIps.Contains(ip.address));
+
+    // Who may change it: an SVIP whose address has been given.
+    static DedicatedIp HeldIp(User u) {
+        if (Tier(u) != "svip") throw new Refusal("plan_required", 403);
+        return store.Ips.FirstOrDefault(i => i.address == u.Ip) ?? throw new Refusal("invalid_request", 409, "no dedicated IP yet");
+    }
+
+    static object ChangeIPOffer(User u) => new Dictionary<string, object> { { "current", HeldIp(u).country }, { "amount_cents", ChangeIPCents },
+        { "countries", store.Ips.GroupBy(i => i.country).Select(g => new Dictionary<string, object> { { "code", g.Key }, { "name", g.First().name }, { "free", g.Any(Free) } }).ToList() } };
+
+    // The plan of a "change-ip-<cc>" or "extra-<cc>" order: an SVIP's, while the country has a free address.
+    static Plan IpPlan(User u, Plan plan, string id) {
+        bool change = id != null && id.StartsWith("change-ip-", StringComparison.Ordinal);
+        if (!change && (plan == null || plan.group_plan != "extra")) return plan;
+        if (change) HeldIp(u); else if (Tier(u) != "svip") throw new Refusal("plan_required", 403);
+        string country = id.Substring(id.LastIndexOf('-') + 1);
+        if (!store.Ips.Any(i => i.country == country && Free(i))) throw new Refusal(store.Ips.Any(i => i.country == country) ? "sold_out" : "invalid_request", 409);
+        return plan ?? new Plan { id = id, group_plan = "change-ip", name = "换专属 IP", amount_cents = ChangeIPCents };
+    }
+
+    // A paid IP order: a free address of its country, or false when none is left (the money goes back).
+    static bool GiveIp(User u, string id) {
+        DedicatedIp ip = store.Ips.FirstOrDefault(i => i.country == id.Substring(id.LastIndexOf('-') + 1) && Free(i));
+        if (ip == null) return false;
+        if (id.StartsWith("extra-", StringComparison.Ordinal)) u.ExtraIps.Add(ip.address);
+        else { S.RetiredIps.Add(u.Ip); u.Ip = ip.address; }
+        return true;
+    }
+
+    // The dedicated line leaves by the account's own address; each extra IP is a line of its own (ded-2 ...).
+    static void DedicatedLines(User u, List<Dictionary<string, object>> lines) {
+        foreach (var line in lines.Where(l => (string)l["id"] == "dedicated" && u.Ip != null)) line["expected_exit_ipv4"] = u.Ip;
+        bool svip = Tier(u) == "svip";
+        lines.AddRange(u.ExtraIps.Select((address, i) => new Dictionary<string, object> { { "id", "ded-" + (i + 2) },
+            { "name", "专属 IP " + (i + 2) + " · " + store.Ips.First(x => x.address == address).name }, { "region", store.Ips.First(x => x.address == address).country },
+            { "kind", "dedicated" }, { "expected_exit_ipv4", address }, { "available", svip }, { "locked", !svip }, { "upgrade", svip ? "" : "svip" } }));
+    }
 
     // ---- support ----
 

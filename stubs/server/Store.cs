@@ -1,9 +1,10 @@
 // The state of the API server stand-in (Server.cs), kept in <data>/state.json, and the
-// catalogues it sells and serves: <data>/lines.json, <data>/plans.json, <data>/rules.json
-// (written with plain defaults on first start; edit them to change what the server offers).
+// catalogues it sells and serves: <data>/lines.json, <data>/plans.json, <data>/rules.json,
+// <data>/ips.json (the dedicated IPs, each given to one SVIP account) (written with plain defaults on first start; edit them to change what the server offers).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -16,6 +17,7 @@ public sealed class User {
     public int MaxComputers = 2;
     public long PackBytes;        // traffic packs bought
     public string AfterPlan; public long AfterSeconds;   // the plan a card pushed back, and what was left of it
+    public string Ip; public List<string> ExtraIps = new List<string>();   // its dedicated IP and the extra ones bought (ips.json)
 }
 public sealed class Device { public string Id, User, PublicKey, Platform, TokenHash, Created, LastSeen; public bool Revoked; }
 public sealed class Mail { public string Email, Purpose, CodeHash, Code, Sent, Expires; public int Attempts; public bool Used; }
@@ -34,6 +36,7 @@ public sealed class Line {
     public string endpoint, server_public_key, prefix, dns, expected_exit_ipv4 = "";
     public int capacity = 200;
 }
+public sealed class DedicatedIp { public string address, country, name; }
 public sealed class Plan { public string id, group_plan, name; public int amount_cents, duration_days; }
 
 public sealed class State {
@@ -47,6 +50,7 @@ public sealed class State {
     public List<Order> Orders = new List<Order>();
     public List<SupportTicket> Support = new List<SupportTicket>();
     public List<Card> Cards = new List<Card>();
+    public List<string> RetiredIps = new List<string>();   // dedicated IPs given up by a change: never given again
 }
 
 public sealed class Store {
@@ -55,6 +59,7 @@ public sealed class Store {
     public readonly List<Line> Lines;
     public readonly List<Plan> Plans;
     public readonly List<string> AiDomains;
+    public readonly List<DedicatedIp> Ips;
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
     public Store(string dir) {
@@ -66,7 +71,11 @@ public sealed class Store {
         Plans = Read("plans.json", new List<Plan> {
             new Plan { id = "vip-30", group_plan = "shared", name = "VIP 30 天", amount_cents = 4900, duration_days = 30 },
             new Plan { id = "svip-30", group_plan = "dedicated", name = "SVIP 30 天", amount_cents = 9900, duration_days = 30 },
-            new Plan { id = "pack-50", group_plan = "pack", name = "流量包 50 GB", amount_cents = 1500 } });
+            new Plan { id = "pack-50", group_plan = "pack", name = "流量包 50 GB", amount_cents = 1500 },
+            new Plan { id = "extra-jp", group_plan = "extra", name = "加购专属家宽 · 日本", amount_cents = 9900 },
+            new Plan { id = "extra-us", group_plan = "extra", name = "加购专属家宽 · 美国", amount_cents = 9900 } });
+        Ips = Read("ips.json", Enumerable.Range(10, 20).Select(h => new DedicatedIp { address = "203.0.113." + h, country = "jp", name = "日本" })
+            .Concat(Enumerable.Range(10, 10).Select(h => new DedicatedIp { address = "198.51.100." + h, country = "us", name = "美国" })).ToList());
         AiDomains = Read("rules.json", new List<string> { "claude.ai", "anthropic.com", "claude.com", "chatgpt.com", "openai.com" });
     }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -56,6 +58,90 @@ namespace Priredor.Tests {
             Assert.InRange(AccountPolicy.Remaining(link.Account, DateTimeOffset.UtcNow), 30 * 86400 - 120, 30 * 86400);
         }
 
+        static Task<Dictionary<string, object>> Redeem(Connection link, string code) => link.Api(new uf<string, string, string>("redeem_card", link.State.Token, code), false);
+
+        [Fact]
+        public async Task J23_an_extra_dedicated_IP_is_sold_to_an_SVIP_only_and_becomes_a_line_of_its_own() {
+            Connection link = await Registered();
+            // What ShowExtras reads and orders; the account row sends anyone but an SVIP to the plans.
+            var extras = PlanPicker.Extras(await link.Api(new { action = "plans", token = link.State.Token }, false));
+            Assert.Equal(new[] { "extra-jp", "extra-us" }, extras.Select(p => p.Id).ToArray());
+            Assert.False(link.SVIP);
+            Assert.Equal("plan_required", (await Assert.ThrowsAsync<ServerError>(() => Order(link, "extra-us"))).Name);
+            await Redeem(link, (string)api.Stub("card?plan=dedicated&days=30")["code"]);
+            await link.Refresh(false);
+            Assert.True(link.SVIP);
+            string id = await Order(link, extras[1].Id);
+            await link.LoadLines(false);
+            Assert.DoesNotContain(link.Lines, l => ServerLines.IsExtra(l.Id));
+            api.Stub("pay/" + id);
+            await link.LoadLines(false);
+            ServerLine extra = link.Lines.Single(l => ServerLines.IsExtra(l.Id));
+            Assert.Equal("ded-2", extra.Id);
+            Assert.Equal("us", extra.Region);
+            Assert.StartsWith("198.51.100.", extra.Exit);
+        }
+
+        [Fact]
+        public async Task J25_an_SVIP_changes_the_dedicated_IP_once_the_order_is_paid() {
+            Connection link = await Registered();
+            // What ShowChangeIP asks and StartOrder sends.
+            Func<Task<ChangeIPOffer>> offer = async () => PlanPicker.ChangeIP(await link.Api(new { cmd = "change_ip", token = link.State.Token }, false));
+            Assert.Equal("plan_required", (await Assert.ThrowsAsync<ServerError>(offer)).Name);
+            await Redeem(link, (string)api.Stub("card?plan=dedicated&days=30")["code"]);
+            await link.Refresh(false);
+            ChangeIPOffer before = await offer();
+            Assert.Equal("jp", before.Current);
+            ChangeIPCountry us = before.Countries.Single(c => c.Code == "us");
+            Assert.Equal("换到美国 · ¥18", PlanPicker.ChangeIPButton(us, before));
+            var reply = await link.Api(new { cmd = "create_order", token = link.State.Token, plan = PlanPicker.ChangeIPOption(us, before).Id }, false);
+            string id = AccountPolicy.Text((Dictionary<string, object>)reply["order"], "id");
+            Assert.Equal("jp", (await offer()).Current);
+            api.Stub("pay/" + id);
+            Assert.Equal("us", (await offer()).Current);
+        }
+
+        [Fact]
+        public async Task J36_trial_end_and_expiry_show_in_the_badge_and_banner_on_the_servers_clock() {
+            Connection link = await Registered();
+            DateTimeOffset now = DateTimeOffset.UtcNow, later = now.AddMinutes(61);
+            Assert.StartsWith("VIP 体验还剩 ", View06.Banner(link.Account, now).Item2);
+            Assert.False(TierView.TrialOver(link.Account, now));
+            // An hour on, the account as the server last sent it has run out.
+            Assert.Equal("已到期", View06.Days(link.Account, later).Key);
+            Assert.Equal(Tuple.Create(true, "1 小时 VIP 体验结束了，开通 VIP 继续使用全部共享住宅线路。"), View06.Banner(link.Account, later));
+            Assert.True(TierView.TrialOver(link.Account, later));
+            Assert.Equal("vip", TierView.BannerPlan(link.Account, later));
+            // A paid plan that has run out, as the server says it.
+            await Redeem(link, (string)api.Stub("card?plan=dedicated&days=0")["code"]);
+            await link.Refresh(false);
+            Assert.Equal("已到期", View06.Days(link.Account, now).Key);
+            Assert.Equal(Tuple.Create(true, "账号已到期，续费后马上恢复。"), View06.Banner(link.Account, now));
+            Assert.True(TierView.PaidAndLapsed(link.Account));
+            Assert.Equal("svip", TierView.BannerPlan(link.Account, now));
+            var never = new Dictionary<string, object>(link.Account) { ["plan"] = "unsubscribed" };
+            Assert.Equal("未开通", View06.Days(never, now).Key);
+            Assert.Null(View06.Banner(never, now));
+        }
+
+        [Fact]
+        public async Task Waiting_for_an_unpaid_order_runs_out_and_leaves_the_account_as_it_was() {
+            Connection link = await Registered();
+            string id = await Order(link, "vip-30"), expires = AccountPolicy.Text(link.Account, "expires_at");
+            // The waiting dialog's polling (FollowOrder), its time all but run out: one check, then it stops.
+            var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+            GC.SuppressFinalize(window);
+            DateTimeOffset deadline = DateTimeOffset.UtcNow.AddMinutes(-10).AddSeconds(2);
+            foreach (var field in new Dictionary<string, object> { { "link", link }, { "waitOrder", id }, { "waitDeadline", deadline } })
+                typeof(MainWindow).GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, field.Value);
+            await (Task)typeof(MainWindow).GetMethod("FollowOrder", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { id, link.State.Token });
+            Assert.Equal("created", await Status(link, id));
+            await link.Refresh(false);
+            Assert.Equal("trial", AccountPolicy.Tier(link.Account));
+            Assert.Equal(expires, AccountPolicy.Text(link.Account, "expires_at"));
+            Assert.Equal("付款时间已过，没有扣款；需要的话重新下单。", MainWindow.PayClock(deadline, DateTimeOffset.UtcNow));
+        }
+
         [Fact]
         public async Task J24_a_traffic_pack_needs_a_paid_plan_and_adds_to_the_traffic_left() {
             Connection link = await Registered();
@@ -79,12 +165,12 @@ namespace Priredor.Tests {
         public async Task J26_a_card_is_redeemed_once_and_adds_its_days() {
             Connection link = await Registered();
             string code = (string)api.Stub("card?plan=dedicated&days=30")["code"];
-            Assert.Equal("card_invalid", (await Assert.ThrowsAsync<ServerError>(() => link.Api(new uf<string, string, string>("redeem_card", link.State.Token, "NO-SUCH-CARD"), false))).Name);
-            var done = await link.Api(new uf<string, string, string>("redeem_card", link.State.Token, code.ToLowerInvariant().Trim()), false);
+            Assert.Equal("card_invalid", (await Assert.ThrowsAsync<ServerError>(() => Redeem(link, "NO-SUCH-CARD"))).Name);
+            var done = await Redeem(link, code.ToLowerInvariant().Trim());
             Assert.StartsWith("已兑换 SVIP 专属 30 天，现在就生效", CardFlow.Success(done));
             await link.Refresh(true);
             Assert.Equal("svip", AccountPolicy.Tier(link.Account));
-            Assert.Equal("card_used", (await Assert.ThrowsAsync<ServerError>(() => link.Api(new uf<string, string, string>("redeem_card", link.State.Token, code), false))).Name);
+            Assert.Equal("card_used", (await Assert.ThrowsAsync<ServerError>(() => Redeem(link, code))).Name);
         }
 
         [Fact]
@@ -105,7 +191,7 @@ namespace Priredor.Tests {
             Connection alive = await Registered(mark + "@alive.example"), gone = await Registered(mark + "@gone.example");
             api.Stub("pay/" + await Order(alive, "vip-30"));
             // A card of no days leaves a paid plan that has already run out.
-            await gone.Api(new uf<string, string, string>("redeem_card", gone.State.Token, (string)api.Stub("card?plan=shared&days=0")["code"]), false);
+            await Redeem(gone, (string)api.Stub("card?plan=shared&days=0")["code"]);
             Survival.Result read = await Survival.Load(alive);
             Assert.Equal("", read.ErrorCode);
             var rows = read.Board.Rows.Where(r => r.Name.StartsWith(mark.Substring(0, 2) + "***@")).ToDictionary(r => r.Name.Substring(r.Name.IndexOf('@')), r => r.Dead);
