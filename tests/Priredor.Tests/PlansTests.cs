@@ -36,6 +36,40 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void A_purchase_runs_from_the_later_of_expiry_and_now_and_an_SVIP_renewal_prices_its_extra_lines() {
+            var now = new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
+            var all = Catalogue();
+            Assert.Equal(now.AddDays(40), PlanPicker.Until(all[0], now.AddDays(10), now));
+            Assert.Equal(now.AddDays(30), PlanPicker.Until(all[0], now.AddDays(-5), now));
+            Assert.Equal(now.AddDays(10), PlanPicker.Until(all.Single(p => p.Upgrade), now.AddDays(10), now));
+            // The extra lines kept at renewal come with one price per count; unpaired lists are not guessed at.
+            Func<List<object>, PlanOption> svip = amounts => PlanPicker.Parse(new Dictionary<string, object> { { "plans", new List<object> { new Dictionary<string, object> {
+                { "id", "svip-30" }, { "group_plan", "dedicated" }, { "amount_cents", 9900 }, { "duration_days", 30 }, { "amount_by_extras", amounts },
+                { "renew_extras", new List<object> { new Dictionary<string, object> { { "slot", 2 }, { "name", "专属 IP 2" } }, new Dictionary<string, object> { { "slot", 3 }, { "name", "专属 IP 3" } } } } } } } })[0];
+            PlanOption paired = svip(new List<object> { 5900, 7900, 9900 });
+            Assert.Equal(new[] { 2, 3 }, paired.RenewExtras.Select(e => e.Slot).ToArray());
+            Assert.Equal(7900, PlanPicker.CentsWith(paired, 1));
+            Assert.Empty(svip(new List<object> { 5900, 9900 }).RenewExtras);
+            Assert.Empty(svip(new List<object> { 5900, 7900, 9000 }).RenewExtras);
+            Assert.Equal(9900, PlanPicker.CentsWith(svip(new List<object> { 7900, 5900, 9900 }), 1));
+        }
+
+        [Fact]
+        public void Dedicated_IP_offers_are_for_an_SVIP_and_a_sold_out_country_shows_no_price() {
+            Assert.Equal("SVIP 才能换，先升级 SVIP", PlanPicker.ChangeIPRowSub(false, true));
+            Assert.Equal("专属 IP 分配好后才能换", PlanPicker.ChangeIPRowSub(true, false));
+            var all = Catalogue();
+            // The restock note only for SVIP, and only when the server says none is free.
+            Assert.NotEqual("", PlanPicker.StockNote(all[1], 0));
+            Assert.Equal("", PlanPicker.StockNote(all[0], 0));
+            Assert.Equal("", PlanPicker.StockNote(all[1], -1));
+            var offer = PlanPicker.ChangeIP(new Dictionary<string, object> { { "current", "jp" }, { "amount_cents", 1800 }, { "countries", new List<object> {
+                new Dictionary<string, object> { { "code", "jp" }, { "name", "日本" } }, new Dictionary<string, object> { { "code", "JP" }, { "name", "日本" } } } } });
+            Assert.Equal("日本 · 同地区换新 IP · 暂时没货", PlanPicker.ChangeIPButton(offer.Countries.Single(), offer));
+            Assert.Null(PlanPicker.ChangeIP(new Dictionary<string, object> { { "current", "jp" }, { "amount_cents", 0 } }));
+        }
+
+        [Fact]
         public void Expiry_counts_on_the_servers_clock_from_when_the_reply_came() {
             var now = new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
             var reply = new Dictionary<string, object> {
