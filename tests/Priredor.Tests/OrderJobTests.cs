@@ -112,6 +112,7 @@ namespace Priredor.Tests {
             Assert.Equal(Tuple.Create(true, "1 小时 VIP 体验结束了，开通 VIP 继续使用全部共享住宅线路。"), View06.Banner(link.Account, later));
             Assert.True(TierView.TrialOver(link.Account, later));
             Assert.Equal("vip", TierView.BannerPlan(link.Account, later));
+            Assert.Equal("1 小时 VIP 体验已经用完了。开通 VIP 或 SVIP 后继续使用全部共享住宅线路。", TierView.TrialEndedText(AccountPolicy.Free(link.Account), false));
             // A paid plan that has run out, as the server says it.
             await Redeem(link, (string)api.Stub("card?plan=dedicated&days=0")["code"]);
             await link.Refresh(false);
