@@ -224,17 +224,21 @@ namespace Priredor {
 
 		// 环境检查：像这台电脑上的应用一样（走系统代理）打开一个 trace 页，看对方眼里的出口：
 		// ip、loc（小写）、ipv6（出口是 IPv6 时）、chatgpt_access。没打开返回 null。
-		// PRIREDOR_TRACE_BASE 设了时，改问 <它>/<主机><路径>，例如本机的替身。
 		public static Dictionary<string, string> Probe(string url) {
-			var over = Environment.GetEnvironmentVariable("PRIREDOR_TRACE_BASE");
-			if (!string.IsNullOrEmpty(over)) { var u = new Uri(url); url = over.TrimEnd('/') + "/" + u.Host + u.AbsolutePath; }
-			var t = EnvCheck.Trace(url, true);
+			var t = EnvCheck.Trace(Traced(url), true);
 			if (t == null) return null;
 			string loc;
 			loc = (t.TryGetValue("loc", out loc) ? loc : "").ToLowerInvariant();
 			return new Dictionary<string, string> {
 				{ "ip", t["ip"] }, { "loc", loc }, { "ipv6", t["ip"].Contains(":") ? t["ip"] : "" },
 				{ "chatgpt_access", Unserved.Contains(loc) ? "false" : "true" } };
+		}
+
+		// PRIREDOR_TRACE_BASE 设了时，探测改问 <它>/<主机><路径>，例如本机的替身。
+		internal static string Traced(string url) {
+			var over = Environment.GetEnvironmentVariable("PRIREDOR_TRACE_BASE");
+			if (string.IsNullOrEmpty(over)) return url;
+			var u = new Uri(url); return over.TrimEnd('/') + "/" + u.Host + u.AbsolutePath;
 		}
 
 		public static string Diag(RoutingPrefs prefs, DirectPolicy policy, int pacBlocked) {

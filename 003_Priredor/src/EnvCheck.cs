@@ -120,7 +120,7 @@ namespace Priredor {
             try {
                 // ORing in TLS 1.2 keeps any protocols that were already enabled.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var req = (HttpWebRequest)WebRequest.Create("https://api6.ipify.org/");
+                var req = (HttpWebRequest)WebRequest.Create(DirectConnect.Traced("https://api6.ipify.org/"));
                 // A null proxy makes the check see this machine's own IPv6 route, not a proxy's.
                 req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs; req.Proxy = null;
                 using (var resp = req.GetResponse())

@@ -74,7 +74,8 @@ namespace Priredor.Tests {
             var traces = new Dictionary<string, string> {
                 { "/claude.ai/cdn-cgi/trace", "fl=1\nip=203.0.113.7\nloc=JP\n" },
                 { "/api.anthropic.com/cdn-cgi/trace", "ip=203.0.113.7\nloc=JP\n" },
-                { "/chatgpt.com/cdn-cgi/trace", "ip=198.51.100.9\nloc=CN\n" } };   // ab.chatgpt.com answers nothing
+                { "/chatgpt.com/cdn-cgi/trace", "ip=198.51.100.9\nloc=CN\n" },   // ab.chatgpt.com answers nothing
+                { "/api6.ipify.org/", "2001:db8::7" } };
             using (var server = new HttpListener()) {
                 server.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 server.Start();
@@ -108,6 +109,7 @@ namespace Priredor.Tests {
                     Assert.Equal("ChatGPT 网页看到的 IP：Claude 不服务这个网络", chat.Title);
                     Assert.Equal(2, chat.Level);
                     Assert.Equal("ChatGPT / Codex 应用看到的 IP：检测不到", items.Single(i => i.Title.StartsWith("ChatGPT / Codex", StringComparison.Ordinal)).Title);
+                    Assert.Equal(3, items.Single(i => i.Title == "本机有 IPv6：2001:db8::7").Level);
                 } finally {
                     Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null);
                     server.Stop();
