@@ -22,6 +22,12 @@ namespace Priredor {
         [DllImport("kernel32.dll", SetLastError = true)] static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
         [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
+#if MONO // Mono's Process.MainWindowHandle is always zero: the process's window on the display (stubs/native/winstub.c).
+        [DllImport("libwinstub.so")] static extern IntPtr MainWindowOf(int pid);
+        static IntPtr MainWindow(Process p) { return MainWindowOf(p.Id); }
+#else
+        static IntPtr MainWindow(Process p) { return p.MainWindowHandle; }
+#endif
 
         // The apps with a window on this screen. Dedup is by executable PATH: the same program
         // (every Chrome window, every Office document) is one row.
@@ -33,7 +39,7 @@ namespace Priredor {
             int me = Process.GetCurrentProcess().Id;
             foreach (var p in Process.GetProcesses()) {
                 try {
-                    if (p.Id == me || p.MainWindowHandle == IntPtr.Zero) continue;       // no window = a service or a tray helper, not a main program of this screen
+                    if (p.Id == me || MainWindow(p) == IntPtr.Zero) continue;       // no window = a service or a tray helper, not a main program of this screen
                     var path = ImagePath(p.Id);
                     if (path == null || !path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) continue;
                     // The trailing backslash keeps a sibling folder whose name merely starts with

@@ -580,3 +580,49 @@ int GetNamedPipeServerProcessId(void *pipe, uint32_t *pid) {
     *pid = (uint32_t)cred.pid;
     return 1;
 }
+
+/* ---- the client's running apps (RunningApps.cs): a process's window ----
+ * Mono's Process.MainWindowHandle is always zero. Off Windows, RunningApps asks this instead: the
+ * first viewable top-level window on $DISPLAY whose X client is process pid (the X-Resource
+ * extension names a client's pid), or NULL. libxcb is loaded when first asked. */
+#include <dlfcn.h>
+#include <sys/uio.h>
+typedef struct { const char *name; int id; } XcbExtension;
+typedef struct { size_t count; XcbExtension *ext; uint8_t opcode, isvoid; } XcbRequest;
+typedef struct { uint32_t *root; int rem, index; } XcbScreens;
+static XcbExtension x_resource = { "X-Resource", 0 };
+
+void *MainWindowOf(int pid) {
+    static void *x;
+    if (!x && !(x = dlopen("libxcb.so.1", RTLD_LAZY))) return NULL;
+    void *(*connect)(const char *, int *) = dlsym(x, "xcb_connect");
+    int (*failed)(void *) = dlsym(x, "xcb_connection_has_error");
+    void (*disconnect)(void *) = dlsym(x, "xcb_disconnect");
+    XcbScreens (*screens)(const void *) = dlsym(x, "xcb_setup_roots_iterator");
+    const void *(*setup)(void *) = dlsym(x, "xcb_get_setup");
+    unsigned (*tree)(void *, uint32_t) = dlsym(x, "xcb_query_tree");
+    unsigned (*attributes)(void *, uint32_t) = dlsym(x, "xcb_get_window_attributes");
+    uint8_t *(*reply)(void *, unsigned, void **) = dlsym(x, "xcb_wait_for_reply");
+    unsigned (*send)(void *, int, struct iovec *, const XcbRequest *) = dlsym(x, "xcb_send_request");
+    void *c = connect(NULL, NULL);
+    uint32_t found = 0;
+    uint8_t *top = failed(c) ? NULL : reply(c, tree(c, *screens(setup(c)).root), NULL);
+    uint16_t n = top ? *(uint16_t *)(top + 16) : 0;
+    for (uint16_t i = 0; i < n && !found; i++) {
+        uint32_t w = ((uint32_t *)(top + 32))[i];
+        uint8_t *a = reply(c, attributes(c, w), NULL);
+        int viewable = a && a[26] == 2;
+        free(a);
+        if (!viewable) continue;
+        /* X-Resource QueryClientIds (minor 4): one spec, the client owning w, its pid (mask 2). */
+        uint32_t head[2] = { 0, 1 }, spec[2] = { w, 2 };
+        struct iovec parts[4] = { { 0 }, { 0 }, { head, sizeof head }, { spec, sizeof spec } };
+        XcbRequest ids = { 2, &x_resource, 4, 0 };
+        uint8_t *r = reply(c, send(c, 1, parts + 2, &ids), NULL);
+        if (r && *(uint32_t *)(r + 8) > 0 && *(uint32_t *)(r + 40) >= 4 && *(uint32_t *)(r + 44) == (uint32_t)pid) found = w;
+        free(r);
+    }
+    free(top);
+    disconnect(c);
+    return (void *)(uintptr_t)found;
+}

@@ -14,7 +14,8 @@ using Xunit;
 namespace Priredor.Tests {
     // J16 settings as ui.json and telemetry.json hold them and the installed client applies them at its
     // start (the Run key in Mono's registry); J19 the environment check as ShowEnvCheck runs it, its
-    // probes on a trace stand-in of the test's own; J14 the app picker's known AI apps as ChooseApps
+    // probes on a trace stand-in of the test's own; J14 the app picker's running apps (RunningApps.List over this
+    // machine's processes and the display's windows) and known AI apps as ChooseApps
     // lists and saves them.
     public class SettingsEnvAppsTests {
         static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
@@ -31,14 +32,28 @@ namespace Priredor.Tests {
             try { string xml = File.ReadAllText(file); return xml.Contains("name=\"Priredor\"") ? xml : null; } catch (IOException) { return null; }
         }
 
+        // The client installed in the run's Program Files with the core program beside it: Priredor.exe.
+        static string Install(WinRun run) {
+            string app = Path.Combine(run["ProgramFiles"], "Priredor");
+            Directory.CreateDirectory(app);
+            foreach (var dir in new[] { Path.Combine(WinRun.Repo, "003_Priredor", "bin", Configuration, "net48"), Core })
+                foreach (var file in Directory.GetFiles(dir)) File.Copy(file, Path.Combine(app, Path.GetFileName(file)), true);
+            return Path.Combine(app, "Priredor.exe");
+        }
+
+        // Runs a program under mono in the run until done() holds (true) or a minute passed (false).
+        static bool WhileRunning(WinRun run, string exe, Func<bool> done) {
+            var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardInput = true };
+            psi.EnvironmentVariables.Clear();
+            foreach (var kv in run.Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            using (var p = System.Diagnostics.Process.Start(psi))
+                try { return Until(done); } finally { if (!p.HasExited) p.Kill(); p.WaitForExit(); }
+        }
+
         [Fact]
         public void J16_settings_are_kept_and_the_installed_client_follows_start_with_windows() {
             using (var run = new WinRun()) {
-                string app = Path.Combine(run["ProgramFiles"], "Priredor");
-                Directory.CreateDirectory(app);
-                foreach (var dir in new[] { Path.Combine(WinRun.Repo, "003_Priredor", "bin", Configuration, "net48"), Core })
-                    foreach (var file in Directory.GetFiles(dir)) File.Copy(file, Path.Combine(app, Path.GetFileName(file)), true);
-                string exe = Path.Combine(app, "Priredor.exe");
+                string exe = Install(run), app = Path.GetDirectoryName(exe);
                 // The installed copy is the one beside the service's program.
                 Assert.Equal(0, run.Sc("create BrinoTra binPath= \"" + Path.Combine(app, "BrinoTra.exe") + "\"").Code);
                 string data = Path.Combine(run["HOME"], ".local", "share", "Priredor");
@@ -47,13 +62,7 @@ namespace Priredor.Tests {
                 launch.Save(ui);
                 new Telemetry(data).HelpImprove = false;
 
-                Func<Func<bool>, bool> client = done => {
-                    var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
-                    psi.EnvironmentVariables.Clear();
-                    foreach (var kv in run.Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
-                    using (var p = System.Diagnostics.Process.Start(psi))
-                        try { return Until(done); } finally { if (!p.HasExited) p.Kill(); p.WaitForExit(); }
-                };
+                Func<Func<bool>, bool> client = done => WhileRunning(run, exe, done);
                 Assert.True(client(() => RunValue(run) != null && RunValue(run).Contains("--autostart")), "no Run value");
 
                 LaunchPrefs back = LaunchPrefs.Load(ui);
@@ -115,6 +124,16 @@ namespace Priredor.Tests {
                     server.Stop();
                     Directory.Delete(data, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void J14_a_running_program_with_a_window_is_offered_and_one_without_is_not() {
+            using (var run = new WinRun()) {
+                string exe = Install(run), core = Path.Combine(Path.GetDirectoryName(exe), "priredor-client.exe");
+                // The core program waits for its request line with no window; the client shows its sign-in page.
+                Assert.True(WhileRunning(run, core, () => WhileRunning(run, exe,
+                    () => RunningApps.List().Any(a => a.Path == exe) && !RunningApps.List().Any(a => a.Path == core))), "the client's window not offered alone");
             }
         }
 
