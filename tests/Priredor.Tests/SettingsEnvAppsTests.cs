@@ -76,6 +76,47 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public async Task J16_chrome_takes_the_lines_language_while_closed_and_gets_its_own_back() {
+            // Mono's %LOCALAPPDATA% is XDG_DATA_HOME: Chrome's profiles and the client's record there.
+            string local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "chrome-" + Guid.NewGuid().ToString("N"))).FullName;
+            string data = Path.Combine(local, "Google", "Chrome", "User Data"), first = Path.Combine(data, "Default"), second = Path.Combine(data, "Profile 1");
+            Directory.CreateDirectory(first); Directory.CreateDirectory(second);
+            File.WriteAllText(Path.Combine(first, "Preferences"), "{\"browser\":{\"x\":1},\"intl\":{\"accept_languages\":\"zh-CN,zh\",\"selected_languages\":\"zh-CN\"}}");
+            File.WriteAllText(Path.Combine(second, "Preferences"), "{\"browser\":{}}");
+            File.WriteAllText(Path.Combine(data, "Local State"), "{\"dns_over_https\":{\"mode\":\"secure\",\"templates\":\"https://dns.alidns.com/dns-query\"}}");
+            string chrome = Path.Combine(local, "chrome");
+            File.Copy("/bin/sleep", chrome);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", local);
+            try {
+                var link = new Connection(new SecureState(Path.Combine(local, "state.dpapi"), false),
+                    new GoBridge(Path.Combine(Core, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
+                Assert.Equal("https://dns.alidns.com/dns-query", ChromeTweaks.MainlandSecureDns());
+                // As the verified exit of a Japanese line sets it; a running Chrome would write its
+                // own Preferences back, so nothing is touched while it runs.
+                link.ChromeLocale = RegionFollow.LocaleFor("jp");
+                using (var running = System.Diagnostics.Process.Start(chrome, "60"))
+                    try { Assert.False(link.ApplyChromeLanguage()); } finally { running.Kill(); running.WaitForExit(); }
+                Assert.Equal("zh-CN,zh", ChromeTweaks.Languages(first));
+                Assert.True(link.ApplyChromeLanguage());
+                Assert.Equal("ja-JP,ja,en-US,en", ChromeTweaks.Languages(first));
+                Assert.Equal("ja-JP,ja,en-US,en", ChromeTweaks.Languages(second));
+                var json = new System.Web.Script.Serialization.JavaScriptSerializer();
+                json.DeserializeObject(File.ReadAllText(Path.Combine(second, "Preferences")));
+
+                await link.RestoreRegion();   // disconnected: the profiles get what they had
+                Assert.False(ChromeTweaks.LanguagePending());
+                Assert.Equal("zh-CN,zh", ChromeTweaks.Languages(first));
+                Assert.Null(ChromeTweaks.Languages(second));
+                Assert.Equal("zh-CN", ((Dictionary<string, object>)((Dictionary<string, object>)json.DeserializeObject(
+                    File.ReadAllText(Path.Combine(first, "Preferences"))))["intl"])["selected_languages"]);
+                json.DeserializeObject(File.ReadAllText(Path.Combine(second, "Preferences")));
+            } finally {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+                Directory.Delete(local, true);
+            }
+        }
+
+        [Fact]
         public async Task J19_environment_check_reports_what_the_probes_saw() {
             int port;
             var free = new TcpListener(IPAddress.Loopback, 0);
