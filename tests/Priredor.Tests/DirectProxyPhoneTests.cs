@@ -74,6 +74,89 @@ namespace Priredor.Tests {
         }
     }
 
+    // The rules the direct lane's strip and the connect's routing rest on.
+    public class DirectRuleTests {
+        const long Now = 1000000000;
+
+        [Fact]
+        public void Routing_is_refused_past_its_limits() {
+            Func<string[], int, string[]> many = (one, n) => Enumerable.Repeat(one[0], n).ToArray();
+            var ok = new Routing { mode = "ai", apps = new string[0], ai_domains = new[] { "claude.ai" } };
+            Routing valid = RoutingValidator.Validate(ok);
+            Assert.Empty(valid.direct_list);
+            Assert.NotSame(ok.ai_domains, valid.ai_domains);
+            Assert.NotNull(RoutingValidator.Validate(new Routing { mode = "full", apps = new string[0], ai_domains = new string[0] }));
+            Func<Routing, string> refusal = r => Assert.Throws<ArgumentException>(() => RoutingValidator.Validate(r)).Message;
+            Assert.Equal("invalid_routing", refusal(new Routing { mode = "AI", apps = new string[0], ai_domains = ok.ai_domains }));
+            Assert.Equal("invalid_routing", refusal(new Routing { mode = "ai", apps = many(new[] { "x" }, 33), ai_domains = ok.ai_domains }));
+            Assert.Equal("invalid_routing", refusal(new Routing { mode = "ai", apps = new string[0], ai_domains = many(ok.ai_domains, 257) }));
+            Assert.Equal("invalid_routing", refusal(new Routing { mode = "global", apps = new string[0], ai_domains = new string[0] }));
+            Assert.Equal("invalid_domain", refusal(new Routing { mode = "ai", apps = new string[0], ai_domains = new[] { "claude" } }));
+            Assert.Equal("invalid_direct_list", refusal(new Routing { mode = "ai", apps = new string[0], ai_domains = ok.ai_domains, direct_list = many(new[] { "intranet.example.com" }, 101) }));
+            Assert.Equal("invalid_direct_list", refusal(new Routing { mode = "ai", apps = new string[0], ai_domains = ok.ai_domains, direct_list = new[] { "not a host" } }));
+            Assert.Equal("invalid_app", refusal(new Routing { mode = "ai", apps = new[] { "relative\\tool.exe" }, ai_domains = ok.ai_domains }));
+        }
+
+        [Fact]
+        public void The_strip_shows_a_corp_takeover_then_an_offer_a_guide_a_hint_each_until_put_off_or_listed() {
+            var prefs = new RoutingPrefs();
+            var offer = new DirectBarLook { Kind = DirectBarKind.Offer, Key = "forticlient", Name = "FortiClient" };
+            var guide = new DirectBarLook { Kind = DirectBarKind.Guide, Key = "atrust", Name = "深信服 aTrust" };
+            DirectBarLook hint = DirectBar.HintLook(new BlockedApp { Path = @"C:\Tools\sync.exe" });
+            var seen = new DirectConnect.Seen();
+            seen.Corp.Add(new KeyValuePair<string, bool>("TAP", true));
+            var off = new DirectPolicy { Enabled = false };
+            Assert.Equal(DirectBarKind.Full, DirectBar.Pick(seen, true, offer, hint, prefs, off, Now, guide).Kind);
+            Assert.Null(DirectBar.Pick(seen, false, offer, hint, prefs, off, Now, guide));
+            Assert.Same(offer, DirectBar.Pick(seen, false, offer, hint, prefs, null, Now, guide));
+            prefs.DirectDismissed["forticlient"] = Now - 10;
+            Assert.Same(guide, DirectBar.Pick(null, true, offer, hint, prefs, null, Now, guide));
+            prefs.DirectDismissed["atrust"] = Now + 10;   // a clock moved back puts nothing off
+            Assert.Same(guide, DirectBar.Pick(null, true, offer, hint, prefs, null, Now, guide));
+            prefs.DirectDismissed["atrust"] = Now - 10;
+            Assert.Same(hint, DirectBar.Pick(null, true, offer, hint, prefs, null, Now, guide));
+            Assert.Same(offer, DirectBar.Pick(null, true, offer, hint, prefs, null, Now + DirectBar.PutOff, guide));   // a week later
+            prefs.DirectApps.Add(@"c:\tools\SYNC.exe");
+            Assert.Null(DirectBar.Pick(null, true, offer, hint, prefs, null, Now, guide));
+        }
+
+        [Fact]
+        public void A_hint_names_the_most_blocked_program_that_qualifies_once_a_week() {
+            var prefs = new RoutingPrefs();
+            Func<int, int, string, BlockedApp> item = (count, minutes, path) => new BlockedApp { App = path, Path = path, Count = count, Minutes = minutes };
+            var items = new List<BlockedApp> { item(19, 30, "few.exe"), item(99, 2, "brief.exe"), item(20, 3, "sync.exe"), item(50, 9, "chrome.exe"), item(40, 9, "gone.exe") };
+            Func<string, string> dos = p => p == "gone.exe" ? null : @"C:\Apps\" + p;
+            Func<string, string> check = p => p.EndsWith("chrome.exe") ? "denied_browser" : "unsigned";
+            Assert.Equal(@"C:\Apps\sync.exe", DirectHints.Pick(items, prefs, Now, dos, check).Path);
+            prefs.DirectHinted[@"c:\apps\sync.exe"] = Now - DirectHints.Again + 1;
+            Assert.Null(DirectHints.Pick(items, prefs, Now, dos, check));
+            Assert.NotNull(DirectHints.Pick(items, prefs, Now + 1, dos, check));
+            prefs.DirectHinted[@"c:\apps\sync.exe"] = Now + 60;   // hinted "in the future": no cooldown
+            Assert.NotNull(DirectHints.Pick(items, prefs, Now, dos, check));
+            prefs.Apps.Add(@"C:\Apps\SYNC.exe");
+            Assert.Null(DirectHints.Pick(items, prefs, Now, dos, check));
+        }
+
+        [Fact]
+        public void A_pac_scripts_socks_lines_and_proxies_give_the_verdict() {
+            const string pac = "function FindProxyForURL(url, host) {\n if (dnsDomainIs(host, \".claude.ai\")) return \"SOCKS5 127.0.0.1:7890\";\n"
+                + " if (isInNet(host, \"10.0.0.0\", \"255.0.0.0\")) return \"SOCKS 10.1.2.3:1080; PROXY 10.9.9.9:3128\";\n return \"DIRECT\"; }";
+            string script = ProxyCheck.ScriptSocks(pac);
+            Assert.Equal("SOCKS 127.0.0.1:7890; SOCKS 10.1.2.3:1080", script);
+            Func<string, IPAddress[]> resolve = h => h == "proxy.corp.example" ? new[] { IPAddress.Parse("192.168.1.10") } : null;
+            Func<int, string> listener = port => port == 7890 ? @"C:\Clash\clash.exe" : null;
+            ProxyVerdict v = ProxyCheck.Classify(new[] { script, "PROXY proxy.corp.example:8080; DIRECT", "PROXY 203.0.113.5:80", "172.19.0.1:8080", "https=socks://172.19.0.9" },
+                resolve, listener, new[] { @"c:\clash\CLASH.exe" });
+            Assert.False(v.Unknown);
+            Assert.Equal(new[] { "10.1.2.3:1080", "192.168.1.10:8080", "172.19.0.9:1080" }, v.Block);
+            Assert.Equal(new[] { @"C:\Clash\clash.exe" }, v.Deny);
+            Assert.Empty(ProxyCheck.Classify(new[] { script }, resolve, listener, new string[0]).Deny);
+            Assert.True(ProxyCheck.Classify(new[] { "PROXY nowhere.example:8080" }, resolve, listener, null).Unknown);
+            Assert.True(ProxyCheck.Classify(new string[] { null }, resolve, listener, null).Unknown);
+            Assert.True(ProxyCheck.Classify(new[] { "10.0.0.1:1;10.0.0.2:1;10.0.0.3:1;10.0.0.4:1;10.0.0.5:1" }, resolve, listener, null).Unknown);
+        }
+    }
+
     [Collection("BrinoTra service")]
     public class OtherProxiesTests {
         static ProxyResult Ask(Service s, object request) {
