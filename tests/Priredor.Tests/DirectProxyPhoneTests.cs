@@ -157,6 +157,47 @@ namespace Priredor.Tests {
         }
     }
 
+    // J15's bypass as the verified exit applies it and the disconnect restores it (ClaudeBypass), run
+    // by the installed client's code in a stand-in Windows, whose HKCU is Mono's registry of its own.
+    public class ClaudeBypassTests {
+        static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+
+        static string Key(WinRun run, string key) => Path.Combine(run["HOME"], ".mono", "registry", "CurrentUser", key, "values.xml");
+        static void Plant(WinRun run, string key, string name, string value) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Key(run, key)));
+            File.WriteAllText(Key(run, key), "<values>\n<value name=\"" + name + "\"\ntype=\"string\">" + WebUtility.HtmlEncode(value) + "</value>\n</values>\n");
+        }
+        static string Value(WinRun run, string key, string name) {
+            var found = System.Xml.Linq.XDocument.Load(Key(run, key)).Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
+            return found == null ? null : found.Value;
+        }
+
+        [Fact]
+        public void J15_the_ai_names_bypass_the_users_proxy_and_only_they_are_taken_back() {
+            using (var run = new WinRun()) {
+                const string internet = "software/microsoft/windows/currentversion/internet settings", own = "intranet.example.com;*.openai.com;<local>";
+                Plant(run, internet, "ProxyOverride", own);
+                Plant(run, "environment", "HTTPS_PROXY", "http://127.0.0.1:7890");
+                string exe = Path.Combine(WinRun.Repo, "003_Priredor", "bin", Configuration, "net48", "Priredor.exe");
+                Func<string, string> client = call => run.Run("csharp", "-r:\"" + exe + "\" -e \"Priredor.ClaudeBypass." + call + "\"").Output.Trim();
+
+                Assert.Equal("true", client("Apply()"));
+                string[] entries = Value(run, internet, "ProxyOverride").Split(';');
+                Assert.Equal(new[] { "intranet.example.com", "*.openai.com", "anthropic.com", "*.anthropic.com" }, entries.Take(4));
+                Assert.Equal(16, entries.Length);   // 13 of the 14 added: *.openai.com was there already
+                Assert.Equal("<local>", entries.Last());
+                Assert.Equal(string.Join(",", ClaudeBypass.Domains), Value(run, "environment", "NO_PROXY"));
+                Assert.Equal("false", client("Apply()"));
+                Assert.Equal("true", client("Pending()"));
+
+                client("Restore()");
+                Assert.Equal(own, Value(run, internet, "ProxyOverride"));
+                Assert.Null(Value(run, "environment", "NO_PROXY"));
+                Assert.Equal("false", client("Pending()"));
+            }
+        }
+    }
+
     [Collection("BrinoTra service")]
     public class OtherProxiesTests {
         static ProxyResult Ask(Service s, object request) {
