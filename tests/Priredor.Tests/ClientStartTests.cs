@@ -6,12 +6,16 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Priredor.Tests {
     /// <summary>The client (003) started as its users start it: Priredor.exe with the core program
     /// beside it, in a stand-in Windows, its window on the test's X display.</summary>
-    public class ClientStartTests {
+    [Collection("API server stand-in")]
+    public class ClientStartTests : IClassFixture<ApiStandIn> {
+        readonly ApiStandIn api;
+        public ClientStartTests(ApiStandIn api) { this.api = api; }
         static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
         const string WebSignIn = "网页一键登录";   // the sign-in page's web sign-in button
         const string Title = "蜂速";
@@ -93,6 +97,43 @@ namespace Priredor.Tests {
                     if (!client.HasExited) client.Kill();
                     tray.Kill();
                 }
+            }
+        }
+
+        [Fact]
+        public async Task Signed_in_autostart_starts_hidden_and_a_second_start_brings_the_window_forward() {
+            using (var run = new WinRun()) {
+                // Signed in as the MainWindow constructor keeps it, sealed for this user (HOME holds the key).
+                run.Env["XDG_DATA_HOME"] = Path.Combine(run.Dir, "data");
+                run.Env["HOME"] = Environment.GetEnvironmentVariable("HOME");
+                var link = new Connection(new SecureState(Path.Combine(run.Dir, "data", "Priredor", "state.dpapi"), false),
+                    new GoBridge(Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
+                Assert.True(await link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), link.Detail);
+                string exe = Install(run);
+                var client = Start(run, exe, "--autostart");
+                try {
+                    Assert.True(Until(() => X11.All().Any(w => w.Name == Title)), "no window");
+                    Thread.Sleep(5000);
+                    Assert.DoesNotContain(Title, X11.Shown());
+                    Assert.Equal(0, run.Run("timeout", "60 mono \"" + exe + "\"").Code);
+                    Assert.True(Until(() => X11.Shown().Contains(Title), 20), "the window stayed hidden");
+                } finally { if (!client.HasExited) client.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void Probe_exits_at_once_and_restart_service_restarts_BrinoTra_clearing_its_leftovers() {
+            using (var service = new Service()) {
+                foreach (var f in new[] { "Priredor.exe", "Priredor.exe.config" })
+                    File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(service.Dir, f));
+                string exe = "\"" + Path.Combine(service.Dir, "Priredor.exe") + "\"", owner = Path.Combine(service.Dir, "Runtime", "owner.json");
+                Assert.Equal(0, service.Run.Run("timeout", "60 mono " + exe + " --probe").Code);
+                File.WriteAllText(owner, "{}");
+                string pid = File.ReadAllText(service.Run.State("services/brinotra.lock"));
+                Assert.Equal(0, service.Run.Run("mono", exe + " --restart-service").Code);
+                Assert.False(File.Exists(owner));
+                Assert.NotEqual(pid, File.ReadAllText(service.Run.State("services/brinotra.lock")));
+                Assert.Contains("RUNNING", service.Run.Sc("query BrinoTra").Output);
             }
         }
 
