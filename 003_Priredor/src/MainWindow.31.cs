@@ -346,7 +346,7 @@ namespace Priredor {
             lineHint = new Label { ForeColor = Palette.AmberText };
             lineCard = new CurrentLine();
             linesBack = new FlatButton("‹ 返回", FlatButton.Kind.Link);
-            linesTitle = new Label { Text = "选择线路", ForeColor = Palette.Ink, BackColor = Palette.Bg };
+            linesTitle = new Label { Text = "选择线路", Font = Palette.Font(12.5f, true), AutoSize = true, ForeColor = Palette.Ink, BackColor = Palette.Bg };
             countryStrip = new Panel { BackColor = Palette.Bg };
             countryMenu = new FlatButton("", FlatButton.Kind.Outline);
             showAll = new FlatButton("", FlatButton.Kind.Link);
@@ -368,8 +368,8 @@ namespace Priredor {
             phoneNote = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Bg };
 
             accountHead = new Card();
-            email = new Label { ForeColor = Palette.Ink, BackColor = Palette.Surface };
-            accountBadge = new Badge();
+            email = new Label { Font = Palette.Font(11f, true), ForeColor = Palette.Ink, BackColor = Palette.Surface };
+            accountBadge = new Badge { Frame = false };   // the account card's pills, not the header's button
             trafficCard = new TrafficCard();
             devicesCard = new DevicesCard();
             planRow = new KvRow("套餐");
