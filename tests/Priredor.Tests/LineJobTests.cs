@@ -9,59 +9,112 @@ using System.Threading.Tasks;
 using Xunit;
 
 namespace Priredor.Tests {
-    // Lines, connect and disconnect through Connection as MainWindow joins it: the API server
-    // stand-in's line catalogue names the service's built-in line (its PRIREDOR_LINES, prefix and
-    // dns), so the service approves the grant and connects. The core program is started through a
-    // script that gives it this test's API server, as the process-wide setting belongs to the
-    // "API server stand-in" collection.
+    /// <summary>The service, the API server stand-in and the core program for one client, which
+    /// is joined as the MainWindow constructor joins it. The service's lines are on RFC 5737
+    /// documentation addresses (198.51.100.n), each listed with that address as its exit, so the
+    /// engine stand-in's trace, the core's verify_exit and the client's exit check agree. Nothing
+    /// dials them: the stand-ins implement no WireGuard, and wstunnel only forwards datagrams it
+    /// receives (Connected() checks that no socket goes to a line). The core program is started
+    /// through a script that gives it this run's API server and exit probe.</summary>
+    sealed class LineRig : IDisposable {
+        public readonly string[] Exits;
+        public readonly Service Service;
+        readonly WinRun data = new WinRun();
+        readonly Process server;
+        readonly string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), linesBefore = Environment.GetEnvironmentVariable("PRIREDOR_LINES");
+        public Connection Link;
+
+        public LineRig() {
+            int n = new Random().Next(2, 120);
+            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1) };
+            Service = new Service(string.Join(",", Exits.Select(e => e + ":443")));
+            // The client's own check of the endpoint reads the same setting.
+            Environment.SetEnvironmentVariable("PRIREDOR_LINES", Service.Line);
+            string api = Path.Combine(data.Dir, "api");
+            Directory.CreateDirectory(api);
+            Func<string, string, string, string, string> line = (id, kind, requires, exit) => "{\"id\":\"" + id + "\",\"name\":\"" + id + "\",\"kind\":\"" + kind + "\",\"requires\":\"" + requires
+                + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
+            File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
+                + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "]");
+            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
+                UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            string core = Path.Combine(data.Dir, "priredor-client");
+            File.WriteAllText(core, "#!/bin/sh\nexport PRIREDOR_API_BASE=http://127.0.0.1:" + port + " PRIREDOR_PROBE_URL=" + Service.Run["PRIREDOR_PROBE_URL"]
+                + "\nexec mono \"" + Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe") + "\" \"$@\"\n");
+            Assert.Equal(0, data.Run("chmod", "+x \"" + core + "\"").Code);
+            Assert.Equal(0, Service.Run.Run("ln", "-sf \"" + Path.Combine(Service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
+            Link = new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(core), new ServiceBridge(), RoutingPrefs.Load());
+        }
+
+        public async Task<Connection> Registered() {
+            Assert.True(await Link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), Link.Detail);
+            return Link;
+        }
+
+        public string State => (string)Service.Ask("{\"op\":\"status\"}")["state"];
+
+        /// <summary>Connected, on the exit the line lists, and no socket of this machine goes to a line.</summary>
+        public void Connected(string exit) {
+            Assert.True(Link.Phase == UIPhase.Connected, Link.LastError + " " + Link.Detail);
+            Assert.Equal(exit, Link.ConnectedExit);
+            Assert.NotNull(Link.ConnectedAt);
+            string sockets = data.Run("ss", "-tanu").Output;
+            Assert.DoesNotContain(Exits[0] + ":", sockets);
+            Assert.DoesNotContain(Exits[1] + ":", sockets);
+        }
+
+        public void Dispose() {
+            Environment.SetEnvironmentVariable("PRIREDOR_LINES", linesBefore);
+            File.Delete(pipe);
+            try { server.Kill(); } catch { }
+            Service.Dispose();
+            data.Dispose();
+        }
+    }
+
+    // Lines, connect and disconnect through Connection as MainWindow joins it (LineRig).
     [Collection("BrinoTra service")]
     public class LineJobTests {
         [Fact]
-        public async Task J8_connect_is_granted_per_plan_checks_the_exit_and_the_key_disconnects() {
-            using (var service = new Service())
-            using (var data = new WinRun()) {
-                string api = Path.Combine(data.Dir, "api");
-                Directory.CreateDirectory(api);
-                File.WriteAllText(Path.Combine(api, "lines.json"), "[{\"id\":\"residential\",\"name\":\"日本共享住宅\",\"kind\":\"shared\",\"requires\":\"vip\",\"endpoint\":\"" + service.Line
-                    + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"},"
-                    + "{\"id\":\"dedicated\",\"name\":\"日本独享\",\"kind\":\"dedicated\",\"requires\":\"svip\",\"endpoint\":\"" + service.Line + "\"}]");
-                var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
-                    UseShellExecute = false, RedirectStandardOutput = true });
-                server.StandardOutput.ReadLine();
-                string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName);
-                string core = Path.Combine(data.Dir, "priredor-client");
-                File.WriteAllText(core, "#!/bin/sh\nexport PRIREDOR_API_BASE=http://127.0.0.1:" + port + "\nexec mono \"" + Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe") + "\" \"$@\"\n");
-                Assert.Equal(0, data.Run("chmod", "+x \"" + core + "\"").Code);
-                try {
-                    Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
-                    var link = new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false),
-                        new GoBridge(core), new ServiceBridge(), RoutingPrefs.Load());
-                    Assert.True(await link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), link.Detail);
-                    // A trial account on an SVIP line: the server refuses the grant, nothing connects.
-                    link.Prefs.Line = "dedicated";
-                    await link.Connect();
-                    Assert.Equal("plan_required", link.LastError);
-                    Assert.Null(link.Session);
-                    // The shared line: granted, approved by the service and connected, then the exit
-                    // check refuses it (a line on this machine has no public exit to verify), the tunnel
-                    // is taken down and the Bad card names the step and code.
-                    link.Prefs.Line = "residential";
-                    await link.Connect();
-                    Assert.Equal("VerificationError unexpected_exit", link.LastError);
-                    Assert.Equal(2, link.FailedStep);
-                    Assert.Null(link.Session);
-                    Assert.Equal("disconnected", service.Ask("{\"op\":\"status\"}")["state"]);
-                    // A session the service holds: the big key disconnects it and the network is back.
-                    Assert.NotNull(service.Connect()["session_id"]);
-                    await link.Connect();
-                    Assert.Null(link.Session);
-                    Assert.Equal(false, service.Ask("{\"op\":\"status\"}")["protection_active"]);
-                } finally {
-                    File.Delete(pipe);
-                    try { server.Kill(); } catch { }
-                }
+        public async Task J8_connect_verifies_the_exit_shows_it_and_the_key_disconnects() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                // The key's gate lets a trial account onto its plan's line.
+                Assert.Null(TierView.ConnectGate(link.Account, link.Prefs.Line, false, true));
+                await link.Connect();
+                rig.Connected(rig.Exits[0]);
+                Assert.True(link.ExitVerified);
+                Assert.Equal("connecting", rig.State);
+                // The key again: disconnected, the network back.
+                await link.Connect();
+                Assert.Null(link.Session);
+                Assert.Null(link.ConnectedAt);
+                Assert.Equal("disconnected", rig.State);
+                Assert.Equal(false, rig.Service.Ask("{\"op\":\"status\"}")["protection_active"]);
+            }
+        }
+
+        [Fact]
+        public async Task J8_a_failed_connect_names_its_code_and_step() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                // A trial account on an SVIP line: the server refuses the grant, nothing connects.
+                link.Prefs.Line = "dedicated";
+                await link.Connect();
+                Assert.Equal("plan_required", link.LastError);
+                Assert.Null(link.Session);
+                // A line listed without its exit: granted and connected by the service, then the
+                // exit check refuses it, the tunnel is taken down and the Bad card names step and code.
+                link.Prefs.Line = "sh-unlisted";
+                await link.Connect();
+                Assert.Equal("VerificationError unexpected_exit", link.LastError);
+                Assert.Equal(2, link.FailedStep);
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
             }
         }
 

@@ -22,7 +22,8 @@ namespace Priredor.Tests {
         public const string Key = "BwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwc=";
         public string Exe => Path.Combine(Dir, "BrinoTra.exe");
 
-        public Service() {
+        public Service(string line = null) {
+            if (line != null) Line = line;
             Dir = Path.Combine(Run["ProgramFiles"], "Priredor");
             Directory.CreateDirectory(Path.Combine(Dir, "Runtime"));
             foreach (var f in new[] { "BrinoTra.exe", "BrinoTra.exe.config", "BouncyCastle.Cryptography.dll", "libwinstub.so" })
