@@ -17,6 +17,9 @@ namespace Priredor {
     public sealed class ServiceBridge {
         public const string PipeName = "BrinoTra.v1";
         public const int TimeoutMs = 5000;
+        // A connect or reconnect answers once the engine is up and probed (the service allows
+        // TransportPlan.AdapterSeconds, then a probe per transport).
+        public const int StartTimeoutMs = 90000;
         private static readonly string[] NameKeys = { "op", "action", "cmd", "bason" };
         private static readonly string[] SessionKeys = { "session_id", "session", "session_token" };
         private static readonly HashSet<string> Fields = new HashSet<string>(new[] { "private_key", "expires_at", "settings", "routing", "zone",
@@ -50,7 +53,9 @@ namespace Priredor {
         }
 
         private static HelperResult Call(object request, int timeoutMs) {
-            byte[] line = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Encode(request)) + "\n");
+            var encoded = Encode(request);
+            if (encoded.ContainsKey("op") && ((string)encoded["op"] == "connect" || (string)encoded["op"] == "reconnect")) timeoutMs = Math.Max(timeoutMs, StartTimeoutMs);
+            byte[] line = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(encoded) + "\n");
             string text;
             using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut)) {
                 pipe.Connect(timeoutMs);

@@ -119,6 +119,39 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public async Task J9_cancel_while_the_service_connects_restores_the_network() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                Task connecting = link.Connect();
+                // The cancel key as the status card's handler (CancelConnectClick) presses it,
+                // once the service is starting the tunnel.
+                for (int i = 0; i < 1500 && link.ConnectStep != 1 && !connecting.IsCompleted; i++) await Task.Delay(10);
+                Assert.True(link.ConnectStep == 1, link.LastError + " " + link.Detail);
+                Assert.False(link.StopConnectRetry());
+                await link.Cancel();
+                await connecting;
+                Assert.Equal("cancelled", link.LastError);
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J37_quit_takes_the_connection_down() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                await link.Connect();
+                rig.Connected(rig.Exits[0]);
+                // The window's close path (FormClosing_ once QuitFromMenu set exiting) with a session up.
+                Assert.True(await link.Disconnect());
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
         public void Line_list_drops_unknown_repeated_and_privately_exiting_lines_and_the_pick_never_swaps_a_line() {
             Func<string, string, Dictionary<string, object>> line = (id, exit) => new Dictionary<string, object> { { "id", id }, { "name", "线路" }, { "expected_exit_ipv4", exit } };
             var lines = ServerLines.Parse(new Dictionary<string, object> { { "lines", new List<object> {
