@@ -40,7 +40,7 @@ namespace Priredor {
         /// normal schedule or a reconnect (false). RetryIn is reset to 5 seconds and raised only on
         /// paths that keep the tunnel.
         /// </summary>
-        async Task<bool> RenewalJob() {
+        internal async Task<bool> RenewalJob() {
             if (Reconnecting) return false;
             if (Asleep) return false;
             if (Busy || Session == null || State == null || String.IsNullOrEmpty(State.Token)) return false;

@@ -13,9 +13,9 @@ public sealed partial class MainWindow : Form {
         // A burst of sign-ins can make several renewals due at once. Wait our
         // turn rather than ask together.
         if (link.Busy) { retry.Interval = 5000; retry.Start(); return; }
-        // A successful renewal schedules the next one from link.RetryIn seconds, floored at one
+        // A renewal to be tried again soon schedules it from link.RetryIn seconds, floored at one
         // second. For example, 0.4 s gives 1000 ms and 12.5 s gives 12500 ms.
-        if (await link.Renew()) { retry.Interval = Math.Max(1000, (int) (link.RetryIn * 1000)); retry.Start(); }
+        if (await link.RenewalJob()) { retry.Interval = Math.Max(1000, (int) (link.RetryIn * 1000)); retry.Start(); }
         else if (link.Phase != UIPhase.Connected) {
             // The renewal failed while not connected: stop the heartbeat and
             // reconnect the session, restarting the heartbeat if that works.

@@ -177,6 +177,8 @@ namespace Priredor {
 
         public void Start(ConnectPlan plan) {
             cancelled = false;
+            // The probe checks the exit of the line started now (a reconnect may keep the protection).
+            settings = plan.Settings;
             var now = clock();
             var direct = plan.Line;
             var available = TransportPlan.Available(plan.Settings, direct);

@@ -54,7 +54,17 @@ namespace Priredor.Tests {
             return Link;
         }
 
-        public string State => (string)Service.Ask("{\"op\":\"status\"}")["state"];
+        /// <summary>Registered, connected by the key on the line and checked (Connected).</summary>
+        public async Task<Connection> ConnectedOn(string line) {
+            await Registered();
+            Link.Prefs.Line = line;
+            await Link.Connect();
+            Connected(Exits[line == "sh-b" ? 1 : 0]);
+            return Link;
+        }
+
+        public Dictionary<string, object> Status => Service.Ask("{\"op\":\"status\"}");
+        public string State => (string)Status["state"];
 
         /// <summary>Connected, on the exit the line lists, and no socket of this machine goes to a line.</summary>
         public void Connected(string exit) {
@@ -82,11 +92,9 @@ namespace Priredor.Tests {
         public async Task J8_connect_verifies_the_exit_shows_it_and_the_key_disconnects() {
             using (var rig = new LineRig()) {
                 var link = await rig.Registered();
-                link.Prefs.Line = "residential";
                 // The key's gate lets a trial account onto its plan's line.
-                Assert.Null(TierView.ConnectGate(link.Account, link.Prefs.Line, false, true));
-                await link.Connect();
-                rig.Connected(rig.Exits[0]);
+                Assert.Null(TierView.ConnectGate(link.Account, "residential", false, true));
+                await rig.ConnectedOn("residential");
                 Assert.True(link.ExitVerified);
                 Assert.Equal("connecting", rig.State);
                 // The key again: disconnected, the network back.
@@ -94,7 +102,7 @@ namespace Priredor.Tests {
                 Assert.Null(link.Session);
                 Assert.Null(link.ConnectedAt);
                 Assert.Equal("disconnected", rig.State);
-                Assert.Equal(false, rig.Service.Ask("{\"op\":\"status\"}")["protection_active"]);
+                Assert.Equal(false, rig.Status["protection_active"]);
             }
         }
 
@@ -140,14 +148,44 @@ namespace Priredor.Tests {
         [Fact]
         public async Task J37_quit_takes_the_connection_down() {
             using (var rig = new LineRig()) {
-                var link = await rig.Registered();
-                link.Prefs.Line = "residential";
-                await link.Connect();
-                rig.Connected(rig.Exits[0]);
+                var link = await rig.ConnectedOn("residential");
                 // The window's close path (FormClosing_ once QuitFromMenu set exiting) with a session up.
                 Assert.True(await link.Disconnect());
                 Assert.Null(link.Session);
                 Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J11_switching_line_while_connected_moves_to_its_exit_and_J13_the_mode_is_locked() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                Assert.NotNull(LineGate.ScopeRefusal(link.Busy, link.Connecting, link.Session != null));
+                // The window's SwitchLine asks LineGate first: a trial account's SVIP line is refused.
+                Func<string, string> refusal = id => LineGate.SwitchRefusal(link.Session != null, link.Busy, link.Connecting, link.Reconnecting,
+                    link.Phase == UIPhase.Connected, false, link.Lines.FirstOrDefault(l => l.Id == id), link.Prefs.Line);
+                Assert.NotNull(refusal("dedicated"));
+                Assert.Null(refusal("sh-b"));
+                Assert.True(await link.SwitchLine("sh-b"));
+                Assert.Equal("sh-b", link.Prefs.Line);
+                rig.Connected(rig.Exits[1]);
+                Assert.Equal("connecting", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J35_the_heartbeat_renews_the_lease_and_a_network_change_reconnects_on_the_line() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                await Task.Delay(1100);
+                double before = RenewalPolicy.LeaseRemaining(rig.Status, DateTime.UtcNow);
+                // Renewed through the server and the service: back to the heartbeat's own schedule.
+                Assert.False(await link.RenewalJob());
+                Assert.Equal(0, link.RenewFailures);
+                Assert.True(RenewalPolicy.LeaseRemaining(rig.Status, DateTime.UtcNow) > before);
+                // After a network change or a wake the window's recovery reconnects the session.
+                Assert.True(await link.Reconnect());
+                rig.Connected(rig.Exits[0]);
             }
         }
 
