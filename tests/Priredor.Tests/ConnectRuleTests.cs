@@ -99,5 +99,41 @@ namespace Priredor.Tests
             Assert.Null(ServerLines.ExitCountry(settings("203.0.113.99:443", "198.51.100.7"), lines, "datacenter"));
             Assert.Null(ServerLines.ExitCountry(settings(endpoint, "10.8.0.2"), lines, "datacenter"));
         }
+
+        [Fact]
+        public void RenewalBacksOffKeepsTheTunnelWhileTheLeaseLastsAndStopsOnFinalAnswers()
+        {
+            Assert.Equal(new[] { 5, 10, 20, 40, 60, 60 }, Enumerable.Range(1, 6).Select(a => RenewalPolicy.RetryDelay(a, "timeout")));
+            Assert.Equal(30, RenewalPolicy.RetryDelay(1, "line_full"));
+            // Renewing again in place, sooner as the lease runs down, never inside its last 30 s.
+            Assert.Equal(new[] { 5.0, 10, 20, 30 }, new[] { 1, 2, 3, 4 }.Select(f => Stable.TunnelKeepDelay(f, 200)));
+            Assert.Equal(10, Stable.TunnelKeepDelay(3, 40));
+            Assert.True(RenewalPolicy.ShouldRetry(2, 200, "renew_api", "timeout"));
+            Assert.False(RenewalPolicy.ShouldRetry(3, 200, "renew_api", "timeout"));
+            Assert.False(RenewalPolicy.ShouldRetry(0, 30, "renew_api", "timeout"));
+            Assert.False(RenewalPolicy.ShouldRetry(0, 200, "renew_api", "subscription_expired"));
+            Assert.False(RenewalPolicy.ShouldRetry(0, 200, "renew_status", "not_connected"));
+            // Offline as Windows says: waited out for two minutes, then tried anyway.
+            DateTime? since = null;
+            DateTime t = DateTime.UtcNow;
+            Assert.True(RenewalPolicy.StillOffline(false, ref since, t));
+            Assert.False(RenewalPolicy.StillOffline(false, ref since, t.AddMinutes(2)));
+            Assert.False(RenewalPolicy.StillOffline(true, ref since, t));
+            Assert.Null(since);
+        }
+
+        [Fact]
+        public void OneRecoveryRunsAtATimeAndANetworkEventThatSettledHoldsOffTheNext()
+        {
+            var gate = new RecoveryGate();
+            DateTime t = DateTime.UtcNow;
+            Assert.True(gate.Request(RecoveryTrigger.Network, t));
+            Assert.False(gate.Request(RecoveryTrigger.Wake, t));
+            gate.Finish(t, true);
+            Assert.False(gate.Request(RecoveryTrigger.Network, t.AddSeconds(5)));
+            Assert.True(gate.Request(RecoveryTrigger.Wake, t.AddSeconds(5)));
+            gate.Finish(t.AddSeconds(6), false);
+            Assert.True(gate.Request(RecoveryTrigger.Network, t.AddSeconds(7)));
+        }
     }
 }
