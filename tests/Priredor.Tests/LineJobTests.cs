@@ -46,8 +46,12 @@ namespace Priredor.Tests {
                 + "\nexec mono \"" + Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe") + "\" \"$@\"\n");
             Assert.Equal(0, data.Run("chmod", "+x \"" + core + "\"").Code);
             Assert.Equal(0, Service.Run.Run("ln", "-sf \"" + Path.Combine(Service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
-            Link = new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(core), new ServiceBridge(), RoutingPrefs.Load());
+            Link = Client();
         }
+
+        /// <summary>The client as a start of Priredor.exe makes it, on this run's saved sign-in.</summary>
+        public Connection Client() =>
+            new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(Path.Combine(data.Dir, "priredor-client")), new ServiceBridge(), RoutingPrefs.Load());
 
         public async Task<Connection> Registered() {
             Assert.True(await Link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), Link.Detail);
@@ -186,6 +190,39 @@ namespace Priredor.Tests {
                 // After a network change or a wake the window's recovery reconnects the session.
                 Assert.True(await link.Reconnect());
                 rig.Connected(rig.Exits[0]);
+            }
+        }
+
+        [Fact]
+        public async Task J34_an_autostart_verifies_and_keeps_the_session_the_service_still_runs() {
+            using (var rig = new LineRig()) {
+                await rig.ConnectedOn("residential");
+                // The client starts again (--autostart) while the service holds the session:
+                // AutoStartup's first step verifies its exit and keeps it.
+                var again = rig.Client();
+                var s = await again.Status();
+                Assert.NotNull(again.Session);
+                Assert.False(again.IsConnected(s));
+                await again.LoadNodes(false);
+                await again.VerifyExit(await again.Api(new { action = "config", token = again.State.Token }, false));
+                Assert.True(again.IsConnected(await again.Status()));
+                Assert.Equal(rig.Exits[0], again.ConnectedExit);
+            }
+        }
+
+        [Fact]
+        public async Task J18_repair_restarts_a_silent_service_then_clears_the_session_and_protection() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                // The service stops answering: RepairGateway's first try fails ...
+                Assert.Equal(0, rig.Service.Run.Sc("stop BrinoTra").Code);
+                Assert.False(await link.Repair());
+                // ... so it runs Priredor.exe --restart-service elevated, then repairs again.
+                Assert.Equal(0, rig.Service.Run.Mono("Priredor.exe", "--restart-service").Code);
+                Assert.True(await link.Repair());
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+                Assert.Equal(false, rig.Status["protection_active"]);
             }
         }
 
