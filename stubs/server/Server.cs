@@ -90,6 +90,7 @@ public static class Server {
             case "pay": return Pay(path[2]);
             case "card": { var card = new Card { Code = Store.Random(12).ToUpperInvariant(), Plan = query("plan"), Days = int.Parse(query("days")) }; S.Cards.Add(card); return new Dictionary<string, object> { { "code", card.Code } }; }
             case "support": return StaffReply(int.Parse(path[2]), query("text"));
+            case "expire": { User u = S.Users.First(x => x.Email == Email(query("email"))); u.ExpiresAt = Stamp(Now.AddSeconds(-1)); return Empty(); }
         }
         throw new Refusal("not_found", 404);
     }
@@ -208,6 +209,7 @@ public static class Server {
         // The month's allowance is not metered here: nothing is used, packs add to what is left.
         if (Active(u)) account["traffic"] = new Dictionary<string, object> { { "used_bytes", 0L }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
         if (u.ExpiresAt != null) { account["expires_at"] = u.ExpiresAt; if (!Active(u)) account["subscription_state"] = "expired"; }
+        if (!Active(u) && FreeLine != null) account["free"] = new Dictionary<string, object> { { "line", FreeLine.id }, { "line_name", FreeLine.name }, { "kbps", 2000 }, { "online_cap", FreeLine.capacity } };
         return account;
     }
 
@@ -320,7 +322,10 @@ public static class Server {
 
     // ---- lines and leases ----
 
-    static bool Allowed(User u, Line line) => Active(u) && (line.requires != "svip" || Tier(u) == "svip");
+    static bool Allowed(User u, Line line) => line.requires == "free" || (Active(u) && (line.requires != "svip" || Tier(u) == "svip"));
+
+    // The free line (requires "free"): open to every account, the only one once a plan or trial ran out.
+    static Line FreeLine => store.Lines.FirstOrDefault(l => l.requires == "free");
 
     static int Online(Line line) => S.Leases.Count(l => l.Line == line.id && Time(l.Expires) > Now);
 
@@ -359,8 +364,8 @@ public static class Server {
 
     static object Connect(Dictionary<string, object> q) {
         Device me = Authed(q); User u = UserOf(me);
-        if (!Active(u)) throw new Refusal("subscription_expired", 403);
         Line line = store.Lines.FirstOrDefault(l => l.id == Str(q, "line")) ?? store.Lines.First();
+        if (!Active(u) && line.requires != "free") throw new Refusal("subscription_expired", 403);
         if (!Allowed(u, line)) throw new Refusal("plan_required", 403);
         var others = S.Leases.Where(l => l.Device != me.Id && Time(l.Expires) > Now && S.Devices.Any(d => d.Id == l.Device && d.User == u.Id)).OrderBy(l => l.Issued).ToList();
         if (others.Count >= u.MaxComputers) {
@@ -383,8 +388,9 @@ public static class Server {
 
     static object RenewLease(Dictionary<string, object> q) {
         Device me = Authed(q);
-        if (!Active(UserOf(me))) throw new Refusal("subscription_expired", 403);
-        Lease lease = LiveLease(me) ?? throw new Refusal("inactive_device", 409);
+        Lease lease = LiveLease(me);
+        if (!Active(UserOf(me)) && (lease == null || lease.Line != FreeLine?.id)) throw new Refusal("subscription_expired", 403);
+        if (lease == null) throw new Refusal("inactive_device", 409);
         lease.Expires = Stamp(Now.AddSeconds(300));
         return new Dictionary<string, object> { { "expires_at", lease.Expires }, { "lines_v", ((Dictionary<string, object>)LinesFor(me))["lines_v"] },
             { "online", store.Lines.ToDictionary(l => l.id, l => (object)Online(l)) }, { "full", store.Lines.Where(l => Online(l) >= l.capacity).Select(l => l.id).ToList() } };

@@ -23,6 +23,8 @@ namespace Priredor.Tests {
         readonly Process server;
         readonly string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), linesBefore = Environment.GetEnvironmentVariable("PRIREDOR_LINES");
         public Connection Link;
+        public string Email;
+        readonly int port;
 
         public LineRig() {
             int n = new Random().Next(2, 120);
@@ -35,9 +37,9 @@ namespace Priredor.Tests {
             Func<string, string, string, string, string> line = (id, kind, requires, exit) => "{\"id\":\"" + id + "\",\"name\":\"" + id + "\",\"kind\":\"" + kind + "\",\"requires\":\"" + requires
                 + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
             File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
-                + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "]");
+                + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "," + line("datacenter", "datacenter", "free", Exits[1]) + "]");
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
                 UseShellExecute = false, RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
@@ -54,7 +56,8 @@ namespace Priredor.Tests {
             new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(Path.Combine(data.Dir, "priredor-client")), new ServiceBridge(), RoutingPrefs.Load());
 
         public async Task<Connection> Registered() {
-            Assert.True(await Link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), Link.Detail);
+            Email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
+            Assert.True(await Link.Authenticate("register", Email, "correct horse", null), Link.Detail);
             return Link;
         }
 
@@ -66,6 +69,9 @@ namespace Priredor.Tests {
             Connected(Exits[line == "sh-b" ? 1 : 0]);
             return Link;
         }
+
+        /// <summary>The providers' side, through the server stand-in's /stub routes.</summary>
+        public void Stub(string route) { using (var web = new WebClient()) web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route); }
 
         public Dictionary<string, object> Status => Service.Ask("{\"op\":\"status\"}");
         public string State => (string)Status["state"];
@@ -81,6 +87,8 @@ namespace Priredor.Tests {
         }
 
         public void Dispose() {
+            // The service stops the engine (and waits for it) before the next test's takes its ports.
+            try { if (Link.Session != null) Link.Disconnect().Wait(20000); } catch { }
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", linesBefore);
             File.Delete(pipe);
             try { server.Kill(); } catch { }
@@ -223,6 +231,28 @@ namespace Priredor.Tests {
                 Assert.Null(link.Session);
                 Assert.Equal("disconnected", rig.State);
                 Assert.Equal(false, rig.Status["protection_active"]);
+            }
+        }
+
+        [Fact]
+        public async Task J36_once_the_trial_ended_only_the_free_line_connects() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                rig.Stub("expire?email=" + rig.Email);
+                await link.Refresh(true);
+                FreeTier free = AccountPolicy.Free(link.Account);
+                Assert.Equal("datacenter", free.Line);
+                // The paid line is refused by the key's gate, and by the server (its renew path).
+                Assert.Equal("plan_required", TierView.ConnectGate(link.Account, "residential", false, true));
+                link.Prefs.Line = "residential";
+                await link.Connect();
+                Assert.Equal("subscription_expired", link.LastError);
+                // The free line: the key asks first (MoveToFreeLine), then connects on it.
+                Assert.Equal("ask", TierView.ConnectGate(link.Account, free.Line, false, true));
+                link.FreeTierCheckPassed();
+                link.Prefs.Line = free.Line;
+                await link.Connect();
+                rig.Connected(rig.Exits[1]);
             }
         }
 
