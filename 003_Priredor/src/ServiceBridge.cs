@@ -54,7 +54,7 @@ namespace Priredor {
 
         private static HelperResult Call(object request, int timeoutMs) {
             var encoded = Encode(request);
-            if (encoded.ContainsKey("op") && ((string)encoded["op"] == "connect" || (string)encoded["op"] == "reconnect")) timeoutMs = Math.Max(timeoutMs, StartTimeoutMs);
+            int answerMs = encoded.ContainsKey("op") && ((string)encoded["op"] == "connect" || (string)encoded["op"] == "reconnect") ? Math.Max(timeoutMs, StartTimeoutMs) : timeoutMs;
             byte[] line = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(encoded) + "\n");
             string text;
             using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut)) {
@@ -66,7 +66,7 @@ namespace Priredor {
                     for (int b = pipe.ReadByte(); b >= 0 && b != '\n'; b = pipe.ReadByte()) reply.Add((byte)b);
                     return Encoding.UTF8.GetString(reply.ToArray());
                 });
-                if (!read.Wait(timeoutMs)) throw new TimeoutException("service_timeout");
+                if (!read.Wait(answerMs)) throw new TimeoutException("service_timeout");
                 text = read.Result;
             }
             var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
