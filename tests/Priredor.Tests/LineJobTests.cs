@@ -9,59 +9,250 @@ using System.Threading.Tasks;
 using Xunit;
 
 namespace Priredor.Tests {
-    // Lines, connect and disconnect through Connection as MainWindow joins it: the API server
-    // stand-in's line catalogue names the service's built-in line (its PRIREDOR_LINES, prefix and
-    // dns), so the service approves the grant and connects. The core program is started through a
-    // script that gives it this test's API server, as the process-wide setting belongs to the
-    // "API server stand-in" collection.
+    /// <summary>The service, the API server stand-in and the core program for one client, which
+    /// is joined as the MainWindow constructor joins it. The service's lines are on RFC 5737
+    /// documentation addresses (198.51.100.n), each listed with that address as its exit, so the
+    /// engine stand-in's trace, the core's verify_exit and the client's exit check agree. Nothing
+    /// dials them: the stand-ins implement no WireGuard, and wstunnel only forwards datagrams it
+    /// receives (Connected() checks that no socket goes to a line). The core program is started
+    /// through a script that gives it this run's API server and exit probe.</summary>
+    sealed class LineRig : IDisposable {
+        public readonly string[] Exits;
+        public readonly Service Service;
+        readonly WinRun data = new WinRun();
+        readonly Process server;
+        readonly string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), linesBefore = Environment.GetEnvironmentVariable("PRIREDOR_LINES");
+        public Connection Link;
+        public string Email;
+        readonly int port;
+
+        public LineRig() {
+            int n = new Random().Next(2, 120);
+            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1) };
+            Service = new Service(string.Join(",", Exits.Select(e => e + ":443")));
+            // The client's own check of the endpoint reads the same setting.
+            Environment.SetEnvironmentVariable("PRIREDOR_LINES", Service.Line);
+            string api = Path.Combine(data.Dir, "api");
+            Directory.CreateDirectory(api);
+            Func<string, string, string, string, string> line = (id, kind, requires, exit) => "{\"id\":\"" + id + "\",\"name\":\"" + id + "\",\"kind\":\"" + kind + "\",\"requires\":\"" + requires
+                + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
+            File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
+                + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "," + line("datacenter", "datacenter", "free", Exits[1]) + "]");
+            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
+                UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            string core = Path.Combine(data.Dir, "priredor-client");
+            File.WriteAllText(core, "#!/bin/sh\nexport PRIREDOR_API_BASE=http://127.0.0.1:" + port + " PRIREDOR_PROBE_URL=" + Service.Run["PRIREDOR_PROBE_URL"]
+                + "\nexec mono \"" + Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe") + "\" \"$@\"\n");
+            Assert.Equal(0, data.Run("chmod", "+x \"" + core + "\"").Code);
+            Assert.Equal(0, Service.Run.Run("ln", "-sf \"" + Path.Combine(Service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
+            Link = Client();
+        }
+
+        /// <summary>The client as a start of Priredor.exe makes it, on this run's saved sign-in.</summary>
+        public Connection Client() =>
+            new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(Path.Combine(data.Dir, "priredor-client")), new ServiceBridge(), RoutingPrefs.Load());
+
+        public async Task<Connection> Registered() {
+            Email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
+            Assert.True(await Link.Authenticate("register", Email, "correct horse", null), Link.Detail);
+            return Link;
+        }
+
+        /// <summary>Registered, connected by the key on the line and checked (Connected).</summary>
+        public async Task<Connection> ConnectedOn(string line) {
+            await Registered();
+            Link.Prefs.Line = line;
+            await Link.Connect();
+            Connected(Exits[line == "sh-b" ? 1 : 0]);
+            return Link;
+        }
+
+        /// <summary>The providers' side, through the server stand-in's /stub routes.</summary>
+        public void Stub(string route) { using (var web = new WebClient()) web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route); }
+
+        public Dictionary<string, object> Status => Service.Ask("{\"op\":\"status\"}");
+        public string State => (string)Status["state"];
+
+        /// <summary>Connected, on the exit the line lists, and no socket of this machine goes to a line.</summary>
+        public void Connected(string exit) {
+            Assert.True(Link.Phase == UIPhase.Connected, Link.LastError + " " + Link.Detail);
+            Assert.Equal(exit, Link.ConnectedExit);
+            Assert.NotNull(Link.ConnectedAt);
+            string sockets = data.Run("ss", "-tanu").Output;
+            Assert.DoesNotContain(Exits[0] + ":", sockets);
+            Assert.DoesNotContain(Exits[1] + ":", sockets);
+        }
+
+        public void Dispose() {
+            // The service stops the engine (and waits for it) before the next test's takes its ports.
+            try { if (Link.Session != null) Link.Disconnect().Wait(20000); } catch { }
+            Environment.SetEnvironmentVariable("PRIREDOR_LINES", linesBefore);
+            File.Delete(pipe);
+            try { server.Kill(); } catch { }
+            Service.Dispose();
+            data.Dispose();
+        }
+    }
+
+    // Lines, connect and disconnect through Connection as MainWindow joins it (LineRig).
     [Collection("BrinoTra service")]
     public class LineJobTests {
         [Fact]
-        public async Task J8_connect_is_granted_per_plan_checks_the_exit_and_the_key_disconnects() {
-            using (var service = new Service())
-            using (var data = new WinRun()) {
-                string api = Path.Combine(data.Dir, "api");
-                Directory.CreateDirectory(api);
-                File.WriteAllText(Path.Combine(api, "lines.json"), "[{\"id\":\"residential\",\"name\":\"日本共享住宅\",\"kind\":\"shared\",\"requires\":\"vip\",\"endpoint\":\"" + service.Line
-                    + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"},"
-                    + "{\"id\":\"dedicated\",\"name\":\"日本独享\",\"kind\":\"dedicated\",\"requires\":\"svip\",\"endpoint\":\"" + service.Line + "\"}]");
-                var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
-                    UseShellExecute = false, RedirectStandardOutput = true });
-                server.StandardOutput.ReadLine();
-                string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName);
-                string core = Path.Combine(data.Dir, "priredor-client");
-                File.WriteAllText(core, "#!/bin/sh\nexport PRIREDOR_API_BASE=http://127.0.0.1:" + port + "\nexec mono \"" + Path.Combine(WinRun.Repo, "stubs", "core", "bin", "priredor-client.exe") + "\" \"$@\"\n");
-                Assert.Equal(0, data.Run("chmod", "+x \"" + core + "\"").Code);
-                try {
-                    Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
-                    var link = new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false),
-                        new GoBridge(core), new ServiceBridge(), RoutingPrefs.Load());
-                    Assert.True(await link.Authenticate("register", "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com", "correct horse", null), link.Detail);
-                    // A trial account on an SVIP line: the server refuses the grant, nothing connects.
-                    link.Prefs.Line = "dedicated";
-                    await link.Connect();
-                    Assert.Equal("plan_required", link.LastError);
-                    Assert.Null(link.Session);
-                    // The shared line: granted, approved by the service and connected, then the exit
-                    // check refuses it (a line on this machine has no public exit to verify), the tunnel
-                    // is taken down and the Bad card names the step and code.
-                    link.Prefs.Line = "residential";
-                    await link.Connect();
-                    Assert.Equal("VerificationError unexpected_exit", link.LastError);
-                    Assert.Equal(2, link.FailedStep);
-                    Assert.Null(link.Session);
-                    Assert.Equal("disconnected", service.Ask("{\"op\":\"status\"}")["state"]);
-                    // A session the service holds: the big key disconnects it and the network is back.
-                    Assert.NotNull(service.Connect()["session_id"]);
-                    await link.Connect();
-                    Assert.Null(link.Session);
-                    Assert.Equal(false, service.Ask("{\"op\":\"status\"}")["protection_active"]);
-                } finally {
-                    File.Delete(pipe);
-                    try { server.Kill(); } catch { }
-                }
+        public async Task J8_connect_verifies_the_exit_shows_it_and_the_key_disconnects() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                // The key's gate lets a trial account onto its plan's line.
+                Assert.Null(TierView.ConnectGate(link.Account, "residential", false, true));
+                await rig.ConnectedOn("residential");
+                Assert.True(link.ExitVerified);
+                Assert.Equal("connecting", rig.State);
+                // The key again: disconnected, the network back.
+                await link.Connect();
+                Assert.Null(link.Session);
+                Assert.Null(link.ConnectedAt);
+                Assert.Equal("disconnected", rig.State);
+                Assert.Equal(false, rig.Status["protection_active"]);
+            }
+        }
+
+        [Fact]
+        public async Task J8_a_failed_connect_names_its_code_and_step() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                // A trial account on an SVIP line: the server refuses the grant, nothing connects.
+                link.Prefs.Line = "dedicated";
+                await link.Connect();
+                Assert.Equal("plan_required", link.LastError);
+                Assert.Null(link.Session);
+                // A line listed without its exit: granted and connected by the service, then the
+                // exit check refuses it, the tunnel is taken down and the Bad card names step and code.
+                link.Prefs.Line = "sh-unlisted";
+                await link.Connect();
+                Assert.Equal("VerificationError unexpected_exit", link.LastError);
+                Assert.Equal(2, link.FailedStep);
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J9_cancel_while_the_service_connects_restores_the_network() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                Task connecting = link.Connect();
+                // The cancel key as the status card's handler (CancelConnectClick) presses it,
+                // once the service is starting the tunnel.
+                for (int i = 0; i < 1500 && link.ConnectStep != 1 && !connecting.IsCompleted; i++) await Task.Delay(10);
+                Assert.True(link.ConnectStep == 1, link.LastError + " " + link.Detail);
+                Assert.False(link.StopConnectRetry());
+                await link.Cancel();
+                await connecting;
+                Assert.Equal("cancelled", link.LastError);
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J37_quit_takes_the_connection_down() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                // The window's close path (FormClosing_ once QuitFromMenu set exiting) with a session up.
+                Assert.True(await link.Disconnect());
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J11_switching_line_while_connected_moves_to_its_exit_and_J13_the_mode_is_locked() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                Assert.NotNull(LineGate.ScopeRefusal(link.Busy, link.Connecting, link.Session != null));
+                // The window's SwitchLine asks LineGate first: a trial account's SVIP line is refused.
+                Func<string, string> refusal = id => LineGate.SwitchRefusal(link.Session != null, link.Busy, link.Connecting, link.Reconnecting,
+                    link.Phase == UIPhase.Connected, false, link.Lines.FirstOrDefault(l => l.Id == id), link.Prefs.Line);
+                Assert.NotNull(refusal("dedicated"));
+                Assert.Null(refusal("sh-b"));
+                Assert.True(await link.SwitchLine("sh-b"));
+                Assert.Equal("sh-b", link.Prefs.Line);
+                rig.Connected(rig.Exits[1]);
+                Assert.Equal("connecting", rig.State);
+            }
+        }
+
+        [Fact]
+        public async Task J35_the_heartbeat_renews_the_lease_and_a_network_change_reconnects_on_the_line() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                await Task.Delay(1100);
+                double before = RenewalPolicy.LeaseRemaining(rig.Status, DateTime.UtcNow);
+                // Renewed through the server and the service: back to the heartbeat's own schedule.
+                Assert.False(await link.RenewalJob());
+                Assert.Equal(0, link.RenewFailures);
+                Assert.True(RenewalPolicy.LeaseRemaining(rig.Status, DateTime.UtcNow) > before);
+                // After a network change or a wake the window's recovery reconnects the session.
+                Assert.True(await link.Reconnect());
+                rig.Connected(rig.Exits[0]);
+            }
+        }
+
+        [Fact]
+        public async Task J34_an_autostart_verifies_and_keeps_the_session_the_service_still_runs() {
+            using (var rig = new LineRig()) {
+                await rig.ConnectedOn("residential");
+                // The client starts again (--autostart) while the service holds the session:
+                // AutoStartup's first step verifies its exit and keeps it.
+                var again = rig.Client();
+                var s = await again.Status();
+                Assert.NotNull(again.Session);
+                Assert.False(again.IsConnected(s));
+                await again.LoadNodes(false);
+                await again.VerifyExit(await again.Api(new { action = "config", token = again.State.Token }, false));
+                Assert.True(again.IsConnected(await again.Status()));
+                Assert.Equal(rig.Exits[0], again.ConnectedExit);
+            }
+        }
+
+        [Fact]
+        public async Task J18_repair_restarts_a_silent_service_then_clears_the_session_and_protection() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                // The service stops answering: RepairGateway's first try fails ...
+                Assert.Equal(0, rig.Service.Run.Sc("stop BrinoTra").Code);
+                Assert.False(await link.Repair());
+                // ... so it runs Priredor.exe --restart-service elevated, then repairs again.
+                Assert.Equal(0, rig.Service.Run.Mono("Priredor.exe", "--restart-service").Code);
+                Assert.True(await link.Repair());
+                Assert.Null(link.Session);
+                Assert.Equal("disconnected", rig.State);
+                Assert.Equal(false, rig.Status["protection_active"]);
+            }
+        }
+
+        [Fact]
+        public async Task J36_once_the_trial_ended_only_the_free_line_connects() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                rig.Stub("expire?email=" + rig.Email);
+                await link.Refresh(true);
+                FreeTier free = AccountPolicy.Free(link.Account);
+                Assert.Equal("datacenter", free.Line);
+                // The paid line is refused by the key's gate, and by the server (its renew path).
+                Assert.Equal("plan_required", TierView.ConnectGate(link.Account, "residential", false, true));
+                link.Prefs.Line = "residential";
+                await link.Connect();
+                Assert.Equal("subscription_expired", link.LastError);
+                // The free line: the key asks first (MoveToFreeLine), then connects on it.
+                Assert.Equal("ask", TierView.ConnectGate(link.Account, free.Line, false, true));
+                link.FreeTierCheckPassed();
+                link.Prefs.Line = free.Line;
+                await link.Connect();
+                rig.Connected(rig.Exits[1]);
             }
         }
 
