@@ -117,7 +117,11 @@ public static class Server {
             case "lines": return LinesFor(Authed(q));
             case "mobile_state": return MobileState(q);
             case "rules": Authed(q); return new Dictionary<string, object> { { "ai_domains", store.AiDomains } };
-            case "nodes": case "entries": throw new Refusal("not_found", 404, "no signed documents here");
+            // No node list or entries can be signed here (the client's key is not this stand-in's):
+            // the node list answers with no document, so the client keeps its built-in lines, and
+            // entries answer not_found, which the client takes as having none.
+            case "nodes": return Empty();
+            case "entries": throw new Refusal("not_found", 404, "no signed documents here");
             case "connect": return Connect(q);
             case "config": { var d = Authed(q); var lease = LiveLease(d) ?? throw new Refusal("inactive_device", 409); return Settings(lease); }
             case "renew_lease": return RenewLease(q);
