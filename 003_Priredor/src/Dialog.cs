@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
@@ -127,6 +128,9 @@ namespace Priredor {
             if (!loaded) return;
             // 宽度恒定，记首选宽度
             if (fitWidth == 0) fitWidth = ClientSize.Width;
+            // Mono sizes a flow panel from its labels' one-line heights even where MaximumSize wraps
+            // them, which clips the last rows; the body takes the bottom its rows really reach.
+            Body.MinimumSize = new Size(0, Body.Controls.Cast<Control>().Where(c => c.Visible || !Body.Visible).Select(c => c.Bottom + c.Margin.Bottom).DefaultIfEmpty(0).Max());
             // AutoScrollPosition.Y is zero or negative, so subtracting it gives the content bottom
             // in unscrolled coordinates even when the dialog is scrolled.
             int required = Body.Bottom - AutoScrollPosition.Y + (int)Math.Round(22f * Palette.Scale);
@@ -195,6 +199,8 @@ namespace Priredor {
             Panel p = new Panel { Width = D(width - 48), BackColor = Palette.Surface, Margin = new Padding(0, 0, 0, D(after)) };
             Label t = new Label { Text = title, Font = Palette.Font(10f, true), ForeColor = Palette.Ink, AutoSize = true, Location = new Point(0, 0) };
             Label sub = new Label { Text = text, Font = Palette.Font(9f), ForeColor = Palette.Ink3, AutoSize = true, MaximumSize = new Size(D(width - 48 - 120), 0), Location = new Point(0, D(24)) };
+            // Mono grows a label on one line only; the description wraps at its width.
+            sub.AutoSize = false; sub.Size = TextRenderer.MeasureText(text, sub.Font, new Size(sub.MaximumSize.Width, int.MaxValue), TextFormatFlags.WordBreak);
             // The trailing control's size is given in logical pixels and passed through D,
             // matching the other children before the form-wide scale.
             trailing.Size = new Size(D(trailing.Width), D(trailing.Height));
@@ -217,7 +223,7 @@ namespace Priredor {
             foreach (Control c in p.Controls) c.Margin = Padding.Empty;
             // The height is set explicitly from the description's bottom before AutoSize is
             // enabled, so the panel is never shorter than its text.
-            p.Height = sub.Top + sub.PreferredSize.Height;
+            p.Height = sub.Bottom;
             p.AutoSize = true; p.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             Body.Controls.Add(p);
         }
