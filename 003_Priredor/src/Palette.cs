@@ -101,6 +101,15 @@ namespace Priredor {
             { '\uE74E', '\ue161' }, // 保存
             { '\uE769', '\ue034' }, // 暂停
             { '\uE7F8', '\ue31e' }, // 电脑
+            { '\uE710', '\ue145' }, // 加
+            { '\uE72C', '\ue5d5' }, // 刷新：换手机
+            { '\uE7B8', '\ue1a1' }, // 包：流量包
+            { '\uE897', '\ue887' }, // 帮助
+            { '\uE8A1', '\ue8b0' }, // 订单
+            { '\uE8C7', '\ue870' }, // 付款卡
+            { '\uE8C8', '\ue14d' }, // 复制
+            { '\uE8F2', '\ue0bf' }, // 客服
+            { '\uE939', '\ue87f' }, // 反馈
         };
         private static string Shown(string s, Font font) {
             if (string.IsNullOrEmpty(s) || font.Name != Substitute) return s ?? "";
