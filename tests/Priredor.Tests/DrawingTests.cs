@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -87,6 +89,56 @@ namespace Priredor.Tests {
                 Assert.All(rows, r => Assert.Equal((int)(56 * p), r.Height));
                 Assert.Equal(rows.Last().Bottom + (int)(2 * p), height);
                 Assert.Equal(400 - 2 * (int)(1 * p), rows[0].Width);
+            }
+        }
+
+        [Fact]
+        public void Exit_card_shows_a_toned_row_per_fact_and_rebuilds_only_for_other_labels() {
+            using (var exit = new ExitCard { Width = 400 }) {
+                var facts = new List<Tuple<string, string, ExitCard.Tone>> {
+                    Tuple.Create("线路", "日本 住宅", ExitCard.Tone.Plain), Tuple.Create("出口 IP", "203.0.113.5", ExitCard.Tone.Good),
+                    Tuple.Create("握手", "没有回应", ExitCard.Tone.Bad) };
+                Assert.True(exit.Set("这次连接", facts));
+                var card = (ListCard)exit.Controls[0];
+                var rows = card.Controls.Cast<KvRow>().ToList();
+                Assert.Equal(new[] { "线路", "出口 IP", "握手" }, rows.Select(r => r.Label));
+                Assert.Equal(new[] { Palette.Ink, Palette.GreenText, Palette.RedText }, rows.Select(r => r.Tone));
+                Assert.Equal("203.0.113.5", rows[1].Value);
+                int height = exit.HeightFor();
+                Assert.All(rows, r => Assert.Equal((int)(34 * Palette.Scale), r.Height));
+                Assert.Equal(rows.Last().Bottom + (int)(2 * Palette.Scale), height);
+                // New values in the same rows are repainted in place; the height stays.
+                facts[2] = Tuple.Create("握手", "已验证", ExitCard.Tone.Good);
+                Assert.False(exit.Set("这次连接", facts));
+                Assert.Same(card, exit.Controls[0]);
+                Assert.Equal(Palette.GreenText, rows[2].Tone);
+                Assert.True(exit.Set("这次连接", null));
+                Assert.False(exit.Visible);
+                Assert.True(exit.Set("这次连接", facts));
+                Assert.True(exit.Set("没连上", facts));
+                Assert.NotSame(card, exit.Controls[0]);
+            }
+        }
+
+        [Fact]
+        public void Devices_card_tags_this_machine_and_signs_out_the_others_by_id() {
+            using (var devices = new DevicesCard { Width = 400 }) {
+                Assert.Equal(0, devices.HeightFor());
+                string gone = null;
+                devices.SignOut += id => gone = id;
+                var list = new List<Tuple<string, string, string, bool>> {
+                    Tuple.Create("d-1", "DESKTOP-HOME", "Windows 11 · 刚刚", true), Tuple.Create("d-2", "办公室", "Windows 10 · 3 天前", false) };
+                Assert.True(devices.Set("登录的电脑", list));
+                var rows = ((ListCard)devices.Controls[0]).Controls.Cast<ListRow>().ToList();
+                Assert.Equal(new[] { "这台电脑", "下线" }, rows.Select(r => r.TagText));
+                Assert.All(rows, r => Assert.Equal((int)(56 * Palette.Scale), r.Height));
+                Assert.Equal(rows.Last().Bottom + (int)(2 * Palette.Scale), devices.HeightFor());
+                var click = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                click.Invoke(rows[0], new object[] { EventArgs.Empty });
+                Assert.Null(gone);
+                click.Invoke(rows[1], new object[] { EventArgs.Empty });
+                Assert.Equal("d-2", gone);
+                Assert.False(devices.Set("登录的电脑", list.ToList()));
             }
         }
     }
