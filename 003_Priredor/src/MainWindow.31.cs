@@ -369,7 +369,7 @@ namespace Priredor {
 
             accountHead = new Card();
             email = new Label { ForeColor = Palette.Ink, BackColor = Palette.Surface };
-            accountBadge = new Badge();
+            accountBadge = new Badge { Frame = false };   // a label on the account card, not the header's button
             trafficCard = new TrafficCard();
             devicesCard = new DevicesCard();
             planRow = new KvRow("套餐");
@@ -423,7 +423,7 @@ namespace Priredor {
             claudeIntroHelp = new FlatButton("?", FlatButton.Kind.Link);
             claudeSteps = new Steps();
             claudeMissing = new Card();
-            claudeDownload = new FlatButton("下载 Claude", FlatButton.Kind.Primary);
+            claudeDownload = new FlatButton("下载 Claude", FlatButton.Kind.Primary) { FontSize = 9.5f };   // fits its 80 px
             claudeAdoptCard = new Card();
             claudeAdopt = new FlatButton("加入现在的号", FlatButton.Kind.Primary);
             claudeSKCard = new Card();
