@@ -334,8 +334,6 @@ namespace Priredor
                     settingsPage = picked;
                     for (int p = 0; p < pages.Length; p++)
                         foreach (Control control in pages[p]) control.Visible = p == picked;
-                    // The pages differ in height; the dialog takes the picked one's.
-                    info.Relayout();
                 };
                 pageBar.Picked += delegate(int picked) { showPage(picked); };
                 // The last page picked is kept in settingsPage, so reopening the dialog lands on
