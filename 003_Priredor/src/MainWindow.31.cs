@@ -397,14 +397,14 @@ namespace Priredor {
             loginMode = new Segmented(new[] { "登录", "注册" });
             loginTitle = new Label { ForeColor = Palette.Ink };
             loginLead = new Label { ForeColor = Palette.Ink2 };
-            loginEmail = new InputBox("邮箱", "name@example.com");
+            loginEmail = new InputBox("邮箱", "name@example.com", false, Palette.Surface);   // on the login card
             emailHint = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface };
-            loginCode = new InputBox("验证码", "邮件里的验证码");
+            loginCode = new InputBox("验证码", "邮件里的验证码", false, Palette.Surface);
             sendCode = new FlatButton("发送验证码", FlatButton.Kind.Outline);
-            loginPassword = new InputBox("密码", "", true);
+            loginPassword = new InputBox("密码", "", true, Palette.Surface);
             ruleLength = new RuleLine("至少 8 位");
             ruleKinds = new RuleLine("同时有字母和数字");
-            loginConfirm = new InputBox("再输一次密码", "", true);
+            loginConfirm = new InputBox("再输一次密码", "", true, Palette.Surface);
             confirmHint = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface };
             gift = new Card { Fill = Palette.AmberBg };
             loginMessage = new Label { ForeColor = Palette.RedBanner, BackColor = Palette.Surface };
