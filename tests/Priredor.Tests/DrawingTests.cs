@@ -141,5 +141,26 @@ namespace Priredor.Tests {
                 Assert.False(devices.Set("登录的电脑", list.ToList()));
             }
         }
+
+        [Fact]
+        public void Dialog_holds_its_wrapped_rows_and_refits_when_a_row_shows() {
+            Action pump = () => { for (var until = DateTime.UtcNow.AddMilliseconds(700); DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents(); };
+            using (var d = new Dialog("这条线路只在「JP」用", 440)) {
+                d.Text_(string.Concat(Enumerable.Repeat("线路列表现在只显示这条线路的地区。", 5)), 9, Palette.Ink3, false, 12);
+                Label more = d.Text_("连上这条线路会关掉这个筛选。", 9, Palette.Ink3);
+                more.Visible = false;
+                d.Answers("不连了", "连上它");
+                d.Show();
+                pump();
+                Control answers = d.Body.Controls[d.Body.Controls.Count - 1];
+                Assert.True(d.Body.Height >= answers.Bottom, "the buttons are cut off");
+                Assert.True(d.ClientSize.Height >= d.Body.Bottom);
+                int before = d.ClientSize.Height;
+                more.Visible = true;
+                pump();
+                Assert.True(d.ClientSize.Height > before, "the dialog kept its height");
+                Assert.True(d.Body.Height >= answers.Bottom);
+            }
+        }
     }
 }
