@@ -63,7 +63,7 @@ namespace Priredor {
             // 超出屏幕时收成滚动区；长文本仍可读
             Shown += (_, e) => Fit();
             // Rows shown, hidden or grown after Load (pages, answers) refit once the body is laid out.
-            Body.Layout += (_, e) => { if (loaded && IsHandleCreated) BeginInvoke((Action)Fit); };
+            Body.Layout += (_, e) => { if (loaded && IsHandleCreated) BeginInvoke((Action)(() => { if (!IsDisposed) Fit(); })); };
         }
 
         /// <summary>
