@@ -128,7 +128,7 @@ namespace Priredor {
                             // Not connected: nothing to switch. Just finish any damage a crashed
                             // session may have left so the installer closes clean.
                             Say("正在确认电脑能正常上网…");
-                            var cleaned = await link.ClearForUpdate();
+                            var cleaned = await link.PrepareUpdate();
                             // When disconnected, leftover protection or no network stops the
                             // update so the computer is never left offline by a half-finished
                             // install.
@@ -185,7 +185,7 @@ namespace Priredor {
                     if (started) return;
                     // The installer is not up (cancelled, failed, or elevation refused): give
                     // back the hold.
-                    if (held != null) { await link.ReleaseUpdateHold(held); held = null; }
+                    if (held != null) { await link.ReleaseUpdate(held); held = null; }
                     // No relaunch is coming: clear the resume marker.
                     if (launch.ResumeAt != 0) { launch.ResumeAt = 0; launch.ResumeReconnect = launch.ResumeClaude = false; try { launch.Save(null); } catch { } }
                     // Hold released but no reconnect is coming (we only closed to install): back online

@@ -1,10 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 
 namespace Priredor.Tests {
@@ -28,6 +34,13 @@ namespace Priredor.Tests {
             byte[] jpeg = MainWindow.SupportImageFile(png);
             Assert.NotNull(jpeg);
             return await Web.Submit(link.Api, link.State.Token, "", "connect", text, true, new List<byte[]> { jpeg });
+        }
+
+        // The window's handlers on a window that is never shown, joined to the test's Connection.
+        static MainWindow Window(Connection link) {
+            var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
+            typeof(MainWindow).GetField("link", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, link);
+            return window;
         }
 
         static SupportTicket Mine(Connection link, long id) =>
@@ -104,6 +117,84 @@ namespace Priredor.Tests {
             File.WriteAllText(Path.Combine(api.Data, "release", "release.json"), "{\"min\":\"2.0.0\"}");
             try { Assert.True(Connection.UpdateRequired(await link.NewerRelease(current), current)); }
             finally { File.Delete(Path.Combine(api.Data, "release", "release.json")); }
+        }
+
+        [Fact]
+        public async Task J31_the_service_holds_the_session_through_the_update_and_the_checked_installer_runs_as_the_client_starts_it() {
+            Published("90.5.0");
+            Connection link = await SignedIn();
+            string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName);
+            using (var service = new Service()) {
+                try {
+                    Assert.Equal(0, service.Run.Run("ln", "-sf \"" + Path.Combine(service.Run["TMPDIR"], "CoreFxPipe_" + ServiceBridge.PipeName) + "\" \"" + pipe + "\"").Code);
+                    // Connected: RunUpdate takes the hold, and gives it back when the installer never starts.
+                    link.Session = (string)service.Connect()["session_id"];
+                    string hold = Path.Combine(service.Dir, "Runtime", "update.json");
+                    Assert.Null(await link.HoldForUpdate());
+                    Assert.Contains(link.Session, File.ReadAllText(hold));
+                    await link.ReleaseUpdate(link.Session);
+                    Assert.False(File.Exists(hold));
+                } finally { File.Delete(pipe); }
+            }
+            UpdatePolicy.Installer installer = UpdatePolicy.InstallerOf(await link.NewerRelease(new Version(1, 0, 0, 0)));
+            string path = await UpdatePolicy.Download(installer, Folder(), (got, total, speed) => { });
+            Assert.True(UpdatePolicy.Matches(path, installer));
+            string report = UpdatePolicy.NewInstallId();
+            using (var run = new WinRun()) {
+                Assert.Equal(0, run.Run("mono", "\"" + path + "\" " + UpdatePolicy.InstallerArguments(report)).Code);
+                Assert.Contains("\"install\":\"" + report + "\"", File.ReadAllText(Path.Combine(run["ProgramFiles"], "Priredor", "install.json")));
+            }
+        }
+
+        [Fact]
+        public async Task J31_the_window_checks_every_five_minutes_until_the_feed_answers_then_every_six_hours() {
+            Published("90.7.0");
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            MainWindow window = Window(await SignedIn());
+            typeof(MainWindow).GetMethod("StartTimers", flags).Invoke(window, null);
+            // The timer StartTimers wires is the one the window's closing disposes.
+            var closed = ((EventHandlerList)typeof(Component).GetProperty("Events", flags).GetValue(window))[typeof(Form).GetField("FormClosedEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)];
+            var timer = (Timer)closed.Target.GetType().GetField("t").GetValue(closed.Target);
+            Assert.True(timer.Enabled);
+            Assert.Equal(300000, timer.Interval);
+            typeof(Timer).GetMethod("OnTick", flags).Invoke(timer, new object[] { EventArgs.Empty });
+            for (int i = 0; i < 100 && timer.Interval == 300000; i++) await Task.Delay(100);
+            Assert.Equal(21600000, timer.Interval);
+            // The hidden window offers the newer release in a balloon.
+            Assert.NotNull(typeof(MainWindow).GetField("balloonAction", flags).GetValue(window));
+            timer.Dispose();
+        }
+
+        [Fact]
+        public async Task J32_repair_reinstalls_the_latest_release_when_none_is_newer() {
+            Published("90.4.0");
+            Connection link = await SignedIn();
+            UpdatePolicy.Installer info = UpdatePolicy.InstallerOf(await link.LatestRelease());
+            Assert.NotNull(info);
+            Assert.Null(await link.NewerRelease(new Version(info.Version)));
+        }
+
+        [Fact]
+        public async Task J33_about_names_the_newer_release_from_the_feed() {
+            string latest = Published("90.6.0").Version;
+            MainWindow window = Window(await SignedIn());
+            string shown = null;
+            // The About dialog shown as ShowAbout shows it, read once the feed has answered.
+            window.PreviewDialog = d => {
+                var poll = new Timer { Interval = 100 };
+                poll.Tick += delegate {
+                    Label status = ((Dialog)d).Body.Controls.OfType<Label>().First(l => l.Text.StartsWith("更新："));
+                    if (status.Text != "更新：正在检查…") { shown = status.Text; d.Close(); }
+                };
+                poll.Start();
+                d.ShowDialog();
+                poll.Dispose();
+            };
+            var ui = new Thread(window.ShowAbout) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(30000));
+            Assert.Equal("更新：有新版本 " + latest, shown);
         }
     }
 }

@@ -67,6 +67,23 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void Telemetry_keeps_the_newest_fifty_of_a_month_sends_ten_a_batch_and_keeps_what_a_retryable_error_stops() {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var answers = new Queue<string>(new[] { null, "invalid_request", "busy" });
+            var batches = new List<int>();
+            var telemetry = new Telemetry(Folder()) { HelpImprove = true, Token = () => "t",
+                Send = r => { batches.Add(((Array)r["health"]).Length); return answers.Dequeue(); } };
+            var found = Enumerable.Range(0, 60).Select(i => new HealthItem { check = "c" + i, state = "bad", culprit = "unknown", at = now }).ToList();
+            found.Add(new HealthItem { check = "old", state = "bad", culprit = "unknown", at = now - 31 * 86400 });
+            telemetry.Changes(found);
+            Assert.Equal(Enumerable.Range(10, 50).Select(i => "c" + i), telemetry.PendingHealth().Select(h => h.check));
+            // Sent, then dropped as invalid (not counted), then kept by a retryable error.
+            Assert.Equal(10, telemetry.FlushHealth("0.9.3", "Windows 10", "", "install-1"));
+            Assert.Equal(new[] { 10, 10, 10 }, batches);
+            Assert.Equal("c30", telemetry.PendingHealth()[0].check);
+        }
+
+        [Fact]
         public void Self_help_puts_the_account_first_and_names_what_to_do() {
             var found = SupportHelp.Findings(new SupportCheck { Expired = true, Latest = "3.0.0", Proxies = { "Clash", "V2rayN", "Shadowrocket", "Surge" },
                 LineFull = true, Roomiest = "东京 2", WokeDisconnected = true });
