@@ -43,6 +43,27 @@ namespace Priredor.Tests {
             return window;
         }
 
+        // The window's job on a thread of its own. WinForms' context posts the dialog's awaits through
+        // one control, made on the thread that first used it (maybe another test's): here, this one.
+        static bool OnDialogThread(Action job) {
+            var ui = new Thread(() => {
+                var invoke = new Control();
+                invoke.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, invoke);
+                job();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return ui.Join(70000);
+        }
+
+        // A dialog shown until done (at most a minute), as Present shows it when the window has a preview hook.
+        static void Pump(Form d, Func<bool> done) {
+            d.Show();
+            for (var until = DateTime.UtcNow.AddMinutes(1); !done() && DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents();
+            if (!d.IsDisposed) d.Close();
+        }
+
         static SupportTicket Mine(Connection link, long id) =>
             SupportThreads.Parse(link.Api(SupportThreads.MineRequest(link.State.Token), true).GetAwaiter().GetResult()).Tickets.Single(t => t.Id == id);
 
@@ -120,8 +141,7 @@ namespace Priredor.Tests {
         }
 
         [Fact]
-        public async Task J31_the_service_holds_the_session_through_the_update_and_the_checked_installer_runs_as_the_client_starts_it() {
-            Published("90.5.0");
+        public async Task J31_the_service_holds_the_session_through_the_update_until_it_is_given_back() {
             Connection link = await SignedIn();
             string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName);
             using (var service = new Service()) {
@@ -136,13 +156,28 @@ namespace Priredor.Tests {
                     Assert.False(File.Exists(hold));
                 } finally { File.Delete(pipe); }
             }
+        }
+
+        [Fact]
+        public async Task J31_the_window_downloads_checks_and_starts_the_installer_with_the_clients_arguments() {
+            Published("90.8.0");
+            Connection link = await SignedIn();
             UpdatePolicy.Installer installer = UpdatePolicy.InstallerOf(await link.NewerRelease(new Version(1, 0, 0, 0)));
-            string path = await UpdatePolicy.Download(installer, Folder(), (got, total, speed) => { });
-            Assert.True(UpdatePolicy.Matches(path, installer));
-            string report = UpdatePolicy.NewInstallId();
+            MainWindow window = Window(link);
+            typeof(MainWindow).GetField("launch", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, LaunchPrefs.Load());
+            window.PreviewDialog = d => Pump(d, () => d.IsDisposed || !d.Visible);
+            using (var direct = new DirectHost())
             using (var run = new WinRun()) {
-                Assert.Equal(0, run.Run("mono", "\"" + path + "\" " + UpdatePolicy.InstallerArguments(report)).Code);
-                Assert.Contains("\"install\":\"" + report + "\"", File.ReadAllText(Path.Combine(run["ProgramFiles"], "Priredor", "install.json")));
+                // The client runs in the stand-in Windows, so the installer it starts inherits it.
+                run.Env["PRIREDOR_DIRECT_HOSTS"] = direct.Address;
+                var before = run.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+                foreach (var kv in run.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                try {
+                    Assert.True(OnDialogThread(() => window.RunUpdate(installer, false, false)));
+                    string record = Path.Combine(run["ProgramFiles"], "Priredor", "install.json");
+                    for (int i = 0; i < 900 && !File.Exists(record); i++) await Task.Delay(100);
+                    Assert.Matches("\"install\":\"[0-9a-f]{16}\"", File.ReadAllText(record));
+                } finally { foreach (var kv in before) Environment.SetEnvironmentVariable(kv.Key, kv.Value); }
             }
         }
 
@@ -180,20 +215,8 @@ namespace Priredor.Tests {
             MainWindow window = Window(await SignedIn());
             string shown = null;
             // The About dialog shown as ShowAbout shows it, read once the feed has answered.
-            window.PreviewDialog = d => {
-                var poll = new Timer { Interval = 100 };
-                poll.Tick += delegate {
-                    Label status = ((Dialog)d).Body.Controls.OfType<Label>().First(l => l.Text.StartsWith("更新："));
-                    if (status.Text != "更新：正在检查…") { shown = status.Text; d.Close(); }
-                };
-                poll.Start();
-                d.ShowDialog();
-                poll.Dispose();
-            };
-            var ui = new Thread(window.ShowAbout) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(ui.Join(30000));
+            window.PreviewDialog = d => Pump(d, () => (shown = ((Dialog)d).Body.Controls.OfType<Label>().First(l => l.Text.StartsWith("更新：")).Text) != "更新：正在检查…");
+            Assert.True(OnDialogThread(window.ShowAbout));
             Assert.Equal("更新：有新版本 " + latest, shown);
         }
     }
