@@ -164,15 +164,16 @@ namespace Priredor.Tests {
             Connection link = await SignedIn();
             UpdatePolicy.Installer installer = UpdatePolicy.InstallerOf(await link.NewerRelease(new Version(1, 0, 0, 0)));
             MainWindow window = Window(link);
-            typeof(MainWindow).GetField("launch", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, LaunchPrefs.Load());
             window.PreviewDialog = d => Pump(d, () => d.IsDisposed || !d.Visible);
             using (var direct = new DirectHost())
             using (var run = new WinRun()) {
                 // The client runs in the stand-in Windows, so the installer it starts inherits it.
                 run.Env["PRIREDOR_DIRECT_HOSTS"] = direct.Address;
+                run.Env["XDG_DATA_HOME"] = Path.Combine(run["HOME"], ".local", "share");   // Mono reads HOME once
                 var before = run.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
                 foreach (var kv in run.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
                 try {
+                    typeof(MainWindow).GetField("launch", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, LaunchPrefs.Load());
                     Assert.True(OnDialogThread(() => window.RunUpdate(installer, false, false)));
                     string record = Path.Combine(run["ProgramFiles"], "Priredor", "install.json");
                     for (int i = 0; i < 900 && !File.Exists(record); i++) await Task.Delay(100);
