@@ -78,7 +78,7 @@ namespace Priredor.Tests {
             telemetry.Changes(found);
             Assert.Equal(Enumerable.Range(10, 50).Select(i => "c" + i), telemetry.PendingHealth().Select(h => h.check));
             // Sent, then dropped as invalid (not counted), then kept by a retryable error.
-            Assert.Equal(10, telemetry.FlushHealth("0.9.3", "Windows 10", "", "install-1"));
+            Assert.Equal(10, telemetry.FlushHealth("1.0.0", "Windows 10", "", "install-1"));
             Assert.Equal(new[] { 10, 10, 10 }, batches);
             Assert.Equal("c30", telemetry.PendingHealth()[0].check);
         }
