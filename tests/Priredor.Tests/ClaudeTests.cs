@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Priredor.Tests {
@@ -19,8 +21,18 @@ namespace Priredor.Tests {
         string Store => Path.Combine(dir, "store");
         static readonly string A = new string('a', 32), B = new string('b', 32);
 
-        public ClaudeTests() { Directory.CreateDirectory(dir); Environment.SetEnvironmentVariable("WINSTATE", Path.Combine(dir, "winstate")); }
-        public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+        // The client's own folders (%LOCALAPPDATA%, %APPDATA%: Mono reads them from XDG_*) in the test's.
+        readonly Dictionary<string, string> before = new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME" }.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        public ClaudeTests() {
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("WINSTATE", Path.Combine(dir, "winstate"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "local"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "roaming"));
+        }
+        public void Dispose() {
+            foreach (var kv in before) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+            try { Directory.Delete(dir, true); } catch { }
+        }
 
         // A profile as Claude Desktop leaves it: cookie database, and the email in IndexedDB.
         void Profile(string folder, string email, long expiresUtc) {
@@ -371,6 +383,137 @@ namespace Priredor.Tests {
             // Turning it off takes back what was carried and not used since: bob's copy returns.
             Assert.Equal(1, ledger.Restore(claude.Profile));
             Assert.Equal(now - 60000, new DateTimeOffset(ClaudeCodeSession.All(Live).Single().LastActive).ToUnixTimeMilliseconds());
+        }
+
+        // The window itself, never shown, on a thread of its own: its Claude tab on the test's
+        // accounts, and each dialog it presents handed to `answer`.
+        void OnWindow(ClaudeAccounts claude, Action<Dialog> answer, Action<MainWindow> job) {
+            claude.ListPath = null;   // as ClaudeAccounts.Standard: the window saves to the default list
+            Exception failed = null;
+            Assert.True(SupportUpdateTests.OnDialogThread(() => {
+                MainWindow window = null;
+                try {
+                    window = new MainWindow();
+                    Set(window, "claude", claude);
+                    window.PreviewDialog = d => answer((Dialog)d);
+                    job(window);
+                } catch (Exception e) { failed = e; }
+                finally { if (window != null) { ((IDisposable)Get(window, "tray")).Dispose(); window.Dispose(); } }
+            }));
+            if (failed != null) throw new Exception("on the window", failed);
+        }
+        const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        static object Get(object o, string field) => o.GetType().GetField(field, Own).GetValue(o);
+        static void Set(object o, string field, object value) => o.GetType().GetField(field, Own).SetValue(o, value);
+        static object Call(MainWindow w, string method, params object[] args) => typeof(MainWindow).GetMethod(method, Own).Invoke(w, args);
+        // An awaited handler, its continuations run by the window thread's messages.
+        static void Wait(object task) {
+            var t = (Task)task;
+            for (var until = DateTime.UtcNow.AddSeconds(30); !t.IsCompleted && DateTime.UtcNow < until; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+            t.GetAwaiter().GetResult();
+        }
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+        static void Click(Dialog d, string button) =>
+            typeof(Control).GetMethod("OnClick", Own).Invoke(All(d).OfType<FlatButton>().Single(b => b.Text == button), new object[] { EventArgs.Empty });
+        // The sheet's warning: ClaudeWarn's label, added just before the sheet's button.
+        static string Warned(Dialog d) => d.Body.Controls[d.Body.Controls.Count - 2].Text;
+        // The lines the window offers: the built-in Japanese one and one in the US.
+        static void TwoLines(MainWindow w) =>
+            w.Link.Lines = new List<ServerLine> { ServerLines.Builtin()[0], new ServerLine { Id = "us-home", Name = "美国住宅", Kind = "shared", Region = "us", Exit = "", Note = "", Available = true } };
+        string SavedList => Path.Combine(dir, "local", "Priredor", "claude-accounts.json");
+
+        [Fact]
+        public void J38_adopting_keeps_the_account_Claude_is_signed_in_to_on_its_line_and_a_second_adoption_is_refused() {
+            Profile(Live, "bob@example.com", 0);
+            var claude = Accounts(new ClaudeAccount { Id = A, Email = "ann@example.com" });   // ann saved, Claude signed in as bob
+            var warned = new List<string>();
+            OnWindow(claude, d => {
+                All(d).OfType<InputBox>().Single().Box.Text = " 工作 ";
+                All(d).OfType<ClaudeLinePickerView>().Single().Pick("us-home");
+                Click(d, "加进来");
+                warned.Add(d.IsDisposed ? "closed" : Warned(d));
+            }, w => {
+                TwoLines(w);
+                Assert.True(claude.StrayAccount);
+                Call(w, "ClaudeSheet", true);
+                var added = ((ClaudeAccounts)Get(w, "claude")).List;
+                ClaudeAccount bob = added.Find(added.Current);
+                Assert.Equal(new object[] { "bob@example.com", "工作", "us-home" }, new object[] { bob.Email, bob.Label, bob.Line });
+                Assert.Equal(bob.Id, ClaudeAccountList.Load(SavedList).Current);
+                Assert.Equal("已加进来。", Get(w, "claudeNote"));
+                Assert.Equal("closed", warned.Single());
+
+                Call(w, "ClaudeSheet", true);                 // an account is in use now: nothing more to adopt
+                Assert.Equal("这个邮箱已经加过了。", warned.Last());
+                Assert.Equal(2, ((ClaudeAccounts)Get(w, "claude")).List.Accounts.Count);
+            });
+        }
+
+        [Fact]
+        public void J42_removing_an_account_discards_its_profile_and_a_profile_in_use_leaves_it_listed() {
+            var claude = AnnInUseBobStored();
+            OnWindow(claude, d => { }, w => {
+                // What the confirmation's OK calls: bob's stored profile goes, the note says so.
+                Wait(w.RemoveClaudeAccount(B, "bob@example.com", false));
+                var list = ((ClaudeAccounts)Get(w, "claude")).List;
+                Assert.Null(list.Find(B));
+                Assert.False(Directory.Exists(Path.Combine(Store, B)));
+                Assert.Equal(new[] { A }, ClaudeAccountList.Load(SavedList).Accounts.Select(a => a.Id));
+                Assert.Equal("已删除「bob@example.com」。", Get(w, "claudeNote"));
+
+                // Ann's profile, in use, cannot be parked: the account stays, and the note says why.
+                claude.Profiles.MoveWait = 1;
+                claude.Profiles.MoveFolder = (from, to) => throw new IOException("in use");
+                Wait(w.RemoveClaudeAccount(A, "ann@example.com", true));
+                Assert.Equal(A, ((ClaudeAccounts)Get(w, "claude")).List.Current);
+                Assert.True(Directory.Exists(Live));
+                Assert.NotEqual("", Get(w, "claudeNote"));
+                Assert.DoesNotContain("已删除", (string)Get(w, "claudeNote"));
+            });
+        }
+
+        [Fact]
+        public void J43_editing_keeps_the_note_and_the_line_picked_and_a_full_line_cannot_be_picked() {
+            var claude = AnnInUseBobStored();
+            claude.List.Accounts.AddRange(new[] { "c", "d", "e" }.Select(c => new ClaudeAccount { Id = new string(c[0], 32), Line = "us-home" }));
+            OnWindow(claude, d => {
+                var pick = All(d).OfType<ClaudeLinePickerView>().Single();
+                All(d).OfType<InputBox>().Single().Box.Text = "个人";
+                pick.Pick("us-home");                          // three accounts on it already
+                Assert.Equal("residential", pick.Chosen);
+                Click(d, "保存");
+            }, w => {
+                TwoLines(w);
+                Call(w, "ManageClaude", B);
+                ClaudeAccount bob = ClaudeAccountList.Load(SavedList).Find(B);
+                Assert.Equal(new[] { "个人", "residential" }, new[] { bob.Label, bob.Line });
+                Assert.Equal("已保存。", Get(w, "claudeNote"));
+            });
+        }
+
+        [Fact]
+        public void J47_while_connected_the_region_card_is_red_off_the_accounts_region_and_green_on_it() {
+            var claude = AnnInUseBobStored();
+            claude.List.Find(A).Line = "us-home";
+            OnWindow(claude, d => { }, w => {
+                TwoLines(w);
+                w.Link.State = new DeviceState { Token = "t" };
+                w.Link.Session = "s";
+                w.Link.Prefs.Line = "residential";             // connected in Japan
+                Set(w, "claudeUsageAsked", DateTime.UtcNow);    // the usage card is J45's
+                Set(w, "Tab", MainTab.Claude);
+                Wait(Call(w, "RefreshClaudeChecks", A));
+                var card = (Card)Get(w, "claudeRegion");
+                Assert.True((bool)Get(w, "claudeShowRegion"));
+                Assert.Equal(Palette.RedBg, card.Fill);
+                var checks = (List<ClaudeCheck>)Get(w, "claudeChecks");
+                Assert.Equal(new[] { CheckState.Ok, CheckState.Warn, CheckState.Fail }, checks.Select(c => c.State).ToArray());
+
+                w.Link.Prefs.Line = "us-home";
+                Wait(Call(w, "RefreshClaudeChecks", A));
+                Assert.Equal(Palette.GreenBg, card.Fill);
+                Assert.All((List<ClaudeCheck>)Get(w, "claudeChecks"), c => Assert.Equal(CheckState.Ok, c.State));
+            });
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Priredor.Tests {
 
         // The window's job on a thread of its own. WinForms' context posts the dialog's awaits through
         // one control, made on the thread that first used it (maybe another test's): here, this one.
-        static bool OnDialogThread(Action job) {
+        internal static bool OnDialogThread(Action job) {
             var ui = new Thread(() => {
                 var invoke = new Control();
                 invoke.CreateControl();
