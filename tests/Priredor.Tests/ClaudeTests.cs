@@ -413,13 +413,22 @@ namespace Priredor.Tests {
             t.GetAwaiter().GetResult();
         }
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-        static void Click(Dialog d, string button) =>
-            typeof(Control).GetMethod("OnClick", Own).Invoke(All(d).OfType<FlatButton>().Single(b => b.Text == button), new object[] { EventArgs.Empty });
+        static void Click(Control button) => typeof(Control).GetMethod("OnClick", Own).Invoke(button, new object[] { EventArgs.Empty });
+        static void Click(Dialog d, string button) => Click(All(d).OfType<FlatButton>().Single(b => b.Text == button));
+        static void Press(MainWindow w, string button) => Click((Control)Get(w, button));
         // The sheet's warning: ClaudeWarn's label, added just before the sheet's button.
         static string Warned(Dialog d) => d.Body.Controls[d.Body.Controls.Count - 2].Text;
         // The lines the window offers: the built-in Japanese one and one in the US.
         static void TwoLines(MainWindow w) =>
             w.Link.Lines = new List<ServerLine> { ServerLines.Builtin()[0], new ServerLine { Id = "us-home", Name = "美国住宅", Kind = "shared", Region = "us", Exit = "", Note = "", Available = true } };
+        // Signed in, the Claude tab shown (its usage card is J45's).
+        static void OnClaudeTab(MainWindow w) {
+            TwoLines(w);
+            w.Link.State = new DeviceState { Token = "t" };
+            Set(w, "claudeUsageAsked", DateTime.UtcNow);
+            Set(w, "Tab", MainTab.Claude);
+            w.Render();
+        }
         string SavedList => Path.Combine(dir, "local", "Priredor", "claude-accounts.json");
 
         [Fact]
@@ -435,7 +444,7 @@ namespace Priredor.Tests {
             }, w => {
                 TwoLines(w);
                 Assert.True(claude.StrayAccount);
-                Call(w, "ClaudeSheet", true);
+                Press(w, "claudeAdd");                        // a profile no saved account owns: the sheet adopts it
                 var added = ((ClaudeAccounts)Get(w, "claude")).List;
                 ClaudeAccount bob = added.Find(added.Current);
                 Assert.Equal(new object[] { "bob@example.com", "工作", "us-home" }, new object[] { bob.Email, bob.Label, bob.Line });
@@ -443,7 +452,7 @@ namespace Priredor.Tests {
                 Assert.Equal("已加进来。", Get(w, "claudeNote"));
                 Assert.Equal("closed", warned.Single());
 
-                Call(w, "ClaudeSheet", true);                 // an account is in use now: nothing more to adopt
+                Press(w, "claudeAdopt");                      // an account is in use now: nothing more to adopt
                 Assert.Equal("这个邮箱已经加过了。", warned.Last());
                 Assert.Equal(2, ((ClaudeAccounts)Get(w, "claude")).List.Accounts.Count);
             });
@@ -483,8 +492,8 @@ namespace Priredor.Tests {
                 Assert.Equal("residential", pick.Chosen);
                 Click(d, "保存");
             }, w => {
-                TwoLines(w);
-                Call(w, "ManageClaude", B);
+                OnClaudeTab(w);
+                Click(((List<ClaudeRow>)Get(w, "claudeRows")).Single(r => r.Id == B).Edit);
                 ClaudeAccount bob = ClaudeAccountList.Load(SavedList).Find(B);
                 Assert.Equal(new[] { "个人", "residential" }, new[] { bob.Label, bob.Line });
                 Assert.Equal("已保存。", Get(w, "claudeNote"));
@@ -496,12 +505,9 @@ namespace Priredor.Tests {
             var claude = AnnInUseBobStored();
             claude.List.Find(A).Line = "us-home";
             OnWindow(claude, d => { }, w => {
-                TwoLines(w);
-                w.Link.State = new DeviceState { Token = "t" };
+                OnClaudeTab(w);
                 w.Link.Session = "s";
                 w.Link.Prefs.Line = "residential";             // connected in Japan
-                Set(w, "claudeUsageAsked", DateTime.UtcNow);    // the usage card is J45's
-                Set(w, "Tab", MainTab.Claude);
                 Wait(Call(w, "RefreshClaudeChecks", A));
                 var card = (Card)Get(w, "claudeRegion");
                 Assert.True((bool)Get(w, "claudeShowRegion"));
