@@ -331,14 +331,13 @@ namespace Priredor
         /// Resolves when the terminal Claude is not running any more.
         /// </summary>
         /// <returns>
-        /// True when the terminal is actually gone and can be reopened, false when
-        /// it was never closed.
+        /// True once no terminal Claude runs: it was closed, or none was open.
         /// </returns>
         private Task<bool> TerminalClosed() { return Task.Run(() =>
         {
             bool hinted = false;
-            // This polls once a second until the terminal is gone (true) or was already closed
-            // (false). There is no time limit; it waits as long as the window stays open.
+            // This polls once a second until the terminal is gone or was already closed (both
+            // true). There is no time limit; it waits as long as the window stays open.
             for (;;)
             {
                 System.Threading.Thread.Sleep(1000);
@@ -346,7 +345,7 @@ namespace Priredor
                 Exception err;
                 TerminalCloseResult r = claude.TerminalClose(out err);
                 if (r == TerminalCloseResult.Gone) return true;
-                if (r == TerminalCloseResult.AlreadyClosed) return false;
+                if (r == TerminalCloseResult.AlreadyClosed) return true;
                 // The "close that window" hint is posted once, and only onto a switch progress
                 // that hasn't failed.
                 if (!hinted)

@@ -462,8 +462,17 @@ namespace Priredor.Tests {
         public void J42_removing_an_account_discards_its_profile_and_a_profile_in_use_leaves_it_listed() {
             var claude = AnnInUseBobStored();
             OnWindow(claude, d => { }, w => {
-                // What the confirmation's OK calls: bob's stored profile goes, the note says so.
-                Wait(w.RemoveClaudeAccount(B, "bob@example.com", false));
+                // The row's delete, its confirmation answered: Cancel keeps bob, OK removes his stored profile.
+                OnClaudeTab(w);
+                Action<string, DialogResult> confirm = (id, answer) => {
+                    var box = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+                    box.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = answer; };
+                    Wait(Call(w, "ConfirmRemoveClaudeAccount", id));
+                    box.Dispose();
+                };
+                confirm(B, DialogResult.Cancel);
+                Assert.True(Directory.Exists(Path.Combine(Store, B)));
+                confirm(B, DialogResult.OK);
                 var list = ((ClaudeAccounts)Get(w, "claude")).List;
                 Assert.Null(list.Find(B));
                 Assert.False(Directory.Exists(Path.Combine(Store, B)));
@@ -473,11 +482,10 @@ namespace Priredor.Tests {
                 // Ann's profile, in use, cannot be parked: the account stays, and the note says why.
                 claude.Profiles.MoveWait = 1;
                 claude.Profiles.MoveFolder = (from, to) => throw new IOException("in use");
-                Wait(w.RemoveClaudeAccount(A, "ann@example.com", true));
+                confirm(A, DialogResult.OK);
                 Assert.Equal(A, ((ClaudeAccounts)Get(w, "claude")).List.Current);
                 Assert.True(Directory.Exists(Live));
-                Assert.NotEqual("", Get(w, "claudeNote"));
-                Assert.DoesNotContain("已删除", (string)Get(w, "claudeNote"));
+                Assert.StartsWith("Claude 的登录数据没能挪动，什么都没改。", (string)Get(w, "claudeNote"));
             });
         }
 
