@@ -529,5 +529,33 @@ namespace Priredor.Tests {
                 Assert.All((List<ClaudeCheck>)Get(w, "claudeChecks"), c => Assert.Equal(CheckState.Ok, c.State));
             });
         }
+
+        [Fact]
+        public void J39_the_rows_switch_swaps_the_profiles_and_starts_Claude_on_the_other_account() {
+            // Claude Desktop (its stand-in) where the window looks for it, signing in as bob next.
+            string home = Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, appData = Environment.GetEnvironmentVariable("APPDATA");
+            foreach (var f in new[] { "claude.exe", "claude.exe.config" })
+                File.Copy(Path.Combine(WinRun.Repo, "stubs", "claude-desktop", "bin", f), Path.Combine(home, f));
+            Directory.CreateDirectory(Path.Combine(dir, "winstate"));
+            File.WriteAllText(Path.Combine(dir, "winstate", "claude-sign-in"), "bob@example.com\n");
+            Environment.SetEnvironmentVariable("APPDATA", dir);   // the stand-in's %APPDATA%\Claude is Live
+            var claude = AnnInUseBobStored();
+            claude.Desktop = new ClaudeDesktopApp(new ClaudeInstall { Exe = Path.Combine(home, "claude.exe"), Live = Live, Kind = "squirrel", Inside = new[] { home } });
+            try {
+                OnWindow(claude, d => { }, w => {
+                    OnClaudeTab(w);
+                    Set(w, "claudeSignIn", claude.NoteEmail());
+                    Click(((List<ClaudeRow>)Get(w, "claudeRows")).Single(r => r.Id == B).Action);
+                    for (var until = DateTime.UtcNow.AddSeconds(40); DateTime.UtcNow < until && !(claude.Desktop.Running && claude.NoteEmail().Kind == "signed_in" && claude.List.Current == B); System.Threading.Thread.Sleep(20))
+                        Application.DoEvents();
+                    Assert.Equal(B, claude.List.Current);
+                    Assert.Equal("ann@example.com", ClaudeProfiles.Email(Path.Combine(Store, A)));
+                    Assert.Equal("bob@example.com", ClaudeProfiles.Email(Live));
+                });
+            } finally {
+                claude.Desktop.Quit(TimeSpan.FromSeconds(10));
+                Environment.SetEnvironmentVariable("APPDATA", appData);
+            }
+        }
     }
 }
