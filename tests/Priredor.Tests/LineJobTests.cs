@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -21,7 +22,8 @@ namespace Priredor.Tests {
         public readonly Service Service;
         readonly WinRun data = new WinRun();
         readonly Process server;
-        readonly string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), linesBefore = Environment.GetEnvironmentVariable("PRIREDOR_LINES");
+        readonly string pipe = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + ServiceBridge.PipeName), linesBefore = Environment.GetEnvironmentVariable("PRIREDOR_LINES"),
+            appDataBefore = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         public Connection Link;
         public string Email;
         readonly int port;
@@ -32,9 +34,11 @@ namespace Priredor.Tests {
             Service = new Service(string.Join(",", Exits.Select(e => e + ":443")));
             // The client's own check of the endpoint reads the same setting.
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", Service.Line);
+            // The window's own files (ui.json, routing prefs) in this run's folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(data.Dir, "appdata"));
             string api = Path.Combine(data.Dir, "api");
             Directory.CreateDirectory(api);
-            Func<string, string, string, string, string> line = (id, kind, requires, exit) => "{\"id\":\"" + id + "\",\"name\":\"" + id + "\",\"kind\":\"" + kind + "\",\"requires\":\"" + requires
+            Func<string, string, string, string, string> line = (id, kind, requires, exit) => "{\"id\":\"" + id + "\",\"name\":\"" + id + "\",\"kind\":\"" + kind + "\",\"region\":\"" + (kind == "datacenter" ? "us" : "jp") + "\",\"requires\":\"" + requires
                 + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
             File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
                 + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "," + line("datacenter", "datacenter", "free", Exits[1]) + "]");
@@ -54,6 +58,23 @@ namespace Priredor.Tests {
         /// <summary>The client as a start of Priredor.exe makes it, on this run's saved sign-in.</summary>
         public Connection Client() =>
             new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(Path.Combine(data.Dir, "priredor-client")), new ServiceBridge(), RoutingPrefs.Load());
+
+        const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        /// <summary>The window as Priredor.exe builds it (never shown), joined to this rig's Connection.</summary>
+        public MainWindow Window() {
+            // No message loop runs here: the handlers' awaits go on without the WinForms context.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            var window = new MainWindow();
+            typeof(MainWindow).GetField("link", Own).SetValue(window, Link);
+            return window;
+        }
+
+        public static object Field(MainWindow window, string name) => typeof(MainWindow).GetField(name, Own).GetValue(window);
+
+        /// <summary>One of the window's handlers, run to its end.</summary>
+        public static object Call(MainWindow window, string handler, params object[] args) => typeof(MainWindow).GetMethod(handler, Own).Invoke(window, args);
+        public static async Task Run(MainWindow window, string handler, params object[] args) => await (Task)Call(window, handler, args);
 
         public async Task<Connection> Registered() {
             Email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
@@ -90,6 +111,8 @@ namespace Priredor.Tests {
             // The service stops the engine (and waits for it) before the next test's takes its ports.
             try { if (Link.Session != null) Link.Disconnect().Wait(20000); } catch { }
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", linesBefore);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appDataBefore);
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
             File.Delete(pipe);
             try { server.Kill(); } catch { }
             Service.Dispose();
@@ -235,7 +258,7 @@ namespace Priredor.Tests {
         }
 
         [Fact]
-        public async Task J36_once_the_trial_ended_only_the_free_line_connects() {
+        public async Task J36_once_the_trial_ended_only_the_free_line_connects_and_the_window_tells_of_it_once() {
             using (var rig = new LineRig()) {
                 var link = await rig.Registered();
                 rig.Stub("expire?email=" + rig.Email);
@@ -253,6 +276,89 @@ namespace Priredor.Tests {
                 link.Prefs.Line = free.Line;
                 await link.Connect();
                 rig.Connected(rig.Exits[1]);
+                // On the free line the window tells of the ended trial once (TrialEndedAnswer stands for the dialog).
+                using (var window = rig.Window()) {
+                    var told = new List<string>();
+                    window.TrialEndedAnswer = text => { told.Add(text); return false; };
+                    await LineRig.Run(window, "OfferAfterTrialOnce");
+                    await LineRig.Run(window, "OfferAfterTrialOnce");
+                    Assert.Equal(new[] { TierView.TrialEndedText(free, true) }, told);
+                    Assert.True(LaunchPrefs.Load().TrialEndedSeen(link.State.CustomerID));
+                }
+            }
+        }
+
+        [Fact]
+        public void J10_the_status_card_offers_the_next_actions_its_state_calls_for() {
+            Func<UIPhase, bool, string, NextAction[]> actions = (phase, expired, failure) =>
+                View06.Status(phase, expired, false, null, "日本共享住宅", "智能分流", "", failure: failure).Actions;
+            Assert.Empty(actions(UIPhase.Connected, false, ""));
+            Assert.Empty(actions(UIPhase.Connecting, false, ""));
+            // A running session keeps its way out, even once the plan expired.
+            Assert.Equal(new[] { NextAction.Disconnect, NextAction.Report }, actions(UIPhase.Fault, true, ""));
+            Assert.Equal(new[] { NextAction.Renew, NextAction.Report }, actions(UIPhase.Idle, true, ""));
+            Assert.Equal(new[] { NextAction.Retry, NextAction.Report }, actions(UIPhase.Idle, false, "line_full"));
+            Assert.Empty(actions(UIPhase.Idle, false, ""));
+        }
+
+        [Fact]
+        public async Task J10_the_card_s_switch_action_reconnects_while_connected() {
+            using (var rig = new LineRig()) {
+                var link = await rig.ConnectedOn("residential");
+                DateTime? before = link.ConnectedAt;
+                using (var window = rig.Window()) {
+                    // RunNextAction(NextAction.SwitchLine): disconnect, then a new connect on the line.
+                    await LineRig.Run(window, "SwitchToRoomiest");
+                    for (int i = 0; i < 600 && link.Phase != UIPhase.Connected; i++) await Task.Delay(50);
+                    rig.Connected(rig.Exits[0]);
+                    Assert.True(link.ConnectedAt > before);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task J12_the_country_filter_regroups_the_lines_and_is_kept_in_ui_json() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                await link.LoadLines(true);
+                using (var window = rig.Window()) {
+                    window.Render();
+                    Assert.Equal("jp", LineRig.Field(window, "shownCountry"));
+                    Assert.Contains("residential", (List<string>)LineRig.Field(window, "pageRows"));
+                    LineRig.Call(window, "ShowCountry", "us");
+                    Assert.Equal("us", LineRig.Field(window, "shownCountry"));
+                    var rows = (List<string>)LineRig.Field(window, "pageRows");
+                    Assert.Contains("datacenter", rows);
+                    Assert.DoesNotContain("residential", rows);
+                    Assert.Equal(new[] { "us" }, LaunchPrefs.Load().RecentCountries);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task J34_an_autostart_connects_on_its_own_and_after_a_restart_reconnects_the_left_session() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                link.Prefs.Line = "residential";
+                link.Prefs.Save();
+                using (var window = rig.Window()) {
+                    window.AutoStarted = true;
+                    await LineRig.Run(window, "AutoStartup");
+                    rig.Connected(rig.Exits[0]);
+                }
+                // The computer restarts with the session up: the service holds it, with no tunnel.
+                Assert.Equal(0, rig.Service.Run.Sc("stop BrinoTra").Code);
+                Assert.Equal(0, rig.Service.Run.Sc("start BrinoTra").Code);
+                string held = null;
+                for (int i = 0; i < 100 && held == null; i++) try { held = rig.State; } catch { await Task.Delay(100); }
+                Assert.Equal("protected_fault", held);
+                rig.Link = rig.Client();
+                using (var window = rig.Window()) {
+                    window.AutoStarted = true;
+                    await LineRig.Run(window, "AutoStartup");
+                    rig.Connected(rig.Exits[0]);
+                }
             }
         }
 
