@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static Priredor.Tests.Members;
 
 namespace Priredor.Tests {
     /// <summary>The Claude tab's rules on profile folders the tests make: the moves between
@@ -402,10 +403,6 @@ namespace Priredor.Tests {
             }));
             if (failed != null) throw new Exception("on the window", failed);
         }
-        const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        static object Get(object o, string field) => o.GetType().GetField(field, Own).GetValue(o);
-        static void Set(object o, string field, object value) => o.GetType().GetField(field, Own).SetValue(o, value);
-        static object Call(MainWindow w, string method, params object[] args) => typeof(MainWindow).GetMethod(method, Own).Invoke(w, args);
         // An awaited handler, its continuations run by the window thread's messages.
         static void Wait(object task) {
             var t = (Task)task;

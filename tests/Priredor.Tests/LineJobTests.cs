@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
+using static Priredor.Tests.Members;
 
 namespace Priredor.Tests {
     /// <summary>The service, the API server stand-in and the core program for one client, which
@@ -59,21 +60,16 @@ namespace Priredor.Tests {
         public Connection Client() =>
             new Connection(new SecureState(Path.Combine(data.Dir, "state.dpapi"), false), new GoBridge(Path.Combine(data.Dir, "priredor-client")), new ServiceBridge(), RoutingPrefs.Load());
 
-        const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
         /// <summary>The window as Priredor.exe builds it (never shown), joined to this rig's Connection.</summary>
         public MainWindow Window() {
             // No message loop runs here: the handlers' awaits go on without the WinForms context.
             System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             var window = new MainWindow();
-            typeof(MainWindow).GetField("link", Own).SetValue(window, Link);
+            Set(window, "link", Link);
             return window;
         }
 
-        public static object Field(MainWindow window, string name) => typeof(MainWindow).GetField(name, Own).GetValue(window);
-
         /// <summary>One of the window's handlers, run to its end.</summary>
-        public static object Call(MainWindow window, string handler, params object[] args) => typeof(MainWindow).GetMethod(handler, Own).Invoke(window, args);
         public static async Task Run(MainWindow window, string handler, params object[] args) => await (Task)Call(window, handler, args);
 
         public async Task<Connection> Registered() {
@@ -324,11 +320,11 @@ namespace Priredor.Tests {
                 await link.LoadLines(true);
                 using (var window = rig.Window()) {
                     window.Render();
-                    Assert.Equal("jp", LineRig.Field(window, "shownCountry"));
-                    Assert.Contains("residential", (List<string>)LineRig.Field(window, "pageRows"));
-                    LineRig.Call(window, "ShowCountry", "us");
-                    Assert.Equal("us", LineRig.Field(window, "shownCountry"));
-                    var rows = (List<string>)LineRig.Field(window, "pageRows");
+                    Assert.Equal("jp", Get(window, "shownCountry"));
+                    Assert.Contains("residential", (List<string>)Get(window, "pageRows"));
+                    Call(window, "ShowCountry", "us");
+                    Assert.Equal("us", Get(window, "shownCountry"));
+                    var rows = (List<string>)Get(window, "pageRows");
                     Assert.Contains("datacenter", rows);
                     Assert.DoesNotContain("residential", rows);
                     Assert.Equal(new[] { "us" }, LaunchPrefs.Load().RecentCountries);

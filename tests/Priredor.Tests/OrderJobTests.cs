@@ -134,8 +134,8 @@ namespace Priredor.Tests {
             GC.SuppressFinalize(window);
             DateTimeOffset deadline = DateTimeOffset.UtcNow.AddMinutes(-10).AddSeconds(2);
             foreach (var field in new Dictionary<string, object> { { "link", link }, { "waitOrder", id }, { "waitDeadline", deadline } })
-                typeof(MainWindow).GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, field.Value);
-            await (Task)typeof(MainWindow).GetMethod("FollowOrder", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { id, link.State.Token });
+                Members.Set(window, field.Key, field.Value);
+            await (Task)Members.Call(window, "FollowOrder", id, link.State.Token);
             Assert.Equal("created", await Status(link, id));
             await link.Refresh(false);
             Assert.Equal("trial", AccountPolicy.Tier(link.Account));

@@ -146,8 +146,8 @@ namespace Priredor.Tests {
                     var link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false),
                         new GoBridge(Path.Combine(Core, "priredor-client.exe")), new ServiceBridge(), RoutingPrefs.Load());
                     var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
-                    typeof(MainWindow).GetField("link", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, link);
-                    var check = (Task<List<EnvItem>>)typeof(MainWindow).GetMethod("RunCheck", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, null);
+                    Members.Set(window, "link", link);
+                    var check = (Task<List<EnvItem>>)Members.Call(window, "RunCheck");
                     List<EnvItem> items = await check;
 
                     Assert.Equal(2, items.First().Level);   // not connected

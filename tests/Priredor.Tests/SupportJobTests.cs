@@ -39,7 +39,7 @@ namespace Priredor.Tests {
         // The window's handlers on a window that is never shown, joined to the test's Connection.
         static MainWindow Window(Connection link) {
             var window = (MainWindow)FormatterServices.GetUninitializedObject(typeof(MainWindow));
-            typeof(MainWindow).GetField("link", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, link);
+            Members.Set(window, "link", link);
             return window;
         }
 
@@ -173,7 +173,7 @@ namespace Priredor.Tests {
                 var before = run.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
                 foreach (var kv in run.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
                 try {
-                    typeof(MainWindow).GetField("launch", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(window, LaunchPrefs.Load());
+                    Members.Set(window, "launch", LaunchPrefs.Load());
                     Assert.True(OnDialogThread(() => window.RunUpdate(installer, false, false)));
                     string record = Path.Combine(run["ProgramFiles"], "Priredor", "install.json");
                     for (int i = 0; i < 900 && !File.Exists(record); i++) await Task.Delay(100);
@@ -187,7 +187,7 @@ namespace Priredor.Tests {
             Published("90.7.0");
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             MainWindow window = Window(await SignedIn());
-            typeof(MainWindow).GetMethod("StartTimers", flags).Invoke(window, null);
+            Members.Call(window, "StartTimers");
             // The timer StartTimers wires is the one the window's closing disposes.
             var closed = ((EventHandlerList)typeof(Component).GetProperty("Events", flags).GetValue(window))[typeof(Form).GetField("FormClosedEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)];
             var timer = (Timer)closed.Target.GetType().GetField("t").GetValue(closed.Target);
@@ -197,7 +197,7 @@ namespace Priredor.Tests {
             for (int i = 0; i < 100 && timer.Interval == 300000; i++) await Task.Delay(100);
             Assert.Equal(21600000, timer.Interval);
             // The hidden window offers the newer release in a balloon.
-            Assert.NotNull(typeof(MainWindow).GetField("balloonAction", flags).GetValue(window));
+            Assert.NotNull(Members.Get(window, "balloonAction"));
             timer.Dispose();
         }
 

@@ -3,12 +3,22 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 // The tests share machine-wide things: the service's fixed local ports, the process-wide
 // PRIREDOR_API_BASE and the client's pipe link in the temporary folder; they run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Priredor.Tests {
+    /// <summary>A program's own members by name, as its handlers reach them (the window's fields,
+    /// handlers and hooks).</summary>
+    static class Members {
+        public const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        public static object Get(object o, string field) => o.GetType().GetField(field, Own).GetValue(o);
+        public static void Set(object o, string field, object value) => o.GetType().GetField(field, Own).SetValue(o, value);
+        public static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Own).Invoke(o, args);
+    }
+
     /// <summary>A fresh stand-in Windows (stubs/winstate.sh) in a folder of its own, and the
     /// programs run in it as their users run them.</summary>
     sealed class WinRun : IDisposable {
