@@ -488,14 +488,16 @@ public static class Server {
         bool change = id != null && id.StartsWith("change-ip-", StringComparison.Ordinal);
         if (!change && (plan == null || plan.group_plan != "extra")) return plan;
         if (change) HeldIp(u); else if (Tier(u) != "svip") throw new Refusal("plan_required", 403);
-        string country = id.Substring(id.LastIndexOf('-') + 1);
+        string country = IpCountry(id);
         if (!store.Ips.Any(i => i.country == country && Free(i))) throw new Refusal(store.Ips.Any(i => i.country == country) ? "sold_out" : "invalid_request", 409);
         return plan ?? new Plan { id = id, group_plan = "change-ip", name = "换专属 IP", amount_cents = ChangeIPCents };
     }
 
+    static string IpCountry(string order) => order.Substring(order.LastIndexOf('-') + 1);
+
     // A paid IP order: a free address of its country, or false when none is left (the money goes back).
     static bool GiveIp(User u, string id) {
-        DedicatedIp ip = store.Ips.FirstOrDefault(i => i.country == id.Substring(id.LastIndexOf('-') + 1) && Free(i));
+        DedicatedIp ip = store.Ips.FirstOrDefault(i => i.country == IpCountry(id) && Free(i));
         if (ip == null) return false;
         if (id.StartsWith("extra-", StringComparison.Ordinal)) u.ExtraIps.Add(ip.address);
         else { S.RetiredIps.Add(u.Ip); u.Ip = ip.address; }
@@ -506,9 +508,9 @@ public static class Server {
     static void DedicatedLines(User u, List<Dictionary<string, object>> lines) {
         foreach (var line in lines.Where(l => (string)l["id"] == "dedicated" && u.Ip != null)) line["expected_exit_ipv4"] = u.Ip;
         bool svip = Tier(u) == "svip";
-        lines.AddRange(u.ExtraIps.Select((address, i) => new Dictionary<string, object> { { "id", "ded-" + (i + 2) },
-            { "name", "专属 IP " + (i + 2) + " · " + store.Ips.First(x => x.address == address).name }, { "region", store.Ips.First(x => x.address == address).country },
-            { "kind", "dedicated" }, { "expected_exit_ipv4", address }, { "available", svip }, { "locked", !svip }, { "upgrade", svip ? "" : "svip" } }));
+        lines.AddRange(u.ExtraIps.Select(address => store.Ips.First(x => x.address == address)).Select((ip, i) => new Dictionary<string, object> { { "id", "ded-" + (i + 2) },
+            { "name", "专属 IP " + (i + 2) + " · " + ip.name }, { "region", ip.country },
+            { "kind", "dedicated" }, { "expected_exit_ipv4", ip.address }, { "available", svip }, { "locked", !svip }, { "upgrade", svip ? "" : "svip" } }));
     }
 
     // ---- support ----
