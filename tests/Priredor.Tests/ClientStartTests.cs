@@ -82,7 +82,8 @@ namespace Priredor.Tests {
                     Assert.True(Until(() => X11.Shown().Contains(WebSignIn)), "no sign-in page");
                     X11.Window icon = null;
                     Assert.True(Until(() => (icon = X11.All().FirstOrDefault(w => w.Under == "panel" && w.Depth == 3 && w.Viewable)) != null), "no tray icon");
-                    X11.Close(X11.All().First(w => w.Name == Title).Id);
+                    // The shown one: windows that other tests made in this process bear the same name.
+                    X11.Close(X11.All().First(w => w.Name == Title && w.Viewable).Id);
                     Assert.True(Until(() => !X11.Shown().Contains(WebSignIn), 20), "the window stayed");
                     Thread.Sleep(1000);
                     Assert.False(client.HasExited);
