@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Net.Http;
 
 namespace Priredor;
 
@@ -81,7 +80,7 @@ public sealed partial class MainWindow : Form
         copy.Click += (_, _) => Clipboard.SetText("https://www.paydesk.example/pay_checkout?order_no=" + (waitOrder ?? ""));
         // The handler is built once and kept in details; it opens the payment kind of support form
         // with this order attached.
-        trouble.Click += details ??= new EventHandler((_, _) => ShowFeedback(SupportReport.Kinds[2], orderID, d));
+        trouble.Click += details ??= (_, _) => ShowFeedback(SupportReport.Kinds[2], orderID, d);
         utility.Controls.AddRange(new Control[] { copy, trouble });
         d.Body.Controls.Add(utility);
         var tick = new Timer { Interval = 1000 };
@@ -101,7 +100,140 @@ public sealed partial class MainWindow : Form
         Present(d);
     }
 
+    internal void ShowFeedback(string? kind = null, string? orderID = null, Form? owner = null)
+    {
+        var token = link.State?.Token;
+        var guest = string.IsNullOrEmpty(token);
+        using var d = new Dialog("提交工单", 440);
+        InputBox? mailBox = null;
+        if (!guest && SupportThreadsOn)
+        {
+            var threads = new FlatButton("我的反馈 · 看客服回复 ›", FlatButton.Kind.Link) { Width = 220, Height = 30, BackColor = Palette.Surface, FontSize = 9.5f };
+            threads.Click += (_, _) => ShowSupportThreads(d);
+            d.Add(threads, 6);
+        }
+        if (guest)
+        {
+            mailBox = new InputBox("你的邮箱", "客服会回复到这个邮箱", false, Palette.Surface) { Size = new Size(392, 64) };
+            mailBox.Value = loginEmail.Value;
+            d.Add(mailBox, 12);
+        }
+        d.Text_("遇到什么问题？", 10, Palette.Ink, true, 8);
+        // An unknown or missing kind gives IndexOf -1, and Math.Max turns that into the first
+        // segment.
+        var selected = Math.Max(0, Array.IndexOf(SupportReport.Kinds, kind ?? "connect"));
+        var seg = new Segmented(new[] { "连不上", "网速慢", "付款", "Claude", "其他" }, null, false)
+            { Width = 392, Height = 38, BackColor = Palette.Surface, Selected = selected };
+        d.Add(seg, 12);
+        var hint = d.Text_("", 9, Palette.Ink3, false, 6);
+        var field = new Card { Fill = Palette.Field, Border = Palette.Line2, Radius = 10, Width = 392, Height = 100 };
+        var box = new TextBox { Multiline = true, Bounds = new Rectangle(10, 8, 372, 84), MaxLength = 500, ScrollBars = ScrollBars.None,
+            Font = Palette.Font(10, false), BackColor = Palette.Field, ForeColor = Palette.Ink, BorderStyle = BorderStyle.None, AccessibleName = "问题说明" };
+        field.Controls.Add(box);
+        d.Add(field, 8);
+        box.GotFocus += (_, _) => { field.Border = Palette.Blue; field.Invalidate(); };
+        box.LostFocus += (_, _) => { field.Border = Palette.Line2; field.Invalidate(); };
+        var shots = new List<byte[]>();
+        if (!guest)
+        {
+            var shelf = new Card { Fill = Palette.Field, Border = Palette.Line2, Radius = 10, Width = 392, Height = 98 };
+            var strip = new FlowLayoutPanel { Bounds = new Rectangle(10, 8, 270, 60), BackColor = Palette.Field, WrapContents = false, Margin = Padding.Empty };
+            var add = new FlatButton("添加截图", FlatButton.Kind.Outline) { Bounds = new Rectangle(286, 8, 96, 30), BackColor = Palette.Field, FontSize = 9 };
+            var shotsNote = new Label { Text = "可以附截图：直接粘贴，或把图片拖到这里（最多 3 张）", Font = Palette.Font(8.5f, false), ForeColor = Palette.Ink3,
+                BackColor = Palette.Field, AutoSize = false, Bounds = new Rectangle(10, 70, 372, 22) };
+            shelf.Controls.AddRange(new Control[] { strip, add, shotsNote });
+            d.Add(shelf, 8);
+            Func<int, int> px = v => (int)(v * Palette.Scale);
+            Action<string, bool> note = (text, warn) => { shotsNote.Text = text; shotsNote.ForeColor = warn ? Palette.Amber : Palette.Ink3; };
+            Action? render = null;
+            render = () =>
+            {
+                strip.Controls.Clear();
+                // The list is copied before the loop because clicking a thumbnail removes an item
+                // from shots and then renders again.
+                foreach (var shot in shots.ToList())
+                {
+                    Image image;
+                    using (var stream = new MemoryStream(shot))
+                    using (var raw = Image.FromStream(stream)) image = new Bitmap(raw);
+                    var thumb = new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Width = px(56), Height = px(56),
+                        Margin = new Padding(0, 0, px(6), 0), Cursor = Cursors.Hand, BackColor = Palette.Field };
+                    // Clicking a thumbnail removes that screenshot. The match is by array
+                    // reference, so two identical images pasted separately are removed one at a
+                    // time.
+                    thumb.Click += (_, _) => { shots.Remove(shot); render!(); };
+                    strip.Controls.Add(thumb);
+                }
+            };
+            Action<byte[]> addShot = shot =>
+            {
+                // No more than three screenshots are kept. Extra images from a single paste or
+                // drop are refused one by one, each with a warning.
+                if (shots.Count >= 3) { note("最多 3 张截图", true); return; }
+                shots.Add(shot);
+                render();
+                note($"已附 {shots.Count} 张截图", false);
+            };
+            add.Click += (_, _) => { foreach (var shot in PickSupportImages(d)) addShot(shot); };
+            box.KeyDown += (_, e) =>
+            {
+                if (e.Control && e.KeyCode == Keys.V)
+                    foreach (var shot in SupportImages(Clipboard.GetDataObject())) addShot(shot);
+            };
+            DragEventHandler enter = (_, e) => e.Effect = SupportImageThere(e.Data) ? DragDropEffects.Copy : DragDropEffects.None;
+            DragEventHandler drop = (_, e) => { foreach (var shot in SupportImages(e.Data)) addShot(shot); };
+            // Every part of the shelf and of the text field accepts drops, so an image can be
+            // dropped anywhere in that area.
+            foreach (var target in new Control[] { shelf, strip, shotsNote, field, box })
+            {
+                target.AllowDrop = true;
+                target.DragEnter += enter;
+                target.DragDrop += drop;
+            }
+        }
+        var attach = new CheckBox { Text = "附上诊断信息（连接记录，已隐藏密码、密钥和邮箱）", Checked = true, Font = Palette.Font(9, false),
+            ForeColor = Palette.Ink2, BackColor = Palette.Surface, AutoSize = true };
+        d.Add(attach, 12);
+        var entry = Assembly.GetEntryAssembly();
+        var version = entry != null ? entry.GetName().Version.ToString(3) : "?";
+        var line = link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line);
+        var exit = line == null || string.IsNullOrEmpty(line.Exit) ? "" : " · " + string.Join(".", line.Exit.Split('.').Take(2)) + ".*.*";
+        var rows = new List<string[]>
+        {
+            new[] { "版本和系统", $"快帆 {version} · Windows {Environment.OSVersion.Version.Major}.{Environment.OSVersion.Version.Build}" },
+            new[] { "当前线路", link.LineTitle(link.Prefs.Line) + exit }
+        };
+        if (!string.IsNullOrEmpty(link.LastFailure))
+            rows.Add(new[] { "上次没连上", "编号 " + Look104.ShortCode(link.LastFailure)
+                + (link.FailedAt.HasValue ? " · " + link.FailedAt.Value.ToLocalTime().ToString("MM-dd HH:mm", CultureInfo.InvariantCulture) : "") });
+        rows.Add(new[] { "安全软件", "名称和是否开启" });
+        rows.Add(new[] { "服务器连接", "最近 3 次和服务器保持连接成没成功，最近 5 次断线" });
+        rows.Add(new[] { "启动检查", "后台服务和程序文件是否正常" });
+        rows.Add(new[] { "安装编号", "前 8 位，用来对上安装记录" });
+        rows.Add(new[] { "最近的连接记录", "最近 20 条，已隐藏密码、密钥和邮箱；IP 地址已打码" });
+        foreach (var row in rows) d.Text_("✓  " + row[0] + "   " + row[1], 8.5f, Palette.Ink3, false, 3);
+        Action hints = () => hint.Text = FeedbackHint(seg.Selected);
+        seg.Picked += _ => hints();
+        hints();
+        var send = new FlatButton("提交", FlatButton.Kind.Primary) { Width = 392, Height = 44, BackColor = Palette.Surface };
+        d.Add(send, 8);
+        send.Click += (_, _) => SendFeedback(d, send, SupportReport.Kinds[seg.Selected], box.Text, mailBox?.Value, shots, attach.Checked, orderID, token);
+        if (PreviewDialog == null && owner != null && !owner.IsDisposed) d.ShowDialog(owner);
+        else Present(d);
+    }
 
+    /// <summary>
+    /// Shows the time left as minutes:seconds. For example, 125 seconds gives "2:05", and 65
+    /// minutes gives "65:00" because the minutes are not wrapped into hours. Zero or less shows the
+    /// expired text.
+    /// </summary>
+    internal static string PayClock(DateTimeOffset deadline, DateTimeOffset now)
+    {
+        var left = deadline - now;
+        return left <= TimeSpan.Zero
+            ? "付款时间已过，没有扣款；需要的话重新下单。"
+            : $"请在 {(int)left.TotalMinutes}:{left.Seconds:00} 内完成付款，超时订单自动关闭，不会扣款";
+    }
 
     internal void ShowExtraSuccess(bool paid, PlanOption? option, string? note = null)
     {
@@ -131,7 +263,23 @@ public sealed partial class MainWindow : Form
         d.Body.Controls.Add(open); Present(d);
     }
 
+    /// <summary>
+    /// Turns a measured pixel height back into logical units, rounding up so text is never cut off.
+    /// For example, 31 px at a scale of 1.5 gives 21.
+    /// </summary>
+    private static int Logical(int px) => (int)System.Math.Ceiling(px / Palette.Scale);
 
+    private Label Centered(Dialog d, string text, float size, bool bold, Color color, int after)
+    {
+        var label = new Label { Text = text, Font = Palette.Font(size, bold), ForeColor = color, AutoSize = false,
+            Width = 372, TextAlign = ContentAlignment.MiddleCenter, BackColor = Palette.Surface, Margin = new Padding(0, 0, 0, after) };
+        // Measures at the scaled width so line wrapping matches what is drawn. An empty string is
+        // measured as "0" so a placeholder label still gets one line of height.
+        label.Height = Logical(TextRenderer.MeasureText(text == "" ? "0" : text, label.Font, new Size((int)(372 * Palette.Scale), 0),
+            TextFormatFlags.WordBreak).Height) + 4;
+        d.Body.Controls.Add(label);
+        return label;
+    }
 
     private async Task FollowOrder(string id, string token)
     {
@@ -193,7 +341,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowExtras()
     {
-        if (!link.Signed) { ShowAccount(); return; }
+        if (!link.Signed) { OpenAccount(); return; }
         await link.SyncAccountAsync(true);
         var offers = link.ExtraOffers() ?? new List<PlanOption>();
         ExtrasDialog(offers, null);
@@ -226,7 +374,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowPacks()
     {
-        if (!link.Signed) { ShowAccount(); return; }
+        if (!link.Signed) { OpenAccount(); return; }
         string? error = null;
         try { await link.SyncAccountAsync(true); } catch { error = "暂时读取不到，请稍后再试。"; }
         var offers = link.FromJSON(link.LastResponse)["offers"] as List<object>;
@@ -250,7 +398,7 @@ public sealed partial class MainWindow : Form
 
     private async void ShowChangeIP()
     {
-        if (!link.Signed) { ShowAccount(); return; }
+        if (!link.Signed) { OpenAccount(); return; }
         string? error = null;
         try { await link.SyncAccountAsync(true); } catch { error = "暂时读取不到，请稍后再试。"; }
         using var d = new Dialog("换一个专属 IP", 420);
@@ -341,4 +489,6 @@ public sealed partial class MainWindow : Form
         Present(d);
     }
 
+    private static string AppVersion =>
+        Application.ProductVersion.Substring(0, Application.ProductVersion.LastIndexOf('.'));
 }
