@@ -280,4 +280,18 @@ namespace Priredor {
         public static readonly string Path = System.IO.Path.Combine(WindowsTunnelRuntime.Root, "phase.txt");
         public static void Set(string phase) { try { File.WriteAllText(Path, phase+" "+DateTime.UtcNow.ToString("o"), Encoding.ASCII); } catch { } }
     }
+    public static class SafeProbeDiagnostic {
+        static readonly string[] RefusedWeb = new[] { "ConnectFailure", "ConnectionClosed", "ReceiveFailure", "SendFailure", "SecureChannelFailure", "KeepAliveFailure" };
+        /// <summary>
+        /// A status other than 200 is reported as its code. Otherwise the measured exit is compared
+        /// with the expected one, and an unreadable trace gives invalid_trace.
+        /// </summary>
+        public static string Outcome(int status, string body, string expected) { if (status != 200) return "http_status_"+status.ToString(CultureInfo.InvariantCulture); var measured=EngineConfig.TraceExit(body); return measured == null ? "invalid_trace" : measured == expected ? "verified" : "exit_mismatch"; }
+        public static string Failure(Exception failure) { var web=failure as WebException; if (web != null) { var response=web.Response as HttpWebResponse; return response != null ? "http_status_"+((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) : "web_"+web.Status.ToString()+"_hresult_"+((uint)web.HResult).ToString("X8", CultureInfo.InvariantCulture); } return "exception_hresult_"+((uint)failure.HResult).ToString("X8", CultureInfo.InvariantCulture); }
+        /// <summary>
+        /// Only an exit mismatch or one of the listed connection-level web failures counts as
+        /// refused. HTTP statuses and other errors do not.
+        /// </summary>
+        public static bool Refused(string outcome) { return outcome == "exit_mismatch" || (outcome != null && RefusedWeb.Any(w => outcome.StartsWith("web_"+w+"_hresult_", StringComparison.Ordinal))); }
+    }
 }
