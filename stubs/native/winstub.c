@@ -1,5 +1,5 @@
 /* Stand-in for the Windows DLL functions that the programs P/Invoke and Mono lacks on Linux
- * (advapi32, fwpuclnt, dnsapi). Each program's App.config maps those DLLs to this library.
+ * (advapi32, fwpuclnt, dnsapi, iphlpapi ...). Each program's App.config maps those DLLs to this library.
  * Everything shares the stand-in Windows state folder, $WINSTATE (else $TMPDIR/winstate):
  *   services/<name>.status  the service manager's state, as the ServiceController stand-in keeps it
  *   wfp                     the WFP engine: one "<filter|sublayer|provider> <guid>" line per object
@@ -579,6 +579,79 @@ int GetNamedPipeServerProcessId(void *pipe, uint32_t *pid) {
     if (getsockopt((int)(intptr_t)pipe, SOL_SOCKET, SO_PEERCRED, &cred, &len) != 0) return 0;
     *pid = (uint32_t)cred.pid;
     return 1;
+}
+
+/* ---- iphlpapi: the TCP table with each socket's process (service: ProxyHost.ListenerPid) ----
+ * GetExtendedTcpTable's owner-pid classes (3 listeners, 4 connections, 5 all) from /proc/net/tcp
+ * and tcp6; a socket's owner is the process that holds its inode. Addresses and ports are in
+ * network order, as Windows gives them; rows are not sorted. */
+static int socket_owner(unsigned long inode) {
+    char path[600], target[64], want[64];
+    snprintf(want, sizeof want, "socket:[%lu]", inode);
+    DIR *procs = opendir("/proc");
+    struct dirent *p, *fd;
+    int found = 0;
+    while (procs && !found && (p = readdir(procs))) {
+        if (!isdigit((unsigned char)p->d_name[0])) continue;
+        snprintf(path, sizeof path, "/proc/%s/fd", p->d_name);
+        DIR *fds = opendir(path);
+        while (fds && !found && (fd = readdir(fds))) {
+            snprintf(path, sizeof path, "/proc/%s/fd/%s", p->d_name, fd->d_name);
+            ssize_t n = readlink(path, target, sizeof target - 1);
+            if (n > 0) { target[n] = 0; if (strcmp(target, want) == 0) found = atoi(p->d_name); }
+        }
+        if (fds) closedir(fds);
+    }
+    if (procs) closedir(procs);
+    return found;
+}
+
+static void hex_address(const char *hex, uint8_t *out, int words) {
+    for (int i = 0; i < words; i++) {
+        char word[9];
+        memcpy(word, hex + 8 * i, 8);
+        word[8] = 0;
+        uint32_t v = (uint32_t)strtoul(word, NULL, 16);
+        memcpy(out + 4 * i, &v, 4);
+    }
+}
+
+uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int order, uint32_t family, int table_class, uint32_t reserved) {
+    /* Linux's states (1 established ... 10 listen, 11 closing) as MIB_TCP_STATE. */
+    static const uint32_t states[] = { 0, 5, 3, 4, 6, 7, 11, 1, 8, 10, 2, 9 };
+    int v6 = family == 23, row = v6 ? 56 : 24;
+    if ((family != 2 && !v6) || table_class < 3 || table_class > 5) return 87;
+    FILE *f = fopen(v6 ? "/proc/net/tcp6" : "/proc/net/tcp", "r");
+    char line[512], local[40], remote[40];
+    unsigned lport, rport, st;
+    unsigned long inode;
+    uint8_t *rows = NULL;
+    uint32_t count = 0;
+    while (f && fgets(line, sizeof line, f)) {
+        if (sscanf(line, "%*d: %39[0-9A-Fa-f]:%x %39[0-9A-Fa-f]:%x %x %*s %*s %*s %*u %*u %lu", local, &lport, remote, &rport, &st, &inode) != 6) continue;
+        if (st > 11 || (table_class == 3 && st != 10) || (table_class == 4 && st == 10)) continue;
+        rows = realloc(rows, (size_t)(count + 1) * row);
+        uint8_t *r = rows + (size_t)count++ * row;
+        uint32_t cells[4] = { (lport & 0xFF) << 8 | lport >> 8, (rport & 0xFF) << 8 | rport >> 8, states[st], (uint32_t)socket_owner(inode) };
+        memset(r, 0, row);
+        if (v6) {   /* MIB_TCP6ROW_OWNER_PID: address, scope, port; remote the same; state; pid */
+            hex_address(local, r, 4); memcpy(r + 20, &cells[0], 4);
+            hex_address(remote, r + 24, 4); memcpy(r + 44, &cells[1], 4);
+            memcpy(r + 48, &cells[2], 8);
+        } else {    /* MIB_TCPROW_OWNER_PID: state, local address and port, remote, pid */
+            memcpy(r, &cells[2], 4);
+            hex_address(local, r + 4, 1); memcpy(r + 8, &cells[0], 4);
+            hex_address(remote, r + 12, 1); memcpy(r + 16, &cells[1], 4);
+            memcpy(r + 20, &cells[3], 4);
+        }
+    }
+    if (f) fclose(f);
+    uint32_t need = 4 + count * (uint32_t)row, result = 0;
+    if (!table || *size < need) result = 122;
+    else { memcpy(table, &count, 4); if (count) memcpy((uint8_t *)table + 4, rows, (size_t)count * row); }
+    *size = need;
+    free(rows);
+    return result;
 }
 
 /* ---- the client's running apps (RunningApps.cs): a process's window ----

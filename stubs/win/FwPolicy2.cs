@@ -15,11 +15,13 @@ namespace ObviVex {
     }
 }
 
-// The same for the service's code in namespace Priredor, which also creates rules (HNetCfg.FWRule).
+// The same for the service's code in namespace Priredor, which also creates rules (HNetCfg.FWRule)
+// and reaches the Task Scheduler (Schedule.Service, TaskScheduler.cs).
 namespace Priredor {
     static class Type {
         public static System.Type GetTypeFromProgID(string progID, bool throwOnError) =>
-            progID == "HNetCfg.FWRule" ? typeof(WinStand.FwRule) : ObviVex.Type.GetTypeFromProgID(progID, throwOnError);
+            progID == "HNetCfg.FWRule" ? typeof(WinStand.FwRule) : progID == "Schedule.Service" ? typeof(WinStand.TaskService)
+            : ObviVex.Type.GetTypeFromProgID(progID, throwOnError);
     }
 }
 

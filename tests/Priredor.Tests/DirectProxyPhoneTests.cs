@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -230,6 +233,56 @@ namespace Priredor.Tests {
 
                 Assert.True(Ask(s, new { action = "proxy_restore", record = record.record }).ok);
                 Assert.True(File.Exists(Path.Combine(folder, "clash-verge.exe")));
+            }
+        }
+
+        // The caller's system proxy, HKEY_USERS\<its SID>\...\Internet Settings in the run's registry.
+        static string Internet(Service s) => Path.Combine(s.Run["MONO_REGISTRY_PATH"], "Users", "s-1-5-21-1000-1000-1000-1000", "software", "microsoft", "windows", "currentversion", "internet settings", "values.xml");
+        static void SystemProxy(Service s, int port) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Internet(s)));
+            File.WriteAllText(Internet(s), "<values>\n<value name=\"ProxyServer\"\ntype=\"string\">127.0.0.1:" + port + "</value>\n<value name=\"ProxyEnable\"\ntype=\"int\">1</value>\n</values>\n");
+        }
+        static bool ProxyOn(Service s) => File.ReadAllText(Internet(s)).Contains("type=\"int\">1<");
+
+        [Fact]
+        public void A_product_listening_on_the_system_proxys_port_is_its_proxy_and_a_dead_proxy_is_switched_off() {
+            using (var s = new Service()) {
+                // The product's program (a native one, perl under its name) listens where the user's system proxy points.
+                string exe = Path.Combine(s.Run["ProgramFiles"], "Clash Verge", "clash-verge.exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(exe));
+                File.Copy("/usr/bin/perl", exe);
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                var proxy = Process.Start(new ProcessStartInfo(exe, "-e \"socket(S, 2, 1, 0); bind(S, pack(q(SnC4x8), 2, " + port + ", 127, 0, 0, 1)) or die; listen(S, 5); $| = 1; print qq(up\\n); sleep 120\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                Assert.Equal("up", proxy.StandardOutput.ReadLine());
+                SystemProxy(s, port);
+                Assert.Equal(true, Ask(s, new { op = "proxy_scan" }).found.Single(f => f.id == "clash_verge").parts["proxy"]);
+                Assert.Equal(new[] { "clash_verge" }, Ask(s, new { action = "proxy_pause", ids = new[] { "clash_verge" } }).paused);
+                Assert.False(ProxyOn(s));
+                Assert.True(proxy.WaitForExit(5000));
+
+                SystemProxy(s, port);   // on again, and nothing listens there now
+                ProxyResult scan = Ask(s, new { op = "proxy_scan" });
+                Assert.True(Ask(s, new { action = "proxy_clean", ids = new[] { "clash_verge" }, token = scan.token }).ok);
+                Assert.False(ProxyOn(s));
+            }
+        }
+
+        [Fact]
+        public void A_products_scheduled_task_is_found_cleaned_and_restored() {
+            using (var s = new Service()) {
+                var xml = Path.Combine(s.Run.Dir, "task.xml");
+                File.WriteAllText(xml, "<?xml version=\"1.0\" encoding=\"UTF-16\"?><Task><Actions><Exec><Command>mihomo-party.exe</Command></Exec></Actions></Task>", Encoding.Unicode);
+                Assert.Equal(0, s.Run.Run(Path.Combine(WinRun.Repo, "stubs", "bin", "schtasks.exe"), "/Create /TN mihomo-party /XML \"" + xml + "\"").Code);
+                string task = s.Run.State("tasks/mihomo-party.xml");
+                ProxyResult scan = Ask(s, new { op = "proxy_scan" });
+                Assert.Equal(1, scan.found.Single(f => f.id == "mihomo_party").parts["autostart"]);
+                Assert.True(Ask(s, new { action = "proxy_clean", ids = new[] { "mihomo_party" }, token = scan.token }).ok);
+                Assert.False(File.Exists(task));
+                Assert.True(Ask(s, new { action = "proxy_restore", record = Ask(s, new { action = "proxy_records" }).records.Single().record }).ok);
+                Assert.Contains("<Command>mihomo-party.exe</Command>", File.ReadAllText(task));
             }
         }
     }
