@@ -53,11 +53,7 @@ namespace Priredor
             // the button dead.
             button.Enabled = false;
             owner.Cursor = Cursors.WaitCursor;
-            var installLog = Path.Combine(
-                System.Environment.GetFolderPath(
-                    System.Environment.SpecialFolder.CommonApplicationData),
-                "PriredorInstallerCache",
-                "install-log.txt");
+            var installLog = Path.Combine(ServiceReports.CacheDirectory, "install-log.txt");
             // The installer log is read from disk first, capped at 2000000 by ReadTail; only when
             // that returns null is the service asked for its copy, so a missing local file still
             // yields installer log text.

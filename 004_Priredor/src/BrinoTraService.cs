@@ -550,7 +550,7 @@ namespace Priredor
             if (r.private_key != null || r.session_id != null || r.expires_at != null || r.settings != null || r.routing != null || r.zone != null || r.payload != null || r.signature != null || r.down_mbps.HasValue || r.direct != null) throw new ArgumentException("unexpected_fields");
             string[] candidates = new[] {
                 Path.Combine(WindowsTunnelRuntime.RuntimeDirectory, "install-log.txt"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriredorInstallerCache", "install-log.txt")
+                Path.Combine(ServiceReports.CacheDirectory, "install-log.txt")
             };
             // A candidate is dropped if it is missing or fails the protection check. Of the rest,
             // the most recently written file wins. If neither survives, null leads to

@@ -216,12 +216,14 @@ namespace Priredor
         /// </summary>
         public const int Max = 10;
 
+        // The installer's %ProgramData%\PriredorInstallerCache: CommonApplicationData on Windows,
+        // where Mono's is /usr/share whatever the variable says (as ProxyCleanupService.Folder).
         public static string CacheDir
         {
             get
             {
                 return System.IO.Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "PriredorInstallerCache");
             }
         }

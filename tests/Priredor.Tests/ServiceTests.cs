@@ -39,12 +39,14 @@ namespace Priredor.Tests {
             Run.Env["PRIREDOR_REPORT_URL"] = "http://127.0.0.1:1/steps";   // nobody there: reports wait in the queue
             Assert.Equal(0, Run.Sc("create BrinoTra binPath= \"\\\"" + Exe + "\\\"\" start= auto").Code);
             Assert.Equal(0, Run.Sc("start BrinoTra").Code);
-            for (int i = 0; i < 200 && !File.Exists(Path.Combine(Run["TMPDIR"], "CoreFxPipe_BrinoTra.v1")); i++) Thread.Sleep(100);
         }
 
-        public Dictionary<string, object> Ask(string json) {
+        public Dictionary<string, object> Ask(string json) => Ask(Run, json);
+        /// <summary>A request to the service the run's service manager started (once its pipe is there).</summary>
+        public static Dictionary<string, object> Ask(WinRun run, string json) {
+            for (int i = 0; i < 200 && !File.Exists(Path.Combine(run["TMPDIR"], "CoreFxPipe_BrinoTra.v1")); i++) Thread.Sleep(100);
             var client = Path.Combine(WinRun.Repo, "tests", "PipeClient", "bin", "PipeClient.exe");
-            var (_, output) = Run.Run("mono", "\"" + client + "\" \"" + json.Replace("\"", "\\\"") + "\"");
+            var (_, output) = run.Run("mono", "\"" + client + "\" \"" + json.Replace("\"", "\\\"") + "\"");
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(output);
         }
 
@@ -247,6 +249,34 @@ namespace Priredor.Tests {
                 Assert.Equal(1, reply["pending_count"]);
                 Assert.Contains("\"source\":\"service\"", (string)((System.Collections.IList)reply["pending"])[0]);
                 Assert.StartsWith("lanrera: ", File.ReadAllText(s.Run.State("messages")));
+            }
+        }
+
+        [Fact]
+        public void Install_log_and_the_installers_queued_reports_are_read_from_its_ProgramData_folder() {
+            using (var run = new WinRun()) {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                run.Env["PRIREDOR_REPORT_URL"] = url + "steps";   // nobody there while it installs: its reports wait in the queue
+                Assert.Equal(0, run.Mono("ObviVex.exe", "--quiet --report-id=00112233aabbccdd").Code);
+                Assert.Equal(File.ReadAllText(Path.Combine(run["ProgramData"], "PriredorInstallerCache", "install-log.txt")), Service.Ask(run, "{\"op\":\"install_log\"}")["log"]);
+                using (var server = new HttpListener()) {
+                    server.Prefixes.Add(url);
+                    server.Start();
+                    // Restarted now that the address answers, the service sends the queue with its
+                    // first health check, 15 s after its start.
+                    run.Sc("stop BrinoTra");
+                    run.Sc("start BrinoTra");
+                    var bodies = new List<string>();
+                    while (!bodies.Any(b => b.Contains("\"source\":\"installer\""))) {
+                        var next = server.GetContextAsync();
+                        Assert.True(next.Wait(60000));
+                        using (var reader = new StreamReader(next.Result.Request.InputStream)) bodies.Add(reader.ReadToEnd());
+                        next.Result.Response.Close();
+                    }
+                }
             }
         }
 
