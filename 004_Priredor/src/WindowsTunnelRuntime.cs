@@ -77,6 +77,8 @@ namespace Priredor {
         // ---- protection ----
 
         public void Protect(TunnelSettings s, DirectPlan direct, Routing routing) {
+            // A connect begins here, Start follows: a cancel accepted from now on ends it.
+            cancelled = false;
             ConnectPhase.Set("protect");
             lock (gate) {
                 settings = s;
@@ -176,7 +178,6 @@ namespace Priredor {
         // ---- the tunnel ----
 
         public void Start(ConnectPlan plan) {
-            cancelled = false;
             // The probe checks the exit of the line started now (a reconnect may keep the protection).
             settings = plan.Settings;
             var now = clock();

@@ -253,6 +253,23 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void A_cancel_while_protection_goes_up_ends_the_connect_and_restores_the_network() {
+            using (var s = new Service()) {
+                // Many rules of other programs make Protect slow.
+                Directory.CreateDirectory(s.Run.State("firewall"));
+                File.WriteAllLines(s.Run.State("firewall/rules"), Enumerable.Range(0, 400000).Select(i => "Other\tOther." + i));
+                var connect = System.Threading.Tasks.Task.Run(() => s.Connect());
+                var phase = Path.Combine(s.Dir, "phase.txt");
+                for (int i = 0; i < 300 && !(File.Exists(phase) && File.ReadAllText(phase).StartsWith("protect")); i++) Thread.Sleep(50);
+                Assert.Equal("cancelling", s.Ask("{\"op\":\"cancel\"}")["state"]);
+                Assert.Equal("connect_failed_start_cancelled", connect.Result["error"]);
+                Assert.DoesNotContain(Product, s.Wfp);
+                Assert.DoesNotContain("Priredor.FailClosed", s.Rules);
+                Assert.Equal(new[] { "1 1 1 0", "2 1 1 0", "4 1 1 0" }, s.Profiles.Trim().Split('\n').OrderBy(l => l));
+            }
+        }
+
+        [Fact]
         public void Install_log_and_the_installers_queued_reports_are_read_from_its_ProgramData_folder() {
             using (var run = new WinRun()) {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
