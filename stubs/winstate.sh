@@ -25,7 +25,7 @@ if [ ! -e "$WINSTATE/libwinstub.so" ]; then
   lib="$WINSTATE/libwinstub.so"
   mkdir -p "$WINSTATE/lib" && gcc -shared -fPIC -O2 -o "$lib" "$stubs/native/winstub.c"
   { sed "s#</configuration>##" /etc/mono/config
-    for dll in advapi32 fwpuclnt dnsapi wtsapi32 shell32 user32; do echo "<dllmap dll=\"$dll.dll\" target=\"$lib\" os=\"!windows\" />"; done
+    for dll in advapi32 fwpuclnt dnsapi wtsapi32 shell32 user32 iphlpapi; do echo "<dllmap dll=\"$dll.dll\" target=\"$lib\" os=\"!windows\" />"; done
     echo "<dllmap dll=\"winsqlite3.dll\" target=\"libsqlite3.so.0\" os=\"!windows\" />"
     echo "<dllmap dll=\"i:kernel32.dll\" os=\"!windows\">"
     for fn in $(nm -D --defined-only "$lib" | awk '$2 == "T" { print $3 }'); do
