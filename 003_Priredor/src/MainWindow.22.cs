@@ -87,7 +87,8 @@ namespace Priredor
             if (link.Mobile == null) { return; }
             if (MessageBox.Show(this, "旧的二维码和手机里导入的节点会立即失效，需要用新二维码重新导入。",
                                 "重置手机订阅？", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) { return; }
-            await link.LoadMobile(false, true);
+            await link.LoadMobile(true, true);
+            Render();
         }
         private async void ShowOrders()
         {

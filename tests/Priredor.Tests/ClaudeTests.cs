@@ -390,13 +390,18 @@ namespace Priredor.Tests {
         // accounts, and each dialog it presents handed to `answer`.
         void OnWindow(ClaudeAccounts claude, Action<Dialog> answer, Action<MainWindow> job) {
             claude.ListPath = null;   // as ClaudeAccounts.Standard: the window saves to the default list
+            InWindow(window => {
+                Set(window, "claude", claude);
+                window.PreviewDialog = d => answer((Dialog)d);
+                job(window);
+            });
+        }
+        internal static void InWindow(Action<MainWindow> job) {
             Exception failed = null;
             Assert.True(SupportUpdateTests.OnDialogThread(() => {
                 MainWindow window = null;
                 try {
                     window = new MainWindow();
-                    Set(window, "claude", claude);
-                    window.PreviewDialog = d => answer((Dialog)d);
                     job(window);
                 } catch (Exception e) { failed = e; }
                 finally { if (window != null) { ((IDisposable)Get(window, "tray")).Dispose(); window.Dispose(); } }
@@ -404,10 +409,17 @@ namespace Priredor.Tests {
             if (failed != null) throw new Exception("on the window", failed);
         }
         // An awaited handler, its continuations run by the window thread's messages.
-        static void Wait(object task) {
+        internal static void Wait(object task) {
             var t = (Task)task;
             for (var until = DateTime.UtcNow.AddSeconds(30); !t.IsCompleted && DateTime.UtcNow < until; System.Threading.Thread.Sleep(10)) Application.DoEvents();
             t.GetAwaiter().GetResult();
+        }
+        // A handler run to its end, each message box it shows answered.
+        internal static void Answering(DialogResult answer, Func<object> handler) {
+            var box = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+            box.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = answer; };
+            Wait(handler());
+            box.Dispose();
         }
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         static void Click(Control button) => typeof(Control).GetMethod("OnClick", Own).Invoke(button, new object[] { EventArgs.Empty });
@@ -461,12 +473,7 @@ namespace Priredor.Tests {
             OnWindow(claude, d => { }, w => {
                 // The row's delete, its confirmation answered: Cancel keeps bob, OK removes his stored profile.
                 OnClaudeTab(w);
-                Action<string, DialogResult> confirm = (id, answer) => {
-                    var box = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
-                    box.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = answer; };
-                    Wait(Call(w, "ConfirmRemoveClaudeAccount", id));
-                    box.Dispose();
-                };
+                Action<string, DialogResult> confirm = (id, answer) => Answering(answer, () => Call(w, "ConfirmRemoveClaudeAccount", id));
                 confirm(B, DialogResult.Cancel);
                 Assert.True(Directory.Exists(Path.Combine(Store, B)));
                 confirm(B, DialogResult.OK);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Net;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Priredor.Tests {
@@ -22,18 +23,24 @@ namespace Priredor.Tests {
             return r.OK ? (Dictionary<string, object>)r.Data["mobile"] : new Dictionary<string, object> { { "error", r.Error } };
         }
 
-        [Fact]
-        public void Svip_gets_a_scannable_setup_and_a_reset_replaces_the_address() {
+        string Registered(string email) {
             HelperResult keys = api.Bridge.Call(new { action = "generate_key" });
-            HelperResult account = api.Bridge.Call(new { action = "register", email = "phone@example.com", password = "correct horse",
+            HelperResult account = api.Bridge.Call(new { action = "register", email, password = "correct horse",
                 public_key = keys.Data["public_key"], platform = "Windows" });
-            string token = (string)account.Data["token"];
-            // A trial is no SVIP: the server refuses and nothing is parsed.
-            Assert.Equal("mobile_plan_required", Mobile(token)["error"]);
-
+            return (string)account.Data["token"];
+        }
+        void Svip(string token) {
             HelperResult order = api.Bridge.Call(new { action = "create_order", token, plan = "svip-30" });
             string id = (string)((Dictionary<string, object>)order.Data["order"])["id"];
             using (var web = new WebClient()) web.DownloadString(api.Base + "/stub/pay/" + id);
+        }
+
+        [Fact]
+        public void Svip_gets_a_scannable_setup_and_a_reset_replaces_the_address() {
+            string token = Registered("phone@example.com");
+            // A trial is no SVIP: the server refuses and nothing is parsed.
+            Assert.Equal("mobile_plan_required", Mobile(token)["error"]);
+            Svip(token);
 
             MobileSetup first = MobileSetup.Parse(Mobile(token));
             Assert.NotNull(first);
@@ -44,6 +51,30 @@ namespace Priredor.Tests {
             Assert.Equal("svip", first.Plan["tier"]);
             Assert.Equal(first.SubscriptionURL, MobileSetup.Parse(Mobile(token)).SubscriptionURL);
             Assert.NotEqual(first.SubscriptionURL, MobileSetup.Parse(Mobile(token, true)).SubscriptionURL);
+        }
+
+        [Fact]
+        public void The_windows_phone_reset_asks_for_a_new_address_once_confirmed_and_shows_its_code() {
+            string token = Registered("reset@example.com"), data = Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N")), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Svip(token);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);   // the window's own files in the test's folder
+            try {
+                ClaudeTests.InWindow(window => {
+                    var link = new Connection(new SecureState(Path.Combine(data, "state.dpapi"), false), api.Bridge, new ServiceBridge(), RoutingPrefs.Load()) { State = new DeviceState { Token = token } };
+                    Members.Set(window, "link", link);
+                    ClaudeTests.Wait(link.LoadMobile(true));
+                    string first = link.Mobile.SubscriptionURL;
+                    ClaudeTests.Answering(DialogResult.Cancel, () => Members.Call(window, "ResetSubscription"));
+                    Assert.Equal(first, MobileSetup.Parse(Mobile(token)).SubscriptionURL);
+                    ClaudeTests.Answering(DialogResult.OK, () => Members.Call(window, "ResetSubscription"));
+                    Assert.NotEqual(first, link.Mobile.SubscriptionURL);
+                    Assert.Equal(MobileSetup.Parse(Mobile(token)).SubscriptionURL, link.Mobile.SubscriptionURL);
+                    Assert.Same(link.Mobile.QrPng, ((PictureBox)Members.Get(window, "qr")).Tag);   // the page shows the new code
+                });
+            } finally {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+                try { Directory.Delete(data, true); } catch { }
+            }
         }
 
         [Fact]
