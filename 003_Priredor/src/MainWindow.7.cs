@@ -157,7 +157,7 @@ namespace Priredor {
                         var title = new Label { Text = item.Title, Font = Palette.Font(9.5f, true), ForeColor = Palette.Ink, AutoSize = false, Size = new Size(390, 20), TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 2, 0, 2) };
                         d.Body.Controls.Add(row);
                         d.Body.Controls.Add(title);
-                        if (!string.IsNullOrEmpty(item.Fix)) d.Text_(item.Fix, 8.5f, Palette.Ink3, false, 0);
+                        if (!string.IsNullOrEmpty(item.Detail)) d.Text_(item.Detail, 8.5f, Palette.Ink3, false, 0);
                     }
                     var copy = new FlatButton("复制检查结果", FlatButton.Kind.Secondary) { Width = 190, Height = 34, Margin = new Padding(0, 8, 0, 0) };
                     copy.Click += delegate {

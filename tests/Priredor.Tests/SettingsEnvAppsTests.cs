@@ -160,6 +160,13 @@ namespace Priredor.Tests {
                     Assert.Equal(2, chat.Level);
                     Assert.Equal("ChatGPT / Codex 应用看到的 IP：检测不到", items.Single(i => i.Title.StartsWith("ChatGPT / Codex", StringComparison.Ordinal)).Title);
                     Assert.Equal(3, items.Single(i => i.Title == "本机有 IPv6：2001:db8::7").Level);
+
+                    // The dialog shows each finding's detail under its title.
+                    var shown = new List<string>();
+                    window.PreviewDialog = d => shown.AddRange(((Dialog)d).Body.Controls.OfType<System.Windows.Forms.Label>().Select(l => l.Text));
+                    Assert.True(SupportUpdateTests.OnDialogThread(() => ClaudeTests.Wait(Members.Call(window, "ShowEnvCheck", null, new FlatButton("检测环境", FlatButton.Kind.Primary)))));
+                    Assert.Contains(web.Detail, shown);
+                    Assert.Contains(chat.Detail, shown);
                 } finally {
                     Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null);
                     server.Stop();
