@@ -138,6 +138,11 @@ namespace Priredor {
             new[] { "2", "扫这个码", "右上角「+」→ 扫描二维码" },
             new[] { "3", "点连接", "右下角圆形按钮" },
         };
+        public static readonly string[][] Claude = {
+            new[] { "1", "添加 Claude 账号", "每个号走自己的线路" },
+            new[] { "2", "切换到这个号", "换进它的登录和线路" },
+            new[] { "3", "打开 Claude", "在 Claude 里登录这个号" },
+        };
         public string[][] Items;
         public bool IconSteps;
         public Steps(string[][] items = null) {

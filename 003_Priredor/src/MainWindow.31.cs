@@ -421,7 +421,7 @@ namespace Priredor {
             claudeRegion = new Card();
             claudeIntro = new Card();
             claudeIntroHelp = new FlatButton("?", FlatButton.Kind.Link);
-            claudeSteps = new Steps();
+            claudeSteps = new Steps(Steps.Claude);
             claudeMissing = new Card();
             claudeDownload = new FlatButton("下载 Claude", FlatButton.Kind.Primary) { FontSize = 9.5f };   // fits its 80 px
             claudeAdoptCard = new Card();

@@ -381,9 +381,9 @@ namespace Priredor
                 claudeRegion.Bounds = new Rectangle(left, top, width, S(104f));
                 top += S(116f);
             }
-            // Heights in this method are logical units passed through S, so the intro is 112 or 50
-            // before scaling.
-            int introHeight = claudeShowSteps ? 112 : 50;
+            // Heights in this method are logical units passed through S, so the intro is 130 or 50
+            // before scaling: the steps' titles and their one line under them.
+            int introHeight = claudeShowSteps ? 130 : 50;
             claudeIntro.Bounds = new Rectangle(left, top, width, S(introHeight));
             int titleWidth;
             using (Font font = Palette.Font(12.5f, true))
@@ -394,7 +394,7 @@ namespace Priredor
             // so it follows the title width at any font scale.
             claudeIntroHelp.Bounds = new Rectangle(S(16f) + titleWidth + S(6f), S(11f), S(28f), S(28f));
             claudeSteps.Visible = claudeShowSteps;
-            claudeSteps.Bounds = new Rectangle(S(8f), S(48f), width - S(16f), S(54f));
+            claudeSteps.Bounds = new Rectangle(S(8f), S(48f), width - S(16f), S(72f));
             top += S(introHeight + 12);
             if (claudeShowMissing)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -531,6 +532,19 @@ namespace Priredor.Tests {
                 Wait(Call(w, "RefreshClaudeChecks", A));
                 Assert.Equal(Palette.GreenBg, card.Fill);
                 Assert.All((List<ClaudeCheck>)Get(w, "claudeChecks"), c => Assert.Equal(CheckState.Ok, c.State));
+            });
+        }
+
+        [Fact]
+        public void The_intro_shows_the_tabs_own_three_steps_each_with_its_line_under_the_title() {
+            OnWindow(Accounts(new ClaudeAccount { Id = A }), d => { }, w => {
+                OnClaudeTab(w);
+                var steps = (Steps)Get(w, "claudeSteps");
+                Assert.Equal(new[] { "添加 Claude 账号", "切换到这个号", "打开 Claude" }, steps.Items.Select(s => s[1]));
+                // Steps draws the line under the title 50 units down, in the third of its width.
+                using (var f = Palette.Font(9))
+                    Assert.All(steps.Items, s => Assert.InRange(50 * Palette.Scale + TextRenderer.MeasureText(s[2], f, new Size(steps.Width / 3 - 8, 0), TextFormatFlags.WordBreak).Height, 0, steps.Height));
+                Assert.True((bool)Get(w, "claudeShowSteps") && steps.Bottom <= ((Control)Get(w, "claudeIntro")).Height);
             });
         }
 
