@@ -35,10 +35,10 @@ namespace Priredor {
   public static class ClaudeSKText {
     public static string Link(bool kept) { return kept ? "登录凭证" : "记住登录"; }
     public static string Row(int daysLeft) { return daysLeft <= 0 ? "登录已到期" : daysLeft + " 天后要重新登录"; }
-    // Null when no kept login runs out within three days.
+    // Those running out within three days first; else the days left of every kept login.
     public static string Reminder(List<KeyValuePair<string, int>> left) {
       var soon = left.Where(l => l.Value <= 3).OrderBy(l => l.Value).ToList();
-      if (soon.Count == 0) return null;
+      if (soon.Count == 0) return "记住的登录" + string.Join("、", left.OrderBy(l => l.Value).Select(l => "「" + l.Key + "」还能用 " + l.Value + " 天")) + "，到期前切过去登录一次就好。";
       return string.Join("、", soon.Select(l => "「" + l.Key + "」")) + "的登录" + (soon[0].Value <= 0 ? "已经到期" : soon[0].Value + " 天内到期") + "，到期前切过去登录一次就好。";
     }
     public static string Twin(string title) { return "Claude 里登录的是「" + title + "」，不是这个号，所以没有记住。"; }

@@ -549,6 +549,19 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void The_reminder_card_tells_the_days_left_of_a_kept_login() {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, "claude.exe"), "");   // Claude Desktop where the window looks
+            var claude = AnnInUseBobStored();
+            claude.SK = Path.Combine(dir, "claude-sk.json");
+            claude.KeepSessionKey(claude.List.Find(A), new ClaudeSKEntry { Expires = DateTime.UtcNow.AddDays(20.5) });
+            OnWindow(claude, d => { }, w => {
+                OnClaudeTab(w);
+                Assert.True((bool)Get(w, "claudeShowSKCard"));
+                Assert.Equal("记住的登录「ann@example.com」还能用 20 天，到期前切过去登录一次就好。", Get(w, "claudeSKReminder"));
+            });
+        }
+
+        [Fact]
         public void J39_the_rows_switch_swaps_the_profiles_and_starts_Claude_on_the_other_account() {
             // Claude Desktop (its stand-in) where the window looks for it, signing in as bob next.
             string home = Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, appData = Environment.GetEnvironmentVariable("APPDATA");
