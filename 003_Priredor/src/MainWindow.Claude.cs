@@ -131,7 +131,9 @@ namespace Priredor
             // The profiles are captured on the UI thread before the background startup task, so
             // the task works on the value seen here.
             var startProfiles = claude.Profiles;
-            Task.Run(() => ClaudeStartup(startProfiles));
+            Task startup = Task.Run(() => ClaudeStartup(startProfiles));
+            // Who Claude holds is read once the store is settled and the window's handle exists.
+            HandleCreated += (s, e) => startup.ContinueWith(t => Post(CheckClaudeSignIn));
             ClaudeInstall install = claude.Profiles.Install;
             if (install != null && install.Note != null) link.Log.Append("claude_install", install.Kind + " " + install.Note);
 

@@ -290,13 +290,12 @@ namespace Priredor
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(action); } catch (InvalidOperationException) { }
         }
 
-        // At start, off the window thread: the profile store settled, then who Claude holds.
+        // At start, off the window thread: the profile store settled.
         private void ClaudeStartup(ClaudeProfiles profiles)
         {
             profiles.Refresh();
             profiles.Ready();
             if (profiles.StoreNote != null) link.Log.Append("claude", profiles.StoreNote);
-            BeginInvoke((Action)CheckClaudeSignIn);
         }
 
         ClaudeEntrance claudeEntrance;       // the latest opening of Claude on an account

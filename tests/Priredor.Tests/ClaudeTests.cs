@@ -562,6 +562,16 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void After_a_start_the_window_reads_who_Claude_holds_once_it_has_its_handle() {
+            OnWindow(AnnInUseBobStored(), d => { }, w => {
+                System.Threading.Thread.Sleep(1000);   // the start settles the profile store before the window is shown
+                Assert.NotEqual(IntPtr.Zero, w.Handle);
+                for (var until = DateTime.UtcNow.AddSeconds(20); Get(w, "claudeSignIn") == null && DateTime.UtcNow < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+                Assert.Equal("signed_in", ((ClaudeSignIn)Get(w, "claudeSignIn"))?.Kind);
+            });
+        }
+
+        [Fact]
         public void J39_the_rows_switch_swaps_the_profiles_and_starts_Claude_on_the_other_account() {
             // Claude Desktop (its stand-in) where the window looks for it, signing in as bob next.
             string home = Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, appData = Environment.GetEnvironmentVariable("APPDATA");
