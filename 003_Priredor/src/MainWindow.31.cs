@@ -326,7 +326,7 @@ namespace Priredor {
             ticketLink = new FlatButton("提交工单", FlatButton.Kind.Link);
             survivalLink = new FlatButton("生存榜", FlatButton.Kind.Link);
             updateLink = new FlatButton("检查更新", FlatButton.Kind.Link);
-            version = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface, TextAlign = ContentAlignment.MiddleRight };
+            version = new Label { ForeColor = Palette.Ink3, BackColor = Palette.Surface, TextAlign = ContentAlignment.MiddleRight, AutoSize = true };
             connectPage = new Panel { BackColor = Palette.Bg };
             linesPage = new Panel { BackColor = Palette.Bg };
             claudePage = new Panel { BackColor = Palette.Bg };

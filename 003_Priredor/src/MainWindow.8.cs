@@ -95,7 +95,7 @@ namespace Priredor
 	                    var found = ClaudeSessionCarry.Read(claude.Profile(sid));
 	                    foreach (var s in found)
 	                    {
-	                        var c = new CheckBox { Text = s.Title, Font = Palette.Font(9f), AutoSize = false, Size = new Size(450, 26), Margin = new Padding(4, 2, 4, 2), Cursor = Cursors.Hand, Checked = recent(s) };
+	                        var c = new CheckBox { Text = s.Title, Font = Palette.Font(9f), ForeColor = Palette.Ink, AutoSize = false, Size = new Size(450, 26), Margin = new Padding(4, 2, 4, 2), Cursor = Cursors.Hand, Checked = recent(s) };
 	                        c.CheckedChanged += delegate { changed(); };
 	                        list.Controls.Add(c);
 	                        picks.Add(new KeyValuePair<CheckBox, ClaudeCodeSession>(c, s));

@@ -572,6 +572,20 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void The_sessions_carry_rows_are_drawn_in_ink_and_the_footers_version_ends_inside_the_window() {
+            var claude = AnnInUseBobStored();
+            Directory.CreateDirectory(Path.Combine(Live, "claude-code-sessions"));
+            File.WriteAllText(Path.Combine(Live, "claude-code-sessions", "s.json"), "{\"sessionId\":\"s\",\"title\":\"report\",\"lastActivityAt\":1}");
+            var rows = new List<CheckBox>();
+            OnWindow(claude, d => rows.AddRange(All(d).OfType<CheckBox>()), w => {
+                Call(w, "CarryClaudeSessions");
+                Assert.Equal(Palette.Ink, rows.Single().ForeColor);     // not the black the dark dialog would give
+                Call(w, "Relayout");
+                Assert.InRange(((Control)Get(w, "version")).Right, 1, ((Control)Get(w, "foot")).Width);
+            });
+        }
+
+        [Fact]
         public void J39_the_rows_switch_swaps_the_profiles_and_starts_Claude_on_the_other_account() {
             // Claude Desktop (its stand-in) where the window looks for it, signing in as bob next.
             string home = Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, appData = Environment.GetEnvironmentVariable("APPDATA");
