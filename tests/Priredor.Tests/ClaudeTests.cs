@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -390,13 +391,18 @@ namespace Priredor.Tests {
         // accounts, and each dialog it presents handed to `answer`.
         void OnWindow(ClaudeAccounts claude, Action<Dialog> answer, Action<MainWindow> job) {
             claude.ListPath = null;   // as ClaudeAccounts.Standard: the window saves to the default list
+            InWindow(window => {
+                Set(window, "claude", claude);
+                window.PreviewDialog = d => answer((Dialog)d);
+                job(window);
+            });
+        }
+        internal static void InWindow(Action<MainWindow> job) {
             Exception failed = null;
             Assert.True(SupportUpdateTests.OnDialogThread(() => {
                 MainWindow window = null;
                 try {
                     window = new MainWindow();
-                    Set(window, "claude", claude);
-                    window.PreviewDialog = d => answer((Dialog)d);
                     job(window);
                 } catch (Exception e) { failed = e; }
                 finally { if (window != null) { ((IDisposable)Get(window, "tray")).Dispose(); window.Dispose(); } }
@@ -404,10 +410,17 @@ namespace Priredor.Tests {
             if (failed != null) throw new Exception("on the window", failed);
         }
         // An awaited handler, its continuations run by the window thread's messages.
-        static void Wait(object task) {
+        internal static void Wait(object task) {
             var t = (Task)task;
             for (var until = DateTime.UtcNow.AddSeconds(30); !t.IsCompleted && DateTime.UtcNow < until; System.Threading.Thread.Sleep(10)) Application.DoEvents();
             t.GetAwaiter().GetResult();
+        }
+        // A handler run to its end, each message box it shows answered.
+        internal static void Answering(DialogResult answer, Func<object> handler) {
+            var box = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+            box.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = answer; };
+            Wait(handler());
+            box.Dispose();
         }
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         static void Click(Control button) => typeof(Control).GetMethod("OnClick", Own).Invoke(button, new object[] { EventArgs.Empty });
@@ -461,12 +474,7 @@ namespace Priredor.Tests {
             OnWindow(claude, d => { }, w => {
                 // The row's delete, its confirmation answered: Cancel keeps bob, OK removes his stored profile.
                 OnClaudeTab(w);
-                Action<string, DialogResult> confirm = (id, answer) => {
-                    var box = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
-                    box.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = answer; };
-                    Wait(Call(w, "ConfirmRemoveClaudeAccount", id));
-                    box.Dispose();
-                };
+                Action<string, DialogResult> confirm = (id, answer) => Answering(answer, () => Call(w, "ConfirmRemoveClaudeAccount", id));
                 confirm(B, DialogResult.Cancel);
                 Assert.True(Directory.Exists(Path.Combine(Store, B)));
                 confirm(B, DialogResult.OK);
@@ -524,6 +532,56 @@ namespace Priredor.Tests {
                 Wait(Call(w, "RefreshClaudeChecks", A));
                 Assert.Equal(Palette.GreenBg, card.Fill);
                 Assert.All((List<ClaudeCheck>)Get(w, "claudeChecks"), c => Assert.Equal(CheckState.Ok, c.State));
+            });
+        }
+
+        [Fact]
+        public void The_intro_shows_the_tabs_own_three_steps_each_with_its_line_under_the_title() {
+            OnWindow(Accounts(new ClaudeAccount { Id = A }), d => { }, w => {
+                OnClaudeTab(w);
+                var steps = (Steps)Get(w, "claudeSteps");
+                Assert.Equal(new[] { "添加 Claude 账号", "切换到这个号", "打开 Claude" }, steps.Items.Select(s => s[1]));
+                // Steps draws the line under the title 50 units down, in the third of its width.
+                using (var f = Palette.Font(9))
+                    Assert.All(steps.Items, s => Assert.InRange(50 * Palette.Scale + TextRenderer.MeasureText(s[2], f, new Size(steps.Width / 3 - 8, 0), TextFormatFlags.WordBreak).Height, 0, steps.Height));
+                Assert.True((bool)Get(w, "claudeShowSteps") && steps.Bottom <= ((Control)Get(w, "claudeIntro")).Height);
+            });
+        }
+
+        [Fact]
+        public void The_reminder_card_tells_the_days_left_of_a_kept_login() {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "local", "AnthropicClaude")).FullName, "claude.exe"), "");   // Claude Desktop where the window looks
+            var claude = AnnInUseBobStored();
+            claude.SK = Path.Combine(dir, "claude-sk.json");
+            claude.KeepSessionKey(claude.List.Find(A), new ClaudeSKEntry { Expires = DateTime.UtcNow.AddDays(20.5) });
+            OnWindow(claude, d => { }, w => {
+                OnClaudeTab(w);
+                Assert.True((bool)Get(w, "claudeShowSKCard"));
+                Assert.Equal("记住的登录「ann@example.com」还能用 20 天，到期前切过去登录一次就好。", Get(w, "claudeSKReminder"));
+            });
+        }
+
+        [Fact]
+        public void After_a_start_the_window_reads_who_Claude_holds_once_it_has_its_handle() {
+            OnWindow(AnnInUseBobStored(), d => { }, w => {
+                System.Threading.Thread.Sleep(1000);   // the start settles the profile store before the window is shown
+                Assert.NotEqual(IntPtr.Zero, w.Handle);
+                for (var until = DateTime.UtcNow.AddSeconds(20); Get(w, "claudeSignIn") == null && DateTime.UtcNow < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+                Assert.Equal("signed_in", ((ClaudeSignIn)Get(w, "claudeSignIn"))?.Kind);
+            });
+        }
+
+        [Fact]
+        public void The_sessions_carry_rows_are_drawn_in_ink_and_the_footers_version_ends_inside_the_window() {
+            var claude = AnnInUseBobStored();
+            Directory.CreateDirectory(Path.Combine(Live, "claude-code-sessions"));
+            File.WriteAllText(Path.Combine(Live, "claude-code-sessions", "s.json"), "{\"sessionId\":\"s\",\"title\":\"report\",\"lastActivityAt\":1}");
+            var rows = new List<CheckBox>();
+            OnWindow(claude, d => rows.AddRange(All(d).OfType<CheckBox>()), w => {
+                Call(w, "CarryClaudeSessions");
+                Assert.Equal(Palette.Ink, rows.Single().ForeColor);     // not the black the dark dialog would give
+                Call(w, "Relayout");
+                Assert.InRange(((Control)Get(w, "version")).Right, 1, ((Control)Get(w, "foot")).Width);
             });
         }
 
