@@ -150,6 +150,11 @@ namespace Priredor.Tests {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "ObviVex.exe"), Path.Combine(root, "Uninstall.exe"));
                 Hold(run, DateTime.UtcNow.AddHours(-2));
                 File.WriteAllText(run.State("wfp"), Own + Foreign);
+                // The fail-closed firewall too: an owned rule, public outbound blocked, the profiles saved before.
+                Directory.CreateDirectory(run.State("firewall"));
+                File.WriteAllText(run.State("firewall/rules"), "Priredor.FailClosed.v2\tPriredor.FailClosed.v2.sing-box\n");
+                File.WriteAllText(run.State("firewall/profiles"), "4 1 0 0\n");
+                File.WriteAllText(Path.Combine(root, "Runtime", "firewall-baseline.json"), "[{\"profile\":4,\"enabled\":true,\"outbound\":1,\"inbound\":0}]");
                 var task = Path.Combine(run.Dir, "task.xml");
                 File.WriteAllText(task, "<Task/>");
                 Assert.Equal(0, Schtasks(run, "/Create /TN \"Priredor\\UpdateFailsafe\" /XML \"" + task + "\" /F").Code);
@@ -157,6 +162,8 @@ namespace Priredor.Tests {
                 Assert.Equal(0, run.Run("mono", "\"" + Path.Combine(root, "Uninstall.exe") + "\" --update-failsafe").Code);
 
                 Assert.Equal(Foreign, File.ReadAllText(run.State("wfp")));
+                Assert.Equal("", File.ReadAllText(run.State("firewall/rules")).Trim());
+                Assert.Contains("4 1 1 0", File.ReadAllText(run.State("firewall/profiles")));
                 Assert.False(File.Exists(Path.Combine(root, "Runtime", "owner.json")));
                 Assert.False(File.Exists(Path.Combine(root, "Runtime", "update.json")));
                 Assert.NotEqual(0, Schtasks(run, "/Query /TN \"Priredor\\UpdateFailsafe\"").Code);
@@ -167,6 +174,8 @@ namespace Priredor.Tests {
         public void Quiet_uninstall_removes_service_protection_task_registration_and_files() {
             using (var run = Installed()) {
                 var root = Root(run);
+                // The service's connect-phase marker, left by any connect.
+                File.WriteAllText(Path.Combine(root, "phase.txt"), "done 1");
                 File.WriteAllText(run.State("wfp"), Own + Foreign);
                 var task = Path.Combine(run.Dir, "task.xml");
                 File.WriteAllText(task, "<Task/>");

@@ -536,9 +536,10 @@ namespace ObviVex {
 
         private static bool ClearedDirectly() {
             try {
-                // Clear runs only when filters remain; success needs both filter and rule counts
-                // at zero.
+                // Each clear runs only when its leftovers remain (the firewall's also restores the
+                // saved profiles); success needs both filter and rule counts at zero.
                 if (Leftovers.Wfp() != 0) Leftovers.Clear();
+                if (Leftovers.Rules() != 0) Leftovers.ClearFirewall(Root);
                 return Leftovers.Wfp() == 0 && Leftovers.Rules() == 0;
             } catch (Exception e) { Log("direct clear: " + e.GetType().Name); return false; }
         }

@@ -39,7 +39,7 @@ namespace ObviVex {
             });
             step("files", "有些蜂速的文件没能删除，请重启电脑后手动删除这个文件夹：" + Root, "Some of Priredor's files could not be removed; restart Windows and delete this folder: " + Root, () => {
                 if (!Directory.Exists(Root) || IsLink(Root)) return;
-                foreach (string name in Managed.Concat(Obsolete).Concat(new[] { "install.json" })) {
+                foreach (string name in Managed.Concat(Obsolete).Concat(new[] { "install.json", "phase.txt" })) {
                     string path = Path.Combine(Root, name);
                     // Windows keeps the running Uninstall.exe in use; it and the folder stay behind.
                     try { if (File.Exists(path)) File.Delete(path); }
