@@ -126,19 +126,45 @@ namespace Priredor.Tests {
             }
         }
 
+        /// <summary>Security software that takes wstunnel.exe away once the files are down.</summary>
+        static Task Scanner(string root) => Task.Run(() => {
+            for (int i = 0; i < 600 && !File.Exists(Path.Combine(root, "install.json")); i++) System.Threading.Thread.Sleep(50);
+            File.Delete(Path.Combine(root, "wstunnel.exe"));
+        });
+
         [Fact]
         public void Self_check_finds_a_file_removed_after_install() {
             using (var run = new WinRun()) {
-                // Security software takes wstunnel.exe away once the files are down.
                 var root = Root(run);
-                var scanner = Task.Run(() => {
-                    for (int i = 0; i < 600 && !File.Exists(Path.Combine(root, "install.json")); i++) System.Threading.Thread.Sleep(50);
-                    File.Delete(Path.Combine(root, "wstunnel.exe"));
-                });
+                var scanner = Scanner(root);
                 Assert.Equal(3, run.Mono("ObviVex.exe", "--quiet").Code);
                 scanner.Wait();
                 Assert.Contains("finding core_files|wstunnel.exe|missing missing:wstunnel.exe", Log(run));
                 Assert.Contains("Priredor is installed, but a part of it was blocked", Log(run));
+            }
+        }
+
+        [Fact]
+        public void Kept_out_warning_checks_again_and_reinstalls_by_its_named_buttons() {
+            using (var run = new WinRun()) {
+                var root = Root(run);
+                var scanner = Scanner(root);
+                // The installer run with its dialogs, answered as a user answers: Check again, then Reinstall, then OK (any other dialog: OK).
+                var script = Path.Combine(run.Dir, "answer.cs");
+                File.WriteAllText(script, "using System.Windows.Forms; using System.Reflection;\n" +
+                    "var answers = new Queue<string>(new[] { \"Check again\", \"Reinstall\" });\n" +
+                    "Func<Control, IEnumerable<Control>> all = null; all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));\n" +
+                    "var timer = new Timer { Interval = 300, Enabled = true };\n" +
+                    "timer.Tick += (o, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {\n" +
+                    "  var b = all(f).OfType<Button>().FirstOrDefault(x => answers.Count > 0 && x.Text == answers.Peek());\n" +
+                    "  if (b != null) { answers.Dequeue(); b.PerformClick(); } else f.DialogResult = DialogResult.OK; } };\n" +
+                    "Environment.Exit((int)Assembly.LoadFrom(\"" + Path.Combine(AppContext.BaseDirectory, "ObviVex.exe") +
+                    "\").GetType(\"ObviVex.Program\").GetMethod(\"Main\", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));\n");
+                Assert.Equal(0, run.Run("csharp", "-r:System.Windows.Forms \"" + script + "\"").Code);
+                scanner.Wait();
+                Assert.Equal(2, Log(run).Split(new[] { "finding core_files|wstunnel.exe|missing" }, StringSplitOptions.None).Length - 1);
+                Assert.True(File.Exists(Path.Combine(root, "wstunnel.exe")));
+                Assert.Contains("\"upgrade\":true", File.ReadAllText(Path.Combine(root, "install.json")));
             }
         }
 

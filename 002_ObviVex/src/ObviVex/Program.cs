@@ -71,6 +71,7 @@ internal static class Program {
         var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
         Installer.Register(version.FileVersion, version.CompanyName);
         int result = 0;
+        bool reinstall = false;
         Installer.CheckResult check;
         for (;;) {
             // "Check again" runs the check once more; the first check waits for the service to settle.
@@ -84,10 +85,13 @@ internal static class Program {
             var advice = Installer.KeptOutAdvice(findings, who, check.Look, InstallRoot, quiet);
             Log(title + "\n" + advice);
             result = 3;
-            if (quiet || MessageBox.Show(advice, title, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != DialogResult.Retry) break;
+            // The buttons the advice names: Check again (Retry) and Reinstall (Yes), the install run again.
+            var answer = quiet ? DialogResult.Cancel : Warn(advice, title);
+            if (answer != DialogResult.Retry) { reinstall = answer == DialogResult.Yes; break; }
             result = 0;
         }
         Report(reportId, upgrade, steps, check.Health());
+        if (reinstall) return Install(reportId);
         if (OpenAfter) {
             try { Process.Start(new ProcessStartInfo(Path.Combine(InstallRoot, "Priredor.exe")) { UseShellExecute = false, WorkingDirectory = InstallRoot }).Dispose(); }
             catch (Exception e) { Log("open: " + e.GetType().Name + " " + e.Message); }
@@ -124,6 +128,22 @@ internal static class Program {
 
     static void Say(string text, MessageBoxIcon icon) {
         if (!quiet) MessageBox.Show(text, Title, MessageBoxButtons.OK, icon);
+    }
+
+    /// <summary>The install's warning in a plain form: its text, and Check again, Reinstall and Close.</summary>
+    static DialogResult Warn(string text, string title) {
+        using (var form = new Form { Text = title, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
+            StartPosition = FormStartPosition.CenterScreen, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink }) {
+            var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
+            var buttons = new FlowLayoutPanel { AutoSize = true };
+            body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new System.Drawing.Size(480, 0) });
+            body.Controls.Add(buttons);
+            buttons.Controls.Add(new Button { Text = T("重新检查", "Check again"), DialogResult = DialogResult.Retry, AutoSize = true });
+            buttons.Controls.Add(new Button { Text = T("重新安装", "Reinstall"), DialogResult = DialogResult.Yes, AutoSize = true });
+            buttons.Controls.Add(new Button { Text = T("关闭", "Close"), DialogResult = DialogResult.Cancel, AutoSize = true });
+            form.Controls.Add(body);
+            return form.ShowDialog();
+        }
     }
 
     static DialogResult Ask(string text, MessageBoxIcon icon) => MessageBox.Show(text, Title, MessageBoxButtons.RetryCancel, icon);
