@@ -108,6 +108,22 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public void Quiet_fix_ends_the_engine_and_carrier_a_crashed_service_left() {
+            using (var s = new Service()) {
+                Assert.Equal("carrier", s.Connect()["transport"]);
+                // The service crashes: its process ends, the engine and carrier it started run on.
+                Assert.Equal(0, s.Run.Run("kill", "-9 " + File.ReadAllText(s.Run.State("services/brinotra.status")).Split(' ')[1]).Code);
+                Assert.True(s.Running("sing-box.exe") && s.Running("wstunnel.exe"));
+
+                s.Run.Mono("NetFix.exe", "--quiet");
+
+                Assert.Contains("ended sing-box.exe", Log(s.Run));
+                Assert.Contains("ended wstunnel.exe", Log(s.Run));
+                Assert.False(s.Running("sing-box.exe") || s.Running("wstunnel.exe"));
+            }
+        }
+
+        [Fact]
         public void Not_administrator_exits_5_before_any_change() {
             using (var run = Planted(out var root)) {
                 var (code, _) = run.Run("runuser", "-u nobody -- mono \"" + Path.Combine(AppContext.BaseDirectory, "NetFix.exe") + "\" --quiet");
