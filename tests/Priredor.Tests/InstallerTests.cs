@@ -126,19 +126,45 @@ namespace Priredor.Tests {
             }
         }
 
+        /// <summary>Security software that takes wstunnel.exe away once the files are down.</summary>
+        static Task Scanner(string root) => Task.Run(() => {
+            for (int i = 0; i < 600 && !File.Exists(Path.Combine(root, "install.json")); i++) System.Threading.Thread.Sleep(50);
+            File.Delete(Path.Combine(root, "wstunnel.exe"));
+        });
+
         [Fact]
         public void Self_check_finds_a_file_removed_after_install() {
             using (var run = new WinRun()) {
-                // Security software takes wstunnel.exe away once the files are down.
                 var root = Root(run);
-                var scanner = Task.Run(() => {
-                    for (int i = 0; i < 600 && !File.Exists(Path.Combine(root, "install.json")); i++) System.Threading.Thread.Sleep(50);
-                    File.Delete(Path.Combine(root, "wstunnel.exe"));
-                });
+                var scanner = Scanner(root);
                 Assert.Equal(3, run.Mono("ObviVex.exe", "--quiet").Code);
                 scanner.Wait();
                 Assert.Contains("finding core_files|wstunnel.exe|missing missing:wstunnel.exe", Log(run));
                 Assert.Contains("Priredor is installed, but a part of it was blocked", Log(run));
+            }
+        }
+
+        [Fact]
+        public void Kept_out_warning_checks_again_and_reinstalls_by_its_named_buttons() {
+            using (var run = new WinRun()) {
+                var root = Root(run);
+                var scanner = Scanner(root);
+                // The installer run with its dialogs, answered as a user answers: Check again, then Reinstall, then OK (any other dialog: OK).
+                var script = Path.Combine(run.Dir, "answer.cs");
+                File.WriteAllText(script, "using System.Windows.Forms; using System.Reflection;\n" +
+                    "var answers = new Queue<string>(new[] { \"Check again\", \"Reinstall\" });\n" +
+                    "Func<Control, IEnumerable<Control>> all = null; all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));\n" +
+                    "var timer = new Timer { Interval = 300, Enabled = true };\n" +
+                    "timer.Tick += (o, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {\n" +
+                    "  var b = all(f).OfType<Button>().FirstOrDefault(x => answers.Count > 0 && x.Text == answers.Peek());\n" +
+                    "  if (b != null) { answers.Dequeue(); b.PerformClick(); } else f.DialogResult = DialogResult.OK; } };\n" +
+                    "Environment.Exit((int)Assembly.LoadFrom(\"" + Path.Combine(AppContext.BaseDirectory, "ObviVex.exe") +
+                    "\").GetType(\"ObviVex.Program\").GetMethod(\"Main\", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));\n");
+                Assert.Equal(0, run.Run("csharp", "-r:System.Windows.Forms \"" + script + "\"").Code);
+                scanner.Wait();
+                Assert.Equal(2, Log(run).Split(new[] { "finding core_files|wstunnel.exe|missing" }, StringSplitOptions.None).Length - 1);
+                Assert.True(File.Exists(Path.Combine(root, "wstunnel.exe")));
+                Assert.Contains("\"upgrade\":true", File.ReadAllText(Path.Combine(root, "install.json")));
             }
         }
 
@@ -150,6 +176,11 @@ namespace Priredor.Tests {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "ObviVex.exe"), Path.Combine(root, "Uninstall.exe"));
                 Hold(run, DateTime.UtcNow.AddHours(-2));
                 File.WriteAllText(run.State("wfp"), Own + Foreign);
+                // The fail-closed firewall too: an owned rule, public outbound blocked, the profiles saved before.
+                Directory.CreateDirectory(run.State("firewall"));
+                File.WriteAllText(run.State("firewall/rules"), "Priredor.FailClosed.v2\tPriredor.FailClosed.v2.sing-box\n");
+                File.WriteAllText(run.State("firewall/profiles"), "4 1 0 0\n");
+                File.WriteAllText(Path.Combine(root, "Runtime", "firewall-baseline.json"), "[{\"profile\":4,\"enabled\":true,\"outbound\":1,\"inbound\":0}]");
                 var task = Path.Combine(run.Dir, "task.xml");
                 File.WriteAllText(task, "<Task/>");
                 Assert.Equal(0, Schtasks(run, "/Create /TN \"Priredor\\UpdateFailsafe\" /XML \"" + task + "\" /F").Code);
@@ -157,6 +188,8 @@ namespace Priredor.Tests {
                 Assert.Equal(0, run.Run("mono", "\"" + Path.Combine(root, "Uninstall.exe") + "\" --update-failsafe").Code);
 
                 Assert.Equal(Foreign, File.ReadAllText(run.State("wfp")));
+                Assert.Equal("", File.ReadAllText(run.State("firewall/rules")).Trim());
+                Assert.Contains("4 1 1 0", File.ReadAllText(run.State("firewall/profiles")));
                 Assert.False(File.Exists(Path.Combine(root, "Runtime", "owner.json")));
                 Assert.False(File.Exists(Path.Combine(root, "Runtime", "update.json")));
                 Assert.NotEqual(0, Schtasks(run, "/Query /TN \"Priredor\\UpdateFailsafe\"").Code);
@@ -167,6 +200,8 @@ namespace Priredor.Tests {
         public void Quiet_uninstall_removes_service_protection_task_registration_and_files() {
             using (var run = Installed()) {
                 var root = Root(run);
+                // The service's connect-phase marker, left by any connect.
+                File.WriteAllText(Path.Combine(root, "phase.txt"), "done 1");
                 File.WriteAllText(run.State("wfp"), Own + Foreign);
                 var task = Path.Combine(run.Dir, "task.xml");
                 File.WriteAllText(task, "<Task/>");
