@@ -177,7 +177,7 @@ namespace Priredor {
         bool quitting;
         bool quitReady;
         bool claudeClosedForQuit;
-        string closingNote;
+        string closingNote = "";
         string disconnectNote;
         Action balloonAction;
         DateTime balloonShown;

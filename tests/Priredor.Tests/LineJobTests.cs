@@ -303,6 +303,11 @@ namespace Priredor.Tests {
                 var link = await rig.ConnectedOn("residential");
                 DateTime? before = link.ConnectedAt;
                 using (var window = rig.Window()) {
+                    // The card says connected, with its running time.
+                    window.Render();
+                    var card = (StatusCard)Get(window, "status");
+                    Assert.Equal("已连接", card.Big);
+                    Assert.StartsWith("已连接 · ", card.Pill);
                     // RunNextAction(NextAction.SwitchLine): disconnect, then a new connect on the line.
                     await LineRig.Run(window, "SwitchToRoomiest");
                     for (int i = 0; i < 600 && link.Phase != UIPhase.Connected; i++) await Task.Delay(50);
