@@ -211,8 +211,9 @@ public static class Server {
             { "devices", S.Devices.Where(d => d.User == u.Id && !d.Revoked).Select(d => new Dictionary<string, object> {
                 { "id", d.Id }, { "platform", d.Platform }, { "current", d.Id == me.Id }, { "last_seen", d.LastSeen },
                 { "online", S.Leases.Any(l => l.Device == d.Id && Time(l.Expires) > Now) } }).ToList() } };
-        // The month's allowance is not metered here: nothing is used, packs add to what is left.
-        if (Active(u)) account["traffic"] = new Dictionary<string, object> { { "used_bytes", 0L }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
+        // The month's allowance is not metered here: nothing is used while a plan runs, all of it once
+        // none does (the free tier's block); packs add to what is left.
+        account["traffic"] = new Dictionary<string, object> { { "used_bytes", Active(u) ? 0L : 100L << 30 }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
         if (u.ExpiresAt != null) { account["expires_at"] = u.ExpiresAt; if (!Active(u)) account["subscription_state"] = "expired"; }
         if (!Active(u) && FreeLine != null) account["free"] = new Dictionary<string, object> { { "line", FreeLine.id }, { "line_name", FreeLine.name }, { "kbps", 2000 }, { "online_cap", FreeLine.capacity } };
         return account;

@@ -266,8 +266,15 @@ namespace Priredor.Tests {
                 link.Prefs.Line = "residential";
                 await link.Connect();
                 Assert.Equal("subscription_expired", link.LastError);
-                // The free line: the key asks first (MoveToFreeLine), then connects on it.
+                // The free line: the key asks first (MoveToFreeLine), with the free tier's allowance, then connects on it.
                 Assert.Equal("ask", TierView.ConnectGate(link.Account, free.Line, false, true));
+                link.Prefs.Line = free.Line;
+                using (var window = rig.Window()) {
+                    string asked = null;
+                    window.PreviewDialog = d => asked = ((Dialog)d).Body.Controls[0].Text;
+                    await LineRig.Run(window, "ConnectOrDisconnectAsync", true);
+                    Assert.StartsWith("流量用完了，可以先用免费的「" + free.LineName + "」", asked);
+                }
                 link.FreeTierCheckPassed();
                 link.Prefs.Line = free.Line;
                 await link.Connect();
