@@ -15,6 +15,9 @@ namespace Priredor {
         private List<string> labels = new List<string>();
         private KvRow[] rows = new KvRow[0];
 
+        // Whether the card is up, as Set left it; Visible is false too while the page is hidden.
+        public bool Shown;
+
         public ExitCard() { Visible = false; BackColor = Palette.Bg; }
 
         /// <summary>The value colour of a tone, as the status card colours its own states.</summary>
@@ -29,8 +32,8 @@ namespace Priredor {
         /// </summary>
         public bool Set(string title, List<Tuple<string, string, Tone>> facts) {
             if (facts == null || facts.Count == 0) {
-                bool was = Visible;
-                Visible = false;
+                bool was = Shown;
+                Visible = Shown = false;
                 return was;
             }
             var names = facts.Select(f => f.Item1).ToList();
@@ -49,8 +52,8 @@ namespace Priredor {
                 rows[i].Tone = ToneColor(facts[i].Item3);
                 rows[i].Invalidate();
             }
-            bool shown = Visible;
-            Visible = true;
+            bool shown = Shown;
+            Visible = Shown = true;
             return rebuild || !shown;
         }
 

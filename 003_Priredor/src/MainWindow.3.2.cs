@@ -73,7 +73,7 @@ namespace Priredor {
             // banner or the direct strip takes space.
             int h = status.HeightFor(w, StatusRoom());
             status.Bounds = new Rectangle(x, y, w, h);  y += h + S(12);
-            if (exitCard.Visible){ int eh = exitCard.HeightFor(); exitCard.Bounds = new Rectangle(x, y, w, eh); y += eh + S(12); }
+            if (exitCard.Shown)  { int eh = exitCard.HeightFor(); exitCard.Bounds = new Rectangle(x, y, w, eh); y += eh + S(12); }
             lineCard.Bounds = new Rectangle(x, y, w, S(76));   y += S(88);
             scopeCard.Bounds = new Rectangle(x, y, w, S(124));
             scope.Bounds = new Rectangle(S(14), S(38), w - S(28), S(50));

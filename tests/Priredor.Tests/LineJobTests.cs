@@ -325,6 +325,21 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public async Task J11_back_from_the_lines_page_the_connect_page_stands_its_cards_one_below_the_other() {
+            using (var rig = new LineRig()) {
+                await rig.ConnectedOn("residential");
+                using (var window = rig.Window()) {
+                    // 更换, then 返回.
+                    window.PreviewLines(true);
+                    window.PreviewLines(false);
+                    var cards = new[] { "status", "exitCard", "lineCard", "scopeCard" }.Select(c => (System.Windows.Forms.Control)Get(window, c)).ToList();
+                    Assert.True(cards[1].Height > 0);
+                    for (int i = 1; i < cards.Count; i++) Assert.True(cards[i].Top >= cards[i - 1].Bottom, "card " + i + " overlaps the card above");
+                }
+            }
+        }
+
+        [Fact]
         public async Task J12_the_country_filter_regroups_the_lines_and_is_kept_in_ui_json() {
             using (var rig = new LineRig()) {
                 var link = await rig.Registered();
