@@ -124,7 +124,8 @@ namespace Priredor
 
             ExitVerified = true;
             ConnectedExit = expected;
-            CheckIPv6Later();
+            // The client's own IPv6 probe, one at a time (CheckIPv6Leak reopens the gate), off the UI thread.
+            if (Interlocked.Exchange(ref ipv6Checking, 1) == 0) _ = Task.Run(() => CheckIPv6Leak(Prefs.Line));
             try
             {
                 // Saving learned paths is best effort; a failure here must not undo a verified

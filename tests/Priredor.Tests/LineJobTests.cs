@@ -238,6 +238,31 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public async Task J8_after_the_exit_check_the_clients_own_IPv6_probe_notes_a_leak() {
+            string v6 = "";   // what the IPv6 probe answers at PRIREDOR_TRACE_BASE
+            using (var rig = new LineRig())
+            using (var trace = new HttpListener()) {
+                var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+                string at = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
+                trace.Prefixes.Add(at);
+                trace.Start();
+                _ = Task.Run(() => { while (trace.IsListening) try { var c = trace.GetContext(); var b = System.Text.Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath == "/api6.ipify.org/" ? v6 : ""); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch { } });
+                Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", at);
+                try {
+                    var link = await rig.ConnectedOn("residential");
+                    Func<Task> checkedOnce = async () => { for (int i = 0; i < 300 && (int)Get(link, "ipv6Checking") == 1; i++) await Task.Delay(100); };
+                    await checkedOnce();
+                    Assert.NotEqual(Connection.IPv6LeakNote, link.Detail);
+                    // An exit check again (as an autostart's), the probe now answering an IPv6 address.
+                    v6 = "2001:db8::7";
+                    await link.VerifyExit(await link.Api(new { action = "config", token = link.State.Token }, false));
+                    await checkedOnce();
+                    Assert.Equal(Connection.IPv6LeakNote, link.Detail);
+                } finally { Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null); }
+            }
+        }
+
+        [Fact]
         public async Task J18_repair_restarts_a_silent_service_then_clears_the_session_and_protection() {
             using (var rig = new LineRig()) {
                 var link = await rig.ConnectedOn("residential");
