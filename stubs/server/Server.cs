@@ -118,10 +118,8 @@ public static class Server {
             case "mobile_state": return MobileState(q);
             case "rules": Authed(q); return new Dictionary<string, object> { { "ai_domains", store.AiDomains } };
             // No node list or entries can be signed here (the client's key is not this stand-in's):
-            // the node list answers with no document, so the client keeps its built-in lines, and
-            // entries answer not_found, which the client takes as having none.
-            case "nodes": return Empty();
-            case "entries": throw new Refusal("not_found", 404, "no signed documents here");
+            // both answer with no document, so the client keeps its built-in lines and has no entries.
+            case "nodes": case "entries": return Empty();
             case "connect": return Connect(q);
             case "config": { var d = Authed(q); var lease = LiveLease(d) ?? throw new Refusal("inactive_device", 409); return Settings(lease); }
             case "renew_lease": return RenewLease(q);

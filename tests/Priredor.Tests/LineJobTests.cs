@@ -231,6 +231,8 @@ namespace Priredor.Tests {
                 Assert.NotNull(again.Session);
                 Assert.False(again.IsConnected(s));
                 await again.LoadNodes(false);
+                // The server signs no entries or node list: nothing is shown for them.
+                Assert.True(string.IsNullOrEmpty(again.LastError), again.LastError);
                 await again.VerifyExit(await again.Api(new { action = "config", token = again.State.Token }, false));
                 Assert.True(again.IsConnected(await again.Status()));
                 Assert.Equal(rig.Exits[0], again.ConnectedExit);
