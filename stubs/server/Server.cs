@@ -369,7 +369,9 @@ public static class Server {
 
     static object Connect(Dictionary<string, object> q) {
         Device me = Authed(q); User u = UserOf(me);
-        Line line = store.Lines.FirstOrDefault(l => l.id == Str(q, "line")) ?? store.Lines.First();
+        // An extra IP's line (ded-N) stands on the catalogue's dedicated line.
+        string id = Str(q, "line") ?? "";
+        Line line = store.Lines.FirstOrDefault(l => l.id == (id.StartsWith("ded-", StringComparison.Ordinal) ? "dedicated" : id)) ?? store.Lines.First();
         if (!Active(u) && line.requires != "free") throw new Refusal("subscription_expired", 403);
         if (!Allowed(u, line)) throw new Refusal("plan_required", 403);
         var others = S.Leases.Where(l => l.Device != me.Id && Time(l.Expires) > Now && S.Devices.Any(d => d.Id == l.Device && d.User == u.Id)).OrderBy(l => l.Issued).ToList();
@@ -380,16 +382,22 @@ public static class Server {
         S.Leases.RemoveAll(l => l.Device == me.Id);
         if (Online(line) >= line.capacity) throw new Refusal("line_full", 409);
         int host = Enumerable.Range(2, 250).First(h => !S.Leases.Any(l => l.Line == line.id && l.Address == line.prefix + h + "/32"));
-        var lease = new Lease { Device = me.Id, Line = line.id, Address = line.prefix + host + "/32", Issued = Stamp(Now), Expires = Stamp(Now.AddSeconds(300)) };
+        var lease = new Lease { Device = me.Id, Line = line.id, Address = line.prefix + host + "/32", Issued = Stamp(Now), Expires = Stamp(Now.AddSeconds(300)), Exit = OwnExit(u, id) };
         S.Leases.Add(lease);
         return new Dictionary<string, object> { { "settings", Settings(lease) }, { "ai_domains", store.AiDomains }, { "exit_timezone", line.timezone } };
     }
 
     static Dictionary<string, object> Settings(Lease lease) {
         Line line = store.Lines.First(l => l.id == lease.Line);
+        // A dedicated line leaves by the account's own address: the host of its endpoint (on the line's port) and its exit.
+        string endpoint = lease.Exit == null ? line.endpoint : lease.Exit + line.endpoint.Substring(line.endpoint.LastIndexOf(':'));
         return new Dictionary<string, object> { { "address", lease.Address }, { "dns", line.dns }, { "server_public_key", line.server_public_key },
-            { "endpoint", line.endpoint }, { "expected_exit_ipv4", line.expected_exit_ipv4 }, { "expires_at", lease.Expires } };
+            { "endpoint", endpoint }, { "expected_exit_ipv4", lease.Exit ?? line.expected_exit_ipv4 }, { "expires_at", lease.Expires } };
     }
+
+    // The account's own address on its dedicated line, or on the extra IP's line ded-N (N from 2, as DedicatedLines lists them).
+    static string OwnExit(User u, string id) => id == "dedicated" ? u.Ip
+        : id.StartsWith("ded-", StringComparison.Ordinal) && int.TryParse(id.Substring(4), out int n) && n >= 2 && n - 2 < u.ExtraIps.Count ? u.ExtraIps[n - 2] : null;
 
     static object RenewLease(Dictionary<string, object> q) {
         Device me = Authed(q);

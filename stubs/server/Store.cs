@@ -23,7 +23,7 @@ public sealed class Device { public string Id, User, PublicKey, Platform, TokenH
 public sealed class Mail { public string Email, Purpose, CodeHash, Code, Sent, Expires; public int Attempts; public bool Used; }
 public sealed class WebLogin { public string Id, Poll, PublicKey, Platform, Created, Status = "pending", User; }
 public sealed class Ticket { public string Id, Email, From, Expires; public bool PasswordRequired, Used; }
-public sealed class Lease { public string Device, Line, Address, Issued, Expires; }
+public sealed class Lease { public string Device, Line, Address, Issued, Expires, Exit; }   // Exit: the account's own address on a dedicated line
 public sealed class Order { public string Id, User, Plan, Status, Created, Expires, PaidAt; public int AmountCents, Days; }
 public sealed class Card { public string Code, Plan, Status = "new"; public int Days; }
 public sealed class Reply { public string dir, text, at; }

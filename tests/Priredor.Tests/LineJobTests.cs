@@ -31,7 +31,7 @@ namespace Priredor.Tests {
 
         public LineRig() {
             int n = new Random().Next(2, 120);
-            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1) };
+            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1), "198.51.100." + (n + 2) };
             Service = new Service(string.Join(",", Exits.Select(e => e + ":443")));
             // The client's own check of the endpoint reads the same setting.
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", Service.Line);
@@ -43,6 +43,8 @@ namespace Priredor.Tests {
                 + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
             File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
                 + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "," + line("datacenter", "datacenter", "free", Exits[1]) + "]");
+            // The dedicated IPs an SVIP is given, lines of the service too.
+            File.WriteAllText(Path.Combine(api, "ips.json"), "[" + string.Join(",", Exits.Skip(1).Select(e => "{\"address\":\"" + e + "\",\"country\":\"jp\",\"name\":\"日本\"}")) + "]");
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
             port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
@@ -88,7 +90,9 @@ namespace Priredor.Tests {
         }
 
         /// <summary>The providers' side, through the server stand-in's /stub routes.</summary>
-        public void Stub(string route) { using (var web = new WebClient()) web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route); }
+        public Dictionary<string, object> Stub(string route) {
+            using (var web = new WebClient()) return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route));
+        }
 
         public Dictionary<string, object> Status => Service.Ask("{\"op\":\"status\"}");
         public string State => (string)Status["state"];
@@ -99,8 +103,7 @@ namespace Priredor.Tests {
             Assert.Equal(exit, Link.ConnectedExit);
             Assert.NotNull(Link.ConnectedAt);
             string sockets = data.Run("ss", "-tanu").Output;
-            Assert.DoesNotContain(Exits[0] + ":", sockets);
-            Assert.DoesNotContain(Exits[1] + ":", sockets);
+            foreach (string line in Exits) Assert.DoesNotContain(line + ":", sockets);
         }
 
         public void Dispose() {
@@ -261,6 +264,26 @@ namespace Priredor.Tests {
                     await checkedOnce();
                     Assert.Equal(Connection.IPv6LeakNote, link.Detail);
                 } finally { Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null); }
+            }
+        }
+
+        [Fact]
+        public async Task J25_the_dedicated_line_and_an_extra_IP_s_line_leave_by_the_account_s_own_addresses() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                // SVIP by a card (ShowRedeemCard), then an extra IP in Japan bought and paid (ShowExtras).
+                await link.Api(new uf<string, string, string>("redeem_card", link.State.Token, (string)rig.Stub("card?plan=dedicated&days=30")["code"]), false);
+                await link.Refresh(false);
+                var order = (Dictionary<string, object>)(await link.Api(new { action = "create_order", token = link.State.Token, plan = "extra-jp" }, false))["order"];
+                rig.Stub("pay/" + order["id"]);
+                await link.LoadLines(true);
+                Assert.Equal(rig.Exits[1], link.Lines.Single(l => l.Id == "dedicated").Exit);
+                Assert.Equal(rig.Exits[2], link.Lines.Single(l => l.Id == "ded-2").Exit);
+                link.Prefs.Line = "dedicated";
+                await link.Connect();
+                rig.Connected(rig.Exits[1]);
+                Assert.True(await link.SwitchLine("ded-2"));
+                rig.Connected(rig.Exits[2]);
             }
         }
 
