@@ -193,7 +193,8 @@ namespace Priredor {
             t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             t.Controls.Add(new Label { Text = name, Font = Palette.Font(9f), ForeColor = Palette.Ink3, AutoSize = true, Margin = new Padding(0, 4, 12, 4) }, 0, 0);
-            t.Controls.Add(new Label { Text = value, Font = Palette.Font(9.5f, true), ForeColor = Palette.Ink, AutoSize = true, Anchor = AnchorStyles.Right, TextAlign = ContentAlignment.MiddleRight, Margin = new Padding(0, 4, 0, 4) }, 1, 0);
+            // The label is as wide as its text and the anchor puts it right; Mono drew right-aligned bold text past the edge.
+            t.Controls.Add(new Label { Text = value, Font = Palette.Font(9.5f, true), ForeColor = Palette.Ink, AutoSize = true, Anchor = AnchorStyles.Right, Margin = new Padding(0, 4, 0, 4) }, 1, 0);
             Body.Controls.Add(t);
         }
         // 标题一行，说明在下一行；标题旁可选一个问号图标，点开即对应说明，避免在复选框旁塞一堆括号时括号反而不读

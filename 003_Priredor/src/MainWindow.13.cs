@@ -172,6 +172,8 @@ namespace Priredor {
                                     : (ex is InvalidOperationException ? ex.Message
                                     : "更新没有完成，当前版本可以照常使用。可以点「重试」，或点「手动下载」。"));
                                 status.ForeColor = Palette.RedBanner;
+                                // The label was sized for one line of progress; the failure copy takes the lines it needs.
+                                status.Height = TextRenderer.MeasureText(status.Text, status.Font, new Size(status.Width, 0), TextFormatFlags.WordBreak).Height + (int)(4 * Palette.Scale);
                                 bar.Visible = false; row.Visible = true;
                                 // The failure copy is only shown while the dialog is still open;
                                 // after a close there is nothing to update.

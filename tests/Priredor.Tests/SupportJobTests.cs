@@ -183,6 +183,39 @@ namespace Priredor.Tests {
         }
 
         [Fact]
+        public async Task J31_the_offer_s_size_row_and_the_offline_failure_show_their_whole_text() {
+            Connection link = await SignedIn();
+            UpdatePolicy.Installer installer = Published("90.9.0");
+            MainWindow window = Window(link);
+            Members.Set(window, "launch", LaunchPrefs.Load());
+            // The offer's size row as the screen shows it a second on: no ink in the value's last column.
+            Control value = null;
+            bool inked = true;
+            window.PreviewDialog = d => {
+                var until = DateTime.UtcNow.AddSeconds(1);
+                Pump(d, () => DateTime.UtcNow > until && (inked = Ink(value = ((Dialog)d).Body.Controls.OfType<TableLayoutPanel>().Single().Controls[1])) | true);
+            };
+            Assert.True(OnDialogThread(() => Members.Call(window, "OfferUpdate", installer, "1.0.0.0", new List<string> { "更快" })));
+            Assert.False(inked, "the size row is cut: " + value.Text);
+            // Not connected and offline (no direct host answers): the failure copy gets the lines it needs.
+            Label status = null;
+            window.PreviewDialog = d => Pump(d, () => (status = ((Dialog)d).Body.Controls.OfType<Label>().ElementAt(1)).Text.StartsWith("这台电脑现在连不上网"));
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder());
+            try { Assert.True(OnDialogThread(() => window.RunUpdate(installer, false, false))); } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+            Assert.StartsWith("这台电脑现在连不上网", status.Text);
+            Assert.True(status.Height >= TextRenderer.MeasureText(status.Text, status.Font, new Size(status.Width, 0), TextFormatFlags.WordBreak).Height, status.Text);
+        }
+
+        // Whether a control's last column on the screen differs from its first pixel (text reaching the edge).
+        static bool Ink(Control c) {
+            using (var column = new Bitmap(1, c.Height)) {
+                using (var g = Graphics.FromImage(column)) g.CopyFromScreen(c.PointToScreen(new Point(c.Width - 1, 0)), Point.Empty, column.Size);
+                return Enumerable.Range(0, c.Height).Any(y => column.GetPixel(0, y) != column.GetPixel(0, 0));
+            }
+        }
+
+        [Fact]
         public async Task J31_the_window_checks_every_five_minutes_until_the_feed_answers_then_every_six_hours() {
             Published("90.7.0");
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
