@@ -326,7 +326,6 @@ namespace Priredor.Tests {
                     Assert.StartsWith("流量用完了，可以先用免费的「" + free.LineName + "」", asked);
                 }
                 link.FreeTierCheckPassed();
-                link.Prefs.Line = free.Line;
                 await link.Connect();
                 rig.Connected(rig.Exits[1]);
                 // On the free line the window tells of the ended trial once (TrialEndedAnswer stands for the dialog).
