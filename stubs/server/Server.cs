@@ -118,10 +118,8 @@ public static class Server {
             case "mobile_state": return MobileState(q);
             case "rules": Authed(q); return new Dictionary<string, object> { { "ai_domains", store.AiDomains } };
             // No node list or entries can be signed here (the client's key is not this stand-in's):
-            // the node list answers with no document, so the client keeps its built-in lines, and
-            // entries answer not_found, which the client takes as having none.
-            case "nodes": return Empty();
-            case "entries": throw new Refusal("not_found", 404, "no signed documents here");
+            // both answer with no document, so the client keeps its built-in lines and has no entries.
+            case "nodes": case "entries": return Empty();
             case "connect": return Connect(q);
             case "config": { var d = Authed(q); var lease = LiveLease(d) ?? throw new Refusal("inactive_device", 409); return Settings(lease); }
             case "renew_lease": return RenewLease(q);
@@ -211,8 +209,9 @@ public static class Server {
             { "devices", S.Devices.Where(d => d.User == u.Id && !d.Revoked).Select(d => new Dictionary<string, object> {
                 { "id", d.Id }, { "platform", d.Platform }, { "current", d.Id == me.Id }, { "last_seen", d.LastSeen },
                 { "online", S.Leases.Any(l => l.Device == d.Id && Time(l.Expires) > Now) } }).ToList() } };
-        // The month's allowance is not metered here: nothing is used, packs add to what is left.
-        if (Active(u)) account["traffic"] = new Dictionary<string, object> { { "used_bytes", 0L }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
+        // The month's allowance is not metered here: nothing is used while a plan runs, all of it once
+        // none does (the free tier's block); packs add to what is left.
+        account["traffic"] = new Dictionary<string, object> { { "used_bytes", Active(u) ? 0L : 100L << 30 }, { "limit_bytes", 100L << 30 }, { "pack_left_bytes", u.PackBytes } };
         if (u.ExpiresAt != null) { account["expires_at"] = u.ExpiresAt; if (!Active(u)) account["subscription_state"] = "expired"; }
         if (!Active(u) && FreeLine != null) account["free"] = new Dictionary<string, object> { { "line", FreeLine.id }, { "line_name", FreeLine.name }, { "kbps", 2000 }, { "online_cap", FreeLine.capacity } };
         return account;
@@ -370,7 +369,9 @@ public static class Server {
 
     static object Connect(Dictionary<string, object> q) {
         Device me = Authed(q); User u = UserOf(me);
-        Line line = store.Lines.FirstOrDefault(l => l.id == Str(q, "line")) ?? store.Lines.First();
+        // An extra IP's line (ded-N) stands on the catalogue's dedicated line.
+        string id = Str(q, "line") ?? "";
+        Line line = store.Lines.FirstOrDefault(l => l.id == (id.StartsWith("ded-", StringComparison.Ordinal) ? "dedicated" : id)) ?? store.Lines.First();
         if (!Active(u) && line.requires != "free") throw new Refusal("subscription_expired", 403);
         if (!Allowed(u, line)) throw new Refusal("plan_required", 403);
         var others = S.Leases.Where(l => l.Device != me.Id && Time(l.Expires) > Now && S.Devices.Any(d => d.Id == l.Device && d.User == u.Id)).OrderBy(l => l.Issued).ToList();
@@ -381,16 +382,22 @@ public static class Server {
         S.Leases.RemoveAll(l => l.Device == me.Id);
         if (Online(line) >= line.capacity) throw new Refusal("line_full", 409);
         int host = Enumerable.Range(2, 250).First(h => !S.Leases.Any(l => l.Line == line.id && l.Address == line.prefix + h + "/32"));
-        var lease = new Lease { Device = me.Id, Line = line.id, Address = line.prefix + host + "/32", Issued = Stamp(Now), Expires = Stamp(Now.AddSeconds(300)) };
+        var lease = new Lease { Device = me.Id, Line = line.id, Address = line.prefix + host + "/32", Issued = Stamp(Now), Expires = Stamp(Now.AddSeconds(300)), Exit = OwnExit(u, id) };
         S.Leases.Add(lease);
         return new Dictionary<string, object> { { "settings", Settings(lease) }, { "ai_domains", store.AiDomains }, { "exit_timezone", line.timezone } };
     }
 
     static Dictionary<string, object> Settings(Lease lease) {
         Line line = store.Lines.First(l => l.id == lease.Line);
+        // A dedicated line leaves by the account's own address: the host of its endpoint (on the line's port) and its exit.
+        string endpoint = lease.Exit == null ? line.endpoint : lease.Exit + line.endpoint.Substring(line.endpoint.LastIndexOf(':'));
         return new Dictionary<string, object> { { "address", lease.Address }, { "dns", line.dns }, { "server_public_key", line.server_public_key },
-            { "endpoint", line.endpoint }, { "expected_exit_ipv4", line.expected_exit_ipv4 }, { "expires_at", lease.Expires } };
+            { "endpoint", endpoint }, { "expected_exit_ipv4", lease.Exit ?? line.expected_exit_ipv4 }, { "expires_at", lease.Expires } };
     }
+
+    // The account's own address on its dedicated line, or on the extra IP's line ded-N (N from 2, as DedicatedLines lists them).
+    static string OwnExit(User u, string id) => id == "dedicated" ? u.Ip
+        : id.StartsWith("ded-", StringComparison.Ordinal) && int.TryParse(id.Substring(4), out int n) && n >= 2 && n - 2 < u.ExtraIps.Count ? u.ExtraIps[n - 2] : null;
 
     static object RenewLease(Dictionary<string, object> q) {
         Device me = Authed(q);

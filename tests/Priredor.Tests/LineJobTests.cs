@@ -31,7 +31,7 @@ namespace Priredor.Tests {
 
         public LineRig() {
             int n = new Random().Next(2, 120);
-            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1) };
+            Exits = new[] { "198.51.100." + n, "198.51.100." + (n + 1), "198.51.100." + (n + 2) };
             Service = new Service(string.Join(",", Exits.Select(e => e + ":443")));
             // The client's own check of the endpoint reads the same setting.
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", Service.Line);
@@ -43,6 +43,8 @@ namespace Priredor.Tests {
                 + "\",\"endpoint\":\"" + (exit == Exits[1] ? Exits[1] : Exits[0]) + ":443\",\"expected_exit_ipv4\":\"" + exit + "\",\"server_public_key\":\"" + Service.Key + "\",\"prefix\":\"10.8.0.\",\"dns\":\"10.8.0.1\"}";
             File.WriteAllText(Path.Combine(api, "lines.json"), "[" + line("residential", "shared", "vip", Exits[0]) + "," + line("sh-b", "shared", "vip", Exits[1]) + ","
                 + line("sh-unlisted", "shared", "vip", "") + "," + line("dedicated", "dedicated", "svip", Exits[0]) + "," + line("datacenter", "datacenter", "free", Exits[1]) + "]");
+            // The dedicated IPs an SVIP is given, lines of the service too.
+            File.WriteAllText(Path.Combine(api, "ips.json"), "[" + string.Join(",", Exits.Skip(1).Select(e => "{\"address\":\"" + e + "\",\"country\":\"jp\",\"name\":\"日本\"}")) + "]");
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
             port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(WinRun.Repo, "stubs", "server", "bin", "priredor-server.exe") + "\" " + port + " \"" + api + "\"") {
@@ -88,7 +90,9 @@ namespace Priredor.Tests {
         }
 
         /// <summary>The providers' side, through the server stand-in's /stub routes.</summary>
-        public void Stub(string route) { using (var web = new WebClient()) web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route); }
+        public Dictionary<string, object> Stub(string route) {
+            using (var web = new WebClient()) return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(web.DownloadString("http://127.0.0.1:" + port + "/stub/" + route));
+        }
 
         public Dictionary<string, object> Status => Service.Ask("{\"op\":\"status\"}");
         public string State => (string)Status["state"];
@@ -99,8 +103,7 @@ namespace Priredor.Tests {
             Assert.Equal(exit, Link.ConnectedExit);
             Assert.NotNull(Link.ConnectedAt);
             string sockets = data.Run("ss", "-tanu").Output;
-            Assert.DoesNotContain(Exits[0] + ":", sockets);
-            Assert.DoesNotContain(Exits[1] + ":", sockets);
+            foreach (string line in Exits) Assert.DoesNotContain(line + ":", sockets);
         }
 
         public void Dispose() {
@@ -231,9 +234,56 @@ namespace Priredor.Tests {
                 Assert.NotNull(again.Session);
                 Assert.False(again.IsConnected(s));
                 await again.LoadNodes(false);
+                // The server signs no entries or node list: nothing is shown for them.
+                Assert.True(string.IsNullOrEmpty(again.LastError), again.LastError);
                 await again.VerifyExit(await again.Api(new { action = "config", token = again.State.Token }, false));
                 Assert.True(again.IsConnected(await again.Status()));
                 Assert.Equal(rig.Exits[0], again.ConnectedExit);
+            }
+        }
+
+        [Fact]
+        public async Task J8_after_the_exit_check_the_clients_own_IPv6_probe_notes_a_leak() {
+            string v6 = "";   // what the IPv6 probe answers at PRIREDOR_TRACE_BASE
+            using (var rig = new LineRig())
+            using (var trace = new HttpListener()) {
+                var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+                string at = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
+                trace.Prefixes.Add(at);
+                trace.Start();
+                _ = Task.Run(() => { while (trace.IsListening) try { var c = trace.GetContext(); var b = System.Text.Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath == "/api6.ipify.org/" ? v6 : ""); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch { } });
+                Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", at);
+                try {
+                    var link = await rig.ConnectedOn("residential");
+                    Func<Task> checkedOnce = async () => { for (int i = 0; i < 300 && (int)Get(link, "ipv6Checking") == 1; i++) await Task.Delay(100); };
+                    await checkedOnce();
+                    Assert.NotEqual(Connection.IPv6LeakNote, link.Detail);
+                    // An exit check again (as an autostart's), the probe now answering an IPv6 address.
+                    v6 = "2001:db8::7";
+                    await link.VerifyExit(await link.Api(new { action = "config", token = link.State.Token }, false));
+                    await checkedOnce();
+                    Assert.Equal(Connection.IPv6LeakNote, link.Detail);
+                } finally { Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", null); }
+            }
+        }
+
+        [Fact]
+        public async Task J25_the_dedicated_line_and_an_extra_IP_s_line_leave_by_the_account_s_own_addresses() {
+            using (var rig = new LineRig()) {
+                var link = await rig.Registered();
+                // SVIP by a card (ShowRedeemCard), then an extra IP in Japan bought and paid (ShowExtras).
+                await link.Api(new uf<string, string, string>("redeem_card", link.State.Token, (string)rig.Stub("card?plan=dedicated&days=30")["code"]), false);
+                await link.Refresh(false);
+                var order = (Dictionary<string, object>)(await link.Api(new { action = "create_order", token = link.State.Token, plan = "extra-jp" }, false))["order"];
+                rig.Stub("pay/" + order["id"]);
+                await link.LoadLines(true);
+                Assert.Equal(rig.Exits[1], link.Lines.Single(l => l.Id == "dedicated").Exit);
+                Assert.Equal(rig.Exits[2], link.Lines.Single(l => l.Id == "ded-2").Exit);
+                link.Prefs.Line = "dedicated";
+                await link.Connect();
+                rig.Connected(rig.Exits[1]);
+                Assert.True(await link.SwitchLine("ded-2"));
+                rig.Connected(rig.Exits[2]);
             }
         }
 
@@ -266,10 +316,16 @@ namespace Priredor.Tests {
                 link.Prefs.Line = "residential";
                 await link.Connect();
                 Assert.Equal("subscription_expired", link.LastError);
-                // The free line: the key asks first (MoveToFreeLine), then connects on it.
+                // The free line: the key asks first (MoveToFreeLine), with the free tier's allowance, then connects on it.
                 Assert.Equal("ask", TierView.ConnectGate(link.Account, free.Line, false, true));
-                link.FreeTierCheckPassed();
                 link.Prefs.Line = free.Line;
+                using (var window = rig.Window()) {
+                    string asked = null;
+                    window.PreviewDialog = d => asked = ((Dialog)d).Body.Controls[0].Text;
+                    await LineRig.Run(window, "ConnectOrDisconnectAsync", true);
+                    Assert.StartsWith("流量用完了，可以先用免费的「" + free.LineName + "」", asked);
+                }
+                link.FreeTierCheckPassed();
                 await link.Connect();
                 rig.Connected(rig.Exits[1]);
                 // On the free line the window tells of the ended trial once (TrialEndedAnswer stands for the dialog).
@@ -303,11 +359,31 @@ namespace Priredor.Tests {
                 var link = await rig.ConnectedOn("residential");
                 DateTime? before = link.ConnectedAt;
                 using (var window = rig.Window()) {
+                    // The card says connected, with its running time.
+                    window.Render();
+                    var card = (StatusCard)Get(window, "status");
+                    Assert.Equal("已连接", card.Big);
+                    Assert.StartsWith("已连接 · ", card.Pill);
                     // RunNextAction(NextAction.SwitchLine): disconnect, then a new connect on the line.
                     await LineRig.Run(window, "SwitchToRoomiest");
                     for (int i = 0; i < 600 && link.Phase != UIPhase.Connected; i++) await Task.Delay(50);
                     rig.Connected(rig.Exits[0]);
                     Assert.True(link.ConnectedAt > before);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task J11_back_from_the_lines_page_the_connect_page_stands_its_cards_one_below_the_other() {
+            using (var rig = new LineRig()) {
+                await rig.ConnectedOn("residential");
+                using (var window = rig.Window()) {
+                    // 更换, then 返回.
+                    window.PreviewLines(true);
+                    window.PreviewLines(false);
+                    var cards = new[] { "status", "exitCard", "lineCard", "scopeCard" }.Select(c => (System.Windows.Forms.Control)Get(window, c)).ToList();
+                    Assert.True(cards[1].Height > 0);
+                    for (int i = 1; i < cards.Count; i++) Assert.True(cards[i].Top >= cards[i - 1].Bottom, "card " + i + " overlaps the card above");
                 }
             }
         }
