@@ -584,7 +584,8 @@ int GetNamedPipeServerProcessId(void *pipe, uint32_t *pid) {
 /* ---- iphlpapi: the TCP table with each socket's process (service: ProxyHost.ListenerPid) ----
  * GetExtendedTcpTable's owner-pid classes (3 listeners, 4 connections, 5 all) from /proc/net/tcp
  * and tcp6; a socket's owner is the process that holds its inode. Addresses and ports are in
- * network order, as Windows gives them; rows are not sorted. */
+ * network order, as Windows gives them; rows are not sorted. The size-only call (no table) looks
+ * up no owners. */
 static int socket_owner(unsigned long inode) {
     char path[600], target[64], want[64];
     snprintf(want, sizeof want, "socket:[%lu]", inode);
@@ -632,7 +633,7 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int order, uint32_t fa
         if (st > 11 || (table_class == 3 && st != 10) || (table_class == 4 && st == 10)) continue;
         rows = realloc(rows, (size_t)(count + 1) * row);
         uint8_t *r = rows + (size_t)count++ * row;
-        uint32_t cells[4] = { (lport & 0xFF) << 8 | lport >> 8, (rport & 0xFF) << 8 | rport >> 8, states[st], (uint32_t)socket_owner(inode) };
+        uint32_t cells[4] = { (lport & 0xFF) << 8 | lport >> 8, (rport & 0xFF) << 8 | rport >> 8, states[st], (uint32_t)(table ? socket_owner(inode) : 0) };
         memset(r, 0, row);
         if (v6) {   /* MIB_TCP6ROW_OWNER_PID: address, scope, port; remote the same; state; pid */
             hex_address(local, r, 4); memcpy(r + 20, &cells[0], 4);
