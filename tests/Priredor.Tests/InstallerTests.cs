@@ -149,7 +149,7 @@ namespace Priredor.Tests {
             using (var run = new WinRun()) {
                 var root = Root(run);
                 var scanner = Scanner(root);
-                // The installer run with its dialogs, answered as a user answers: Check again, then Reinstall, then OK (any other dialog: OK).
+                // The installer run with its dialogs, answered as a user answers: Check again, then Reinstall, each seen inside its form, then OK (any other dialog: OK).
                 var script = Path.Combine(run.Dir, "answer.cs");
                 File.WriteAllText(script, "using System.Windows.Forms; using System.Reflection;\n" +
                     "var answers = new Queue<string>(new[] { \"Check again\", \"Reinstall\" });\n" +
@@ -157,6 +157,7 @@ namespace Priredor.Tests {
                     "var timer = new Timer { Interval = 300, Enabled = true };\n" +
                     "timer.Tick += (o, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {\n" +
                     "  var b = all(f).OfType<Button>().FirstOrDefault(x => answers.Count > 0 && x.Text == answers.Peek());\n" +
+                    "  if (b != null && !f.ClientRectangle.Contains(f.RectangleToClient(b.RectangleToScreen(b.ClientRectangle)))) Environment.Exit(3);\n" +
                     "  if (b != null) { answers.Dequeue(); b.PerformClick(); } else f.DialogResult = DialogResult.OK; } };\n" +
                     "Environment.Exit((int)Assembly.LoadFrom(\"" + Path.Combine(AppContext.BaseDirectory, "ObviVex.exe") +
                     "\").GetType(\"ObviVex.Program\").GetMethod(\"Main\", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));\n");
