@@ -109,6 +109,8 @@ namespace Priredor.Tests {
         public void Dispose() {
             // The service stops the engine (and waits for it) before the next test's takes its ports.
             try { if (Link.Session != null) Link.Disconnect().Wait(20000); } catch { }
+            // So does the device's sign-off that a disconnect sends on its own: a call still running at the test run's end crashes the test host.
+            try { ((Task)Get(Link, "pendingDisconnect"))?.Wait(20000); } catch { }
             Environment.SetEnvironmentVariable("PRIREDOR_LINES", linesBefore);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", appDataBefore);
             System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
@@ -251,7 +253,8 @@ namespace Priredor.Tests {
                 string at = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
                 trace.Prefixes.Add(at);
                 trace.Start();
-                _ = Task.Run(() => { while (trace.IsListening) try { var c = trace.GetContext(); var b = System.Text.Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath == "/api6.ipify.org/" ? v6 : ""); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch { } });
+                // Mono's listener still says IsListening once disposed: the loop ends when GetContext finds it disposed.
+                _ = Task.Run(() => { while (trace.IsListening) try { var c = trace.GetContext(); var b = System.Text.Encoding.UTF8.GetBytes(c.Request.Url.AbsolutePath == "/api6.ipify.org/" ? v6 : ""); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } catch (ObjectDisposedException) { return; } catch { } });
                 Environment.SetEnvironmentVariable("PRIREDOR_TRACE_BASE", at);
                 try {
                     var link = await rig.ConnectedOn("residential");
