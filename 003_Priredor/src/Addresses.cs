@@ -46,7 +46,7 @@ namespace Priredor
         }
 
         private static readonly Regex VersionBefore = new Regex(
-            @"(蜂速|版本|[Vv]ersion|[Vv]er|\bv|[A-Za-z]/)\s*[=:]?\s*\z", RegexOptions.CultureInvariant);
+            @"(蜂速|版本|[Vv]ersion|\b[Vv]er|\bv|[A-Za-z]/)\s*[=:]?\s*\z", RegexOptions.CultureInvariant);
 
         /// <summary>What one report becomes: every address replaced by what it may be shown
         /// as, except a dotted number that follows a version label.</summary>
