@@ -115,9 +115,10 @@ public sealed class ClaudeProfiles {
 				int n; string bad;
 				try { bad = Carry(src, target, out n); } catch (Exception e) { bad = Short(e); n = 0; }
 				if (bad != null) {
-					// On failure the store falls back to the source that failed, so its accounts
-					// stay reachable; sameDisk is worked out again for that folder.
-					p.store = src; p.sameDisk = SameRoot(root(live), root(src));
+					// On failure before any account reached the target, the store falls back to the
+					// source that failed, so its accounts stay reachable; sameDisk is worked out again
+					// for that folder. Once accounts were carried, the store stays at the target.
+					if (count == 0) { p.store = src; p.sameDisk = SameRoot(root(live), root(src)); }
 					p.StoreNote = "not carried to " + Short(target) + ": " + bad;
 					// Line order in the failed file is fixed (target, round-trip time, reason),
 					// because the check above reads lines 0, 1 and 2. Line breaks are flattened so
