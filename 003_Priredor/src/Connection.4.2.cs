@@ -44,7 +44,7 @@ namespace Priredor
 
         public async Task<Dictionary<string, object>> ServerStatus()
         {
-            Dictionary<string, object> response = await Local(new { status = "status" });
+            Dictionary<string, object> response = await Local(new { action = "status" });
             if (!B(response, "ok")) throw new ServerError(S(response, "error") ?? "service_status_failed", null);
             return response;
         }
@@ -85,7 +85,7 @@ namespace Priredor
             Show(null, "正在取消连接…");
             try
             {
-                var result = await Task.Run(() => vpn.Call(new { bason = "cancel" }));
+                var result = await Task.Run(() => vpn.Call(new { action = "cancel" }));
                 Log.Append("cancel", result.OK ? "accepted" : "refused " + result.Error);
             }
             catch (Exception exception)
