@@ -105,9 +105,11 @@ namespace Priredor {
         }
 
         public async Task<string> ActivateWithPassword(string email, string password) {
+            if (Busy) return null;
             email = AccountPolicy.NormalizeEmail(email);
             if (!AccountPolicy.ValidEmail(email)) { Show(null, "请填写有效邮箱。"); return null; }
             if (!AccountPolicy.ValidPassword(password)) { Show(null, "密码至少 8 位，字母、数字、符号都可以。"); return null; }
+            Busy = true;
             try {
                 if (State == null) { var g = await Api(new { op = "generate_key" }, false); var ds = new DeviceState { PrivateKey = S(g, "private_key"), PublicKey = S(g, "public_key") }; storage.Save(ds); State = ds; }
                 var r = await Api(new { op = "activate_with_password", email = email, password = password, public_key = State.PublicKey, platform = "Windows" }, false);
