@@ -64,9 +64,8 @@ namespace Priredor {
                 var retryBtn = new FlatButton("重试", FlatButton.Kind.Primary) { Size = new Size(d.D(96), d.D(34)) };
                 var manual = new FlatButton("手动下载", FlatButton.Kind.Outline) { Size = new Size(d.D(110), d.D(34)), Margin = new Padding(d.D(12), 0, 0, 0) };
                 retryBtn.Click += delegate { retry = true; d.Close(); };
-                // Manual download only cancels; the job's catch then logs and reports it as
-                // cancelled and gives back the hold, while the dialog stays open.
-                manual.Click += delegate { retry = false; cancel.Cancel(); };
+                // Manual download opens the download page and closes the dialog without a retry.
+                manual.Click += delegate { retry = false; try { Process.Start(new ProcessStartInfo("https://www.app-downloads.example/download") { UseShellExecute = true }); } catch { } d.Close(); };
                 row.Controls.AddRange(new Control[] { retryBtn, manual });
                 d.Body.Controls.Add(row);
                 // While the job runs, a 取消 under the bar.
@@ -91,7 +90,7 @@ namespace Priredor {
                         var t = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priredor", "Update");
                         var shown = -1L;
                         var path = await UpdatePolicy.Download(installer, t,
-                            delegate(long got, long total, double per) { if (total != shown) { shown = total; try { status.Text = UpdatePolicy.ProgressText(got, total); } catch { } }
+                            delegate(long got, long total, double per) { if (got != shown) { shown = got; try { if (total > 0) bar.Value = (int)Math.Max(0L, Math.Min(1000L, got * 1000L / total)); status.Text = UpdatePolicy.ProgressText(got, total); } catch { } }
                             }, cancel.Token, null, 4194304L, null, null, null);
                         downloaded = true;
                         send(true, "update_download", "ok");
