@@ -29,17 +29,16 @@ namespace Priredor
             Func<ProxyFoundItem,int> services = f => f.parts != null && f.parts.TryGetValue("services", out var n)
                 ? (n is int ? (int) n : 0)
                 : 0;
-            // Items are paused silently only if they are present, have no saved "pause" choice,
-            // stay within the service limit and were never warned about.
-            var auto = present.Where(f => !pausedChoice(f))
-                              .Where(f => services(f) <= LinkStatus.ProxyConfirmedMaxServices)
+            // Items are paused silently only if they are present, have a saved "pause" choice or
+            // stay within the service limit, and were never warned about.
+            var auto = present.Where(f => pausedChoice(f) || services(f) <= LinkStatus.ProxyConfirmedMaxServices)
                               .Where(f => !link.ProxyWarnedBefore(f.id))
                               .Select(f => f.id).ToArray();
             if (auto.Length > 0)
             {
                 await link.ProxyPause(auto).ConfigureAwait(true);
             }
-            var missing = present.Where(pausedChoice)
+            var missing = present.Where(f => !pausedChoice(f))
                                  .Where(f => services(f) > LinkStatus.ProxyConfirmedMaxServices)
                                  .Where(f => !link.ProxyWarnedBefore(f.id))
                                  .Select(f => f.id).ToList();
