@@ -149,6 +149,8 @@ namespace Priredor
                 {
                     send.Enabled = false;
                     note.Text = "正在发送…";
+                    note.Visible = true;
+                    d.Fit();
                     bool ok = await link.ForgotPassword(mail);
                     if (ok) { note.Text = "验证码已经发出，请查收邮件。"; } else { note.Text = link.Detail; }
                     // The dialog may already be closed when the send finishes.
@@ -162,6 +164,8 @@ namespace Priredor
                 {
                     submit.Enabled = false;
                     note.Text = "正在修改…";
+                    note.Visible = true;
+                    d.Fit();
                     try
                     {
                         bool ok = await link.ResetPassword(mail, code.Text, password.Text);
