@@ -55,10 +55,14 @@ namespace Priredor
             owner.Cursor = Cursors.WaitCursor;
             var installLog = Path.Combine(ServiceReports.CacheDirectory, "install-log.txt");
             // The installer log is read from disk first, capped at 2000000 by ReadTail; only when
-            // that returns null is the service asked for its copy, so a missing local file still
-            // yields installer log text.
-            var installLogText = SupportBundle.ReadTail(installLog, 2000000)
-                ?? await link.InstallLog();
+            // that returns null is the service asked for its copy, so a missing local file can still
+            // yield installer log text.
+            var installLogText = SupportBundle.ReadTail(installLog, 2000000);
+            try
+            {
+                installLogText = installLogText ?? await link.InstallLog();
+            }
+            catch { }
             bundle.extras = new[]
             {
                 new DiagnosticSource
