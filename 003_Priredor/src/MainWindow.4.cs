@@ -346,7 +346,7 @@ namespace Priredor
                     // never holds a disposed image. The byte array reference is kept in Tag as the
                     // change marker, so a new image is decoded only when the byte array object
                     // itself changes.
-                    using (var ms = new MemoryStream(rule)) qr.Image = new Bitmap(ms);
+                    qr.Image = new Bitmap(new MemoryStream(rule));
                     qr.Tag = rule;
                     if (prev != null) prev.Dispose();                         // 上一张不释放：每次重绘泄漏一张图
                 }
