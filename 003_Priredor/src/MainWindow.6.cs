@@ -1148,7 +1148,7 @@ public sealed partial class MainWindow : Form {
                 HashSet<string> without = new HashSet<string>(prefs.Custom);
                 without.Remove(item.Path);
                 IReadOnlyList<ProxyApp> found = CandidateMatcher.Refresh(CandidateMatcher.Snapshot(
-                    DirectApps.Scan(home), prefs.CustomEntries.Where(value => !without.Contains(value.ExecutablePath))),
+                    DirectApps.Scan(home), prefs.CustomEntries.Where(value => value.ExecutablePath != item.Path)),
                     new[] { CandidateMatcher.ProcessSnapshot("before-add") });
                 FoundCandidateMatch match = CandidateMatcher.MatchMany(found, new[] {
                     new CandidateManualMeasurement { ExecutablePath = item.Path, Category = CandidateCategory.System, Directly = true }
