@@ -91,8 +91,8 @@ namespace Priredor {
                     target.Items.Clear();
                     foreach (ClaudeAccount a in targets) { target.Items.Add(name(a)); }
                     int pos = targets.FindIndex(a => a.Id == picked);
-                    // With only one account, targets is empty and setting index 0 throws.
-                    target.SelectedIndex = pos >= 0 ? pos : 0;
+                    // With only one account, targets is empty and no index is set.
+                    if (targets.Count > 0) { target.SelectedIndex = pos >= 0 ? pos : 0; }
                     list.Controls.Clear();
                     picks.Clear();
                     f = d.Loaded ? Palette.Scale : 1f;
