@@ -14,6 +14,7 @@ namespace Priredor {
                 d.Text_("正在读取…", 9.5F, Palette.Ink3);
                 d.Shown += async delegate {
                     var r = await Survival.Load(link);
+                    if (d.IsDisposed || !d.IsHandleCreated) return;
                     // The load finishes after an await and may land after the dialog was closed;
                     // BeginInvoke plus the IsDisposed check keeps the board from being built for a
                     // dismissed dialog.
