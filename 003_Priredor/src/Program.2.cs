@@ -94,7 +94,7 @@ namespace Priredor
             Func<string, Dictionary<string, string>, string, EnvItem> item = (name, t, fix) =>
             {
                 // A null probe result and one carrying an "error" key both give the same level-2
-                // "cannot detect" row; the fix text passed in is never used by this lambda.
+                // "cannot detect" row; the fix text passed in is shown when the seen IP is not the line's exit IP.
                 if (t == null) return Env(2, name + "：检测不到", "网络不通，或这个检测点被防火墙拦住了。");
                 // Order matters: the "error" check comes first, because the indexers for
                 // chatgpt_access, ip, loc and ipv6 assume a successful probe that carries those
@@ -103,6 +103,8 @@ namespace Priredor
                     ? Env(2, name + "：检测不到", "网络不通，或这个检测点被防火墙拦住了。")
                     : (t["chatgpt_access"] == "false")
                     ? Env(2, name + "：Claude 不服务这个网络", "出口 IP " + t["ip"] + "（" + Countries.Name(t["loc"]) + "）属于 ChatGPT 禁止的国家/地区，Claude 也会拦。换一条线路。")
+                    : (on && t["ip"] != exit)
+                    ? Env(2, name + "：和线路出口 IP 不一致", "看到的是 " + t["ip"] + "，线路出口是 " + exit + "。" + fix)
                     : Env(0, name, t["ip"] + "（" + Countries.Name(t["loc"]) + "）" + (t["ipv6"] != "" ? "，IPv6 " + t["ipv6"] : ""));
             };
 
