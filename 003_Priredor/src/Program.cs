@@ -18,7 +18,7 @@ namespace Priredor
         {
             AuthUnreachable = false;
             AuthError = null;
-            if (Busy) return false;
+            if (Busy || FxisvWaiting) return false;
             email = AccountPolicy.NormalizeEmail(email);
             // Checks the password length in UTF-8 bytes, not characters, so 128 bytes may be far
             // fewer than 128 non-ASCII characters. Login skips the strength rule below, so an
