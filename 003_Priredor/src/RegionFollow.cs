@@ -66,6 +66,24 @@ namespace Priredor {
             } catch { return null; }
         }
 
+        static Dictionary<string, string> CurrentIntl() {
+            try {
+                using (var key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International")) {
+                    if (key == null) return null;
+                    var values = new Dictionary<string, string>(StringComparer.Ordinal);
+                    foreach (var item in IntlValues) {
+                        var value = key.GetValue(item.Item1) as string;
+                        if (value != null) values[item.Item1] = value;
+                    }
+                    foreach (var name in new[] { "Locale", "LocaleName" }) {
+                        var value = key.GetValue(name) as string;
+                        if (value != null) values[name] = value;
+                    }
+                    return values;
+                }
+            } catch { return null; }
+        }
+
         // The registry values Windows keeps under Control Panel\International, read from the locale's
         // own defaults rather than the user's overrides.
         internal static Dictionary<string, string> IntlFor(string name) {
@@ -89,6 +107,10 @@ namespace Priredor {
             if (name == null || !CultureName.IsMatch(name)) return;
             var values = IntlFor(name);
             if (values == null) return;
+            WriteIntl(values);
+        }
+
+        static void WriteIntl(Dictionary<string, string> values) {
             try {
                 using (var key = Registry.CurrentUser.CreateSubKey(@"Control Panel\International")) {
                     foreach (var pair in values) key.SetValue(pair.Key, pair.Value, RegistryValueKind.String);
@@ -114,7 +136,7 @@ namespace Priredor {
             // The file exists only between Apply and Restore. Its presence keeps later Apply calls
             // from overwriting the user's original values, and it is what Pending reports.
             if (!File.Exists(path)) {
-                var saved = new Saved { Geo = CurrentGeo(), Culture = CurrentCulture(), Location = CurrentLocation(), LocationSaved = true };
+                var saved = new Saved { Geo = CurrentGeo(), Culture = CurrentCulture(), Intl = CurrentIntl(), Location = CurrentLocation(), LocationSaved = true };
                 // If nothing could be read, nothing is saved or changed.
                 if (saved.Geo == null && saved.Culture == null) return;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -140,8 +162,10 @@ namespace Priredor {
             // saves.
             try { saved = new JavaScriptSerializer().Deserialize<Saved>(File.ReadAllText(path, Encoding.UTF8)); } catch { }
             if (saved != null) {
-                if (saved.Culture != null && !string.Equals(CurrentCulture(), saved.Culture, StringComparison.OrdinalIgnoreCase))
-                    SetCulture(saved.Culture);
+                if (saved.Culture != null && !string.Equals(CurrentCulture(), saved.Culture, StringComparison.OrdinalIgnoreCase)) {
+                    if (saved.Intl != null && saved.Intl.Count > 0) WriteIntl(saved.Intl);
+                    else SetCulture(saved.Culture);
+                }
                 if (saved.Geo != null) {
                     for (var attempt = 0; attempt < 4 && CurrentGeo() != saved.Geo; attempt++) {
                         SetGeo(saved.Geo);
@@ -237,6 +261,7 @@ namespace Priredor {
         public sealed class Saved {
             public string Geo;
             public string Culture;
+            public Dictionary<string, string> Intl;
             public string Location;
             public bool LocationSaved;
         }
