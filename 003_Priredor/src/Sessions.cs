@@ -243,6 +243,7 @@ namespace Priredor
             {
                 int n = 0;
                 var entries = Entries;
+                var keep = new List<Entry>();
                 // Later entries may have replaced files that earlier entries created; undoing
                 // newest first puts each backup back in the reverse order it was taken, ending
                 // with the first original.
@@ -250,7 +251,7 @@ namespace Priredor
                 foreach (var e in entries)
                 {
                     string dir = profile(e.To);
-                    if (dir == null) continue;
+                    if (dir == null) { keep.Add(e); continue; }
 
                     string path = Path.Combine(dir, e.Path);
                     var now = ClaudeCodeSession.Read(path);
@@ -259,27 +260,28 @@ namespace Priredor
 
                     try
                     {
-                        // If the delete succeeds but the copy back fails, the exception aborts the
-                        // loop before the ledger is cleared, so the backups and their index
-                        // survive for another attempt.
-                        File.Delete(path);
-                        if (e.Replaced != null) File.Copy(Path.Combine(Root, e.Replaced), path);
+                        // The backup is copied over the carried copy in place, so if it fails the
+                        // carried copy is still there; the exception aborts the loop before the
+                        // ledger is cleared, so the backups and their index survive for another attempt.
+                        if (e.Replaced != null) File.Copy(Path.Combine(Root, e.Replaced), path, true);
+                        else File.Delete(path);
                     }
                     catch
                     {
-                        // 删了却没写回去，那个会话就真的丢了——这种结果比留着更糟，宁可抛出去
+                        // 没写回去，账本和备份都要留着下次再用——宁可抛出去
                         throw new ClaudeSessionException("storage");
                     }
                     n++;
                 }
 
-                // 清空账本，再删掉备份目录。
+                // 账本只留下这回找不到目录的条目；一条不剩时才删掉备份目录。
                 // 账本写不出去时备份目录保留——账本是记备份的唯一索引，下次还要用。
                 try
                 {
-                    Write(new List<Entry>());
+                    keep.Reverse();
+                    Write(keep);
                     string backup = Path.Combine(Root, "replaced");
-                    if (Directory.Exists(backup)) Directory.Delete(backup, true);
+                    if (keep.Count == 0 && Directory.Exists(backup)) Directory.Delete(backup, true);
                 }
                 catch { throw new ClaudeSessionException("storage"); }
                 return n;
