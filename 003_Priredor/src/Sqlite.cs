@@ -11,7 +11,7 @@ namespace Priredor {
     /// Uri makes the open read the file name as a URI, which the query part needs.
     /// </summary>
     const int ReadOnly = 0x00000001, ReadWrite = 0x00000002, Create = 0x00000004, Uri = 0x00000040;
-    const int Row = 100;
+    const int Row = 100, Done = 101, Null = 5;
 
     [DllImport(Dll, CallingConvention = CallingConvention.StdCall)]
     static extern int sqlite3_open_v2(byte[] file, out IntPtr db, int flags, IntPtr vfs);
@@ -29,6 +29,9 @@ namespace Priredor {
     static extern long sqlite3_column_int64(IntPtr st, int col);
 
     [DllImport(Dll, CallingConvention = CallingConvention.StdCall)]
+    static extern int sqlite3_column_type(IntPtr st, int col);
+
+    [DllImport(Dll, CallingConvention = CallingConvention.StdCall)]
     static extern int sqlite3_finalize(IntPtr st);
 
     static byte[] Z(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
@@ -42,7 +45,8 @@ namespace Priredor {
         if (sqlite3_open_v2(Z(new System.Uri(file).AbsoluteUri + "?immutable=1"), out db, Uri | ReadOnly, IntPtr.Zero) != 0) return null;
         if (sqlite3_prepare_v2(db, Z(sql), -1, out st, IntPtr.Zero) != 0) return null;
         // Only the first column of the first row is read; no row answers null.
-        return sqlite3_step(st) == Row ? sqlite3_column_int64(st, 0) : (long?)null;
+        if (sqlite3_step(st) != Row || sqlite3_column_type(st, 0) == Null) return null;
+        return sqlite3_column_int64(st, 0);
       } catch { return null; }
       finally {
         if (st != IntPtr.Zero) sqlite3_finalize(st);
@@ -59,9 +63,8 @@ namespace Priredor {
         foreach (string sql in sqls) {
           IntPtr st;
           if (sqlite3_prepare_v2(db, Z(sql), -1, out st, IntPtr.Zero) != 0) throw new Exception("sqlite: " + sql);
-          // Step results are not checked, so a statement that fails at run time passes silently;
-          // only prepare errors throw.
-          try { sqlite3_step(st); } finally { sqlite3_finalize(st); }
+          // A step result other than a row or done throws, as prepare errors do.
+          try { int rc = sqlite3_step(st); if (rc != Done && rc != Row) throw new Exception("sqlite: " + sql); } finally { sqlite3_finalize(st); }
         }
       } finally {
         sqlite3_close(db);
