@@ -41,7 +41,7 @@ namespace Priredor {
                 if (json == null) return new ProxyRecordFile();
                 var f = Json().Deserialize<ProxyRecordFile>(json);
                 return f != null && f.records != null ? f : new ProxyRecordFile();
-            } catch { return new ProxyRecordFile(); }
+            } catch (Exception e) when (!(e is IOException || e is UnauthorizedAccessException)) { return new ProxyRecordFile(); }
         }
         void Save(string path, ProxyRecordFile f) { Directory.CreateDirectory(dir); Write(path, Json().Serialize(f)); }
         static void Check(string[] ids) {
@@ -417,6 +417,7 @@ namespace Priredor {
         }
 
         bool Move(string folder, ProxyRecord rec, Action saved) {
+            ProxyStep step = null;
             try {
                 var back = Path.Combine(dir, rec.record);
                 Directory.CreateDirectory(back);
@@ -427,11 +428,16 @@ namespace Priredor {
                 // An existing target is never overwritten; the caller then asks the user to move
                 // the folder by hand.
                 if (Directory.Exists(to) || File.Exists(to)) return false;
-                MoveDirectory(folder, to);
-                rec.steps.Add(new ProxyStep { kind = "move", from = folder, to = to });
+                step = new ProxyStep { kind = "move", from = folder, to = to };
+                rec.steps.Add(step);
                 saved();
+                MoveDirectory(folder, to);
                 return true;
-            } catch (Exception e) { Log("proxies move " + rec.id + " " + e.GetType().Name); return false; }
+            } catch (Exception e) {
+                Log("proxies move " + rec.id + " " + e.GetType().Name);
+                if (step != null && !Directory.Exists(step.to)) { rec.steps.Remove(step); try { saved(); } catch { } }
+                return false;
+            }
         }
         void MoveDirectory(string from, string to) {
             // A folder that is a reparse point is refused before anything is moved, and the copy
@@ -440,7 +446,10 @@ namespace Priredor {
             // Directory.Move works only on the same volume; across volumes the tree is copied and
             // then deleted, and a failure part-way leaves the source in place.
             if (Same(Path.GetPathRoot(ProxyFinder.Full(from)), Path.GetPathRoot(ProxyFinder.Full(to)))) Directory.Move(from, to);
-            else { Copy(from, to); Directory.Delete(from, true); }
+            else {
+                try { Copy(from, to); } catch { try { Directory.Delete(to, true); } catch { } throw; }
+                Directory.Delete(from, true);
+            }
         }
         void Copy(string from, string to) {
             Directory.CreateDirectory(to);
