@@ -115,7 +115,7 @@ namespace Priredor
 			var left = r == null ? new ProxyLeft[0] : (r.left ?? new ProxyLeft[0]);
 			// A move that failed because the target is in use takes priority over every other
 			// outcome, even when the result reports ok.
-			if (r != null && r.ok && left.Any(l => l.step == "move" && l.reason == "in_use")) return Taken;
+			if (r != null && left.Any(l => l.step == "move" && l.reason == "in_use")) return Taken;
 			// With ok set, a restored "move" or having no failed move step counts as restored;
 			// anything else falls through to the uninstalled or gone messages.
 			if (r != null && r.ok && ((r.restored != null && r.restored.Contains("move")) || !left.Any(l => l.step == "move"))) return Fill(Restored, "name", name);
