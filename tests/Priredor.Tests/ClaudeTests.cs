@@ -382,6 +382,8 @@ namespace Priredor.Tests {
             Assert.True(claude.Open(B, out error), error?.ToString());
             Assert.Equal(1, ClaudeSessionCarry.AfterSwitch(claude, B, unified, ledger));
             Assert.Equal(now, new DateTimeOffset(ClaudeCodeSession.All(Live).Single().LastActive).ToUnixTimeMilliseconds());
+            // While bob's folder can't be found, his entry and its backup are kept for the next restore.
+            Assert.Equal(0, ledger.Restore(id => null));
             // Turning it off takes back what was carried and not used since: bob's copy returns.
             Assert.Equal(1, ledger.Restore(claude.Profile));
             Assert.Equal(now - 60000, new DateTimeOffset(ClaudeCodeSession.All(Live).Single().LastActive).ToUnixTimeMilliseconds());
