@@ -166,7 +166,7 @@ namespace Priredor {
             Show(null, "正在取消连接…");
             try
             {
-                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new { bason = "cancel" }));
+                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new { action = "cancel" }));
                 Log.Append("cancel", result.OK ? "accepted" : "refused " + result.Error);
             }
             catch (Exception e)

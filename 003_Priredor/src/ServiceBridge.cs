@@ -11,7 +11,7 @@ namespace Priredor {
     /// <summary>
     /// The client's end of the BrinoTra service's pipe \\.\pipe\BrinoTra.v1: one request per
     /// connection, one UTF-8 JSON line each way. Requests are put in the form the service's
-    /// RequestCodec accepts: the request's name (op, action, cmd or bason) becomes op, session or
+    /// RequestCodec accepts: the request's name (op, action or cmd) becomes op, session or
     /// session_token becomes session_id, and keys the service does not take are left out.
     /// </summary>
     public sealed class ServiceBridge {
@@ -20,7 +20,7 @@ namespace Priredor {
         // A connect or reconnect answers once the engine is up and probed (the service allows
         // TransportPlan.AdapterSeconds, then a probe per transport).
         public const int StartTimeoutMs = 90000;
-        private static readonly string[] NameKeys = { "op", "action", "cmd", "bason" };
+        private static readonly string[] NameKeys = { "op", "action", "cmd" };
         private static readonly string[] SessionKeys = { "session_id", "session", "session_token" };
         private static readonly HashSet<string> Fields = new HashSet<string>(new[] { "private_key", "expires_at", "settings", "routing", "zone",
             "down_mbps", "payload", "signature", "payload2", "signature2", "abroad", "direct", "ids", "token", "record" }, StringComparer.Ordinal);
