@@ -21,7 +21,7 @@ namespace Priredor
         public gv(T1 action, T2 token, T3 device_id) { this.action = action; this.token = token; this.device_id = device_id; }
     }
 
-    /// <summary>The same body under the name MainWindow.16.cs uses: sign_out_device.</summary>
+    /// <summary>The same body under the name MainWindow.FreeTier.cs uses: sign_out_device.</summary>
     internal sealed class ApiArgs<T1, T2, T3> : gv<T1, T2, T3>
     {
         public ApiArgs(T1 action, T2 token, T3 device_id) : base(action, token, device_id) { }

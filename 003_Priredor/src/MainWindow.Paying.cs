@@ -126,7 +126,7 @@ namespace Priredor {
                 dialog.Add(field, 8);
                 box.GotFocus += (s, e) => field.Border = Palette.Blue;
                 box.LostFocus += (s, e) => field.Border = Palette.Line2;
-                // Up to 3 screenshots: pasted, dropped or picked from a file (MainWindow.27.cs).
+                // Up to 3 screenshots: pasted, dropped or picked from a file (MainWindow.Orders.cs).
                 var shots = new List<byte[]>();
                 this.shots = shots;
                 if (!guest) {
