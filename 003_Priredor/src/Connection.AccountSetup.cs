@@ -18,7 +18,7 @@ public sealed partial class Connection
             // stored public key.
             if (State == null)
             {
-                var k = await Api(new dr<string>("generate_key"), false);
+                var k = await Api(new { action = "generate_key" }, false);
                 var c = new DeviceState
                 {
                     PrivateKey = S(k, "private_key"),
@@ -26,8 +26,8 @@ public sealed partial class Connection
                 };
                 storage.Save(c); State = c;
             }
-            var r = await Api(new fw<string, string, string, string>(
-                "activate", code.Trim(), State.PublicKey, "Windows"), false);
+            var r = await Api(new {
+                action = "activate", activation_code = code.Trim(), public_key = State.PublicKey, platform = "Windows" }, false);
             var fresh = r;
             State = DeviceState.SaveCredentials(State, fresh, storage.Save);
             Show("设备已激活", "选择加速范围和线路，点击一键连接。");
@@ -43,7 +43,7 @@ public sealed partial class Connection
         if (!AccountPolicy.ValidEmail(email)) { Show(null, "请填写有效邮箱。"); return false; }
         try
         {
-            await Api(new fy<string, string>("forgot_password", email), false);
+            await Api(new { action = "forgot_password", email = email }, false);
             return true;
         }
         catch (ServerError e) { ShowError(e.Name); return false; }
@@ -62,7 +62,7 @@ public sealed partial class Connection
         { Show(null, "新密码至少 8 位，字母、数字、符号都可以。"); return false; }
         try
         {
-            await Api(new ga<string, string, string, string>("reset_password", email, code, password), false);
+            await Api(new { action = "reset_password", email = email, code = code, new_password = password }, false);
             return true;
         }
         catch (ServerError e) { ShowError(e.Name); return false; }
@@ -78,7 +78,7 @@ public sealed partial class Connection
         email = (email ?? "").Trim();
         try
         {
-            await Api(new gc<string, string, string, string>("bind_email", State.Token, email, password), false);
+            await Api(new { action = "bind_email", token = State.Token, email = email, password = password }, false);
         }
         catch (ServerError e)
         {

@@ -17,7 +17,7 @@ namespace Priredor
             HelperResult r=null;
             // Any exception from the helper run is swallowed, so a failed run returns null just
             // like a refused one.
-            try{r=await Task.Run(()=>vpn.Call(new gx<string,string>("connect")));}catch{}
+            try{r=await Task.Run(()=>vpn.Call(new { op = "connect" }));}catch{}
             // Null unless the helper answered OK; otherwise its "log" field, which can itself be
             // null.
             return r!=null&&r.OK? S(r.Data,"log"):null;
@@ -28,7 +28,7 @@ namespace Priredor
         private async Task<string> ReadLinkStatus()
         {
             HelperResult r=null;
-            try{r=await Task.Run(()=>vpn.Call(new gx<string,string>("status")));}catch{}
+            try{r=await Task.Run(()=>vpn.Call(new { op = "status" }));}catch{}
             // An OK reply without a "log" field also gives empty, so callers never get null.
             return r!=null&&r.OK? S(r.Data,"log")??"":"";
         }

@@ -110,7 +110,7 @@ namespace Priredor
             if (Session == null) return true;
             try
             {
-                var local = await Local(new gu<string, string>("disconnect", Session));
+                var local = await Local(new { op = "disconnect", session_id = Session });
                 var r = local;
                 if (State != null && !string.IsNullOrEmpty(State.Token))
                 {
@@ -121,7 +121,7 @@ namespace Priredor
                     // release.
                     pendingDisconnect = Task.Run(async () =>
                     {
-                        try { await Api(new gv<string, string, string>("disconnect", token, device), false); }
+                        try { await Api(new { action = "disconnect", token = token, device_id = device }, false); }
                         catch { }
                     });
                 }

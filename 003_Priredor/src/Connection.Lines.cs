@@ -26,7 +26,7 @@ namespace Priredor
 
             try
             {
-                Dictionary<string, object> data = await Api(new ge<string, string>("lines", State.Token), false);
+                Dictionary<string, object> data = await Api(new { action = "lines", token = State.Token }, false);
                 List<ServerLine> lines = ServerLines.Parse(data);
                 if (lines.Count == 0)
                 {
@@ -101,7 +101,7 @@ namespace Priredor
 
             try
             {
-                Dictionary<string, object> data = await Api(new ge<string, string>("rules", State.Token), false);
+                Dictionary<string, object> data = await Api(new { action = "rules", token = State.Token }, false);
                 object domains;
                 // The count changes only when the response carries a list; a missing or malformed
                 // field keeps the previous count.
@@ -180,7 +180,7 @@ namespace Priredor
                 // Releases the given session rather than the current Session, which may have
                 // changed since the hold. Failures are only logged, so the update never stops
                 // here.
-                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new gu<string, string>("update_release", session)));
+                HelperResult result = await Task.Run<HelperResult>(() => vpn.Call(new { op = "update_release", session_id = session }));
                 Dictionary<string, object> data = result.Data;
                 if (!B(data, "ok"))
                 {

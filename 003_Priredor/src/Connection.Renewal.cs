@@ -20,13 +20,13 @@ public sealed partial class Connection {
         // change it.
         RetryIn = 5;
         try {
-            Dictionary<string, object> renewed = await Api(new ge<string, string>("renew_lease", State.Token), false);
+            Dictionary<string, object> renewed = await Api(new { action = "renew_lease", token = State.Token }, false);
             string expiresAt = S(renewed, "expires_at");
             if (expiresAt == null) throw new ServerError("renew_unconfirmed", null);
             // step records how far the renewal got, and the catch block decides by it: only
             // "renew_api" failures can be verdicts of an unreachable plane.
             step = "renew_local";
-            Dictionary<string, object> local = await Local(new hy<string, string, string>("renew", Session, expiresAt));
+            Dictionary<string, object> local = await Local(new { op = "renew", session_id = Session, expires_at = expiresAt });
             if (!B(local, "ok")) throw new ServerError(S(local, "error") ?? "renew_rejected", null);
             step = "renew_status";
             Dictionary<string, object> localStatus = await Status();
@@ -64,7 +64,7 @@ public sealed partial class Connection {
                 credentialsChecked = DateTime.UtcNow;
                 try {
                     // Quiet if it fails: a transient network error must not surface as a renewal error.
-                    Dictionary<string, object> fresh = await Api(new ge<string, string>("config", State.Token), false);
+                    Dictionary<string, object> fresh = await Api(new { action = "config", token = State.Token }, false);
                     if (TransportCredentialsChanged(SessionSettings, fresh)) {
                         Log.Append("renew", "transport credentials changed on the server: reconnecting with the new ones");
                         ReconnectReason = "credentials_changed";

@@ -158,8 +158,8 @@ namespace Priredor
                 note.ForeColor = Palette.Ink3;
                 try
                 {
-                    var data = await window.link.Api(new uf<string, string, string>(
-                        "redeem_card", window.link.State.Token, card), false);
+                    var data = await window.link.Api(new {
+                        action = "redeem_card", token = window.link.State.Token, card = card }, false);
                     window.link.Log.Append("card", "redeemed");
                     // The dialog is closed before the refresh and the success box, so the finally
                     // below must check IsDisposed before touching its controls.
@@ -218,7 +218,7 @@ namespace Priredor
             {
                 try
                 {
-                    var data = await link.Api(new ge<string, string>("plans", link.State.Token), false);
+                    var data = await link.Api(new { action = "plans", token = link.State.Token }, false);
                     planOptions = PlanPicker.Parse(data);
                     Render();
                 }
@@ -242,7 +242,7 @@ namespace Priredor
             {
                 // Unlike the loader above, this always refetches so the tiers and the dedicated
                 // free count are current when the picker opens.
-                var data = await link.Api(new ge<string, string>("plans", link.State.Token), false);
+                var data = await link.Api(new { action = "plans", token = link.State.Token }, false);
                 planOptions = PlanPicker.Parse(data);
                 dedicatedFree = PlanPicker.DedicatedFree(data);
                 durations = PlanPicker.Durations(planOptions);

@@ -99,7 +99,7 @@ namespace Priredor
                 Cursor = Cursors.WaitCursor;
                 // A failed request leaves data null, which the dialog reports as unreadable,
                 // unlike an empty list, which reads as no orders.
-                try { data = await link.Api(new ge<string, string>("orders", link.State.Token), false); }
+                try { data = await link.Api(new { action = "orders", token = link.State.Token }, false); }
                 catch { }
             }
             finally { Cursor = Cursors.Default; }

@@ -151,7 +151,7 @@ namespace Priredor {
                 DeviceState state = store.Load();
                 if (state == null || String.IsNullOrEmpty(state.Token)) return 0;
                 GoBridge bridge = new GoBridge(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "priredor-client.exe"));
-                HelperResult result = bridge.Call(new gv<string, string, string>("remove_device", state.Token, state.DeviceID));
+                HelperResult result = bridge.Call(new { action = "remove_device", token = state.Token, device_id = state.DeviceID });
                 // The server answering "unauthorized" also counts as released, since the token is
                 // no longer valid there.
                 return result.OK || result.Error == "unauthorized" ? 0 : 1;

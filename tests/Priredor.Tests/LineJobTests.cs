@@ -275,7 +275,7 @@ namespace Priredor.Tests {
             using (var rig = new LineRig()) {
                 var link = await rig.Registered();
                 // SVIP by a card (ShowRedeemCard), then an extra IP in Japan bought and paid (ShowExtras).
-                await link.Api(new uf<string, string, string>("redeem_card", link.State.Token, (string)rig.Stub("card?plan=dedicated&days=30")["code"]), false);
+                await link.Api(new { action = "redeem_card", token = link.State.Token, card = (string)rig.Stub("card?plan=dedicated&days=30")["code"] }, false);
                 await link.Refresh(false);
                 var order = (Dictionary<string, object>)(await link.Api(new { action = "create_order", token = link.State.Token, plan = "extra-jp" }, false))["order"];
                 rig.Stub("pay/" + order["id"]);

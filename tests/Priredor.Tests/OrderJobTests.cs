@@ -58,7 +58,7 @@ namespace Priredor.Tests {
             Assert.InRange(AccountPolicy.Remaining(link.Account, DateTimeOffset.UtcNow), 30 * 86400 - 120, 30 * 86400);
         }
 
-        static Task<Dictionary<string, object>> Redeem(Connection link, string code) => link.Api(new uf<string, string, string>("redeem_card", link.State.Token, code), false);
+        static Task<Dictionary<string, object>> Redeem(Connection link, string code) => link.Api(new { action = "redeem_card", token = link.State.Token, card = code }, false);
 
         [Fact]
         public async Task J23_an_extra_dedicated_IP_is_sold_to_an_SVIP_only_and_becomes_a_line_of_its_own() {
@@ -179,7 +179,7 @@ namespace Priredor.Tests {
             Connection link = await Registered();
             string first = await Order(link, "vip-30"), second = await Order(link, "svip-30");
             api.Stub("pay/" + first);
-            var data = await link.Api(new ge<string, string>("orders", link.State.Token), false);
+            var data = await link.Api(new { action = "orders", token = link.State.Token }, false);
             var orders = ((System.Collections.ArrayList)data["orders"]).Cast<Dictionary<string, object>>().ToList();
             Assert.Equal(new[] { second, first }, orders.Select(o => AccountPolicy.Text(o, "id")).ToArray());
             Assert.Equal(new[] { AccountPolicy.OrderStatus("created"), AccountPolicy.OrderStatus("paid") },
