@@ -13,10 +13,10 @@ namespace Priredor
     {
         #region Data
 
-        sealed partial class sl
+        sealed partial class SettingsMenu
         {
             public Dialog d;
-            public MainWindow eii;
+            public MainWindow window;
             /// <summary>
             /// Each menu entry closes the menu first and queues the next dialog through
             /// BeginInvoke, so it opens after the menu's own handler has returned instead of
@@ -24,39 +24,39 @@ namespace Priredor
             /// </summary>
             public void OpenDirectApps(object s, System.EventArgs e)
             {
-                d.Close(); eii.BeginInvoke(new System.Action(async ()
+                d.Close(); window.BeginInvoke(new System.Action(async ()
                     =>
                 {
-                    await eii.ShowDirectApps();
+                    await window.ShowDirectApps();
                 }
                 ));
             }
             public void OpenDirectList(object s, System.EventArgs e)
             {
-                d.Close(); eii.BeginInvoke(new System.Action(eii.ShowDirectList));
+                d.Close(); window.BeginInvoke(new System.Action(window.ShowDirectList));
             }
             public void OpenProxyCleanup(object s, System.EventArgs e)
             {
-                d.Close(); eii.BeginInvoke(new System.Action(async ()
+                d.Close(); window.BeginInvoke(new System.Action(async ()
                     =>
                 {
-                    await eii.ShowProxyCleanup();
+                    await window.ShowProxyCleanup();
                 }
                 ));
             }
             public void OpenRepairNetwork(object s, System.EventArgs e)
             {
-                d.Close(); eii.BeginInvoke(new System.Action(eii.RepairNetwork));
+                d.Close(); window.BeginInvoke(new System.Action(window.RepairNetwork));
             }
             public void OpenAbout(object s, System.EventArgs e)
             {
-                d.Close(); eii.BeginInvoke(new System.Action(eii.ShowAbout));
+                d.Close(); window.BeginInvoke(new System.Action(window.ShowAbout));
             }
         }
 
         sealed class SettingsScope
         {
-            public sl menu;
+            public SettingsMenu menu;
             public System.Collections.Generic.List<System.Windows.Forms.Control>[] pages;
             public Segmented pageBar;
             public ToggleSwitch show;
@@ -78,16 +78,16 @@ namespace Priredor
             }
             public void OnShowWindowChanged(object s, System.EventArgs e)
             {
-                menu.eii.launch.ShowWindow = show.Checked;
-                try { menu.eii.launch.Save(null); } catch { }
+                menu.window.launch.ShowWindow = show.Checked;
+                try { menu.window.launch.Save(null); } catch { }
             }
             public void OnBootChanged(object s, System.EventArgs e)
             {
                 // Auto-connect is only editable while start-with-Windows is on.
-                menu.eii.launch.StartWithWindows = boot.Checked; auto.Enabled = boot.Checked;
+                menu.window.launch.StartWithWindows = boot.Checked; auto.Enabled = boot.Checked;
                 try
                 {
-                    menu.eii.launch.Save(null);
+                    menu.window.launch.Save(null);
                     // The startup entry is written only for an installed copy, so a run from
                     // another location never registers itself. Failures are swallowed and the
                     // toggle keeps its new state.
@@ -97,21 +97,21 @@ namespace Priredor
             }
             public void OnAutoConnectChanged(object s, System.EventArgs e)
             {
-                menu.eii.launch.AutoConnect = auto.Checked;
-                try { menu.eii.launch.Save(null); } catch { }
+                menu.window.launch.AutoConnect = auto.Checked;
+                try { menu.window.launch.Save(null); } catch { }
             }
             public void OnZoneChanged(object s, System.EventArgs e)
             {
-                menu.eii.launch.FollowTimezone = zone.Checked;
-                try { menu.eii.launch.Save(null); } catch { }
+                menu.window.launch.FollowTimezone = zone.Checked;
+                try { menu.window.launch.Save(null); } catch { }
             }
             public async void OnRegionChanged(object s, System.EventArgs e)
             {
-                menu.eii.launch.FollowRegion = region.Checked;
-                try { menu.eii.launch.Save(null); } catch { }
+                menu.window.launch.FollowRegion = region.Checked;
+                try { menu.window.launch.Save(null); } catch { }
                 // Turning region-follow off restores the region right away; turning it on waits
                 // for the next connection.
-                if (!region.Checked) await menu.eii.link.RestoreRegion();
+                if (!region.Checked) await menu.window.link.RestoreRegion();
             }
             public bool IsChromeExe(string a) => string.Equals(a, chromeExe, System.StringComparison.OrdinalIgnoreCase);
             public void OnImproveChanged(object s, System.EventArgs e)
@@ -124,7 +124,7 @@ namespace Priredor
             /// </summary>
             public void SelectPage(int i)
             {
-                menu.eii.settingsPage = i; pageBar.Selected = i;
+                menu.window.settingsPage = i; pageBar.Selected = i;
                 // Only controls of the chosen page stay visible; Fit then resizes the dialog to
                 // them.
                 for (int p = 0; p < pages.Length; p++)
@@ -137,17 +137,17 @@ namespace Priredor
         sealed class ChromeScope
         {
             public SettingsScope settings;
-            public sl menu;
+            public SettingsMenu menu;
             public ToggleSwitch chromeAll;
             public void OnChromeAllChanged(object s, System.EventArgs e)
             {
                 // Every case variant of the Chrome path is removed before the single add, so the
                 // list holds it at most once.
-                menu.eii.link.Prefs.Apps.RemoveAll(a => string.Equals(a, settings.chromeExe, System.StringComparison.OrdinalIgnoreCase));
-                if (chromeAll.Checked) menu.eii.link.Prefs.Apps.Add(settings.chromeExe);
-                menu.eii.SavePrefs();
+                menu.window.link.Prefs.Apps.RemoveAll(a => string.Equals(a, settings.chromeExe, System.StringComparison.OrdinalIgnoreCase));
+                if (chromeAll.Checked) menu.window.link.Prefs.Apps.Add(settings.chromeExe);
+                menu.window.SavePrefs();
                 // A live session keeps its old routing, so the user is told to reconnect.
-                if (menu.eii.link.Session != null) MessageBox.Show(menu.d, "断开后重新连接就生效。", "Chrome 全部走线路");
+                if (menu.window.link.Session != null) MessageBox.Show(menu.d, "断开后重新连接就生效。", "Chrome 全部走线路");
             }
             public bool IsChromeExe(string a) => string.Equals(a, settings.chromeExe, System.StringComparison.OrdinalIgnoreCase);
         }

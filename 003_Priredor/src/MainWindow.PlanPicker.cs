@@ -11,7 +11,7 @@ namespace Priredor
 {
     public sealed partial class MainWindow : Form
     {
-        private sealed partial class ud
+        private sealed partial class DiagnosticsBundle
         {
             public string summary, sys, zip;
             public Dictionary<string, object> status;
@@ -35,7 +35,7 @@ namespace Priredor
 
         private async void MoreDiagnosticsAsync(Form owner, Control button)
         {
-            var bundle = new ud();
+            var bundle = new DiagnosticsBundle();
             bundle.summary = Diagnostics(await MoreDiagnostics());
             bundle.sys = System.Environment.SystemDirectory;
             bundle.status = link.LatestLocal;
@@ -259,7 +259,7 @@ namespace Priredor
             ShowPlanPicker(upgrade, err, prefer);
         }
 
-        private sealed class uq
+        private sealed class PlanPickerState
         {
             public string plan;
             public string tier;
@@ -268,29 +268,28 @@ namespace Priredor
             public MainWindow window;
             public bool upgrade;
             public string prefer;
-            public MainWindow eta { get { return window; } }
         }
 
-        private sealed class ur
+        private sealed class DialogHolder
         {
             public Dialog d;
         }
 
-        private sealed class ut
+        private sealed class ExtrasScope
         {
-            public us etu;
-            public ur etv;
-            public uq etw;
-            public float z;
-            public int etx(int v) { return (int)Math.Round(v * z); }
+            public ExtrasSheet sheet;
+            public DialogHolder dialog;
+            public PlanPickerState picker;
+            public float scale;
+            public int Px(int v) { return (int)Math.Round(v * scale); }
             // A ticked or unticked extra changes the price on the pay button.
-            public void ety(object s, EventArgs e) { etu.UpdatePayTitle(); }
+            public void ExtraChanged(object s, EventArgs e) { sheet.UpdatePayTitle(); }
         }
 
-        private sealed partial class us
+        private sealed partial class ExtrasSheet
         {
-            public MainWindow.ur dialog;
-            public MainWindow.uq picker;
+            public MainWindow.DialogHolder dialog;
+            public MainWindow.PlanPickerState picker;
             public System.Collections.Generic.List<int> durations;
             public long left;
             public System.Windows.Forms.Panel row;
@@ -344,10 +343,10 @@ namespace Priredor
 
             public void BuildExtras(PlanOption o)
             {
-                var scope = new ut();
-                scope.etu = this;
-                scope.etv = dialog;
-                scope.etw = picker;
+                var scope = new ExtrasScope();
+                scope.sheet = this;
+                scope.dialog = dialog;
+                scope.picker = picker;
                 extrasCard.Controls.Clear();
                 extraBoxes.Clear();
                 if (o.RenewExtras.Count == 0)
@@ -357,8 +356,8 @@ namespace Priredor
                 }
                 // Before the dialog has loaded no scale factor is applied, so the layout is in
                 // unscaled units until then.
-                scope.z = dialog.d.Loaded ? Palette.Scale : 1f;
-                System.Func<int, int> px = scope.etx;
+                scope.scale = dialog.d.Loaded ? Palette.Scale : 1f;
+                System.Func<int, int> px = scope.Px;
                 var y = 10;
                 extrasCard.Controls.Add(new System.Windows.Forms.Label
                 {
@@ -400,7 +399,7 @@ namespace Priredor
                     y += 26;
                     // Each checkbox is wired to the handler through scope, so ticking or unticking
                     // one can update the price.
-                    box.CheckedChanged += scope.ety;
+                    box.CheckedChanged += scope.ExtraChanged;
                     extraBoxes.Add(box);
                     extrasCard.Controls.Add(box);
                 }

@@ -14,8 +14,8 @@ namespace Priredor
         {
             public Panel row;
             public List<PlanCard> cards;
-            public uq etc;
-            public ur etb;
+            public PlanPickerState picker;
+            public DialogHolder holder;
             public Action<PlanOption> select;
             public List<int> durations;
             public PlanOption chosen;
@@ -26,12 +26,12 @@ namespace Priredor
             {
                 row.Controls.Clear();
                 cards.Clear();
-                var offered = PlanPicker.Offered(etc.eta.planOptions, etc.eta.planDays, etc.plan, etc.trial, etc.tier);
+                var offered = PlanPicker.Offered(picker.window.planOptions, picker.window.planDays, picker.plan, picker.trial, picker.tier);
                 foreach (var option in offered)
                 {
                     // A card is marked current only for a VIP user on a non-SVIP option.
-                    var card = new PlanCard(option) { TabStop = true, Current = etc.isVIP && !option.SVIP };
-                    card.Line = PlanPicker.MonthlyLine(option, etc.eta.planOptions);
+                    var card = new PlanCard(option) { TabStop = true, Current = picker.isVIP && !option.SVIP };
+                    card.Line = PlanPicker.MonthlyLine(option, picker.window.planOptions);
                     card.Features = !option.SVIP
                         ? new[] { "共享住宅 IP", "多条共享住宅线路", "1 台电脑" }
                         : new[] { "专属住宅 IP", "手机也能用", "2 台电脑 + 2 部手机" };
@@ -40,7 +40,7 @@ namespace Priredor
                 }
                 // Sizes are scaled only once the dialog has loaded and the scale is known; before
                 // that the factor is 1.
-                var z = etb.d.Loaded ? Palette.Scale : 1f;
+                var z = holder.d.Loaded ? Palette.Scale : 1f;
                 Func<int, int> px = v => (int)Math.Round(v * z);
                 // All cards share the tallest card's height plus 6, and an empty list gives a
                 // zero-height row.
@@ -56,7 +56,7 @@ namespace Priredor
                 }
                 height = px(height);
                 row.Height = height;
-                var preferred = PlanPicker.Default(offered, etc.plan, etc.trial, etc.upgrade, etc.tier, etc.prefer);
+                var preferred = PlanPicker.Default(offered, picker.plan, picker.trial, picker.upgrade, picker.tier, picker.prefer);
                 if (preferred != null) select(preferred);
             }
 
@@ -64,8 +64,8 @@ namespace Priredor
             {
                 // The duration is saved before the rebuild, so the sheet and the next start both
                 // use it.
-                etc.eta.planDays = durations[i];
-                PlanMemory.Save(etc.eta.planDays);
+                picker.window.planDays = durations[i];
+                PlanMemory.Save(picker.window.planDays);
                 Build();
             }
 
@@ -84,14 +84,14 @@ namespace Priredor
                     if (chosen.RenewExtras.Count > 0)
                     {
                         // Extras are on offer: send the plan plus the extra kinds that are ticked.
-                        r = await etc.eta.link.Api(
-                            new { action = "create_order", token = etc.eta.link.State.Token, plan = chosen.Id,
+                        r = await picker.window.link.Api(
+                            new { action = "create_order", token = picker.window.link.State.Token, plan = chosen.Id,
                                   extras = extraBoxes.Where(b => b.Checked).Select(b => (int)b.Tag).ToArray() }, false);
                     }
                     else
                     {
-                        r = await etc.eta.link.Api(
-                            new { action = "create_order", token = etc.eta.link.State.Token, plan = chosen.Id }, false);
+                        r = await picker.window.link.Api(
+                            new { action = "create_order", token = picker.window.link.State.Token, plan = chosen.Id }, false);
                     }
                     var url = AccountPolicy.Text(r, "checkout_url");
                     object rawOrder;
@@ -107,10 +107,10 @@ namespace Priredor
                     // The chosen plan is copied before the dialog closes, so the waiting screen
                     // gets the plan that was paid for even if the selection changes afterwards.
                     var buying = chosen;
-                    etb.d.Close();
+                    holder.d.Close();
                     // The waiting screen opens through BeginInvoke, after this dialog has finished
                     // closing, rather than inside its teardown.
-                    etc.eta.BeginInvoke(new Action(() => etc.eta.ShowWaiting(AccountPolicy.Text(order, "id"), url, buying, deadline)));
+                    picker.window.BeginInvoke(new Action(() => picker.window.ShowWaiting(AccountPolicy.Text(order, "id"), url, buying, deadline)));
                 }
                 catch (ServerError er)
                 {
@@ -118,13 +118,13 @@ namespace Priredor
                     payTitle();
                     // payment_unavailable sends the user to a ticket; every other server error is
                     // shown as a general failure.
-                    MessageBox.Show(etb.d, er.Name == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "没有创建可支付的订单，请稍后再试。", etb.d.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(holder.d, er.Name == "payment_unavailable" ? "支付尚未开放，请点「提交工单」。" : "没有创建可支付的订单，请稍后再试。", holder.d.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch
                 {
                     pay.Enabled = true;
                     payTitle();
-                    MessageBox.Show(etb.d, "付款没有开始，请稍后再试。", etb.d.Text);
+                    MessageBox.Show(holder.d, "付款没有开始，请稍后再试。", holder.d.Text);
                 }
             }
         }

@@ -11,14 +11,14 @@ namespace Priredor
     {
         /// <summary>
         /// The plan picker over the plans ShowPlans just read: durations, the offered plans
-        /// (PlanSheet), the date the plan runs to, stock and extra IPs (us), and the pay button,
+        /// (PlanSheet), the date the plan runs to, stock and extra IPs (ExtrasSheet), and the pay button,
         /// which creates the order and moves to the waiting dialog.
         /// </summary>
         internal void ShowPlanPicker(bool upgrade, string error, string prefer = null)
         {
-            var picker = new uq { plan = link.Plan, tier = AccountPolicy.Tier(link.Account), trial = AccountPolicy.Trial(link.Account), window = this, upgrade = upgrade, prefer = prefer };
+            var picker = new PlanPickerState { plan = link.Plan, tier = AccountPolicy.Tier(link.Account), trial = AccountPolicy.Trial(link.Account), window = this, upgrade = upgrade, prefer = prefer };
             picker.isVIP = !PlanPicker.NewCustomer(picker.plan, picker.trial, picker.tier) && picker.plan != "dedicated";
-            var holder = new ur();
+            var holder = new DialogHolder();
             using (holder.d = new Dialog(picker.isVIP ? "续费或升级" : picker.plan == "dedicated" && !picker.trial ? "续费 SVIP" : "选择套餐", 500))
             {
                 var d = holder.d;
@@ -31,14 +31,14 @@ namespace Priredor
                 }
                 var durations = PlanPicker.Durations(planOptions);
                 if (!durations.Contains(planDays)) planDays = durations.FirstOrDefault();
-                var sheet = new us
+                var sheet = new ExtrasSheet
                 {
                     dialog = holder, picker = picker, durations = durations,
                     left = Math.Max(0L, AccountPolicy.Remaining(link.Account, DateTimeOffset.UtcNow)),
                     cards = new List<PlanCard>(), extraBoxes = new List<CheckBox>(),
                     row = new Panel { Width = 452, Height = 10, BackColor = Palette.Surface }
                 };
-                var plans = new PlanSheet { etc = picker, etb = holder, durations = durations, row = sheet.row, cards = sheet.cards, extraBoxes = sheet.extraBoxes };
+                var plans = new PlanSheet { picker = picker, holder = holder, durations = durations, row = sheet.row, cards = sheet.cards, extraBoxes = sheet.extraBoxes };
                 var unit = new Segmented(durations.Select(PlanPicker.DurationName).ToArray(), null, false)
                     { Width = 452, Height = 40, BackColor = Palette.Surface, Selected = Math.Max(0, durations.IndexOf(planDays)) };
                 unit.Picked += plans.PickDuration;
@@ -68,7 +68,7 @@ namespace Priredor
                 sheet.renewed = sheet.RenewedExtras;
                 sheet.payTitle = plans.payTitle = sheet.UpdatePayTitle;
                 sheet.extrasFor = sheet.BuildExtras;
-                // The sheet pays for what us shows as chosen, so both hold the same option.
+                // The sheet pays for what ExtrasSheet shows as chosen, so both hold the same option.
                 sheet.select = plans.select = o => { plans.chosen = o; sheet.Select(o); };
                 sheet.build = plans.Build;
                 sheet.build();
