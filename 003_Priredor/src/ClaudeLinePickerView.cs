@@ -17,8 +17,8 @@ namespace Priredor
         private readonly int limit;
         private readonly ToolTip tip = new ToolTip();
 
-        private Action<string> bin;
-        private Action bio;
+        private Action<string> picked;
+        private Action resized;
         private string tipText;
         private int focus = -1, scroll;
 
@@ -33,14 +33,14 @@ namespace Priredor
         {
             // Retries the swap until no other thread changed the handler list in between, so
             // concurrent subscribe or unsubscribe calls are not lost.
-            add { var a = bin; Action<string> b; do { b = a; var c = (Action<string>)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref bin, c, b); } while (a != b); }
-            remove { var a = bin; Action<string> b; do { b = a; var c = (Action<string>)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref bin, c, b); } while (a != b); }
+            add { var a = picked; Action<string> b; do { b = a; var c = (Action<string>)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref picked, c, b); } while (a != b); }
+            remove { var a = picked; Action<string> b; do { b = a; var c = (Action<string>)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref picked, c, b); } while (a != b); }
         }
         public event Action Resized
         {
             // Same retry loop as Picked, so concurrent subscriptions to Resized are not lost.
-            add { var a = bio; Action b; do { b = a; var c = (Action)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref bio, c, b); } while (a != b); }
-            remove { var a = bio; Action b; do { b = a; var c = (Action)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref bio, c, b); } while (a != b); }
+            add { var a = resized; Action b; do { b = a; var c = (Action)Delegate.Combine(b, value); a = Interlocked.CompareExchange(ref resized, c, b); } while (a != b); }
+            remove { var a = resized; Action b; do { b = a; var c = (Action)Delegate.Remove(b, value); a = Interlocked.CompareExchange(ref resized, c, b); } while (a != b); }
         }
 
         public ClaudeLinePickerView(List<ServerLine> lines, List<ClaudeLineSlot> slots, string chosen, int limit, string note)
@@ -64,7 +64,7 @@ namespace Priredor
             get
             {
                 var l = Line(Chosen);
-                return l == null ? (Chosen ?? "现在没有能放这个号的线路") : ClaudeLinePicker.ChoiceTitle("", View06.Look(l).Name, SlotOf(l.Id));
+                return l == null ? (Chosen ?? "现在没有能放这个号的线路") : ClaudeLinePicker.ChoiceTitle("", AccountLook.Look(l).Name, SlotOf(l.Id));
             }
         }
 
@@ -121,7 +121,7 @@ namespace Priredor
             // sits below.
             Height = loaded ? (int)Math.Round(h * K) : h;
             Invalidate();
-            if (bio != null) bio();
+            if (resized != null) resized();
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace Priredor
             // chosen one. Re-picking the current line still closes the list and raises Picked.
             if (s == null || (s.Blocked && id != Chosen)) return;
             Chosen = id; Note = null; IsOpen = false; Relayout();
-            if (bin != null) bin(id);
+            if (picked != null) picked(id);
         }
         /// <summary>
         /// Sets the choice from outside without raising Picked, so a handler that calls this cannot
@@ -299,7 +299,7 @@ namespace Priredor
                         rx2 -= w + (int)(10 * k);
                     }
                     using (var f = Palette.Font(9.5f, sel))
-                        Palette.Draw(g, View06.Look(l).Name, f, new Rectangle((int)(28 * k), y, rx2 - (int)(28 * k), pw), mute(Palette.Ink), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                        Palette.Draw(g, AccountLook.Look(l).Name, f, new Rectangle((int)(28 * k), y, rx2 - (int)(28 * k), pw), mute(Palette.Ink), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
                 }
                 if (MoreCount > 0)
                 {

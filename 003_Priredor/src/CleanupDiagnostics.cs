@@ -15,7 +15,7 @@ namespace Priredor
         }
 
         /// <summary>A list field joined with commas.</summary>
-        public static string Sl(Dictionary<string, object> reply, string key)
+        public static string ListText(Dictionary<string, object> reply, string key)
         {
             object value;
             if (reply == null || !reply.TryGetValue(key, out value) || value == null) return "?";

@@ -52,7 +52,7 @@ namespace Priredor {
                         "adapter=" + CleanupDiagnostics.S(r, "route_interface"),
                         "protection=" + CleanupDiagnostics.S(r, "protection"),
                         "firewall_status=" + CleanupDiagnostics.S(r, "firewall_status"),
-                        "firewall_rules=" + CleanupDiagnostics.Sl(r, "firewall_rules"),
+                        "firewall_rules=" + CleanupDiagnostics.ListText(r, "firewall_rules"),
                         "prev_retained=" + CleanupDiagnostics.S(r, "prev_retained"),
                         "snapshot=" + CleanupDiagnostics.S(r, "snapshot"),
                         "state=" + CleanupDiagnostics.S(r, "state"),
@@ -193,13 +193,13 @@ namespace Priredor {
             return now == null || !now.TryGetValue("expected_exit_ipv4", out exit) || !(exit is string) || (string)exit != (string)was;
         }
 
-        Action akf; Action<string> akg; Action<string, bool, string> akh;
-        public event Action UpdateRequiredSeen { add { akf += value; } remove { akf -= value; } }
-        public event Action<string> RepairSuggested { add { akg += value; } remove { akg -= value; } }
-        public event Action<string, bool, string> Milestone { add { akh += value; } remove { akh -= value; } }
+        Action updateRequiredSeen; Action<string> repairSuggested; Action<string, bool, string> milestone;
+        public event Action UpdateRequiredSeen { add { updateRequiredSeen += value; } remove { updateRequiredSeen -= value; } }
+        public event Action<string> RepairSuggested { add { repairSuggested += value; } remove { repairSuggested -= value; } }
+        public event Action<string, bool, string> Milestone { add { milestone += value; } remove { milestone -= value; } }
 
         void Reached(string step, bool ok, string error) {
-            var m = akh;
+            var m = milestone;
             // Subscriber exceptions are swallowed so a listener cannot break the connection steps.
             if (m != null) { try { m(step, ok, error); } catch { } }
         }
@@ -229,7 +229,7 @@ namespace Priredor {
             case "update_required":
                 Summary = "需要更新";
                 Detail = ErrorCopy.Text(error);
-                { var k = akf; if (k != null) k(); }
+                { var k = updateRequiredSeen; if (k != null) k(); }
                 break;
             case "rejected_invalid_lease":
                 Summary = "电脑时间不准";
@@ -265,7 +265,7 @@ namespace Priredor {
                 Detail = UI.ConnectFailureText(LastError, line != null ? Countries.Name(line.Region) : "", adapters);
                 if (LastError.Contains("_start_") || LastError.Contains("_probe")) { var unused = NoteProxiesBack(); }
             }
-            else if (trouble != null) { Detail = trouble; var code = ServiceTrouble.Code(error); var repair = akg; if (ServiceTrouble.Repairable(code) && repair != null) { try { repair(code); } catch { } } }
+            else if (trouble != null) { Detail = trouble; var code = ServiceTrouble.Code(error); var repair = repairSuggested; if (ServiceTrouble.Repairable(code) && repair != null) { try { repair(code); } catch { } } }
             else if (error is ServerError) ShowError(((ServerError)error).Name);
             else if (error is TimeoutException || error.Message.StartsWith("service_", StringComparison.Ordinal)) Detail = "蜂速服务没有响应。请重新打开蜂速；仍不行请重新安装蜂速。";
             else if (error is VerificationError) { Detail = UI.ConnectFailureText("exit_mismatch", "", ""); var unused = NoteProxiesBack(); }

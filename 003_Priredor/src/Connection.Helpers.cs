@@ -88,13 +88,13 @@ namespace Priredor {
         /// due when idle. At 59 s it is not due.
         /// </summary>
         public static bool RefreshDue(bool idle, DateTime last, DateTime now) { return idle && (now - last).TotalSeconds >= 60; }
-        Action ajv;
+        Action directHintSeen;
         /// <summary>
         /// Both accessors swap the delegate with a compare-and-exchange loop rather than a lock. If
         /// another thread changed the handler list between the read and the swap, the exchange
         /// fails and the combine or remove is retried on the fresh value.
         /// </summary>
-        public event Action DirectHintSeen { add { Action h; Action d = ajv; do { h = d; Action u = (Action)Delegate.Combine(h, value); d = Interlocked.CompareExchange<Action>(ref ajv, u, h); } while (d != h); } remove { Action h; Action d = ajv; do { h = d; Action u = (Action)Delegate.Remove(h, value); d = Interlocked.CompareExchange<Action>(ref ajv, u, h); } while (d != h); } }
+        public event Action DirectHintSeen { add { Action h; Action d = directHintSeen; do { h = d; Action u = (Action)Delegate.Combine(h, value); d = Interlocked.CompareExchange<Action>(ref directHintSeen, u, h); } while (d != h); } remove { Action h; Action d = directHintSeen; do { h = d; Action u = (Action)Delegate.Remove(h, value); d = Interlocked.CompareExchange<Action>(ref directHintSeen, u, h); } while (d != h); } }
 
         public static bool IdleForTicket(Dictionary<string, object> local) {
             // Idle needs all four conditions. A missing session_id counts as none, and a missing
@@ -105,7 +105,7 @@ namespace Priredor {
         public string LineTitle(string line) {
             ServerLine one = this.Lines.FirstOrDefault(delegate (ServerLine x) { return x.Id == line; });
             // A line id not in the current list falls back to the generic title.
-            return one == null ? "所选线路" : View06.Look(one).Name;
+            return one == null ? "所选线路" : AccountLook.Look(one).Name;
         }
 
         public static Dictionary<string, object> ConnectBody(string token, string device, bool switchAllowed, string line, string reason) {

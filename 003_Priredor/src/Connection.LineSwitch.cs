@@ -52,13 +52,13 @@ namespace Priredor
                     try { Prefs.Save(); } catch { }
                     ReconnectReason = "line_switch_back";
                     failure = await ReconnectOnce(1, true);
-                    var 新 = Lines.FirstOrDefault(l => l.Id == key);
-                    if (failure == null) Detail = Stable.LineSwitchBack(LineTitle(key), LineTitle(from), why, 新);
+                    var target = Lines.FirstOrDefault(l => l.Id == key);
+                    if (failure == null) Detail = Stable.LineSwitchBack(LineTitle(key), LineTitle(from), why, target);
                     // Only after a successful switch back caused by "line_full" is a less crowded
                     // line picked and kept in FullPeer as a suggestion.
                     if (failure == null && why == "line_full")
                     {
-                        var room = LineFull.Roomiest(新, Lines, from);
+                        var room = LineFull.Roomiest(target, Lines, from);
                         FullPeer = room != null ? room.Id : null;
                     }
                 }

@@ -39,7 +39,7 @@ namespace Priredor {
             SignedEntries entries = SignedEntries.Current;
             // Expired relay entries are ignored by passing an empty map.
             Dictionary<string, string> relays = DateTime.UtcNow < entries.Expires ? entries.Relays : new Dictionary<string, string>();
-            Dictionary<string, string> targets = Look104.LatencyTargets(lines, relays, LinePaths.Reality);
+            Dictionary<string, string> targets = DisplayLook.LatencyTargets(lines, relays, LinePaths.Reality);
             // Hosts are deduplicated and sorted ordinally so the request is the same for the same
             // targets.
             string[] hosts = targets.Values.Distinct().OrderBy(h => h, StringComparer.Ordinal).ToArray();
@@ -53,7 +53,7 @@ namespace Priredor {
                 var found = new Dictionary<string, int>();
                 foreach (var r in rows)
                     if (r.Value is int && (int)r.Value >= 0 && (int)r.Value < 10000) found[r.Key] = (int)r.Value;
-                Dictionary<string, int> each = Look104.NodeLatency(lines, targets, found);
+                Dictionary<string, int> each = DisplayLook.NodeLatency(lines, targets, found);
                 if (each.Count == 0) return false;
                 latency = new LatencyRecord { Ms = each, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
                 latencyLoaded = true;

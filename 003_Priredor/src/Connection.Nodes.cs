@@ -74,20 +74,20 @@ namespace Priredor {
         private async Task LoadEntries() {
             try {
                 var entriesJson = await Api(new { action = "entries" });
-                var ehp = S(entriesJson, "payload");
-                var ehs = S(entriesJson, "signature");
+                var payload = S(entriesJson, "payload");
+                var signature = S(entriesJson, "signature");
                 // Both fields are needed. Without either, nothing is adopted or sent to the
                 // helper.
-                var he = (ehp != null && ehs != null)
-                    ? SignedEntries.Parse(ehp, ehs, DateTime.UtcNow, "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==") : null;
-                if (he != null) {
+                var entries = (payload != null && signature != null)
+                    ? SignedEntries.Parse(payload, signature, DateTime.UtcNow, "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==") : null;
+                if (entries != null) {
                     // The entries are adopted locally first. A helper failure is only logged and
                     // does not undo the adoption.
-                    SignedEntries.Adopt(he);
-                    var ehr = await Local(new {
-                        action = "entries", payload = ehp, signature = ehs
+                    SignedEntries.Adopt(entries);
+                    var reply = await Local(new {
+                        action = "entries", payload = payload, signature = signature
                     });
-                    if (!B(ehr, "ok")) Log.Append("entries", "service: " + (S(ehr, "error") ?? "?"));
+                    if (!B(reply, "ok")) Log.Append("entries", "service: " + (S(reply, "error") ?? "?"));
                 }
             } catch { }
         }

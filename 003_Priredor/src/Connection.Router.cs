@@ -28,7 +28,7 @@ public sealed partial class Connection {
             DirectHint = app; Log.Append("direct", "hint count=" + app.Count + " minutes=" + app.Minutes);
             // The handler is copied before the null check, so a concurrent remove cannot leave a
             // null to invoke.
-            var handler = ajv; if (handler != null) handler();
+            var handler = directHintSeen; if (handler != null) handler();
         } catch (Exception e) { Log.Append("direct", "hint failed " + e.GetType().Name); }
     }
     public async Task<bool> ConfirmAccount() {

@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Form
             new[] { "当前线路", link.LineTitle(link.Prefs.Line) + exit }
         };
         if (!string.IsNullOrEmpty(link.LastFailure))
-            rows.Add(new[] { "上次没连上", "编号 " + Look104.ShortCode(link.LastFailure)
+            rows.Add(new[] { "上次没连上", "编号 " + DisplayLook.ShortCode(link.LastFailure)
                 + (link.FailedAt.HasValue ? " · " + link.FailedAt.Value.ToLocalTime().ToString("MM-dd HH:mm", CultureInfo.InvariantCulture) : "") });
         rows.Add(new[] { "安全软件", "名称和是否开启" });
         rows.Add(new[] { "服务器连接", "最近 3 次和服务器保持连接成没成功，最近 5 次断线" });
@@ -470,7 +470,7 @@ public sealed partial class MainWindow : Form
         d.Body.Controls.Add(new Disc { Fill = paid ? Palette.Green : Palette.Amber, Glyph = paid ? "\uE73E" : "\uE916", IconFont = true, Width = 72, Height = 72, Margin = new Padding(150, 4, 0, 14) });
         Centered(d, paid ? (svip ? "SVIP" : "VIP") + " 已开通" : "付款成功，正在开通", 15, bold: true, Palette.Ink, 6);
         var panelNote = lineChanged ? "已自动为你切换到「我的专属家宽」，点「开始使用」即可连接专属 IP。" : null;
-        Centered(d, paid ? $"有效期到 {View06.Beijing(AccountPolicy.Text(link.Account, "expires_at"))}" : "通常 1 分钟内完成；超过 10 分钟请点「提交工单」。", 10, false, Palette.Ink2, panelNote == null && note == null ? 18 : 8);
+        Centered(d, paid ? $"有效期到 {AccountLook.Beijing(AccountPolicy.Text(link.Account, "expires_at"))}" : "通常 1 分钟内完成；超过 10 分钟请点「提交工单」。", 10, false, Palette.Ink2, panelNote == null && note == null ? 18 : 8);
         if (panelNote != null) Centered(d, panelNote, 9.5f, false, Palette.Blue, note == null ? 18 : 8);
         if (note != null) Centered(d, note, 9.5f, false, Palette.Ink3, 18);
         var actions = new Panel { Width = 372, Height = 44, BackColor = Palette.Surface, Margin = Padding.Empty };

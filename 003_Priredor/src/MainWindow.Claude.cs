@@ -494,7 +494,7 @@ namespace Priredor
             ServerLine line = link.Lines.FirstOrDefault(l => l.Id == id);
             // An id that no longer matches any line gives a fixed text instead of failing.
             if (line == null) return "线路已不可用";
-            return View06.Look(line).Name + (string.IsNullOrEmpty(line.Exit) ? "" : " · " + line.Exit) + (line.Available ? "" : "（现在不可用）");
+            return AccountLook.Look(line).Name + (string.IsNullOrEmpty(line.Exit) ? "" : " · " + line.Exit) + (line.Available ? "" : "（现在不可用）");
         }
 
         /// <summary>

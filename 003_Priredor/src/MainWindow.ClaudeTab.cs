@@ -133,12 +133,12 @@ namespace Priredor
                 row.Title = a.Title;
                 row.InUse = current;
                 row.LineText = line == null ? "线路已不可用"
-                    : ClaudeLook.RowLine("", View06.Look(line).Name, line.Available, line.Full);
+                    : ClaudeLook.RowLine("", AccountLook.Look(line).Name, line.Available, line.Full);
                 // The exit point: where this account's Claude traffic really leaves
                 // from. Hover to read it.
                 row.LineTip = line != null && !string.IsNullOrEmpty(line.Exit)
                     ? line.Exit : null;
-                row.Icon = line != null ? View06.Look(line).Icon : '\uE7BA';
+                row.Icon = line != null ? AccountLook.Look(line).Icon : '\uE7BA';
                 string when = a.Email != null && !string.IsNullOrEmpty(a.Label)
                     ? a.Label + " · " : "";
                 // Only the current account has a live sign-in state. Every other row is drawn as
@@ -783,7 +783,7 @@ namespace Priredor
         private string LineName(string lineId)
         {
             ServerLine line = link.Lines.FirstOrDefault(l => l.Id == lineId);
-            return line == null ? null : View06.Look(line).Name;
+            return line == null ? null : AccountLook.Look(line).Name;
         }
 
         private int? SKDays(string id)

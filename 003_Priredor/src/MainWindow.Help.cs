@@ -197,11 +197,11 @@ namespace Priredor {
             catch { }
             // FailedStep is zero-based, so it gets +1 for display; for example, step index 2 shows
             // as step 3.
-            string prior = !string.IsNullOrEmpty(link.LastFailure) ? "上次没连上 " + Look104.ShortCode(link.LastFailure) + " " + link.LastFailure + " 停在第 " + ((link.FailedStep ?? 0) + 1) + " 步\r\n" : "";
+            string prior = !string.IsNullOrEmpty(link.LastFailure) ? "上次没连上 " + DisplayLook.ShortCode(link.LastFailure) + " " + link.LastFailure + " 停在第 " + ((link.FailedStep ?? 0) + 1) + " 步\r\n" : "";
             // The whole text, including log lines, passes through SupportBundle.Redact before it
             // is copied or saved.
             return SupportBundle.Redact(prior + "蜂速 " + Application.ProductVersion + " " + Environment.OSVersion
-                + "\r\n界面状态 " + link.Phase + " 线路 " + link.Prefs.Line + " 模式 " + link.Prefs.Mode + " 已选应用 " + link.Prefs.Apps.Count + " 个 套餐 " + View06.Tier(link.Plan)
+                + "\r\n界面状态 " + link.Phase + " 线路 " + link.Prefs.Line + " 模式 " + link.Prefs.Mode + " 已选应用 " + link.Prefs.Apps.Count + " 个 套餐 " + AccountLook.Tier(link.Plan)
                 + " 回落 " + (link.FallbackReason ?? "无")
                 + "\r\n服务状态 " + V("state") + " 保护 " + V("protection_active") + " 握手 " + V("handshake_verified")
                 + " 出口核验 " + link.ExitVerified

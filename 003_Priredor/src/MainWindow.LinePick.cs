@@ -56,7 +56,7 @@ namespace Priredor
                     same ? ExitCard.Tone.Plain : ExitCard.Tone.Warn));
                 f.Add(row("地区", region, ExitCard.Tone.Plain));
                 if (!string.IsNullOrEmpty(line.Timezone))
-                    f.Add(row("时区", View06.ZoneName(line.Timezone, region)
+                    f.Add(row("时区", AccountLook.ZoneName(line.Timezone, region)
                         + (link.FollowTimezone() ? " · 已跟随" : ""), ExitCard.Tone.Plain));
                 f.Add(row("Claude 保护", "断开或换 IP 前先关 Claude", ExitCard.Tone.Plain));
                 return f;
@@ -78,7 +78,7 @@ namespace Priredor
                 title = "没连上";
                 f.Add(row("应该是", got + (ServerLines.IsDedicated(line.Id) ? "（你的专属 IP）" : ""),
                     ExitCard.Tone.Plain));
-                f.Add(row("原因", Look104.FailedTitle(link.FailedStep, link.LastFailure), ExitCard.Tone.Bad));
+                f.Add(row("原因", DisplayLook.FailedTitle(link.FailedStep, link.LastFailure), ExitCard.Tone.Bad));
                 f.Add(row("网络", "已恢复正常", ExitCard.Tone.Good));
                 return f;
             }
@@ -86,7 +86,7 @@ namespace Priredor
             {
                 title = "套餐";
                 f.Add(row("到期时间", link.Plan == "unsubscribed" ? "未开通"
-                    : View06.Beijing(AccountPolicy.Text(link.Account, "expires_at")), ExitCard.Tone.Bad));
+                    : AccountLook.Beijing(AccountPolicy.Text(link.Account, "expires_at")), ExitCard.Tone.Bad));
                 f.Add(row("线路", look.Name + " · " + got, ExitCard.Tone.Plain));
                 return f;
             }
@@ -315,7 +315,7 @@ namespace Priredor
         private void OpenBanner()
         {
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            if (View06.Banner(link.Account, now) != null)
+            if (AccountLook.Banner(link.Account, now) != null)
                 ShowPlans(false, TierView.BannerPlan(link.Account, now));
             else if (updateRequired != null)
                 CheckForUpdate(true);

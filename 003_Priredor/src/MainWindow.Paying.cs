@@ -166,7 +166,7 @@ namespace Priredor {
                 if (!string.IsNullOrEmpty(link.LastFailure)) {
                     string when = link.FailedAt.HasValue
                         ? " · " + link.FailedAt.Value.ToLocalTime().ToString("MM-dd HH:mm", CultureInfo.InvariantCulture) : "";
-                    lines.Add(new[] { "上次没连上", "编号 " + Look104.ShortCode(link.LastFailure) + when });
+                    lines.Add(new[] { "上次没连上", "编号 " + DisplayLook.ShortCode(link.LastFailure) + when });
                 }
                 lines.Add(new[] { "安全软件", "名称和是否开启" });
                 lines.Add(new[] { "服务器连接", "最近 3 次和服务器保持连接成没成功，最近 5 次断线" });
@@ -291,7 +291,7 @@ namespace Priredor {
                                                     Width = 72, Height = 72, Margin = new Padding(150, 4, 0, 14) });
                 Centered(dialog, !paid ? "付款成功，正在开通"
                     : svip ? "SVIP 已开通" : "VIP 已开通", 15f, true, Palette.Ink, 6);
-                Centered(dialog, paid ? "有效期到 " + View06.Beijing(AccountPolicy.Text(link.Account, "expires_at"))
+                Centered(dialog, paid ? "有效期到 " + AccountLook.Beijing(AccountPolicy.Text(link.Account, "expires_at"))
                                       : "通常 1 分钟内完成；超过 10 分钟请点「提交工单」。", 10f, false, Palette.Ink2, 18);
                 var buttons = new Panel { Width = 372, Height = 44, BackColor = Palette.Surface, Margin = Padding.Empty };
                 var enter = new FlatButton("开始使用", FlatButton.Kind.Primary) { BackColor = Palette.Surface };
@@ -327,7 +327,7 @@ namespace Priredor {
                     // At most 1024 bytes are read. A shorter read leaves the rest of head zero.
                     // Any failure gives null.
                     using (var stream = File.OpenRead(Application.ExecutablePath)) stream.Read(head, 0, head.Length);
-                    return Look104.BuildStamp(head);
+                    return DisplayLook.BuildStamp(head);
                 } catch { return null; }
             }
         }

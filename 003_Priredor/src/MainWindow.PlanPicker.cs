@@ -428,7 +428,7 @@ namespace Priredor
                     card.Selected = card.Option == o;
                     card.Invalidate();
                 }
-                untilValue.Text = View06.Beijing(
+                untilValue.Text = AccountLook.Beijing(
                     PlanPicker.Until(o, picker.window.Expiry(), DateTimeOffset.UtcNow).ToString("o"));
                 note.Text = o.Upgrade ? PlanPicker.UpgradeNote(o, left, DateTimeOffset.UtcNow) : "";
                 var showNote = o.Upgrade

@@ -55,7 +55,7 @@ namespace Priredor
             // On the free tier the badge shows only the text before the first '·' of the limit
             // text, with an unknown level. The account page uses the full text.
             var days = free != null ? new KeyValuePair<string, DaysLevel>(TierView.FreeLimitText(free).Split('·')[0].Trim(), DaysLevel.Unknown)
-                                    : View06.Days(account, now);
+                                    : AccountLook.Days(account, now);
             badge.Tier = tierLabel;
             badge.SVIP = svip;
             badge.Trial = trialBadge;
@@ -95,7 +95,7 @@ namespace Priredor
             }
 
             // —— 异常横幅 ——
-            var notice = View06.Banner(account, now, out bool bad);
+            var notice = AccountLook.Banner(account, now, out bool bad);
             // Priority of the top banner: account notice, then update-required, then slowness,
             // then a paid user stuck on the free line. Each later source is consulted only when no
             // earlier one produced a notice.
@@ -136,11 +136,11 @@ namespace Priredor
             ServerLine activeLine = link.Lines.FirstOrDefault(l => l.Id == link.Prefs.Line)
                                     ?? used ?? link.Lines.FirstOrDefault()
                                     ?? ServerLines.Builtin()[0];
-            var look = View06.Look(activeLine);
+            var look = AccountLook.Look(activeLine);
             bool needLine = account != null
                 && AccountPolicy.State(account, now) == "expired"
                 && free == null;                                            // 免费版也算有套餐，不是「开通」
-            var look0 = View06.Status(phase, needLine, link.FallbackReason != null,
+            var look0 = AccountLook.Status(phase, needLine, link.FallbackReason != null,
                 (link.ConnectedAt.HasValue)
                     ? (System.DateTime.UtcNow - link.ConnectedAt.Value).TotalSeconds : (double?)null,
                 look.Name,
@@ -302,7 +302,7 @@ namespace Priredor
                 // Hidden rows skip all property updates, so their data can be stale until they are
                 // shown again.
                 if (!shown) continue;
-                var look2 = View06.Look(line);
+                var look2 = AccountLook.Look(line);
                 bool isFree = line.Id == launch.FreeLine;       // 这条是免费版线路
                 row.Title = look2.Name;
                 row.Desc = (isFree && !string.IsNullOrEmpty(line.Note)) ? line.Note : look2.Desc;
@@ -319,15 +319,15 @@ namespace Priredor
                 row.Enabled = true;
                 row.Dimmed = scopeLocked && !lineSwitchable;
                 row.Invalidate();
-                row.Badge = Look104.Badge(line, link.Lines);
+                row.Badge = DisplayLook.Badge(line, link.Lines);
                 if (row.Badge == LineBadge.None && isFree && line.Full) row.Badge = LineBadge.Full;   // 免费版线挤满了：行上也得像选线路弹窗那样挂「已满」红标
                 // Locked rows never show latency.
-                row.LatencyMs = row.Locked ? null : Look104.LineLatency(line, timedBy, link.LinePaths);
+                row.LatencyMs = row.Locked ? null : DisplayLook.LineLatency(line, timedBy, link.LinePaths);
                 row.Speed = line.Speed;
                 // A free line with its own note keeps that note; otherwise a measured latency
                 // replaces the description.
                 if (row.LatencyMs != null && (!isFree || string.IsNullOrEmpty(line.Note)))
-                    row.Desc = timedNote ?? View06.LatencyDesc(line, look2);                    // 顺手把延迟说在描述里
+                    row.Desc = timedNote ?? AccountLook.LatencyDesc(line, look2);                    // 顺手把延迟说在描述里
             }
             if (nf) LayoutLines();
 
@@ -397,7 +397,7 @@ namespace Priredor
             email.Text = string.IsNullOrEmpty(apiEmail) ? "邮箱未确认" : apiEmail;
             accountBadge.Tier = tierLabel; accountBadge.SVIP = svip; accountBadge.Trial = trialBadge;
             accountBadge.Plain = plain;
-            accountBadge.Days = free != null ? TierView.FreeLimitText(free) : View06.AccountDays(account, now);
+            accountBadge.Days = free != null ? TierView.FreeLimitText(free) : AccountLook.AccountDays(account, now);
             accountBadge.Level = days.Value;
             accountBadge.Invalidate();
             planRow.Value = tierLabel == "账号" ? "未确认"
@@ -407,7 +407,7 @@ namespace Priredor
                           : expired ? "免费试用 · 共享住宅"
                           : svip ? (AccountPolicy.PlanUntil(account) != null ? "SVIP 到 " + AccountPolicy.BeijingDay(AccountPolicy.PlanUntil(account).Value) + " · 之后 VIP" : "SVIP · 专属家宽")
                           : "VIP · 共享住宅";
-            expiryRow.Value = link.Plan == "unsubscribed" ? "—" : View06.Beijing(AccountPolicy.Text(account, "expires_at"));
+            expiryRow.Value = link.Plan == "unsubscribed" ? "—" : AccountLook.Beijing(AccountPolicy.Text(account, "expires_at"));
             // pool is the out value of Traffic: 0 is shown in normal ink, 1 in amber and other
             // values in red; it stays 0 when traffic is not reported.
             int pool = 0;                                                          // 流量用量：订阅了才报流量，没订阅不报「没流量」
@@ -433,7 +433,7 @@ namespace Priredor
             }
             else { trafficCard.Fraction = 0d; trafficCard.Main = ""; trafficCard.Reset = ""; }
             trafficCard.NoRing = free != null;
-            trafficCard.Facts = string.Join(" · ", new[] { (link.Plan == "unsubscribed" && free == null) ? "" : "到期 " + View06.Beijing(AccountPolicy.Text(account, "expires_at")), svip ? "专属 IP " + ((ip != null && !string.IsNullOrEmpty(ip.Exit)) ? ip.Exit : "分配中") : "" }.Where(t => t != ""));
+            trafficCard.Facts = string.Join(" · ", new[] { (link.Plan == "unsubscribed" && free == null) ? "" : "到期 " + AccountLook.Beijing(AccountPolicy.Text(account, "expires_at")), svip ? "专属 IP " + ((ip != null && !string.IsNullOrEmpty(ip.Exit)) ? ip.Exit : "分配中") : "" }.Where(t => t != ""));
             trafficCard.Invalidate();
             var devices = AccountDevice.Parse(account);                            // 当前设备名单：标出「这台电脑」
             string mine = link.State != null ? link.State.DeviceID : "";

@@ -122,7 +122,7 @@ namespace Priredor
                 else if (!required) { launch.SkippedVersion = latest; try { launch.Save(null); } catch { } }
                 return true;
             }
-            List<string> notes = Look104.ReleaseNotes(d);
+            List<string> notes = DisplayLook.ReleaseNotes(d);
             if (!manual && (!Visible || WindowState == FormWindowState.Minimized))
             {
                 Balloon("蜂速有新版本 " + latest, "点击这里更新。", delegate { ShowFromTray(); OfferUpdate(installer, current, notes); }, 8000);

@@ -32,7 +32,7 @@ namespace Priredor
             status.Text = (required ? "更新：这个版本太旧，需要更新到 " : "更新：有新版本 ") + AccountPolicy.Text(release, "version");
             status.ForeColor = required ? Palette.AmberText : Palette.GreenText;
             go.Text = "立即更新";
-            List<string> lines = Look104.ReleaseNotes(release);
+            List<string> lines = DisplayLook.ReleaseNotes(release);
             heading.Text = "更新内容";
             heading.Visible = lines.Count > 0;
             for (int i = 0; i < notes.Count && i < lines.Count; i++) { notes[i].Text = "✦  " + lines[i]; notes[i].Visible = true; }

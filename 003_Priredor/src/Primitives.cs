@@ -203,8 +203,8 @@ namespace Priredor {
                 if (LatencyMs.HasValue && !Locked) using (Font f = Palette.Mono(8.5f)) {
                     // Tone is computed twice for the same value; any tone that is neither Good nor
                     // Fair is shown as red.
-                    Color c = Look104.Tone(LatencyMs.Value) == LatencyTone.Good ? Palette.GreenText
-                            : Look104.Tone(LatencyMs.Value) == LatencyTone.Fair ? Palette.AmberText : Palette.RedText;
+                    Color c = DisplayLook.Tone(LatencyMs.Value) == LatencyTone.Good ? Palette.GreenText
+                            : DisplayLook.Tone(LatencyMs.Value) == LatencyTone.Fair ? Palette.AmberText : Palette.RedText;
                     // The trailing separator is part of the measured string, so the next reading
                     // or the description follows at dx without extra spacing.
                     string t = "● " + LatencyMs.Value + " ms  ·  ";

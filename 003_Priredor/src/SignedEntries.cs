@@ -110,10 +110,10 @@ namespace Priredor
                     relays[host] = via;
                 }
                 // FAIL-3: exactly 1..4 distinct literals
-                var o2 = d["api"] as System.Collections.IList;
-                if (o2 == null || o2.Count < 1 || o2.Count > MaxApi) return null;
+                var apiList = d["api"] as System.Collections.IList;
+                if (apiList == null || apiList.Count < 1 || apiList.Count > MaxApi) return null;
                 var ips = new List<string>();
-                foreach (object o in o2) {
+                foreach (object o in apiList) {
                     var ip = o as string;
                     if (!JapanLines.PublicIPv4(ip) || ips.Contains(ip)) return null;
                     ips.Add(ip);
@@ -199,8 +199,8 @@ namespace Priredor
                         || via == null || via.Count < 1 || via.Count > MaxVias)
                         return null;
                     var seen = new List<string>();
-                    foreach (object o2 in via) {
-                        var vrow = o2 as Dictionary<string, object>;
+                    foreach (object item in via) {
+                        var vrow = item as Dictionary<string, object>;
                         if (!Has(vrow, ViaKeys)) return null;
                         string vip = SignedNodes.T(vrow, "ip");
                         string vn = SignedNodes.T(vrow, "name");

@@ -34,7 +34,7 @@ namespace Priredor {
     [DllImport(Dll, CallingConvention = CallingConvention.StdCall)]
     static extern int sqlite3_finalize(IntPtr st);
 
-    static byte[] Z(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
+    static byte[] CString(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
 
     // A value that is not there, or a database that cannot be read, answers null.
     public static long? Scalar(string file, string sql) {
@@ -42,8 +42,8 @@ namespace Priredor {
       try {
         // The URI form is needed for immutable=1; with it SQLite skips locks and the log, so it
         // can read while another program holds the file.
-        if (sqlite3_open_v2(Z(new System.Uri(file).AbsoluteUri + "?immutable=1"), out db, Uri | ReadOnly, IntPtr.Zero) != 0) return null;
-        if (sqlite3_prepare_v2(db, Z(sql), -1, out st, IntPtr.Zero) != 0) return null;
+        if (sqlite3_open_v2(CString(new System.Uri(file).AbsoluteUri + "?immutable=1"), out db, Uri | ReadOnly, IntPtr.Zero) != 0) return null;
+        if (sqlite3_prepare_v2(db, CString(sql), -1, out st, IntPtr.Zero) != 0) return null;
         // Only the first column of the first row is read; no row answers null.
         if (sqlite3_step(st) != Row || sqlite3_column_type(st, 0) == Null) return null;
         return sqlite3_column_int64(st, 0);
@@ -58,11 +58,11 @@ namespace Priredor {
     public static void Exec(string file, params string[] sqls) {
       IntPtr db;
       // A plain path here, not a URI, so the file is opened with locking and created if missing.
-      if (sqlite3_open_v2(Z(file), out db, ReadWrite | Create, IntPtr.Zero) != 0) throw new Exception("sqlite open");
+      if (sqlite3_open_v2(CString(file), out db, ReadWrite | Create, IntPtr.Zero) != 0) throw new Exception("sqlite open");
       try {
         foreach (string sql in sqls) {
           IntPtr st;
-          if (sqlite3_prepare_v2(db, Z(sql), -1, out st, IntPtr.Zero) != 0) throw new Exception("sqlite: " + sql);
+          if (sqlite3_prepare_v2(db, CString(sql), -1, out st, IntPtr.Zero) != 0) throw new Exception("sqlite: " + sql);
           // A step result other than a row or done throws, as prepare errors do.
           try { int rc = sqlite3_step(st); if (rc != Done && rc != Row) throw new Exception("sqlite: " + sql); } finally { sqlite3_finalize(st); }
         }

@@ -9,7 +9,7 @@ namespace Priredor
     {
         /// <summary>
         /// The 1-hour VIP trial has run out: a trial account left with no tier or the free tier, or
-        /// a trial tier whose time is up (View06.Banner's trial-over cases).
+        /// a trial tier whose time is up (AccountLook.Banner's trial-over cases).
         /// </summary>
         public static bool TrialOver(Dictionary<string, object> account, DateTimeOffset now)
         {

@@ -26,12 +26,12 @@ namespace Priredor {
             found = found ?? new List<ProxyFoundItem>();
             records = records ?? new List<ProxyRecordInfo>();
             left = left ?? new List<ProxyLeft>();
-            Func<IEnumerable<string>, string> jj = (IEnumerable<string> l) => {
+            Func<IEnumerable<string>, string> joinOrNone = (IEnumerable<string> l) => {
                 var list = l.ToList();
                 return list.Count == 0 ? "无" : string.Join(",", list);
             };
 
-            var fStr = jj(found.Where(f => f.present).Select(f => {
+            var fStr = joinOrNone(found.Where(f => f.present).Select(f => {
                 var caps = new List<string>();
                 Func<string, int> pi = k => {
                     object v;
@@ -55,20 +55,20 @@ namespace Priredor {
             // Records marked "restored" are dropped, then only the newest per id is kept. The "at"
             // values are compared as ordinal strings, so that order matches time order only when
             // every value shares one ISO layout and offset.
-            var recStr = jj(records
+            var recStr = joinOrNone(records
                 .Where(r => r.why != "restored")
                 .GroupBy(r => r.id)
                 .Select(g => g.OrderByDescending(r => r.at, StringComparer.Ordinal).First())
                 .Select(r => r.id + " " + Short(r.at)));
 
-            var leftStr = jj(left.Select(l => l.id + ":" + l.reason));
+            var leftStr = joinOrNone(left.Select(l => l.id + ":" + l.reason));
 
-            var idxStr = jj(found.SelectMany(f => (f.unverified ?? new string[0])
+            var idxStr = joinOrNone(found.SelectMany(f => (f.unverified ?? new string[0])
                                 .Select(u => f.id + ":windows." + u)));
 
             return "其他代理软件 "
                 + "发现 " + fStr + " "
-                + "暂停中 " + jj(found.Where(f => f.paused).Select(f => f.id)) + " "
+                + "暂停中 " + joinOrNone(found.Where(f => f.paused).Select(f => f.id)) + " "
                 + "已清除 " + recStr + " "
                 + "没清掉 " + leftStr + " "
                 + "未核实命中 " + idxStr;

@@ -346,7 +346,7 @@ namespace Priredor.Tests {
         [Fact]
         public void J10_the_status_card_offers_the_next_actions_its_state_calls_for() {
             Func<UIPhase, bool, string, NextAction[]> actions = (phase, expired, failure) =>
-                View06.Status(phase, expired, false, null, "日本共享住宅", "智能分流", "", failure: failure).Actions;
+                AccountLook.Status(phase, expired, false, null, "日本共享住宅", "智能分流", "", failure: failure).Actions;
             Assert.Empty(actions(UIPhase.Connected, false, ""));
             Assert.Empty(actions(UIPhase.Connecting, false, ""));
             // A running session keeps its way out, even once the plan expired.

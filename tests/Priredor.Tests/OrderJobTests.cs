@@ -105,24 +105,24 @@ namespace Priredor.Tests {
         public async Task J36_trial_end_and_expiry_show_in_the_badge_and_banner_on_the_servers_clock() {
             Connection link = await Registered();
             DateTimeOffset now = DateTimeOffset.UtcNow, later = now.AddMinutes(61);
-            Assert.StartsWith("VIP 体验还剩 ", View06.Banner(link.Account, now).Item2);
+            Assert.StartsWith("VIP 体验还剩 ", AccountLook.Banner(link.Account, now).Item2);
             Assert.False(TierView.TrialOver(link.Account, now));
             // An hour on, the account as the server last sent it has run out.
-            Assert.Equal("已到期", View06.Days(link.Account, later).Key);
-            Assert.Equal(Tuple.Create(true, "1 小时 VIP 体验结束了，开通 VIP 继续使用全部共享住宅线路。"), View06.Banner(link.Account, later));
+            Assert.Equal("已到期", AccountLook.Days(link.Account, later).Key);
+            Assert.Equal(Tuple.Create(true, "1 小时 VIP 体验结束了，开通 VIP 继续使用全部共享住宅线路。"), AccountLook.Banner(link.Account, later));
             Assert.True(TierView.TrialOver(link.Account, later));
             Assert.Equal("vip", TierView.BannerPlan(link.Account, later));
             Assert.Equal("1 小时 VIP 体验已经用完了。开通 VIP 或 SVIP 后继续使用全部共享住宅线路。", TierView.TrialEndedText(AccountPolicy.Free(link.Account), false));
             // A paid plan that has run out, as the server says it.
             await Redeem(link, (string)api.Stub("card?plan=dedicated&days=0")["code"]);
             await link.Refresh(false);
-            Assert.Equal("已到期", View06.Days(link.Account, now).Key);
-            Assert.Equal(Tuple.Create(true, "账号已到期，续费后马上恢复。"), View06.Banner(link.Account, now));
+            Assert.Equal("已到期", AccountLook.Days(link.Account, now).Key);
+            Assert.Equal(Tuple.Create(true, "账号已到期，续费后马上恢复。"), AccountLook.Banner(link.Account, now));
             Assert.True(TierView.PaidAndLapsed(link.Account));
             Assert.Equal("svip", TierView.BannerPlan(link.Account, now));
             var never = new Dictionary<string, object>(link.Account) { ["plan"] = "unsubscribed" };
-            Assert.Equal("未开通", View06.Days(never, now).Key);
-            Assert.Null(View06.Banner(never, now));
+            Assert.Equal("未开通", AccountLook.Days(never, now).Key);
+            Assert.Null(AccountLook.Banner(never, now));
         }
 
         [Fact]

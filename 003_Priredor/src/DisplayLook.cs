@@ -12,7 +12,7 @@ namespace Priredor
     /// How lines, latencies, failed connects and builds read on screen: the small lookups the
     /// line page, the status card, the support texts and the latency probe share.
     /// </summary>
-    public static class Look104
+    public static class DisplayLook
     {
         // The three connect steps the status card draws (StatusCard's names).
         static readonly string[] Steps = { "找服务器", "建立通道", "核对出口" };

@@ -8,7 +8,7 @@ namespace Priredor
     /// Turns account fields and remaining seconds into the badge, popup, banner and line-card texts
     /// shown in the client.
     /// </summary>
-    static class View06
+    static class AccountLook
     {
         /// <summary>
         /// A null or empty plan reads as the plain account label; any plan other than "dedicated"
@@ -249,7 +249,7 @@ namespace Priredor
                         Big = "正在连接…",
                         Desc = string.IsNullOrEmpty(note)
                             ? "正在连接 " + line + "，通常 5–10 秒。不想连了点右上角「取消」。" : note,
-                        Trail = Look104.Trail(step ?? 0, false) };
+                        Trail = DisplayLook.Trail(step ?? 0, false) };
                 case UIPhase.Connected:
                     var t = connectedFor.HasValue ? " · " + Clock(connectedFor.Value) : "";
                     if (fallback) return new StatusLook { Kind = StatusKind.Fallback, Pill = "临时线路" + t,
@@ -273,10 +273,10 @@ namespace Priredor
             // 上次连接的失败不能在视图切换时消失。
             if (!string.IsNullOrEmpty(failure) && phase == UIPhase.Idle)
                 return new StatusLook { Kind = StatusKind.Bad, Pill = "连接失败",
-                    Big = Look104.FailedTitle(step, failure), Desc = note,
-                    Trail = Look104.Trail(step ?? 0, true),
+                    Big = DisplayLook.FailedTitle(step, failure), Desc = note,
+                    Trail = DisplayLook.Trail(step ?? 0, true),
                     Actions = new[] { NextAction.Retry, NextAction.Report },
-                    Code = Look104.ShortCode(failure) };
+                    Code = DisplayLook.ShortCode(failure) };
             return new StatusLook { Kind = StatusKind.Idle, Pill = "未连接", Big = "点击连接",
                 Desc = string.IsNullOrEmpty(note) ? "线路：" + line + " · 范围：" + scope : note };
         }
