@@ -36,7 +36,7 @@ namespace Priredor
             foreach (string d in r.ai_domains)
                 if (d == null || d.Length > 253 || !AISuffix.IsMatch(d))
                     throw new ArgumentException("invalid_domain");
-            // v1.5.1 #1: validate ONCE, store a copy of the list
+            // validate ONCE, store a copy of the list
             string[] dl = r.direct_list ?? new string[0];
             if (dl.Length > 100 || !dl.All(DirectList.Valid))
                 throw new ArgumentException("invalid_direct_list");
@@ -50,7 +50,7 @@ namespace Priredor
             };
         }
 
-        // v1.4.5: shape + canonical-path + exists, then a reparse-point scan of the
+        // shape + canonical-path + exists, then a reparse-point scan of the
         // ancestors. The shape and FullPath checks run FIRST, the scan last.
         public static bool UsableApp(string app,
             Func<string,bool> exists = null,
@@ -93,7 +93,7 @@ namespace Priredor
         }
     }
 
-    // v1.4.4 #2: one application entry of the live application directory.
+    // one application entry of the live application directory.
     public sealed class DirectApp
     {
         public string Id;

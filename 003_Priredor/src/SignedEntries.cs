@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 
 namespace Priredor
 {
-    // v1.4.5 #9: signed routing table. A stale document simply stops being usable.
+    // signed routing table. A stale document simply stops being usable.
     public sealed class SignedEntries
     {
         /// <summary>
@@ -21,16 +21,16 @@ namespace Priredor
         public Dictionary<string, string> Relays
             = new Dictionary<string, string>(StringComparer.Ordinal);
         public string[] Api = new string[0];
-        // v1.5: relay host -> vias, preferred first
+        // relay host -> vias, preferred first
         public Dictionary<string, string[]> Vias
             = new Dictionary<string, string[]>(StringComparer.Ordinal);
-        // v1.5.4: node or via IP -> name
+        // node or via IP -> name
         public Dictionary<string, string> Names
             = new Dictionary<string, string>(StringComparer.Ordinal);
         public bool FromV2;
         public const int MaxEntries = 8;
         public const int MaxApi = 4;
-        // v1.5.5 #10: upper bound on relay rows in a v2 document
+        // upper bound on relay rows in a v2 document
         public const int MaxRelays2 = 32;
         public const int MaxVias = 3;
         static readonly object gate = new object();
@@ -72,7 +72,7 @@ namespace Priredor
                 return Read(body, now);
             } catch { return null; }
         }
-        // v1.5.4 FAIL-1: a signed document must HOLD the schema it promises
+        // a signed document must HOLD the schema it promises
         public static SignedEntries Read(byte[] body, DateTime now)
         {
             try {
@@ -109,7 +109,7 @@ namespace Priredor
                         || via == host || relays.ContainsKey(host)) return null;
                     relays[host] = via;
                 }
-                // FAIL-3: exactly 1..4 distinct literals
+                // exactly 1..4 distinct literals
                 var apiList = d["api"] as System.Collections.IList;
                 if (apiList == null || apiList.Count < 1 || apiList.Count > MaxApi) return null;
                 var ips = new List<string>();
@@ -247,7 +247,7 @@ namespace Priredor
             } catch { return null; }
         }
 
-        // v1.5.5: v2 where it validates and is not older than v1, v1 otherwise.
+        // v2 where it validates and is not older than v1, v1 otherwise.
         public static SignedEntries ParsePair(string payload, string signature,
             string payload2, string signature2, DateTime now,
             string key = "X3nl1Zuzsvg5zehGjzWe4EG3xIAoTj970c1faRSA3+YI9mbe8ZmwgOdT3yikpy51COWrPv27UA/HdQPkOhPrDQ==")
@@ -266,7 +266,7 @@ namespace Priredor
         {
             return RelayedAll(line, now).FirstOrDefault();
         }
-        // every fetched via for a line's host, preferred first (v1.5)
+        // every fetched via for a line's host, preferred first
         public static LineSpec[] RelayedAll(LineSpec line, DateTime now)
         {
             SignedEntries cur = Current;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Priredor.Tests
 {
-    // The rules the client's connect and line jobs rest on (issue 8): the connect gate, the line
+    // The rules the client's connect and line jobs rest on: the connect gate, the line
     // refusals, one pick of a line, and the exit check's country.
     public class ConnectRuleTests
     {
