@@ -89,8 +89,8 @@ namespace Priredor
                     int w = Palette.Measure(ClaudeLinePicker.TabTitle(t), f).Width + (int)(20 * k);
                     // The x > 0 test means a tab wider than the whole row stays on its own row and
                     // is never wrapped again. Rows are spaced 32k apart and tabs are 26k tall.
-                    if (x > 0 && x + w > cap) { x = 0; y += (int)(int)(32 * k); }
-                    r.Add(new Rectangle(x, y, w, (int)(26 * k))); x += w + (int)(6 * k);
+                    if (x > 0 && x + w > cap) { x = 0; y += (int)(32 * k); }
+                    r.Add(new Rectangle(x, y, w, (int)(TabH * k))); x += w + (int)(6 * k);
                 }
             return r;
         }
@@ -159,7 +159,7 @@ namespace Priredor
             if (p.Y < lt || p.Y >= lt + ListH * k) return null;
             // Rows are 32k apart (30k row + 2k gap), the same stride OnPaint uses. The scroll
             // offset is added so a click maps to the drawn row.
-            int o = (int)((p.Y - lt + scroll) / (30 * k + RowGap * k));
+            int o = (int)((p.Y - lt + scroll) / (RowH * k + RowGap * k));
             var all = Listed;
             if (o >= 0 && o < all.Count) return "row:" + all[o];
             // The slot right after the last listed line is the "more" entry.

@@ -154,7 +154,7 @@ namespace Priredor {
             // Buttons are stacked upward from a 16 margin at the bottom edge, so they stay pinned
             // to the bottom whatever height the card is given.
             int y = Height - Px(16f) - rows.Count * bh - Math.Max(0, rows.Count - 1) * gap;
-            foreach (var r in rows) { r.Bounds = new Rectangle(left, y, Px(168f), bh); y += bh + gap; }
+            foreach (var r in rows) { r.Bounds = new Rectangle(left, y, Px(ChoiceW), bh); y += bh + gap; }
             base.OnResize(e);
             Invalidate();
         }

@@ -15,7 +15,7 @@ namespace Priredor {
             if (Busy) return true;
             Busy = true; Show(null, null);
             try {
-                var health = await Status();
+                await Status();
                 if (Session != null) {
                     if (State != null && !String.IsNullOrEmpty(State.Token)) {
                         // Telling the server is best effort; a failure here must not stop the

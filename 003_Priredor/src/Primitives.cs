@@ -261,9 +261,6 @@ namespace Priredor {
 
             int tx = (int)(70 * k), x = Width - (int)(16 * k);
             using (Font ff = Palette.Font(10, true)) {
-                // This width is measured but not used below; the action text and chevron are each
-                // measured again.
-                int w = Palette.Measure(Action + "  \uE76C", ff).Width;
                 using (Font ic = Palette.Icons(8)) {
                     int cw = Palette.Measure("\uE76C", ic).Width;
                     // The chevron moves right by up to 2 px as hover grows, a small motion cue;

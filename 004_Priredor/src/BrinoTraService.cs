@@ -680,7 +680,7 @@ namespace Priredor
                 // buffers each way. Only the first instance carries FirstPipeInstance, so creation
                 // fails if another process already owns this pipe name. Later instances must omit
                 // it, or they would fail against the service's own first instance.
-                var handle = CreateNamedPipe(@"\\.\pipe\" + PipeName, openMode, 0u, 4, 16384, 16384, 0, ref attributes);
+                var handle = CreateNamedPipe(@"\\.\pipe\" + PipeName, openMode, 0u, PipeInstances, 16384, 16384, 0, ref attributes);
                 if (handle.IsInvalid)
                 {
                     handle.Dispose();

@@ -93,7 +93,7 @@ public static class TransportPlan {
 
     public static bool RelayFailedLately(DateTime failedAt, DateTime now) {
         var age = now - failedAt;
-        return age >= TimeSpan.Zero && age < TimeSpan.FromMinutes(30);
+        return age >= TimeSpan.Zero && age < TimeSpan.FromMinutes(RelayRetryMinutes);
     }
 
     public const int SpeedFloorKbps = 2000;
@@ -228,7 +228,7 @@ public static class TransportPlan {
     }
     public static bool CdnWsFailedLately(DateTime failedAt, DateTime now) {
         var age = now - failedAt;
-        return age >= TimeSpan.Zero && age < TimeSpan.FromMinutes(5);
+        return age >= TimeSpan.Zero && age < TimeSpan.FromMinutes(CdnWsRetryMinutes);
     }
     public static Transport[] Available(TunnelSettings s, LineSpec line) {
         var list = new List<Transport>();

@@ -43,12 +43,12 @@ namespace Priredor {
             l.Add(new WfpFilterSpec { Key = K(496), Name = "Priredor permit api v4", Permit = true, Weight = 15,
                 AppPath = Path.Combine(root, "priredor-client.exe"), RemoteAddress = "203.0.113.10" });
             // Extra API addresses take keys 497 to 503, and the first address keeps key 496.
-            // Take(7) matches ApiMax, so ApiKeys covers every key used here.
-            int extra = ApiBase; foreach (var id in JapanLines.ApiAddresses(DateTime.UtcNow).Where(x => x != "203.0.113.10").Take(7)) l.Add(new WfpFilterSpec { Key = K(extra++), Name = "Priredor permit api v4 " + id, Permit = true, Weight = 15, AppPath = Path.Combine(root, "priredor-client.exe"), RemoteAddress = id });
-            // Browser permits take keys 504 to 511, and Take(8) matches BrowserMax.
-            if (!string.IsNullOrEmpty(browserEngine)) { int browserExtra = BrowserBase; foreach (var id in JapanLines.ApiAddresses(DateTime.UtcNow).Take(8)) l.Add(new WfpFilterSpec { Key = K(browserExtra++), Name = "Priredor permit browser v4 " + id, Permit = true, Weight = 15, AppPath = browserEngine, RemoteAddress = id }); }
+            // At most ApiMax, so ApiKeys covers every key used here.
+            int extra = ApiBase; foreach (var id in JapanLines.ApiAddresses(DateTime.UtcNow).Where(x => x != "203.0.113.10").Take(ApiMax)) l.Add(new WfpFilterSpec { Key = K(extra++), Name = "Priredor permit api v4 " + id, Permit = true, Weight = 15, AppPath = Path.Combine(root, "priredor-client.exe"), RemoteAddress = id });
+            // Browser permits take keys 504 to 511, at most BrowserMax of them.
+            if (!string.IsNullOrEmpty(browserEngine)) { int browserExtra = BrowserBase; foreach (var id in JapanLines.ApiAddresses(DateTime.UtcNow).Take(BrowserMax)) l.Add(new WfpFilterSpec { Key = K(browserExtra++), Name = "Priredor permit browser v4 " + id, Permit = true, Weight = 15, AppPath = browserEngine, RemoteAddress = id }); }
             // Internal hosts use keys 928 to 943, capped at InternalMax entries.
-            for (int i2 = 0; i2 < InternalBuild.Direct.Length && i2 < 16; i2++) l.Add(new WfpFilterSpec { Key = K(928 + i2), Name = "Priredor permit internal v4 " + InternalBuild.Direct[i2], Permit = true, Weight = 15, RemoteAddress = InternalBuild.Direct[i2] });
+            for (int i2 = 0; i2 < InternalBuild.Direct.Length && i2 < InternalMax; i2++) l.Add(new WfpFilterSpec { Key = K(InternalBase + i2), Name = "Priredor permit internal v4 " + InternalBuild.Direct[i2], Permit = true, Weight = 15, RemoteAddress = InternalBuild.Direct[i2] });
             lan = lan ?? new string[0];
             // The cap of 8 matches LanKeys, which removes exactly 8 network slots.
             if (lan.Count > 8) throw new ArgumentException("invalid_lan");
@@ -131,7 +131,7 @@ namespace Priredor {
         }
 
         public static IEnumerable<Guid> InternalKeys() {
-            for (int i = 0; i < InternalMax; i++) yield return K(928 + i);
+            for (int i = 0; i < InternalMax; i++) yield return K(InternalBase + i);
         }
 
         public static IEnumerable<Guid> BrowserKeys() { for (int i = 0; i < BrowserMax; i++) yield return K(BrowserBase + i); }
