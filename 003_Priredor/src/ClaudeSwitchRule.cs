@@ -14,7 +14,7 @@ namespace Priredor {
 
     // A login started on another line may be carried to the account's own line only when it
     // goes through the web (no desktop app to hold it) or the account is known by its email.
-    public static bool MayLoginCarry088(bool noDesktop, string accountId) {
+    public static bool MayLoginCarry(bool noDesktop, string accountId) {
       return noDesktop || accountId != null;
     }
 

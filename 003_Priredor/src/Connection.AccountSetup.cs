@@ -28,8 +28,7 @@ public sealed partial class Connection
             }
             var r = await Api(new {
                 action = "activate", activation_code = code.Trim(), public_key = State.PublicKey, platform = "Windows" }, false);
-            var fresh = r;
-            State = DeviceState.SaveCredentials(State, fresh, storage.Save);
+            State = DeviceState.SaveCredentials(State, r, storage.Save);
             Show("设备已激活", "选择加速范围和线路，点击一键连接。");
         }
         catch (ServerError e) { ShowError(e.Name); }

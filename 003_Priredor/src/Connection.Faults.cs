@@ -263,12 +263,12 @@ namespace Priredor {
                     } catch { }
                 }
                 Detail = UI.ConnectFailureText(LastError, line != null ? Countries.Name(line.Region) : "", adapters);
-                if (LastError.Contains("_start_") || LastError.Contains("_probe")) { var unused = NoteProxiesBack(); }
+                if (LastError.Contains("_start_") || LastError.Contains("_probe")) { _ = NoteProxiesBack(); }
             }
             else if (trouble != null) { Detail = trouble; var code = ServiceTrouble.Code(error); var repair = repairSuggested; if (ServiceTrouble.Repairable(code) && repair != null) { try { repair(code); } catch { } } }
             else if (error is ServerError) ShowError(((ServerError)error).Name);
             else if (error is TimeoutException || error.Message.StartsWith("service_", StringComparison.Ordinal)) Detail = "蜂速服务没有响应。请重新打开蜂速；仍不行请重新安装蜂速。";
-            else if (error is VerificationError) { Detail = UI.ConnectFailureText("exit_mismatch", "", ""); var unused = NoteProxiesBack(); }
+            else if (error is VerificationError) { Detail = UI.ConnectFailureText("exit_mismatch", "", ""); _ = NoteProxiesBack(); }
             else Detail = "连接没有成功，网络已恢复正常。请稍后重试或换一条线路；还不行点「提交工单」。";
             Show(null, null);
         }

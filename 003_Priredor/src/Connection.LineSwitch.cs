@@ -110,8 +110,7 @@ namespace Priredor
             if (Session == null) return true;
             try
             {
-                var local = await Local(new { op = "disconnect", session_id = Session });
-                var r = local;
+                var r = await Local(new { op = "disconnect", session_id = Session });
                 if (State != null && !string.IsNullOrEmpty(State.Token))
                 {
                     var token = State.Token;

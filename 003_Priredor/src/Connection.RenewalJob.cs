@@ -65,7 +65,7 @@ namespace Priredor {
                 if (LeaseHeldSince.HasValue) { Log.Append("renew", "server renewed again: local lease hold ended after " + (int)(DateTime.UtcNow - LeaseHeldSince.Value).TotalSeconds + " s"); LeaseHeldSince = null; }
                 RenewFailures = 0; WokeUp = false; WaitingForNetwork = false; offlineSince = null;
                 HealthyLocal = health; SendInterruptions();
-                if (ListsNewer(renewed)) { Log.Append("nodes", "newer list announced: fetching now"); var _nodes = LoadNodes(true); }
+                if (ListsNewer(renewed)) { Log.Append("nodes", "newer list announced: fetching now"); _ = LoadNodes(true); }
                 // The later of the last attempt and the last success counts, so a failing node
                 // fetch is retried at most every 30 minutes instead of on every renewal.
                 DateTime last = nodesTried > nodesFetched ? nodesTried : nodesFetched;
@@ -77,10 +77,9 @@ namespace Priredor {
                     credentialsChecked = DateTime.UtcNow;
                     try {
                         var config = await Api(new { action = "config", token = State.Token }, false);
-                        Dictionary<string, object> merged = config;
-                        if (TransportCredentialsChanged(SessionSettings, merged)) {
+                        if (TransportCredentialsChanged(SessionSettings, config)) {
                             Log.Append("renew", "transport credentials changed on the server: reconnecting with the new ones");
-                            ReconnectReason = "credentials_changed"; forceFreshConnect = true; var _c = ReconnectSoon();
+                            ReconnectReason = "credentials_changed"; forceFreshConnect = true; _ = ReconnectSoon();
                         }
                     } catch { }
                 }
@@ -118,11 +117,10 @@ namespace Priredor {
                 ReconnectReason = WokeUp ? "wake" : step;
                 Log.Append(step, e.GetType().Name + " " + e.Message + detail + " failures=" + RenewFailures);
                 Dictionary<string, object> state = null;
-                try { var health = await Status(); state = health; } catch { }
+                try { state = await Status(); } catch { }
                 // The status snapshot is replaced by the local lease hold result when a hold was
                 // granted, so the later checks see the extended expiry.
-                var extended = await HoldLeaseIfDue(state, step, renewError);
-                state = extended;
+                state = await HoldLeaseIfDue(state, step, renewError);
                 if (Stable.TunnelStillCarries(state, ExitVerified, renewError, DateTime.UtcNow)) {
                     RetryIn = Stable.TunnelKeepDelay(RenewFailures, RenewalPolicy.LeaseRemaining(state, DateTime.UtcNow));
                     Log.Append(step, "tunnel still carries: renewing again in " + (int)RetryIn + " s");

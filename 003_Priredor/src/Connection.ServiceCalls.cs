@@ -119,8 +119,7 @@ public sealed partial class Connection {
             // Persisting needs all of these: a non-empty session, ack, a non-empty line, and a
             // lease whose session_id LeaseValidity accepts. A missing lease or any exception gives
             // false.
-            bool persist = exact && lineValue != null && lineValue.Length != 0 && lease != null && LeaseValidity.UsableLease(lease.TryGetValue("session_id", out object id) ? id as string : null);
-            return persist;
+            return exact && lineValue != null && lineValue.Length != 0 && lease != null && LeaseValidity.UsableLease(lease.TryGetValue("session_id", out object id) ? id as string : null);
         } catch { return false; }
     }
 

@@ -33,8 +33,7 @@ public sealed partial class Connection {
             if (Session != null || Connecting || Reconnecting || !IdleForTicket(current))
                 return TicketReply.Failed("busy");
 
-            var signIn = await DeviceKeysForSignIn();
-            var keys = signIn;
+            var keys = await DeviceKeysForSignIn();
             var p = await Api(new Dictionary<string, object>() {
                 { "action", "ticket_redeem" }, { "ticket", ticket },
                 { "pk", keys.PublicKey }, { "name", "Windows" } }, false);

@@ -948,7 +948,7 @@ namespace Priredor
                 && claude.LoginLine.Phase == ClaudeSwitchRule.Phase.LoggedOutSelected
                 && claude.List.Current == id
                 && link.Session != null && account.Line != link.Prefs.Line
-                && ClaudeSwitchRule.MayLoginCarry088(
+                && ClaudeSwitchRule.MayLoginCarry(
                     !claude.Desktop.Installed, LineFeatures.AccountId(account.Email));
 
             // The previously current account, if different, is kept to name the way back in the

@@ -67,9 +67,8 @@ public static class OwnAdapters {
             var adapters = new List<string>();
             using (var devices = Registry.LocalMachine.OpenSubKey(NetClass)) {
                 if (devices != null) foreach (var key in devices.GetSubKeyNames()) {
-                    string sub = key;
                     try {
-                        using (var dev = devices.OpenSubKey(sub)) {
+                        using (var dev = devices.OpenSubKey(key)) {
                             var nic = dev == null ? null : dev.GetValue("NetCfgInstanceId") as string;
                             var devId = dev == null ? null : dev.GetValue("DeviceInstanceID") as string;
                             string conn = null;
