@@ -8,7 +8,7 @@ namespace Priredor {
 
     internal async System.Threading.Tasks.Task RefreshDirectPolicy() {
       try {
-        var h = await System.Threading.Tasks.Task.Run(() => this.bridge.CallSeparate(new BridgeCmd<string>("direct_policy")));
+        var h = await System.Threading.Tasks.Task.Run(() => this.bridge.CallSeparate(new { action = "direct_policy" }));
         var data = h.OK ? h.Data : null;
         var next = DirectPolicy.Next(data, this.DirectRemote);
         // A change in deny entries that keeps the same count is applied but not logged.

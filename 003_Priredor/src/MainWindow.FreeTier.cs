@@ -53,7 +53,7 @@ namespace Priredor
                 return;
             try
             {
-                await link.Api(new ApiArgs<string, string, string>("sign_out_device", link.State.Token, id), false);
+                await link.Api(new { action = "sign_out_device", token = link.State.Token, device_id = id }, false);
                 link.Log.Append("account", "signed out another device");
                 await link.Refresh(true);
             }

@@ -134,8 +134,8 @@ namespace Priredor.Tests {
             await mine.Refresh(true);
             var devices = AccountDevice.Parse(mine.Account);
             Assert.Equal(2, devices.Count);
-            await Assert.ThrowsAsync<ServerError>(() => mine.Api(new ApiArgs<string, string, string>("sign_out_device", mine.State.Token, "no-such-device"), false));
-            await mine.Api(new ApiArgs<string, string, string>("sign_out_device", mine.State.Token, devices.First(d => !d.Current).Id), false);
+            await Assert.ThrowsAsync<ServerError>(() => mine.Api(new { action = "sign_out_device", token = mine.State.Token, device_id = "no-such-device" }, false));
+            await mine.Api(new { action = "sign_out_device", token = mine.State.Token, device_id = devices.First(d => !d.Current).Id }, false);
             Assert.Equal("unauthorized", (await Assert.ThrowsAsync<ServerError>(() => other.Api(new Dictionary<string, string> { { "action", "status" }, { "token", other.State.Token } }, true))).Name);
         }
 
