@@ -302,8 +302,8 @@ namespace Priredor
             catch (Exception exception)
             {
                 // User cancels pass through unchanged so callers can tell them apart from
-                // failures.
-                if (Cancelled(exception))
+                // failures; so do the failures named above, with their retry hint.
+                if (Cancelled(exception) || exception is ServerError)
                     throw;
                 // No log entry while traffic goes through the VPN, where a failure is expected.
                 if (!quiet && !ApiClient.BehindVpn())
@@ -877,8 +877,8 @@ namespace Priredor
             {
                 double pace = ReconnectPace;
                 DateTime now = DateTime.UtcNow;
-                // A null Next means the retry is due now, so the network is probed at once.
-                bool due = Retry.Next == null;
+                // A null or passed Next means the retry is due now, so the network is probed at once.
+                bool due = Retry.Next == null || Retry.Next.Value <= now;
                 // After 30 s of failed probes the network is probed again and a full connect is
                 // tried even though the probe still fails.
                 bool cycled = retryOfflineSince != null
@@ -1080,7 +1080,6 @@ namespace Priredor
                 if (!clean) Flap.Signal("no_exit " + ep + " " + Roll.RunNow());
                 Log.Append("log", "no_exit " + ep + " " + Roll.RunNow() + "ms");
                 if (!clean) LinkQuality.Judge(settings, false);
-                Breaks.Lost("tunnel-not-verified");
                 if (DateTime.UtcNow - nodesTried >= TimeSpan.FromMinutes(1))
                     await FetchNodes();
                 throw new VerificationError(S(ip, "error") ?? "");

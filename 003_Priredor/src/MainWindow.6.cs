@@ -1101,9 +1101,9 @@ public sealed partial class MainWindow : Form {
             if (apps.Length == 0) note.Text_("没有发现可能接管网络的其他软件。公司 VPN 或校园加速器没显示出来时，可以手动添加。", 9.5f, Palette.Ink2, false, 12);
             foreach (var app in apps) {
                 // Recommendable apps with a resolved path are exempted as the list is built,
-                // before the toggle reads its state. A recommended app therefore always opens
-                // switched on.
-                if (app.path != null && DirectApps.Recommendable(app.key)) prefs.Exempt[app.key] = true;
+                // before the toggle reads its state. A recommended app therefore opens switched
+                // on unless the user set it by hand.
+                if (app.path != null && DirectApps.Recommendable(app.key) && !prefs.ExemptManual.ContainsKey(app.key)) prefs.Exempt[app.key] = true;
 
                 ToggleSwitch toggle = new ToggleSwitch { Checked = prefs.Exempted(app.key), AccessibleName = "放行 " + app.name };
                 ProxyApp current = app;
