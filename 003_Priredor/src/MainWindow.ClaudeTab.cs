@@ -413,7 +413,7 @@ namespace Priredor
                         string was = ClaudeEntrance.Another(forId.OtherCount);
                         if (was != "这次")
                             link.Log.Append("claude", "opened Claude again with no say in what was open; " + was + " window(s) behind it, " + (forId.OtherCount == 0 ? "never looked at" : "all of them named by now"));
-                    });
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
                 _ = RunDeferredUpdate();
             } catch { } });
@@ -613,7 +613,7 @@ namespace Priredor
                 else LogClaudeFailure("claude", e);
                 // A missing write-back hides the progress without offering a retry.
                 if (e is ClaudeWriteBackMissing) HideProgress(p);
-                else ProgressFail(p, ClaudeErrorText(e), () => SwitchClaude(id, web, p));
+                else ProgressFail(p, ClaudeErrorText(e), () => SwitchClaude(id, web));
             }
         }
 
@@ -979,7 +979,7 @@ namespace Priredor
                     {
                         p.At(1, "在网页上登录它——不填这些，登录窗口打开着也是空的。注册只按官网原来的方式做，什么都不替你决定。");
                         p.Pacing = "";
-                        ShowProgress(p);
+                        Post(() => ShowProgress(p));
                         bool done = ClaudeWeb.Run(config => claude.PrepareWebLogin(
                             id, config, out err, resume, carried), commitFor);
                         if (done)
@@ -997,7 +997,7 @@ namespace Priredor
                         // A completed web login clears the way back and skips the desktop login.
                         if (done) { back = null; return; }
                         p.At(1);
-                        ShowProgress(p);
+                        Post(() => ShowProgress(p));
                     }
                     if (!claude.Desktop.Installed || ClaudeDesktopApp.HasLocked)
                     {

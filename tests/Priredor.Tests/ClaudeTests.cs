@@ -614,5 +614,27 @@ namespace Priredor.Tests {
                 Environment.SetEnvironmentVariable("APPDATA", appData);
             }
         }
+
+        [Fact]
+        public void J39_a_failed_switchs_retry_checks_again_that_Claude_is_closed() {
+            var claude = AnnInUseBobStored();
+            var move = claude.Profiles.MoveFolder;
+            claude.Profiles.MoveWait = 1;
+            claude.Profiles.MoveFolder = (from, to) => throw new IOException("in use");
+            OnWindow(claude, d => { }, w => {
+                OnClaudeTab(w);
+                Wait(Call(w, "ClaudeRowSwitch", B, false));          // the profiles can't move: the card offers a retry
+                var failed = (ClaudeProgress)Get(w, "claudeProgress");
+                Assert.Equal(ClaudeProgress.Phases.Failed, failed.Phase);
+                // Claude was opened since: the retry stops at the busy check, and nothing moves.
+                claude.Profiles.MoveFolder = move;
+                claude.Desktop.RunningInside = folder => new List<int> { int.MaxValue };   // no such process: nothing is ended
+                failed.Retry();
+                for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until && claude.List.Current == A && ((ClaudeProgress)Get(w, "claudeProgress")).Hint == null; System.Threading.Thread.Sleep(20))
+                    Application.DoEvents();
+                Assert.Equal(A, claude.List.Current);
+                Assert.Equal("Claude 开着，先退出它，再来换号。", ((ClaudeProgress)Get(w, "claudeProgress")).Hint);
+            });
+        }
     }
 }
